@@ -1,0 +1,24 @@
+using System.IO;
+
+namespace ServerManager.Lib.LogRepository
+{
+    /// <summary>
+    /// Names an event log inside the log repository by provider configuration, host and log.
+    /// </summary>
+    public class RepositoryEventLogId
+    {
+        public uint DataProviderCfgId;
+        public string Host;
+        public string Log;
+
+        /// <summary>
+        /// Field order is fixed: provider id, host, log.
+        /// </summary>
+        public RepositoryEventLogId(BinaryReader br)
+        {
+            DataProviderCfgId = br.ReadUInt32();
+            Host = br.ReadString();
+            Log = br.ReadString();
+        }
+    }
+}
