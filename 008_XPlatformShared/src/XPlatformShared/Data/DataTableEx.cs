@@ -72,6 +72,10 @@ namespace XPlatformShared.Data
 			}
 		}
 
+		public void AddColumn(string name)
+		{
+			AddColumn(name, DataTableDataTypes.String);
+		}
 		public void AddColumn(string name, DataTableDataTypes dataType)
 		{
 			AddColumn(new DataColumnEx(name, dataType));

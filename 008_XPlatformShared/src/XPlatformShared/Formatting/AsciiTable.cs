@@ -57,7 +57,7 @@ namespace XPlatformShared.Formatting
 		/// by one all-null separator row. The passed array may be edited in place when tabs are
 		/// expanded.
 		/// </summary>
-		public void AddRow(string[] columnItems)
+		public void AddRow(params string[] columnItems)
 		{
 			int itemCount=1;
 

@@ -1,0 +1,8 @@
+namespace XPlatformShared.Formatting
+{
+    public enum Alignment
+    {
+        LEFT,
+        RIGHT,
+    }
+}

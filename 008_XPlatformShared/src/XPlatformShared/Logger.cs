@@ -1,0 +1,53 @@
+using System;
+
+namespace XPlatformShared
+{
+    public delegate void OnLogMessageDelegate(Level level, string message);
+
+    /// <summary>
+    /// The process-wide logger. A message goes to every OnLogMessage handler; FileLogger writes it to a file.
+    /// </summary>
+    public class Logger
+    {
+        protected static Logger instance;
+
+        public static Logger Instance
+        {
+            get { return instance; }
+        }
+
+        public event OnLogMessageDelegate OnLogMessage;
+
+        /// <summary>Debug messages are written only while this is set (service argument -logdebug).</summary>
+        public bool _LogDebug;
+
+        public bool LogDebug
+        {
+            get { return _LogDebug; }
+            set { _LogDebug = value; }
+        }
+
+        /// <summary>Protocol packets are logged only while this is set (service argument -logpackets).</summary>
+        public bool LogPackets { get; set; }
+
+        public virtual void Log(Level level, string message)
+        {
+            OnLogMessage?.Invoke(level, message);
+        }
+
+        public void Log(Exception ex)
+        {
+            Log(Level.Error, ex.ToString());
+        }
+
+        /// <summary>Trims the log store to its size limit.</summary>
+        public void HouseKeep()
+        {
+            Truncate();
+        }
+
+        protected virtual void Truncate()
+        {
+        }
+    }
+}
