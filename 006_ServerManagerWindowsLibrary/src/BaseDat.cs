@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using XPlatformShared;
 using XPlatformShared.IO;
 
 namespace ServerManagerWindowsLibrary

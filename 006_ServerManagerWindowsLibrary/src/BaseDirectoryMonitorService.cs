@@ -328,7 +328,7 @@ namespace ServerManagerWindowsLibrary
                 {
                     // The TreeDepth == 1 flag lets the file system service treat the root listing
                     // differently from nested ones.
-                    List<FileSystemItemModel> directoryList = fsService.GetDirectoryList(directory, TreeDepth == 1);
+                    List<FileSystemItemModel> directoryList = new List<FileSystemItemModel>(fsService.GetDirectoryList(directory, TreeDepth == 1));
 
                     foreach (FileSystemItemModel fi in directoryList)
                     {
@@ -366,7 +366,7 @@ namespace ServerManagerWindowsLibrary
                     }
                 }
 
-                List<FileSystemItemModel> fileList = fsService.GetFileList(directory);
+                List<FileSystemItemModel> fileList = new List<FileSystemItemModel>(fsService.GetFileList(directory));
                 foreach (FileSystemItemModel fi in fileList)
                 {
                     ThrowIfCancellationRequested();

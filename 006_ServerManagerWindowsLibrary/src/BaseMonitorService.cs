@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Management;
 using System.Threading.Tasks;
+using ServerManagerLibrary;
 using XPlatformShared;
-using XPlatformShared.Wmi;
 
 namespace ServerManagerWindowsLibrary
 {

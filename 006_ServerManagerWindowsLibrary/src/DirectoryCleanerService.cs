@@ -62,7 +62,7 @@ namespace ServerManagerWindowsLibrary
                 try
                 {
                     await fsService.DeleteAsync(fullName);
-                    if (Logger.Instance.LogDebug)
+                    if (XPlatformShared.Logger.Instance.LogDebug)
                     {
                         Log(Level.Verbose, Resources.OBJECT_DELETED.AppendKvp(Resources.FILE, fullName));
                     }

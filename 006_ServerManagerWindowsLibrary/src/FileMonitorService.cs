@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ServerManagerLibrary;
 using XPlatformShared;
+using Formatting = XPlatformShared.Formatting;
 
 namespace ServerManagerWindowsLibrary
 {

@@ -9,7 +9,6 @@ using System.Management;
 using System.Threading;
 using System.Windows.Documents;
 using XPlatformShared;
-using XPlatformShared.Attributes.Methods;
 using XPlatformShared.IO;
 using XPlatformWindowsShared;
 using XPlatformWindowsShared.Wmi;

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using XPlatformShared;
 using XPlatformShared.IO;
-using XPlatformShared.Reports;
 
 namespace ServerManagerWindowsLibrary
 {

@@ -2,6 +2,7 @@ using System.IO;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using ServerManagerLibrary;
+using XPlatformShared;
 using XPlatformShared.IO;
 
 namespace ServerManagerWindowsLibrary

@@ -16,9 +16,9 @@ namespace ServerManagerWindowsLibrary
         {
             List<string> files = new List<string>();
 
-            string path = RenneNor.EscapePathEx(hostModel, mask, usePreviousDay);
+            string path = CBPath.EscapePathEx(hostModel, mask, usePreviousDay);
 
-            if (RenneNor.IsMask(path))
+            if (CBPath.IsMask(path))
             {
                 // The pattern must sit after the last backslash. A pattern with no folder part is
                 // rejected.
@@ -79,9 +79,9 @@ namespace ServerManagerWindowsLibrary
         {
             List<string> files = new List<string>();
 
-            string path = RenneNor.EscapePathEx(hostModel, mask, usePreviousDay);
+            string path = CBPath.EscapePathEx(hostModel, mask, usePreviousDay);
 
-            if (RenneNor.IsMask(path))
+            if (CBPath.IsMask(path))
             {
                 int position = path.LastIndexOf('\\');
                 if (position == -1)
@@ -142,9 +142,9 @@ namespace ServerManagerWindowsLibrary
         {
             List<string> files = new List<string>();
 
-            escapedPath = RenneNor.EscapePathEx(hostModel, mask, usePreviousDay);
+            escapedPath = CBPath.EscapePathEx(hostModel, mask, usePreviousDay);
 
-            if (RenneNor.IsMask(escapedPath))
+            if (CBPath.IsMask(escapedPath))
             {
                 int position = escapedPath.LastIndexOf('\\');
                 if (position == -1)

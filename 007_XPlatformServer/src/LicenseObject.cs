@@ -81,6 +81,18 @@ public class LicenseObject : ObjectImplementationBase, ILicenseObject
     private SemaphoreSlim semaphoreSlim;
 
     /// <summary>
+    /// The object constructor.  This server serves the Server Manager product.
+    /// </summary>
+    public LicenseObject() : base(OBJECT_ID, OBJECT_NAME, OBJECT_DESC)
+    {
+        Instance = this;
+        licenses = new Dictionary<string, License>();
+        validProducts = new List<Product> { Product.ConsoleManager };
+        lastErrors = new List<ITALicensingException>();
+        semaphoreSlim = new SemaphoreSlim(1, 1);
+    }
+
+    /// <summary>
     /// Method is invoked when the server starts.
     /// </summary>
     /// <param name="logger"></param>
@@ -474,11 +486,11 @@ public class LicenseObject : ObjectImplementationBase, ILicenseObject
             {
                 if (xmsg != null)
                 {
-                    Log(sender, Level.Informational, $"IP: {xmsg.Session.Address}  License:\r\n\r\n{kvp.Value.ToDetailString()}\r\n");
+                    Log(sender, Level.Informational, $"IP: {xmsg.Session.Address}  License:\r\n\r\n{kvp.Value.ToDetailString(0)}\r\n");
                 }
                 else
                 {
-                    Log(Level.Informational, $"License:\r\n\r\n{kvp.Value.ToDetailString()}\r\n");
+                    Log(Level.Informational, $"License:\r\n\r\n{kvp.Value.ToDetailString(0)}\r\n");
                 }
             }
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using XPlatformServer;
 using XPlatformShared;
-using XPlatformShared.Core;
 using XPlatformShared.Protocols;
 using XPlatformWindowsShared.IO;
 

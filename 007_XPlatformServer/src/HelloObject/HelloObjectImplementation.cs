@@ -56,7 +56,7 @@ namespace HelloObject
         public string HelloMethod(object sender, string value, int index)
         {
             // Create a response to the caller
-            return string.Format("Hello World!!!  CallerId={0}  Value={1}  Index={2}", ((SessionBase)sender).AuthenticationProtocol.UserId, value, index);
+            return string.Format("Hello World!!!  CallerId={0}  Value={1}  Index={2}", ((XPlatformShared.Protocols.Roap.Sender)sender).Session.AuthenticationProtocol.UserId, value, index);
         }
 
         [ObjectInterface]

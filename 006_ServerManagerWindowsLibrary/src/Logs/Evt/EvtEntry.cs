@@ -44,13 +44,14 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
                     SourceName = ReadString(paybuf, ref payOffset);
                     FindStringEnd(bytes, payOffset);
                     ComputerName = ReadString(paybuf, ref payOffset);
+                    if (rec.UserSidOffset >= 56) payOffset = rec.UserSidOffset - 4;   // the SID starts on a DWORD boundary
                     // Validated before allocating, so a corrupt UserSidLength throws instead of
                     // copying past the buffer.
                     CheckRange(bytes, payOffset, rec.UserSidLength);
                     UserSid = new byte[rec.UserSidLength];
                     Copy(paybuf, ref payOffset, UserSid, UserSid.Length);
-                    // A 20-byte gap between StringOffset and DataOffset gives stringCount 10.
-                    int stringCount = (int)(rec.DataOffset - rec.StringOffset) / 2;
+                    if (rec.StringOffset >= 56) payOffset = rec.StringOffset - 4;
+                    int stringCount = rec.NumStrings;
                     uint stringPos = payOffset;
                     // Confirms stringCount terminators exist from payOffset onward before
                     // ReadString reads that many strings.
@@ -59,6 +60,7 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
                         stringPos = FindStringEnd(bytes, stringPos);
                     }
                     Strings = ReadString(paybuf, ref payOffset, stringCount);
+                    if (rec.DataOffset >= 56) payOffset = rec.DataOffset - 4;
                     CheckRange(bytes, payOffset, rec.DataLength);
                     Data = new byte[rec.DataLength];
                     Copy(paybuf, ref payOffset, Data, Data.Length);

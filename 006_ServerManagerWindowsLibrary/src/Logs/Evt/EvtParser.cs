@@ -102,7 +102,8 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
             // bias and daylightBias are minutes, so both are converted to seconds. Example: bias
             // 300 and daylightBias -60 give 14400. daylightBias is added for every record,
             // whatever its date.
-            GetTimeZoneInformation(out TimeZoneInformation rtz);
+            TimeZoneInformation rtz = new TimeZoneInformation { bias = -(int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes };
+            try { GetTimeZoneInformation(out rtz); } catch (TypeLoadException) { }   // no kernel32 under Mono: the local offset above stands
             // adjust 
             dateTimeOffset = (uint)(rtz.bias * 60 + rtz.daylightBias * 60);
         }

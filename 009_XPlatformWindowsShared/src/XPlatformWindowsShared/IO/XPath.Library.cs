@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace XPlatformWindowsShared.IO
+{
+    public static partial class XPath
+    {
+        /// <summary>
+        /// One case-insensitive expression that matches a whole file name against any of the
+        /// masks, where * stands for any run of characters and ? for one character
+        /// ("*.log", "app?.txt"); null for no masks.
+        /// </summary>
+        public static Regex CreateRegEx(List<string> masks)
+        {
+            if (masks == null || masks.Count == 0)
+            {
+                return null;
+            }
+            var patterns = masks.Select(m => "^" + Regex.Escape(m).Replace(@"\*", ".*").Replace(@"\?", ".") + "$");
+            return new Regex(string.Join("|", patterns), RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        }
+    }
+}

@@ -1,0 +1,190 @@
+using System;
+using System.IO;
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// Where a log repository keeps its entries. The other spellings are aliases.
+    /// </summary>
+    public enum DataProviderTypes : byte
+    {
+        FileSystem = 0,
+        SqlServer = 1,
+        SqlAzure = 2,
+        MySql = 3,
+        MariaDb = 4,
+        Oracle = 5,
+        Sqlite = 6,
+        ElasticSearch = 7,
+
+        Filesystem = FileSystem,
+        SQLSERVER = SqlServer,
+        MySQL = MySql,
+        MYSQL = MySql,
+        SQLITE = Sqlite,
+    }
+
+    /// <summary>
+    /// A database a log repository or report reads and writes; Host and Database name it.
+    /// </summary>
+    public interface IDataProvider
+    {
+        string Host { get; }
+
+        string Database { get; }
+    }
+
+    /// <summary>
+    /// A data provider: its kind and the connection settings of that kind (TypeModel, written
+    /// with its type name).
+    /// </summary>
+    [Serializable]
+    public class DataProviderModel : BasePkNameModel
+    {
+        public DataProviderTypes Type { get; set; }
+        public BaseDataProviderModel TypeModel { get; set; }
+
+        public DataProviderModel() { }
+        public DataProviderModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Type = (DataProviderTypes)br.ReadByte();
+            TypeModel = (BaseDataProviderModel)br.ReadNullableSerializable();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write((byte)Type);
+            bw.WriteNullableSerializable(TypeModel);
+        }
+    }
+
+    /// <summary>
+    /// Connection settings every data provider has: timeouts in seconds.
+    /// </summary>
+    [Serializable]
+    public abstract class BaseDataProviderModel : BaseModel
+    {
+        public int ConnectionTimeout { get; set; } = 30;
+        public int CommandTimeout { get; set; } = 60;
+
+        protected BaseDataProviderModel() { }
+        protected BaseDataProviderModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            ConnectionTimeout = br.ReadInt32();
+            CommandTimeout = br.ReadInt32();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write(ConnectionTimeout);
+            bw.Write(CommandTimeout);
+        }
+    }
+
+    [Serializable]
+    public class SqlServerDataProviderModel : BaseDataProviderModel
+    {
+        public string Host { get; set; }
+        public string Database { get; set; }
+        public bool IntegratedSecurity { get; set; }
+        public string UserName { get; set; }
+        public string Pswd { get; set; }
+        public bool Encrypt { get; set; }
+        /// <summary>
+        /// Store text columns as Unicode (nvarchar).
+        /// </summary>
+        public bool Unicode { get; set; } = true;
+        public int MaxPoolSize { get; set; } = 100;
+
+        public SqlServerDataProviderModel() { }
+        public SqlServerDataProviderModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Host = br.ReadString();
+            Database = br.ReadString();
+            IntegratedSecurity = br.ReadBoolean();
+            UserName = br.ReadString();
+            Pswd = CryptographyCommands.Decrypt(br.ReadString());
+            Encrypt = br.ReadBoolean();
+            Unicode = br.ReadBoolean();
+            MaxPoolSize = br.ReadInt32();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.WriteString(Host);
+            bw.WriteString(Database);
+            bw.Write(IntegratedSecurity);
+            bw.WriteString(UserName);
+            bw.WriteString(CryptographyCommands.Encrypt(Pswd));
+            bw.Write(Encrypt);
+            bw.Write(Unicode);
+            bw.Write(MaxPoolSize);
+        }
+    }
+
+    [Serializable]
+    public class MySqlDataProviderModel : BaseDataProviderModel
+    {
+        public string Host { get; set; }
+        public string Database { get; set; }
+        public string UserName { get; set; }
+        public string Pswd { get; set; }
+
+        public MySqlDataProviderModel() { }
+        public MySqlDataProviderModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Host = br.ReadString();
+            Database = br.ReadString();
+            UserName = br.ReadString();
+            Pswd = CryptographyCommands.Decrypt(br.ReadString());
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.WriteString(Host);
+            bw.WriteString(Database);
+            bw.WriteString(UserName);
+            bw.WriteString(CryptographyCommands.Encrypt(Pswd));
+        }
+    }
+
+    [Serializable]
+    public class SqliteDataProviderModel : BaseDataProviderModel
+    {
+        /// <summary>
+        /// The database file.
+        /// </summary>
+        public string Path { get; set; }
+
+        public SqliteDataProviderModel() { }
+        public SqliteDataProviderModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Path = br.ReadString();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.WriteString(Path);
+        }
+    }
+}

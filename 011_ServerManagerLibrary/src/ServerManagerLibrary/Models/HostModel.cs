@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using System.Security;
+using XPlatformShared;
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// A monitored host: its name, whether it is a Unix host, and the account to reach it with
+    /// (LogonAs). The password is stored encrypted through CryptographyCommands.
+    /// </summary>
+    [Serializable]
+    public class HostModel : BasePkNameModel
+    {
+        public string Description { get; set; }
+        public bool IsUnix { get; set; }
+        /// <summary>
+        /// Connect with UserName, Pswd and Domain instead of the account the program runs as.
+        /// </summary>
+        public bool LogonAs { get; set; }
+        public string UserName { get; set; }
+        public string Pswd { get; set; }
+        public string Domain { get; set; }
+
+        public HostModel() { }
+
+        public HostModel(string name)
+        {
+            Name = name;
+        }
+
+        public HostModel(BinaryReader br) : base(br) { }
+
+        /// <summary>
+        /// The path separator on the host.
+        /// </summary>
+        public string Separator => IsUnix ? "/" : "\\";
+
+        public SecureString SecurePswd
+        {
+            get
+            {
+                var ss = new SecureString();
+                foreach (var c in Pswd ?? string.Empty)
+                {
+                    ss.AppendChar(c);
+                }
+                ss.MakeReadOnly();
+                return ss;
+            }
+        }
+
+        /// <summary>
+        /// A path as the host names it, turned into the path this machine reaches it by: a local
+        /// drive path of a remote Windows host becomes its administrative share
+        /// ("D:\logs" on "srv" gives "\\srv\D$\logs"); the host-name marker is replaced by the
+        /// host's name. Paths of this machine and of Unix hosts stay as they are.
+        /// </summary>
+        public string GetUncPathFromGenericPath(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+            {
+                return path;
+            }
+            if (path.StartsWith(Share.HOSTNAME))
+            {
+                return "\\\\" + Name + path.Substring(Share.HOSTNAME.Length);
+            }
+            if (IsUnix)
+            {
+                return path;
+            }
+            return path.ToAccessPath(Name);
+        }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Description = br.ReadString();
+            IsUnix = br.ReadBoolean();
+            LogonAs = br.ReadBoolean();
+            UserName = br.ReadString();
+            Pswd = CryptographyCommands.Decrypt(br.ReadString());
+            Domain = br.ReadString();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.WriteString(Description);
+            bw.Write(IsUnix);
+            bw.Write(LogonAs);
+            bw.WriteString(UserName);
+            bw.WriteString(CryptographyCommands.Encrypt(Pswd));
+            bw.WriteString(Domain);
+        }
+    }
+}

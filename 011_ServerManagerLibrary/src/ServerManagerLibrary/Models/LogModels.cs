@@ -1,0 +1,391 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using EvriVio;
+using XPlatformShared.Data;
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// What every log entry has, whatever its log type.
+    /// </summary>
+    public interface IBaseLogEntry
+    {
+        int Id { get; set; }
+        string Host { get; set; }
+        DateTime Date { get; }
+        FlagTypes Flag { get; set; }
+        string Notes { get; set; }
+    }
+
+    /// <summary>
+    /// An event log entry, whichever reader produced it.
+    /// </summary>
+    public interface IEventLogEntry : IBaseLogEntry
+    {
+        string Log { get; }
+        EventLogEntryType Level { get; }
+        string Source { get; }
+        string Category { get; }
+        uint EventIdentifier { get; }
+        string Message { get; }
+        string User { get; }
+        byte[] Data { get; }
+        ushort CategoryId { get; }
+        string[] InsertionStrings { get; }
+    }
+
+    /// <summary>
+    /// Base of the entries a log repository stores.
+    /// </summary>
+    [Serializable]
+    public abstract class BaseEntry
+    {
+        public int Id { get; set; }
+        public string Host { get; set; }
+        public FlagTypes Flag { get; set; }
+        public string Notes { get; set; }
+
+        public abstract DateTime Date { get; }
+    }
+
+    /// <summary>
+    /// One event log entry. It is written without its log name: the file or message that carries
+    /// a batch of entries names the log once, and each entry is read back with it.
+    /// </summary>
+    [Serializable]
+    public class CBEventLogEntry : BaseEntry, IEventLogEntry
+    {
+        /// <summary>
+        /// Message file of each source and value name (key: hash of both), or null where there is
+        /// none, so the registry is read once per pair.
+        /// </summary>
+        public static readonly Dictionary<int, string> MessageFileNames = new Dictionary<int, string>();
+
+        protected string log;
+        protected string message;
+        protected string auxiliary;
+        protected long timeGenerated;
+
+        public CBEventLogEntry()
+        {
+        }
+
+        /// <summary>
+        /// An empty entry of that log; isNew marks an entry not yet stored.
+        /// </summary>
+        public CBEventLogEntry(string log, bool isNew)
+        {
+            this.log = log;
+            IsNew = isNew;
+        }
+
+        public CBEventLogEntry(string log, BinaryReader br)
+        {
+            this.log = log;
+            SerializeIn(br);
+        }
+
+        public bool IsNew { get; set; }
+        public string Log => log;
+        public string Auxiliary => auxiliary;
+        public uint RecordNumber { get; set; }
+        public EventLogEntryType Level { get; set; }
+        public string Source { get; set; }
+        public string Category { get; set; }
+        public ushort CategoryId { get; set; }
+        public uint EventIdentifier { get; set; }
+        public string User { get; set; }
+        public byte[] Data { get; set; }
+        public string[] InsertionStrings { get; set; }
+        /// <summary>
+        /// The message text loaded from the source's message file, when one was found.
+        /// </summary>
+        public string SavedMessage { get; set; }
+
+        /// <summary>
+        /// When the entry was written, in ticks of local time.
+        /// </summary>
+        public long TimeGenerated
+        {
+            get { return timeGenerated; }
+            set { timeGenerated = value; }
+        }
+
+        public override DateTime Date => new DateTime(timeGenerated);
+
+        /// <summary>
+        /// The formatted message; without one, the message file text, or else the insertion
+        /// strings as they are.
+        /// </summary>
+        public string Message
+        {
+            get
+            {
+                if (!string.IsNullOrEmpty(message))
+                {
+                    return message;
+                }
+                if (!string.IsNullOrEmpty(SavedMessage))
+                {
+                    return SavedMessage;
+                }
+                return InsertionStrings == null ? string.Empty : string.Join(" ", InsertionStrings);
+            }
+        }
+
+        public void SetMessage(string message)
+        {
+            this.message = message;
+        }
+
+        /// <summary>
+        /// The index of the count-th "\r\n" in the message, or -1 when it has fewer.
+        /// </summary>
+        protected static int IndexOfCRLF(string message, int count)
+        {
+            int index = -1;
+            for (int i = 0; i < count; i++)
+            {
+                index = message.IndexOf("\r\n", index + 1, StringComparison.Ordinal);
+                if (index < 0)
+                {
+                    return -1;
+                }
+            }
+            return index;
+        }
+
+        public void SerializeIn(BinaryReader br)
+        {
+            Id = br.ReadInt32();
+            RecordNumber = br.ReadUInt32();
+            timeGenerated = br.ReadInt64();
+            Host = br.ReadString();
+            Source = br.ReadString();
+            Category = br.ReadString();
+            CategoryId = br.ReadUInt16();
+            EventIdentifier = br.ReadUInt32();
+            Level = (EventLogEntryType)br.ReadUInt16();
+            User = br.ReadString();
+            message = br.ReadString();
+            InsertionStrings = br.ReadStrings();
+            Data = br.ReadBytes(br.ReadInt32());
+            Flag = (FlagTypes)br.ReadByte();
+            Notes = br.ReadString();
+            auxiliary = br.ReadBoolean() ? br.ReadString() : null;
+        }
+
+        public void SerializeOut(BinaryWriter bw)
+        {
+            bw.Write(Id);
+            bw.Write(RecordNumber);
+            bw.Write(timeGenerated);
+            bw.WriteString(Host);
+            bw.WriteString(Source);
+            bw.WriteString(Category);
+            bw.Write(CategoryId);
+            bw.Write(EventIdentifier);
+            bw.Write((ushort)Level);
+            bw.WriteString(User);
+            bw.WriteString(Message);
+            bw.Write(InsertionStrings ?? new string[0]);
+            bw.WriteBytes(Data);
+            bw.Write((byte)Flag);
+            bw.WriteString(Notes);
+            bw.Write(auxiliary != null);
+            if (auxiliary != null)
+            {
+                bw.Write(auxiliary);
+            }
+        }
+
+        public override string ToString()
+        {
+            return $"{Date} {Level} {Source} {EventIdentifier}";
+        }
+    }
+
+    [Serializable]
+    public class SyslogEntry : BaseEntry
+    {
+        public DateTime DateTime { get; set; }
+        public int Priority { get; set; }
+        public int Facility { get; set; }
+        public string Message { get; set; }
+
+        public override DateTime Date => DateTime;
+    }
+
+    [Serializable]
+    public class SnmpTrapEntry : BaseEntry
+    {
+        public DateTime DateTime { get; set; }
+        public string TrapOid { get; set; }
+        public string Oid { get; set; }
+        public string Value { get; set; }
+
+        public override DateTime Date => DateTime;
+    }
+
+    [Serializable]
+    public class TextLogEntry : BaseEntry
+    {
+        public DateTime DateTime { get; set; }
+        public string Message { get; set; }
+
+        public override DateTime Date => DateTime;
+    }
+
+    [Serializable]
+    public class GraphAuditLogEntry : BaseEntry
+    {
+        public DateTime DateTime { get; set; }
+        public string Log { get; set; }
+        public string Status { get; set; }
+        public string Detail { get; set; }
+
+        public override DateTime Date => DateTime;
+    }
+
+    /// <summary>
+    /// Entry counts of an event log by level.
+    /// </summary>
+    public class EventLogLevelSummary
+    {
+        public int Error { get; set; }
+        public int Warning { get; set; }
+        public int Information { get; set; }
+        public int SuccessAudit { get; set; }
+        public int FailureAudit { get; set; }
+    }
+
+    /// <summary>
+    /// Entry counts of a syslog repository by facility.
+    /// </summary>
+    public class SyslogFacilitySummary
+    {
+        public Dictionary<Facility, int> Counts { get; } = new Dictionary<Facility, int>();
+    }
+
+    /// <summary>
+    /// Entry counts of a syslog repository by priority.
+    /// </summary>
+    public class SyslogPrioritySummary
+    {
+        public Dictionary<Priority, int> Counts { get; } = new Dictionary<Priority, int>();
+    }
+
+    /// <summary>
+    /// An event source and id, and how often it occurred.
+    /// </summary>
+    public class SourceIdentifier
+    {
+        public string Source { get; set; }
+        public uint EventIdentifier { get; set; }
+        public int Count { get; set; }
+    }
+
+    /// <summary>
+    /// How often an event id occurred at one level.
+    /// </summary>
+    public class LevelEventIdCountModel
+    {
+        public EventLogEntryType Level { get; set; }
+        public uint EventIdentifier { get; set; }
+        public int Count { get; set; }
+    }
+
+    /// <summary>
+    /// Size and date range of a repository table.
+    /// </summary>
+    public class TableMetaDataModel
+    {
+        public string Name { get; set; }
+        public long RowCount { get; set; }
+        public ulong Size { get; set; }
+        public DateTime? Oldest { get; set; }
+        public DateTime? Latest { get; set; }
+    }
+
+    /// <summary>
+    /// A column of a log or report table.
+    /// </summary>
+    [Serializable]
+    public class ColumnModel : BaseModel
+    {
+        public string Key { get; set; }
+        public string Name { get; set; }
+        public DataTableDataTypes DataType { get; set; }
+        public bool Enabled { get; set; } = true;
+
+        public ColumnModel() { }
+        public ColumnModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Key = br.ReadString();
+            Name = br.ReadString();
+            DataType = (DataTableDataTypes)br.ReadByte();
+            Enabled = br.ReadBoolean();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.WriteString(Key);
+            bw.WriteString(Name);
+            bw.Write((byte)DataType);
+            bw.Write(Enabled);
+        }
+    }
+
+    /// <summary>
+    /// Runs a filter over entries of one log type.
+    /// </summary>
+    public class FilterExecuter<T> where T : BaseEntry
+    {
+        public FilterExecuter(FilterModel filterModel)
+        {
+            FilterModel = filterModel;
+        }
+
+        public FilterModel FilterModel { get; }
+    }
+
+    /// <summary>
+    /// An event log of a host and how it is cleared or backed up: application logs (those with
+    /// an owning provider) go through the event log session, the classic logs through WMI.
+    /// </summary>
+    [Serializable]
+    public class EventLogBaseItemModel : NameItemModel
+    {
+        public bool IsApplicationLog { get; set; }
+
+        public EventLogBaseItemModel() { }
+        public EventLogBaseItemModel(string name) : base(name) { }
+        public EventLogBaseItemModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            IsApplicationLog = br.ReadBoolean();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write(IsApplicationLog);
+        }
+    }
+
+    [Serializable]
+    public class EventLogBackupItemModel : EventLogBaseItemModel
+    {
+        public EventLogBackupItemModel() { }
+        public EventLogBackupItemModel(string name) : base(name) { }
+        public EventLogBackupItemModel(BinaryReader br) : base(br) { }
+    }
+}

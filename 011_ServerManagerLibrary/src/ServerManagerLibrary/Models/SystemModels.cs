@@ -1,0 +1,182 @@
+using System;
+using System.IO;
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// One process and a measured value: CPU load in percent, or the working set in bytes.
+    /// </summary>
+    [Serializable]
+    public class CpuMonitorProcessModel : BaseModel
+    {
+        public uint ProcessId { get; set; }
+        public string Name { get; set; }
+        public int Value { get; set; }
+
+        public CpuMonitorProcessModel() { }
+        public CpuMonitorProcessModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            ProcessId = br.ReadUInt32();
+            Name = br.ReadString();
+            Value = br.ReadInt32();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write(ProcessId);
+            bw.WriteString(Name);
+            bw.Write(Value);
+        }
+    }
+
+    [Serializable]
+    public class MemoryMonitorProcessModel : BaseModel
+    {
+        public uint ProcessId { get; set; }
+        public string Name { get; set; }
+        public ulong Value { get; set; }
+
+        public MemoryMonitorProcessModel() { }
+        public MemoryMonitorProcessModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            ProcessId = br.ReadUInt32();
+            Name = br.ReadString();
+            Value = br.ReadUInt64();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write(ProcessId);
+            bw.WriteString(Name);
+            bw.Write(Value);
+        }
+    }
+
+    /// <summary>
+    /// The load of one processor at one moment, for the real-time chart.
+    /// </summary>
+    public class CpuRealTimeModel
+    {
+        public CpuRealTimeModel(string deviceId, string name, ushort value)
+        {
+            DeviceId = deviceId;
+            Name = name;
+            Value = value;
+            DateTime = DateTime.Now;
+        }
+
+        public string DeviceId { get; }
+        public string Name { get; }
+        public ushort Value { get; }
+        public DateTime DateTime { get; }
+    }
+
+    /// <summary>
+    /// One logical disk: sizes in bytes.
+    /// </summary>
+    public class DiskInfoModel
+    {
+        public string Name { get; set; }
+        public string Caption { get; set; }
+        public string Description { get; set; }
+        public DriveTypes DriveType { get; set; }
+        public string VolumeName { get; set; }
+        public string VolumeSerialNumber { get; set; }
+        public string FileSystem { get; set; }
+        public ulong Capacity { get; set; }
+        public ulong Free { get; set; }
+
+        public ulong Used => Capacity > Free ? Capacity - Free : 0;
+        public double PercentUsed => Capacity == 0 ? 0 : Math.Round(100.0 * Used / Capacity, 2);
+        public double PercentFree => Capacity == 0 ? 0 : Math.Round(100.0 * Free / Capacity, 2);
+    }
+
+    /// <summary>
+    /// A file or folder as a file system service lists it.
+    /// </summary>
+    [Serializable]
+    public class FileSystemItemModel : BaseModel
+    {
+        public string Name { get; set; }
+        public string FullName { get; set; }
+        public bool IsDirectory { get; set; }
+        public ulong Size { get; set; }
+        public DateTime CreatedTime { get; set; }
+        public DateTime ModifiedTime { get; set; }
+        public DateTime LastAccessTime { get; set; }
+
+        public FileSystemItemModel() { }
+        public FileSystemItemModel(BinaryReader br) : base(br) { }
+
+        /// <summary>
+        /// The item as the local file system describes it.
+        /// </summary>
+        public FileSystemItemModel(FileSystemInfo fsi)
+        {
+            Name = fsi.Name;
+            FullName = fsi.FullName;
+            IsDirectory = fsi is DirectoryInfo;
+            Size = fsi is FileInfo fi ? (ulong)fi.Length : 0;
+            CreatedTime = fsi.CreationTime;
+            ModifiedTime = fsi.LastWriteTime;
+            LastAccessTime = fsi.LastAccessTime;
+        }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Name = br.ReadString();
+            FullName = br.ReadString();
+            IsDirectory = br.ReadBoolean();
+            Size = br.ReadUInt64();
+            CreatedTime = br.ReadDateTime();
+            ModifiedTime = br.ReadDateTime();
+            LastAccessTime = br.ReadDateTime();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.WriteString(Name);
+            bw.WriteString(FullName);
+            bw.Write(IsDirectory);
+            bw.Write(Size);
+            bw.Write(CreatedTime);
+            bw.Write(ModifiedTime);
+            bw.Write(LastAccessTime);
+        }
+
+        public override string ToString()
+        {
+            return Name;
+        }
+    }
+
+    /// <summary>
+    /// A temporary folder on a host (Name is its access path) and where it comes from.
+    /// </summary>
+    public class TempFileSystemItemModel
+    {
+        public TempFileSystemItemModel(TempDirectoryTypes tempType, string name)
+        {
+            TempType = tempType;
+            Name = name;
+        }
+
+        public TempDirectoryTypes TempType { get; }
+        public string Name { get; }
+
+        public override string ToString()
+        {
+            return Name;
+        }
+    }
+}

@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// A monitor result made of item results (one per folder, file or disk); its state is the most
+    /// severe state of its items.
+    /// </summary>
+    [Serializable]
+    public abstract class BaseListCollectionResultModel : BaseResultModel
+    {
+        public List<SResultModel> Items { get; set; } = new List<SResultModel>();
+
+        protected BaseListCollectionResultModel()
+        {
+        }
+
+        protected BaseListCollectionResultModel(BinaryReader br) : base(br)
+        {
+        }
+
+        public int Count => Items.Count;
+
+        public void Add(SResultModel srm)
+        {
+            Items.Add(srm);
+        }
+
+        /// <summary>
+        /// Removes every item result for that key and file.
+        /// </summary>
+        public void Remove(string key, string fileName)
+        {
+            Items.RemoveAll(i => IsMatch(i, key, fileName));
+        }
+
+        /// <summary>
+        /// The item result for that key and file, or null.
+        /// </summary>
+        public SResultModel Get(string key, string fileName)
+        {
+            return Items.FirstOrDefault(i => IsMatch(i, key, fileName));
+        }
+
+        public T Get<T>(string key, string fileName) where T : BaseItemResultModel
+        {
+            return Get(key, fileName)?.ResultModel as T;
+        }
+
+        /// <summary>
+        /// Adds the item result, replacing one with the same key and file.
+        /// </summary>
+        public void Set(BaseItemResultModel itemResultModel)
+        {
+            Remove(itemResultModel.Key, itemResultModel.FileName);
+            Add(new SResultModel(itemResultModel));
+        }
+
+        /// <summary>
+        /// Sets the state to the most severe effective state of the items (ignored items count as
+        /// OK), and ends the run.
+        /// </summary>
+        public void SetState()
+        {
+            var state = ResultState.Unknown;
+            foreach (var item in Items)
+            {
+                var itemState = item.ResultModel?.EffectiveState ?? ResultState.Unknown;
+                if (itemState == ResultState.Ignore)
+                {
+                    itemState = ResultState.OK;
+                }
+                if (itemState > state)
+                {
+                    state = itemState;
+                }
+            }
+            if (Exception != null && state < ResultState.Error)
+            {
+                state = ResultState.Error;
+            }
+            State = state == ResultState.Unknown ? ResultState.OK : state;
+            if (!EndTime.HasValue)
+            {
+                EndTime = DateTime.Now;
+            }
+        }
+
+        private static bool IsMatch(SResultModel srm, string key, string fileName)
+        {
+            return srm.ResultModel is BaseItemResultModel irm
+                && string.Equals(irm.Key, key, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(irm.FileName, fileName, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            var items = new List<SResultModel>();
+            int count = br.ReadInt32();
+            for (int i = 0; i < count; i++)
+            {
+                items.Add(new SResultModel(br));
+            }
+            Items = items;
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write(Items.Count);
+            foreach (var item in Items)
+            {
+                item.SerializeOut(bw);
+            }
+        }
+    }
+}

@@ -1,0 +1,105 @@
+using System;
+using System.IO;
+using System.Reflection;
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// The envelope every result travels in: it holds the result model of whatever kind (written
+    /// with its type name) and passes its common fields through.
+    /// </summary>
+    [Serializable]
+    public class SResultModel : BaseModel
+    {
+        public BaseResultModel ResultModel { get; set; }
+
+        public SResultModel()
+        {
+        }
+
+        /// <summary>
+        /// An envelope with a new, empty result model of that kind.
+        /// </summary>
+        public SResultModel(ResultTypes resultType)
+        {
+            ResultModel = Create(resultType);
+        }
+
+        public SResultModel(BaseResultModel resultModel)
+        {
+            ResultModel = resultModel;
+        }
+
+        /// <summary>
+        /// A copy of another envelope, sharing its result model.
+        /// </summary>
+        public SResultModel(SResultModel srm)
+        {
+            ResultModel = srm?.ResultModel;
+        }
+
+        public SResultModel(BinaryReader br) : base(br)
+        {
+        }
+
+        public ResultState State
+        {
+            get { return ResultModel?.EffectiveState ?? ResultState.Unknown; }
+            set { if (ResultModel != null) ResultModel.State = value; }
+        }
+
+        public string Message
+        {
+            get { return ResultModel?.Message; }
+            set { if (ResultModel != null) ResultModel.Message = value; }
+        }
+
+        public Exception Exception
+        {
+            get { return ResultModel?.Exception; }
+            set { if (ResultModel != null) ResultModel.Exception = value; }
+        }
+
+        public DateTime StartTime => ResultModel?.StartTime ?? default(DateTime);
+
+        public DateTime? EndTime => ResultModel?.EndTime;
+
+        public string DisplayMessage => ResultModel?.DisplayMessage;
+
+        /// <summary>
+        /// True when the envelope holds no result.
+        /// </summary>
+        public bool IsNoContent => ResultModel == null;
+
+        /// <summary>
+        /// The result model class of a result type, as its ResultModel attribute names it.
+        /// </summary>
+        public static BaseResultModel Create(ResultTypes resultType)
+        {
+            var field = typeof(ResultTypes).GetField(resultType.ToString(), BindingFlags.Public | BindingFlags.Static);
+            var attribute = field?.GetCustomAttribute<ResultModelAttribute>();
+            if (attribute == null)
+            {
+                throw new NotSupportedException($"No result model for result type {resultType}.");
+            }
+            return (BaseResultModel)Activator.CreateInstance(attribute.Type);
+        }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            ResultModel = (BaseResultModel)br.ReadNullableSerializable();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.WriteNullableSerializable(ResultModel);
+        }
+
+        public override string ToString()
+        {
+            return ResultModel?.ToString() ?? string.Empty;
+        }
+    }
+}
