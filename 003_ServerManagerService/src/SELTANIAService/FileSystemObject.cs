@@ -16,7 +16,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using ServerManagerWindowsLibrary;
 
-namespace SELTANIAService {
   /// <summary>
   /// Class that contains all methods and properties for directly manipulating file system items.
   /// </summary>
@@ -913,4 +912,3 @@ namespace SELTANIAService {
       public DirectorySizeCalculator calculator;
     }
   }
-}

@@ -1,5 +1,4 @@
-namespace ServerManagerLibrary
-{
+    using ServerManagerLibrary;
     using EvriVio;
     using ServerManagerWindowsLibrary;
     using ServerManagerWindowsLibrary.LogRepository;
@@ -497,4 +496,3 @@ namespace ServerManagerLibrary
 
         #endregion
     }
-}

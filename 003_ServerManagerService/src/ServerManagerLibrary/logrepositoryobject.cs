@@ -1,5 +1,4 @@
-namespace ServerManagerLibrary
-{
+   using ServerManagerLibrary;
    using ServerManagerWindowsLibrary;
    using ServerManagerWindowsLibrary.LogRepository;
    using ServerManagerService;
@@ -498,4 +497,3 @@ namespace ServerManagerLibrary
       #endregion
       #endregion
    }
-}

@@ -28,8 +28,6 @@ using EvriVio;
 using ServerManagerService.Syslog;
 using XPlatformWindowsShared;
 
-namespace ServerManagerService
-{
     public partial class LogRepositoryObject : ObjectImplementationBase, ILogRepositoryObject
     {
 
@@ -576,4 +574,3 @@ namespace ServerManagerService
             return response;
         }
     }
-}

@@ -14,8 +14,6 @@ using XPlatformShared.Data;
 using XPlatformShared.Protocols;
 using XPlatformShared.Protocols.Roap;
 
-namespace selreria
-{
     public partial class LogRepositoryObject : ObjectImplementationBase, ILogRepositoryObject
     {
         #region Private Methods
@@ -655,4 +653,3 @@ namespace selreria
 
         #endregion
     }
-}

@@ -17,8 +17,6 @@ using System.Management;
 using ServerManagerWindowsLibrary;
 using XPlatformShared.Protocols.Roap;
 
-namespace selreria
-{
 	public class MonitorsObject : ObjectImplementationBase, IMonitorsObject, IExecutableObject
 	{
 		private const String OBJECT_NAME = "Monitors Object";
@@ -2049,4 +2047,3 @@ namespace selreria
 			public uint subscriptionId;
 		}
 	}
-}

@@ -12,14 +12,13 @@ using XPlatformShared.Configuration;
 using XPlatformShared.Protocols;
 using XPlatformShared.Protocols.KeepAlive;
 using XPlatformShared.Protocols.WinAuth;
-using XPlatformWindowsShared.IO;
 using XPlatformWindowsShared.Protocols;
 
 namespace ServerManager.Tests.Server
 {
     /// <summary>
-    /// One object server for the server tests, on 127.0.0.1 and a free port, with its own data folder and
-    /// users file: alice (password, role Operators), bob (password, no role), anonymous (no password).
+    /// One object server for the server tests, on 127.0.0.1 and a free port, with its own users file:
+    /// alice (password, role Operators), bob (password, no role), anonymous (no password).
     /// Hello is for the Operators role and for bob, but its HelloMethod for the Operators role only; the License
     /// object is for alice only.
     /// </summary>
@@ -39,8 +38,6 @@ namespace ServerManager.Tests.Server
 
         public ServerFixture()
         {
-            XPath.PRODUCT_NAME = "XPlatformServer Tests";
-
             WinAuthUserStore.SetUser(usersFile, "alice", null, AlicePassword, "Operators");
             WinAuthUserStore.SetUser(usersFile, "bob", null, BobPassword);
             WinAuthUserStore.SetUser(usersFile, "anonymous", null, null);

@@ -21,8 +21,6 @@ using ServerManagerWindowsLibrary.LogMonitoring.TextLog.Cisco;
 using XPlatformShared.Collections;
 using ServerManagerWindowsLibrary.LogRepository.GraphAuditLog;
 
-namespace ObjectImplementation.Native
-{
     /// <summary>
     /// Generic log class to run the tests
     /// </summary>
@@ -562,4 +560,3 @@ namespace ObjectImplementation.Native
             return response;
         }
     }
-}

@@ -213,6 +213,16 @@ namespace ServerManagerLibrary
         /// </summary>
         public bool Encrypt { get; set; }
 
+        /// <summary>
+        /// The client's connection settings made from this server: host, port and TLS.
+        /// </summary>
+        public XPlatformShared.Configuration.ServerConfiguration InternalModel => new XPlatformShared.Configuration.ServerConfiguration
+        {
+            Host = Host,
+            Port = (uint)Port,
+            TlsConfiguration = new XPlatformShared.Configuration.TlsConfiguration { Enabled = Encrypt }
+        };
+
         public IpcServerModel() { }
         public IpcServerModel(BinaryReader br) : base(br) { }
 
