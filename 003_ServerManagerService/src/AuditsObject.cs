@@ -19,7 +19,7 @@ public class AuditsObject : ObjectImplementationBase, IAuditsObject {
     private const string OBJECT_NAME = "Audits Object";
     private const string OBJECT_DESC = "Implements audit CRUD.";
 
-    public AuditsObject() : base(_Id: "0785A26D0C794AB5A8A2A42F0E719428", _Name: OBJECT_NAME, _Description: OBJECT_DESC) {
+    public AuditsObject() : base("0785A26D0C794AB5A8A2A42F0E719428", OBJECT_NAME, OBJECT_DESC) {
         Instance = this;
     }
 

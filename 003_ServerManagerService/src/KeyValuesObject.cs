@@ -9,7 +9,7 @@ public class KeyValuesObject : BaseNameDatObject<KeyValueModel, KeyValuesDat>, I
     private const string OBJECT_NAME = "Key Values Object";
     private const string OBJECT_DESC = "Implements key values CRUD.";
 
-    public KeyValuesObject() : base(_Id: "6B454FA02A464463B0E4DEC84B711547", _Name: OBJECT_NAME, _Description: OBJECT_DESC, new KeyValuesDat()) {
+    public KeyValuesObject() : base("6B454FA02A464463B0E4DEC84B711547", OBJECT_NAME, OBJECT_DESC, new KeyValuesDat()) {
         Instance = this;
         KeyValueDictionary.RepaceRange(dat.Items);
     }

@@ -23,7 +23,7 @@ public class SshShellObject : ObjectImplementationBase, ISshShellObject {
     private readonly Dictionary<uint, SubsriptionData> subscriptions = new Dictionary<uint, SubsriptionData>();
     private readonly Dictionary<SessionBase, List<uint>> sessionSubscriptionKeys = new Dictionary<SessionBase, List<uint>>();
 
-    public SshShellObject() : base(_Id: "0100DF8D756040919484856D413A365A", _Name: OBJECT_NAME, _Description: OBJECT_DESC) {
+    public SshShellObject() : base("0100DF8D756040919484856D413A365A", OBJECT_NAME, OBJECT_DESC) {
         Instance = this;
     }
 

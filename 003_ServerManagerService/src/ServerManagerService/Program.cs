@@ -23,6 +23,11 @@ namespace ServerManagerService
 		/// </summary>
 		public static DateTime StartedAt = DateTime.Now;
 
+		/// <summary>
+		/// The running server host, which tells the executables whether the service is stopping.
+		/// </summary>
+		public static XPlatformServer.Program Instance => XPlatformServer.Program.Instance;
+
 		#endregion Properties
 
 		#region Methods

@@ -233,11 +233,11 @@ using XPlatformShared.Protocols.Roap;
 		[ObjectInterface]
 		public void ExecuteAllMonitors(object sender, uint groupId)
 		{
-			GroupModel groupModel = selreria.GroupsObject.Instance.Get(groupId);
+			GroupModel groupModel = GroupsObject.Instance.Get(groupId);
 			switch (groupModel.Type)
 			{
 				case ExplorerObjectTypes.HostGroup:
-					foreach (HostModel hostModel in selreria.HostsObject.Instance.GetAssignedHostGroupHosts(groupModel))
+					foreach (HostModel hostModel in HostsObject.Instance.GetAssignedHostGroupHosts(groupModel))
 					{
 						if (hostModel.Enabled)
 						{

@@ -16,6 +16,14 @@ namespace System
         }
 
         /// <summary>
+        /// The message followed by one indented "key: value" line.
+        /// </summary>
+        public static string AppendKvpOnNewLine(this string s, string key, object value)
+        {
+            return s.AppendKvp(key, value);
+        }
+
+        /// <summary>
         /// A timeout configured in seconds as the milliseconds sockets take; 0 stays 0 (no timeout).
         /// </summary>
         public static int ToMillisecondsFromSeconds(this uint seconds)

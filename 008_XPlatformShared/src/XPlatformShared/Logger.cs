@@ -30,8 +30,13 @@ namespace XPlatformShared
         /// <summary>Protocol packets are logged only while this is set (service argument -logpackets).</summary>
         public bool LogPackets { get; set; }
 
+        /// <summary>
+        /// Shows the message on the console (the command line reports its results this way) and hands it to
+        /// every OnLogMessage handler.
+        /// </summary>
         public virtual void Log(Level level, string message)
         {
+            Console.WriteLine(message);
             OnLogMessage?.Invoke(level, message);
         }
 
