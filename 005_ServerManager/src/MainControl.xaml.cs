@@ -209,7 +209,7 @@ namespace ServerManager {
         /// </summary>
         public static string DockFilePath {
             get {
-                return string.Format("{0}\\{1}", ServerManagerWindowsLibrary.CBPath.UserApplicationDataPath, DOCK_FILENAME);
+                return string.Format("{0}\\{1}", ServerManagerLibrary.CBPath.UserApplicationDataPath, DOCK_FILENAME);
             }
         }
 

@@ -386,7 +386,7 @@ namespace ServerManagerService
                 }
             }
             var message = string.Join("  ", counts.Select(c => $"{c.Key}: {c.Value}"));
-            return new GlobalStatus(worst, AboutViewModel.ProductName, message);
+            return new GlobalStatus { State = worst, Title = AboutViewModel.ProductName, Message = message };
         }
 
         #endregion

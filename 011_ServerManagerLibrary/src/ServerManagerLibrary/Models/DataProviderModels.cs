@@ -39,7 +39,7 @@ namespace ServerManagerLibrary
     /// with its type name).
     /// </summary>
     [Serializable]
-    public class DataProviderModel : BasePkNameModel
+    public class DataProviderModel : BaseGroupAssignmentModel
     {
         public DataProviderTypes Type { get; set; }
         public BaseDataProviderModel TypeModel { get; set; }

@@ -10,7 +10,7 @@ namespace ServerManagerLibrary
     /// (LogonAs). The password is stored encrypted through CryptographyCommands.
     /// </summary>
     [Serializable]
-    public class HostModel : BasePkNameModel
+    public class HostModel : BaseGroupAssignmentModel
     {
         public string Description { get; set; }
         public bool IsUnix { get; set; }

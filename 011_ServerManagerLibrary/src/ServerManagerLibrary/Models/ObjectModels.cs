@@ -9,28 +9,29 @@ namespace ServerManagerLibrary
     /// settings of its kind and is written with its type name.
     /// </summary>
     [Serializable]
-    public class TemplateModel : BasePkNameModel
+    public class TemplateModel : BaseExecutableModel
     {
-        public string Description { get; set; }
-        public bool Enabled { get; set; } = true;
         public BaseTemplateTypeModel TypeModel { get; set; }
 
         public TemplateModel() { }
         public TemplateModel(BinaryReader br) : base(br) { }
 
+        /// <summary>A copy, made by writing the model out and reading it back.</summary>
+        public TemplateModel(TemplateModel model)
+        {
+            Copy(model);
+            IsDirty = false;
+        }
+
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);
-            Description = br.ReadString();
-            Enabled = br.ReadBoolean();
             TypeModel = (BaseTemplateTypeModel)br.ReadNullableSerializable();
         }
 
         public override void SerializeOut(BinaryWriter bw)
         {
             base.SerializeOut(bw);
-            bw.WriteString(Description);
-            bw.Write(Enabled);
             bw.WriteNullableSerializable(TypeModel);
         }
     }
@@ -39,26 +40,16 @@ namespace ServerManagerLibrary
     /// A report definition.
     /// </summary>
     [Serializable]
-    public class ReportModel : BasePkNameModel
+    public class ReportModel : BaseExecutableModel
     {
-        public string Description { get; set; }
-        public bool Enabled { get; set; } = true;
-
         public ReportModel() { }
         public ReportModel(BinaryReader br) : base(br) { }
 
-        public override void SerializeIn(BinaryReader br)
+        /// <summary>A copy, made by writing the model out and reading it back.</summary>
+        public ReportModel(ReportModel model)
         {
-            base.SerializeIn(br);
-            Description = br.ReadString();
-            Enabled = br.ReadBoolean();
-        }
-
-        public override void SerializeOut(BinaryWriter bw)
-        {
-            base.SerializeOut(bw);
-            bw.WriteString(Description);
-            bw.Write(Enabled);
+            Copy(model);
+            IsDirty = false;
         }
     }
 
@@ -66,7 +57,7 @@ namespace ServerManagerLibrary
     /// A filter that log entries are matched against.
     /// </summary>
     [Serializable]
-    public class FilterModel : BasePkNameModel
+    public class FilterModel : BaseGroupAssignmentModel
     {
         public string Description { get; set; }
 
@@ -90,7 +81,7 @@ namespace ServerManagerLibrary
     /// An action run when a monitor fires (mail, message, program, ...).
     /// </summary>
     [Serializable]
-    public class ActionModel : BasePkNameModel
+    public class ActionModel : BaseGroupAssignmentModel
     {
         public string Description { get; set; }
         public bool Enabled { get; set; } = true;
@@ -117,7 +108,7 @@ namespace ServerManagerLibrary
     /// When templates and reports run.
     /// </summary>
     [Serializable]
-    public class ScheduleModel : BasePkNameModel
+    public class ScheduleModel : BaseGroupAssignmentModel
     {
         public string Description { get; set; }
         public bool Enabled { get; set; } = true;
@@ -144,7 +135,7 @@ namespace ServerManagerLibrary
     /// A directory service (LDAP) to look users and groups up in.
     /// </summary>
     [Serializable]
-    public class DirectoryServiceModel : BasePkNameModel
+    public class DirectoryServiceModel : BaseGroupAssignmentModel
     {
         public string Path { get; set; }
         public string UserName { get; set; }
