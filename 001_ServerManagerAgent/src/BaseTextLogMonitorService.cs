@@ -17,7 +17,7 @@ namespace ServerManagerAgent
     /// entries, parses columns and keeps those passing the filters. The cast in ExecuteAsync
     /// requires the collection model to also be a TTextLogBaseModel at runtime.
     /// </summary>
-    public abstract class BaseTextLogMonitorService<TBaseTemplateLogCollectionModel, TTextLogBaseModel, TItemModel, TItemResultModel> : BaseMonitorService<TBaseTemplateLogCollectionModel> where TBaseTemplateLogCollectionModel : BaseTemplateLogCollectionModel where TTextLogBaseModel : FileSystemBaseModel<TItemModel> where TItemModel : TextLogMonitorBaseItemModel where TItemResultModel : TextLogMonitorItemResultModel
+    public abstract partial class BaseTextLogMonitorService<TBaseTemplateLogCollectionModel, TTextLogBaseModel, TItemModel, TItemResultModel> : BaseMonitorService<TBaseTemplateLogCollectionModel> where TBaseTemplateLogCollectionModel : BaseTemplateLogCollectionModel where TTextLogBaseModel : FileSystemBaseModel<TItemModel> where TItemModel : TextLogMonitorBaseItemModel where TItemResultModel : TextLogMonitorItemResultModel
     {
         protected abstract SResultModel CreateResultModel();
         protected abstract TItemResultModel CreateItemResultModel(string mask);
@@ -66,7 +66,7 @@ namespace ServerManagerAgent
         {
             // Casting through object is needed because the generic parameters are not related by
             // constraint; a model of another type throws InvalidCastException here.
-            TTextLogBaseModel tm = (TTextLogBaseModel)(object)this.tm;
+            TTextLogBaseModel tm = (TTextLogBaseModel)(object)this.tm.TypeModel;
 
             SResultModel srm = CreateResultModel();
 

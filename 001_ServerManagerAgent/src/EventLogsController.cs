@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using XPlatformShared;
 using XPlatformShared.IO;
 using XPlatformShared.Protocols;
-using XPlatformShared.Text;
 using XPlatformWindowsShared.Wmi;
 
 namespace ServerManagerAgent

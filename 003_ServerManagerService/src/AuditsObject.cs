@@ -8,7 +8,6 @@ using ServerManagerWindowsLibrary;
 using XPlatformServer;
 using XPlatformShared;
 using XPlatformShared.Data;
-using XPlatformShared.Database;
 using XPlatformShared.Protocols;
 using XPlatformShared.Protocols.Roap;
 using XPlatformShared.IO;

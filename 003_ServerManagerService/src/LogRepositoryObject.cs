@@ -13,10 +13,8 @@ using System.Security.Policy;
 using XPlatformShared.Protocols;
 using ServerManagerLibrary;
 using XPlatformServer;
-using XPlatformShared.Sockets;
 using myEvent = System.Diagnostics.Eventing.Reader;
 using ServerManagerService;
-using XPlatformWindowsShared.Core.Win32;
 using ServerManagerService.Hash;
 
 public partial class LogRepositoryObject : ObjectImplementationBase, ILogRepositoryObject

@@ -13,7 +13,7 @@ namespace ServerManagerWindowsLibrary
 			try
 			{
 				var ms = WmiHelper.GetManagementScope(hostModel);
-				ms.Connect();
+				if (XPlatformWindowsShared.Wmi.WmiUtil.IsAvailable) ms.Connect();
 
 				resultModel = CpuHelper.GetDetail(ms);
 

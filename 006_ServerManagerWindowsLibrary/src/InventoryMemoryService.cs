@@ -16,7 +16,7 @@ namespace ServerManagerWindowsLibrary
             try
             {
                 var ms = WmiHelper.GetManagementScope(hostModel);
-                ms.Connect();
+                if (XPlatformWindowsShared.Wmi.WmiUtil.IsAvailable) ms.Connect();
 
                 var mo = OperatingSystemHelper.GetMemory(ms);
 

@@ -14,7 +14,7 @@ namespace ServerManagerWindowsLibrary
             var ms = WmiHelper.GetManagementScope(hostModel);
 
             // Connecting now makes an unreachable host fail here, before any query.
-            ms.Connect();
+            if (XPlatformWindowsShared.Wmi.WmiUtil.IsAvailable) ms.Connect();
 
             var hostItems = OperatingSystemHelper.GetInfo(ms);
 

@@ -8,14 +8,9 @@
    using XPlatformServer;
    using XPlatformShared;
    using XPlatformShared.Data;
-   using XPlatformShared.Permissions;
    using XPlatformShared.Protocols.Roap;
-   using XPlatformShared.SnmpTrap;
-   using XPlatformShared.Timeout;
    using XPlatformWindowsShared;
    using ITALicensingShared;
-   using ServerManager;
-   using Notification = XPlatformShared.Notification;
    using Task = System.Threading.Tasks.Task;
    using Task2 = System.Threading.Tasks.Task;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using XPlatformShared.Environment;
 using XPlatformShared.IO;
 using ServerManagerLibrary;
 using System.Collections.Generic;

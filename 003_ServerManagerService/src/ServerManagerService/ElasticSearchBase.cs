@@ -1,6 +1,5 @@
 using Elasticsearch.Net;
 using Nest;
-using Nest.JsonNetSerializer;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,6 @@ using System.Web;
 using Nest;
 
 using ServerManagerLibrary;
-using ServerManagerWindowsLibrary.Repository;
 using ServerManagerWindowsLibrary;
 using ServerManagerWindowsLibrary.LogRepository;
 using XPlatformShared;

@@ -1,7 +1,6 @@
 using Nest;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
-using ShrinkDAC;
 using System;
 
 namespace ServerManagerService

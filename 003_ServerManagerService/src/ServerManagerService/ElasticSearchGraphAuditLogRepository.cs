@@ -1,4 +1,3 @@
-using seltania;
 using Nest;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;

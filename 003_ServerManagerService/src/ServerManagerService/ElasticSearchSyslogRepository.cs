@@ -7,9 +7,7 @@ using EvriVio;
 using Nest;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
-using ServerManagerWindowsLibrary.DataProvider;
 using XPlatformShared;
-using static EvriVio.LogUtils;
 
 namespace ServerManagerService
 {

@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using XPlatformShared;
-using XPlatformWindowsShared.Mailer;
 
 namespace ServerManagerService
 {

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using XPlatformShared;
 using XPlatformShared.Data;
 using XPlatformWindowsShared.Data;
-using IntExt = System.IntExtensions;
+using IntExt = System.StringExtensions;
 
 namespace ServerManagerService
 {

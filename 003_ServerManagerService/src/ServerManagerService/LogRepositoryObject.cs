@@ -9,15 +9,8 @@ using System.Collections.Concurrent;
 
 using XPlatformServer;
 using XPlatformShared;
-using XPlatformShared.Communication;
-using XPlatformShared.PingManager;
 using XPlatformShared.Protocols;
-using XPlatformShared.Protocols.AjaxService;
 using XPlatformShared.Protocols.Roap;
-using XPlatformShared.Protocols.ServiceProxy;
-using XPlatformShared.Protocols.SoapService;
-using XPlatformShared.Protocols.TcpService;
-using XPlatformShared.Util;
 using XPlatformShared.Data;
 
 using ServerManagerLibrary;
@@ -25,7 +18,6 @@ using ServerManagerWindowsLibrary;
 using ServerManagerWindowsLibrary.LogRepository;
 using ServerManagerService;
 using EvriVio;
-using ServerManagerService.Syslog;
 using XPlatformWindowsShared;
 
     public partial class LogRepositoryObject : ObjectImplementationBase, ILogRepositoryObject

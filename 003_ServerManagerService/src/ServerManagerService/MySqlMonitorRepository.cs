@@ -8,9 +8,7 @@ using System.Data.Common;
 using System.Threading;
 using XPlatformShared;
 using XPlatformShared.Data;
-using XPlatformShared.Logger;
 using XPlatformWindowsShared.Data;
-using XPlatformWindowsShared.Logger;
 
 namespace ServerManagerService
 {

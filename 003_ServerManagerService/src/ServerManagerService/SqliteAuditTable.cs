@@ -8,7 +8,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using XPlatformShared.Data;
-using XPlatformServer.Attributes;
 using ServerManagerService.LogRepository.Sqlite;
 using XPlatformShared;
 using XPlatformWindowsShared.Data;

@@ -1,5 +1,4 @@
 using ServerManagerLibrary;
-using ServerManagerService.Properties;
 using ServerManagerWindowsLibrary.LogRepository;
 using System;
 using System.Data;

@@ -114,6 +114,14 @@ namespace System
         }
 
         /// <summary>
+        /// The date and time as log lines show it, e.g. "2024/03/05 14:07:09".
+        /// </summary>
+        public static string ToDisplayString(this DateTime dt)
+        {
+            return dt.ToString("yyyy/MM/dd HH:mm:ss", Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
         /// Days, hours, minutes and seconds in words, leaving out leading zero parts, e.g.
         /// "2 days 3 hours 0 minutes 5 seconds".
         /// </summary>

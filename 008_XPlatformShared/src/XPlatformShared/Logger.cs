@@ -7,7 +7,7 @@ namespace XPlatformShared
     /// <summary>
     /// The process-wide logger. A message goes to every OnLogMessage handler; FileLogger writes it to a file.
     /// </summary>
-    public class Logger
+    public partial class Logger
     {
         protected static Logger instance;
 

@@ -63,6 +63,7 @@ namespace ServerManagerLibrary
         public static string ERROR_PATH_NOT_FOUND => "Path not found.";
         public static string ERROR_UNDEFINED => "Undefined error.";
         public static string ERROR_UNKNOWN_FAILURE => "Unknown failure.";
+        public static string ERROR_VALUE_NOT_FOUND => "The value was not found.";
         public static string EVENT_LOG_MONITOR_COMMIT => "Committing event log entries.";
         public static string EVENT_LOG_MONITOR_DOWNLOADED => "Event log entries downloaded.";
         public static string EVT_AUDIT_FAILURE => "Audit Failure";
@@ -73,11 +74,13 @@ namespace ServerManagerLibrary
         public static string EVT_EVENT_LOG_NOT_FOUND => "Event log not found.";
         public static string EXECUTING => "Executing";
         public static string EXISTING => "Existing";
+        public static string EXIT_CODE => "Exit code";
         public static string FILE => "File";
         public static string FILE_COUNT => "File count";
         public static string FILE_LENGTH => "File length";
         public static string FILTER => "Filter";
         public static string FREE => "Free";
+        public static string FROM => "From";
         public static string HOST => "Host";
         public static string ID => "Id";
         public static string IDLE_TIME_SPAN => "Idle time";
@@ -99,6 +102,8 @@ namespace ServerManagerLibrary
         public static string READING => "Reading";
         public static string REMOTE_EXECUTE_ERROR => "Unable to execute on the remote host.";
         public static string REPORT_ERROR_AD => "Unable to query the directory service.";
+        public static string RESPONSE_TIME => "Response time (ms)";
+        public static string ROWS_AFFECTED => "Rows affected";
         public static string SCANNING => "Scanning";
         public static string SCHEDULE => "Schedule";
         public static string SERVER_VERSION => "Server version";
@@ -123,6 +128,7 @@ namespace ServerManagerLibrary
         public static string TEXT_LOG_MONITOR_LAST_KNOWN_LENGTH => "Last known length";
         public static string THRESHOLD => "Threshold";
         public static string TIME_RANGE => "Time range";
+        public static string TO => "To";
         public static string TYPE => "Type";
         public static string UPDATE_CURRENT => "You have the latest version.";
         public static string UPDATE_CURRENT_ERROR => "Unable to check for the latest version.";

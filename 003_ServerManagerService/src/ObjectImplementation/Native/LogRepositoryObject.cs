@@ -6,20 +6,13 @@ using ServerManagerLibrary;
 using ServerManagerService;
 using System.Data.SqlClient;
 using ServerManagerWindowsLibrary;
-using ServerManagerWindowsLibrary.LogRepository.TextLog;
 using System.IO;
 using XPlatformWindowsShared;
-using XPlatformShared.Protocols.Roap.Connectors;
 using System.Net.Sockets;
 using XPlatformShared.Protocols.Roap;
 using XPlatformShared;
-using SnmpSharpNet;
 using XPlatformShared.Data;
 using ServerManagerWindowsLibrary.LogRepository;
-using XPlatformWindowsShared.PerformanceCounters;
-using ServerManagerWindowsLibrary.LogMonitoring.TextLog.Cisco;
-using XPlatformShared.Collections;
-using ServerManagerWindowsLibrary.LogRepository.GraphAuditLog;
 
     /// <summary>
     /// Generic log class to run the tests

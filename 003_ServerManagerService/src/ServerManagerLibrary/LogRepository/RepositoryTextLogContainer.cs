@@ -1,4 +1,3 @@
-using SELTANIA.Utility.LogRepository;
 using ServerManagerLibrary;
 
 namespace ServerManagerLibrary.LogRepository

@@ -65,6 +65,18 @@ namespace XPlatformWindowsShared.Data
             connection?.Close();
         }
 
+        /// <summary>
+        /// Runs the command (opening the connection first) and returns the rows it affected.
+        /// </summary>
+        public int ExecuteNonQuery(string commandText)
+        {
+            Open();
+            using (var command = new SqlCommand(commandText, connection) { CommandTimeout = CommandTimeout })
+            {
+                return command.ExecuteNonQuery();
+            }
+        }
+
         public void Dispose()
         {
             connection?.Dispose();

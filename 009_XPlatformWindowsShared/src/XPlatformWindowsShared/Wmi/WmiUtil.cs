@@ -15,6 +15,11 @@ namespace XPlatformWindowsShared.Wmi
         public const string DEFAULT_NAMESPACE = @"root\cimv2";
 
         /// <summary>
+        /// How many objects (or event records) a query hands over at a time.
+        /// </summary>
+        public const int DEFAULT_BLOCKSIZE = 100;
+
+        /// <summary>
         /// The host each scope was made for, so that code can tell a scope of this machine from
         /// one of another host without asking WMI.
         /// </summary>

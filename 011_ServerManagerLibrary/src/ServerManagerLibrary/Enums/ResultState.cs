@@ -29,5 +29,6 @@ namespace ServerManagerLibrary
         CRITICAL = Critical,
         ERROR = Error,
         Errored = Error,
+        FAILED = Error,
     }
 }

@@ -27,9 +27,39 @@ namespace ServerManagerLibrary
         DeleteTempFiles,
         [ResultModel(typeof(PerformanceCounterMonitorResultModel))]
         PerformanceCounter,
+        [ResultModel(typeof(TextLogConsolidationResultModel))]
+        TextLogConsolidation,
+        [ResultModel(typeof(TextLogMonitorResultModel))]
+        TextLogMonitor,
+        EventLogConsolidation,
+        EventLogMonitor,
+        EventLogBackup,
+        [ResultModel(typeof(ProcessMonitorResultModel))]
+        Process,
+        [ResultModel(typeof(ServiceMonitorResultModel))]
+        Service,
+        [ResultModel(typeof(RegistryMonitorResultModel))]
+        Registry,
+        [ResultModel(typeof(PowerShellMonitorResultModel))]
+        PowerShell,
+        [ResultModel(typeof(TcpPortMonitorResultModel))]
+        TcpPort,
+        [ResultModel(typeof(SqlServerTaskResultModel))]
+        SqlServerTask,
+
+        // How a result raises and clears alerts: flags above the result kinds (see
+        // ResultTypesExtensions.ALERT_FLAGS), added to a kind with '|'.
+        AlertIfResultEmpty = 0x0800,
+        SendPreviousAlertId = 0x1000,
+        AlertIfResponseIsNotExist = 0x2000,
+        AlertIfInternalError = 0x4000,
+        ClearAlertsIfResponseIsGood = 0x8000,
 
         Undefined = None,
         Unknown = None,
+        TEXT_LOG_CONSOLIDATION = TextLogConsolidation,
+        /// <summary>The text log monitor's result, as the agent's TextLogMonitorService names it.</summary>
+        Success = TextLogMonitor,
     }
 
     /// <summary>

@@ -42,10 +42,41 @@ namespace ServerManagerLibrary
     public class DataProviderModel : BaseGroupAssignmentModel
     {
         public DataProviderTypes Type { get; set; }
-        public BaseDataProviderModel TypeModel { get; set; }
+
+        private BaseDataProviderModel typeModel;
+        /// <summary>
+        /// The connection settings; their Parent is this model.
+        /// </summary>
+        public BaseDataProviderModel TypeModel
+        {
+            get => typeModel;
+            set
+            {
+                typeModel = value;
+                if (typeModel != null)
+                    typeModel.Parent = this;
+            }
+        }
 
         public DataProviderModel() { }
         public DataProviderModel(BinaryReader br) : base(br) { }
+
+        /// <summary>
+        /// A provider of that kind with the default settings of the kind.
+        /// </summary>
+        public DataProviderModel(DataProviderTypes type)
+        {
+            Type = type;
+            switch (type)
+            {
+                case DataProviderTypes.FileSystem: TypeModel = new FileSystemDataProviderModel(); break;
+                case DataProviderTypes.SqlServer: TypeModel = new SqlServerDataProviderModel(); break;
+                case DataProviderTypes.MySql: TypeModel = new MySqlDataProviderModel(); break;
+                case DataProviderTypes.Sqlite: TypeModel = new SqliteDataProviderModel(); break;
+                case DataProviderTypes.ElasticSearch: TypeModel = new ElasticSearchDataProviderModel(); break;
+                default: throw new NotImplementedException(type.ToString());
+            }
+        }
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -70,6 +101,21 @@ namespace ServerManagerLibrary
     {
         public int ConnectionTimeout { get; set; } = 30;
         public int CommandTimeout { get; set; } = 60;
+        /// <summary>
+        /// What the provider is used for (Primary, Archive, History, Audit...).
+        /// </summary>
+        public DataProviderRoleTypes Role { get; set; }
+
+        /// <summary>
+        /// The data provider these settings belong to (not written; set by DataProviderModel).
+        /// </summary>
+        [field: NonSerialized]
+        public DataProviderModel Parent { get; set; }
+
+        /// <summary>
+        /// The name a new provider gets: its role (Primary, Archive, History, Audit).
+        /// </summary>
+        public virtual string DefaultName => Role.ToString();
 
         protected BaseDataProviderModel() { }
         protected BaseDataProviderModel(BinaryReader br) : base(br) { }
@@ -79,6 +125,7 @@ namespace ServerManagerLibrary
             base.SerializeIn(br);
             ConnectionTimeout = br.ReadInt32();
             CommandTimeout = br.ReadInt32();
+            Role = (DataProviderRoleTypes)br.ReadByte();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -86,6 +133,7 @@ namespace ServerManagerLibrary
             base.SerializeOut(bw);
             bw.Write(ConnectionTimeout);
             bw.Write(CommandTimeout);
+            bw.Write((byte)Role);
         }
     }
 

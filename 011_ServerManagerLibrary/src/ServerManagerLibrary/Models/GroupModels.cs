@@ -25,6 +25,8 @@ namespace ServerManagerLibrary
         LogRepositoryHostGroups = 11,
         Template = 12,
         Report = 13,
+        DataProviderGroup = 14,
+        DirectoryServiceGroup = 15,
 
         GROUP = Group,
         Host = HostGroup,

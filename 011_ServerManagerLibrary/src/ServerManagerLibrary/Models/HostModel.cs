@@ -21,8 +21,24 @@ namespace ServerManagerLibrary
         public string UserName { get; set; }
         public string Pswd { get; set; }
         public string Domain { get; set; }
+        /// <summary>How the host's SNMP agent is reached.</summary>
+        public SnmpClientModel SnmpClientModel { get; set; } = new SnmpClientModel();
+
+        /// <summary>Marked dirty also when its SNMP settings changed.</summary>
+        public new bool IsDirty
+        {
+            get => base.IsDirty || SnmpClientModel.IsDirty;
+            set { base.IsDirty = value; SnmpClientModel.IsDirty = value; }
+        }
 
         public HostModel() { }
+
+        /// <summary>A copy, made by writing the model out and reading it back.</summary>
+        public HostModel(HostModel model)
+        {
+            Copy(model);
+            IsDirty = false;
+        }
 
         public HostModel(string name)
         {
@@ -82,6 +98,7 @@ namespace ServerManagerLibrary
             UserName = br.ReadString();
             Pswd = CryptographyCommands.Decrypt(br.ReadString());
             Domain = br.ReadString();
+            SnmpClientModel = new SnmpClientModel(br);
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -93,6 +110,7 @@ namespace ServerManagerLibrary
             bw.WriteString(UserName);
             bw.WriteString(CryptographyCommands.Encrypt(Pswd));
             bw.WriteString(Domain);
+            SnmpClientModel.SerializeOut(bw);
         }
     }
 }

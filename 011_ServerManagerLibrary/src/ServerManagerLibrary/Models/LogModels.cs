@@ -48,6 +48,39 @@ namespace ServerManagerLibrary
         public string Notes { get; set; }
 
         public abstract DateTime Date { get; }
+
+        /// <summary>
+        /// The entry's time (Date), under the name the repositories and readers use.
+        /// </summary>
+        public DateTime DateTime => Date;
+
+        /// <summary>
+        /// The entry's values by column key, from splitting its text into columns.
+        /// </summary>
+        public Dictionary<string, ColumnValueModel> ColumnValueModels { get; } = new Dictionary<string, ColumnValueModel>();
+
+        public void AddColumn(ColumnModel column, string value)
+        {
+            ColumnValueModels[column.Key] = new ColumnValueModel { Column = column, Value = value };
+        }
+
+        /// <summary>
+        /// Takes the column's value from a row read from a repository table, when the table has
+        /// the column and the value is not NULL.
+        /// </summary>
+        public void AddColumn(ColumnModel column, System.Data.Common.DbDataReader dr)
+        {
+            object value = RepositoryRowReader.GetValue(dr, column.Key);
+            if (value != null)
+                ColumnValueModels[column.Key] = new ColumnValueModel { Column = column, Value = value };
+        }
+
+        public void AddColumn(ColumnModel column, System.Data.DataRow dr)
+        {
+            object value = RepositoryRowReader.GetValue(dr, column.Key);
+            if (value != null)
+                ColumnValueModels[column.Key] = new ColumnValueModel { Column = column, Value = value };
+        }
     }
 
     /// <summary>
@@ -234,6 +267,18 @@ namespace ServerManagerLibrary
     {
         public DateTime DateTime { get; set; }
         public string Message { get; set; }
+        /// <summary>
+        /// The line (or entry) number in the part of the file read.
+        /// </summary>
+        public int Index { get; set; }
+
+        public TextLogEntry() { }
+
+        public TextLogEntry(string message)
+        {
+            Message = message;
+            DateTime = DateTime.Now;
+        }
 
         public override DateTime Date => DateTime;
     }
@@ -307,6 +352,16 @@ namespace ServerManagerLibrary
         public ulong Size { get; set; }
         public DateTime? Oldest { get; set; }
         public DateTime? Latest { get; set; }
+        /// <summary>
+        /// The table (or index) the values are of, its oldest and latest entry, the entry count
+        /// and the data and index sizes in bytes, as the log repositories report them.
+        /// </summary>
+        public string Table { get; set; }
+        public DateTime OldestDT { get; set; }
+        public DateTime LatestDT { get; set; }
+        public uint NumberOfEntries { get; set; }
+        public ulong DataSize { get; set; }
+        public ulong IndexSize { get; set; }
     }
 
     /// <summary>
@@ -353,6 +408,15 @@ namespace ServerManagerLibrary
         }
 
         public FilterModel FilterModel { get; }
+
+        /// <summary>
+        /// True when the entry passes the filter. The filter model holds no criteria yet, so every
+        /// entry passes.
+        /// </summary>
+        public bool IsMatch(T entry)
+        {
+            return FilterModel != null;
+        }
     }
 
     /// <summary>

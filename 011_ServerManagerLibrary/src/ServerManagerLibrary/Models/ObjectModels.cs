@@ -112,6 +112,7 @@ namespace ServerManagerLibrary
     {
         public string Description { get; set; }
         public bool Enabled { get; set; } = true;
+        public FixedScheduleModel FixedModel { get; set; }
 
         public ScheduleModel() { }
         public ScheduleModel(BinaryReader br) : base(br) { }
@@ -121,6 +122,7 @@ namespace ServerManagerLibrary
             base.SerializeIn(br);
             Description = br.ReadString();
             Enabled = br.ReadBoolean();
+            FixedModel = (FixedScheduleModel)br.ReadNullableSerializable();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -128,6 +130,7 @@ namespace ServerManagerLibrary
             base.SerializeOut(bw);
             bw.WriteString(Description);
             bw.Write(Enabled);
+            bw.WriteNullableSerializable(FixedModel);
         }
     }
 
@@ -203,6 +206,10 @@ namespace ServerManagerLibrary
         /// Use TLS on the connection.
         /// </summary>
         public bool Encrypt { get; set; }
+        /// <summary>Not in the saved list yet: it has no id.</summary>
+        public bool IsNew => Id == 0;
+        /// <summary>The console theme chosen for this server (not saved with it).</summary>
+        public ThemeTypes Theme { get; set; }
 
         /// <summary>
         /// The client's connection settings made from this server: host, port and TLS.
@@ -216,6 +223,16 @@ namespace ServerManagerLibrary
 
         public IpcServerModel() { }
         public IpcServerModel(BinaryReader br) : base(br) { }
+
+        /// <summary>
+        /// The server a "server" configuration section names (host, port and TLS).
+        /// </summary>
+        public IpcServerModel(XPlatformShared.Configuration.ServerConfiguration section)
+        {
+            Host = section.Host;
+            Port = (int)section.Port;
+            Encrypt = section.TlsConfiguration.Enabled;
+        }
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -280,5 +297,10 @@ namespace ServerManagerLibrary
         ExportDatWindows = 3,
         CHART = 4,
         EVENTLOG = 5,
+        Actions = 40,
+        EmailOptions = 41,
+        SHtmlTemplates = 42,
+        SSnmpTrapServer = 43,
+        SyslogServer = 44,
     }
 }

@@ -61,7 +61,11 @@ namespace ServerManagerLibrary
         /// <summary>
         /// Users left out, as "DOMAIN\name".
         /// </summary>
-        public List<string> ExcludeUsers { get; set; } = new List<string>();
+        public StringListModel ExcludeUsers { get; set; } = new StringListModel();
+        /// <summary>
+        /// When not empty, only these users are kept.
+        /// </summary>
+        public StringListModel IncludeUsers { get; set; } = new StringListModel();
         /// <summary>
         /// List owners only when the directory knows them as user accounts.
         /// </summary>
@@ -73,14 +77,16 @@ namespace ServerManagerLibrary
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);
-            ExcludeUsers = new List<string>(br.ReadStrings());
+            ExcludeUsers = new StringListModel(br.ReadStrings());
+            IncludeUsers = new StringListModel(br.ReadStrings());
             ValidateADUsers = br.ReadBoolean();
         }
 
         public override void SerializeOut(BinaryWriter bw)
         {
             base.SerializeOut(bw);
-            bw.Write(ExcludeUsers.ToArray());
+            bw.Write(ExcludeUsers.Items.ToArray());
+            bw.Write(IncludeUsers.Items.ToArray());
             bw.Write(ValidateADUsers);
         }
     }

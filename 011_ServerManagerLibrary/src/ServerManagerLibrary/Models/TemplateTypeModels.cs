@@ -14,6 +14,11 @@ namespace ServerManagerLibrary
         protected BaseTemplateTypeModel(BinaryReader br) : base(br) { }
 
         public abstract ResultTypes ResultType { get; }
+
+        /// <summary>
+        /// The template's service reads the host through WMI and needs a management scope.
+        /// </summary>
+        public virtual bool UsesManagementScope => false;
     }
 
     /// <summary>

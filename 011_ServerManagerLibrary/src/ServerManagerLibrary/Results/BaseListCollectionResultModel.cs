@@ -29,6 +29,11 @@ namespace ServerManagerLibrary
             Items.Add(srm);
         }
 
+        public void Add(BaseResultModel resultModel)
+        {
+            Add(new SResultModel(resultModel));
+        }
+
         /// <summary>
         /// Removes every item result for that key and file.
         /// </summary>

@@ -62,7 +62,11 @@ namespace ServerManagerLibrary
 
         public DateTime StartTime => ResultModel?.StartTime ?? default(DateTime);
 
-        public DateTime? EndTime => ResultModel?.EndTime;
+        public DateTime? EndTime
+        {
+            get { return ResultModel?.EndTime; }
+            set { if (ResultModel != null) ResultModel.EndTime = value; }
+        }
 
         public string DisplayMessage => ResultModel?.DisplayMessage;
 
@@ -76,13 +80,22 @@ namespace ServerManagerLibrary
         /// </summary>
         public static BaseResultModel Create(ResultTypes resultType)
         {
-            var field = typeof(ResultTypes).GetField(resultType.ToString(), BindingFlags.Public | BindingFlags.Static);
+            var field = typeof(ResultTypes).GetField((resultType & ~ResultTypesExtensions.ALERT_FLAGS).ToString(), BindingFlags.Public | BindingFlags.Static);
             var attribute = field?.GetCustomAttribute<ResultModelAttribute>();
             if (attribute == null)
             {
                 throw new NotSupportedException($"No result model for result type {resultType}.");
             }
             return (BaseResultModel)Activator.CreateInstance(attribute.Type);
+        }
+
+        /// <summary>
+        /// The list result the envelope holds; an envelope of another kind of result throws
+        /// InvalidCastException.
+        /// </summary>
+        public static explicit operator BaseListCollectionResultModel(SResultModel srm)
+        {
+            return (BaseListCollectionResultModel)srm.ResultModel;
         }
 
         public override void SerializeIn(BinaryReader br)

@@ -15,5 +15,17 @@ namespace ServerManagerLibrary
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
+
+        /// <summary>True once the view showing this view model has loaded it.</summary>
+        public bool IsInitialized { get; private set; }
+
+        /// <summary>
+        /// Called by the view once it has loaded (the console's views and dock panes); from then on
+        /// changes the user makes count as edits.
+        /// </summary>
+        public virtual void InitializationComplete()
+        {
+            IsInitialized = true;
+        }
     }
 }

@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// The settings of a log kind read from files: one item per file mask.
+    /// </summary>
+    [Serializable]
+    public abstract class FileSystemBaseModel<IM> : BaseModel where IM : BaseModel
+    {
+        public ListModel<IM> ItemModels { get; set; } = new ListModel<IM>();
+
+        public List<IM> Items => ItemModels.Items;
+
+        protected FileSystemBaseModel() { }
+        protected FileSystemBaseModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            ItemModels = new ListModel<IM>(br);
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            ItemModels.SerializeOut(bw);
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// The script's exit code and output.
+    /// </summary>
+    [Serializable]
+    public class PowerShellMonitorResultModel : BaseResultModel
+    {
+        public int ExitCode { get; set; }
+        public string Output { get; set; }
+
+        public PowerShellMonitorResultModel() { }
+        public PowerShellMonitorResultModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            ExitCode = br.ReadInt32();
+            Output = br.ReadString();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write(ExitCode);
+            bw.WriteString(Output);
+        }
+    }
+}

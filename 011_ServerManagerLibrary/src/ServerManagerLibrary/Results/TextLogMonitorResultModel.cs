@@ -1,0 +1,15 @@
+using System;
+using System.IO;
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// The files a text log monitor read, one item each.
+    /// </summary>
+    [Serializable]
+    public class TextLogMonitorResultModel : BaseListCollectionResultModel
+    {
+        public TextLogMonitorResultModel() { }
+        public TextLogMonitorResultModel(BinaryReader br) : base(br) { }
+    }
+}

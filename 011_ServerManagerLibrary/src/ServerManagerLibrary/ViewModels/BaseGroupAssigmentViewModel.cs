@@ -1,0 +1,124 @@
+using System.Collections.Generic;
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// An object node of the explorer (host, template, report, ...): a model the service stores, in
+    /// the group it sits under. A double click opens its document.
+    /// </summary>
+    public abstract class BaseGroupAssigmentViewModel<M> : TreeNodeViewModel where M : BaseGroupAssignmentModel
+    {
+        private M model;
+
+        protected BaseGroupAssigmentViewModel(TreeNodeViewModel parent, M model, bool lazyLoadChildren) : base(parent)
+        {
+            this.model = model;
+            LazyLoadChildren = lazyLoadChildren;
+        }
+
+        /// <summary>Whether the node's children are read when it is first expanded.</summary>
+        public bool LazyLoadChildren { get; }
+
+        public M Model
+        {
+            get => model;
+            set
+            {
+                model = value;
+                NotifyPropertyChanged();
+                NotifyPropertyChanged(nameof(Name));
+            }
+        }
+
+        public override string Name
+        {
+            get => Model.Name;
+            set
+            {
+                Model.Name = value;
+                NotifyPropertyChanged();
+            }
+        }
+
+        public override uint Id => Model.Id;
+
+        public override bool IsLastNode => true;
+
+        /// <summary>The object's commands: delete (the service's Delete).</summary>
+        public override IEnumerable<MenuItemViewModel> MenuItemVMs
+        {
+            get
+            {
+                yield return new MenuItemViewModel(Resources.DELETE, () => MainViewModel.Instance.DeletePrompt(this));
+            }
+        }
+    }
+
+    public class HostViewModel : BaseGroupAssigmentViewModel<HostModel>
+    {
+        public HostViewModel(TreeNodeViewModel parent, HostModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
+
+        /// <summary>Set when the node stands for a monitor: this host under one template.</summary>
+        public TemplateModel Template { get; set; }
+
+        public bool IsMonitor => Template != null;
+    }
+
+    /// <summary>
+    /// A template node. Its commands enable and disable the template through the service's templates
+    /// object (Enable, by name, with an ExecutionEnabledModel), as the command line does.
+    /// </summary>
+    public class TemplateViewModel : BaseGroupAssigmentViewModel<TemplateModel>
+    {
+        public TemplateViewModel(TreeNodeViewModel parent, TemplateModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
+
+        /// <summary>Set when the node stands for a monitor: this template on one host.</summary>
+        public HostModel Host { get; set; }
+
+        public bool IsMonitor => Host != null;
+
+        public bool Enabled => Model.ExecutionEnabledModel.Enabled;
+
+        public override IEnumerable<MenuItemViewModel> MenuItemVMs
+        {
+            get
+            {
+                yield return Enabled
+                    ? new MenuItemViewModel(Resources.DISABLE, () => MainViewModel.Instance.EnableTemplate(this, false))
+                    : new MenuItemViewModel(Resources.ENABLE, () => MainViewModel.Instance.EnableTemplate(this, true));
+                foreach (var item in base.MenuItemVMs)
+                    yield return item;
+            }
+        }
+    }
+
+    public class ReportViewModel : BaseGroupAssigmentViewModel<ReportModel>
+    {
+        public ReportViewModel(TreeNodeViewModel parent, ReportModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
+    }
+
+    public class FilterViewModel : BaseGroupAssigmentViewModel<FilterModel>
+    {
+        public FilterViewModel(TreeNodeViewModel parent, FilterModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
+    }
+
+    public class ActionViewModel : BaseGroupAssigmentViewModel<ActionModel>
+    {
+        public ActionViewModel(TreeNodeViewModel parent, ActionModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
+    }
+
+    public class ScheduleViewModel : BaseGroupAssigmentViewModel<ScheduleModel>
+    {
+        public ScheduleViewModel(TreeNodeViewModel parent, ScheduleModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
+    }
+
+    public class DataProviderViewModel : BaseGroupAssigmentViewModel<DataProviderModel>
+    {
+        public DataProviderViewModel(TreeNodeViewModel parent, DataProviderModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
+    }
+
+    public class DirectoryServiceViewModel : BaseGroupAssigmentViewModel<DirectoryServiceModel>
+    {
+        public DirectoryServiceViewModel(TreeNodeViewModel parent, DirectoryServiceModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
+    }
+}
