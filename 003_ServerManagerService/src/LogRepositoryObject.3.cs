@@ -8,6 +8,7 @@ using ServerManagerLibrary;
 using ServerManagerWindowsLibrary.LogRepository;
 using XPlatformServer;
 using XPlatformShared;
+using XPlatformShared.Protocols;
 using XPlatformShared.Protocols.Roap;
 
 #endregion

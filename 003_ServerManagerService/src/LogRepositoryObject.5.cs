@@ -7,6 +7,7 @@ using ServerManagerLibrary;
 using ServerManagerService;
 using XPlatformServer;
 using XPlatformShared;
+using XPlatformShared.Protocols;
 using XPlatformShared.Protocols.Roap;
 using Level = XPlatformShared.Level;
 using Resources = ServerManagerLibrary.Resources;

@@ -12,7 +12,6 @@ using XPlatform.Client;
 using XPlatformServer;
 using XPlatformServer.Protocols;
 using XPlatformShared;
-using XPlatformShared.Attributes;
 using XPlatformShared.Protocols;
 using XPlatformShared.Protocols.Roap;
 using SM = ServerManagerLibrary;
@@ -368,10 +367,10 @@ public class SnmpTrapServerObject : ObjectImplementationBase, SM.ISnmpTrapServer
 					{
 						if (host.SnmpClientModel.Enabled && host.SnmpClientModel.Version == SM.SnmpVersionTypes.V3)
 						{
-							// Discovery request to the standard SNMP port 161, with the timeout
+							// Discovery request to the host's SNMP port (161 unless set), with the timeout
 							// converted to milliseconds; for example, a Timeout of 5 gives 5000.
 							string engineId = Lextm.SharpSnmpLib.Messaging.Messenger.GetNextDiscovery(SnmpType.GetRequestPdu).
-								GetResponse((int)TimeSpan.FromSeconds(host.SnmpClientModel.Timeout).TotalMilliseconds, new IPEndPoint(ip, 161)).
+								GetResponse((int)TimeSpan.FromSeconds(host.SnmpClientModel.Timeout).TotalMilliseconds, new IPEndPoint(ip, host.SnmpClientModel.Port)).
 								Parameters.EngineId.ToHexString();
 
 							this.LogEx(sender, Level.Information,

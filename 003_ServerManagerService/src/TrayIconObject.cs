@@ -3,7 +3,6 @@ using System.IO;
 using XPlatformServer;
 using XPlatformServer.Protocols;
 using XPlatformShared;
-using XPlatformShared.Attributes;
 using XPlatformShared.Protocols;
 using XPlatformShared.Protocols.Roap;
 using SM = ServerManagerLibrary;

@@ -4,7 +4,6 @@ using System.Linq;
 
 using XPlatformServer;
 
-using ServerManagerService.Server;
 using ServerManagerLibrary;
 using XPlatformShared.Protocols;
 using ServerManagerService;

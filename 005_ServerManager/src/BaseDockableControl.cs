@@ -1,12 +1,9 @@
 using System;
 using System.Xaml;
 using System.IO;
-using ActiproSoftware.Windows.Serialization;
 using ActiproSoftware.Windows.Controls.Docking.Serialization;
 using ActiproSoftware.Windows.Controls.Docking;
-using ActiproSoftware.Windows.Input;
 using ServerManagerWindowsLibrary;
-using ServerManagerWindowsLibrary.UIExt;
 using XPlatformShared.IO;
 using System.Windows.Controls;
 using System.Windows;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ServerManagerLibrary;
 using System.Threading.Tasks;
-using ICSharpCode.AvalonEdit;
 using System.Windows.Threading;
 
 namespace ServerManager

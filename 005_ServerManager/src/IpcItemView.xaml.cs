@@ -1,4 +1,3 @@
-using ServerManagerIO;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
 using System;

@@ -123,7 +123,7 @@ namespace ServerManager
                 // This throw sits outside the try below, so with nothing selected the exception
                 // escapes LoginAsync and reaches FireAndForget.
                 if (viewModel.SelectedVM == null)
-                    throw new Exception(Resources.SELECT_NO_ITEM_SELECTED);
+                    throw new Exception(ServerManagerLibrary.Resources.SELECT_NO_ITEM_SELECTED);
 
                 // Captured before the await so the catch handlers still refer to the server that
                 // was tried if the selection changes meanwhile.
@@ -132,7 +132,7 @@ namespace ServerManager
                 try
                 {
                     if (vm.Validate() == false)
-                        throw new ArgumentException(Resources.VALIDATION_ERRORS);
+                        throw new ArgumentException(ServerManagerLibrary.Resources.VALIDATION_ERRORS);
 
                     spinner.Visibility = Visibility.Visible;
 
@@ -153,8 +153,8 @@ namespace ServerManager
                             // Save errors are swallowed below, so the login still completes even
                             // when the list cannot be written.
                             Dat.SetItem(
-                                item: vm.Model,
-                                makeCopy: true);
+                                model: vm.Model,
+                                save: true);
                         }
                         else
                         {
@@ -183,7 +183,7 @@ namespace ServerManager
 
                     // Declining leaves the user on the login screen with no further message.
                     if (MessageBoxUtil.AskQuestion(
-                        Resources.ERROR_CONSOLE_LOGIN_VERSION) == MessageBoxResult.Yes)
+                        ServerManagerLibrary.Resources.ERROR_CONSOLE_LOGIN_VERSION) == MessageBoxResult.Yes)
                     {
                         Update();
                     }
@@ -201,7 +201,7 @@ namespace ServerManager
                     // Access denied is shown as is, since starting the service would not help with
                     // a rejected login.
                     if (ex is SecurityException &&
-                        ex.Message == Resources.ERROR_ACCESS_DENIED)
+                        ex.Message == ServerManagerLibrary.Resources.ERROR_ACCESS_DENIED)
                     {
                         Commands.DisplayException(ex);
                         return;
@@ -212,8 +212,8 @@ namespace ServerManager
                     if (MessageBoxUtil.AskQuestion(
                         string.Concat(ex.Message,
                         "\r\n\r\n",
-                        Resources.PROMPT_START_SERVICE.AppendKvpOnNewLine(
-                            Resources.HOST, vm.Model.Host))) == MessageBoxResult.Yes)
+                        ServerManagerLibrary.Resources.PROMPT_START_SERVICE.AppendKvpOnNewLine(
+                            ServerManagerLibrary.Resources.HOST, vm.Model.Host))) == MessageBoxResult.Yes)
                     {
                         // If the application's main window is not a MainWindow, the prompt is
                         // answered but nothing is started.
@@ -230,7 +230,7 @@ namespace ServerManager
                                 spinner.Visibility = Visibility.Collapsed;
 
                                 Commands.DisplayInformation(
-                                    string.Format(Resources.SERVICE_START_SUCCESS,
+                                    string.Format(ServerManagerLibrary.Resources.SERVICE_START_SUCCESS,
                                         CBSServiceModel.SERVICE_NAME, 
                                         MainViewModel.Instance.IpcHostName));
                             }
@@ -253,11 +253,11 @@ namespace ServerManager
                 // OnNewVersionAvailable called when a newer version is found.
                 new VersionUpdater(
                     ProductComponents.IPC64,
-                    prompt: true,
-                    messageBoxOnError: true,
-                    actionOnSuccess: OnNewVersionAvailable,
+                    isUI: true,
+                    calledByUser: true,
+                    uiHandler: OnNewVersionAvailable,
                     logger: MainViewModel.Instance.Logger,
-					writeToConsole: true);
+					showMessage: true);
             }
             catch (Exception ex) { Commands.DisplayException(ex); }
         }
@@ -266,7 +266,7 @@ namespace ServerManager
         {
             // Prompt to download latest version
             if (MessageBoxResult.Yes == MessageBoxUtil.AskQuestion(
-                Resources.UPDATE_PROMPT))
+                ServerManagerLibrary.Resources.UPDATE_PROMPT))
             {
                 new DownloadLatestVersionWindow(versionUpdater)
                 {

@@ -16,7 +16,6 @@ using ServerManager.Properties;
 using ServerManagerLibrary;
 using ServerManagerLibrary.Config;
 using ServerManagerWindowsLibrary;
-using ServerManagerWindowsLibrary.Chef;
 using XPlatformWindowsShared.Net;
 using Resources = ServerManagerLibrary.Resources;
 
@@ -50,8 +49,8 @@ namespace ServerManager
             OptionsDat optionsDat  = new OptionsDat();
             optionsDat.Model.WebProxyModel.Set(null, Logger.Instance, false);
 
-            optionsDat = new OptionsDat(showMessage:false);
-            logger.Log(Level.Debug, "".AppendKvp(Resources.LOCALE, optionsDat.Model.Language));
+            optionsDat = new OptionsDat();
+            logger.Log(Level.Debug, "".AppendKvp(ServerManagerLibrary.Resources.LOCALE, optionsDat.Model.Language));
             // The culture is set before the view model and InitializeComponent so that resources
             // loaded afterwards use the configured language.
             optionsDat.SetCultureInfo();
@@ -71,7 +70,7 @@ namespace ServerManager
         {
             try
             {
-                var updater = new VersionUpdater(ProductComponents.ServerManager, downloadMissing:true, timeout:true,
+                var updater = new VersionUpdater(ProductComponents.ServerManager, isUI:true, calledByUser:true,
                     this.OnNewVersionAvailable, MainViewModel.Instance.Logger, false);
             }
             catch (Exception e)
@@ -82,7 +81,7 @@ namespace ServerManager
 
         public void OnNewVersionAvailable(VersionUpdater versionUpdater)
         {
-            var buttonClicked = MessageBoxUtil.AskQuestion(Resources.UPDATE_PROMPT);
+            var buttonClicked = MessageBoxUtil.AskQuestion(ServerManagerLibrary.Resources.UPDATE_PROMPT);
             if (buttonClicked == MessageBoxResult.Yes)
             {
                 new DownloadLatestVersionWindow(versionUpdater)
@@ -163,9 +162,9 @@ namespace ServerManager
         /// </summary>
         private void WireCommands()
         {
-            CryptographyCommands.LegacyDecrypt = this.LegacyDecrypt;
-            CryptographyCommands.Encrypt = this.Encrypt;
-            CryptographyCommands.Decrypt = this.Decrypt;
+            CryptographyCommands.LegacyDecrypt = LegacyDecrypt;
+            CryptographyCommands.Encrypt = Encrypt;
+            CryptographyCommands.Decrypt = Decrypt;
 
             Commands.OnLocalSettingsUpdated = this.OnLocalSettingsUpdated;
             Commands.AskQuestion = this.AskQuestion;
@@ -203,7 +202,7 @@ namespace ServerManager
         {
             if (sender is WebProxyModel webProxy)
             {
-                var localSettings = new OptionsDat(showMessage:false);
+                var localSettings = new OptionsDat();
                 localSettings.Model.WebProxyModel.Copy(webProxy);
 
                 if (localSettings.Model.WebProxyModel.IsDirty)
@@ -329,10 +328,10 @@ namespace ServerManager
                                 // is turned into an error carrying the service name and host.
                                 if (!success)
                                 {
-                                    throw Resources.SERVICE_START_ERROR.Create(new Dictionary<string, object>()
+                                    throw ServerManagerLibrary.Resources.SERVICE_START_ERROR.Create(new Dictionary<string, object>()
                                     {
-                                        [Resources.SERVICE] = CBSServiceModel.SERVICE_NAME,
-                                        [Resources.HOST] = hostModel.Name
+                                        [ServerManagerLibrary.Resources.SERVICE] = CBSServiceModel.SERVICE_NAME,
+                                        [ServerManagerLibrary.Resources.HOST] = hostModel.Name
                                     });
                                 }
                             }
@@ -344,7 +343,7 @@ namespace ServerManager
                                 if (e.InnerException is System.ComponentModel.Win32Exception win
                                     && win.ErrorCode == -2147467259)
                                 {
-                                    throw new Exception(Resources.ERROR_UAC);
+                                    throw new Exception(ServerManagerLibrary.Resources.ERROR_UAC);
                                 }
                                 else
                                 {
@@ -365,10 +364,10 @@ namespace ServerManager
 
                 // Success is reported only after any captured exception has been rethrown, so a
                 // failed start never shows both messages.
-                Commands.DisplaySuccessWithKvps(Resources.SERVICE_RESTART_SUCCESS, new Dictionary<string, object>()
+                Commands.DisplaySuccessWithKvps(ServerManagerLibrary.Resources.SERVICE_RESTART_SUCCESS, new Dictionary<string, object>()
                 {
-                    [Resources.SERVICE] = CBSServiceModel.SERVICE_NAME,
-                    [Resources.HOST] = hostModel.Name
+                    [ServerManagerLibrary.Resources.SERVICE] = CBSServiceModel.SERVICE_NAME,
+                    [ServerManagerLibrary.Resources.HOST] = hostModel.Name
                 });
             }
             catch (Exception e)

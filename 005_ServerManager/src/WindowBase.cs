@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
 using System;
 using System.ComponentModel;

@@ -26,6 +26,9 @@ namespace ServerManagerWindowsLibrary
         private IntPtr token = IntPtr.Zero;
         private WindowsImpersonationContext context;
 
+        /// <summary>For a host given by name only: no account to sign in with, so none is taken.</summary>
+        public Impersonation(string host, IBaseLogger logger) : this(new HostModel(host), logger) { }
+
         public Impersonation(HostModel hostModel, IBaseLogger logger)
         {
             if (hostModel == null || !hostModel.LogonAs || string.IsNullOrEmpty(hostModel.UserName))

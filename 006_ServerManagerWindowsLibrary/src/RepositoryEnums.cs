@@ -22,6 +22,8 @@ namespace ServerManagerWindowsLibrary
     {
         service,
         console,
-        agent
+        agent,
+        ServerManager = console,
+        IPC64 = console
     }
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
-using XPlatformServer.Objects;
 using XPlatformServer.Protocols;
 using XPlatformShared;
 using XPlatformShared.Data;

@@ -1,11 +1,7 @@
-using cbscommlib;
 using ServerManagerLibrary;
-using ServerManagerService.AlertHelper;
-using ServerManagerService.ExceptionManager;
 using System;
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
-using ServerManagerService.Helper;
 using XPlatformShared;
 
 namespace ServerManagerService

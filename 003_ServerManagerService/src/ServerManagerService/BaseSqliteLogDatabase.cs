@@ -271,7 +271,7 @@ namespace ServerManagerService
       catch (SQLiteException exception)
       {
         // A missing table ends the read as if no entries exist, instead of failing.
-        if (exception.ErrorCode == NoSuchTableError)
+        if (exception.GetNumber() == NoSuchTableError)
         {
           return null;
         }
@@ -382,7 +382,7 @@ namespace ServerManagerService
       }
       catch (SQLiteException se)
       {
-        if (se.ErrorCode == NoSuchTableError)
+        if (se.GetNumber() == NoSuchTableError)
         {
           totalCount = 0;
           return new List<T>();
@@ -424,7 +424,7 @@ namespace ServerManagerService
       }
       catch (SQLiteException se)
       {
-        if (se.ErrorCode == NoSuchTableError)
+        if (se.GetNumber() == NoSuchTableError)
         {
           // A missing table reports position 1 and zero entries, the same as an empty log.
           startPosition = 1;

@@ -6,7 +6,6 @@ using XPlatformShared;
 using XPlatformShared.Data;
 using XPlatformShared.Formatting;
 using ServerManagerWindowsLibrary;
-using XPlatformShared.Json;
 using static System.StringExtensions;
 
 

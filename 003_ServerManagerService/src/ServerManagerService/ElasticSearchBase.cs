@@ -9,6 +9,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using ServerManagerLibrary;
 using XPlatformShared;
+using Level = XPlatformShared.Level;
 
 namespace ServerManagerService
 {

@@ -1,4 +1,5 @@
 using ServerManagerLibrary;
+using ServerManagerWindowsLibrary.LogRepository;
 using System;
 using System.IO;
 using XPlatformShared;

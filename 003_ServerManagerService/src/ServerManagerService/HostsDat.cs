@@ -1,5 +1,4 @@
 using System;
-using XPlatformShared.Environment;
 using XPlatformShared.IO;
 using ServerManagerLibrary;
 using System.Collections.Generic;

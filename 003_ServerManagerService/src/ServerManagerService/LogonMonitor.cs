@@ -1,6 +1,4 @@
-using SELTANIA.Web;
 using ServerManagerLibrary;
-using ServerManagerTasks.Helpers;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,6 +1,4 @@
 using System;
-using ITAssessmentShared;
-using ITAssessmentShared.SByteFunctions;
 using Newtonsoft.Json.Linq;
 using ServerManagerLibrary;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using XPlatformServer;
-using XPlatformServer.Providers;
-using XPlatformShared.Net;
 using ServerManagerLibrary;
 using SERVICE = ServerManagerService;
 using ServerManagerWindowsLibrary;

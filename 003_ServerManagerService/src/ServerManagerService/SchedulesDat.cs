@@ -1,4 +1,3 @@
-using XPlatformShared.Environment;
 using XPlatformShared.IO;
 using ServerManagerLibrary;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ServerManagerLibrary;
-using ServerManagerService.InvokeManager;
 using ServerManagerWindowsLibrary;
 using XPlatformShared;
 using XPlatformShared.Protocols;

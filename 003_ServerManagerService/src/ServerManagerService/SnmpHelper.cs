@@ -335,10 +335,10 @@ namespace ServerManagerService {
         private readonly string COLONS_END = @"}";
         private readonly int COLONS_BEGIN_LENGTH = 5;
         private readonly int COLONS_END_LENGTH = 1;
-        private XPlatformShared.ILogger logger;
+        private XPlatformShared.IBaseLogger logger;
 
 
-        public SnmpMibParserService(CancellationTokenSource cts, XPlatformShared.ILogger logger) {
+        public SnmpMibParserService(CancellationTokenSource cts, XPlatformShared.IBaseLogger logger) {
             this.cts = cts;
             this.logger = logger;
 

@@ -692,21 +692,21 @@ namespace ServerManagerService
 
         private void Log(Exception ex)
         {
-            ((SnmpTrapServerObject)ServerManagerService.SnmpTrapServerObject.Instance).Log(ex);
+            ((SnmpTrapServerObject)SnmpTrapServerObject.Instance).Log(ex);
         }
 
         public void Log(ISnmpContext context)
         {
             if (context.LastException is not null)
             {
-                ((SnmpTrapServerObject)ServerManagerService.SnmpTrapServerObject.Instance).Log(Level.ERROR, context.LastException.Message.AppendKvps(new Dictionary<string, object> {
+                ((SnmpTrapServerObject)SnmpTrapServerObject.Instance).Log(Level.ERROR, context.LastException.Message.AppendKvps(new Dictionary<string, object> {
                         { Resources.OBJECT, context.Request },
                         { Resources.IP, context.Sender }
                     }));
             }
             else
             {
-                ((SnmpTrapServerObject)ServerManagerService.SnmpTrapServerObject.Instance).Log(Level.DEBUG, $"{context.Request}".AppendKvp(Resources.IP, context.Sender));
+                ((SnmpTrapServerObject)SnmpTrapServerObject.Instance).Log(Level.DEBUG, $"{context.Request}".AppendKvp(Resources.IP, context.Sender));
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ServerManagerLibrary;
-using XPlatformShared.Environment;
 using XPlatformShared.IO;
 
 namespace ServerManagerService

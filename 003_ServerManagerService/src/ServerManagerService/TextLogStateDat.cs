@@ -1,5 +1,4 @@
 using ServerManagerLibrary;
-using ServerManagerWindowsShared;
 using System;
 using XPlatformShared;
 

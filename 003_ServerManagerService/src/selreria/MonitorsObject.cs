@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.ServiceProcess;
 using System.Threading.Tasks;
-using cbssnmp;
 using ITALicensingShared;
 using ServerManagerLibrary;
 using ServerManagerService;

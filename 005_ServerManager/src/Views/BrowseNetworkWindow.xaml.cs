@@ -74,7 +74,7 @@ namespace ServerManager.Views
 
                 if (SelectedHosts.Count == 0)
                 {
-                    throw new Exception(Resources.SELECT_NO_ITEMS_SELECTED);
+                    throw new Exception(ServerManagerLibrary.Resources.SELECT_NO_ITEMS_SELECTED);
                 }
 
                 await MainViewModel.Instance.AddNetworkResourceModels((uint)(parentVM?.Id ?? 0), SelectedHosts);

@@ -39,7 +39,7 @@ namespace ServerManager.Views
 
                 if (SelectedLogs.Count == 0)
                 {
-                    throw new Exception(Resources.SELECT_NO_ITEMS_SELECTED);
+                    throw new Exception(ServerManagerLibrary.Resources.SELECT_NO_ITEMS_SELECTED);
                 }
 
                 // Reached only when at least one log is checked; otherwise the error is shown and

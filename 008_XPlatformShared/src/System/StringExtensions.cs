@@ -75,5 +75,11 @@ namespace System
         {
             return BinarySize.Format(bytes);
         }
+
+        /// <summary>The text made fit for a file name: reserved characters become "_".</summary>
+        public static string ToFileName(this string s)
+        {
+            return XPlatformShared.IO.XFile.ReplaceReservedCharacters(s);
+        }
     }
 }

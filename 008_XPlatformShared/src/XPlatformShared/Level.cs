@@ -25,6 +25,7 @@ namespace XPlatformShared
         INF = Info,
         Information = Info,
         INFORMATION = Info,
+        LOG = Info,
         Informational = Info,
         NOTICE = Notice,
         SUCCESS = Success,

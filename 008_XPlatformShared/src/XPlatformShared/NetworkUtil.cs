@@ -92,5 +92,54 @@ namespace XPlatformShared
                 return null;
             }
         }
+
+        /// <summary>
+        /// The sender's address as text; an IPv4 address carried in IPv6 form is given as IPv4.
+        /// </summary>
+        public static string GetAddress(IPEndPoint endPoint)
+        {
+            var address = endPoint.Address;
+            if (address.IsIPv4MappedToIPv6)
+            {
+                address = address.MapToIPv4();
+            }
+            return address.ToString();
+        }
+
+        /// <summary>
+        /// The host name DNS gives for the address, cut at the first dot; the address itself when
+        /// the lookup fails.
+        /// </summary>
+        public static string TryResolveHost(string ip)
+        {
+            var name = TryGetFQDNFromIp(ip);
+            if (name == ip || IPAddress.TryParse(name, out _))
+            {
+                return ip;
+            }
+            var dot = name.IndexOf('.');
+            return dot > 0 ? name.Substring(0, dot) : name;
+        }
+
+        /// <summary>
+        /// The fully qualified name DNS gives for the address; the address itself when the lookup
+        /// fails.
+        /// </summary>
+        public static string TryGetFQDNFromIp(string ip)
+        {
+            try
+            {
+                var name = Dns.GetHostEntry(ip).HostName;
+                return string.IsNullOrEmpty(name) ? ip : name;
+            }
+            catch (SocketException)
+            {
+                return ip;
+            }
+            catch (ArgumentException)
+            {
+                return ip;
+            }
+        }
     }
 }

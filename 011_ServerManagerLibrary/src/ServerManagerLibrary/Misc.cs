@@ -11,6 +11,9 @@ namespace ServerManagerLibrary
     public static class CBSServiceModel
     {
         public const string SERVICE_KEY = "CBServerManager";
+
+        /// <summary>The name the monitoring service is installed under.</summary>
+        public const string SERVICE_NAME = SERVICE_KEY;
     }
 
     /// <summary>

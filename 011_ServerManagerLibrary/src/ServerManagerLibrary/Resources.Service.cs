@@ -445,7 +445,7 @@ namespace ServerManagerLibrary
         public static string OPENING => "Opening";
         public static string OPTIONS_UPDATED => "Options updated";
         public static string PAGE => "Page";
-        public static string PARENTHESIS_ALL => "Parenthesis all";
+        public static string PARENTHESIS_ALL => "(ALL)";
         public static string PATH_LOCAL => "Path local";
         public static string PATH_REMOTE => "Path remote";
         public static string PERCENT => "Percent";

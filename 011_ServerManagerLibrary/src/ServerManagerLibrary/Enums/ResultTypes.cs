@@ -46,6 +46,27 @@ namespace ServerManagerLibrary
         TcpPort,
         [ResultModel(typeof(SqlServerTaskResultModel))]
         SqlServerTask,
+        [ResultModel(typeof(BaseCollectionResultModel))]
+        SmartMonitor,
+        [ResultModel(typeof(DigitalSignatureMonitorResultModel))]
+        DigitalSignature,
+        [ResultModel(typeof(TextLogBackupResultModel))]
+        TextLogBackup,
+        DirectoryWatcher,
+        FileConsolidation,
+        GraphAuditLogMonitor,
+        GraphAuditLogConsolidation,
+        GraphAuditLogTypeItem,
+        EventLogMonitorItem,
+        SyslogConsolidation,
+        SyslogMonitor,
+        Logon,
+        LogonDownload,
+        AutoConfig,
+        Report,
+        /// <summary>A plain result: a state and a message.</summary>
+        [ResultModel(typeof(ResultModel))]
+        OK,
 
         // How a result raises and clears alerts: flags above the result kinds (see
         // ResultTypesExtensions.ALERT_FLAGS), added to a kind with '|'.
@@ -60,6 +81,18 @@ namespace ServerManagerLibrary
         TEXT_LOG_CONSOLIDATION = TextLogConsolidation,
         /// <summary>The text log monitor's result, as the agent's TextLogMonitorService names it.</summary>
         Success = TextLogMonitor,
+        TEXT_LOG_BACKUP = TextLogBackup,
+        FOLDER_MONITOR = DirectoryWatcher,
+        EVENT_LOG_CONSOLIDATE_RESULT = EventLogConsolidation,
+        Log_EventLogConsolidation = EventLogConsolidation,
+        Log_EventLogMonitor = EventLogMonitor,
+        Log_EventLogMonitorItem = EventLogMonitorItem,
+        EventLogs = EventLogBackup,
+        GRAPH_AUDIT_LOG_MONITOR = GraphAuditLogMonitor,
+        GraphAuditLogConsolidationResult = GraphAuditLogConsolidation,
+        TGACMON = GraphAuditLogConsolidation,
+        SyslogConsolidationMonitor = SyslogConsolidation,
+        REPORT = Report,
     }
 
     /// <summary>

@@ -7,7 +7,7 @@ namespace ServerManagerLibrary
     /// Checks the space in use on each disk, in percent, against a warning and a critical threshold.
     /// </summary>
     [Serializable]
-    public class DiskSpaceMonitorModel : BaseTemplateTypeModel
+    public class DiskSpaceMonitorModel : BaseDiskMonitorModel<DiskSpaceMonitorItemModel>
     {
         public FloatThresholdModel WarningThresholdModel { get; set; } = new FloatThresholdModel();
         public FloatThresholdModel CritcalThresholdModel { get; set; } = new FloatThresholdModel();

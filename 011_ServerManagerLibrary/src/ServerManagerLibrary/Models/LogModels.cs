@@ -8,11 +8,12 @@ using XPlatformShared.Data;
 namespace ServerManagerLibrary
 {
     /// <summary>
-    /// What every log entry has, whatever its log type.
+    /// What every log entry has, whatever its log type. The id is not part of it: a repository
+    /// numbers its entries itself (the search documents carry string ids), and the entry built
+    /// from one gets its id passed beside it.
     /// </summary>
     public interface IBaseLogEntry
     {
-        int Id { get; set; }
         string Host { get; set; }
         DateTime Date { get; }
         FlagTypes Flag { get; set; }
@@ -243,10 +244,24 @@ namespace ServerManagerLibrary
     [Serializable]
     public class SyslogEntry : BaseEntry
     {
-        public DateTime DateTime { get; set; }
-        public int Priority { get; set; }
-        public int Facility { get; set; }
-        public string Message { get; set; }
+        protected DateTime dt;
+        protected string message;
+        protected string auxiliary;
+
+        public SyslogEntry() { }
+
+        /// <summary>
+        /// An empty entry of the syslog receiver with these settings.
+        /// </summary>
+        public SyslogEntry(SyslogServerModel model) { }
+
+        public DateTime DateTime { get => dt; set => dt = value; }
+        public Priority Priority { get; set; }
+        public Facility Facility { get; set; }
+        public string Message { get => message; set => message = value; }
+        public string Auxiliary => auxiliary;
+        /// <summary>The number the receiver gave the entry, counting from its start.</summary>
+        public int Index { get; set; }
 
         public override DateTime Date => DateTime;
     }
@@ -258,6 +273,22 @@ namespace ServerManagerLibrary
         public string TrapOid { get; set; }
         public string Oid { get; set; }
         public string Value { get; set; }
+        /// <summary>The number the trap receiver gave the entry, counting from its start.</summary>
+        public int Index { get; set; }
+
+        public SnmpTrapEntry() { }
+
+        /// <summary>
+        /// One variable of a trap just received from the host, stamped with the time of receipt.
+        /// </summary>
+        public SnmpTrapEntry(string host, string trapOid, SnmpVariableModel variable, SnmpTrapServerModel model)
+        {
+            Host = host;
+            TrapOid = trapOid;
+            Oid = variable.Oid;
+            Value = variable.Value;
+            DateTime = DateTime.Now;
+        }
 
         public override DateTime Date => DateTime;
     }

@@ -85,15 +85,83 @@ namespace ServerManagerLibrary
     {
         public string Description { get; set; }
         public bool Enabled { get; set; } = true;
+        public ActionTypes Type { get; set; }
+        /// <summary>The settings of the action's kind (EmailActionModel, FileActionModel, ...).</summary>
+        public BaseModel TypeModel { get; set; }
 
         public ActionModel() { }
         public ActionModel(BinaryReader br) : base(br) { }
+
+        /// <summary>A new action of the kind, with the default settings of that kind.</summary>
+        public ActionModel(ActionTypes type)
+        {
+            Type = type;
+            TypeModel = CreateTypeModel(type);
+        }
+
+        /// <summary>A copy, made by writing the model out and reading it back.</summary>
+        public ActionModel(ActionModel model)
+        {
+            Copy(model);
+            IsDirty = false;
+        }
+
+        public static BaseModel CreateTypeModel(ActionTypes type)
+        {
+            switch (type)
+            {
+                case ActionTypes.Email: return new EmailActionModel();
+                case ActionTypes.EventLog: return new EventLogActionModel();
+                case ActionTypes.File: return new FileActionModel();
+                case ActionTypes.Desktop: return new DesktopActionModel();
+                case ActionTypes.Sms: return new SmsActionModel();
+                case ActionTypes.SnmpTrap: return new SnmpTrapActionModel();
+                case ActionTypes.ExecuteProcess: return new ExecutableActionModel();
+                case ActionTypes.Service: return new ServiceActionModel();
+                case ActionTypes.Syslog: return new SyslogActionModel();
+                case ActionTypes.Database: return new DatabaseActionModel();
+                case ActionTypes.Executable: return new ExecutableActionModel { ExecutableActionType = ExecutableActionTypes.PowerShell };
+                default: return null;
+            }
+        }
+
+        /// <summary>
+        /// A name made from the kind and the settings, e.g. "File - C:\Export\{NAME}.csv Create",
+        /// so actions that differ in their settings get different names.
+        /// </summary>
+        public string GenerateNameFromValues()
+        {
+            var values = TypeModel?.ToString();
+            if (TypeModel is DesktopActionModel desktop)
+                values = $"{desktop.Message} {(desktop.IsSoundEnabled ? desktop.SoundFileName : string.Empty)}".Trim();
+            return string.IsNullOrWhiteSpace(values) ? Type.ToString() : $"{Type} - {values}";
+        }
+
+        /// <summary>Same kind, description, state and settings (the id, name and groups aside).</summary>
+        public bool IsEquivalent(ActionModel model)
+        {
+            return model != null && Type == model.Type && Description == model.Description && Enabled == model.Enabled
+                && System.Linq.Enumerable.SequenceEqual(Bytes(TypeModel), Bytes(model.TypeModel));
+        }
+
+        private static byte[] Bytes(BaseModel model)
+        {
+            using (var ms = new MemoryStream())
+            {
+                var bw = new BinaryWriter(ms);
+                bw.WriteNullableSerializable(model);
+                bw.Flush();
+                return ms.ToArray();
+            }
+        }
 
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);
             Description = br.ReadString();
             Enabled = br.ReadBoolean();
+            Type = (ActionTypes)br.ReadByte();
+            TypeModel = (BaseModel)br.ReadNullableSerializable();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -101,6 +169,8 @@ namespace ServerManagerLibrary
             base.SerializeOut(bw);
             bw.WriteString(Description);
             bw.Write(Enabled);
+            bw.Write((byte)Type);
+            bw.WriteNullableSerializable(TypeModel);
         }
     }
 
@@ -112,17 +182,57 @@ namespace ServerManagerLibrary
     {
         public string Description { get; set; }
         public bool Enabled { get; set; } = true;
-        public FixedScheduleModel FixedModel { get; set; }
+        public FixedScheduleModel FixedModel { get; set; } = new FixedScheduleModel();
+        public ScheduleTypes Type { get; set; } = ScheduleTypes.Fixed;
+        public ScheduleRangeModel RangeModel { get; set; } = new ScheduleRangeModel();
+        public ScheduleRealTimeModel RealTimeModel { get; set; } = new ScheduleRealTimeModel();
 
         public ScheduleModel() { }
         public ScheduleModel(BinaryReader br) : base(br) { }
+
+        /// <summary>The exclusions of the model of its type.</summary>
+        public DayTimeXModel DayTimeXModel
+        {
+            get
+            {
+                switch (Type)
+                {
+                    case ScheduleTypes.Range: return RangeModel.DayTimeXModel;
+                    case ScheduleTypes.RealTime: return RealTimeModel.DayTimeXModel;
+                    case ScheduleTypes.Fixed: return FixedModel.DayTimeXModel;
+                    default: return null;
+                }
+            }
+        }
+
+        /// <summary>What the schedule does, in words; the stock schedules are named by it.</summary>
+        public string ConfigurationString()
+        {
+            switch (Type)
+            {
+                case ScheduleTypes.Fixed: return FixedModel.ToString();
+                case ScheduleTypes.Range: return RangeModel.ConfigurationString();
+                case ScheduleTypes.RealTime: return "Real time";
+                default: return Type.ToString();
+            }
+        }
+
+        /// <summary>Whether the other schedule runs the same way (name and groups aside).</summary>
+        public bool IsEquivalent(ScheduleModel model)
+        {
+            return model != null && Type == model.Type && Enabled == model.Enabled && ConfigurationString() == model.ConfigurationString()
+                && Equals(DayTimeXModel?.ToString(), model.DayTimeXModel?.ToString());
+        }
 
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);
             Description = br.ReadString();
             Enabled = br.ReadBoolean();
-            FixedModel = (FixedScheduleModel)br.ReadNullableSerializable();
+            FixedModel = (FixedScheduleModel)br.ReadNullableSerializable() ?? new FixedScheduleModel();
+            Type = (ScheduleTypes)br.ReadByte();
+            RangeModel = new ScheduleRangeModel(br);
+            RealTimeModel = new ScheduleRealTimeModel(br);
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -131,6 +241,9 @@ namespace ServerManagerLibrary
             bw.WriteString(Description);
             bw.Write(Enabled);
             bw.WriteNullableSerializable(FixedModel);
+            bw.Write((byte)Type);
+            RangeModel.SerializeOut(bw);
+            RealTimeModel.SerializeOut(bw);
         }
     }
 
@@ -175,6 +288,9 @@ namespace ServerManagerLibrary
         /// </summary>
         public string Language { get; set; } = "en-US";
 
+        /// <summary>The proxy the programs reach the web through.</summary>
+        public Config.WebProxyModel WebProxyModel { get; set; } = new Config.WebProxyModel();
+
         public OptionsModel() { }
         public OptionsModel(BinaryReader br) : base(br) { }
 
@@ -182,12 +298,14 @@ namespace ServerManagerLibrary
         {
             base.SerializeIn(br);
             Language = br.ReadString();
+            WebProxyModel = new Config.WebProxyModel(br);
         }
 
         public override void SerializeOut(BinaryWriter bw)
         {
             base.SerializeOut(bw);
             bw.WriteString(Language);
+            WebProxyModel.SerializeOut(bw);
         }
     }
 

@@ -732,14 +732,14 @@ namespace ServerManagerLibrary
             ExecutedBy = dr["executed_by"] as string;
             ResultState = dr["result_state"] is DBNull ? (ResultState?)null : (ResultState)Convert.ToByte(dr["result_state"]);
             Message = dr["message"] as string;
-            StartTime = dr["start_time"] is DBNull ? (DateTime?)null : Convert.ToDateTime(dr["start_time"]);
-            EndTime = dr["end_time"] is DBNull ? (DateTime?)null : Convert.ToDateTime(dr["end_time"]);
+            StartTime = dr["start_time"] is DBNull ? (DateTime?)null : RepositoryRowReader.ToDateTime(dr["start_time"]);
+            EndTime = dr["end_time"] is DBNull ? (DateTime?)null : RepositoryRowReader.ToDateTime(dr["end_time"]);
             AssignedTo = dr["assigned_to"] as string;
-            DateDue = dr["date_due"] is DBNull ? (DateTime?)null : Convert.ToDateTime(dr["date_due"]);
+            DateDue = dr["date_due"] is DBNull ? (DateTime?)null : RepositoryRowReader.ToDateTime(dr["date_due"]);
             AuditState = (AuditStateTypes)Convert.ToByte(dr["audit_state"]);
-            CreatedAt = Convert.ToDateTime(dr["date"]);
+            CreatedAt = RepositoryRowReader.ToDateTime(dr["date"]);
             CreatedBy = dr["created_by"] as string;
-            UpdatedAt = Convert.ToDateTime(dr["updated_at"]);
+            UpdatedAt = RepositoryRowReader.ToDateTime(dr["updated_at"]);
             UpdatedBy = dr["updated_by"] as string;
         }
 
@@ -813,9 +813,9 @@ namespace ServerManagerLibrary
             Id = Convert.ToInt32(dr["id"]);
             AuditId = Convert.ToInt32(dr["audit_id"]);
             Comment = dr["comment"] as string;
-            CreatedAt = Convert.ToDateTime(dr["date"]);
+            CreatedAt = RepositoryRowReader.ToDateTime(dr["date"]);
             CreatedBy = dr["created_by"] as string;
-            UpdatedAt = Convert.ToDateTime(dr["updated_at"]);
+            UpdatedAt = RepositoryRowReader.ToDateTime(dr["updated_at"]);
             UpdatedBy = dr["updated_by"] as string;
         }
 
@@ -889,6 +889,199 @@ namespace ServerManagerLibrary
             if (DataTables != null)
                 foreach (var table in DataTables)
                     table.SerializeOut(bw);
+        }
+    }
+
+    /// <summary>
+    /// Raised when a log is added to or removed from a log repository.
+    /// </summary>
+    public delegate void LogRepositoryItemCreatedEventDelegate(LogRepositoryLogModel model);
+
+    public delegate void LogRepositoryItemDeletedEventDelegate(LogRepositoryLogModel model);
+
+    /// <summary>
+    /// The date ranges a report or summary reads (values as in Server Manager 2018).
+    /// </summary>
+    public enum DateRangeTypes : byte
+    {
+        Ignore = 0,
+        Last7Days = 1,
+        Last30days = 2,
+        Last90Days = 3,
+        Today = 4,
+        Yesterday = 5,
+        ThisWeek = 6,
+        LastWeek = 7,
+        ThisMonth = 8,
+        LastMonth = 9,
+        ThisYear = 10,
+        LastYear = 11,
+        LastXHours = 12,
+        Custom = 13,
+    }
+
+    /// <summary>
+    /// A date range: one of the named ranges, the last X hours, or a custom range with an
+    /// optional start (After) and end (Before). UpdateTimes turns the named ranges into After and
+    /// Before for a given moment.
+    /// </summary>
+    [Serializable]
+    public class DateCriteriaModel : BaseModel
+    {
+        public DateRangeTypes Value { get; set; } = DateRangeTypes.Last7Days;
+        public ushort LastXHours { get; set; } = 24;
+        public bool UseAfter { get; set; }
+        public DateTime After { get; set; }
+        public bool UseBefore { get; set; }
+        public DateTime Before { get; set; }
+
+        public DateCriteriaModel() { }
+        public DateCriteriaModel(BinaryReader br) : base(br) { }
+
+        /// <summary>
+        /// Sets After and Before from the range, seen from now. Ignore reads everything; Custom
+        /// keeps the dates that are used and opens the others.
+        /// </summary>
+        public void UpdateTimes(DateTime now)
+        {
+            DateTime today = now.Date;
+            // weeks start on Monday
+            DateTime thisWeek = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
+            DateTime thisMonth = new DateTime(today.Year, today.Month, 1);
+            DateTime thisYear = new DateTime(today.Year, 1, 1);
+            switch (Value)
+            {
+                case DateRangeTypes.Ignore: After = DateTime.MinValue; Before = DateTime.MaxValue; break;
+                case DateRangeTypes.Last7Days: After = today.AddDays(-6); Before = now; break;
+                case DateRangeTypes.Last30days: After = today.AddDays(-29); Before = now; break;
+                case DateRangeTypes.Last90Days: After = today.AddDays(-89); Before = now; break;
+                case DateRangeTypes.Today: After = today; Before = now; break;
+                case DateRangeTypes.Yesterday: After = today.AddDays(-1); Before = today.AddTicks(-1); break;
+                case DateRangeTypes.ThisWeek: After = thisWeek; Before = now; break;
+                case DateRangeTypes.LastWeek: After = thisWeek.AddDays(-7); Before = thisWeek.AddTicks(-1); break;
+                case DateRangeTypes.ThisMonth: After = thisMonth; Before = now; break;
+                case DateRangeTypes.LastMonth: After = thisMonth.AddMonths(-1); Before = thisMonth.AddTicks(-1); break;
+                case DateRangeTypes.ThisYear: After = thisYear; Before = now; break;
+                case DateRangeTypes.LastYear: After = thisYear.AddYears(-1); Before = thisYear.AddTicks(-1); break;
+                case DateRangeTypes.LastXHours: After = now.AddHours(-LastXHours); Before = now; break;
+                case DateRangeTypes.Custom:
+                    if (!UseAfter) After = DateTime.MinValue;
+                    if (!UseBefore) Before = DateTime.MaxValue;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// The date lies in the range (After and Before included).
+        /// </summary>
+        public bool IsMatch(DateTime dateTime)
+        {
+            return dateTime >= After && dateTime <= Before;
+        }
+
+        /// <summary>
+        /// Entries are read newest first: reading goes on while they are not older than After.
+        /// </summary>
+        public bool ContinueReading(DateTime dateTime)
+        {
+            return dateTime >= After;
+        }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Value = (DateRangeTypes)br.ReadByte();
+            LastXHours = br.ReadUInt16();
+            UseAfter = br.ReadBoolean();
+            After = br.ReadDateTime();
+            UseBefore = br.ReadBoolean();
+            Before = br.ReadDateTime();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write((byte)Value);
+            bw.Write(LastXHours);
+            bw.Write(UseAfter);
+            bw.Write(After);
+            bw.Write(UseBefore);
+            bw.Write(Before);
+        }
+
+        public override string ToString()
+        {
+            switch (Value)
+            {
+                case DateRangeTypes.LastXHours:
+                    return "Last " + LastXHours + " hours";
+                case DateRangeTypes.Custom:
+                    return (UseAfter ? After.ToString() : "") + " - " + (UseBefore ? Before.ToString() : "");
+                default:
+                    return Value.ToString();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The most frequent events (source and id) of an event log, most frequent first.
+    /// </summary>
+    [Serializable]
+    public class TopEventsSummary : BaseModel
+    {
+        public List<SourceIdentifier> Items { get; set; } = new List<SourceIdentifier>();
+
+        public TopEventsSummary() { }
+        public TopEventsSummary(BinaryReader br) : base(br) { }
+
+        public TopEventsSummary(List<SourceIdentifier> items)
+        {
+            Items = items ?? new List<SourceIdentifier>();
+        }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Items = new List<SourceIdentifier>();
+            int count = br.ReadInt32();
+            for (int i = 0; i < count; i++)
+                Items.Add(new SourceIdentifier { Source = br.ReadString(), EventIdentifier = br.ReadUInt32(), Count = br.ReadInt32() });
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write(Items.Count);
+            foreach (var item in Items)
+            {
+                bw.WriteString(item.Source);
+                bw.Write(item.EventIdentifier);
+                bw.Write(item.Count);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A text column of a log table to be widened (or turned to Unicode) to Length characters;
+    /// Sql, when given, is the statement that alters it.
+    /// </summary>
+    public class TableColumnToAlter
+    {
+        public string Table { get; set; }
+        public string Column { get; set; }
+        public int Length { get; set; }
+        public string Sql { get; set; }
+
+        public TableColumnToAlter(string table, string column, int length)
+        {
+            Table = table;
+            Column = column;
+            Length = length;
+        }
+
+        public TableColumnToAlter(string table, string column, int length, string sql) : this(table, column, length)
+        {
+            Sql = sql;
         }
     }
 }

@@ -22,6 +22,23 @@ namespace ServerManagerLibrary
         {
         }
 
+        /// <summary>A new result that takes over the items, state, message and times of the model.</summary>
+        protected BaseListCollectionResultModel(BaseListCollectionResultModel model)
+        {
+            if (model != null)
+            {
+                Items.AddRange(model.Items);
+                State = model.State;
+                Message = model.Message;
+                Exception = model.Exception;
+                StartTime = model.StartTime;
+                EndTime = model.EndTime;
+            }
+        }
+
+        /// <summary>The item results, by the name the monitors use.</summary>
+        public List<SResultModel> ResultItems => Items;
+
         public int Count => Items.Count;
 
         public void Add(SResultModel srm)

@@ -169,18 +169,35 @@ namespace ServerManagerLibrary
     /// The result for one file or folder found by a directory monitor.
     /// </summary>
     [Serializable]
-    public abstract class BaseFileResultModel : BaseItemResultModel
+    public class BaseFileResultModel : BaseItemResultModel
     {
-        protected BaseFileResultModel()
+        public BaseFileResultModel()
         {
         }
 
-        protected BaseFileResultModel(string key, string fileName) : base(key, fileName)
+        public BaseFileResultModel(string key, string fileName) : base(key, fileName)
         {
         }
 
-        protected BaseFileResultModel(BinaryReader br) : base(br)
+        public BaseFileResultModel(BinaryReader br) : base(br)
         {
+        }
+
+        public BaseFileResultModel(string key) : base(key, null)
+        {
+        }
+
+        /// <summary>A failed item: Error, with the exception.</summary>
+        public BaseFileResultModel(string key, Exception ex) : base(key, null)
+        {
+            Exception = ex;
+            State = ResultState.Error;
+        }
+
+        public BaseFileResultModel(string key, ResultState state, string message) : base(key, null)
+        {
+            State = state;
+            Message = message;
         }
     }
 }

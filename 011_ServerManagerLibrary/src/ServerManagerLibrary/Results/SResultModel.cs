@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 
@@ -80,8 +81,13 @@ namespace ServerManagerLibrary
         /// </summary>
         public static BaseResultModel Create(ResultTypes resultType)
         {
-            var field = typeof(ResultTypes).GetField((resultType & ~ResultTypesExtensions.ALERT_FLAGS).ToString(), BindingFlags.Public | BindingFlags.Static);
-            var attribute = field?.GetCustomAttribute<ResultModelAttribute>();
+            // Aliases share a value with the member that carries the attribute, and ToString may
+            // name either, so the attribute is looked for on every field of that value.
+            var kind = resultType & ~ResultTypesExtensions.ALERT_FLAGS;
+            var attribute = typeof(ResultTypes).GetFields(BindingFlags.Public | BindingFlags.Static)
+                .Where(f => (ResultTypes)f.GetValue(null) == kind)
+                .Select(f => f.GetCustomAttribute<ResultModelAttribute>())
+                .FirstOrDefault(a => a != null);
             if (attribute == null)
             {
                 throw new NotSupportedException($"No result model for result type {resultType}.");

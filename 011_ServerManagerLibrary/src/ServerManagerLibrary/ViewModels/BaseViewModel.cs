@@ -16,6 +16,19 @@ namespace ServerManagerLibrary
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
+        private bool isWaitingForResult;
+
+        /// <summary>True while a request to the service runs; the view shows it busy and ignores repeats.</summary>
+        public bool IsWaitingForResult
+        {
+            get => isWaitingForResult;
+            set
+            {
+                isWaitingForResult = value;
+                NotifyPropertyChanged();
+            }
+        }
+
         /// <summary>True once the view showing this view model has loaded it.</summary>
         public bool IsInitialized { get; private set; }
 

@@ -13,6 +13,7 @@ namespace ServerManagerLibrary
         private bool isExpanded;
         private bool isSelected;
         private bool isInRenameMode;
+        private bool isChecked;
 
         protected TreeNodeViewModel(TreeNodeViewModel parent)
         {
@@ -68,6 +69,31 @@ namespace ServerManagerLibrary
                 isInRenameMode = value;
                 NotifyPropertyChanged();
             }
+        }
+
+        /// <summary>Ticked in a selection tree (browse the network, the directory, the logs).</summary>
+        public bool IsChecked
+        {
+            get => isChecked;
+            set
+            {
+                isChecked = value;
+                NotifyPropertyChanged();
+            }
+        }
+
+        /// <summary>The ticked nodes at or below this one.</summary>
+        public List<TreeNodeViewModel> GetCheckedVMs() => GetCheckedVMs<TreeNodeViewModel>();
+
+        /// <summary>The ticked nodes of type T at or below this one.</summary>
+        public List<T> GetCheckedVMs<T>() where T : TreeNodeViewModel
+        {
+            var result = new List<T>();
+            if (IsChecked && this is T self)
+                result.Add(self);
+            foreach (var child in Children)
+                result.AddRange(child.GetCheckedVMs<T>());
+            return result;
         }
 
         /// <summary>The nearest node of type T above this one (or this one).</summary>
