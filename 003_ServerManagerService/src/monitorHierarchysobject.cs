@@ -15,9 +15,7 @@ using XPlatformShared;
 /// id to the models assigned to it. The indexes must be kept in step with dat and groupsDat on
 /// every assign, unassign and delete.
 /// </summary>
-public class MonitorHierarchysObject : ObjectImplementationBase, ServerManagerLibrary.IMonitorHierarchysObject,
-    ServerManagerService.IReferencesObject<ServerManagerLibrary.HostModel>,
-    ServerManagerService.IReferencesObject<ServerManagerLibrary.TemplateModel>
+public class MonitorHierarchysObject : ObjectImplementationBase, ServerManagerLibrary.IMonitorHierarchysObject
 {
     #region Object Implementation
     private const string OBJECT_NAME = "Monitor Hierarchy Object";

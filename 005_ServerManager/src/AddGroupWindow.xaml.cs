@@ -21,7 +21,7 @@ namespace ServerManager
 
         public GroupViewModel VM { get; private set; }
 
-        private readonly GroupViewModel parent;
+        private readonly TreeNodeViewModel parent;
         private bool initialized;
 
         /// <summary>

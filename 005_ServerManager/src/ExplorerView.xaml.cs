@@ -623,13 +623,13 @@ namespace ServerManager
                 {
                     // The clipboard data may be null when it holds a different format.
                     // AssignLastNodes receives it as is.
-                    await MainViewModel.Instance.AssignLastNodes(tvm as ViewModel, Clipboard.GetData(modelType.ToString()), link);
+                    await MainViewModel.Instance.AssignLastNodes(tvm, Clipboard.GetData(modelType.ToString()), link);
                     return true;
                 }
 
                 if (tvm.GetType() == vmsType)
                 {
-                    var ovm = tvm as ObjectsViewModel;
+                    var ovm = tvm as IObjectViewModels;
 
                     if (ovm != null)
                     {

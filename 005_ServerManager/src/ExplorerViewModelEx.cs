@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using GongSolutions.Wpf.DragDrop;
@@ -21,6 +22,43 @@ namespace ServerManager
         ~ExplorerViewModelEx()
         {
         }
+
+        #endregion
+
+        #region Drag types
+
+        /// <summary>
+        /// The source and target types a drop accepts: for each kind, a group onto a group or the
+        /// root, and an object onto its root or a group; then hosts with templates and reports
+        /// (and their groups), host groups with monitor hierarchy groups, hosts and templates onto
+        /// monitor hierarchy groups, and a host onto the log repository hosts.
+        /// </summary>
+        private static readonly Type[][] dragTypes = new[]
+        {
+            new[] { typeof(HostViewModel), typeof(HostsViewModel), typeof(HostGroupViewModel) },
+            new[] { typeof(TemplateViewModel), typeof(TemplatesViewModel), typeof(TemplateGroupViewModel) },
+            new[] { typeof(ReportViewModel), typeof(ReportsViewModel), typeof(ReportGroupViewModel) },
+            new[] { typeof(FilterViewModel), typeof(FiltersViewModel), typeof(FilterGroupViewModel) },
+            new[] { typeof(ActionViewModel), typeof(ActionsViewModel), typeof(ActionGroupViewModel) },
+            new[] { typeof(ScheduleViewModel), typeof(SchedulesViewModel), typeof(ScheduleGroupViewModel) },
+            new[] { typeof(KeyValueTreeViewModel), typeof(KeyValuesViewModel), typeof(KeyValueGroupViewModel) },
+            new[] { typeof(DataProviderViewModel), typeof(DataProvidersViewModel), typeof(DataProviderGroupViewModel) },
+            new[] { typeof(DirectoryServiceViewModel), typeof(DirectoryServicesViewModel), typeof(DirectoryServiceGroupViewModel) },
+        }.SelectMany(k => new[]
+        {
+            new[] { k[2], k[2] }, new[] { k[2], k[1] }, new[] { k[0], k[1] }, new[] { k[0], k[2] }
+        }).Concat(new[]
+        {
+            new[] { typeof(TemplateViewModel), typeof(HostViewModel) }, new[] { typeof(HostViewModel), typeof(TemplateViewModel) },
+            new[] { typeof(ReportViewModel), typeof(HostViewModel) }, new[] { typeof(HostViewModel), typeof(ReportViewModel) },
+            new[] { typeof(TemplateGroupViewModel), typeof(HostViewModel) }, new[] { typeof(HostViewModel), typeof(TemplateGroupViewModel) }, new[] { typeof(HostViewModel), typeof(TemplatesViewModel) },
+            new[] { typeof(ReportGroupViewModel), typeof(HostViewModel) }, new[] { typeof(HostViewModel), typeof(ReportGroupViewModel) }, new[] { typeof(HostViewModel), typeof(ReportsViewModel) },
+            new[] { typeof(HostGroupViewModel), typeof(TemplateViewModel) }, new[] { typeof(TemplateViewModel), typeof(HostGroupViewModel) }, new[] { typeof(TemplateViewModel), typeof(HostsViewModel) },
+            new[] { typeof(HostGroupViewModel), typeof(ReportViewModel) }, new[] { typeof(ReportViewModel), typeof(HostGroupViewModel) }, new[] { typeof(ReportViewModel), typeof(HostsViewModel) },
+            new[] { typeof(HostGroupViewModel), typeof(MonitorHierarchyGroupViewModel) }, new[] { typeof(MonitorHierarchyGroupViewModel), typeof(HostGroupViewModel) },
+            new[] { typeof(HostViewModel), typeof(MonitorHierarchyGroupViewModel) }, new[] { typeof(TemplateViewModel), typeof(MonitorHierarchyGroupViewModel) },
+            new[] { typeof(HostViewModel), typeof(LogRepositoryHostsViewModel) },
+        }).ToArray();
 
         #endregion
 

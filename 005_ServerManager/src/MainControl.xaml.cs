@@ -1310,7 +1310,7 @@ namespace ServerManager {
                 if (vm == null) {
                     vm = new AutoConfigViewModel(MainViewModel.Instance.AutoConfigVMs, new AutoConfigModel(), true);
                 }
-                MainViewModel.Instance.VieDoc(vm);
+                MainViewModel.Instance.ViewDoc(vm);
             } catch (Exception ex) {
                 Commands.DisplayException(ex);
             }
@@ -1997,7 +1997,7 @@ namespace ServerManager {
                 SelectObjectsViewModel<TemplateViewModel> selectVM = new SelectObjectsViewModel<TemplateViewModel>(TemplateSubTypes.All);
                 bool? result = new Views.SelectObjectsWindow(selectVM) { Owner = MainWindow.Instance }.ShowDialog();
                 if (result != null && result.Value == true) {
-                    MainViewModel.Instance.ViewDoc(selectVM.SelectedObjectVMs);
+                    MainViewModel.Instance.ViewDocs(selectVM.SelectedObjectVMs);
                 }
             } catch (Exception ex) {
                 Commands.DisplayException(ex);

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 
 using ServerManagerLibrary;
 
-using FontAwesome.WPF;
 
 namespace ServerManager
 {
@@ -16,6 +15,8 @@ namespace ServerManager
     public class NewFolderViewModel : BaseViewModel, System.ComponentModel.IDataErrorInfo
     {
         public string Name { get; set; }
+
+        public string Error => null;
 
         public string this[string columnName]
         {

@@ -76,6 +76,12 @@ namespace ServerManager
             }
         }
 
+        // A PasswordBox cannot be bound, so what is typed in it is copied to TextValue.
+        private void TxtMaskPswd_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            TextValue = txtMaskPswd.Password;
+        }
+
         private void TxtMaskPswd_KeyDown(object sender, KeyEventArgs e)
         {
             try

@@ -1,3 +1,4 @@
+using System;
 using ServerManagerLibrary;
 
 namespace ServerManagerService
@@ -16,6 +17,24 @@ namespace ServerManagerService
         {
             HostModel = hostModel;
             TemplateModel = templateModel;
+        }
+
+        /// <summary>
+        /// Reloads the host and the template, so the state works on their current models. A host
+        /// or template that is gone keeps the last model.
+        /// </summary>
+        public virtual void Refresh(BaseMonitor monitor)
+        {
+            HostModel = HostsObject.Instance.dat.GetItem(HostModel.Id) ?? HostModel;
+            TemplateModel = TemplatesObject.Instance.dat.GetItem(TemplateModel.Id) ?? TemplateModel;
+        }
+
+        /// <summary>
+        /// Called when a schedule exclusion starts for the monitor; a state that keeps live
+        /// watchers clears them.
+        /// </summary>
+        public virtual void OnScheduleExclusionTriggered(DateTime dt, BaseMonitor monitor)
+        {
         }
 
         public static string GetStateFileName(HostModel hostModel, TemplateModel templateModel)

@@ -220,7 +220,7 @@ namespace ServerManagerService
         /// Sets the given state and a triggered exception holding load, level and threshold when an
         /// enabled threshold fires; a disabled threshold leaves the result untouched.
         /// </summary>
-        private void Process(ThresholdPercentModel model, CpuMonitorResultModel rm, ResultState state)
+        private void Process(FloatThresholdModel model, CpuMonitorResultModel rm, ResultState state)
         {
             if (!model.Enabled)
             {

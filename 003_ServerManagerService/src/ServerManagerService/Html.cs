@@ -175,7 +175,7 @@ namespace ServerManagerService
             {
                 StringBuilder sb = new StringBuilder(4096);
                 var hasRows = false;
-                foreach (var table in ad.GetDataTables(includeDetails: true))
+                foreach (var table in ad.GetDataTables(isHtml: true))
                 {
                     if (table.Rows.Count > 0)
                     {
@@ -201,7 +201,7 @@ namespace ServerManagerService
             {
                 StringBuilder sb = new StringBuilder(4096);
                 var hasRows = false;
-                foreach (var table in ad.GetDataTables(includeDetails: true))
+                foreach (var table in ad.GetDataTables(isHtml: true))
                 {
                     if (table.Rows.Count > 0)
                     {

@@ -7,6 +7,7 @@ using ServerManagerLibrary;
 using XPlatformServer;
 using XPlatformShared;
 using XPlatformShared.Protocols;
+using XPlatformShared.Protocols.Roap;
 
 namespace ServerManagerService
 {

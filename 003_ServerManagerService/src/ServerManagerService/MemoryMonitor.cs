@@ -167,7 +167,7 @@ namespace ServerManagerService
             }
         }
 
-        private void Process(ThresholdPercentModel model, MemoryMonitorResultModel rm, ResultState state)
+        private void Process(FloatThresholdModel model, MemoryMonitorResultModel rm, ResultState state)
         {
             if (!model.Enabled)
                 return;

@@ -4,7 +4,6 @@ using System.Linq;
 using XPlatformShared;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary.LogRepository;
-using XPlatformShared.Runtime;
 
 namespace ServerManagerService
 {

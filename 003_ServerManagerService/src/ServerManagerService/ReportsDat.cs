@@ -1,5 +1,4 @@
 using ServerManagerLibrary;
-using XPlatformShared.Environment;
 using XPlatformShared.IO;
 
 namespace ServerManagerService

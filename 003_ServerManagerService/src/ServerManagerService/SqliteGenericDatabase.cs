@@ -20,6 +20,20 @@ namespace ServerManagerService
         public string FullName { get; private set; }
         public LogTypes LogType { get; set; }
 
+        // The generic database only reads (the SIEM report); its log's own database writes and
+        // deletes it, as in MySqlGenericRepository.
+        protected override string DeleteIndexSql => throw new NotImplementedException();
+
+        public void StartSession()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void WriteToSession(SiemEntry e)
+        {
+            throw new NotImplementedException();
+        }
+
         protected override string QueryEntriesRangeSql { get { return SqliteResources.QUERY_ENTRIES_RANGE; } }
         protected override string QueryEntriesDateRangeSql { get { return SqliteResources.QUERY_ENTRIES_DATE_RANGE; } }
         protected override string QueryGetStartPositionSql { get { return SqliteResources.QUERY_START_POSITION; } }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using ServerManager.Server;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary.LogRepository;
 using XPlatformShared;

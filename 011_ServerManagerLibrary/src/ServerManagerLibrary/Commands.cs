@@ -113,6 +113,32 @@ namespace ServerManagerLibrary
 
         public static Action<BasePkNameModel> Export;
 
+        public static Func<object, EventLogFilterCriteriaViewModel> ConfigureEventLogFilterCriteria;
+
+        public static Func<object, SyslogFilterCriteriaViewModel> ConfigureSyslogFilterCriteria;
+
+        public static Func<object, TextLogFilterCriteriaViewModel> ConfigureTextLogFilterCriteria;
+
+        public static Func<object, FilterActionViewModel> ConfigureFilterAction;
+
+        public static Func<object, DayTimeExclusionsViewModel> ConfigureExclusion;
+
+        public static Func<object, EventLogViewerOptionsViewModel> GetEventLogViewerOptionsViewModel;
+
+        public static Func<object, LogViewerOptionsViewModel> GetSyslogViewerOptionsViewModel;
+
+        public static Func<object, TextLogViewerOptionsViewModel> GetTextLogViewerOptionsViewModel;
+
+        public static Func<object, LogViewerOptionsViewModel> GetGraphAuditLogViewerOptionsViewModel;
+
+        public static Func<object, SnmpTrapViewerOptionsViewModel> GetSnmpTrapViewerOptionsViewModel;
+
+        public static Func<object, LogViewerOptionsViewModel> GetMonitorViewerOptionsViewModel;
+
+        public static Func<object, List<LogRepositoryLogViewModel>> SelectConsolidatedLogs;
+
+        public static Action<ISaveAs> SaveAs;
+
         /// <summary>Clears the hooks MainControl set, so nothing calls into it after it unloads.</summary>
         public static void Clear()
         {
@@ -152,6 +178,19 @@ namespace ServerManagerLibrary
             AssignReportsToHost = null;
             CopyAssignmentsToHost = null;
             Export = null;
+            ConfigureEventLogFilterCriteria = null;
+            ConfigureSyslogFilterCriteria = null;
+            ConfigureTextLogFilterCriteria = null;
+            ConfigureFilterAction = null;
+            ConfigureExclusion = null;
+            GetEventLogViewerOptionsViewModel = null;
+            GetSyslogViewerOptionsViewModel = null;
+            GetTextLogViewerOptionsViewModel = null;
+            GetGraphAuditLogViewerOptionsViewModel = null;
+            GetSnmpTrapViewerOptionsViewModel = null;
+            GetMonitorViewerOptionsViewModel = null;
+            SelectConsolidatedLogs = null;
+            SaveAs = null;
         }
 
         #endregion

@@ -10,7 +10,7 @@ namespace ServerManagerLibrary
     /// "v2:" followed by base64 of salt, IV and AES-256-CBC cipher text, with the key derived from
     /// the product's pass phrase and the salt (PBKDF2); Decrypt reverses it.
     /// </summary>
-    public static class CryptographyHelper
+    public static partial class CryptographyHelper
     {
         private const string PREFIX = "v2:";
         private const string PASS_PHRASE = "ServerManager.CryptographyHelper.2022";

@@ -9,5 +9,9 @@ namespace ServerManagerLibrary
         public static string EVENT_LOG_APPLICATION => "Application";
         public static string EVENT_LOG_SECURITY => "Security";
         public static string EVENT_LOG_SYSTEM => "System";
+        public static string SELECT_FILENAME_FILTER_ALL => "Logs and archives (*.evtx;*.evt;*.csv;*.log;*.txt;*.zip;*.cbx;*.cbx2;*.signed)|*.evtx;*.evt;*.csv;*.log;*.txt;*.zip;*.cbx;*.cbx2;*.signed|All files (*.*)|*.*";
+        public static string SELECT_FILENAME_FILTER_DATX => "Exported objects (*.datx)|*.datx";
+        public static string SELECT_FILENAME_FILTER_EVTX => "Event logs (*.evtx;*.evt)|*.evtx;*.evt";
+        public static string SELECT_FILENAME_FILTER_ZIP => "Backups (*.zip)|*.zip";
     }
 }

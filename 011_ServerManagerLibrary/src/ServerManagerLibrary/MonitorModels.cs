@@ -186,6 +186,14 @@ namespace ServerManagerLibrary
     }
 
     /// <summary>
+    /// A result known by a key (the disk, processor, mask... it is about).
+    /// </summary>
+    public interface IKeyedResultModel
+    {
+        string Key { get; }
+    }
+
+    /// <summary>
     /// A result that holds the results of several items, found by their key and sub key.
     /// </summary>
     public interface IResultModelCollection
@@ -220,7 +228,7 @@ namespace ServerManagerLibrary
             }
         }
 
-        private static string KeyOf(SResultModel srm) => (srm.ResultModel as BaseItemResultModel)?.Key;
+        private static string KeyOf(SResultModel srm) => (srm.ResultModel as IKeyedResultModel)?.Key;
         private static string SubKeyOf(SResultModel srm) => (srm.ResultModel as BaseItemResultModel)?.FileName;
 
         public SResultModel Get(string key, string subKey)

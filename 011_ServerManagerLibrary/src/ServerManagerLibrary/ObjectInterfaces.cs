@@ -67,6 +67,8 @@ namespace ServerManagerLibrary
     public delegate void EmailOptionsUpdatedEventDelegate(EmailOptionsModel model);
     /// <summary>A line of output of an SSH shell session.</summary>
     public delegate void SshResponseEventDelegate(uint subscriptionId, string line);
+    /// <summary>The tray plays the sound file (its bytes).</summary>
+    public delegate void SoundActionEventDelegate(byte[] bytes);
     /// <summary>The tray shows the global status.</summary>
     public delegate void DesktopActionEventDelegate(GlobalStatus globalStatus);
     /// <summary>The tray shows a desktop action with the global status.</summary>

@@ -75,6 +75,12 @@ namespace ServerManagerLibrary
 
         public DayTimeXItemModel() { }
         public DayTimeXItemModel(BinaryReader br) : base(br) { }
+        public DayTimeXItemModel(DayTimeXItemModel model)
+        {
+            Day = model.Day;
+            Start = new TimeOfDay(model.Start.Hour, model.Start.Minute);
+            End = new TimeOfDay(model.End.Hour, model.End.Minute);
+        }
 
         public long StartTicks => Start.Ticks;
         public long EndTicks => End.Ticks > Start.Ticks ? End.Ticks : TimeSpan.TicksPerDay;

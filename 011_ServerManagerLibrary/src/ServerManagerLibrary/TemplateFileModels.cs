@@ -240,3 +240,144 @@ namespace ServerManagerLibrary
         public TextLogBackupResultModel(TextLogBackupResultModel model) : base(model) { }
     }
 }
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// A folder mask whose files are consolidated into DirectoryName (FileName names the output,
+    /// with tags): copied or moved, optionally into one zip file, encrypted and signed, with the
+    /// days of files that the source and the target keep.
+    /// </summary>
+    [Serializable]
+    public class FileConsolidationItemModel : DirectoryItemModel
+    {
+        public string DirectoryName { get; set; }
+        public string FileName { get; set; }
+        public bool Move { get; set; }
+        public bool Compress { get; set; }
+        public bool SingleZipFile { get; set; }
+        public bool Encrypt { get; set; }
+        public string EncryptKey { get; set; }
+        public bool Sign { get; set; }
+        public string SignCertificate { get; set; }
+        public string SignCertificatePassword { get; set; }
+        public bool SourceDeleteFiles { get; set; }
+        public ushort SourceMaxDays { get; set; }
+        public bool TargetDeleteFiles { get; set; }
+        public ushort TargetMaxDays { get; set; }
+        public bool Verbose { get; set; }
+        public bool WriteVerboseLog { get; set; }
+
+        public FileConsolidationItemModel() { }
+        public FileConsolidationItemModel(string name) : base(name) { }
+        public FileConsolidationItemModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            DirectoryName = br.ReadString();
+            FileName = br.ReadString();
+            Move = br.ReadBoolean();
+            Compress = br.ReadBoolean();
+            SingleZipFile = br.ReadBoolean();
+            Encrypt = br.ReadBoolean();
+            EncryptKey = br.ReadString();
+            Sign = br.ReadBoolean();
+            SignCertificate = br.ReadString();
+            SignCertificatePassword = br.ReadString();
+            SourceDeleteFiles = br.ReadBoolean();
+            SourceMaxDays = br.ReadUInt16();
+            TargetDeleteFiles = br.ReadBoolean();
+            TargetMaxDays = br.ReadUInt16();
+            Verbose = br.ReadBoolean();
+            WriteVerboseLog = br.ReadBoolean();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.WriteString(DirectoryName);
+            bw.WriteString(FileName);
+            bw.Write(Move);
+            bw.Write(Compress);
+            bw.Write(SingleZipFile);
+            bw.Write(Encrypt);
+            bw.WriteString(EncryptKey);
+            bw.Write(Sign);
+            bw.WriteString(SignCertificate);
+            bw.WriteString(SignCertificatePassword);
+            bw.Write(SourceDeleteFiles);
+            bw.Write(SourceMaxDays);
+            bw.Write(TargetDeleteFiles);
+            bw.Write(TargetMaxDays);
+            bw.Write(Verbose);
+            bw.Write(WriteVerboseLog);
+        }
+    }
+
+    /// <summary>
+    /// Consolidates the files of folders into other folders.
+    /// </summary>
+    [Serializable]
+    public class FileConsolidationModel : DirectorySystemBaseModel<FileConsolidationItemModel>
+    {
+        public FileConsolidationModel() { }
+        public FileConsolidationModel(BinaryReader br) : base(br) { }
+
+        public override ResultTypes ResultType => ResultTypes.FileConsolidation;
+    }
+
+    /// <summary>
+    /// What the consolidation of one folder did: files copied, source and target files deleted
+    /// (counts and sizes), and the output it wrote.
+    /// </summary>
+    [Serializable]
+    public class FileConsolidationItemResultModel : BaseFileResultModel
+    {
+        public ulong NumberOfFilesCopied { get; set; }
+        public ulong SizeOfFilesCopied { get; set; }
+        public ulong NumberOfSourceFilesDeleted { get; set; }
+        public ulong SizeOfSourceFilesDeleted { get; set; }
+        public ulong NumberOfTargetFilesDeleted { get; set; }
+        public ulong SizeOfTargetFilesDeleted { get; set; }
+        public string OutputFileNameOrPath { get; set; }
+
+        public FileConsolidationItemResultModel() { }
+        public FileConsolidationItemResultModel(BinaryReader br) : base(br) { }
+        public FileConsolidationItemResultModel(string key, string fileName) : base(key, fileName) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            NumberOfFilesCopied = br.ReadUInt64();
+            SizeOfFilesCopied = br.ReadUInt64();
+            NumberOfSourceFilesDeleted = br.ReadUInt64();
+            SizeOfSourceFilesDeleted = br.ReadUInt64();
+            NumberOfTargetFilesDeleted = br.ReadUInt64();
+            SizeOfTargetFilesDeleted = br.ReadUInt64();
+            OutputFileNameOrPath = ReadNullableString(br);
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write(NumberOfFilesCopied);
+            bw.Write(SizeOfFilesCopied);
+            bw.Write(NumberOfSourceFilesDeleted);
+            bw.Write(SizeOfSourceFilesDeleted);
+            bw.Write(NumberOfTargetFilesDeleted);
+            bw.Write(SizeOfTargetFilesDeleted);
+            WriteNullableString(bw, OutputFileNameOrPath);
+        }
+    }
+
+    /// <summary>
+    /// The consolidations of all folders.
+    /// </summary>
+    [Serializable]
+    public class FileConsolidationResultModel : BaseListCollectionResultModel
+    {
+        public FileConsolidationResultModel() { }
+        public FileConsolidationResultModel(BinaryReader br) : base(br) { }
+    }
+}

@@ -315,6 +315,30 @@ namespace XPlatformWindowsShared.Data
         }
 
         /// <summary>
+        /// A binary literal of at most maxLength bytes (0x...), or null.
+        /// </summary>
+        public string ByteArrayAsSqlString(byte[] value, int maxLength)
+        {
+            if (value != null && value.Length > maxLength)
+            {
+                var cut = new byte[maxLength];
+                Array.Copy(value, cut, maxLength);
+                value = cut;
+            }
+            return ByteArrayAsSqlString(value);
+        }
+
+        public static string GetString(DataRow dr, int index)
+        {
+            return DBBase.GetString(dr, index);
+        }
+
+        public static ulong GetUInt64(DataRow dr, int index)
+        {
+            return DBBase.GetUInt64(dr, index);
+        }
+
+        /// <summary>
         /// A binary literal (0x...), or null.
         /// </summary>
         public string ByteArrayAsSqlString(byte[] value)

@@ -52,7 +52,9 @@ namespace ServerManagerLibrary
         DigitalSignature,
         [ResultModel(typeof(TextLogBackupResultModel))]
         TextLogBackup,
+        [ResultModel(typeof(DirectoryWatcherMonitorResultModel))]
         DirectoryWatcher,
+        [ResultModel(typeof(FileConsolidationResultModel))]
         FileConsolidation,
         GraphAuditLogMonitor,
         GraphAuditLogConsolidation,

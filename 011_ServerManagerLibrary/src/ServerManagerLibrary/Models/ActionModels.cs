@@ -449,4 +449,57 @@ namespace ServerManagerLibrary
             bw.WriteString(dataTableTemplate);
         }
     }
+
+    /// <summary>
+    /// The page of a log viewer's table that is mailed (EmailObject.EmailDataTablePageCollection):
+    /// its name, how the viewer pages, which page of how many, the counts, and the page's first and
+    /// last times (or positions in a text log).
+    /// </summary>
+    [Serializable]
+    public class PageCollectionModel : BaseModel
+    {
+        public string Name { get; set; }
+        public LogViewerPageTypes PageType { get; set; }
+        public int CurrentPage { get; set; }
+        public int TotalPages { get; set; }
+        public long FilteredCount { get; set; }
+        public long TotalEntryCount { get; set; }
+        public DateTime? PageLatestDT { get; set; }
+        public DateTime? PageOldestDT { get; set; }
+        public long PageLatestPosition { get; set; }
+        public long PageOldestPosition { get; set; }
+
+        public PageCollectionModel() { }
+        public PageCollectionModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Name = br.ReadString();
+            PageType = (LogViewerPageTypes)br.ReadByte();
+            CurrentPage = br.ReadInt32();
+            TotalPages = br.ReadInt32();
+            FilteredCount = br.ReadInt64();
+            TotalEntryCount = br.ReadInt64();
+            PageLatestDT = br.ReadNullableDateTime();
+            PageOldestDT = br.ReadNullableDateTime();
+            PageLatestPosition = br.ReadInt64();
+            PageOldestPosition = br.ReadInt64();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.WriteString(Name);
+            bw.Write((byte)PageType);
+            bw.Write(CurrentPage);
+            bw.Write(TotalPages);
+            bw.Write(FilteredCount);
+            bw.Write(TotalEntryCount);
+            bw.WriteNullableDateTime(PageLatestDT);
+            bw.WriteNullableDateTime(PageOldestDT);
+            bw.Write(PageLatestPosition);
+            bw.Write(PageOldestPosition);
+        }
+    }
 }

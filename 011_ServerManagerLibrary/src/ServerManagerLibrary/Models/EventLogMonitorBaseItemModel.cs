@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace ServerManagerLibrary
@@ -8,10 +9,13 @@ namespace ServerManagerLibrary
     /// columns.
     /// </summary>
     [Serializable]
-    public class EventLogMonitorBaseItemModel : EventLogBaseItemModel
+    public class EventLogMonitorBaseItemModel : EventLogBaseItemModel, ILogMonitorItemModel
     {
         public ListModel<RegExModel> RegExsModel { get; set; } = new ListModel<RegExModel>();
         public ColumnsModel ColumnsModel { get; set; } = new ColumnsModel();
+        public ListModel<FilterActionModel> FilterActionModels { get; set; } = new ListModel<FilterActionModel>();
+        public List<FilterActionModel> GetFilterActionModels(FilterModel filterModel, FilterModel proximityFilterModel) => LogMonitorItemModelHelper.GetFilterActionModels(FilterActionModels, filterModel, proximityFilterModel);
+        public FilterActionModel GetFilterActionModel(FilterActionModel model) => LogMonitorItemModelHelper.GetFilterActionModel(FilterActionModels, model);
 
         public EventLogMonitorBaseItemModel() { }
         public EventLogMonitorBaseItemModel(string name) : base(name) { }
@@ -22,6 +26,7 @@ namespace ServerManagerLibrary
             base.SerializeIn(br);
             RegExsModel = new ListModel<RegExModel>(br);
             ColumnsModel = new ColumnsModel(br);
+            FilterActionModels = new ListModel<FilterActionModel>(br);
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -29,6 +34,7 @@ namespace ServerManagerLibrary
             base.SerializeOut(bw);
             RegExsModel.SerializeOut(bw);
             ColumnsModel.SerializeOut(bw);
+            FilterActionModels.SerializeOut(bw);
         }
     }
 }

@@ -27,6 +27,7 @@ namespace ServerManagerLibrary
         Report = 13,
         DataProviderGroup = 14,
         DirectoryServiceGroup = 15,
+        KeyValueGroup = 16,
 
         GROUP = Group,
         Host = HostGroup,
@@ -182,6 +183,13 @@ namespace ServerManagerLibrary
 
         /// <summary>A child group of the parent, of the parent's kind.</summary>
         public GroupModel(string name, GroupModel parent) : this(parent.Type, name, parent.Id) { }
+
+        /// <summary>A copy of the group (its id too), to change and store; isDirty marks it changed.</summary>
+        public GroupModel(GroupModel model, bool isDirty) : this(model.Type, model.Name, model.ParentId)
+        {
+            Id = model.Id;
+            IsDirty = isDirty;
+        }
 
         public override void SerializeIn(BinaryReader br)
         {

@@ -121,6 +121,65 @@ namespace ServerManagerLibrary
             SerializeIn(br);
         }
 
+        /// <summary>
+        /// An entry read from a store other than the primary one (auxiliary names it).
+        /// </summary>
+        public CBEventLogEntry(string auxiliary, string log, BinaryReader br)
+            : this(log, br)
+        {
+            this.auxiliary = auxiliary;
+        }
+
+        /// <summary>
+        /// A row of an event log table: host, level_id, source, category, eventId, user, message,
+        /// data, categoryId, insertionStrings (UTF-16 strings each ended by two zero bytes), date,
+        /// id, flag and notes.
+        /// </summary>
+        public CBEventLogEntry(string log, System.Data.Common.DbDataReader dr)
+            : this(log, n => RepositoryRowReader.GetValue(dr, n))
+        {
+        }
+
+        public CBEventLogEntry(string auxiliary, string log, System.Data.Common.DbDataReader dr)
+            : this(log, dr)
+        {
+            this.auxiliary = auxiliary;
+        }
+
+        public CBEventLogEntry(string log, System.Data.DataRow dr)
+            : this(log, n => RepositoryRowReader.GetValue(dr, n))
+        {
+        }
+
+        public CBEventLogEntry(string auxiliary, string log, System.Data.DataRow dr)
+            : this(log, dr)
+        {
+            this.auxiliary = auxiliary;
+        }
+
+        private CBEventLogEntry(string log, Func<string, object> get)
+        {
+            this.log = log;
+            RepositoryRowReader.ReadBase(this, get);
+            Host = get("host") as string;
+            object level = get("level_id");
+            Level = level == null ? default(EventLogEntryType) : (EventLogEntryType)Convert.ToUInt16(level);
+            Source = get("source") as string;
+            Category = get("category") as string;
+            object categoryId = get("categoryId");
+            CategoryId = categoryId == null ? (ushort)0 : Convert.ToUInt16(categoryId);
+            object eventId = get("eventId");
+            EventIdentifier = eventId == null ? 0 : Convert.ToUInt32(eventId);
+            User = get("user") as string;
+            message = get("message") as string;
+            Data = get("data") as byte[];
+            if (get("insertionStrings") is byte[] insertionStrings)
+            {
+                InsertionStrings = System.Text.Encoding.Unicode.GetString(insertionStrings).TrimEnd('\0').Split('\0');
+            }
+            timeGenerated = RepositoryRowReader.ToDateTime(get("date")).Ticks;
+        }
+
         public bool IsNew { get; set; }
         public string Log => log;
         public string Auxiliary => auxiliary;
@@ -255,6 +314,72 @@ namespace ServerManagerLibrary
         /// </summary>
         public SyslogEntry(SyslogServerModel model) { }
 
+        /// <summary>
+        /// A row of a syslog table: host, priority, facility, message, date, id, flag, notes.
+        /// </summary>
+        public SyslogEntry(System.Data.Common.DbDataReader dr, SyslogServerModel model)
+            : this(n => RepositoryRowReader.GetValue(dr, n))
+        {
+        }
+
+        public SyslogEntry(string auxiliary, System.Data.Common.DbDataReader dr, SyslogServerModel model)
+            : this(dr, model)
+        {
+            this.auxiliary = auxiliary;
+        }
+
+        public SyslogEntry(System.Data.DataRow dr, SyslogServerModel model)
+            : this(n => RepositoryRowReader.GetValue(dr, n))
+        {
+        }
+
+        public SyslogEntry(string auxiliary, System.Data.DataRow dr, SyslogServerModel model)
+            : this(dr, model)
+        {
+            this.auxiliary = auxiliary;
+        }
+
+        private SyslogEntry(Func<string, object> get)
+        {
+            RepositoryRowReader.ReadBase(this, get);
+            Host = get("host") as string;
+            Priority = (Priority)Convert.ToByte(get("priority") ?? 0);
+            Facility = (Facility)Convert.ToByte(get("facility") ?? 0);
+            message = get("message") as string;
+            dt = RepositoryRowReader.ToDateTime(get("date"));
+        }
+
+        /// <summary>
+        /// An entry of a file-system syslog file, in the order SerializeOut writes it.
+        /// </summary>
+        public SyslogEntry(BinaryReader br)
+        {
+            dt = new DateTime(br.ReadInt64());
+            Host = br.ReadString();
+            Priority = (Priority)br.ReadByte();
+            Facility = (Facility)br.ReadByte();
+            message = br.ReadString();
+            Flag = (FlagTypes)br.ReadByte();
+            Notes = br.ReadString();
+        }
+
+        public SyslogEntry(string auxiliary, BinaryReader br)
+            : this(br)
+        {
+            this.auxiliary = auxiliary;
+        }
+
+        public void SerializeOut(BinaryWriter bw)
+        {
+            bw.Write(dt.Ticks);
+            bw.WriteString(Host);
+            bw.Write((byte)Priority);
+            bw.Write((byte)Facility);
+            bw.WriteString(message);
+            bw.Write((byte)Flag);
+            bw.WriteString(Notes);
+        }
+
         public DateTime DateTime { get => dt; set => dt = value; }
         public Priority Priority { get; set; }
         public Facility Facility { get; set; }
@@ -290,6 +415,81 @@ namespace ServerManagerLibrary
             DateTime = DateTime.Now;
         }
 
+        /// <summary>
+        /// The type of the variable's value.
+        /// </summary>
+        public SnmpDataTypes DataType { get; set; }
+        public string Auxiliary { get; set; }
+
+        /// <summary>
+        /// A row of an SNMP trap table: host, trapOid, oid, dataType, value, date, id, flag, notes.
+        /// </summary>
+        public SnmpTrapEntry(System.Data.Common.DbDataReader dr, SnmpTrapServerModel model)
+            : this(n => RepositoryRowReader.GetValue(dr, n))
+        {
+        }
+
+        public SnmpTrapEntry(string auxiliary, System.Data.Common.DbDataReader dr, SnmpTrapServerModel model)
+            : this(dr, model)
+        {
+            Auxiliary = auxiliary;
+        }
+
+        public SnmpTrapEntry(System.Data.DataRow dr, SnmpTrapServerModel model)
+            : this(n => RepositoryRowReader.GetValue(dr, n))
+        {
+        }
+
+        public SnmpTrapEntry(string auxiliary, System.Data.DataRow dr, SnmpTrapServerModel model)
+            : this(dr, model)
+        {
+            Auxiliary = auxiliary;
+        }
+
+        private SnmpTrapEntry(Func<string, object> get)
+        {
+            RepositoryRowReader.ReadBase(this, get);
+            Host = get("host") as string;
+            TrapOid = get("trapOid") as string;
+            Oid = get("oid") as string;
+            DataType = (SnmpDataTypes)Convert.ToInt32(get("dataType") ?? 0);
+            Value = get("value") as string;
+            DateTime = RepositoryRowReader.ToDateTime(get("date"));
+        }
+
+        /// <summary>
+        /// An entry of a file-system SNMP trap file, in the order SerializeOut writes it.
+        /// </summary>
+        public SnmpTrapEntry(LogRepository.FileSystem.SNMPTrapFVersion version, BinaryReader br, SnmpTrapServerModel model)
+        {
+            DateTime = new DateTime(br.ReadInt64());
+            Host = br.ReadString();
+            TrapOid = br.ReadString();
+            Oid = br.ReadString();
+            DataType = (SnmpDataTypes)br.ReadInt32();
+            Value = br.ReadString();
+            Flag = (FlagTypes)br.ReadByte();
+            Notes = br.ReadString();
+        }
+
+        public SnmpTrapEntry(string auxiliary, LogRepository.FileSystem.SNMPTrapFVersion version, BinaryReader br, SnmpTrapServerModel model)
+            : this(version, br, model)
+        {
+            Auxiliary = auxiliary;
+        }
+
+        public void SerializeOut(BinaryWriter bw)
+        {
+            bw.Write(DateTime.Ticks);
+            bw.WriteString(Host);
+            bw.WriteString(TrapOid);
+            bw.WriteString(Oid);
+            bw.Write((int)DataType);
+            bw.WriteString(Value);
+            bw.Write((byte)Flag);
+            bw.WriteString(Notes);
+        }
+
         public override DateTime Date => DateTime;
     }
 
@@ -311,6 +511,64 @@ namespace ServerManagerLibrary
             DateTime = DateTime.Now;
         }
 
+        public string Log { get; set; }
+        public string Auxiliary { get; set; }
+
+        /// <summary>
+        /// A row of a text log table: message, date, id, flag, notes; host and log are the table's.
+        /// </summary>
+        public TextLogEntry(HostLog hostLog, System.Data.Common.DbDataReader dr)
+            : this(hostLog, n => RepositoryRowReader.GetValue(dr, n))
+        {
+        }
+
+        public TextLogEntry(HostLog hostLog, string auxiliary, System.Data.Common.DbDataReader dr)
+            : this(hostLog, dr)
+        {
+            Auxiliary = auxiliary;
+        }
+
+        public TextLogEntry(HostLog hostLog, System.Data.DataRow dr)
+            : this(hostLog, n => RepositoryRowReader.GetValue(dr, n))
+        {
+        }
+
+        public TextLogEntry(HostLog hostLog, string auxiliary, System.Data.DataRow dr)
+            : this(hostLog, dr)
+        {
+            Auxiliary = auxiliary;
+        }
+
+        private TextLogEntry(HostLog hostLog, Func<string, object> get)
+        {
+            RepositoryRowReader.ReadBase(this, get);
+            Host = hostLog?.Host;
+            Log = hostLog?.Log;
+            Message = get("message") as string;
+            DateTime = RepositoryRowReader.ToDateTime(get("date"));
+        }
+
+        /// <summary>
+        /// An entry of a file-system text log file, in the order SerializeOut writes it; auxiliary
+        /// names the store when it is not the primary one (or is null).
+        /// </summary>
+        public TextLogEntry(string auxiliary, BinaryReader br)
+        {
+            Auxiliary = auxiliary;
+            DateTime = new DateTime(br.ReadInt64());
+            Message = br.ReadString();
+            Flag = (FlagTypes)br.ReadByte();
+            Notes = br.ReadString();
+        }
+
+        public void SerializeOut(BinaryWriter bw)
+        {
+            bw.Write(DateTime.Ticks);
+            bw.WriteString(Message);
+            bw.Write((byte)Flag);
+            bw.WriteString(Notes);
+        }
+
         public override DateTime Date => DateTime;
     }
 
@@ -321,6 +579,85 @@ namespace ServerManagerLibrary
         public string Log { get; set; }
         public string Status { get; set; }
         public string Detail { get; set; }
+        public GraphAuditLogTypes Type { get; set; }
+        public string CorrelationId { get; set; }
+        /// <summary>
+        /// The entry's values as the Graph API gave them (JSON), unpacked into columns by type.
+        /// </summary>
+        public string MetaData { get; set; }
+        public string Json { get; set; }
+        public string Auxiliary { get; set; }
+
+        public GraphAuditLogEntry() { }
+
+        /// <summary>
+        /// A row of a Graph audit log table: status, correlationId, metaData, json, date, id, flag,
+        /// notes.
+        /// </summary>
+        public GraphAuditLogEntry(GraphAuditLogTypes type, System.Data.Common.DbDataReader dr)
+            : this(type, n => RepositoryRowReader.GetValue(dr, n))
+        {
+        }
+
+        public GraphAuditLogEntry(string auxiliary, GraphAuditLogTypes type, System.Data.Common.DbDataReader dr)
+            : this(type, dr)
+        {
+            Auxiliary = auxiliary;
+        }
+
+        public GraphAuditLogEntry(GraphAuditLogTypes type, System.Data.DataRow dr)
+            : this(type, n => RepositoryRowReader.GetValue(dr, n))
+        {
+        }
+
+        public GraphAuditLogEntry(string auxiliary, GraphAuditLogTypes type, System.Data.DataRow dr)
+            : this(type, dr)
+        {
+            Auxiliary = auxiliary;
+        }
+
+        private GraphAuditLogEntry(GraphAuditLogTypes type, Func<string, object> get)
+        {
+            RepositoryRowReader.ReadBase(this, get);
+            Type = type;
+            Status = get("status") as string;
+            CorrelationId = get("correlationId") as string;
+            MetaData = get("metaData") as string;
+            Json = get("json") as string;
+            DateTime = RepositoryRowReader.ToDateTime(get("date"));
+        }
+
+        /// <summary>
+        /// An entry of a file-system Graph audit log file, in the order SerializeOut writes it.
+        /// </summary>
+        public GraphAuditLogEntry(GraphAuditLogTypes type, LogRepository.FileSystem.GLFVersion version, BinaryReader br)
+        {
+            Type = type;
+            DateTime = new DateTime(br.ReadInt64());
+            Status = br.ReadString();
+            CorrelationId = br.ReadString();
+            MetaData = br.ReadString();
+            Json = br.ReadString();
+            Flag = (FlagTypes)br.ReadByte();
+            Notes = br.ReadString();
+        }
+
+        public GraphAuditLogEntry(string auxiliary, GraphAuditLogTypes type, LogRepository.FileSystem.GLFVersion version, BinaryReader br)
+            : this(type, version, br)
+        {
+            Auxiliary = auxiliary;
+        }
+
+        public void SerializeOut(BinaryWriter bw)
+        {
+            bw.Write(DateTime.Ticks);
+            bw.WriteString(Status);
+            bw.WriteString(CorrelationId);
+            bw.WriteString(MetaData);
+            bw.WriteString(Json);
+            bw.Write((byte)Flag);
+            bw.WriteString(Notes);
+        }
 
         public override DateTime Date => DateTime;
     }
@@ -335,6 +672,39 @@ namespace ServerManagerLibrary
         public int Information { get; set; }
         public int SuccessAudit { get; set; }
         public int FailureAudit { get; set; }
+
+        public EventLogLevelSummary() { }
+
+        /// <summary>
+        /// From rows (level, count).
+        /// </summary>
+        public EventLogLevelSummary(System.Data.DataTable dt)
+        {
+            foreach (System.Data.DataRow dr in dt.Rows)
+            {
+                int count = Convert.ToInt32(dr[1]);
+                switch ((EventLogEntryType)Convert.ToUInt16(dr[0]))
+                {
+                    case EventLogEntryType.Error: Error += count; break;
+                    case EventLogEntryType.Warning: Warning += count; break;
+                    case EventLogEntryType.Information: Information += count; break;
+                    case EventLogEntryType.SuccessAudit: SuccessAudit += count; break;
+                    case EventLogEntryType.FailureAudit: FailureAudit += count; break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds another log's counts to these.
+        /// </summary>
+        public void Add(EventLogLevelSummary summary)
+        {
+            Error += summary.Error;
+            Warning += summary.Warning;
+            Information += summary.Information;
+            SuccessAudit += summary.SuccessAudit;
+            FailureAudit += summary.FailureAudit;
+        }
     }
 
     /// <summary>
@@ -343,6 +713,21 @@ namespace ServerManagerLibrary
     public class SyslogFacilitySummary
     {
         public Dictionary<Facility, int> Counts { get; } = new Dictionary<Facility, int>();
+
+        public SyslogFacilitySummary() { }
+
+        /// <summary>
+        /// From rows (facility, count).
+        /// </summary>
+        public SyslogFacilitySummary(System.Data.DataTable dt)
+        {
+            foreach (System.Data.DataRow dr in dt.Rows)
+            {
+                var facility = (Facility)Convert.ToByte(dr[0]);
+                Counts.TryGetValue(facility, out int count);
+                Counts[facility] = count + Convert.ToInt32(dr[1]);
+            }
+        }
     }
 
     /// <summary>
@@ -351,6 +736,21 @@ namespace ServerManagerLibrary
     public class SyslogPrioritySummary
     {
         public Dictionary<Priority, int> Counts { get; } = new Dictionary<Priority, int>();
+
+        public SyslogPrioritySummary() { }
+
+        /// <summary>
+        /// From rows (priority, count).
+        /// </summary>
+        public SyslogPrioritySummary(System.Data.DataTable dt)
+        {
+            foreach (System.Data.DataRow dr in dt.Rows)
+            {
+                var priority = (Priority)Convert.ToByte(dr[0]);
+                Counts.TryGetValue(priority, out int count);
+                Counts[priority] = count + Convert.ToInt32(dr[1]);
+            }
+        }
     }
 
     /// <summary>
@@ -361,6 +761,22 @@ namespace ServerManagerLibrary
         public string Source { get; set; }
         public uint EventIdentifier { get; set; }
         public int Count { get; set; }
+        public string Host { get; set; }
+        public string Log { get; set; }
+
+        public SourceIdentifier() { }
+
+        /// <summary>
+        /// From a row (source, eventId, count) of a host's log.
+        /// </summary>
+        public SourceIdentifier(string host, string log, System.Data.DataRow dr)
+        {
+            Host = host;
+            Log = log;
+            Source = dr[0] is DBNull ? null : Convert.ToString(dr[0]);
+            EventIdentifier = Convert.ToUInt32(dr[1]);
+            Count = Convert.ToInt32(dr[2]);
+        }
     }
 
     /// <summary>
@@ -371,6 +787,18 @@ namespace ServerManagerLibrary
         public EventLogEntryType Level { get; set; }
         public uint EventIdentifier { get; set; }
         public int Count { get; set; }
+
+        public LevelEventIdCountModel() { }
+
+        /// <summary>
+        /// From a row (level, eventId, count).
+        /// </summary>
+        public LevelEventIdCountModel(System.Data.DataRow dr)
+        {
+            Level = (EventLogEntryType)Convert.ToUInt16(dr[0]);
+            EventIdentifier = Convert.ToUInt32(dr[1]);
+            Count = Convert.ToInt32(dr[2]);
+        }
     }
 
     /// <summary>
@@ -393,6 +821,22 @@ namespace ServerManagerLibrary
         public uint NumberOfEntries { get; set; }
         public ulong DataSize { get; set; }
         public ulong IndexSize { get; set; }
+
+        /// <summary>
+        /// Adds another table's counts and sizes and widens the date range to cover it.
+        /// </summary>
+        public void Add(TableMetaDataModel model)
+        {
+            if (model == null)
+                return;
+            NumberOfEntries += model.NumberOfEntries;
+            DataSize += model.DataSize;
+            IndexSize += model.IndexSize;
+            if (model.OldestDT.Ticks > 0 && (OldestDT.Ticks == 0 || model.OldestDT < OldestDT))
+                OldestDT = model.OldestDT;
+            if (model.LatestDT > LatestDT)
+                LatestDT = model.LatestDT;
+        }
     }
 
     /// <summary>

@@ -42,14 +42,43 @@ namespace ServerManagerLibrary
     [Serializable]
     public class ReportModel : BaseExecutableModel
     {
+        public ReportTypes Type { get; set; }
+        /// <summary>The settings of the report's kind (SyslogReportModel, SummaryReportModel, ...).</summary>
+        public BaseReportTypeModel TypeModel { get; set; }
+        /// <summary>A report that finds nothing fires no completion actions.</summary>
+        public bool DropEmptyReports { get; set; }
+
         public ReportModel() { }
         public ReportModel(BinaryReader br) : base(br) { }
+
+        /// <summary>A new report of the kind, with the default settings of that kind.</summary>
+        public ReportModel(ReportTypes type)
+        {
+            Type = type;
+            TypeModel = BaseReportTypeModel.Create(type);
+        }
 
         /// <summary>A copy, made by writing the model out and reading it back.</summary>
         public ReportModel(ReportModel model)
         {
             Copy(model);
             IsDirty = false;
+        }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Type = (ReportTypes)br.ReadByte();
+            TypeModel = (BaseReportTypeModel)br.ReadNullableSerializable();
+            DropEmptyReports = br.ReadBoolean();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write((byte)Type);
+            bw.WriteNullableSerializable(TypeModel);
+            bw.Write(DropEmptyReports);
         }
     }
 
@@ -63,6 +92,13 @@ namespace ServerManagerLibrary
 
         public FilterModel() { }
         public FilterModel(BinaryReader br) : base(br) { }
+
+        /// <summary>A copy, made by writing the model out and reading it back.</summary>
+        public FilterModel(FilterModel model)
+        {
+            Copy(model);
+            IsDirty = false;
+        }
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -190,6 +226,13 @@ namespace ServerManagerLibrary
         public ScheduleModel() { }
         public ScheduleModel(BinaryReader br) : base(br) { }
 
+        /// <summary>A copy, made by writing the model out and reading it back.</summary>
+        public ScheduleModel(ScheduleModel model)
+        {
+            Copy(model);
+            IsDirty = false;
+        }
+
         /// <summary>The exclusions of the model of its type.</summary>
         public DayTimeXModel DayTimeXModel
         {
@@ -259,6 +302,13 @@ namespace ServerManagerLibrary
 
         public DirectoryServiceModel() { }
         public DirectoryServiceModel(BinaryReader br) : base(br) { }
+
+        /// <summary>A copy, made by writing the model out and reading it back.</summary>
+        public DirectoryServiceModel(DirectoryServiceModel model)
+        {
+            Copy(model);
+            IsDirty = false;
+        }
 
         public override void SerializeIn(BinaryReader br)
         {

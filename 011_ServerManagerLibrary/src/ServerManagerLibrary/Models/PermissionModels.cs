@@ -95,8 +95,10 @@ namespace ServerManagerLibrary
     /// A report of who may do what with files and folders.
     /// </summary>
     [Serializable]
-    public class PermissionFilesReportModel : BaseModel
+    public class PermissionFilesReportModel : BaseDirectorySystemReportModel<DirectoryItemModel>
     {
+        /// <summary>Only the rights in AccessMaskFilter are reported.</summary>
+        public bool AccessMaskEnabled { get; set; }
         public UserFiltersModel UserFiltersModel { get; set; } = new UserFiltersModel();
         public bool HideBuiltInAccounts { get; set; }
         /// <summary>
@@ -130,6 +132,7 @@ namespace ServerManagerLibrary
             DetailSubDirsAndFiles = br.ReadBoolean();
             AccessFlags = br.ReadBoolean();
             AccessType = br.ReadBoolean();
+            AccessMaskEnabled = br.ReadBoolean();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -142,6 +145,7 @@ namespace ServerManagerLibrary
             bw.Write(DetailSubDirsAndFiles);
             bw.Write(AccessFlags);
             bw.Write(AccessType);
+            bw.Write(AccessMaskEnabled);
         }
     }
 

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using XPlatformShared;
 using XPlatformShared.Data;
+using EvriVio;
 
 namespace ServerManagerLibrary
 {
@@ -171,6 +172,79 @@ namespace ServerManagerLibrary
             LogType = logType;
             Time = RepositoryRowReader.ToDateTime(get("date"));
             Message = get("message") as string;
+        }
+    }
+
+    /// <summary>
+    /// A row of any log table (event log, syslog, text log, SNMP trap, Graph audit log) in one
+    /// shape, for the SIEM report: time, host, log, level, source, message and the template columns.
+    /// </summary>
+    [Serializable]
+    public class SiemEntry : BaseEntry
+    {
+        public DateTime Time { get; set; }
+        public string Log { get; set; }
+        public LogTypes LogType { get; set; }
+        public string Auxiliary { get; set; }
+        public string Level { get; set; }
+        public string Source { get; set; }
+        public string Message { get; set; }
+        public string Database { get; set; }
+        public string Table { get; set; }
+
+        public override DateTime Date => Time;
+
+        public SiemEntry() { }
+
+        /// <summary>
+        /// A row of the log's table; the log type decides which columns it has.
+        /// </summary>
+        public SiemEntry(HostLog hostLog, LogTypes logType, DbDataReader dr, SyslogServerModel syslogServerModel, SnmpTrapServerModel snmpTrapServerModel)
+            : this(hostLog, logType, n => RepositoryRowReader.GetValue(dr, n))
+        {
+        }
+
+        public SiemEntry(HostLog hostLog, LogTypes logType, string auxiliary, DbDataReader dr, SyslogServerModel syslogServerModel, SnmpTrapServerModel snmpTrapServerModel)
+            : this(hostLog, logType, dr, syslogServerModel, snmpTrapServerModel)
+        {
+            Auxiliary = auxiliary;
+        }
+
+        private SiemEntry(HostLog hostLog, LogTypes logType, Func<string, object> get)
+        {
+            RepositoryRowReader.ReadBase(this, get);
+            Host = get("host") as string ?? hostLog?.Host;
+            Log = hostLog?.Log;
+            LogType = logType;
+            Time = RepositoryRowReader.ToDateTime(get("date"));
+            Message = get("message") as string;
+
+            object levelId = get("level_id");
+            object priority = get("priority");
+            object trapOid = get("trapOid");
+            object status = get("status");
+            if (levelId != null)
+            {
+                Level = ((EventLogEntryType)Convert.ToInt32(levelId)).ToString();
+                Source = get("source") as string;
+            }
+            else if (priority != null)
+            {
+                Level = ((Priority)Convert.ToInt32(priority)).ToString();
+                object facility = get("facility");
+                Source = facility == null ? null : ((Facility)Convert.ToInt32(facility)).ToString();
+            }
+            else if (trapOid != null)
+            {
+                Source = trapOid as string;
+                Message = get("oid") + " = " + get("value");
+            }
+            else if (status != null)
+            {
+                Level = status as string;
+                Source = get("correlationId") as string;
+                Message = get("metaData") as string;
+            }
         }
     }
 

@@ -31,6 +31,14 @@ namespace ServerManagerLibrary
     }
 
     /// <summary>
+    /// A template or item model that splits log entries into columns (its ColumnsModel).
+    /// </summary>
+    public interface IColumnsModel
+    {
+        ColumnsModel ColumnsModel { get; }
+    }
+
+    /// <summary>
     /// What a data provider is used for. A provider that lost its role to another one gets
     /// Unassigned (None); the older DataProviders.dat marks such providers Required (a displaced
     /// Primary or Archive) or Optional (a displaced History).

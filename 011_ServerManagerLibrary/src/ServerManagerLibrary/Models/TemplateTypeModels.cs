@@ -19,6 +19,12 @@ namespace ServerManagerLibrary
         /// The template's service reads the host through WMI and needs a management scope.
         /// </summary>
         public virtual bool UsesManagementScope => false;
+
+        /// <summary>The kind of template, as messages name it.</summary>
+        public virtual string DisplayType => GetType().Name;
+
+        /// <summary>An empty result of the kind the template produces.</summary>
+        public SResultModel CreateResult() => new SResultModel(ResultType);
     }
 
     /// <summary>

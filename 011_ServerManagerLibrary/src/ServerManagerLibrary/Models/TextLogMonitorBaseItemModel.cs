@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace ServerManagerLibrary
@@ -9,7 +10,7 @@ namespace ServerManagerLibrary
     /// columns.
     /// </summary>
     [Serializable]
-    public class TextLogMonitorBaseItemModel : BaseModel
+    public class TextLogMonitorBaseItemModel : BaseModel, ILogMonitorItemModel
     {
         public string Mask { get; set; }
         public bool WatchSubDirectories { get; set; }
@@ -18,6 +19,9 @@ namespace ServerManagerLibrary
         public EntryPatternModel EntryPatternModel { get; set; } = new EntryPatternModel();
         public ColumnsModel ColumnsModel { get; set; } = new ColumnsModel();
         public ListModel<RegExModel> RegExsModel { get; set; } = new ListModel<RegExModel>();
+        public ListModel<FilterActionModel> FilterActionModels { get; set; } = new ListModel<FilterActionModel>();
+        public List<FilterActionModel> GetFilterActionModels(FilterModel filterModel, FilterModel proximityFilterModel) => LogMonitorItemModelHelper.GetFilterActionModels(FilterActionModels, filterModel, proximityFilterModel);
+        public FilterActionModel GetFilterActionModel(FilterActionModel model) => LogMonitorItemModelHelper.GetFilterActionModel(FilterActionModels, model);
 
         public TextLogMonitorBaseItemModel() { }
         public TextLogMonitorBaseItemModel(BinaryReader br) : base(br) { }
@@ -32,6 +36,7 @@ namespace ServerManagerLibrary
             EntryPatternModel = new EntryPatternModel(br);
             ColumnsModel = new ColumnsModel(br);
             RegExsModel = new ListModel<RegExModel>(br);
+            FilterActionModels = new ListModel<FilterActionModel>(br);
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -44,6 +49,7 @@ namespace ServerManagerLibrary
             EntryPatternModel.SerializeOut(bw);
             ColumnsModel.SerializeOut(bw);
             RegExsModel.SerializeOut(bw);
+            FilterActionModels.SerializeOut(bw);
         }
 
         public override string ToString()

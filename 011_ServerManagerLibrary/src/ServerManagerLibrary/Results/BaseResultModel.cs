@@ -126,7 +126,7 @@ namespace ServerManagerLibrary
     /// folder it resolved to (FileName).
     /// </summary>
     [Serializable]
-    public abstract class BaseItemResultModel : BaseResultModel
+    public abstract class BaseItemResultModel : BaseResultModel, IKeyedResultModel
     {
         public string Key { get; set; }
         public string FileName { get; set; }

@@ -63,7 +63,7 @@ namespace ServerManagerLibrary
     /// The processor of a host and its average load in percent.
     /// </summary>
     [Serializable]
-    public class CpuMonitorResultModel : BaseResultModel
+    public class CpuMonitorResultModel : BaseResultModel, IKeyedResultModel
     {
         public string Key { get; set; }
         public string Name { get; set; }
@@ -102,11 +102,13 @@ namespace ServerManagerLibrary
     /// Physical memory of a host in bytes, and its load in percent.
     /// </summary>
     [Serializable]
-    public class MemoryMonitorResultModel : BaseResultModel
+    public class MemoryMonitorResultModel : BaseResultModel, IKeyedResultModel
     {
         public ulong Total { get; set; }
         public ulong Free { get; set; }
         public uint Load { get; set; }
+        /// <summary>Names the host's memory in a collection result.</summary>
+        public string Key { get; set; }
 
         public MemoryMonitorResultModel() { }
         public MemoryMonitorResultModel(BinaryReader br) : base(br) { }
@@ -117,6 +119,7 @@ namespace ServerManagerLibrary
             Total = br.ReadUInt64();
             Free = br.ReadUInt64();
             Load = br.ReadUInt32();
+            Key = ReadNullableString(br);
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -125,6 +128,7 @@ namespace ServerManagerLibrary
             bw.Write(Total);
             bw.Write(Free);
             bw.Write(Load);
+            WriteNullableString(bw, Key);
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace ServerManagerLibrary
 {
@@ -6,7 +7,7 @@ namespace ServerManagerLibrary
     /// An object node of the explorer (host, template, report, ...): a model the service stores, in
     /// the group it sits under. A double click opens its document.
     /// </summary>
-    public abstract class BaseGroupAssigmentViewModel<M> : TreeNodeViewModel where M : BaseGroupAssignmentModel
+    public abstract class BaseGroupAssigmentViewModel<M> : TreeNodeViewModel, IObjectViewModel where M : BaseGroupAssignmentModel
     {
         private M model;
 
@@ -43,6 +44,25 @@ namespace ServerManagerLibrary
         public override uint Id => Model.Id;
 
         public override bool IsLastNode => true;
+
+        public bool IsDirty => Model.IsDirty;
+
+        /// <summary>
+        /// Stores the object through the service object of its root: a new one (no id yet) is
+        /// created and takes the id the service gives it, an existing one is updated. Reload reads
+        /// the explorer again.
+        /// </summary>
+        public async Task Save(bool reload)
+        {
+            var objectId = ((IObjectViewModels)Root).ObjectId;
+            if (Model.IsNew)
+                Model = (M)await MainViewModel.Instance.InvokeAsync(objectId, "Create", Model);
+            else
+                await MainViewModel.Instance.InvokeAsync(objectId, "Update", Model);
+            Model.IsDirty = false;
+            if (reload)
+                await MainViewModel.Instance.LoadExplorerAsync();
+        }
 
         /// <summary>The object's commands: delete (the service's Delete).</summary>
         public override IEnumerable<MenuItemViewModel> MenuItemVMs
@@ -120,5 +140,13 @@ namespace ServerManagerLibrary
     public class DirectoryServiceViewModel : BaseGroupAssigmentViewModel<DirectoryServiceModel>
     {
         public DirectoryServiceViewModel(TreeNodeViewModel parent, DirectoryServiceModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
+
+        /// <summary>The LDAP path the service connects to.</summary>
+        public string ConnectionString => Model.Path;
+    }
+
+    public class KeyValueTreeViewModel : BaseGroupAssigmentViewModel<KeyValueModel>
+    {
+        public KeyValueTreeViewModel(TreeNodeViewModel parent, KeyValueModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
     }
 }

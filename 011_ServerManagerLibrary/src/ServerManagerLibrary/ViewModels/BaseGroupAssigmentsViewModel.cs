@@ -56,9 +56,19 @@ namespace ServerManagerLibrary
             Build(groups.Where(g => g.Type == GroupType).ToArray(), models);
         }
 
+        /// <summary>The objects the branch was last built from.</summary>
+        public OM[] Models { get; private set; } = new OM[0];
+
+        /// <summary>The object with the id; null when there is none.</summary>
+        public OM GetObjectModel(uint id) => Models.FirstOrDefault(m => m.Id == id);
+
+        /// <summary>The object with the name (case ignored); null when there is none.</summary>
+        public OM GetObjectModel(string name) => Models.FirstOrDefault(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase));
+
         /// <summary>Builds the branch from the groups of this kind and the objects.</summary>
         public void Build(GroupModel[] groups, OM[] models)
         {
+            Models = models;
             Children.Clear();
             var groupVMs = new Dictionary<uint, GVM>();
             AddGroups(this, 0, groups, groupVMs);
@@ -175,5 +185,16 @@ namespace ServerManagerLibrary
         protected override DirectoryServiceViewModel CreateObjectViewModel(TreeNodeViewModel parent, DirectoryServiceModel model) => new DirectoryServiceViewModel(parent, model, true);
 
         protected override DirectoryServiceGroupViewModel CreateGroupViewModel(TreeNodeViewModel parent, GroupModel model) => new DirectoryServiceGroupViewModel(parent, model);
+    }
+
+    public class KeyValuesViewModel : BaseGroupAssigmentsViewModel<KeyValueModel, KeyValueTreeViewModel, KeyValueGroupViewModel>
+    {
+        public const string OBJECT_ID = "6B454FA02A464463B0E4DEC84B711547";
+
+        public KeyValuesViewModel() : base(Resources.KEY_VALUES, OBJECT_ID, ExplorerObjectTypes.KeyValueGroup) { }
+
+        protected override KeyValueTreeViewModel CreateObjectViewModel(TreeNodeViewModel parent, KeyValueModel model) => new KeyValueTreeViewModel(parent, model, true);
+
+        protected override KeyValueGroupViewModel CreateGroupViewModel(TreeNodeViewModel parent, GroupModel model) => new KeyValueGroupViewModel(parent, model);
     }
 }

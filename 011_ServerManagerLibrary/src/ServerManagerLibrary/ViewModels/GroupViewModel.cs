@@ -120,4 +120,10 @@ namespace ServerManagerLibrary
         public DirectoryServiceGroupViewModel(TreeNodeViewModel parent) : base(parent, NewModel(ExplorerObjectTypes.DirectoryServiceGroup, parent)) { }
         public DirectoryServiceGroupViewModel(TreeNodeViewModel parent, GroupModel model) : base(parent, model) { }
     }
+
+    public class KeyValueGroupViewModel : GroupViewModel
+    {
+        public KeyValueGroupViewModel(TreeNodeViewModel parent) : base(parent, NewModel(ExplorerObjectTypes.KeyValueGroup, parent)) { }
+        public KeyValueGroupViewModel(TreeNodeViewModel parent, GroupModel model) : base(parent, model) { }
+    }
 }

@@ -7,6 +7,9 @@ namespace ServerManagerLibrary
     {
         void InitializationComplete();
 
+        /// <summary>True when the object has changes not stored yet.</summary>
+        bool IsDirty { get; }
+
         /// <summary>Stores the object; reload shows the explorer again from the service.</summary>
         Task Save(bool reload);
     }

@@ -15,6 +15,6 @@ namespace ServerManagerLibrary
         void UpdateFileName();
 
         /// <summary>Shows a folder just made in the current one.</summary>
-        void OnDirectoryCreated(string name);
+        void OnDirectoryCreated(FileSystemItemModel model);
     }
 }

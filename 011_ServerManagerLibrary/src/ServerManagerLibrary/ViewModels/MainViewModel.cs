@@ -17,7 +17,7 @@ namespace ServerManagerLibrary
     /// through the remote object access protocol, fills the explorer from them and runs the
     /// explorer's commands against them. One instance per console (Instance).
     /// </summary>
-    public class MainViewModel : BaseViewModel
+    public partial class MainViewModel : BaseViewModel
     {
         /// <summary>The service's groups object: the explorer's groups of every kind.</summary>
         public const string GROUPS_OBJECT_ID = "3A8C2CA2F4DE49F2B0EBDB9557C939CA";
@@ -76,7 +76,9 @@ namespace ServerManagerLibrary
 
         public DirectoryServicesViewModel DirectoryServiceVMs { get; } = new DirectoryServicesViewModel();
 
-        private IEnumerable<IObjectViewModels> Roots => new IObjectViewModels[] { HostVMs, TemplateVMs, ReportVMs, FilterVMs, ActionVMs, ScheduleVMs, DataProviderVMs, DirectoryServiceVMs };
+        public KeyValuesViewModel KeyValueVMs { get; } = new KeyValuesViewModel();
+
+        private IEnumerable<IObjectViewModels> Roots => new IObjectViewModels[] { HostVMs, TemplateVMs, ReportVMs, FilterVMs, ActionVMs, ScheduleVMs, KeyValueVMs, DataProviderVMs, DirectoryServiceVMs };
 
         #region Connection
 

@@ -26,7 +26,7 @@ namespace ServerManagerLibrary
         public bool Validate()
         {
             if (!File.Exists(FileName))
-                throw new FileNotFoundException(Resources.SELECT_FILENAME_FORMAT_NOT_SUPPORTED, FileName);
+                throw new FileNotFoundException(null, FileName);
             if (string.IsNullOrEmpty(Pswd))
                 throw new System.ArgumentException(Resources.VALIDATION_ERRORS);
             Directory.CreateDirectory(DirectoryName);

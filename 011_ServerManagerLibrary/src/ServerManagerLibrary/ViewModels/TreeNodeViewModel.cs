@@ -128,5 +128,8 @@ namespace ServerManagerLibrary
         public string Header { get; }
 
         public System.Func<Task> Execute { get; }
+
+        /// <summary>The command a menu item binds to: runs Execute.</summary>
+        public System.Windows.Input.ICommand Command => new AsyncCommand(Execute);
     }
 }

@@ -1,5 +1,6 @@
 using System.IO;
 using ServerManagerWindowsLibrary;
+using ServerManagerLibrary;
 
 namespace ServerManager.Lib.DirectoryServices
 {

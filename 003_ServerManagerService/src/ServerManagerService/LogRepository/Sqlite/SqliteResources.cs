@@ -118,6 +118,15 @@ namespace ServerManagerService.LogRepository.Sqlite
         /// <summary>{0} table, {1} an hour before the cut, {2} the cut: the entries older than the cut</summary>
         public const string QUERY_LOG_ENTRIES_DATE_NO_ORDERBY = "select * from [{0}] where [date] < {2}";
 
+        /// <summary>{0} table, {1} the where clause (" where ..."), or nothing</summary>
+        public const string QUERY_EVENT_LOG_ENTRIES = "select * from [{0}]{1} order by [date] desc, [id] desc";
+        /// <summary>{0} table, {1} latest date, {2} more conditions (" and ...")</summary>
+        public const string QUERY_EVENT_LOG_ENTRIES_DATE = "select * from [{0}] where [date] <= {1}{2} order by [date] desc, [id] desc";
+        /// <summary>{0} table, {1} oldest date, {2} latest date, {3} more conditions (" and ...")</summary>
+        public const string QUERY_EVENT_LOG_ENTRIES_DATE_RANGE = "select * from [{0}] where [date] >= {1} and [date] <= {2}{3} order by [date] desc, [id] desc";
+        /// <summary>{0} table, {1} the event id condition, {2} oldest date, {3} latest date</summary>
+        public const string QUERY_EVENTLOG_EVENT_IDS = "select * from [{0}] where {1} and [date] >= {2} and [date] <= {3} order by [date] desc, [id] desc";
+
         // changing
         /// <summary>{0} table, {1} an hour before the cut, {2} the cut</summary>
         public const string DELETE_OLD_ENTRIES = "delete from [{0}] where [date] < {2}";

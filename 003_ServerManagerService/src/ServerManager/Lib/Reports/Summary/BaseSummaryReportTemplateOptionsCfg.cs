@@ -6,6 +6,7 @@ namespace ServerManager.Lib.Reports.Summary
     using ServerManager.Lib.Templates;
 
     using ServerManagerLibrary;
+    using TemplateTypes = ServerManager.Lib.Templates.TemplateTypes;
 
     /// <summary>
     /// Common base for per-template summary options; each subclass reports which template type it

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.IO;
-using ServerManager.Lib.Cfgs.Filters;
 using ServerManager.Lib.Logs.Filters;
 using ServerManager.Lib.Reports.Summary;
 using ServerManagerLibrary;

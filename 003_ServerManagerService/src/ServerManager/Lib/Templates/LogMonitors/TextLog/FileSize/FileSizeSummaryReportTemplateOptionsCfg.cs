@@ -1,5 +1,4 @@
 using System.IO;
-using ServerManager.Lib.Cfgs.Filters;
 using ServerManager.Lib.Logs.Filters;
 using ServerManager.Lib.Reports.Summary;
 using ServerManagerLibrary;

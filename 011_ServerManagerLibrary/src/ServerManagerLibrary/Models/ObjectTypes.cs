@@ -1,0 +1,12 @@
+namespace ServerManagerLibrary
+{
+    /// <summary>What an entry of a directory service is.</summary>
+    public enum ObjectTypes : byte
+    {
+        NONE = 0,
+        ORGANIZATIONAL_UNIT = 1,
+        COMPUTER = 2,
+        /// <summary>A directory service itself, the root of a browse.</summary>
+        Other = 3
+    }
+}

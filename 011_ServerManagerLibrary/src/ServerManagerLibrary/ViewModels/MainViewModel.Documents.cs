@@ -1,0 +1,292 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.Win32;
+using XPlatformShared;
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// What the console's shell asks of the session besides the explorer: the documents it opens,
+    /// the start-up steps (evaluation, Server Manager 2018, start-up windows), the service menu and
+    /// the configuration commands. The documents of the log viewers, the dashboard, the start-up
+    /// wizard and the 2018 import are not built yet (issue 16): asking for them throws
+    /// NotSupportedException, which the shell shows.
+    /// </summary>
+    public partial class MainViewModel
+    {
+        /// <summary>The uninstall key Server Manager 2018 leaves in the registry.</summary>
+        public const string SERVER_MANAGER_2018_REGISTRY_KEY = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{40A88711-0937-41B3-B215-E752D14E79FF}";
+
+        /// <summary>The object server's licensing object.</summary>
+        public const string LICENSE_OBJECT_ID = "6C8320BB9179463CBACD51764101CF61";
+
+        /// <summary>The service's log repository object (imports of .evt files).</summary>
+        public const string LOG_REPOSITORY_OBJECT_ID = "7A738BDEB9B54565AD2607F7F38BC1D6";
+
+        private bool isServiceRunning;
+
+        /// <summary>The dashboard document; null while it is not built (issue 16), so it does not open.</summary>
+        public DocumentViewModel DashboardVM => null;
+
+        /// <summary>Whether the service of the signed-in host runs (read when the Service menu opens).</summary>
+        public bool IsServiceRunning
+        {
+            get => isServiceRunning;
+            private set
+            {
+                isServiceRunning = value;
+                NotifyPropertyChanged();
+            }
+        }
+
+        #region Documents
+
+        /// <summary>
+        /// Shows a document: a node's document (ViewDoc) or a document view model, which is added
+        /// once. Activate brings it to the front. Nothing (null) shows nothing.
+        /// </summary>
+        public void ViewDetail(object vm, bool activate)
+        {
+            if (vm is TreeNodeViewModel node)
+            {
+                ViewDoc(node);
+                return;
+            }
+            if (vm is DocumentViewModel doc)
+            {
+                if (!DocumentVMs.Contains(doc))
+                    DocumentVMs.Add(doc);
+                if (activate)
+                    Commands.SetFocusToDocumentView(doc);
+            }
+        }
+
+        public void ViewDocs<T>(IEnumerable<T> vms) where T : TreeNodeViewModel
+        {
+            foreach (var vm in vms)
+                ViewDoc(vm);
+        }
+
+        /// <summary>The prompt to save a document's unsaved changes before it closes; null when there are none.</summary>
+        public string WindowClosing(object content)
+        {
+            return content is DocumentViewModel doc && doc.Node is IObjectViewModel vm && vm.IsDirty
+                ? Resources.SAVE_CHANGES_PROMPT.AppendKvp(Resources.NAME, doc.Node.Name)
+                : null;
+        }
+
+        /// <summary>Stores the object a closing document shows.</summary>
+        public Task Save(object content)
+        {
+            return content is DocumentViewModel doc && doc.Node is IObjectViewModel vm ? vm.Save(true) : Task.CompletedTask;
+        }
+
+        /// <summary>Opens the document of a new template of the type under the templates root.</summary>
+        public void CreateTemplate(object sender, TemplateTypes type, TemplateSubTypes? subType)
+        {
+            var parent = (TreeNodeViewModel)(sender as TemplateGroupViewModel) ?? TemplateVMs;
+            ViewDoc(new TemplateViewModel(parent, new TemplateModel { Name = Resources.NEW_TEMPLATE }, false));
+        }
+
+        public void CreateReport(object sender)
+        {
+            var parent = (TreeNodeViewModel)(sender as ReportGroupViewModel) ?? ReportVMs;
+            ViewDoc(new ReportViewModel(parent, new ReportModel { Name = Resources.NEW_REPORT }, false));
+        }
+
+        public void CreateAction(object sender)
+        {
+            Commands.ConfigureAction(sender);
+        }
+
+        public void CreateFilter(object sender)
+        {
+            Commands.ConfigureFilter(sender);
+        }
+
+        /// <summary>The data providers to pick logs from.</summary>
+        public DataProvidersViewModel GetDataProviderViewModels(object sender) => DataProviderVMs;
+
+        public void ViewMergeDoc(TreeNodeViewModel vm) => throw NotBuilt(nameof(ViewMergeDoc));
+
+        public void WatchTextLog(FileInfo fi, EntryPatternModel model, bool tail) => throw NotBuilt(nameof(WatchTextLog));
+
+        public void ViewServiceLogonAsDocument() => throw NotBuilt(nameof(ViewServiceLogonAsDocument));
+
+        public void DisplayServerManager2018Doc() => throw NotBuilt(nameof(DisplayServerManager2018Doc));
+
+        public void DisplayServerManagerImport2018Doc() => throw NotBuilt(nameof(DisplayServerManagerImport2018Doc));
+
+        public void OpenSnmp() => throw NotBuilt(nameof(OpenSnmp));
+
+        public void OpenSyslog() => throw NotBuilt(nameof(OpenSyslog));
+
+        public void OpenErrors(bool activate) => throw NotBuilt(nameof(OpenErrors));
+
+        public void OpenReports() => throw NotBuilt(nameof(OpenReports));
+
+        public void OpenMonitors() => throw NotBuilt(nameof(OpenMonitors));
+
+        private static NotSupportedException NotBuilt(string what) => new NotSupportedException(Resources.NOT_BUILT_YET.AppendKvp(Resources.NAME, what));
+
+        #endregion
+
+        #region Start-up
+
+        /// <summary>Logs the command line; the console takes no arguments of its own.</summary>
+        public void ProcessCommandLineArgs()
+        {
+            if (Args.Length > 0)
+                Log(Level.Debug, Resources.ARGUMENTS.AppendKvp(Resources.VALUE, string.Join(" ", Args)));
+        }
+
+        /// <summary>
+        /// The start-up wizard of a new install (welcome, service, e-mail, data provider, download)
+        /// is not built yet (issue 16): the console says so and goes on.
+        /// </summary>
+        public void StartupWizard(object owner)
+        {
+            Commands.DisplayInformation(Resources.NOT_BUILT_YET.AppendKvp(Resources.NAME, nameof(StartupWizard)));
+        }
+
+        /// <summary>
+        /// Reads the service's licences; while it runs on the evaluation licence, the evaluation
+        /// document shows the days left, or that the evaluation has expired.
+        /// </summary>
+        public void DisplayEvaluationDocView()
+        {
+            DisplayEvaluationDocViewAsync().FireAndForget();
+        }
+
+        private async Task DisplayEvaluationDocViewAsync()
+        {
+            if (!HasObject(LICENSE_OBJECT_ID))
+                return;
+            var licenses = (License[])await InvokeAsync(LICENSE_OBJECT_ID, "Read") ?? new License[0];
+            var demo = licenses.FirstOrDefault(l => l.IsDemo);
+            if (demo != null && licenses.All(l => l.IsDemo))
+                ViewDetail(new EvaluationDocViewModel(demo), true);
+        }
+
+        /// <summary>Whether Server Manager 2018 is installed on this computer.</summary>
+        public Task<bool> IsServerManager2018Installed()
+        {
+            return Task.Run(() =>
+            {
+                using (var key = Registry.LocalMachine.OpenSubKey(SERVER_MANAGER_2018_REGISTRY_KEY))
+                    return key != null;
+            });
+        }
+
+        /// <summary>Offers the upgrade from Server Manager 2018 when it is installed here.</summary>
+        public async Task QueryAndDisplayUpgradeDoc()
+        {
+            if (await IsServerManager2018Installed())
+                DisplayServerManager2018Doc();
+        }
+
+        #endregion
+
+        #region Service and configuration
+
+        /// <summary>Reads whether the service runs, for the Service menu.</summary>
+        public void ServiceMenuItemOpened()
+        {
+            IsServiceRunning = Commands.IsServiceRunning?.Invoke(this) ?? false;
+        }
+
+        /// <summary>Deletes the objects of every kind the user may reach, through each kind's Clear.</summary>
+        public async Task ClearConfigurationAsync()
+        {
+            foreach (var root in Roots.Where(r => HasObject(r.ObjectId)))
+                await InvokeAsync(root.ObjectId, "Clear");
+            await LoadExplorerAsync();
+        }
+
+        /// <summary>The service has no configuration backup yet; asking for one throws.</summary>
+        public Task<byte[]> BackupConfigurationAsync(string outputDirectory) => throw NotBuilt(nameof(BackupConfigurationAsync));
+
+        public Task RestoreBackupConfigurationAsync(string fileName) => throw NotBuilt(nameof(RestoreBackupConfigurationAsync));
+
+        public Task ImportAsync(string fileName) => throw NotBuilt(nameof(ImportAsync));
+
+        /// <summary>
+        /// Has the service's log repository import .evt files the user picks (their host read from
+        /// the first file).
+        /// </summary>
+        public void ImportEvtFiles()
+        {
+            var fileNames = Commands.GetEvtFilenames(this);
+            if (fileNames == null || fileNames.Length == 0)
+                return;
+            var host = Commands.GetEvtHost(fileNames[0]);
+            InvokeAsync(LOG_REPOSITORY_OBJECT_ID, "ImportEvtFile", fileNames, false, !string.IsNullOrEmpty(host), host ?? "", "", 0u).FireAndForget();
+        }
+
+        /// <summary>Tests an entry pattern on a log file of the host; not built yet (issue 16).</summary>
+        public Task Test(HostModel hostModel, string fileName, bool verbose, EntryPatternModel model, Action<int, Level, string, int> onProgress) => throw NotBuilt(nameof(Test));
+
+        #endregion
+
+        #region Hosts from a browse
+
+        public void BrowseActiveDirectory(object parentVM) => Commands.BrowseActiveDirectory(parentVM);
+
+        public void BrowseNetwork(object parentVM) => Commands.BrowseNetwork(parentVM);
+
+        /// <summary>
+        /// Fills a network browse: this computer under its domain or workgroup (the only computer
+        /// a browse reaches without Windows networking).
+        /// </summary>
+        public Task BrowseNetwork(NetworkResourceViewModel rootVM)
+        {
+            return Task.Run(() => (NetworkUtil.GetDomainName(), NetworkUtil.LocalHostName)).ContinueWith(t =>
+            {
+                rootVM.Children.Clear();
+                var domain = new NetworkResourceViewModel(rootVM, string.IsNullOrEmpty(t.Result.Item1) ? Resources.NETWORK : t.Result.Item1, false);
+                domain.Children.Add(new NetworkResourceViewModel(domain, t.Result.Item2, true));
+                rootVM.Children.Add(domain);
+            }, TaskScheduler.FromCurrentSynchronizationContext());
+        }
+
+        /// <summary>Stores a host for each picked directory entry, in the group.</summary>
+        public Task AddDirectoryEntryModels(uint groupId, List<DirectoryEntryViewModel> vms)
+        {
+            return AddHosts(groupId, vms.Select(v => v.Model.Name));
+        }
+
+        /// <summary>Stores a host for each picked computer, in the group.</summary>
+        public Task AddNetworkResourceModels(uint groupId, List<NetworkResourceViewModel> vms)
+        {
+            return AddHosts(groupId, vms.Select(v => v.Name));
+        }
+
+        private async Task AddHosts(uint groupId, IEnumerable<string> names)
+        {
+            foreach (var name in names)
+            {
+                var model = new HostModel(name);
+                if (groupId != 0)
+                    model.GroupAssignmentsModel.AddId(groupId);
+                await InvokeAsync(HostsViewModel.OBJECT_ID, "Create", model);
+            }
+            await LoadExplorerAsync();
+        }
+
+        #endregion
+
+        /// <summary>Makes a folder on the host through the service's file system object.</summary>
+        public async Task<FileSystemItemModel> CreateDirectory(HostModel hostModel, string path, string name)
+        {
+            return (FileSystemItemModel)await InvokeAsync(SelectFileViewModel.FILE_SYSTEM_OBJECT_ID, "CreateDirectory", hostModel?.Id ?? 0u, path, name);
+        }
+
+        public void Log(Exception ex)
+        {
+            Log(Level.Exception, ex.Message);
+        }
+    }
+}

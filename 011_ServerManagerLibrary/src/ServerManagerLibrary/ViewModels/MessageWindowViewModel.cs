@@ -1,0 +1,8 @@
+namespace ServerManagerLibrary
+{
+    /// <summary>Tool pane: the messages of the console's commands. Its view is not built yet (issue 16).</summary>
+    public class MessageWindowViewModel : ToolItemViewModel
+    {
+        public MessageWindowViewModel() : base(Resources.MESSAGES) { }
+    }
+}

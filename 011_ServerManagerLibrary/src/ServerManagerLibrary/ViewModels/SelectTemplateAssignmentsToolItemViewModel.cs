@@ -1,0 +1,8 @@
+namespace ServerManagerLibrary
+{
+    /// <summary>Tool pane: the templates assigned to the selected host. Its view is not built yet (issue 16).</summary>
+    public class SelectTemplateAssignmentsToolItemViewModel : ToolItemViewModel
+    {
+        public SelectTemplateAssignmentsToolItemViewModel() : base(Resources.TEMPLATE_ASSIGNMENTS) { }
+    }
+}

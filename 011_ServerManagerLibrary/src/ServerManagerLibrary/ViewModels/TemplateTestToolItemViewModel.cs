@@ -1,0 +1,8 @@
+namespace ServerManagerLibrary
+{
+    /// <summary>Tool pane: the test run of the selected template. Its view is not built yet (issue 16).</summary>
+    public class TemplateTestToolItemViewModel : ToolItemViewModel
+    {
+        public TemplateTestToolItemViewModel() : base(Resources.TEMPLATE_TEST) { }
+    }
+}

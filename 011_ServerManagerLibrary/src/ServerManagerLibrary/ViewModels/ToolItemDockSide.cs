@@ -1,0 +1,11 @@
+namespace ServerManagerLibrary
+{
+    /// <summary>Where a tool pane docks.</summary>
+    public enum ToolItemDockSide
+    {
+        Default,
+        LeftTop,
+        RightTop,
+        LeftBottom
+    }
+}
