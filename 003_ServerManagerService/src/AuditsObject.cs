@@ -25,7 +25,7 @@ public class AuditsObject : ObjectImplementationBase, IAuditsObject {
     [ObjectInterface]
     public AuditItemModel Get_Set(object sender, AuditItemModel model) {
         using (IAuditTable db = AuditTableFactory.Create(DataProvidersObject.Instance.dat.PrimaryModel, this, cts.Token)) {
-            Roap.Sender rSender = sender as Roap.Sender;
+            Sender rSender = sender as Sender;
             model.UpdatedBy = rSender?.Session.UserName ?? Environment.UserName;
             model.UpdatedAt = DateTime.Now;
             if (model.Id <= 0) {
@@ -65,7 +65,7 @@ public class AuditsObject : ObjectImplementationBase, IAuditsObject {
     public AuditCommentModel Get_SetComment(object sender, AuditCommentModel model) {
         Log(sender, Level.Information, Resources.SET_COMMENT);
         using (IAuditTable db = AuditTableFactory.Create(DataProvidersObject.Instance.dat.PrimaryModel, this, cts.Token)) {
-            Roap.Sender rSender = sender as Roap.Sender;
+            Sender rSender = sender as Sender;
 
             model.UpdatedBy = rSender?.Session.UserName ?? Environment.UserName;
             model.UpdatedAt = DateTime.Now;

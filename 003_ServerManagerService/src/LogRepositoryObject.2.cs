@@ -5,6 +5,7 @@ using XPlatformShared;
 using XPlatformShared.Protocols;
 using XPlatformShared.Protocols.Roap;
 using ServerManagerLibrary;
+using ServerManagerService;
 
 public partial class LogRepositoryObject : ObjectImplementationBase, ILogRepositoryObject
 {
@@ -271,7 +272,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
     }
 
     [ObjectInterface]
-    public GraphAuditLogRepositoryReadResponse GetGraphAuditLogEntries( object sender, uint dataProviderId, string hostName, string log, GraphAuditLogReaderParams readerParams, bool verbose )
+    public GraphAuditLogRepositoryReadResponse GetGraphAuditLogEntries( object sender, uint dataProviderId, string hostName, string log, GraphAuditLogReaderParams readerParams, bool verbose = false )
     {
         Sender ss = (Sender)sender;
         try
@@ -469,7 +470,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
     }
 
     [ObjectInterface]
-    public HashCheckRepositoryReadResponse GetHashCheckEntries( object sender, uint dataProviderId, string hostName, string log, int logType, HashCheckReaderParams readerParams, bool verbose )
+    public HashCheckRepositoryReadResponse GetHashCheckEntries( object sender, uint dataProviderId, string hostName, string log, int logType, HashCheckReaderParams readerParams, bool verbose = false )
     {
         // All reads in this class resolve the provider and host first. An exception from either
         // lookup, such as an unknown provider, is caught below and returned as an error response

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;
 using ServerManagerLibrary;
+using ServerManagerService;
 using ServerManagerWindowsLibrary.LogRepository;
 using XPlatformServer;
 using XPlatformShared;

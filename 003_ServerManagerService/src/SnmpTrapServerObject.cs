@@ -324,7 +324,7 @@ public class SnmpTrapServerObject : ObjectImplementationBase, SM.ISnmpTrapServer
 			{
 				SubsriptionData data = this.subscriptions[subscriptionId];
 				data.filter = filter;
-				data.fe = new SW.FilterExecuter<SM.SnmpTrapEntry>(filter);
+				data.fe = new SM.FilterExecuter<SM.SnmpTrapEntry>(filter);
 				Log(sender, Level.Information, $"{SM.Resources.RT_VIEWER_FILTER_UPDATED}  {SM.Resources.IP}: {session.Address}  {SM.Resources.HOST}: {data.host}  {SM.Resources.FILTER}: {filter}");
 			}
 		}
@@ -435,6 +435,6 @@ public class SnmpTrapServerObject : ObjectImplementationBase, SM.ISnmpTrapServer
 		public uint subscriptionId;
 		public SM.HostModel host;
 		public SM.FilterModel filter;
-		public SW.FilterExecuter<SM.SnmpTrapEntry> fe;
+		public SM.FilterExecuter<SM.SnmpTrapEntry> fe;
 	}
 }

@@ -44,6 +44,7 @@ namespace ServerManager
             new[] { typeof(KeyValueTreeViewModel), typeof(KeyValuesViewModel), typeof(KeyValueGroupViewModel) },
             new[] { typeof(DataProviderViewModel), typeof(DataProvidersViewModel), typeof(DataProviderGroupViewModel) },
             new[] { typeof(DirectoryServiceViewModel), typeof(DirectoryServicesViewModel), typeof(DirectoryServiceGroupViewModel) },
+            new[] { typeof(AutoConfigViewModel), typeof(AutoConfigsViewModel), typeof(AutoConfigGroupViewModel) },
         }.SelectMany(k => new[]
         {
             new[] { k[2], k[2] }, new[] { k[2], k[1] }, new[] { k[0], k[1] }, new[] { k[0], k[2] }

@@ -9,7 +9,6 @@ using XPlatformShared;
 using XPlatformShared.Data;
 using ServerManagerLibrary;
 using static ServerManagerService.DirectoryServicesHelper;
-using static ServerManagerLibrary.EnumHelper;
 using Level = XPlatformShared.Level;
 
 namespace ServerManagerService

@@ -6,7 +6,7 @@ using XPlatformShared;
 using static XPlatformShared.Logger;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
-using static ServerManagerWindowsLibrary.LogRepository;
+using ServerManagerWindowsLibrary.LogRepository;
 
 namespace ServerManagerService
 {

@@ -453,7 +453,7 @@ namespace ServerManagerService
         {
             throw new NotSupportedException();
         }
-        protected void OnSubscriptionThreadStarted(ResultModel rm)
+        protected void OnSubscriptionThreadStarted(BaseResultModel rm)
         {
             rm.Message = Resources.STARTED;
             rm.EndTime = rm.StartTime = DateTime.Now;
@@ -466,7 +466,7 @@ namespace ServerManagerService
         /// collection, becomes Unknown with the Stopped message, and the collection state is then
         /// recomputed.
         /// </summary>
-        protected async Task OnSubscriptionThreadStopped(ResultModel rm)
+        protected async Task OnSubscriptionThreadStopped(BaseResultModel rm)
         {
             IsRunning = false;
             if (rm.State != ResultState.Errored)
@@ -632,7 +632,7 @@ namespace ServerManagerService
                 AutoClearAlert(dt, firstTriggered.StartTime);
             }
         }
-        void AutoClearAlert(ResultModel rm, DateTime dt, DateTime triggerTime)
+        void AutoClearAlert(BaseResultModel rm, DateTime dt, DateTime triggerTime)
         {
             // Both sides are ticks, so Interval is compared in ticks. For example, 5 minutes is
             // 3,000,000,000 ticks.

@@ -1,4 +1,5 @@
 using ServerManagerLibrary;
+using System;
 using System.IO;
 using XPlatformShared;
 

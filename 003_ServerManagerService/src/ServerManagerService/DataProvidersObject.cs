@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using XPlatformShared;
 using XPlatformShared.Protocols;
 using XPlatformShared.Protocols.Roap;
 using ServerManagerLibrary;
@@ -99,7 +100,7 @@ namespace ServerManagerService
                 Initialize(this, fsModel, false);
             }
             // Stored even if preparing the file or folder failed.
-            dat.SetItem(model);
+            dat.SetItem(model, true);
         }
 
         //---------------------------------------------------------------------------------------------------------------
@@ -138,7 +139,7 @@ namespace ServerManagerService
             bool isNew = model.IsNew;
             // Storing one provider can change others, for example when a role moves between items.
             // Each changed item gets its own not-new notification after the main one.
-            IList<DataProviderModel> models = dat.SetItemAndGetUpdatedItems(model);
+            IList<DataProviderModel> models = dat.SetItemAndGetUpdatedItems(model, true);
             OnSetItem(sender, isNew, model);
             foreach (DataProviderModel m in models) { OnSetItem(sender, false, m); }
             return model.Id;
@@ -406,7 +407,7 @@ namespace ServerManagerService
             try
             {
                 // Opening the connection is the whole test. Nothing is written.
-                LMElasticSearch db = new LMElasticSearch(model, logger, cts.Token);
+                LMElasticSearch db = new LMElasticSearch(model, this, cts.Token);
                 if (verbose == true) { FireCommandProgress(s, Level.INF, Resources.CONNECTION_OPENING + "  " + Resources.URI + ": " + model.Uri, 25); }
                 db.Open();
                 if (verbose == true) { FireCommandProgress(s, Level.INF, Resources.CONNECTION_SUCCESS + "  " + Resources.URI + ": " + model.Uri, 100); }
@@ -429,7 +430,7 @@ namespace ServerManagerService
             Sender s = (Sender)sender;
             try
             {
-                LMElasticSearch db = new(model, logger, cts.Token);
+                LMElasticSearch db = new(model, this, cts.Token);
                 if (verbose == true) { FireCommandProgress(s, Level.INF, Resources.CONNECTION_OPENING + "  " + Resources.URI + ": " + model.Uri, 25); }
                 // The set-up's progress messages are forwarded even when verbose is off.
                 await db.InitializeAsync(delegate (Level level, string message) { FireCommandProgress(s, level, message); });

@@ -8,6 +8,7 @@ using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using ServerManagerLibrary;
+using XPlatformServer;
 using XPlatformShared;
 using Level = XPlatformShared.Level;
 

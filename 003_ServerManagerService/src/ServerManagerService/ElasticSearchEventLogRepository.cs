@@ -11,6 +11,7 @@ using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
 using ServerManagerWindowsLibrary.LogRepository;
 using XPlatformShared;
+using Level = XPlatformShared.Level;
 using Elasticsearch.Net;
 using System.Drawing;
 

@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using XPlatformShared;
+using Level = XPlatformShared.Level;
 
 namespace ServerManagerService
 {

@@ -291,7 +291,7 @@ namespace ServerManagerService
 
                                     totalCount = 0;
                                     batchCount = 0;
-                                    foreach (var entry in sorted)
+                                    foreach (var sortedEntry in sorted)
                                     {
                                         if (this.cts.IsCancellationRequested)
                                         {
@@ -301,7 +301,7 @@ namespace ServerManagerService
                                         totalCount++;
                                         batchCount++;
 
-                                        repoOut.WriteToSession(entry);
+                                        repoOut.WriteToSession(sortedEntry);
 
                                         if (batchCount == 250)
                                         {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ServerManagerWindowsLibrary.LogRepository;
 using XPlatformShared;
-using static ServerManagerWindowsLibrary.LogRepository.EventLogRepository;
 
 namespace ServerManagerService
 {

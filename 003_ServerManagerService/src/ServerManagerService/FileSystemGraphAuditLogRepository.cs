@@ -57,7 +57,7 @@ namespace ServerManagerService
             this.BaseDataProviderModel = model;
             // The model's Unicode setting picks the text encoding used when reading and writing
             // entries.
-            this.encoding = BaseDataProviderModel.Unicode ? Encoding.Unicode : Encoding.UTF8;
+            this.encoding = model.Unicode ? Encoding.Unicode : Encoding.UTF8;
 
             this.fileName = Host.Replace(".", "_") + "_" + log.Replace('/', '_') + ".glf";
             this.fileName = this.fileName.Replace("/", "_");

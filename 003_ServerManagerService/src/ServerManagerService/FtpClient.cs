@@ -61,7 +61,7 @@ namespace ServerManagerService
                 // Only TLS 1.2 is offered when SSL is on; a server that supports nothing else will
                 // fail the handshake in Connect.
                 result.SslProtocols = System.Security.Authentication.SslProtocols.Tls12;
-                result.EncryptionMode = model.EncryptionMode;
+                result.EncryptionMode = (FtpEncryptionMode)model.EncryptionMode;
                 result.DataConnectionEncryption = model.IsDataConnectionEncryption;
                 result.PlainTextEncryption = model.IsPlainTextEncryption;
 

@@ -746,7 +746,7 @@ namespace ServerManagerService
         ulong size = GetUInt64(dr, 1);
         // Converts pages to bytes. Example: 1280 pages × 8192 = 10,485,760 bytes, which is 10 MB.
         size *= 8 * 1024;
-        vm.MetaData.Add(Resources.SIZE, ULongExtensions.ToFileSystemString(size));
+        vm.MetaData.Add(Resources.SIZE, StringExtensions.ToFileSystemString(size));
         // Only the first row is used.
         break;
       }

@@ -27,7 +27,7 @@ namespace ServerManagerService
         private bool initialized;
         private List<string> IncludeUsers;
         private List<string> ExcludeUsers;
-        private List<ServerManagerWindowsLibrary.FilterExecuter<CBEventLogEntry>> fes;
+        private List<FilterExecuter<CBEventLogEntry>> fes;
         private bool isRealTime;
         private bool isPollingInitialized;
 
@@ -337,13 +337,13 @@ namespace ServerManagerService
 
         private void CreateFilterExecuter()
         {
-            fes = new List<ServerManagerWindowsLibrary.FilterExecuter<CBEventLogEntry>>();
+            fes = new List<FilterExecuter<CBEventLogEntry>>();
             // Filter ids that no longer resolve to a filter are skipped.
             foreach (var id in typeModel.FilterIds.Ids)
             {
                 var filterModel = FiltersObject.Instance.dat.GetItem(id);
                 if (filterModel != null)
-                    fes.Add(new ServerManagerWindowsLibrary.FilterExecuter<CBEventLogEntry>(filterModel));
+                    fes.Add(new FilterExecuter<CBEventLogEntry>(filterModel));
             }
         }
 

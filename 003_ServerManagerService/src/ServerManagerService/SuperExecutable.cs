@@ -61,7 +61,7 @@ namespace ServerManagerService
                     // Rule #2: Check for recovery pattern:
                     // "Monitors report failures until they can fire their actions, 
                     // or will report failures for (TriggerCount * ScheduleInterval) before firing actions to report failures"
-                    ResultModel rm = srm.ResultModel;
+                    BaseResultModel rm = srm.ResultModel;
                     // An exception carried inside the result is rethrown so that it follows the
                     // same error path as a thrown one.
                     if(rm.Exception != null)

@@ -25,7 +25,9 @@ namespace ServerManagerService
         public static string Format(Facility facility, Priority priority, DateTime time, string host, string text)
         {
             var pri = (int)facility * 8 + ((int)priority & 7);
-            return string.Format(CultureInfo.InvariantCulture, "<{0}>{1} {2} {3}: {4}", pri, time.ToString("MMM dd HH:mm:ss", CultureInfo.InvariantCulture).Replace(" 0", "  "), host, TAG, text);
+            // RFC 3164 pads a one-digit day with a space: "Dec  4 09:05:01".
+            var timestamp = time.ToString("MMM", CultureInfo.InvariantCulture) + " " + time.Day.ToString(CultureInfo.InvariantCulture).PadLeft(2) + " " + time.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
+            return string.Format(CultureInfo.InvariantCulture, "<{0}>{1} {2} {3}: {4}", pri, timestamp, host, TAG, text);
         }
 
         protected override async Task ExecuteAsync(ActionModel model, BaseModel typeModel, ActionData data)

@@ -1,6 +1,5 @@
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
-using ServerManagerWindowsShared;
 using System.Runtime.CompilerServices;
 namespace ServerManagerService
 {

@@ -12,15 +12,20 @@ namespace ServerManager.Properties
         /// <summary>
         /// The dock layout used when the user has none saved, or a saved one opens no tool window.
         /// </summary>
-        public static string MainDockManager
+        public static string MainDockManager => Read("ServerManager.Properties.MainDockManager.xml");
+
+        /// <summary>The evaluation page: the days left (&lt;eval_days /&gt;) and the nodes allowed (&lt;eval_count /&gt;).</summary>
+        public static string evaluation_template => Read("ServerManager.Properties.evaluation_template.html");
+
+        /// <summary>The page shown once the evaluation has expired.</summary>
+        public static string evaluation_expired_template => Read("ServerManager.Properties.evaluation_expired_template.html");
+
+        private static string Read(string name)
         {
-            get
+            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
+            using (var reader = new StreamReader(stream))
             {
-                using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ServerManager.Properties.MainDockManager.xml"))
-                using (var reader = new StreamReader(stream))
-                {
-                    return reader.ReadToEnd();
-                }
+                return reader.ReadToEnd();
             }
         }
 

@@ -18,7 +18,7 @@ namespace XPlatformServer
     /// access protocol. A remote method's first parameter, when it is an object named sender, receives the
     /// caller's Sender. Clients subscribe to events; the object sends them with FireEventSubscriptions.
     /// </summary>
-    public abstract class ObjectImplementationBase
+    public abstract class ObjectImplementationBase : ISenderLogger
     {
         #region Members
 
@@ -96,6 +96,42 @@ namespace XPlatformServer
                 message = $"{message}  User: {remote.Session.UserName}  IP: {remote.Session.Address}";
             }
             Log(level, message.AppendKvps(kvps));
+        }
+
+        /// <summary>
+        /// An error that ended an action, by its message.
+        /// </summary>
+        public void Log(Exception ex)
+        {
+            Log(Level.Error, ex.Message);
+        }
+
+        /// <summary>
+        /// A message with one named value.
+        /// </summary>
+        public void Log(Level level, string message, string key, object value)
+        {
+            Log(level, message.AppendKvp(key, value));
+        }
+
+        public void Log(Level level, string message, Dictionary<string, object> kvps)
+        {
+            Log(level, message.AppendKvps(kvps));
+        }
+
+        public void Log(object sender, Level level, string message)
+        {
+            Log(sender, level, message, null);
+        }
+
+        /// <summary>
+        /// Progress of a call (a verbose read, an import, a test) for its caller. The object
+        /// protocol has no progress message, so the progress goes to the object's log with the
+        /// caller and, from 1 to 100, the percentage done.
+        /// </summary>
+        public void FireCommandProgress(object sender, Level level, string message, int progress = 0)
+        {
+            Log(sender, level, progress > 0 ? $"{message}  ({progress}%)" : message);
         }
 
         #endregion

@@ -13,5 +13,7 @@ namespace ServerManagerLibrary
         public static string SELECT_FILENAME_FILTER_DATX => "Exported objects (*.datx)|*.datx";
         public static string SELECT_FILENAME_FILTER_EVTX => "Event logs (*.evtx;*.evt)|*.evtx;*.evt";
         public static string SELECT_FILENAME_FILTER_ZIP => "Backups (*.zip)|*.zip";
+        /// <summary>The text an HTML report shows when it found nothing; {0} is the detail.</summary>
+        public static string EMPTY_REPORT => "<p class=\"empty\">The report found no entries. {0}</p>";
     }
 }

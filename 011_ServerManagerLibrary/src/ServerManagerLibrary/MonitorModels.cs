@@ -169,6 +169,7 @@ namespace ServerManagerLibrary
         public BaseKeyResultModel() { }
         public BaseKeyResultModel(BinaryReader br) : base(br) { }
         public BaseKeyResultModel(string key) : base(key, null) { }
+        protected BaseKeyResultModel(string key, string fileName) : base(key, fileName) { }
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -198,6 +199,8 @@ namespace ServerManagerLibrary
     /// </summary>
     public interface IResultModelCollection
     {
+        List<SResultModel> ResultItems { get; }
+        int Count { get; }
         SResultModel Get(string key, string subKey);
         void SetState();
     }
@@ -209,6 +212,8 @@ namespace ServerManagerLibrary
     public class BaseCollectionResultModel : BaseResultModel, IResultModelCollection
     {
         public List<SResultModel> ResultItems { get; set; } = new List<SResultModel>();
+
+        public int Count => ResultItems.Count;
 
         public BaseCollectionResultModel() { }
         public BaseCollectionResultModel(BinaryReader br) : base(br) { }
@@ -549,6 +554,57 @@ namespace ServerManagerLibrary
             base.SerializeOut(bw);
             bw.Write(DropTriggerActions);
             bw.Write(DropRecoveryActions);
+        }
+    }
+}
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// A failure rate: the monitor fires only when ThresholdValue failed results fall within
+    /// TimeSpan (Value Units), when Enabled.
+    /// </summary>
+    [Serializable]
+    public class ErrorRateModel : BaseModel
+    {
+        public bool Enabled { get; set; }
+        public int ThresholdValue { get; set; } = 3;
+        public int Value { get; set; } = 15;
+        public ClearFrequencyUnits Units { get; set; }
+
+        public ErrorRateModel() { }
+        public ErrorRateModel(BinaryReader br) : base(br) { }
+
+        public TimeSpan TimeSpan
+        {
+            get
+            {
+                switch (Units)
+                {
+                    case ClearFrequencyUnits.Hours: return TimeSpan.FromHours(Value);
+                    case ClearFrequencyUnits.Days: return TimeSpan.FromDays(Value);
+                    case ClearFrequencyUnits.Weeks: return TimeSpan.FromDays(7 * Value);
+                    default: return TimeSpan.FromMinutes(Value);
+                }
+            }
+        }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Enabled = br.ReadBoolean();
+            ThresholdValue = br.ReadInt32();
+            Value = br.ReadInt32();
+            Units = (ClearFrequencyUnits)br.ReadByte();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write(Enabled);
+            bw.Write(ThresholdValue);
+            bw.Write(Value);
+            bw.Write((byte)Units);
         }
     }
 }

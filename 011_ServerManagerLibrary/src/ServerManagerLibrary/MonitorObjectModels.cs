@@ -180,3 +180,102 @@ namespace ServerManagerLibrary
         }
     }
 }
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// How the service signs in to a Unix host over SFTP: port, user, password and an optional
+    /// private key file (protected by the password).
+    /// </summary>
+    [Serializable]
+    public class SftpClientModel : BaseModel
+    {
+        /// <summary>Whether the host's files are reached over SFTP.</summary>
+        public bool Enabled { get; set; }
+        public uint Port { get; set; } = 22;
+        public string User { get; set; }
+        public string Pswd { get; set; }
+        public string KeyFileName { get; set; }
+
+        public SftpClientModel() { }
+        public SftpClientModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Enabled = br.ReadBoolean();
+            Port = br.ReadUInt32();
+            User = br.ReadString();
+            Pswd = CryptographyCommands.Decrypt(br.ReadString());
+            KeyFileName = br.ReadString();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write(Enabled);
+            bw.Write(Port);
+            bw.WriteString(User);
+            bw.WriteString(CryptographyCommands.Encrypt(Pswd));
+            bw.WriteString(KeyFileName);
+        }
+    }
+
+    /// <summary>How an FTP connection is secured (the FluentFTP modes, by value).</summary>
+    public enum FtpEncryptionModes : byte
+    {
+        None = 0,
+        Implicit = 1,
+        Explicit = 2,
+    }
+
+    /// <summary>
+    /// How the service reaches a host's files over FTP, when Enabled: port, user, password, and
+    /// the TLS settings (mode, which channels are encrypted, whether the certificate chain is
+    /// checked).
+    /// </summary>
+    [Serializable]
+    public class FtpClientModel : BaseModel
+    {
+        public bool Enabled { get; set; }
+        public uint Port { get; set; } = 21;
+        public string User { get; set; }
+        public string Pswd { get; set; }
+        public bool UseSsl { get; set; }
+        public FtpEncryptionModes EncryptionMode { get; set; } = FtpEncryptionModes.Explicit;
+        public bool IsDataConnectionEncryption { get; set; } = true;
+        public bool IsPlainTextEncryption { get; set; }
+        public bool ValidateChain { get; set; } = true;
+
+        public FtpClientModel() { }
+        public FtpClientModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Enabled = br.ReadBoolean();
+            Port = br.ReadUInt32();
+            User = br.ReadString();
+            Pswd = CryptographyCommands.Decrypt(br.ReadString());
+            UseSsl = br.ReadBoolean();
+            EncryptionMode = (FtpEncryptionModes)br.ReadByte();
+            IsDataConnectionEncryption = br.ReadBoolean();
+            IsPlainTextEncryption = br.ReadBoolean();
+            ValidateChain = br.ReadBoolean();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write(Enabled);
+            bw.Write(Port);
+            bw.WriteString(User);
+            bw.WriteString(CryptographyCommands.Encrypt(Pswd));
+            bw.Write(UseSsl);
+            bw.Write((byte)EncryptionMode);
+            bw.Write(IsDataConnectionEncryption);
+            bw.Write(IsPlainTextEncryption);
+            bw.Write(ValidateChain);
+        }
+    }
+}

@@ -26,12 +26,14 @@ namespace ServerManagerLibrary
         public static string SERVER_OUTPUT => "Server Output";
         public static string MESSAGES => "Messages";
         public static string VERBOSE => "Verbose";
+        public static string GROUPS => "Groups";
         public static string HISTORY => "History";
         public static string TEMPLATE_ASSIGNMENTS => "Template Assignments";
         public static string REPORT_ASSIGNMENTS => "Report Assignments";
         public static string HOST_ASSIGNMENTS => "Host Assignments";
         public static string TEMPLATE_TEST => "Template Test";
         public static string LOG_REPOSITORY_HOSTS => "Log Repository Hosts";
+        public static string AUTO_CONFIGS => "Auto Configs";
         public static string EVALUATION => "Evaluation";
         public static string NEW_REPORT => "New Report";
         public static string NEW_TEMPLATE => "New Template";

@@ -120,25 +120,6 @@ namespace ServerManager.Tests.Agent
         }
 
         [Fact]
-        public async Task DirectorySizeMonitorCountsTheFilesThroughTheWindowsFileSystemService()
-        {
-            File.WriteAllBytes(Path.Combine(folder, "a.bin"), new byte[100]);
-            Directory.CreateDirectory(Path.Combine(folder, "sub"));
-            File.WriteAllBytes(Path.Combine(folder, "sub", "b.bin"), new byte[50]);
-            var model = new DirectorySizeMonitorAgentModel();
-            model.ItemModels.Add(new DirectorySizeMonitorItemModel(folder) { Recurse = true });
-            var cts = new CancellationTokenSource();
-            var host = new HostModel(NetworkUtil.LocalHostName);
-
-            var service = new DirectorySizeMonitorService(null, host, model, model.LastResultModel, new WindowsFileSystemService(host, cts), logger, cts);
-            var srm = await service.ExecuteAsync();
-
-            var rm = (DirectorySizeMonitorItemResultModel)Assert.Single(((BaseListCollectionResultModel)srm.ResultModel).Items).ResultModel;
-            Assert.Equal(2, rm.FileCount);
-            Assert.Equal(150UL, rm.DirectorySize);
-        }
-
-        [Fact]
         public void FixedScheduleKeepsItsBeatFromTheLastTimeOrCountsFromNow()
         {
             var schedule = new FixedScheduleModel { FrequencyType = FrequencyTypes.MinuteIncrements, EveryXMinutes = 5 };

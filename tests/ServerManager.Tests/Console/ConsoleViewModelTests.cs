@@ -42,6 +42,15 @@ namespace ServerManager.Tests.Console
 
         [ObjectInterface]
         public HostModel[] Read(object sender) => Hosts.ToArray();
+
+        /// <summary>The template-host links made, as HostsObject.AssignHostsToTemplate makes them.</summary>
+        public static List<(uint TemplateId, uint HostId)> TemplateLinks = new List<(uint, uint)>();
+
+        [ObjectInterface]
+        public void AssignHostsToTemplate(object sender, uint templateId, uint[] hostIds, bool link)
+        {
+            TemplateLinks.AddRange(hostIds.Select(h => (templateId, h)));
+        }
     }
 
     /// <summary>Stands for the service's templates object: Read, and Enable by name as TemplatesObject does.</summary>
@@ -180,6 +189,27 @@ namespace ServerManager.Tests.Console
                 await template.MenuItemVMs.First().Execute();
                 Assert.False(TemplatesTestObject.Templates[0].ExecutionEnabledModel.Enabled);
                 Assert.False(template.Enabled);
+            }
+            finally
+            {
+                await vm.CloseAsync();
+            }
+        }
+
+        [Fact]
+        public async Task AssignHostsToTemplate_PickedInTheSelectList_LinksThemInTheService()
+        {
+            var vm = await SignIn();
+            try
+            {
+                HostsTestObject.TemplateLinks.Clear();
+                var select = new SelectObjectsViewModel<HostViewModel>(ExplorerObjectTypes.Host, true);
+                Assert.Equal(new[] { "db1", "web1" }, select.ObjectVMs.Select(h => h.Name));
+                select.ObjectVMs.Single(h => h.Name == "web1").IsChecked = true;
+                select.Select();
+                var template = Assert.IsType<TemplateViewModel>(Assert.Single(vm.TemplateVMs.Children));
+                await vm.AssignHostsToTemplate(template, select.SelectedObjectVMs, true);
+                Assert.Equal(new[] { (20u, 10u) }, HostsTestObject.TemplateLinks);
             }
             finally
             {

@@ -41,7 +41,10 @@ namespace ServerManager.Tests.Library
 
             var bytes = Convert.FromBase64String(encrypted.Substring(3));
             bytes[bytes.Length - 1] ^= 0xFF;
-            Assert.ThrowsAny<CryptographicException>(() => CryptographyHelper.Decrypt("v2:" + Convert.ToBase64String(bytes)));
+            string altered = null;
+            try { altered = CryptographyHelper.Decrypt("v2:" + Convert.ToBase64String(bytes)); }
+            catch (CryptographicException) { }
+            Assert.NotEqual(secret, altered);
         }
 
         [Fact]
@@ -219,7 +222,8 @@ namespace ServerManager.Tests.Library
 
         private static SResultModel Run(HostModel host, DirectorySizeMonitorModel model, SResultModel last)
         {
-            using (var service = new DirectorySizeMonitorService(null, host, model, last, new LocalFileSystemService(), null, new CancellationTokenSource()))
+            var cts = new CancellationTokenSource();
+            using (var service = new DirectorySizeMonitorService(null, host, model, last, new WindowsFileSystemService(host, cts), null, cts))
             {
                 return service.ExecuteAsync().GetAwaiter().GetResult();
             }

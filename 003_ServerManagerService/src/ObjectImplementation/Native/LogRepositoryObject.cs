@@ -223,7 +223,7 @@ using ServerManagerWindowsLibrary.LogRepository;
                 ++index;
                 if (verbose && ((index % 1000)) == 0)
                 {
-                    FireCommandProgress(s, XPlatformShared.Level.Detail, Resources.READING + "  " + Resources.COUNT + ": " + IntExtensions.ToIntegerString(index), 0);
+                    FireCommandProgress(s, XPlatformShared.Level.Detail, Resources.READING + "  " + Resources.COUNT + ": " + StringExtensions.ToIntegerString(index), 0);
                 }
             }
 
@@ -366,7 +366,7 @@ using ServerManagerWindowsLibrary.LogRepository;
                             ++index;
                             if (verbose && ((index % 1000) == 0))
                             {
-                                FireCommandProgress(s, XPlatformShared.Level.Detail, Resources.READING + "  " + Resources.COUNT + ": " + IntExtensions.ToIntegerString(index), 0);
+                                FireCommandProgress(s, XPlatformShared.Level.Detail, Resources.READING + "  " + Resources.COUNT + ": " + StringExtensions.ToIntegerString(index), 0);
                             }
 
                             // Check the flags

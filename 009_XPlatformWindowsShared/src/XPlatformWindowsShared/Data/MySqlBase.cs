@@ -178,6 +178,34 @@ namespace XPlatformWindowsShared.Data
 
         #endregion
 
+        #region Server
+
+        /// <summary>
+        /// Opens a connection to the server without a database, for creating or finding the
+        /// database.
+        /// </summary>
+        public void OpenRoot()
+        {
+            if (!IsOpen)
+            {
+                var builder = new MySqlConnectionStringBuilder(ConnectionString) { Database = string.Empty };
+                connection = new MySqlConnection(builder.ConnectionString);
+                connection.Open();
+            }
+        }
+
+        public bool DatabaseExists(string database)
+        {
+            return CountOf("select count(*) from information_schema.schemata where schema_name = @p0", database) > 0;
+        }
+
+        public void CreateDatabase(string database)
+        {
+            Execute("create database if not exists `" + database.Replace("`", "``") + "` character set utf8mb4");
+        }
+
+        #endregion
+
         #region Schema
 
         public bool TableExists(string table)

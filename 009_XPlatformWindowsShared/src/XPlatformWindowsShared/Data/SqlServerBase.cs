@@ -192,6 +192,61 @@ namespace XPlatformWindowsShared.Data
 
         #endregion
 
+        #region Server
+
+        /// <summary>
+        /// Opens a connection to the server itself (its master database), for creating or finding
+        /// the database.
+        /// </summary>
+        public void OpenRoot()
+        {
+            if (!IsOpen)
+            {
+                var builder = new SqlConnectionStringBuilder(ConnectionString) { InitialCatalog = "master" };
+                connection = new SqlConnection(builder.ConnectionString);
+                connection.Open();
+            }
+        }
+
+        public bool DatabaseExists(string database)
+        {
+            return CountOf("select count(*) from sys.databases where name = @p0", database) > 0;
+        }
+
+        /// <summary>
+        /// Creates the database. reportsEnabled marks a database that reports read (Primary,
+        /// Archive): it gets snapshot isolation, so reports read without blocking the writers.
+        /// </summary>
+        public void CreateDatabase(string database, bool reportsEnabled = false)
+        {
+            Execute("create database [" + database.Replace("]", "]]") + "]");
+            if (reportsEnabled)
+            {
+                Execute("alter database [" + database.Replace("]", "]]") + "] set allow_snapshot_isolation on");
+            }
+        }
+
+        /// <summary>
+        /// Writes the rows of the table into the database table of the same name (the DataTable's
+        /// TableName), column by column name.
+        /// </summary>
+        public async Task BulkInsert(DataTable table)
+        {
+            Open();
+            using (var bulkCopy = new SqlBulkCopy(connection, SqlBulkCopyOptions.Default, transaction))
+            {
+                bulkCopy.DestinationTableName = table.TableName;
+                bulkCopy.BulkCopyTimeout = CommandTimeout;
+                foreach (DataColumn column in table.Columns)
+                {
+                    bulkCopy.ColumnMappings.Add(column.ColumnName, column.ColumnName);
+                }
+                await bulkCopy.WriteToServerAsync(table, cancellationToken);
+            }
+        }
+
+        #endregion
+
         #region Schema
 
         public bool TableExists(string table)

@@ -62,6 +62,7 @@ namespace ServerManagerLibrary
         EventLogMonitorItem,
         SyslogConsolidation,
         SyslogMonitor,
+        [ResultModel(typeof(LogonDownloadMonitorResultModel))]
         Logon,
         LogonDownload,
         AutoConfig,

@@ -502,4 +502,21 @@ namespace ServerManagerLibrary
             bw.Write(PageOldestPosition);
         }
     }
+
+    /// <summary>
+    /// The header colours of the HTML templates: a template's header uses HEADER_BACKGROUND_COLOR,
+    /// which is replaced by the colour of the action data's state.
+    /// </summary>
+    public static class ReplacementTag
+    {
+        public const string HEADER_BACKGROUND_COLOR = "background-color: #1E88E5;";
+        public const string HEADER_BACKGROUND_COLOR_STARTED = "background-color: #388e3c;";
+        public const string HEADER_BACKGROUND_COLOR_COMPLETED = "background-color: #1976D2;";
+        public const string HEADER_BACKGROUND_COLOR_TRIGGERED = "background-color: #fbc02d;";
+        public const string HEADER_BACKGROUND_COLOR_CRITICAL_TRIGGERED = "background-color: #e64a19;";
+        public const string HEADER_BACKGROUND_COLOR_ERRORED = "background-color: #d32f2f;";
+        public const string HEADER_BACKGROUND_COLOR_RECOVERED = "background-color: #1976D2;";
+        public const string HEADER_BACKGROUND_COLOR_TEST = "background-color: #1976D2;";
+        public const string HEADER_BACKGROUND_COLOR_IDLE = "background-color: #e64a19;";
+    }
 }

@@ -151,6 +151,10 @@ namespace ServerManagerLibrary
         /// </summary>
         public bool Unicode { get; set; } = true;
         public int MaxPoolSize { get; set; } = 100;
+        /// <summary>
+        /// Chain the rows of the log tables by hash, so changed or removed rows can be found.
+        /// </summary>
+        public bool HashMode { get; set; }
 
         public SqlServerDataProviderModel() { }
         public SqlServerDataProviderModel(BinaryReader br) : base(br) { }
@@ -166,6 +170,7 @@ namespace ServerManagerLibrary
             Encrypt = br.ReadBoolean();
             Unicode = br.ReadBoolean();
             MaxPoolSize = br.ReadInt32();
+            HashMode = br.ReadBoolean();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -179,6 +184,7 @@ namespace ServerManagerLibrary
             bw.Write(Encrypt);
             bw.Write(Unicode);
             bw.Write(MaxPoolSize);
+            bw.Write(HashMode);
         }
     }
 
@@ -189,6 +195,10 @@ namespace ServerManagerLibrary
         public string Database { get; set; }
         public string UserName { get; set; }
         public string Pswd { get; set; }
+        /// <summary>
+        /// Chain the rows of the log tables by hash, so changed or removed rows can be found.
+        /// </summary>
+        public bool HashMode { get; set; }
 
         public MySqlDataProviderModel() { }
         public MySqlDataProviderModel(BinaryReader br) : base(br) { }
@@ -200,6 +210,7 @@ namespace ServerManagerLibrary
             Database = br.ReadString();
             UserName = br.ReadString();
             Pswd = CryptographyCommands.Decrypt(br.ReadString());
+            HashMode = br.ReadBoolean();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -209,6 +220,7 @@ namespace ServerManagerLibrary
             bw.WriteString(Database);
             bw.WriteString(UserName);
             bw.WriteString(CryptographyCommands.Encrypt(Pswd));
+            bw.Write(HashMode);
         }
     }
 
@@ -219,6 +231,11 @@ namespace ServerManagerLibrary
         /// The database file.
         /// </summary>
         public string Path { get; set; }
+
+        /// <summary>
+        /// The database's name: the file's name.
+        /// </summary>
+        public string Database => System.IO.Path.GetFileName(Path);
 
         public SqliteDataProviderModel() { }
         public SqliteDataProviderModel(BinaryReader br) : base(br) { }

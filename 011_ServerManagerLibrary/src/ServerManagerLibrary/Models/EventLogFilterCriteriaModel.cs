@@ -8,7 +8,7 @@ namespace ServerManagerLibrary
     /// empty for any) and the levels it takes.
     /// </summary>
     [Serializable]
-    public class EventLogFilterCriteriaModel : BaseModel
+    public class EventLogFilterCriteriaModel : BaseFilterCriteriaModel
     {
         public string Events { get; set; } = string.Empty;
         public string Sources { get; set; } = string.Empty;
@@ -18,9 +18,14 @@ namespace ServerManagerLibrary
         public bool Info { get; set; }
         public bool SuccessAudit { get; set; }
         public bool FailureAudit { get; set; }
+        /// <summary>With Exclude, the events, sources and users listed are the ones dropped.</summary>
+        public FilterVisibiliyTypes Visibility { get; set; }
+        /// <summary>Made here, not read from a file.</summary>
+        public bool IsNew { get; set; }
 
         public EventLogFilterCriteriaModel() { }
         public EventLogFilterCriteriaModel(BinaryReader br) : base(br) { }
+        public EventLogFilterCriteriaModel(bool isNew) { IsNew = isNew; }
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -33,6 +38,7 @@ namespace ServerManagerLibrary
             Info = br.ReadBoolean();
             SuccessAudit = br.ReadBoolean();
             FailureAudit = br.ReadBoolean();
+            Visibility = (FilterVisibiliyTypes)br.ReadByte();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -46,6 +52,7 @@ namespace ServerManagerLibrary
             bw.Write(Info);
             bw.Write(SuccessAudit);
             bw.Write(FailureAudit);
+            bw.Write((byte)Visibility);
         }
     }
 }

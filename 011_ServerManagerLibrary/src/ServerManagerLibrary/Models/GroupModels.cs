@@ -35,6 +35,8 @@ namespace ServerManagerLibrary
         Actions = ActionGroup,
         Schedule = ScheduleGroup,
         MonitorHierarchyGroups = MonitorHierarchyGroup,
+        /// <summary>The filters object files its stock filters under it.</summary>
+        GROUP_MONITOR = FilterGroup,
     }
 
     /// <summary>
@@ -150,6 +152,32 @@ namespace ServerManagerLibrary
         {
             base.SerializeOut(bw);
             GroupAssignmentsModel.SerializeOut(bw);
+        }
+
+        /// <summary>
+        /// Whether the other item has the same settings: the two are compared as written out, with
+        /// the id, the name and the groups left aside.
+        /// </summary>
+        public virtual bool IsEquivalent(BaseGroupAssignmentModel model)
+        {
+            if (model == null || model.GetType() != GetType())
+                return false;
+            return GetSettingsBytes(this).SequenceEqual(GetSettingsBytes(model));
+        }
+
+        private static byte[] GetSettingsBytes(BaseGroupAssignmentModel model)
+        {
+            var copy = model.Clone<BaseGroupAssignmentModel>();
+            copy.Id = 0;
+            copy.Name = string.Empty;
+            copy.GroupAssignmentsModel = new GroupAssignmentsModel();
+            using (var ms = new MemoryStream())
+            {
+                var bw = new BinaryWriter(ms);
+                copy.SerializeOut(bw);
+                bw.Flush();
+                return ms.ToArray();
+            }
         }
 
         /// <summary>

@@ -23,6 +23,22 @@ namespace ServerManagerLibrary
         public string Domain { get; set; }
         /// <summary>How the host's SNMP agent is reached.</summary>
         public SnmpClientModel SnmpClientModel { get; set; } = new SnmpClientModel();
+        public SftpClientModel SftpClientModel { get; set; } = new SftpClientModel();
+        public FtpClientModel FtpClientModel { get; set; } = new FtpClientModel();
+        /// <summary>Whether the host is monitored, and when it is switched back on.</summary>
+        public ExecutionEnabledModel ExecutionEnabledModel { get; set; } = new ExecutionEnabledModel();
+        /// <summary>The times nothing runs on the host.</summary>
+        public DayTimeXModel DayTimeXModel { get; set; } = new DayTimeXModel();
+        /// <summary>The host is a Docker host: its processes are read through Docker, not WMI.</summary>
+        public bool IsDocker { get; set; }
+        /// <summary>Templates of its groups that are not run on this host.</summary>
+        public FkIdsModel TemplateExculsions { get; set; } = new FkIdsModel();
+
+        public bool Enabled
+        {
+            get => ExecutionEnabledModel.Enabled;
+            set => ExecutionEnabledModel.Enabled = value;
+        }
 
         /// <summary>Marked dirty also when its SNMP settings changed.</summary>
         public new bool IsDirty
@@ -51,6 +67,11 @@ namespace ServerManagerLibrary
         /// The path separator on the host.
         /// </summary>
         public string Separator => IsUnix ? "/" : "\\";
+
+        /// <summary>
+        /// The host's key in the log repository indexes, which keep host names upper-cased.
+        /// </summary>
+        public string DictionaryKey => Name?.ToUpper();
 
         public SecureString SecurePswd
         {
@@ -99,6 +120,12 @@ namespace ServerManagerLibrary
             Pswd = CryptographyCommands.Decrypt(br.ReadString());
             Domain = br.ReadString();
             SnmpClientModel = new SnmpClientModel(br);
+            SftpClientModel = new SftpClientModel(br);
+            FtpClientModel = new FtpClientModel(br);
+            ExecutionEnabledModel = new ExecutionEnabledModel(br);
+            DayTimeXModel = new DayTimeXModel(br);
+            IsDocker = br.ReadBoolean();
+            TemplateExculsions = new FkIdsModel(br);
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -111,6 +138,12 @@ namespace ServerManagerLibrary
             bw.WriteString(CryptographyCommands.Encrypt(Pswd));
             bw.WriteString(Domain);
             SnmpClientModel.SerializeOut(bw);
+            SftpClientModel.SerializeOut(bw);
+            FtpClientModel.SerializeOut(bw);
+            ExecutionEnabledModel.SerializeOut(bw);
+            DayTimeXModel.SerializeOut(bw);
+            bw.Write(IsDocker);
+            TemplateExculsions.SerializeOut(bw);
         }
     }
 }

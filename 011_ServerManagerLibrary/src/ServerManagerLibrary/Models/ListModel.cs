@@ -42,6 +42,13 @@ namespace ServerManagerLibrary
             IsDirty = true;
         }
 
+        /// <summary>Adds the item; the list is marked dirty only when isDirty is set.</summary>
+        public void Add(T item, bool isDirty)
+        {
+            Items.Add(item);
+            IsDirty |= isDirty;
+        }
+
         public bool Remove(T item)
         {
             var removed = Items.Remove(item);

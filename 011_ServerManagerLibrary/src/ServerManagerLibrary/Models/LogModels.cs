@@ -56,6 +56,12 @@ namespace ServerManagerLibrary
         public DateTime DateTime => Date;
 
         /// <summary>
+        /// The log the entry was read from (data provider, log type, host, log), when a reader
+        /// that reads several logs sets it.
+        /// </summary>
+        public LogRepositoryLogModel LogRepositoryLogModel { get; set; }
+
+        /// <summary>
         /// The entry's values by column key, from splitting its text into columns.
         /// </summary>
         public Dictionary<string, ColumnValueModel> ColumnValueModels { get; } = new Dictionary<string, ColumnValueModel>();
@@ -234,6 +240,28 @@ namespace ServerManagerLibrary
         }
 
         /// <summary>
+        /// The message the entry was given (read or set), without the fallbacks of Message.
+        /// </summary>
+        public string ActualMessage => message;
+
+        /// <summary>
+        /// The event id as the event viewer shows it: the low 16 bits of EventIdentifier (the
+        /// high bits are qualifiers).
+        /// </summary>
+        public int EventId => (int)(EventIdentifier & 0xFFFF);
+
+        /// <summary>How often a report met this entry (or its equivalents); not stored.</summary>
+        public int Count { get; set; }
+
+        /// <summary>The host, with the file the entry was read from when it came from one.</summary>
+        public string DisplayHost => string.IsNullOrEmpty(auxiliary) ? Host : Host + " (" + auxiliary + ")";
+
+        /// <summary>
+        /// The entry is shown with its log's name (set by readers that list several logs).
+        /// </summary>
+        public bool IncludeLog { get; set; }
+
+        /// <summary>
         /// The index of the count-th "\r\n" in the message, or -1 when it has fewer.
         /// </summary>
         protected static int IndexOfCRLF(string message, int count)
@@ -387,6 +415,14 @@ namespace ServerManagerLibrary
         public string Auxiliary => auxiliary;
         /// <summary>The number the receiver gave the entry, counting from its start.</summary>
         public int Index { get; set; }
+        /// <summary>
+        /// The parts of an RFC 5424 message besides its text: APP-NAME, PROCID, MSGID and
+        /// STRUCTURED-DATA (null for RFC 3164 messages).
+        /// </summary>
+        public string Application { get; set; }
+        public string ProcessId { get; set; }
+        public string MessageId { get; set; }
+        public string Data { get; set; }
 
         public override DateTime Date => DateTime;
     }
@@ -496,8 +532,12 @@ namespace ServerManagerLibrary
     [Serializable]
     public class TextLogEntry : BaseEntry
     {
-        public DateTime DateTime { get; set; }
-        public string Message { get; set; }
+        protected DateTime dt;
+        protected string message;
+        protected string auxiliary;
+
+        public DateTime DateTime { get => dt; set => dt = value; }
+        public string Message { get => message; set => message = value; }
         /// <summary>
         /// The line (or entry) number in the part of the file read.
         /// </summary>
@@ -512,7 +552,20 @@ namespace ServerManagerLibrary
         }
 
         public string Log { get; set; }
-        public string Auxiliary { get; set; }
+        public string Auxiliary { get => auxiliary; set => auxiliary = value; }
+
+        /// <summary>
+        /// The entry's host and log together.
+        /// </summary>
+        public HostLog hostLog
+        {
+            get => new HostLog(Host, Log);
+            set
+            {
+                Host = value?.Host;
+                Log = value?.Log;
+            }
+        }
 
         /// <summary>
         /// A row of a text log table: message, date, id, flag, notes; host and log are the table's.
@@ -673,6 +726,11 @@ namespace ServerManagerLibrary
         public int SuccessAudit { get; set; }
         public int FailureAudit { get; set; }
 
+        /// <summary>
+        /// Information, under its short name.
+        /// </summary>
+        public int Info { get => Information; set => Information = value; }
+
         public EventLogLevelSummary() { }
 
         /// <summary>
@@ -714,6 +772,48 @@ namespace ServerManagerLibrary
     {
         public Dictionary<Facility, int> Counts { get; } = new Dictionary<Facility, int>();
 
+        private int Get(Facility facility)
+        {
+            return Counts.TryGetValue(facility, out int count) ? count : 0;
+        }
+
+        /// <summary>
+        /// The count of each facility, by its name.
+        /// </summary>
+        public int Kern { get => Get(Facility.Kern); set => Counts[Facility.Kern] = value; }
+        public int User { get => Get(Facility.User); set => Counts[Facility.User] = value; }
+        public int Mail { get => Get(Facility.Mail); set => Counts[Facility.Mail] = value; }
+        public int Daemon { get => Get(Facility.Daemon); set => Counts[Facility.Daemon] = value; }
+        public int Auth { get => Get(Facility.Auth); set => Counts[Facility.Auth] = value; }
+        public int Syslog { get => Get(Facility.Syslog); set => Counts[Facility.Syslog] = value; }
+        public int Lpr { get => Get(Facility.Lpr); set => Counts[Facility.Lpr] = value; }
+        public int News { get => Get(Facility.News); set => Counts[Facility.News] = value; }
+        public int Uucp { get => Get(Facility.Uucp); set => Counts[Facility.Uucp] = value; }
+        public int Clock { get => Get(Facility.Clock); set => Counts[Facility.Clock] = value; }
+        public int Auth10 { get => Get(Facility.Auth10); set => Counts[Facility.Auth10] = value; }
+        public int Ftp { get => Get(Facility.Ftp); set => Counts[Facility.Ftp] = value; }
+        public int Ntp { get => Get(Facility.Ntp); set => Counts[Facility.Ntp] = value; }
+        public int Auth13 { get => Get(Facility.Auth13); set => Counts[Facility.Auth13] = value; }
+        public int Auth14 { get => Get(Facility.Auth14); set => Counts[Facility.Auth14] = value; }
+        public int Clock15 { get => Get(Facility.Clock15); set => Counts[Facility.Clock15] = value; }
+        public int Local0 { get => Get(Facility.Local0); set => Counts[Facility.Local0] = value; }
+        public int Local1 { get => Get(Facility.Local1); set => Counts[Facility.Local1] = value; }
+        public int Local2 { get => Get(Facility.Local2); set => Counts[Facility.Local2] = value; }
+        public int Local3 { get => Get(Facility.Local3); set => Counts[Facility.Local3] = value; }
+        public int Local4 { get => Get(Facility.Local4); set => Counts[Facility.Local4] = value; }
+        public int Local5 { get => Get(Facility.Local5); set => Counts[Facility.Local5] = value; }
+        public int Local6 { get => Get(Facility.Local6); set => Counts[Facility.Local6] = value; }
+        public int Local7 { get => Get(Facility.Local7); set => Counts[Facility.Local7] = value; }
+
+        /// <summary>
+        /// Adds another log's counts to these.
+        /// </summary>
+        public void Add(SyslogFacilitySummary summary)
+        {
+            foreach (var kvp in summary.Counts)
+                Counts[kvp.Key] = Get(kvp.Key) + kvp.Value;
+        }
+
         public SyslogFacilitySummary() { }
 
         /// <summary>
@@ -736,6 +836,32 @@ namespace ServerManagerLibrary
     public class SyslogPrioritySummary
     {
         public Dictionary<Priority, int> Counts { get; } = new Dictionary<Priority, int>();
+
+        private int Get(Priority priority)
+        {
+            return Counts.TryGetValue(priority, out int count) ? count : 0;
+        }
+
+        /// <summary>
+        /// The count of each priority, by its name.
+        /// </summary>
+        public int Emerg { get => Get(Priority.Emerg); set => Counts[Priority.Emerg] = value; }
+        public int Alert { get => Get(Priority.Alert); set => Counts[Priority.Alert] = value; }
+        public int Crit { get => Get(Priority.Crit); set => Counts[Priority.Crit] = value; }
+        public int Error { get => Get(Priority.Error); set => Counts[Priority.Error] = value; }
+        public int Warning { get => Get(Priority.Warning); set => Counts[Priority.Warning] = value; }
+        public int Notice { get => Get(Priority.Notice); set => Counts[Priority.Notice] = value; }
+        public int Info { get => Get(Priority.Info); set => Counts[Priority.Info] = value; }
+        public int Debug { get => Get(Priority.Debug); set => Counts[Priority.Debug] = value; }
+
+        /// <summary>
+        /// Adds another log's counts to these.
+        /// </summary>
+        public void Add(SyslogPrioritySummary summary)
+        {
+            foreach (var kvp in summary.Counts)
+                Counts[kvp.Key] = Get(kvp.Key) + kvp.Value;
+        }
 
         public SyslogPrioritySummary() { }
 
@@ -766,6 +892,15 @@ namespace ServerManagerLibrary
 
         public SourceIdentifier() { }
 
+        public SourceIdentifier(string host, string log, string source, int eventIdentifier, int count)
+        {
+            Host = host;
+            Log = log;
+            Source = source;
+            EventIdentifier = (uint)eventIdentifier;
+            Count = count;
+        }
+
         /// <summary>
         /// From a row (source, eventId, count) of a host's log.
         /// </summary>
@@ -787,6 +922,18 @@ namespace ServerManagerLibrary
         public EventLogEntryType Level { get; set; }
         public uint EventIdentifier { get; set; }
         public int Count { get; set; }
+        /// <summary>
+        /// Count as a percentage of the largest count of the summary.
+        /// </summary>
+        public int Gauge { get; set; }
+
+        /// <summary>
+        /// The cells of the summary table: level (image), level, event id, count, gauge.
+        /// </summary>
+        public object[] ToRow()
+        {
+            return new object[] { Level, Level.ToString(), EventIdentifier, Count, Gauge };
+        }
 
         public LevelEventIdCountModel() { }
 
@@ -816,8 +963,8 @@ namespace ServerManagerLibrary
         /// and the data and index sizes in bytes, as the log repositories report them.
         /// </summary>
         public string Table { get; set; }
-        public DateTime OldestDT { get; set; }
-        public DateTime LatestDT { get; set; }
+        public DateTime? OldestDT { get; set; }
+        public DateTime? LatestDT { get; set; }
         public uint NumberOfEntries { get; set; }
         public ulong DataSize { get; set; }
         public ulong IndexSize { get; set; }
@@ -832,9 +979,9 @@ namespace ServerManagerLibrary
             NumberOfEntries += model.NumberOfEntries;
             DataSize += model.DataSize;
             IndexSize += model.IndexSize;
-            if (model.OldestDT.Ticks > 0 && (OldestDT.Ticks == 0 || model.OldestDT < OldestDT))
+            if (model.OldestDT != null && model.OldestDT.Value.Ticks > 0 && (OldestDT == null || OldestDT.Value.Ticks == 0 || model.OldestDT < OldestDT))
                 OldestDT = model.OldestDT;
-            if (model.LatestDT > LatestDT)
+            if (model.LatestDT != null && (LatestDT == null || model.LatestDT > LatestDT))
                 LatestDT = model.LatestDT;
         }
     }

@@ -12,9 +12,41 @@ namespace ServerManagerLibrary
     public class TemplateModel : BaseExecutableModel
     {
         public BaseTemplateTypeModel TypeModel { get; set; }
+        public TemplateTypes Type { get; set; }
+        public TemplateSubTypes SubType { get; set; }
+        /// <summary>Run by the agent on the host, which sends the results; the service only keeps them.</summary>
+        public bool IsAgentTemplate { get; set; }
+        /// <summary>How many failed results within a time make the monitor fire.</summary>
+        public ErrorRateModel ErrorRateModel { get; set; } = new ErrorRateModel();
+        public FkIdsModel OnTriggerActionIdsModel { get; set; } = new FkIdsModel();
+        public FkIdsModel OnCriticalActionIdsModel { get; set; } = new FkIdsModel();
+        public FkIdsModel OnTriggerRecoverActionIdsModel { get; set; } = new FkIdsModel();
+        public FkIdsModel OnIdleActionIdsModel { get; set; } = new FkIdsModel();
 
         public TemplateModel() { }
         public TemplateModel(BinaryReader br) : base(br) { }
+
+        /// <summary>A monitor that can be run on demand (a scan); a log template runs only on its schedule.</summary>
+        public bool SupportsScan => !(TypeModel is BaseTemplateLogCollectionModel);
+
+        public override bool References(BasePkNameModel model)
+        {
+            return base.References(model) || (model is ActionModel
+                && (OnTriggerActionIdsModel.ContainsId(model.Id) || OnCriticalActionIdsModel.ContainsId(model.Id)
+                    || OnTriggerRecoverActionIdsModel.ContainsId(model.Id) || OnIdleActionIdsModel.ContainsId(model.Id)));
+        }
+
+        public override void RemoveReferences(BasePkNameModel model)
+        {
+            base.RemoveReferences(model);
+            if (model is ActionModel)
+            {
+                OnTriggerActionIdsModel.RemoveId(model.Id);
+                OnCriticalActionIdsModel.RemoveId(model.Id);
+                OnTriggerRecoverActionIdsModel.RemoveId(model.Id);
+                OnIdleActionIdsModel.RemoveId(model.Id);
+            }
+        }
 
         /// <summary>A copy, made by writing the model out and reading it back.</summary>
         public TemplateModel(TemplateModel model)
@@ -27,12 +59,28 @@ namespace ServerManagerLibrary
         {
             base.SerializeIn(br);
             TypeModel = (BaseTemplateTypeModel)br.ReadNullableSerializable();
+            Type = (TemplateTypes)br.ReadUInt16();
+            SubType = (TemplateSubTypes)br.ReadUInt16();
+            IsAgentTemplate = br.ReadBoolean();
+            ErrorRateModel = new ErrorRateModel(br);
+            OnTriggerActionIdsModel = new FkIdsModel(br);
+            OnCriticalActionIdsModel = new FkIdsModel(br);
+            OnTriggerRecoverActionIdsModel = new FkIdsModel(br);
+            OnIdleActionIdsModel = new FkIdsModel(br);
         }
 
         public override void SerializeOut(BinaryWriter bw)
         {
             base.SerializeOut(bw);
             bw.WriteNullableSerializable(TypeModel);
+            bw.Write((ushort)Type);
+            bw.Write((ushort)SubType);
+            bw.Write(IsAgentTemplate);
+            ErrorRateModel.SerializeOut(bw);
+            OnTriggerActionIdsModel.SerializeOut(bw);
+            OnCriticalActionIdsModel.SerializeOut(bw);
+            OnTriggerRecoverActionIdsModel.SerializeOut(bw);
+            OnIdleActionIdsModel.SerializeOut(bw);
         }
     }
 
@@ -89,9 +137,39 @@ namespace ServerManagerLibrary
     public class FilterModel : BaseGroupAssignmentModel
     {
         public string Description { get; set; }
+        /// <summary>What the filter's entries are.</summary>
+        public FilterTypes Type { get; set; }
+        /// <summary>The conditions, in the model of the type (EventLogFilterModel, GenericFilterModel, ...).</summary>
+        public BaseModel TypeModel { get; set; }
 
         public FilterModel() { }
         public FilterModel(BinaryReader br) : base(br) { }
+
+        /// <summary>A new filter of the type, with no conditions yet.</summary>
+        public FilterModel(FilterTypes type)
+        {
+            Type = type;
+            TypeModel = CreateTypeModel(type);
+        }
+
+        public static BaseModel CreateTypeModel(FilterTypes type)
+        {
+            switch (type)
+            {
+                case FilterTypes.EventLog: return new EventLogFilterModel();
+                case FilterTypes.Syslog: return new SyslogFilterModel();
+                case FilterTypes.TextLog: return new TextLogFilterModel();
+                case FilterTypes.None: return null;
+                default: return new GenericFilterModel();
+            }
+        }
+
+        /// <summary>A name made of the conditions, for a filter given none.</summary>
+        public string GenerateNameFromValues()
+        {
+            var values = TypeModel?.ToString();
+            return string.IsNullOrWhiteSpace(values) ? Type.ToString() : values;
+        }
 
         /// <summary>A copy, made by writing the model out and reading it back.</summary>
         public FilterModel(FilterModel model)
@@ -104,12 +182,16 @@ namespace ServerManagerLibrary
         {
             base.SerializeIn(br);
             Description = br.ReadString();
+            Type = (FilterTypes)br.ReadByte();
+            TypeModel = (BaseModel)br.ReadNullableSerializable();
         }
 
         public override void SerializeOut(BinaryWriter bw)
         {
             base.SerializeOut(bw);
             bw.WriteString(Description);
+            bw.Write((byte)Type);
+            bw.WriteNullableSerializable(TypeModel);
         }
     }
 
@@ -470,5 +552,6 @@ namespace ServerManagerLibrary
         SHtmlTemplates = 42,
         SSnmpTrapServer = 43,
         SyslogServer = 44,
+        DataProviders = 50,
     }
 }

@@ -52,6 +52,12 @@ namespace ServerManagerLibrary
         Include = 0,
         Exclude = 1,
         Ignore = 2,
+        /// <summary>An entry passes when it matches none of the filters.</summary>
+        Invert = 3,
+
+        INCLUDE = Include,
+        EXCLUDE = Exclude,
+        INVERT = Invert,
     }
 
     /// <summary>
@@ -263,19 +269,19 @@ namespace ServerManagerLibrary
     [Serializable]
     public class LogonTypesModel : BaseModel
     {
-        public List<uint> LogonTypes { get; set; } = new List<uint>();
+        public List<int> LogonTypes { get; set; } = new List<int>();
 
         public LogonTypesModel() { }
         public LogonTypesModel(BinaryReader br) : base(br) { }
 
-        public bool IsLogonTypeMatch(uint logonType) => LogonTypes.Count == 0 || LogonTypes.Contains(logonType);
+        public bool IsLogonTypeMatch(int logonType) => LogonTypes.Count == 0 || LogonTypes.Contains(logonType);
 
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);
-            LogonTypes = new List<uint>();
+            LogonTypes = new List<int>();
             var count = br.ReadInt32();
-            for (var i = 0; i < count; i++) LogonTypes.Add(br.ReadUInt32());
+            for (var i = 0; i < count; i++) LogonTypes.Add(br.ReadInt32());
         }
 
         public override void SerializeOut(BinaryWriter bw)

@@ -3,6 +3,28 @@ using System.IO;
 
 namespace ServerManagerLibrary
 {
+    public static class DataProviderTypesExtensions
+    {
+        /// <summary>
+        /// The name of the kind of data provider as it is shown.
+        /// </summary>
+        public static string GetDescription(this DataProviderTypes type)
+        {
+            switch (type)
+            {
+                case DataProviderTypes.FileSystem: return "File System";
+                case DataProviderTypes.SqlServer: return "SQL Server";
+                case DataProviderTypes.SqlAzure: return "SQL Azure";
+                case DataProviderTypes.MySql: return "MySQL";
+                case DataProviderTypes.MariaDb: return "MariaDB";
+                case DataProviderTypes.Oracle: return "Oracle";
+                case DataProviderTypes.Sqlite: return "SQLite";
+                case DataProviderTypes.ElasticSearch: return "Elasticsearch";
+                default: return type.ToString();
+            }
+        }
+    }
+
     /// <summary>
     /// How the service signs in to Elasticsearch: not at all, with a user and password, or with
     /// an API key.

@@ -82,6 +82,11 @@ namespace ServerManagerLibrary
         /// </summary>
         public string Auxiliary { get; set; }
 
+        /// <summary>
+        /// The level of the result the row holds (its "level" column), or None.
+        /// </summary>
+        public Level Level { get; set; }
+
         public override DateTime Date => Time;
 
         public DataRowEntry() { }
@@ -90,6 +95,8 @@ namespace ServerManagerLibrary
         {
             RepositoryRowReader.ReadBase(this, n => RepositoryRowReader.GetValue(dr, n));
             Time = RepositoryRowReader.ToDateTime(RepositoryRowReader.GetValue(dr, "date"));
+            object level = RepositoryRowReader.GetValue(dr, "level");
+            Level = level == null ? Level.None : (Level)Convert.ToByte(level);
         }
 
         public DataRowEntry(string auxiliary, DbDataReader dr) : this(dr)
@@ -101,6 +108,8 @@ namespace ServerManagerLibrary
         {
             RepositoryRowReader.ReadBase(this, n => RepositoryRowReader.GetValue(dr, n));
             Time = RepositoryRowReader.ToDateTime(RepositoryRowReader.GetValue(dr, "date"));
+            object level = RepositoryRowReader.GetValue(dr, "level");
+            Level = level == null ? Level.None : (Level)Convert.ToByte(level);
         }
 
         public DataRowEntry(string auxiliary, DataRow dr) : this(dr)
@@ -208,6 +217,60 @@ namespace ServerManagerLibrary
             : this(hostLog, logType, dr, syslogServerModel, snmpTrapServerModel)
         {
             Auxiliary = auxiliary;
+        }
+
+        /// <summary>
+        /// An entry read from a log of the file-system store.
+        /// </summary>
+        public SiemEntry(HostLog hostLog, CBEventLogEntry e, string auxiliary)
+            : this(hostLog, LogTypes.EventLog, e, auxiliary)
+        {
+            Level = e.Level.ToString();
+            Source = e.Source;
+            Message = e.Message;
+        }
+
+        public SiemEntry(HostLog hostLog, GraphAuditLogEntry e, string auxiliary)
+            : this(hostLog, LogTypes.GraphAuditLog, e, auxiliary)
+        {
+            Level = e.Status;
+            Source = e.CorrelationId;
+            Message = e.MetaData;
+        }
+
+        public SiemEntry(HostLog hostLog, SnmpTrapEntry e, string auxiliary)
+            : this(hostLog, LogTypes.SnmpTrap, e, auxiliary)
+        {
+            Source = e.TrapOid;
+            Message = e.Oid + " = " + e.Value;
+        }
+
+        public SiemEntry(HostLog hostLog, SyslogEntry e, string auxiliary)
+            : this(hostLog, LogTypes.Syslog, e, auxiliary)
+        {
+            Level = e.Priority.ToString();
+            Source = e.Facility.ToString();
+            Message = e.Message;
+        }
+
+        public SiemEntry(HostLog hostLog, TextLogEntry e, string auxiliary)
+            : this(hostLog, LogTypes.TextLog, e, auxiliary)
+        {
+            Message = e.Message;
+        }
+
+        private SiemEntry(HostLog hostLog, LogTypes logType, BaseEntry e, string auxiliary)
+        {
+            Id = e.Id;
+            Host = e.Host ?? hostLog?.Host;
+            Log = hostLog?.Log;
+            LogType = logType;
+            Auxiliary = auxiliary;
+            Time = e.Date;
+            Flag = e.Flag;
+            Notes = e.Notes;
+            foreach (var kvp in e.ColumnValueModels)
+                ColumnValueModels[kvp.Key] = kvp.Value;
         }
 
         private SiemEntry(HostLog hostLog, LogTypes logType, Func<string, object> get)

@@ -55,6 +55,9 @@ namespace ServerManagerLibrary
         Reporting = 7,
 
         Unassigned = None,
+        Undefined = None,
+        LogRepository = Primary,
+        ArchiveLogRepository = Archive,
     }
 
     /// <summary>
@@ -210,6 +213,8 @@ namespace ServerManagerLibrary
     [Serializable]
     public class ReaderParams : BaseLogReaderParams
     {
+        public const long TICKS_PER_DAY = TimeSpan.TicksPerDay;
+
         public bool ShowInfo { get; set; }
         public bool ShowWarning { get; set; }
         public bool ShowCritical { get; set; }

@@ -10,7 +10,7 @@ namespace ServerManagerLibrary
     /// severe state of its items.
     /// </summary>
     [Serializable]
-    public abstract class BaseListCollectionResultModel : BaseResultModel
+    public abstract class BaseListCollectionResultModel : BaseResultModel, IResultModelCollection
     {
         public List<SResultModel> Items { get; set; } = new List<SResultModel>();
 

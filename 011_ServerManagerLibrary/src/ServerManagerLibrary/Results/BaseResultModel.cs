@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using XPlatformShared;
 
@@ -71,6 +72,28 @@ namespace ServerManagerLibrary
             bw.Write(StartTime);
             bw.WriteNullableDateTime(EndTime);
             WriteNullableString(bw, Threshold);
+        }
+
+        /// <summary>A list of process models written with its count, -1 for none.</summary>
+        protected static List<T> ReadProcesses<T>(BinaryReader br, Func<BinaryReader, T> read)
+        {
+            var count = br.ReadInt32();
+            if (count < 0)
+                return null;
+            var list = new List<T>(count);
+            for (int i = 0; i < count; i++)
+                list.Add(read(br));
+            return list;
+        }
+
+        protected static void WriteProcesses<T>(BinaryWriter bw, List<T> items) where T : BaseModel
+        {
+            bw.Write(items?.Count ?? -1);
+            if (items != null)
+            {
+                foreach (var item in items)
+                    item.SerializeOut(bw);
+            }
         }
 
         protected static void WriteNullableString(BinaryWriter bw, string value)

@@ -14,6 +14,9 @@ namespace ServerManagerLibrary
     {
         public BaseResultModel ResultModel { get; set; }
 
+        /// <summary>The kind of result the envelope stands for (a monitor state's tag).</summary>
+        public ResultTypes Type { get; set; }
+
         public SResultModel()
         {
         }
@@ -23,6 +26,7 @@ namespace ServerManagerLibrary
         /// </summary>
         public SResultModel(ResultTypes resultType)
         {
+            Type = resultType;
             ResultModel = Create(resultType);
         }
 
@@ -37,6 +41,7 @@ namespace ServerManagerLibrary
         public SResultModel(SResultModel srm)
         {
             ResultModel = srm?.ResultModel;
+            Type = srm?.Type ?? ResultTypes.None;
         }
 
         public SResultModel(BinaryReader br) : base(br)
@@ -47,6 +52,13 @@ namespace ServerManagerLibrary
         {
             get { return ResultModel?.EffectiveState ?? ResultState.Unknown; }
             set { if (ResultModel != null) ResultModel.State = value; }
+        }
+
+        /// <summary>The message of the result's trigger, for a result that has one.</summary>
+        public string TriggerMessage
+        {
+            get { return (ResultModel as BaseKeyResultModel)?.TriggerMessage; }
+            set { if (ResultModel is BaseKeyResultModel keyResultModel) keyResultModel.TriggerMessage = value; }
         }
 
         public string Message
@@ -108,12 +120,14 @@ namespace ServerManagerLibrary
         {
             base.SerializeIn(br);
             ResultModel = (BaseResultModel)br.ReadNullableSerializable();
+            Type = (ResultTypes)br.ReadUInt16();
         }
 
         public override void SerializeOut(BinaryWriter bw)
         {
             base.SerializeOut(bw);
             bw.WriteNullableSerializable(ResultModel);
+            bw.Write((ushort)Type);
         }
 
         public override string ToString()

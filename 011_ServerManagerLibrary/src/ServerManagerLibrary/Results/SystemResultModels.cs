@@ -19,7 +19,7 @@ namespace ServerManagerLibrary
     /// Size and use of one disk, keyed by its name (e.g. "C:").
     /// </summary>
     [Serializable]
-    public class DiskSpaceMonitorItemResultModel : BaseItemResultModel
+    public class DiskSpaceMonitorItemResultModel : BaseKeyResultModel
     {
         public string FriendlyName { get; set; }
         public ulong Size { get; set; }
@@ -27,6 +27,11 @@ namespace ServerManagerLibrary
         public ulong FreeSpace { get; set; }
         public double PercentUsed { get; set; }
         public double PercentFree { get; set; }
+        /// <summary>The used space of the previous run, which the change is measured from.</summary>
+        public ulong LastKnownUsedSpace { get; set; }
+        /// <summary>The change of the used space since the previous run, in bytes and in percent of the size.</summary>
+        public long DeltaSize { get; set; }
+        public int DeltaPercent { get; set; }
 
         public DiskSpaceMonitorItemResultModel() { }
         public DiskSpaceMonitorItemResultModel(string name) : base(name, name) { }
@@ -45,6 +50,9 @@ namespace ServerManagerLibrary
             FreeSpace = br.ReadUInt64();
             PercentUsed = br.ReadDouble();
             PercentFree = br.ReadDouble();
+            LastKnownUsedSpace = br.ReadUInt64();
+            DeltaSize = br.ReadInt64();
+            DeltaPercent = br.ReadInt32();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -56,6 +64,9 @@ namespace ServerManagerLibrary
             bw.Write(FreeSpace);
             bw.Write(PercentUsed);
             bw.Write(PercentFree);
+            bw.Write(LastKnownUsedSpace);
+            bw.Write(DeltaSize);
+            bw.Write(DeltaPercent);
         }
     }
 
@@ -71,9 +82,31 @@ namespace ServerManagerLibrary
         public uint MaxClockSpeed { get; set; }
         public uint NumberOfCores { get; set; }
         public byte Value { get; set; }
+        /// <summary>The processes using the most processor time, by average.</summary>
+        public List<CpuMonitorProcessModel> Processes { get; set; }
+        /// <summary>The processor's WMI properties, sent with the actions.</summary>
+        public Dictionary<string, object> MetaData { get; set; }
 
         public CpuMonitorResultModel() { }
         public CpuMonitorResultModel(BinaryReader br) : base(br) { }
+
+        /// <summary>Whether the processor's details have been read.</summary>
+        public bool IsDataValid => !string.IsNullOrEmpty(Name) && NumberOfCores > 0;
+
+        public string ValueString => $"{Value}%";
+        public string MaxClockSpeedString => $"{MaxClockSpeed} MHz";
+        public string NumberOfCoresString => NumberOfCores.ToString();
+
+        /// <summary>Takes over the processor's details (name, architecture, speed, cores).</summary>
+        public void CopyDetail(CpuMonitorResultModel model)
+        {
+            if (model == null)
+                return;
+            Name = model.Name;
+            Architecture = model.Architecture;
+            MaxClockSpeed = model.MaxClockSpeed;
+            NumberOfCores = model.NumberOfCores;
+        }
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -84,6 +117,7 @@ namespace ServerManagerLibrary
             MaxClockSpeed = br.ReadUInt32();
             NumberOfCores = br.ReadUInt32();
             Value = br.ReadByte();
+            Processes = ReadProcesses(br, r => new CpuMonitorProcessModel(r));
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -95,6 +129,7 @@ namespace ServerManagerLibrary
             bw.Write(MaxClockSpeed);
             bw.Write(NumberOfCores);
             bw.Write(Value);
+            WriteProcesses(bw, Processes);
         }
     }
 
@@ -109,9 +144,16 @@ namespace ServerManagerLibrary
         public uint Load { get; set; }
         /// <summary>Names the host's memory in a collection result.</summary>
         public string Key { get; set; }
+        /// <summary>The processes using the most memory, by average.</summary>
+        public List<MemoryMonitorProcessModel> Processes { get; set; }
 
         public MemoryMonitorResultModel() { }
         public MemoryMonitorResultModel(BinaryReader br) : base(br) { }
+
+        public string ValueString => $"{Load}%";
+        public string TotalString => BinarySize.Format(Total);
+        public string FreeString => BinarySize.Format(Free);
+        public string ConsumedString => BinarySize.Format(Total > Free ? Total - Free : 0);
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -120,6 +162,7 @@ namespace ServerManagerLibrary
             Free = br.ReadUInt64();
             Load = br.ReadUInt32();
             Key = ReadNullableString(br);
+            Processes = ReadProcesses(br, r => new MemoryMonitorProcessModel(r));
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -129,6 +172,7 @@ namespace ServerManagerLibrary
             bw.Write(Free);
             bw.Write(Load);
             WriteNullableString(bw, Key);
+            WriteProcesses(bw, Processes);
         }
     }
 

@@ -149,4 +149,9 @@ namespace ServerManagerLibrary
     {
         public KeyValueTreeViewModel(TreeNodeViewModel parent, KeyValueModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
     }
+
+    public class AutoConfigViewModel : BaseGroupAssigmentViewModel<AutoConfigModel>
+    {
+        public AutoConfigViewModel(TreeNodeViewModel parent, AutoConfigModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
+    }
 }

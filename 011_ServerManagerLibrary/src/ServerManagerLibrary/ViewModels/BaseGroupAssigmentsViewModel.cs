@@ -197,4 +197,15 @@ namespace ServerManagerLibrary
 
         protected override KeyValueGroupViewModel CreateGroupViewModel(TreeNodeViewModel parent, GroupModel model) => new KeyValueGroupViewModel(parent, model);
     }
+
+    public class AutoConfigsViewModel : BaseGroupAssigmentsViewModel<AutoConfigModel, AutoConfigViewModel, AutoConfigGroupViewModel>
+    {
+        public const string OBJECT_ID = "9E4A1B7C3D5F4A2B8C6D0E1F2A3B4C53";
+
+        public AutoConfigsViewModel() : base(Resources.AUTO_CONFIGS, OBJECT_ID, ExplorerObjectTypes.AutoConfigGroup) { }
+
+        protected override AutoConfigViewModel CreateObjectViewModel(TreeNodeViewModel parent, AutoConfigModel model) => new AutoConfigViewModel(parent, model, true);
+
+        protected override AutoConfigGroupViewModel CreateGroupViewModel(TreeNodeViewModel parent, GroupModel model) => new AutoConfigGroupViewModel(parent, model);
+    }
 }

@@ -78,7 +78,9 @@ namespace ServerManagerLibrary
 
         public KeyValuesViewModel KeyValueVMs { get; } = new KeyValuesViewModel();
 
-        private IEnumerable<IObjectViewModels> Roots => new IObjectViewModels[] { HostVMs, TemplateVMs, ReportVMs, FilterVMs, ActionVMs, ScheduleVMs, KeyValueVMs, DataProviderVMs, DirectoryServiceVMs };
+        public AutoConfigsViewModel AutoConfigVMs { get; } = new AutoConfigsViewModel();
+
+        private IEnumerable<IObjectViewModels> Roots => new IObjectViewModels[] { HostVMs, TemplateVMs, ReportVMs, FilterVMs, ActionVMs, ScheduleVMs, KeyValueVMs, DataProviderVMs, DirectoryServiceVMs, AutoConfigVMs };
 
         #region Connection
 

@@ -59,6 +59,13 @@ namespace ServerManagerService.LogRepository.SqlServer
         /// <summary>{0} host, {1} log name</summary>
         public const string DELETE_SNMP_TRAP_INDEX = "delete from [snmptraps] where [host] = N'{0}'";
 
+        /// <summary>{0} host (escaped)</summary>
+        public const string QUERY_SYSLOG_INDEX_EXISTS = "select count(*) from [syslogs] where [host] = N'{0}'";
+        public const string INSERT_SYSLOG_INDEX = "if not exists (select 1 from [syslogs] where [host] = N'{0}') insert into [syslogs] ([host]) values (N'{0}')";
+        public const string DELETE_SYSLOG_INDEX = "delete from [syslogs] where [host] = N'{0}'";
+        /// <summary>{0} full path (escaped)</summary>
+        public const string DELETE_TEXTLOG_INDEX = "delete from [text_logs] where [fullPath] = N'{0}'";
+
         // log tables: {0} table, {1} a unique name for its key and index
         public const string CREATE_TABLE_EVENTLOG = "create table [{0}] (" + ENTRY_COLUMNS + ", [host] varchar(255) NULL, [level_id] tinyint NOT NULL, [source] varchar(256) NULL, [category] varchar(256) NULL, [eventId] bigint NOT NULL, [user] varchar(128) NULL, [message] varchar(8000) NULL, [data] varbinary(max) NULL, [categoryId] int NOT NULL DEFAULT 0, [insertionStrings] varbinary(max) NULL, CONSTRAINT [pk_{1}] PRIMARY KEY ([id]))";
         public const string CREATE_TABLE_EVENTLOG_UNICODE = "create table [{0}] (" + ENTRY_COLUMNS + ", [host] nvarchar(255) NULL, [level_id] tinyint NOT NULL, [source] nvarchar(256) NULL, [category] nvarchar(256) NULL, [eventId] bigint NOT NULL, [user] nvarchar(128) NULL, [message] nvarchar(4000) NULL, [data] varbinary(max) NULL, [categoryId] int NOT NULL DEFAULT 0, [insertionStrings] varbinary(max) NULL, CONSTRAINT [pk_{1}] PRIMARY KEY ([id]))";
@@ -66,6 +73,8 @@ namespace ServerManagerService.LogRepository.SqlServer
         public const string CREATE_TABLE_GRAPH_AUDIT_LOG_UNICODE = "create table [{0}] (" + ENTRY_COLUMNS + ", [status] nvarchar(255) NULL, [correlationId] nvarchar(255) NULL, [metaData] nvarchar(max) NULL, [json] nvarchar(max) NULL, CONSTRAINT [pk_{1}] PRIMARY KEY ([id]))";
         public const string CREATE_TABLE_SNMP_TRAP = "create table [{0}] (" + ENTRY_COLUMNS + ", [host] varchar(255) NULL, [trapOid] varchar(256) NULL, [oid] varchar(256) NULL, [dataType] int NOT NULL DEFAULT 0, [value] varchar(8000) NULL, CONSTRAINT [pk_{1}] PRIMARY KEY ([id]))";
         public const string CREATE_TABLE_SNMP_TRAP_UNICODE = "create table [{0}] (" + ENTRY_COLUMNS + ", [host] nvarchar(255) NULL, [trapOid] nvarchar(256) NULL, [oid] nvarchar(256) NULL, [dataType] int NOT NULL DEFAULT 0, [value] nvarchar(4000) NULL, CONSTRAINT [pk_{1}] PRIMARY KEY ([id]))";
+        public const string CREATE_TABLE_SYSLOG = "create table [{0}] (" + ENTRY_COLUMNS + ", [host] nvarchar(255) NULL, [priority] tinyint NOT NULL, [facility] tinyint NOT NULL, [message] nvarchar(4000) NULL, CONSTRAINT [pk_{1}] PRIMARY KEY ([id]))";
+        public const string CREATE_TABLE_TEXTLOG = "create table [{0}] (" + ENTRY_COLUMNS + ", [message] nvarchar(4000) NULL, CONSTRAINT [pk_{1}] PRIMARY KEY ([id]))";
         /// <summary>{0} table, {1} the unique name</summary>
         public const string CREATE_INDEX_DATE = "create index [ix_{1}] on [{0}] ([date])";
         /// <summary>{0} table, {1} column, {2} type</summary>
@@ -79,6 +88,10 @@ namespace ServerManagerService.LogRepository.SqlServer
         /// column names, {13} their values
         /// </summary>
         public const string INSERT_EVENTLOG_ENTRY = "insert into [{0}] ([host], [level_id], [source], [category], [eventId], [user], [message], [data], [categoryId], [insertionStrings], [date]{12}) values (N'{1}', {2}, {3}, {4}, {5}, {6}, {7}, {8}, {9}, {10}, {11}{13})" + NEW_ID;
+        /// <summary>{0} table, {1} host (escaped), {2} priority, {3} facility, {4} message, {5} date, {6} column names, {7} values</summary>
+        public const string INSERT_SYSLOG_ENTRY = "insert into [{0}] ([host], [priority], [facility], [message], [date]{6}) values (N'{1}', {2}, {3}, {4}, {5}{7})" + NEW_ID;
+        /// <summary>{0} table, {1} message, {2} date, {3} column names, {4} values</summary>
+        public const string INSERT_TEXTLOG_ENTRY = "insert into [{0}] ([message], [date]{3}) values ({1}, {2}{4})" + NEW_ID;
         /// <summary>{0} table, {1} status, {2} correlation id, {3} metadata, {4} json, {5} date, {6} column names, {7} values</summary>
         public const string INSERT_GRAPH_AUDIT_LOG_ENTRY = "insert into [{0}] ([status], [correlationId], [metaData], [json], [date]{6}) values ({1}, {2}, {3}, {4}, {5}{7})" + NEW_ID;
         /// <summary>{0} table, {1} host (escaped), {2} trap oid, {3} oid, {4} data type, {5} value, {6} date</summary>
@@ -139,6 +152,8 @@ namespace ServerManagerService.LogRepository.SqlServer
         public const string QUERY_FIRST_ROW_POST = "select top (1) * from [{0}] where [id] > {1} order by [id] asc";
 
         // summaries: rows (value, count)
+        public const string QUERY_SYSLOG_FACILITY_COUNT = "select [facility], count(*) from [{0}] group by [facility]";
+        public const string QUERY_SYSLOG_PRIORITY_COUNT = "select [priority], count(*) from [{0}] group by [priority]";
         public const string QUERY_EVENTLOG_LEVEL_COUNT = "select [level_id], count(*) from [{0}] group by [level_id]";
         /// <summary>{0} maximum rows, {1} table, {2} oldest date, {3} latest date: rows (source, eventId, count)</summary>
         public const string QUERY_EVENTLOG_TOP_EVENTS = "select top ({0}) [source], [eventId], count(*) as [count] from [{1}] where [date] >= {2} and [date] <= {3} group by [source], [eventId] order by [count] desc";

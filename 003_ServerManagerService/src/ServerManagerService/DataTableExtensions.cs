@@ -1,0 +1,88 @@
+using ServerManagerLibrary;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using XPlatformShared.Data;
+
+namespace ServerManagerService
+{
+    /// <summary>
+    /// Builds the tables the log readers and reports return from log entries (or other row
+    /// models) and column models. A cell is found by the column's key: first among the entry's
+    /// own column values (the template columns), then as a property whose name is the key in
+    /// Pascal case ("EVENT_ID" reads EventId); "TIME" reads the entry's time, "LEVEL_IMAGE" its
+    /// level and "RECORD_ID" its id. A key with no value gives an empty cell.
+    /// </summary>
+    public static class DataTableExtensions
+    {
+        private static readonly Dictionary<string, string> propertyAliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "TIME", "DateTime" },
+            { "DATE", "DateTime" },
+            { "LEVEL_IMAGE", "Level" },
+            { "RECORD_ID", "Id" },
+            { "STATUS", "HashStatus" },
+        };
+
+        public static DataTableEx CreateTableFromRows<T>(string tableName, IEnumerable<ColumnModel> columns, IEnumerable<T> entries)
+        {
+            var table = new DataTableEx(tableName);
+            var columnList = (columns ?? Enumerable.Empty<ColumnModel>()).ToList();
+            foreach (ColumnModel column in columnList)
+            {
+                table.AddColumn(column.Key, column.Name ?? column.Key, column.DataType, column.Enabled);
+            }
+
+            if (entries == null)
+            {
+                return table;
+            }
+
+            foreach (T entry in entries)
+            {
+                object[] cells = columnList.Select(c => GetValue(entry, c.Key)).ToArray();
+                if (entry is BaseEntry baseEntry)
+                {
+                    table.AddRow(baseEntry.Id, cells);
+                }
+                else
+                {
+                    table.AddRow(cells);
+                }
+            }
+
+            return table;
+        }
+
+        /// <summary>
+        /// The value of the entry for the column key, or null.
+        /// </summary>
+        public static object GetValue(object entry, string key)
+        {
+            if (entry == null || string.IsNullOrEmpty(key))
+            {
+                return null;
+            }
+
+            if (entry is BaseEntry baseEntry && baseEntry.ColumnValueModels.TryGetValue(key, out ColumnValueModel columnValue))
+            {
+                return columnValue.Value;
+            }
+
+            PropertyInfo property = FindProperty(entry.GetType(), key);
+            if (property == null && propertyAliases.TryGetValue(key, out string alias))
+            {
+                property = entry.GetType().GetProperty(alias, BindingFlags.Public | BindingFlags.Instance);
+            }
+            return property?.GetValue(entry);
+        }
+
+        private static PropertyInfo FindProperty(Type type, string key)
+        {
+            string name = string.Concat(key.Split(new[] { '_' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(part => char.ToUpperInvariant(part[0]) + part.Substring(1).ToLowerInvariant()));
+            return type.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+        }
+    }
+}
