@@ -236,7 +236,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
 		AddColumn( columns, "FLAG", DataTableDataTypes.FOLDER );
 		AddColumn( columns, "MESSAGE", DataTableDataTypes.STRING );
 
-		return DataTableExtensions.CreateTableFromRows( string.Format( "{0}/{1}", hostModel, log ), columns.Values.ToList(), entries );
+		return ServerManagerService.DataTableExtensions.CreateTableFromRows( string.Format( "{0}/{1}", hostModel, log ), columns.Values.ToList(), entries );
 	}
 
 	private TextLogRepositoryReadResponse ReadTextLogEntriesPerPage( Sender s, DataProviderModel dataProvider, HostModel host, string log, TextLogMonitorBaseItemModel itemModel, TextLogReaderParams d, Boolean verbose )

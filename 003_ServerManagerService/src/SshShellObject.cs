@@ -6,6 +6,7 @@ using XPlatformServer;
 using XPlatformServer.Protocols;
 using XPlatformShared;
 using XPlatformShared.Protocols;
+using Roap = XPlatformShared.Protocols.Roap;
 
 public class SshShellObject : ObjectImplementationBase, ISshShellObject {
     public static SshShellObject Instance;

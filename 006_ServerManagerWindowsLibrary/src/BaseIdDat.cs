@@ -101,7 +101,7 @@ namespace ServerManagerWindowsLibrary
         /// A known id copies the values into the stored instance, which keeps existing references
         /// valid. An unknown id adds the model itself, skipping any ids already taken.
         /// </summary>
-        public virtual void SetItem(T model, bool save)
+        public virtual void SetItem(T model, bool save = true)
         {
             lock (synchObject)
             {
@@ -144,7 +144,7 @@ namespace ServerManagerWindowsLibrary
         /// <summary>
         /// An unknown id throws KeyNotFoundException before anything is removed.
         /// </summary>
-        public virtual T DeleteItem(uint id, bool save)
+        public virtual T DeleteItem(uint id, bool save = true)
         {
             T cacheItem = default(T);
 

@@ -11,25 +11,34 @@ namespace ServerManagerWindowsLibrary
     /// Operating-system facts of a host: from WMI (Win32_OperatingSystem) where it exists, and,
     /// under Mono, from this machine itself (/proc, /etc/os-release) for a scope of this machine.
     /// </summary>
+    /// <summary>
+    /// Physical memory in bytes and its load in percent.
+    /// </summary>
+    public class MemoryLoad
+    {
+        public ulong Total { get; set; }
+        public ulong Free { get; set; }
+        public ulong Consumed => Total - Math.Min(Free, Total);
+        public byte LoadPercentage => Total == 0 ? (byte)0 : (byte)Math.Round(100.0 * Consumed / Total);
+
+        public MemoryLoad() { }
+
+        public MemoryLoad(ulong total, ulong consumed)
+        {
+            Total = total;
+            Free = total - Math.Min(consumed, total);
+        }
+    }
+
     public static class OperatingSystemHelper
     {
-        /// <summary>
-        /// Physical memory in bytes and its load in percent.
-        /// </summary>
-        public class MemoryInfo
-        {
-            public ulong Total { get; set; }
-            public ulong Free { get; set; }
-            public uint LoadPercentage => Total == 0 ? 0 : (uint)Math.Round(100.0 * (Total - Math.Min(Free, Total)) / Total);
-        }
-
-        public static MemoryInfo GetMemory(ManagementScope ms)
+        public static MemoryLoad GetMemory(ManagementScope ms)
         {
             if (!WmiUtil.IsAvailable)
             {
                 WmiUtil.ThrowIfNotLocal(ms, "the memory");
                 var meminfo = ReadProcMemInfo();
-                return new MemoryInfo
+                return new MemoryLoad
                 {
                     Total = meminfo.TryGetValue("MemTotal", out var total) ? total : 0,
                     Free = meminfo.TryGetValue("MemAvailable", out var available) ? available : (meminfo.TryGetValue("MemFree", out var free) ? free : 0),
@@ -41,7 +50,7 @@ namespace ServerManagerWindowsLibrary
                 {
                     using (mo)
                     {
-                        return new MemoryInfo
+                        return new MemoryLoad
                         {
                             Total = Convert.ToUInt64(mo["TotalVisibleMemorySize"]) * 1024,
                             Free = Convert.ToUInt64(mo["FreePhysicalMemory"]) * 1024,

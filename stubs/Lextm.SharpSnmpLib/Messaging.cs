@@ -480,6 +480,22 @@ namespace Lextm.SharpSnmpLib.Messaging
                 socket.SendTo(bytes, manager);
         }
 
+        private static readonly Dictionary<string, string> UsmStats = new Dictionary<string, string>
+        {
+            { "1.3.6.1.6.3.15.1.1.1.0", "unsupported security level" },
+            { "1.3.6.1.6.3.15.1.1.2.0", "not in time window" },
+            { "1.3.6.1.6.3.15.1.1.3.0", "unknown user name" },
+            { "1.3.6.1.6.3.15.1.1.4.0", "unknown engine id" },
+            { "1.3.6.1.6.3.15.1.1.5.0", "wrong digest (authentication failed)" },
+            { "1.3.6.1.6.3.15.1.1.6.0", "decryption error" },
+        };
+
+        private static string ReportReason(ISnmpMessage report)
+        {
+            var id = report.Pdu().Variables.FirstOrDefault()?.Id.ToString();
+            return "the agent answered with a report: " + (id != null && UsmStats.TryGetValue(id, out var reason) ? reason : id);
+        }
+
         /// <summary>Sends the request and waits for the answer with the same request (v1/v2c) or message (v3) id.</summary>
         public static ISnmpMessage GetResponse(this ISnmpMessage request, int timeout, IPEndPoint receiver)
         {
@@ -507,7 +523,11 @@ namespace Lextm.SharpSnmpLib.Messaging
                     var matches = request.Version == VersionCode.V3
                         ? response.Header.MessageId == request.Header.MessageId
                         : response.RequestId() == request.RequestId();
-                    if (matches) return response;
+                    if (!matches) continue;
+                    // A report answering a request that carries a user is the agent refusing it (USM, RFC 3414 3.2).
+                    if (response is ReportMessage && request.Parameters.UserName.GetRaw().Length > 0)
+                        throw ErrorException.Create(ReportReason(response), receiver.Address, response);
+                    return response;
                 }
             }
         }

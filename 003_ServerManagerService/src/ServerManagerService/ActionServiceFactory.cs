@@ -1,6 +1,5 @@
 using System;
 using ServerManagerLibrary;
-using XPlatformServer;
 using XPlatformShared;
 using XPlatformShared.Protocols.Roap;
 
@@ -8,7 +7,7 @@ namespace ServerManagerService
 {
     /// <summary>
     /// Makes the service that runs actions of a kind. The logger is a monitor or other
-    /// executable, a plain delegate, or a service object.
+    /// executable, a service object, or a plain delegate.
     /// </summary>
     public static class ActionServiceFactory
     {
@@ -34,11 +33,6 @@ namespace ServerManagerService
         public static BaseActionService Create(Sender sender, ActionTypes type, Action<Level, string> logger, BaseExecutable executable = null)
         {
             return Create(sender, type, new ActionLogger(logger), executable);
-        }
-
-        public static BaseActionService Create(Sender sender, ActionTypes type, ObjectImplementationBase logger, BaseExecutable executable = null)
-        {
-            return Create(sender, type, new ActionLogger(logger.Log), executable);
         }
     }
 }

@@ -25,6 +25,21 @@ namespace ServerManagerService
             get { return VERSION_1; }
         }
 
+        /// <summary>A copy of all the links, as the console gets them.</summary>
+        public AssignmentsModel AssignmentsModel
+        {
+            get
+            {
+                var model = new AssignmentsModel();
+                lock (synchObject)
+                {
+                    foreach (var item in Items)
+                        model.Links.Add(item.Key, item.Value.ToList());
+                }
+                return model;
+            }
+        }
+
         /// <summary>True when any key lists valueId.</summary>
         protected bool ContainsKeys(uint valueId)
         {

@@ -57,7 +57,7 @@ namespace ServerManagerService
 			return IsAssigned(leftModel.Id, rightModel.Id);
 		}
 
-		public bool AddItem(L leftModel, R model, bool save)
+		public bool AddItem(L leftModel, R model, bool save = true)
 		{
 			return AddItem(leftModel.Id, model.Id, save);
 		}
@@ -101,7 +101,7 @@ namespace ServerManagerService
 			RemoveKeyItem(leftModel.Id, save);
 		}
 
-		public bool RemoveItem(L leftModel, R model, bool save)
+		public bool RemoveItem(L leftModel, R model, bool save = true)
 		{
 			return RemoveItem(leftModel.Id, model.Id, save);
 		}

@@ -40,7 +40,7 @@ namespace ServerManagerService
 		/// <summary>
 		/// Throws if the id is not present, because the indexer runs before Remove.
 		/// </summary>
-		public override T DeleteItem(uint id, bool save)
+		public override T DeleteItem(uint id, bool save = true)
 		{
 			T model = default(T);
 			lock (synchObject)
@@ -61,7 +61,7 @@ namespace ServerManagerService
 		/// New items get a fresh id and must have a free name. For existing items, a rename frees
 		/// the old index key before the model is copied.
 		/// </summary>
-		public override void SetItem(T model, bool save)
+		public override void SetItem(T model, bool save = true)
 		{
 			lock (synchObject)
 			{

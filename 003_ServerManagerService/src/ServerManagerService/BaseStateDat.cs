@@ -501,7 +501,7 @@ namespace ServerManagerService
             return false;
         }
 
-        public void SetNextTime(DateTime? nextTime)
+        public void SetNextTime(DateTime? nextTime = null)
         {
             lock (this)
             {

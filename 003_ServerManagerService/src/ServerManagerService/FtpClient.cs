@@ -1,5 +1,4 @@
 using FluentFTP;
-using SYRERIX;
 using Renci.SshNet;
 using Renci.SshNet.Sftp;
 using ServerManagerLibrary;

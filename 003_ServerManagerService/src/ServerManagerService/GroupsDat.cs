@@ -76,7 +76,7 @@ namespace ServerManagerService
 			}
 		}
 
-		public override void SetItem(GroupModel model, bool save)
+		public override void SetItem(GroupModel model, bool save = true)
 		{
 			lock (synchObject)
 			{

@@ -668,7 +668,7 @@ namespace ServerManagerService
             // Without a next execution time nothing is written, and null is returned.
             if (!dt.HasValue)
                 return null;
-            return HistoryFileSystem.CreateInstance(m, logger).Log(ResultState.musOk, Resources.SET_NEXT_TIME_TO_EXECUTE.AppendKvp(Resources.TIME, dt), null);
+            return HistoryFileSystem.CreateInstance(m, logger).Log(ResultState.OK, Resources.SET_NEXT_TIME_TO_EXECUTE.AppendKvp(Resources.TIME, dt), null);
         }
 
     }

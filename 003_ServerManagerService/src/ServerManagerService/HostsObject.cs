@@ -233,18 +233,18 @@ namespace ServerManagerService
         }
 
         /// <summary>
-        /// The enabled template of the given type, assigned to the host, whose item of that name (and,
-        /// for event logs, that kind of log) is enabled; null and a null item when there is none.
+        /// The enabled template of the given type, assigned to the host, that has an item of that name (and,
+        /// for event logs, that kind of log); null and a null item when there is none.
         /// </summary>
         public TemplateModel GetActiveEventLogTemplateModel<T>(HostModel hostModel, TemplateTypes type, string logName, bool isApplicationLog, out T itemModel) where T : EventLogBaseItemModel
         {
             foreach (var templateModel in GetAssignedTemplateModels(hostModel, type))
             {
-                if (!templateModel.ExecutionEnabledModel.Enabled || !(templateModel.TypeModel is ILogMonitorItemModel items))
+                if (!templateModel.ExecutionEnabledModel.Enabled)
                     continue;
-                foreach (var item in items.ItemModels.OfType<T>())
+                foreach (var item in GetLogItemModels(templateModel).OfType<T>())
                 {
-                    if (item.Enabled && item.IsApplicationLog == isApplicationLog && string.Equals(item.Name, logName, StringComparison.OrdinalIgnoreCase))
+                    if (item.IsApplicationLog == isApplicationLog && string.Equals(item.Name, logName, StringComparison.OrdinalIgnoreCase))
                     {
                         itemModel = item;
                         return templateModel;
@@ -255,15 +255,15 @@ namespace ServerManagerService
             return null;
         }
 
-        public TemplateModel GetActiveTextLogTemplateModel<T>(HostModel hostModel, TemplateTypes type, string mask, out T itemModel) where T : NameItemModel
+        public TemplateModel GetActiveTextLogTemplateModel<T>(HostModel hostModel, TemplateTypes type, string mask, out T itemModel) where T : TextLogMonitorBaseItemModel
         {
             foreach (var templateModel in GetAssignedTemplateModels(hostModel, type))
             {
-                if (!templateModel.ExecutionEnabledModel.Enabled || !(templateModel.TypeModel is ILogMonitorItemModel items))
+                if (!templateModel.ExecutionEnabledModel.Enabled)
                     continue;
-                foreach (var item in items.ItemModels.OfType<T>())
+                foreach (var item in GetLogItemModels(templateModel).OfType<T>())
                 {
-                    if (item.Enabled && string.Equals(item.Name, mask, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(item.Name, mask, StringComparison.OrdinalIgnoreCase))
                     {
                         itemModel = item;
                         return templateModel;
@@ -283,16 +283,31 @@ namespace ServerManagerService
         {
             foreach (var templateModel in GetAssignedTemplateTree(hostModel))
             {
-                if (templateModel.TypeModel is ILogMonitorItemModel items)
+                foreach (var item in GetLogItemModels(templateModel).OfType<EventLogBaseItemModel>())
                 {
-                    foreach (var item in items.ItemModels.OfType<EventLogBaseItemModel>())
-                    {
-                        if (string.Equals(item.Name, logName, StringComparison.OrdinalIgnoreCase))
-                            return item.IsApplicationLog;
-                    }
+                    if (string.Equals(item.Name, logName, StringComparison.OrdinalIgnoreCase))
+                        return item.IsApplicationLog;
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// The logs of a log template (consolidation, monitor or backup): the items of the model of
+        /// its log kind; none for other templates.
+        /// </summary>
+        private static IEnumerable<BaseModel> GetLogItemModels(TemplateModel templateModel)
+        {
+            switch ((templateModel.TypeModel as BaseTemplateLogCollectionModel)?.TypeModel)
+            {
+                case EventLogConsolidationModel m: return m.ItemModels;
+                case EventLogMonitorModel m: return m.ItemModels;
+                case EventLogBackupModel m: return m.ItemModels;
+                case TextLogConsolidationModel m: return m.Items;
+                case TextLogMonitorModel m: return m.Items;
+                case TextLogBackupModel m: return m.ItemModels;
+                default: return Enumerable.Empty<BaseModel>();
+            }
         }
 
         /// <summary>A Windows host: neither a Unix host nor a Docker host.</summary>

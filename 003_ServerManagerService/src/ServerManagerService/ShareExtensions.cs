@@ -6,7 +6,6 @@ using XPlatformShared;
 using XPlatformWindowsShared.Wmi;
 using ServerManagerWindowsLibrary;
 using static ServerManagerWindowsLibrary.WmiHelper;
-using Ubiety.Dns.Core.Common;
 using XPlatformWindowsShared;
 
 namespace ServerManagerService

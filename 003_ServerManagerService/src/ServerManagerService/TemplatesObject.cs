@@ -6,6 +6,7 @@ using ServerManagerWindowsLibrary;
 using XPlatformServer;
 using XPlatformShared;
 using XPlatformShared.Protocols;
+using XPlatformShared.Protocols.Roap;
 
 namespace ServerManagerService
 {

@@ -96,6 +96,15 @@ namespace System
         }
 
         /// <summary>
+        /// How a file given by an administrative share path is shown: "\\srv\D$\logs\a.log" gives
+        /// "D:\logs\a.log" (see ToLocalPath).
+        /// </summary>
+        public static string GetCaptionFromUnc(this string path)
+        {
+            return path.ToLocalPath(null);
+        }
+
+        /// <summary>
         /// The reverse of ToAccessPath: "\\srv\D$\logs" gives "D:\logs" as the host itself sees it.
         /// Any other path stays as it is.
         /// </summary>
@@ -119,6 +128,15 @@ namespace System
         public static string ToDisplayString(this DateTime dt)
         {
             return dt.ToString("yyyy/MM/dd HH:mm:ss", Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The date and time to the minute, as paging messages show a range, e.g.
+        /// "2024/03/05 14:07".
+        /// </summary>
+        public static string ToShortDisplayString(this DateTime dt)
+        {
+            return dt.ToString("yyyy/MM/dd HH:mm", Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>

@@ -154,6 +154,11 @@ namespace ServerManagerLibrary
             State = state;
             Message = message;
         }
+
+        public ResultModel(ResultState state, string message, DateTime startTime) : this(state, message)
+        {
+            StartTime = startTime;
+        }
     }
 
     /// <summary>

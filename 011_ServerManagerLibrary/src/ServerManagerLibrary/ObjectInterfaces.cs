@@ -222,3 +222,67 @@ namespace ServerManagerLibrary
         }
     }
 }
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// The key/values of this process, kept in step with the key/values object: by id, and
+    /// looked up by key regardless of case.
+    /// </summary>
+    public static class KeyValueDictionary
+    {
+        private static readonly System.Collections.Generic.Dictionary<uint, KeyValueModel> models = new System.Collections.Generic.Dictionary<uint, KeyValueModel>();
+
+        /// <summary>Replaces all key/values by these.</summary>
+        public static void RepaceRange(System.Collections.Generic.IEnumerable<KeyValueModel> items)
+        {
+            lock (models)
+            {
+                models.Clear();
+                foreach (var item in items)
+                    models[item.Id] = item;
+            }
+        }
+
+        public static void Set(KeyValueModel model)
+        {
+            lock (models)
+            {
+                models[model.Id] = model;
+            }
+        }
+
+        public static void Remove(uint id)
+        {
+            lock (models)
+            {
+                models.Remove(id);
+            }
+        }
+
+        /// <summary>The value of the key, or null.</summary>
+        public static string Get(string key)
+        {
+            lock (models)
+            {
+                foreach (var model in models.Values)
+                {
+                    if (string.Equals(model.Name, key, StringComparison.OrdinalIgnoreCase))
+                        return model.Value;
+                }
+                return null;
+            }
+        }
+
+        /// <summary>The first key KEY1, KEY2, ... that is not in use.</summary>
+        public static string GetNextAvailableKey()
+        {
+            for (int i = 1; ; i++)
+            {
+                var key = "KEY" + i;
+                if (Get(key) == null)
+                    return key;
+            }
+        }
+    }
+}

@@ -195,12 +195,9 @@ namespace ServerManagerLibrary
     [Serializable]
     public class GraphAuditLogConsolidationItemResultModel : EventLogConsolidationItemResultModel
     {
-        /// <summary>How many of the newest entries are kept.</summary>
-        public const int MAX_LAST_ENTRIES = 100;
-
-        public string TriggerMessage { get; set; }
         public GraphAuditLogTypes Type { get; set; }
-        public List<GraphAuditLogEntry> LastEntries { get; set; }
+        /// <summary>The newest entries kept (newest first) to find duplicates in the next download.</summary>
+        public new List<GraphAuditLogEntry> LastEntries { get; set; }
 
         public GraphAuditLogConsolidationItemResultModel() { }
         public GraphAuditLogConsolidationItemResultModel(BinaryReader br) : base(br) { }
@@ -227,7 +224,6 @@ namespace ServerManagerLibrary
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);
-            TriggerMessage = ReadNullableString(br);
             Type = (GraphAuditLogTypes)br.ReadByte();
             LastEntries = null;
             var count = br.ReadInt32();
@@ -242,7 +238,6 @@ namespace ServerManagerLibrary
         public override void SerializeOut(BinaryWriter bw)
         {
             base.SerializeOut(bw);
-            WriteNullableString(bw, TriggerMessage);
             bw.Write((byte)Type);
             bw.Write(LastEntries?.Count ?? -1);
             if (LastEntries != null)

@@ -75,12 +75,6 @@ namespace ServerManagerLibrary
     [Serializable]
     public class EventLogMonitorItemResultModel : EventLogConsolidationItemResultModel
     {
-        /// <summary>How many of the newest entries are kept.</summary>
-        public const int MAX_LAST_ENTRIES = 100;
-
-        public string TriggerMessage { get; set; }
-        public List<CBEventLogEntry> LastEntries { get; set; }
-
         public EventLogMonitorItemResultModel() { }
         public EventLogMonitorItemResultModel(BinaryReader br) : base(br) { }
         public EventLogMonitorItemResultModel(string log) : base(log) { }
@@ -89,47 +83,6 @@ namespace ServerManagerLibrary
         {
             State = state;
             Message = message;
-        }
-
-        /// <summary>
-        /// Keeps the entry as the newest (element 0); the oldest beyond MAX_LAST_ENTRIES are
-        /// dropped.
-        /// </summary>
-        public void AddToLatestEntryList(CBEventLogEntry entry)
-        {
-            LastEntries = LastEntries ?? new List<CBEventLogEntry>();
-            LastEntries.Insert(0, entry);
-            if (LastEntries.Count > MAX_LAST_ENTRIES)
-                LastEntries.RemoveRange(MAX_LAST_ENTRIES, LastEntries.Count - MAX_LAST_ENTRIES);
-        }
-
-        public override void SerializeIn(BinaryReader br)
-        {
-            base.SerializeIn(br);
-            TriggerMessage = ReadNullableString(br);
-            LastEntries = null;
-            var count = br.ReadInt32();
-            if (count >= 0)
-            {
-                LastEntries = new List<CBEventLogEntry>();
-                for (int i = 0; i < count; i++)
-                    LastEntries.Add(new CBEventLogEntry(br.ReadString(), br));
-            }
-        }
-
-        public override void SerializeOut(BinaryWriter bw)
-        {
-            base.SerializeOut(bw);
-            WriteNullableString(bw, TriggerMessage);
-            bw.Write(LastEntries?.Count ?? -1);
-            if (LastEntries != null)
-            {
-                foreach (var entry in LastEntries)
-                {
-                    bw.WriteString(entry.Log);
-                    entry.SerializeOut(bw);
-                }
-            }
         }
     }
 }

@@ -29,14 +29,17 @@ namespace XPlatformShared.IO
         }
 
         /// <summary>
-        /// Deletes the file if it exists; a missing file or folder is not an error.
+        /// Deletes the file if it exists; a missing file or folder is not an error. True when a
+        /// file was deleted.
         /// </summary>
-        public static void Delete(string fileName)
+        public static bool Delete(string fileName)
         {
             if (!string.IsNullOrEmpty(fileName) && File.Exists(fileName))
             {
                 File.Delete(fileName);
+                return true;
             }
+            return false;
         }
 
         /// <summary>

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace ServerManagerLibrary
 {
@@ -46,6 +48,23 @@ namespace ServerManagerLibrary
 
         protected BasePkNameModel(BinaryReader br) : base(br)
         {
+        }
+
+        /// <summary>
+        /// The name, or when another item has it, the name followed by the first free number:
+        /// "Primary", "Primary (2)", "Primary (3)"...
+        /// </summary>
+        public static string GetNextAvailableName<T>(IEnumerable<T> items, string name) where T : BasePkNameModel
+        {
+            var names = new HashSet<string>(items.Select(i => i.Name), StringComparer.OrdinalIgnoreCase);
+            if (!names.Contains(name))
+                return name;
+            for (int i = 2; ; i++)
+            {
+                string candidate = name + " (" + i + ")";
+                if (!names.Contains(candidate))
+                    return candidate;
+            }
         }
 
         public override void SerializeIn(BinaryReader br)

@@ -14,6 +14,9 @@ namespace ServerManagerLibrary
 
         public List<IM> Items => ItemModels.Items;
 
+        /// <summary>A mask that matches no file is then only logged, not reported as an error.</summary>
+        public bool IgnoreFileSystemNotFoundErrors { get; set; }
+
         protected FileSystemBaseModel() { }
         protected FileSystemBaseModel(BinaryReader br) : base(br) { }
 
@@ -21,12 +24,14 @@ namespace ServerManagerLibrary
         {
             base.SerializeIn(br);
             ItemModels = new ListModel<IM>(br);
+            IgnoreFileSystemNotFoundErrors = br.ReadBoolean();
         }
 
         public override void SerializeOut(BinaryWriter bw)
         {
             base.SerializeOut(bw);
             ItemModels.SerializeOut(bw);
+            bw.Write(IgnoreFileSystemNotFoundErrors);
         }
     }
 }

@@ -62,6 +62,11 @@ namespace ServerManagerLibrary
         public LogRepositoryLogModel LogRepositoryLogModel { get; set; }
 
         /// <summary>
+        /// The format version the entry was read or is written in (file-system stores).
+        /// </summary>
+        public byte Version { get; set; }
+
+        /// <summary>
         /// The entry's values by column key, from splitting its text into columns.
         /// </summary>
         public Dictionary<string, ColumnValueModel> ColumnValueModels { get; } = new Dictionary<string, ColumnValueModel>();
@@ -996,9 +1001,28 @@ namespace ServerManagerLibrary
         public string Name { get; set; }
         public DataTableDataTypes DataType { get; set; }
         public bool Enabled { get; set; } = true;
+        /// <summary>
+        /// The longest text the column's database column takes (its varchar length).
+        /// </summary>
+        public int MaxLength { get; set; } = 255;
+        /// <summary>
+        /// The column's database column is indexed.
+        /// </summary>
+        public bool Index { get; set; }
 
         public ColumnModel() { }
         public ColumnModel(BinaryReader br) : base(br) { }
+
+        /// <summary>
+        /// A column named by its key.
+        /// </summary>
+        public ColumnModel(string key, DataTableDataTypes dataType, bool enabled)
+        {
+            Key = key;
+            Name = key;
+            DataType = dataType;
+            Enabled = enabled;
+        }
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -1007,6 +1031,8 @@ namespace ServerManagerLibrary
             Name = br.ReadString();
             DataType = (DataTableDataTypes)br.ReadByte();
             Enabled = br.ReadBoolean();
+            MaxLength = br.ReadInt32();
+            Index = br.ReadBoolean();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -1016,6 +1042,8 @@ namespace ServerManagerLibrary
             bw.WriteString(Name);
             bw.Write((byte)DataType);
             bw.Write(Enabled);
+            bw.Write(MaxLength);
+            bw.Write(Index);
         }
     }
 
@@ -1070,8 +1098,54 @@ namespace ServerManagerLibrary
     [Serializable]
     public class EventLogBackupItemModel : EventLogBaseItemModel
     {
+        /// <summary>Where the backups go.</summary>
+        public string DirectoryName { get; set; }
+        /// <summary>Clear the log after the backup (consolidating it first when a consolidation template reads it).</summary>
+        public bool Clear { get; set; }
+        public bool Backup { get; set; } = true;
+        public bool Compress { get; set; }
+        public bool Encrypt { get; set; }
+        public string EncryptKey { get; set; }
+        public bool Sign { get; set; }
+        public string SignCertificate { get; set; }
+        public string SignCertificatePassword { get; set; }
+        public bool TargetDeleteFiles { get; set; }
+        public ushort TargetMaxDays { get; set; }
+
         public EventLogBackupItemModel() { }
         public EventLogBackupItemModel(string name) : base(name) { }
         public EventLogBackupItemModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            DirectoryName = br.ReadString();
+            Clear = br.ReadBoolean();
+            Backup = br.ReadBoolean();
+            Compress = br.ReadBoolean();
+            Encrypt = br.ReadBoolean();
+            EncryptKey = br.ReadString();
+            Sign = br.ReadBoolean();
+            SignCertificate = br.ReadString();
+            SignCertificatePassword = br.ReadString();
+            TargetDeleteFiles = br.ReadBoolean();
+            TargetMaxDays = br.ReadUInt16();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.WriteString(DirectoryName);
+            bw.Write(Clear);
+            bw.Write(Backup);
+            bw.Write(Compress);
+            bw.Write(Encrypt);
+            bw.WriteString(EncryptKey);
+            bw.Write(Sign);
+            bw.WriteString(SignCertificate);
+            bw.WriteString(SignCertificatePassword);
+            bw.Write(TargetDeleteFiles);
+            bw.Write(TargetMaxDays);
+        }
     }
 }

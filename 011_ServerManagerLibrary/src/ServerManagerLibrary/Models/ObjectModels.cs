@@ -26,6 +26,13 @@ namespace ServerManagerLibrary
         public TemplateModel() { }
         public TemplateModel(BinaryReader br) : base(br) { }
 
+        /// <summary>A new template of the type, named by the type (its default name).</summary>
+        public TemplateModel(TemplateTypes type)
+        {
+            Type = type;
+            Name = type.ToString();
+        }
+
         /// <summary>A monitor that can be run on demand (a scan); a log template runs only on its schedule.</summary>
         public bool SupportsScan => !(TypeModel is BaseTemplateLogCollectionModel);
 

@@ -13,6 +13,12 @@ namespace ServerManagerLibrary
     public class TextLogMonitorBaseItemModel : BaseModel, ILogMonitorItemModel
     {
         public string Mask { get; set; }
+        /// <summary>The mask, by the name the monitors use for every item.</summary>
+        public string Name
+        {
+            get => Mask;
+            set => Mask = value;
+        }
         public bool WatchSubDirectories { get; set; }
         public ReadMethodTypes ReadMethod { get; set; }
         public int FirstLineNumber { get; set; }

@@ -16,6 +16,25 @@ namespace ServerManagerLibrary
         public int NumberOfDuplicateEntriesDownloaded { get; set; }
         public int NumberOfEntriesFiltered { get; set; }
         public int NumberOfEntriesWritten { get; set; }
+        /// <summary>The message of the trigger of a filter on the log.</summary>
+        public string TriggerMessage { get; set; }
+        /// <summary>The newest entries kept (newest first) to find duplicates in the next download.</summary>
+        public List<CBEventLogEntry> LastEntries { get; set; }
+
+        /// <summary>How many of the newest entries are kept.</summary>
+        public const int MAX_LAST_ENTRIES = 100;
+
+        /// <summary>
+        /// Keeps the entry as the newest (element 0); the oldest beyond MAX_LAST_ENTRIES are
+        /// dropped.
+        /// </summary>
+        public void AddToLatestEntryList(CBEventLogEntry entry)
+        {
+            LastEntries = LastEntries ?? new List<CBEventLogEntry>();
+            LastEntries.Insert(0, entry);
+            if (LastEntries.Count > MAX_LAST_ENTRIES)
+                LastEntries.RemoveRange(MAX_LAST_ENTRIES, LastEntries.Count - MAX_LAST_ENTRIES);
+        }
 
         public EventLogConsolidationItemResultModel() { }
         public EventLogConsolidationItemResultModel(string log) : base(log, null) { }
@@ -44,6 +63,15 @@ namespace ServerManagerLibrary
             NumberOfDuplicateEntriesDownloaded = br.ReadInt32();
             NumberOfEntriesFiltered = br.ReadInt32();
             NumberOfEntriesWritten = br.ReadInt32();
+            TriggerMessage = ReadNullableString(br);
+            LastEntries = null;
+            var count = br.ReadInt32();
+            if (count >= 0)
+            {
+                LastEntries = new List<CBEventLogEntry>();
+                for (int i = 0; i < count; i++)
+                    LastEntries.Add(new CBEventLogEntry(br.ReadString(), br));
+            }
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -54,6 +82,16 @@ namespace ServerManagerLibrary
             bw.Write(NumberOfDuplicateEntriesDownloaded);
             bw.Write(NumberOfEntriesFiltered);
             bw.Write(NumberOfEntriesWritten);
+            WriteNullableString(bw, TriggerMessage);
+            bw.Write(LastEntries?.Count ?? -1);
+            if (LastEntries != null)
+            {
+                foreach (var entry in LastEntries)
+                {
+                    bw.WriteString(entry.Log);
+                    entry.SerializeOut(bw);
+                }
+            }
         }
     }
 }
