@@ -6,6 +6,7 @@ using XPlatformShared;
 using XPlatformShared.Protocols;
 using XPlatformShared.Protocols.Roap;
 using SM = ServerManagerLibrary;
+using ServerManagerService;
 
 /// <summary>
 /// Pushes global status, desktop actions and alert sounds to tray-icon clients.

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using XPlatformShared;
+using Data = XPlatformShared.Data;
 using System.Management;
 using XPlatformWindowsShared.Wmi;
 namespace ServerManagerService

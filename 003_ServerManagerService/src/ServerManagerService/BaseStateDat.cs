@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
 using System.IO;
+using XPlatformShared;
 using XPlatformShared.IO;
 using System.Text;
 using System.Threading.Tasks;
@@ -499,6 +500,16 @@ namespace ServerManagerService
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Due when the next time is set, positive and not later than now. A null or non-positive
+        /// next time means it never runs.
+        /// </summary>
+        public bool PendingExecution(DateTime now)
+        {
+            var nextTime = NextTimeToExecute;
+            return nextTime.HasValue && nextTime.Value.Ticks > 0 && nextTime.Value.Ticks <= now.Ticks;
         }
 
         public void SetNextTime(DateTime? nextTime = null)

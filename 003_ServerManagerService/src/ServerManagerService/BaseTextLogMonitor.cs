@@ -10,6 +10,7 @@ using ServerManagerWindowsLibrary;
 using XPlatformShared;
 using Logger = XPlatformShared.Logger;
 using Math = System.Math;
+using Formatting = XPlatformShared.Formatting;
 using Renci.SshNet.Common;
 
 namespace ServerManagerService

@@ -8,7 +8,7 @@ using XPlatformShared.Protocols;
 
 namespace ServerManagerService
 {
-    public class SchedulesObject : BaseNameDatObject<ScheduleModel, SchedulesDat>, ISchedulesObject
+    public class SchedulesObject : BaseNameDatObject<ScheduleModel, SchedulesDat>, ISchedulesObject, IReferencesObject<ScheduleModel>
     {
         private const string OBJECT_NAME = "Schedules Object";
         private const string OBJECT_DESC = "Implements schedule CRUD.";

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -122,6 +123,24 @@ namespace XPlatformServer
         public void Log(object sender, Level level, string message)
         {
             Log(sender, level, message, null);
+        }
+
+        /// <summary>A message of the caller with one named value.</summary>
+        public void Log(object sender, Level level, string message, string key, object value)
+        {
+            Log(sender, level, message.AppendKvp(key, value));
+        }
+
+        /// <summary>
+        /// The audit log the objects write who did what to (an event log); none until the host
+        /// sets one.
+        /// </summary>
+        public static AuditLogger AuditLogger { get; set; }
+
+        /// <summary>An audit entry: the caller, the kind of entry and its id, the message and its values.</summary>
+        public void Log(object sender, EventLogEntryType type, int eventId, string message, Dictionary<string, object> kvps)
+        {
+            AuditLogger?.Log(sender, type, eventId, message, kvps);
         }
 
         /// <summary>

@@ -18,6 +18,10 @@ namespace XPlatformShared
         Error = 9,
         Critical = 10,
         Exception = 11,
+        /// <summary>The service restarted (a history entry).</summary>
+        Restart = 12,
+        /// <summary>The service shut down (a history entry).</summary>
+        Shutdown = 13,
         /// <summary>Security audit success and failure (event log entries).</summary>
         AuditSuccess = 12,
         AuditFailure = 13,
@@ -26,6 +30,8 @@ namespace XPlatformShared
         ROAP_DEBUG = Debug,
         VERBOSE = Verbose,
         Detail = Verbose,
+        DETAIL = Verbose,
+        Secondary = Verbose,
         ROAP_VERBOSE = Verbose,
         INFO = Info,
         ROAP_INFO = Info,
@@ -33,9 +39,13 @@ namespace XPlatformShared
         Information = Info,
         INFORMATION = Info,
         LOG = Info,
+        Nominal = Info,
+        MONITORING = Info,
+        Status = Info,
         Informational = Info,
         NOTICE = Notice,
         Special = Notice,
+        Eventlog = Notice,
         SUCCESS = Success,
         WARNING = Warning,
         ROAP_WARNING = Warning,
@@ -47,7 +57,11 @@ namespace XPlatformShared
         ERR = Error,
         CRITICAL = Critical,
         Emergency = Critical,
+        Fatal = Critical,
+        ALARM = Critical,
         ROAP_CRITICAL_AUDIT = Critical,
         EXCEPTION = Exception,
+        RESTART = Restart,
+        SHUTDOWN = Shutdown,
     }
 }

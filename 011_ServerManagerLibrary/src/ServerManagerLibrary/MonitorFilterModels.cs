@@ -620,3 +620,21 @@ namespace ServerManagerLibrary
         };
     }
 }
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// The severity of a syslog message (RFC 5424), by its value.
+    /// </summary>
+    public enum SyslogSeverity : byte
+    {
+        EMERGENCY = 0,
+        ALERT = 1,
+        CRITICAL = 2,
+        ERROR = 3,
+        WARNING = 4,
+        NOTICE = 5,
+        INFORMATIONAL = 6,
+        DEBUG = 7,
+    }
+}

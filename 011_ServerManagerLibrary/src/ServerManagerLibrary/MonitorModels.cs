@@ -114,6 +114,7 @@ namespace ServerManagerLibrary
 
         public ResultState State => SResultModel.State;
         public string Message => SResultModel.Message;
+        public DateTime StartTime => SResultModel.StartTime;
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -485,14 +486,14 @@ namespace ServerManagerLibrary
     }
 
     /// <summary>
-    /// A monitor (host and template) placed in monitor hierarchy groups. Key is its monitor hash.
+    /// A monitor (host and template) placed in monitor hierarchy groups (its group assignments).
+    /// Key is its monitor hash.
     /// </summary>
     [Serializable]
-    public class MonitorHierarchyModel : BasePkIdModel
+    public class MonitorHierarchyModel : BaseGroupAssignmentModel
     {
         public uint HostId { get; set; }
         public uint TemplateId { get; set; }
-        public GroupAssignmentsModel GroupAssignmentsModel { get; set; } = new GroupAssignmentsModel();
 
         public MonitorHierarchyModel() { }
         public MonitorHierarchyModel(BinaryReader br) : base(br) { }
@@ -510,7 +511,6 @@ namespace ServerManagerLibrary
             base.SerializeIn(br);
             HostId = br.ReadUInt32();
             TemplateId = br.ReadUInt32();
-            GroupAssignmentsModel = new GroupAssignmentsModel(br);
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -518,7 +518,6 @@ namespace ServerManagerLibrary
             base.SerializeOut(bw);
             bw.Write(HostId);
             bw.Write(TemplateId);
-            GroupAssignmentsModel.SerializeOut(bw);
         }
     }
 

@@ -53,10 +53,10 @@ namespace ServerManagerLibrary
     public delegate void ItemDeletedEventDelegate(uint id);
     /// <summary>A node (template, report) under the host was created or deleted.</summary>
     public delegate void HostChildItemUpdatedDelegate(uint hostId, NodeModel nodeModel);
-    /// <summary>A child group was created or deleted under the group.</summary>
-    public delegate void GroupItemCreatedDelegate(GroupModel parentModel, GroupModel childModel);
+    /// <summary>A child group was created under the group.</summary>
+    public delegate void GroupItemCreatedDelegate(NodeModel parentModel, NodeModel childModel);
     /// <summary>A child group was deleted under the group.</summary>
-    public delegate void GroupItemDeletedDelegate(GroupModel parentModel, GroupModel childModel);
+    public delegate void GroupItemDeletedDelegate(NodeModel parentModel, NodeModel childModel);
     /// <summary>The state of the executable or monitor with these key ids changed.</summary>
     public delegate void StateUpdatedEventDelegate(uint[] keyIds, MonitorStatusModel status);
     /// <summary>Results were added to the history of an executable or monitor.</summary>

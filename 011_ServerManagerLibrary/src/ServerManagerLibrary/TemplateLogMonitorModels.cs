@@ -9,7 +9,7 @@ namespace ServerManagerLibrary
     /// split a message into them, and the filter a message has to pass (0: none).
     /// </summary>
     [Serializable]
-    public class SyslogConsolidationModel : BaseModel
+    public class SyslogConsolidationModel : BaseModel, IColumnsModel
     {
         public ColumnsModel ColumnsModel { get; set; } = new ColumnsModel();
         public ListModel<RegExModel> RegExsModel { get; set; } = new ListModel<RegExModel>();
@@ -117,6 +117,73 @@ namespace ServerManagerLibrary
         public static FilterActionModel GetFilterActionModel(ListModel<FilterActionModel> models, FilterActionModel model)
         {
             return models.Items.Find(m => FilterActionModel.Equals(m, model));
+        }
+    }
+}
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// Why a text log file fired; several can hold at once. The other spellings are aliases.
+    /// </summary>
+    [Flags]
+    public enum TextLogMonitorTriggerTypes : byte
+    {
+        None = 0,
+        /// <summary>An entry matched a filter.</summary>
+        Filter = 1,
+        /// <summary>The file is larger than its maximum.</summary>
+        Maximum = 2,
+        /// <summary>The file grew or shrank by more than its delta.</summary>
+        Delta = 4,
+        /// <summary>The file has not changed for longer than its idle time.</summary>
+        Idle = 8,
+        /// <summary>A size threshold of the file fired.</summary>
+        Threshold = 16,
+
+        INCLUDE_ENTRIES_MATCHED = Filter,
+    }
+}
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// The size limits of a watched file: a maximum size and a largest change between two runs,
+    /// each in bytes (of a unit) or in percent.
+    /// </summary>
+    [Serializable]
+    public class FileSizeModel : BaseModel
+    {
+        public bool MaxEnabled { get; set; }
+        public decimal MaxThreshold { get; set; }
+        public SizeThresholdUnitTypes MaxUnits { get; set; } = SizeThresholdUnitTypes.MB;
+        public bool DeltaEnabled { get; set; }
+        public decimal DeltaThreshold { get; set; }
+        public SizeThresholdUnitTypes DeltaUnits { get; set; } = SizeThresholdUnitTypes.Percent;
+
+        public FileSizeModel() { }
+        public FileSizeModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            MaxEnabled = br.ReadBoolean();
+            MaxThreshold = br.ReadDecimal();
+            MaxUnits = (SizeThresholdUnitTypes)br.ReadByte();
+            DeltaEnabled = br.ReadBoolean();
+            DeltaThreshold = br.ReadDecimal();
+            DeltaUnits = (SizeThresholdUnitTypes)br.ReadByte();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.Write(MaxEnabled);
+            bw.Write(MaxThreshold);
+            bw.Write((byte)MaxUnits);
+            bw.Write(DeltaEnabled);
+            bw.Write(DeltaThreshold);
+            bw.Write((byte)DeltaUnits);
         }
     }
 }

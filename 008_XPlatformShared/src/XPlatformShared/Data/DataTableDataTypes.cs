@@ -78,5 +78,14 @@ namespace XPlatformShared.Data
         IPPORTADDRESSV6 = IpPortAddressV6,
         ENUM = Enum,
         NUMERIC = Numeric,
+        GAUGE = Gauge,
+        ICON = Image,
+        IMAGE16 = Image,
+        Bitmap = Image,
+        Color = Flag,
+        FOLDER = Flag,
+        ImageUri = Flag,
+        Flags = Flag,
+        LogLevelImage = Image,
     }
 }

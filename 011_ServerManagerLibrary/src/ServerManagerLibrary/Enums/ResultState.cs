@@ -58,5 +58,7 @@ namespace ServerManagerLibrary
         Errored = Error,
         FAILED = Error,
         CONFIG_ERROR = Error,
+        /// <summary>Automatic re-enabling switched the item back on.</summary>
+        AUTOMATION_ENABLED = OK,
     }
 }

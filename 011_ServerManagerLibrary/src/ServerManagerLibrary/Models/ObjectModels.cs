@@ -560,5 +560,28 @@ namespace ServerManagerLibrary
         SSnmpTrapServer = 43,
         SyslogServer = 44,
         DataProviders = 50,
+        Hosts = 51,
+        Templates = 52,
+        Reports = 53,
+        Schedules = 54,
+        MessageFilters = 55,
+        SAutoConfig = 56,
+        SDirectoryServices = 57,
+        SGroups = 58,
+        SKeyValues = 59,
+        SPushServer = 60,
+        SHostInventory = 61,
+        HostTemplateLinks = 62,
+        HostReportLinks = 63,
+        SHostTemplateGroupLinks = 64,
+        SHostReportGroupLinks = 65,
+        SHostGroupTemplateLinks = 66,
+        SHostGroupReportLinks = 67,
+        SHostGroupTemplateGroupLinks = 68,
+        SHostGroupReportGroupLinks = 69,
+        /// <summary>The run state of a monitor, report or auto-configuration.</summary>
+        AlertState = 70,
+        /// <summary>The monitor hierarchy files.</summary>
+        SeltaNia31 = 71,
     }
 }

@@ -29,8 +29,32 @@ namespace ServerManagerLibrary
         public List<FilterActionModel> GetFilterActionModels(FilterModel filterModel, FilterModel proximityFilterModel) => LogMonitorItemModelHelper.GetFilterActionModels(FilterActionModels, filterModel, proximityFilterModel);
         public FilterActionModel GetFilterActionModel(FilterActionModel model) => LogMonitorItemModelHelper.GetFilterActionModel(FilterActionModels, model);
 
+        /// <summary>The name the log is stored and shown under, instead of the file's name.</summary>
+        public string LogicalFileName { get; set; }
+        /// <summary>The size limits of the file.</summary>
+        public FileSizeModel FileSizeModel { get; set; } = new FileSizeModel();
+        /// <summary>Whether the file fires when it has not changed for IdleFileThreshold IdleFileUnits.</summary>
+        public bool IdleFileEnabled { get; set; }
+        public ushort IdleFileThreshold { get; set; } = 1;
+        public ClearFrequencyUnits IdleFileUnits { get; set; } = ClearFrequencyUnits.Hours;
+
         public TextLogMonitorBaseItemModel() { }
         public TextLogMonitorBaseItemModel(BinaryReader br) : base(br) { }
+
+        /// <summary>The idle time, in ticks.</summary>
+        public long IdleFileThresholdTicks
+        {
+            get
+            {
+                switch (IdleFileUnits)
+                {
+                    case ClearFrequencyUnits.Hours: return TimeSpan.FromHours(IdleFileThreshold).Ticks;
+                    case ClearFrequencyUnits.Days: return TimeSpan.FromDays(IdleFileThreshold).Ticks;
+                    case ClearFrequencyUnits.Weeks: return TimeSpan.FromDays(7 * IdleFileThreshold).Ticks;
+                    default: return TimeSpan.FromMinutes(IdleFileThreshold).Ticks;
+                }
+            }
+        }
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -43,6 +67,11 @@ namespace ServerManagerLibrary
             ColumnsModel = new ColumnsModel(br);
             RegExsModel = new ListModel<RegExModel>(br);
             FilterActionModels = new ListModel<FilterActionModel>(br);
+            LogicalFileName = br.ReadString();
+            FileSizeModel = new FileSizeModel(br);
+            IdleFileEnabled = br.ReadBoolean();
+            IdleFileThreshold = br.ReadUInt16();
+            IdleFileUnits = (ClearFrequencyUnits)br.ReadByte();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -56,6 +85,11 @@ namespace ServerManagerLibrary
             ColumnsModel.SerializeOut(bw);
             RegExsModel.SerializeOut(bw);
             FilterActionModels.SerializeOut(bw);
+            bw.WriteString(LogicalFileName);
+            FileSizeModel.SerializeOut(bw);
+            bw.Write(IdleFileEnabled);
+            bw.Write(IdleFileThreshold);
+            bw.Write((byte)IdleFileUnits);
         }
 
         public override string ToString()

@@ -52,6 +52,14 @@ namespace ServerManagerLibrary
 
         public string DisplayMessage => Exception?.Message ?? Message;
 
+        /// <summary>Clears the alert: the result becomes OK with the message, without an exception.</summary>
+        public virtual void Clear(string message)
+        {
+            State = ResultState.OK;
+            Message = message;
+            Exception = null;
+        }
+
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);

@@ -73,7 +73,11 @@ namespace ServerManagerLibrary
             set { if (ResultModel != null) ResultModel.Exception = value; }
         }
 
-        public DateTime StartTime => ResultModel?.StartTime ?? default(DateTime);
+        public DateTime StartTime
+        {
+            get { return ResultModel?.StartTime ?? default(DateTime); }
+            set { if (ResultModel != null) ResultModel.StartTime = value; }
+        }
 
         public DateTime? EndTime
         {

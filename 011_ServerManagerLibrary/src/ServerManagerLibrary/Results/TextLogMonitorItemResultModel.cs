@@ -21,6 +21,22 @@ namespace ServerManagerLibrary
         public string PendingSingleLineData { get; set; }
         public int NumberOfEntriesDownloaded { get; set; }
         public List<TextLogEntry> Entries { get; set; } = new List<TextLogEntry>();
+        /// <summary>Why the file fired (a filter, the size, its growth, being idle).</summary>
+        public TextLogMonitorTriggerTypes TriggerTypes { get; set; }
+        public string TriggerMessage { get; set; }
+        /// <summary>The values of the entries that fired, sent with the actions.</summary>
+        public Dictionary<string, object> MetaData { get; set; }
+        public int NumberOfEntriesFiltered { get; set; }
+        public int NumberOfEntriesWritten { get; set; }
+        /// <summary>The size of the previous run, which the change is measured from.</summary>
+        public ulong LastKnownSize { get; set; }
+        public long DeltaSize { get; set; }
+        public int DeltaPercent { get; set; }
+        /// <summary>Since when the file has not changed, and for how long.</summary>
+        public DateTime FirstModifiedDT { get; set; }
+        public TimeSpan IdleTS { get; set; }
+
+        public string SizeString => XPlatformShared.Formatting.BinarySize.Format(Size);
 
         public TextLogMonitorItemResultModel() { }
         public TextLogMonitorItemResultModel(string mask) : base(mask, null) { }
@@ -47,6 +63,15 @@ namespace ServerManagerLibrary
             LastEntry = br.ReadBoolean() ? ReadEntry(br) : null;
             PendingSingleLineData = ReadNullableString(br);
             NumberOfEntriesDownloaded = br.ReadInt32();
+            TriggerTypes = (TextLogMonitorTriggerTypes)br.ReadByte();
+            TriggerMessage = ReadNullableString(br);
+            NumberOfEntriesFiltered = br.ReadInt32();
+            NumberOfEntriesWritten = br.ReadInt32();
+            LastKnownSize = br.ReadUInt64();
+            DeltaSize = br.ReadInt64();
+            DeltaPercent = br.ReadInt32();
+            FirstModifiedDT = new DateTime(br.ReadInt64());
+            IdleTS = new TimeSpan(br.ReadInt64());
             var count = br.ReadInt32();
             Entries = new List<TextLogEntry>(count);
             for (int i = 0; i < count; i++)
@@ -69,6 +94,15 @@ namespace ServerManagerLibrary
             }
             WriteNullableString(bw, PendingSingleLineData);
             bw.Write(NumberOfEntriesDownloaded);
+            bw.Write((byte)TriggerTypes);
+            WriteNullableString(bw, TriggerMessage);
+            bw.Write(NumberOfEntriesFiltered);
+            bw.Write(NumberOfEntriesWritten);
+            bw.Write(LastKnownSize);
+            bw.Write(DeltaSize);
+            bw.Write(DeltaPercent);
+            bw.Write(FirstModifiedDT.Ticks);
+            bw.Write(IdleTS.Ticks);
             bw.Write(Entries.Count);
             foreach (var entry in Entries)
             {
