@@ -204,7 +204,7 @@ public class SnmpTrapServerObject : ObjectImplementationBase, SM.ISnmpTrapServer
 		SessionBase session = ((Sender)sender).Session;
 
 		// An unknown host still gets a subscription, built from the given name.
-		SM.HostModel hostModel = HostsObject.Instance.dat.GetItem(host);
+		SM.HostModel hostModel = SS.HostsObject.Instance.dat.GetItem(host);
 		if (hostModel == null)
 			hostModel = new SM.HostModel(host);
 
@@ -314,7 +314,7 @@ public class SnmpTrapServerObject : ObjectImplementationBase, SM.ISnmpTrapServer
 			// definition, so the stored version wins over what the client sent.
 			if (filter != null && filter.Id > 0)
 			{
-				SM.FilterModel item = FiltersObject.Instance.dat.GetItem(filter.Id);
+				SM.FilterModel item = SS.FiltersObject.Instance.dat.GetItem(filter.Id);
 				if (item != null)
 					filter.Copy(item);
 			}
@@ -386,8 +386,8 @@ public class SnmpTrapServerObject : ObjectImplementationBase, SM.ISnmpTrapServer
 							// differs from the stored one.
 							if (model.IsDirty)
 							{
-								uint hostId = HostsObject.Instance.Update(sender, model, false);
-								host = HostsObject.Instance.Get(hostId, true);
+								uint hostId = SS.HostsObject.Instance.Update(sender, model, false);
+								host = SS.HostsObject.Instance.Get(hostId, true);
 							}
 						}
 

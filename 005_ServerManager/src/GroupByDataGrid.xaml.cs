@@ -1,4 +1,3 @@
-using ActiproSoftware.Windows.Controls.Docking.Auto;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
 using System;
@@ -176,7 +175,7 @@ namespace ServerManager
         /// </summary>
         private string GetStateFileName(string key)
         {
-            return ServerManagerWindowsLibrary.CBPath.UserApplicationDataPath + "\\" + key + ".json"; 
+            return CBPath.UserApplicationDataPath + "\\" + key + ".json"; 
         }
 
         public void SaveState()
@@ -703,7 +702,7 @@ namespace ServerManager
                     }
                     if (column != null)
                     {
-                        ColumnDescription cdGroup = vm.DataTable.GetGroupByColumnFromKey(sc.Key);
+                        ColumnDescriptionEx cdGroup = vm.DataTable.GetGroupByColumnFromKey(sc.Key);
                         // A column that is also grouped keeps the group's direction, so the group
                         // order and its arrow agree.
                         var direction = cdGroup != null ?
@@ -944,7 +943,7 @@ namespace ServerManager
             // State.
             if (vmc is ICompleteEx vmcEx)
             {
-                TaskExtensions.FireAndForget(OnDataTableSortedAsync(vmcEx));
+                ServerManagerLibrary.TaskExtensions.FireAndForget(OnDataTableSortedAsync(vmcEx));
             }
             else
             {
@@ -1313,7 +1312,7 @@ namespace ServerManager
                                     e.Handled = true;
                                     if (vm.AutoAdvanceKeyboard.HasValue && !vm.AutoAdvanceKeyboard.Value)
                                         break;
-                                    TaskExtensions.FireAndForget(vm.NextPage(SelectPosition.First));
+                                    ServerManagerLibrary.TaskExtensions.FireAndForget(vm.NextPage(SelectPosition.First));
                                 }
                             }
                         }
@@ -1336,7 +1335,7 @@ namespace ServerManager
                                     e.Handled = true;
                                     if (vm.AutoAdvanceKeyboard.HasValue && !vm.AutoAdvanceKeyboard.Value)
                                         break;
-                                    TaskExtensions.FireAndForget(vm.PreviousPage(SelectPosition.Last));
+                                    ServerManagerLibrary.TaskExtensions.FireAndForget(vm.PreviousPage(SelectPosition.Last));
                                 }
                             }
                         }

@@ -7,7 +7,7 @@ namespace ServerManager
     public static class UIUtil
     {
         /// <summary>The nearest element of type T at or above the child; null if none.</summary>
-        public static T FindParent<T>(DependencyObject child) where T : DependencyObject
+        public static T FindParent<T>(this DependencyObject child) where T : DependencyObject
         {
             for (var node = child; node != null; node = VisualTreeHelper.GetParent(node))
             {
@@ -35,6 +35,12 @@ namespace ServerManager
                     return found;
             }
             return null;
+        }
+
+        /// <summary>Every element of type T below the parent, depth first.</summary>
+        public static System.Collections.Generic.List<T> GetChildrenOfTypeEx<T>(this DependencyObject parent) where T : DependencyObject
+        {
+            return XPlatformWindowsShared.UIUtil.GetChildrenOfType<T>(parent);
         }
     }
 }

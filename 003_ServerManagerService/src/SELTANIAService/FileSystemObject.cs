@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -205,7 +206,7 @@ using ServerManagerWindowsLibrary;
       bool showFiles) {
 
       using (FileSystemService fsService = new FileSystemService(HostsObject.Instance.Get(hostId, true), cts)) {
-        return fsService.Search(mask, usePreviousDay, showFiles);
+        return fsService.Search(mask, usePreviousDay, showFiles).Select(i => i.FullName).ToArray();
       }
     }
 
@@ -444,7 +445,7 @@ using ServerManagerWindowsLibrary;
       Roap.Sender roapSender = sender as Roap.Sender;
       HostModel hostModel = HostsObject.Instance.Get(hostId, true);
       string line = null;
-      string path = RenneNor.EscapePath(mask, usePreviousDay);
+      string path = CBPath.EscapePath(mask, usePreviousDay);
 
       path = hostModel.GetUncPathFromGenericPath(path);
 
@@ -468,7 +469,7 @@ using ServerManagerWindowsLibrary;
               if (line == null) {
                 break;
               }
-              results.DataTable.AddRow(i, line);
+              results.DataTable.AddRow(new object[] { i, line });
               i++;
               if (i >= count) {
                 break;

@@ -27,6 +27,8 @@ namespace ServerManagerService
         //
         public BaseLogReport(ReportModel reportModel, DateTime startDateTime, ISenderLogger logger) : base(reportModel, startDateTime, logger) { }
         //
+        protected M TypeModel => (M)(object)Model.TypeModel;
+        //
         public override async Task<SResultModel> ExecuteWithResult(object sender)
         {
             //

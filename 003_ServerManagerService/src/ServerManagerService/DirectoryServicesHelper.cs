@@ -417,7 +417,7 @@ namespace ServerManagerService
     /// Escapes LDAP filter special characters as \\hh, so input cannot change the filter. Example:
     /// "a*b" becomes "a\\2ab". Null or empty input is returned as is.
     /// </summary>
-    private static string EscapeLdapFilterValue(string value) {
+    internal static string EscapeLdapFilterValue(string value) {
       if (string.IsNullOrEmpty(value)) {
         return value;
       }

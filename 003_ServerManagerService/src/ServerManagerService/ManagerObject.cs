@@ -314,7 +314,7 @@ namespace ServerManagerService
         }
 
         /// <summary>Downloads the host's event log into the repository now (the log repository's download).</summary>
-        public async Task DownloadEventLog(object sender, HostModel hostModel, TemplateModel templateModel, EventLogConsolidationItemModel itemModel)
+        public async Task DownloadEventLog(HostModel hostModel, TemplateModel templateModel, EventLogConsolidationItemModel itemModel, object sender)
         {
             var monitor = new EventLogConsolidationMonitor(hostModel, templateModel, DateTime.Now, MonitorsObject.Instance) { Sender = sender as Sender };
             AddDependentMonitor(monitor);
@@ -329,7 +329,7 @@ namespace ServerManagerService
         }
 
         /// <summary>Downloads the Graph audit log into the repository now.</summary>
-        public async Task DownloadGraphAuditLog(object sender, HostModel hostModel, TemplateModel templateModel, GraphAuditLogConsolidationItemModel itemModel)
+        public async Task DownloadGraphAuditLog(HostModel hostModel, TemplateModel templateModel, GraphAuditLogConsolidationItemModel itemModel, object sender)
         {
             var monitor = new GraphAuditLogConsolidationMonitor(hostModel, templateModel, DateTime.Now, MonitorsObject.Instance) { Sender = sender as Sender };
             AddDependentMonitor(monitor);

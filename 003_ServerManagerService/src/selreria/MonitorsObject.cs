@@ -837,6 +837,8 @@ using XPlatformShared.Protocols.Roap;
 		/// The full result is always written to the history file. Live subscribers, however, get
 		/// the child items when the collection has any, and the parent result otherwise.
 		/// </summary>
+		public void AppendHistory(HostModel h, TemplateModel t, BaseResultModel rm) => AppendHistory(h, t, new SResultModel(rm));
+
 		public void AppendHistory(HostModel h, TemplateModel t, SResultModel srm)
 		{
 			var fs = HistoryFileSystem.CreateInstance(new MonitorModel(h, t), this);

@@ -256,6 +256,10 @@ namespace ServerManagerLibrary
         public GenericComplexCriteria() { }
         public GenericComplexCriteria(BinaryReader br) : base(br) { }
 
+        /// <summary>The property tested, and the type its value is compared as.</summary>
+        public string Name => GenericPropertyModel.Name;
+        public DataTableDataTypes DataType => GenericPropertyModel.DataType;
+
         public override string ToString() => $"{Logical} {(Not ? "not " : string.Empty)}{GenericPropertyModel.Name} {Operand} {GenericPropertyModel.Value}".Trim();
     }
 

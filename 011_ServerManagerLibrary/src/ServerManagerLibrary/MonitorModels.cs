@@ -205,7 +205,7 @@ namespace ServerManagerLibrary
     /// </summary>
     public interface IResultModelCollection
     {
-        List<SResultModel> ResultItems { get; }
+        SResultModel[] ResultItems { get; }
         int Count { get; }
         SResultModel Get(string key, string subKey);
         void SetState();
@@ -217,9 +217,10 @@ namespace ServerManagerLibrary
     [Serializable]
     public class BaseCollectionResultModel : BaseResultModel, IResultModelCollection
     {
-        public List<SResultModel> ResultItems { get; set; } = new List<SResultModel>();
+        public List<SResultModel> Items { get; set; } = new List<SResultModel>();
+        public SResultModel[] ResultItems => Items.ToArray();
 
-        public int Count => ResultItems.Count;
+        public int Count => Items.Count;
 
         public BaseCollectionResultModel() { }
         public BaseCollectionResultModel(BinaryReader br) : base(br) { }
@@ -235,7 +236,7 @@ namespace ServerManagerLibrary
                 StartTime = resultModel.StartTime;
                 EndTime = resultModel.EndTime;
                 if (resultModel is BaseCollectionResultModel collection)
-                    ResultItems.AddRange(collection.ResultItems);
+                    Items.AddRange(collection.ResultItems);
             }
         }
 
@@ -244,17 +245,17 @@ namespace ServerManagerLibrary
 
         public SResultModel Get(string key, string subKey)
         {
-            return ResultItems.FirstOrDefault(i => KeyOf(i) == key && (subKey == null || SubKeyOf(i) == subKey));
+            return Items.FirstOrDefault(i => KeyOf(i) == key && (subKey == null || SubKeyOf(i) == subKey));
         }
 
         /// <summary>Replaces the item of the same key and sub key, or adds it.</summary>
         public void Set(SResultModel srm)
         {
-            var index = ResultItems.FindIndex(i => KeyOf(i) == KeyOf(srm) && SubKeyOf(i) == SubKeyOf(srm));
+            var index = Items.FindIndex(i => KeyOf(i) == KeyOf(srm) && SubKeyOf(i) == SubKeyOf(srm));
             if (index >= 0)
-                ResultItems[index] = srm;
+                Items[index] = srm;
             else
-                ResultItems.Add(srm);
+                Items.Add(srm);
         }
 
         public void Set(BaseResultModel resultModel) => Set(new SResultModel(resultModel));
@@ -262,23 +263,23 @@ namespace ServerManagerLibrary
         /// <summary>The worst state of the items, when there are any.</summary>
         public void SetState()
         {
-            if (ResultItems.Count > 0)
-                State = ResultItems.Max(i => i.State);
+            if (Items.Count > 0)
+                State = Items.Max(i => i.State);
         }
 
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);
-            ResultItems = new List<SResultModel>();
+            Items = new List<SResultModel>();
             for (int i = br.ReadInt32(); i > 0; i--)
-                ResultItems.Add(new SResultModel(br));
+                Items.Add(new SResultModel(br));
         }
 
         public override void SerializeOut(BinaryWriter bw)
         {
             base.SerializeOut(bw);
-            bw.Write(ResultItems.Count);
-            foreach (var item in ResultItems)
+            bw.Write(Items.Count);
+            foreach (var item in Items)
                 item.SerializeOut(bw);
         }
     }

@@ -10,6 +10,7 @@ namespace ServerManagerLibrary
         public static string DISABLE => "Disable";
         public static string ENABLE => "Enable";
         public static string EXPLORER => "Explorer";
+        public static string MONITOR_HIERARCHY => "Monitor Hierarchy";
         public static string NEW_GROUP => "New Group";
         public static string REPORTS => "Reports";
         public static string SCHEDULES => "Schedules";

@@ -49,6 +49,7 @@ namespace XPlatformShared.Data
         Short = Int16,
         INT16 = Int16,
         Int = Int32,
+        INT = Int32,
         INT32 = Int32,
         INTEGER = Int32,
         Long = Int64,

@@ -778,7 +778,7 @@ namespace XPlatformShared.Data
 				}
 			}
 		}
-		public void AddGroupByColumn(string columnName, ListSortDirection direction, bool sortByCount = false)
+		public void AddGroupByColumn(string columnName, ListSortDirection direction = ListSortDirection.Ascending, bool sortByCount = false)
 		{
 			if (ContainsGroupByColumn(columnName))
 				return;

@@ -58,6 +58,11 @@ namespace ServerManagerLibrary
         Errored = Error,
         FAILED = Error,
         CONFIG_ERROR = Error,
+        EXECUTION_TRIGGER = Triggered,
+        /// <summary>An account of the account lockout monitor is locked out.</summary>
+        Locked = Critical,
+        /// <summary>An account of the account lockout monitor was unlocked.</summary>
+        Unlocked = Resolved,
         /// <summary>Automatic re-enabling switched the item back on.</summary>
         AUTOMATION_ENABLED = OK,
     }

@@ -70,6 +70,56 @@ namespace ServerManagerLibrary
         /// <summary>A plain result: a state and a message.</summary>
         [ResultModel(typeof(ResultModel))]
         OK,
+        [ResultModel(typeof(SnmpTrapConsolidationResultModel))]
+        SnmpTrapConsolidation,
+        [ResultModel(typeof(PingMonitorResultModel))]
+        Ping,
+        [ResultModel(typeof(HttpMonitorResultModel))]
+        Http,
+        [ResultModel(typeof(DnsMonitorResultModel))]
+        Dns,
+        [ResultModel(typeof(DNSBLMonitorResultModel))]
+        Dnsbl,
+        [ResultModel(typeof(NtpMonitorResultModel))]
+        Ntp,
+        [ResultModel(typeof(SSLCertificateMonitorResultModel))]
+        SslCertificate,
+        [ResultModel(typeof(BaseCollectionResultModel))]
+        WindowsSslCertificate,
+        [ResultModel(typeof(DomainExpirationMonitorResultModel))]
+        DomainExpiration,
+        [ResultModel(typeof(ResponseTimeResultModel))]
+        Smtp,
+        [ResultModel(typeof(ResponseTimeResultModel))]
+        Imap,
+        [ResultModel(typeof(ResponseTimeResultModel))]
+        Pop3,
+        [ResultModel(typeof(EmailMonitorResultModel))]
+        Email,
+        [ResultModel(typeof(ResponseTimeResultModel))]
+        Ldap,
+        [ResultModel(typeof(SshMonitorResultModel))]
+        Ssh,
+        [ResultModel(typeof(TRMonitorResultModel))]
+        Throughput,
+        [ResultModel(typeof(SnmpGetMonitorResultModel))]
+        SnmpGet,
+        [ResultModel(typeof(SnmpTrapMonitorResultModel))]
+        SnmpTrapMonitor,
+        [ResultModel(typeof(BaseCollectionResultModel))]
+        ADUser,
+        [ResultModel(typeof(ADUserIntegrityMonitorResultModel))]
+        ADUserIntegrity,
+        [ResultModel(typeof(AccountLockoutMonitorResultModel))]
+        AccountLockout,
+        [ResultModel(typeof(BaseCollectionResultModel))]
+        DefragAnalysis,
+        [ResultModel(typeof(DatabaseMonitorResultModel))]
+        Database,
+        [ResultModel(typeof(BaseCollectionResultModel))]
+        Retention,
+        [ResultModel(typeof(TaskFunctionResultModel))]
+        TaskFunction,
 
         // How a result raises and clears alerts: flags above the result kinds (see
         // ResultTypesExtensions.ALERT_FLAGS), added to a kind with '|'.

@@ -13,5 +13,14 @@ namespace ServerManagerLibrary
         BEGIN_END = 2,
         /// <summary>The file is one line; entries end with EndDelimiter.</summary>
         SINGLE_LINE = 3,
+
+        Header = DELIMITER,
+        NewEntry = DELIMITER,
+        Service = PREDEFINED,
+        NewCustomLine = PREDEFINED,
+        EndOfLine = BEGIN_END,
+        Custom = BEGIN_END,
+        EndOfFile = SINGLE_LINE,
+        SingleLine = SINGLE_LINE,
     }
 }

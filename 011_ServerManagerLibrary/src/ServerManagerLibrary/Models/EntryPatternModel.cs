@@ -22,6 +22,20 @@ namespace ServerManagerLibrary
         public EntryPatternModel(BinaryReader br) : base(br) { }
 
         /// <summary>
+        /// The entries of the service's own log file: each starts with its level in angle brackets
+        /// ("&lt;Info&gt; 01/31/2024 10:00:00 ..."), as FileLogger writes it.
+        /// </summary>
+        public static EntryPatternModel GetServiceLogFileEntryPatternModel()
+        {
+            return new EntryPatternModel
+            {
+                DelimitLines = true,
+                DelimiterType = DelimiterTypes.PREDEFINED,
+                Delimiter = string.Join(";", Enum.GetNames(typeof(XPlatformShared.Level)).Select(n => "<" + n + ">")),
+            };
+        }
+
+        /// <summary>
         /// True when the line starts with one of the predefined entry prefixes.
         /// </summary>
         public static bool IsNewLogEntry(string[] prefixes, string line)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace ServerManagerLibrary
 {
@@ -16,6 +17,21 @@ namespace ServerManagerLibrary
 
         /// <summary>A mask that matches no file is then only logged, not reported as an error.</summary>
         public bool IgnoreFileSystemNotFoundErrors { get; set; }
+
+        /// <summary>
+        /// The item of the mask (or, for a text log, of the name the log is stored under); null
+        /// when there is none.
+        /// </summary>
+        public IM GetItemModel(string name)
+        {
+            return Items.FirstOrDefault(i => string.Equals(NameOf(i), name, StringComparison.OrdinalIgnoreCase))
+                ?? Items.FirstOrDefault(i => i is TextLogMonitorBaseItemModel t && !string.IsNullOrEmpty(t.LogicalFileName)
+                    && string.Equals(t.LogicalFileName, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public bool ContainsItemModel(string name) => GetItemModel(name) != null;
+
+        private static string NameOf(IM item) => (item as TextLogMonitorBaseItemModel)?.Name ?? (item as NameItemModel)?.Name;
 
         protected FileSystemBaseModel() { }
         protected FileSystemBaseModel(BinaryReader br) : base(br) { }

@@ -56,6 +56,11 @@ namespace ServerManagerLibrary
         public DateTime DateTime => Date;
 
         /// <summary>
+        /// The entry passed the report's filters (and their frequency rules).
+        /// </summary>
+        public bool Filtered { get; set; }
+
+        /// <summary>
         /// The log the entry was read from (data provider, log type, host, log), when a reader
         /// that reads several logs sets it.
         /// </summary>
@@ -718,6 +723,46 @@ namespace ServerManagerLibrary
         }
 
         public override DateTime Date => DateTime;
+
+        /// <summary>
+        /// The entry's level from its status: a failed audit or sign-in (a non-zero error code)
+        /// is a warning, a risk still at risk or confirmed compromised is critical, anything else
+        /// is information.
+        /// </summary>
+        public XPlatformShared.Level Level
+        {
+            get
+            {
+                switch (Type)
+                {
+                    case GraphAuditLogTypes.SignInAudit:
+                        return string.IsNullOrEmpty(Status) || Status == "0" ? XPlatformShared.Level.Info : XPlatformShared.Level.Warning;
+                    case GraphAuditLogTypes.RiskEvents:
+                        return string.Equals(Status, "atRisk", StringComparison.OrdinalIgnoreCase) || string.Equals(Status, "confirmedCompromised", StringComparison.OrdinalIgnoreCase)
+                            ? XPlatformShared.Level.Critical : XPlatformShared.Level.Info;
+                    default:
+                        return string.Equals(Status, "failure", StringComparison.OrdinalIgnoreCase) ? XPlatformShared.Level.Warning : XPlatformShared.Level.Info;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Fills the columns of the log type from the entry's metadata (the JSON Graph returned):
+        /// a column takes the string value of the property of its key.
+        /// </summary>
+        public void LoadMetaDataIntoColumnValues(GraphAuditLogTypes type)
+        {
+            if (string.IsNullOrEmpty(MetaData))
+                return;
+            foreach (var column in GraphAuditLogMonitorBaseItemModel.GetDefaultColumns(type).Columns)
+            {
+                if (string.IsNullOrEmpty(column.Key))
+                    continue;
+                var match = System.Text.RegularExpressions.Regex.Match(MetaData, "\"" + System.Text.RegularExpressions.Regex.Escape(column.Key) + "\"\\s*:\\s*\"(?<value>[^\"]*)\"");
+                if (match.Success)
+                    AddColumn(column, match.Groups["value"].Value);
+            }
+        }
     }
 
     /// <summary>

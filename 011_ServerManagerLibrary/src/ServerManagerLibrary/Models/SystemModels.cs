@@ -112,9 +112,31 @@ namespace ServerManagerLibrary
         public DateTime CreatedTime { get; set; }
         public DateTime ModifiedTime { get; set; }
         public DateTime LastAccessTime { get; set; }
+        public FileSystemItemTypes Type { get; set; }
 
         public FileSystemItemModel() { }
         public FileSystemItemModel(BinaryReader br) : base(br) { }
+
+        /// <summary>A folder or drive known only by its name.</summary>
+        public FileSystemItemModel(string name, FileSystemItemTypes type)
+        {
+            Name = name;
+            FullName = name;
+            Type = type;
+            IsDirectory = type == FileSystemItemTypes.Directory || type == FileSystemItemTypes.Drive;
+        }
+
+        /// <summary>A file as an FTP or SFTP listing gives it.</summary>
+        public FileSystemItemModel(string name, ulong size, DateTime createdTime, DateTime modifiedTime, DateTime lastAccessTime)
+        {
+            Name = name;
+            FullName = name;
+            Type = FileSystemItemTypes.File;
+            Size = size;
+            CreatedTime = createdTime;
+            ModifiedTime = modifiedTime;
+            LastAccessTime = lastAccessTime;
+        }
 
         /// <summary>
         /// The item as the local file system describes it.
@@ -124,6 +146,7 @@ namespace ServerManagerLibrary
             Name = fsi.Name;
             FullName = fsi.FullName;
             IsDirectory = fsi is DirectoryInfo;
+            Type = IsDirectory ? FileSystemItemTypes.Directory : FileSystemItemTypes.File;
             Size = fsi is FileInfo fi ? (ulong)fi.Length : 0;
             CreatedTime = fsi.CreationTime;
             ModifiedTime = fsi.LastWriteTime;
@@ -140,6 +163,7 @@ namespace ServerManagerLibrary
             CreatedTime = br.ReadDateTime();
             ModifiedTime = br.ReadDateTime();
             LastAccessTime = br.ReadDateTime();
+            Type = (FileSystemItemTypes)br.ReadByte();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -152,6 +176,7 @@ namespace ServerManagerLibrary
             bw.Write(CreatedTime);
             bw.Write(ModifiedTime);
             bw.Write(LastAccessTime);
+            bw.Write((byte)Type);
         }
 
         public override string ToString()
@@ -163,20 +188,13 @@ namespace ServerManagerLibrary
     /// <summary>
     /// A temporary folder on a host (Name is its access path) and where it comes from.
     /// </summary>
-    public class TempFileSystemItemModel
+    public class TempFileSystemItemModel : FileSystemItemModel
     {
-        public TempFileSystemItemModel(TempDirectoryTypes tempType, string name)
+        public TempFileSystemItemModel(TempDirectoryTypes tempType, string name) : base(name, FileSystemItemTypes.Directory)
         {
             TempType = tempType;
-            Name = name;
         }
 
         public TempDirectoryTypes TempType { get; }
-        public string Name { get; }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 }

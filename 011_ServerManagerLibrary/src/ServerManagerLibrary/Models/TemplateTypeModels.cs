@@ -25,6 +25,9 @@ namespace ServerManagerLibrary
 
         /// <summary>An empty result of the kind the template produces.</summary>
         public SResultModel CreateResult() => new SResultModel(ResultType);
+
+        /// <summary>The columns of the template's log table, for a type that has them (else null).</summary>
+        public virtual ColumnsModel GetColumnsModel() => (this as IColumnsModel)?.ColumnsModel;
     }
 
     /// <summary>

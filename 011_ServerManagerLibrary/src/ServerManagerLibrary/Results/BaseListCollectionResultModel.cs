@@ -37,7 +37,7 @@ namespace ServerManagerLibrary
         }
 
         /// <summary>The item results, by the name the monitors use.</summary>
-        public List<SResultModel> ResultItems => Items;
+        public SResultModel[] ResultItems => Items.ToArray();
 
         public int Count => Items.Count;
 

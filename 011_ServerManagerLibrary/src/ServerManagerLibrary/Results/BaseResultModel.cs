@@ -21,6 +21,10 @@ namespace ServerManagerLibrary
         /// The threshold that fired, as text for display.
         /// </summary>
         public string Threshold { get; set; }
+        /// <summary>
+        /// Values a report adds to the result for display (a chart, a table); not serialized.
+        /// </summary>
+        public Dictionary<string, object> MetaData { get; set; }
 
         protected BaseResultModel()
         {

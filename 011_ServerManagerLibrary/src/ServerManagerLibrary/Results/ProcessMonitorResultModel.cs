@@ -7,7 +7,7 @@ namespace ServerManagerLibrary
     /// How many processes of the name run.
     /// </summary>
     [Serializable]
-    public class ProcessMonitorResultModel : BaseResultModel
+    public class ProcessMonitorResultModel : Win32ProcessMonitorResultModel
     {
         public int Count { get; set; }
 

@@ -7,7 +7,7 @@ namespace ServerManagerLibrary
     /// The state the service is in.
     /// </summary>
     [Serializable]
-    public class ServiceMonitorResultModel : BaseResultModel
+    public class ServiceMonitorResultModel : Win32ProcessMonitorResultModel
     {
         public string Status { get; set; }
 

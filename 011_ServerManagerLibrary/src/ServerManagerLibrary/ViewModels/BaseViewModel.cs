@@ -7,7 +7,7 @@ namespace ServerManagerLibrary
     /// Base of the view models: change notification for the bindings of the views. It holds no
     /// WPF type, so the library stays free of WPF.
     /// </summary>
-    public abstract class BaseViewModel : INotifyPropertyChanged
+    public abstract class BaseViewModel : INotifyPropertyChanged, IBaseViewModel
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -25,6 +25,19 @@ namespace ServerManagerLibrary
             set
             {
                 isWaitingForResult = value;
+                NotifyPropertyChanged();
+            }
+        }
+
+        private bool isFocused;
+
+        /// <summary>True while the item is the selected one of a grid that has the keyboard focus.</summary>
+        public bool IsFocused
+        {
+            get => isFocused;
+            set
+            {
+                isFocused = value;
                 NotifyPropertyChanged();
             }
         }

@@ -80,7 +80,9 @@ namespace ServerManagerLibrary
 
         public AutoConfigsViewModel AutoConfigVMs { get; } = new AutoConfigsViewModel();
 
-        private IEnumerable<IObjectViewModels> Roots => new IObjectViewModels[] { HostVMs, TemplateVMs, ReportVMs, FilterVMs, ActionVMs, ScheduleVMs, KeyValueVMs, DataProviderVMs, DirectoryServiceVMs, AutoConfigVMs };
+        public MonitorHierarchysViewModel MonitorHierarchyVMs { get; } = new MonitorHierarchysViewModel();
+
+        private IEnumerable<IObjectViewModels> Roots => new IObjectViewModels[] { HostVMs, TemplateVMs, ReportVMs, FilterVMs, ActionVMs, ScheduleVMs, KeyValueVMs, DataProviderVMs, DirectoryServiceVMs, AutoConfigVMs, MonitorHierarchyVMs };
 
         #region Connection
 

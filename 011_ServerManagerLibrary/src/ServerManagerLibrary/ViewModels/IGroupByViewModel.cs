@@ -1,0 +1,71 @@
+using System.Threading.Tasks;
+using XPlatformShared.Data;
+
+namespace ServerManagerLibrary
+{
+    /// <summary>
+    /// The view model of a group-by grid: the key its grouping and sorting are saved under, and the
+    /// title and state of its group-by bar, which the grid sets.
+    /// </summary>
+    public interface IGroupByViewModel
+    {
+        string StateKey { get; }
+
+        string GroupByTitle { get; set; }
+
+        bool IsGroupByToolbarEnabled { get; set; }
+    }
+
+    /// <summary>The content of a report document: its grid's grouping and sorting come from the report, not from a saved state.</summary>
+    public interface IReportContentViewModel
+    {
+    }
+
+    /// <summary>A real-time document (rows arrive as the service sends them): the grid sorts it itself.</summary>
+    public interface IRealTimeDocViewModel
+    {
+    }
+
+    /// <summary>A view model whose rows come from a DataTable, which holds its grouping and sorting.</summary>
+    public interface IComplete
+    {
+        DataTableEx DataTable { get; }
+    }
+
+    /// <summary>An IComplete view model that sorts its rows itself once the DataTable's sorting changed.</summary>
+    public interface ICompleteEx : IComplete
+    {
+        Task OnDataTableSorted();
+    }
+
+    /// <summary>A summary document: the grid sorts its view by the DataTable's group and sort columns.</summary>
+    public abstract class BaseSummaryDocViewModel : BaseViewModel
+    {
+    }
+
+    /// <summary>Which row of a page is selected once the page is shown.</summary>
+    public enum SelectPosition
+    {
+        First,
+        Last
+    }
+
+    /// <summary>
+    /// A paged log view: the Down key at its last row shows the next page, the Up key at its first
+    /// row the previous one, unless AutoAdvanceKeyboard is off (null counts as on).
+    /// </summary>
+    public interface IBaseLogEntryPageCollectionDetailViewModel
+    {
+        bool? AutoAdvanceKeyboard { get; }
+
+        Task NextPage(SelectPosition selectPosition);
+
+        Task PreviousPage(SelectPosition selectPosition);
+    }
+
+    /// <summary>The header of a grid column that the rows can be filtered by: its text is the column's name.</summary>
+    public class ColumnFilterViewModel : BaseViewModel
+    {
+        public string Text { get; set; }
+    }
+}
