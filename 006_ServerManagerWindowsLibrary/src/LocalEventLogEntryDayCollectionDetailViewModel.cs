@@ -1,7 +1,7 @@
 using System;
 using ServerManagerLibrary;
 
-namespace ServerManagerWindowsLibrary
+namespace ServerManagerLibrary
 {
     /// <summary>
     /// An event log file opened in the console (.evt or .evtx): the reader of the file and the

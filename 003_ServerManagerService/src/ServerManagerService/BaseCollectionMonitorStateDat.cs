@@ -30,14 +30,14 @@ namespace ServerManagerService {
             return null;
         }
 
-        public virtual T Get<T>(string key) where T : BaseKeyResultModel {
+        public virtual T Get<T>(string key) where T : BaseItemResultModel {
             if (this.SResultModel.ResultModel is IResultModelCollection resultModel) {
                 // Returns null when the key is missing or the item is not a T.
                 return resultModel.Get(key, null)?.ResultModel as T;
             }
             return null;
         }
-        public T Get<T>(string key, string subKey) where T : BaseFileResultModel {
+        public T Get<T>(string key, string subKey) where T : BaseItemResultModel {
             if (this.SResultModel != null) {
                 if (this.SResultModel.ResultModel is BaseListCollectionResultModel rm) {
                     var y = rm.Get<T>(key, subKey);

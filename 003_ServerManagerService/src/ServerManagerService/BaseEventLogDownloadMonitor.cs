@@ -28,6 +28,10 @@ namespace ServerManagerService
         protected IEnumerator<CBEventLogEntry> drsEnumerator;
         /// <summary>How many entries the current sorted iteration holds.</summary>
         protected int sortedCount;
+        /// <summary>How often (in entries) reading progress is logged.</summary>
+        protected const int MESSAGE_OUTPUT_FREQ = 1000;
+        /// <summary>The log being read is the Security log.</summary>
+        protected bool isSecurityLog;
 
         /// <summary>Compiled expressions, by pattern.</summary>
         private readonly Dictionary<string, Regex> compiledRegExs = new Dictionary<string, Regex>();
@@ -107,6 +111,12 @@ namespace ServerManagerService
         protected void Log(NameItemModel itemModel, Level level, string message)
         {
             Log(level, message.AppendKvp(Resources.LOG, itemModel?.Name));
+        }
+
+        /// <summary>Logs the message with one detail and the name of the log it is about.</summary>
+        protected void Log(NameItemModel itemModel, Level level, string message, string key, object value)
+        {
+            Log(itemModel, level, message.AppendKvp(key, value));
         }
 
         /// <summary>

@@ -73,7 +73,7 @@ namespace ServerManagerService
                 }
                 rm.Address = address.ToString();
                 kvps.Add(Resources.ADDRESS, rm.Address);
-                var reversed = string.Join(".", address.GetAddressBytes().Reverse());
+                var reversed = string.Join(".", Enumerable.Reverse(address.GetAddressBytes()));
 
                 var client = await CreateClientAsync();
                 foreach (var zone in typeModel.DnsZones)

@@ -56,6 +56,61 @@ namespace ServerManagerService
         }
 
         /// <summary>
+        /// A report's table of log entries of a log type, in the report's columns.
+        /// </summary>
+        public static DataTableEx CreateReportTableFromRows<T>(string tableName, ColumnsModel columns, LogTypes logType, IEnumerable<T> entries)
+        {
+            var table = new DataTableEx(tableName);
+            table.PopulateTableFromRows(columns, logType, entries);
+            return table;
+        }
+
+        /// <summary>
+        /// The tables of a report's content: one table of the entries in the report's columns.
+        /// </summary>
+        public static IEnumerable<DataTableEx> CreateTablesFromRows<T>(string tableName, ColumnsModel columns, IEnumerable<T> entries)
+        {
+            return new[] { CreateTableFromRows(tableName, columns, entries) };
+        }
+
+        /// <summary>
+        /// Adds the columns to the table and a row per entry (entries of the log type).
+        /// </summary>
+        public static void PopulateTableFromRows<T>(this DataTableEx table, ColumnsModel columns, LogTypes logType, IEnumerable<T> entries)
+        {
+            var columnList = (columns ?? Enumerable.Empty<ColumnModel>()).ToList();
+            foreach (ColumnModel column in columnList)
+            {
+                table.AddColumn(column.Key, column.Name ?? column.Key, column.DataType, column.Enabled);
+            }
+            foreach (T entry in entries ?? Enumerable.Empty<T>())
+            {
+                object[] cells = columnList.Select(c => GetValue(entry, c.Key)).ToArray();
+                if (entry is BaseEntry baseEntry)
+                {
+                    table.AddRow(baseEntry.Id, cells);
+                }
+                else
+                {
+                    table.AddRow(cells);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The results of the items of a collection result as one table (item, state, duration,
+        /// message); none when it has no items.
+        /// </summary>
+        public static IEnumerable<DataTableEx> GetDataTables(this IResultModelCollection collection, bool isHtml)
+        {
+            if (collection?.ResultItems == null || collection.ResultItems.Length == 0)
+            {
+                return Enumerable.Empty<DataTableEx>();
+            }
+            return new[] { CreateTableFromRows(Resources.RESULTS, SResultModel.ColumnModels(Resources.KEY), collection.ResultItems) };
+        }
+
+        /// <summary>
         /// The value of the entry for the column key, or null.
         /// </summary>
         public static object GetValue(object entry, string key)

@@ -53,7 +53,7 @@ namespace ServerManagerService
         protected override DigitalSignatureMonitorResultModel CreateRM(DigitalSignatureMonitorResultModel model) => new DigitalSignatureMonitorResultModel(model);
         protected override SResultModel CreateSRM(string key, string fileName, DateTime startTime)
         {
-            ResultModel model = new DigitalSignatureMonitorItemResultModel(key, fileName);
+            BaseResultModel model = new DigitalSignatureMonitorItemResultModel(key, fileName);
             // The end time is set to the start time.
             model.EndTime = startTime;
             return new SResultModel(model);

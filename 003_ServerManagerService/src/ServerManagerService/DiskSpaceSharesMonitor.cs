@@ -12,7 +12,7 @@ namespace ServerManagerService
     /// <summary>
     /// The disk space monitor over the shares of the host: each item names a share of the host
     /// (C$, Data); the share's disk, found through WMI, is checked with the item's limits and the
-    /// result is keyed by the share. The (ALL) item checks every disk share (C$, D$, ...).
+    /// result is keyed by the share. The (ALL) item checks every local disk, keyed by the disk.
     /// </summary>
     public class DiskSpaceSharesMonitor : DiskSpaceMonitor
     {
@@ -38,7 +38,6 @@ namespace ServerManagerService
                         var irm = ProcessDynamicItem(itemModel, di);
                         if (irm != null)
                         {
-                            irm.Key = di.Name.TrimEnd(':') + "$";
                             rm.Set(irm);
                         }
                     }

@@ -982,7 +982,7 @@ namespace ServerManagerService
                                 throw new OperationCanceledException();
                             }
 
-                            entry.log = log;
+                            entry.Log = log;
 
                             // Only the first pushed entry is compared with the saved last entry.
                             // If it matches, the whole batch is taken as already stored and

@@ -39,7 +39,7 @@ namespace ServerManagerService
                 message = message + " " + kvps.ToLine();
             }
 
-            ResultModel resultModel = ResultFactory.Create(ResultTypes.Log_EventLogMonitorItem, parent.ItemModel.Name);
+            BaseResultModel resultModel = ResultFactory.Create(ResultTypes.Log_EventLogMonitorItem, parent.ItemModel.Name);
             resultModel.Message = message;
             resultModel.State = MonitorStatesHelper.MapToState(level);
             // The end time is set equal to the start time, so each history row is a zero-length

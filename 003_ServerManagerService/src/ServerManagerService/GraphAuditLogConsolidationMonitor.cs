@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.Graph;
 using Microsoft.Graph.Auth;
 using Microsoft.Identity.Client;
+using Logger = XPlatformShared.Logger;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
 using ServerManagerWindowsLibrary.LogRepository;

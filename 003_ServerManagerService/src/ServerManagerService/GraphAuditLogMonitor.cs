@@ -1,6 +1,7 @@
 using Microsoft.Graph;
 using Microsoft.Graph.Auth;
 using Microsoft.Identity.Client;
+using Logger = XPlatformShared.Logger;
 using ServerManagerLibrary;
 using System;
 using System.Collections.Generic;

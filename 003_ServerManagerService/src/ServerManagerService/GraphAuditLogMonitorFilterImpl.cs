@@ -80,7 +80,7 @@ public class GraphAuditLogMonitorActionImpl : BaseActionImpl<GraphAuditLogEntry>
 		if(kvps != null && kvps.Count > 0) {
 			message += " " + kvps.ToLine();
 		}
-	    ResultModel resultModel = ResultFactory.Create(ResultTypes.GraphAuditLogTypeItem, this.parent.ItemModel.Name);
+	    BaseResultModel resultModel = ResultFactory.Create(ResultTypes.GraphAuditLogTypeItem, this.parent.ItemModel.Name);
 		resultModel.Message = message;
 		resultModel.State = MonitorStatesHelper.MapToState(level);
 		// A history entry has no duration, so it ends at the moment it starts.

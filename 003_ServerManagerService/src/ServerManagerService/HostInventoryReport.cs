@@ -112,7 +112,7 @@ namespace ServerManagerService
         /// None, no access, info and success all count as info results for hiding; states not
         /// listed are always kept.
         /// </summary>
-        bool Filter(ResultModel result)
+        bool Filter(BaseResultModel result)
         {
             switch (result.State)
             {

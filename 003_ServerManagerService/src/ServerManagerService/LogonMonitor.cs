@@ -652,7 +652,7 @@ namespace ServerManagerService
             if (!IsMatch(entry))
                 return;
             string fqun = domain;
-            var rm = ResultFactory.Create(ResultType);
+            var rm = (BaseItemResultModel)ResultFactory.Create(ResultType);
             if (rm is BaseKeyResultModel kr)
             {
                 // The key is domain/user, or the user alone when there is no domain. For example,

@@ -8,14 +8,13 @@ using XPlatformShared;
 namespace ServerManagerService
 {
     /// <summary>
-    /// Listens to the SNMP trap server for the traps of this host. A trap whose entries match the
-    /// template's filter (every trap with no filter) is triggered and fires the trigger actions.
+    /// Listens to the SNMP trap server for the traps of this host. A trap of the template's OID (or
+    /// below it, with Recurse) is triggered and fires the trigger actions.
     /// </summary>
     public class SnmpTrapMonitor : BaseMonitor
     {
         SnmpTrapMonitorModel typeModel;
         SnmpTrapMonitorResultModel rm;
-        FilterExecuter<SnmpTrapEntry> fe;
 
         public SnmpTrapMonitor(HostModel hostModel, TemplateModel templateModel, DateTime startDateTime, ISenderLogger observer) : base(hostModel, templateModel, startDateTime, observer)
         {
@@ -59,24 +58,16 @@ namespace ServerManagerService
             try
             {
                 rm.Received++;
-                if (typeModel.FilterId > 0)
+                if (!typeModel.IsMatch(trapOid))
                 {
-                    // The filter executer is made once, with the filter as it was then.
-                    if (fe == null)
-                    {
-                        fe = new FilterExecuter<SnmpTrapEntry>(FiltersObject.Instance.dat.GetItem(typeModel.FilterId));
-                    }
-                    if (!entries.Any(e => fe.IsMatch(e)))
-                    {
-                        return;
-                    }
+                    return;
                 }
 
                 rm.Matched++;
                 rm.LastTrapDT = DateTime.Now;
                 rm.LastTrapOid = trapOid;
                 rm.State = ResultState.Triggered;
-                rm.Message = trapOid;
+                rm.Message = string.IsNullOrEmpty(typeModel.Name) ? trapOid : $"{typeModel.Name}: {trapOid}";
                 rm.Exception = new MonitorException(Resources.MONITOR_TRIGGERED, entries.ToDictionary(e => $"{e.Index}: {e.Oid}", e => (object)e.Value));
                 rm.StartTime = rm.LastTrapDT.Value;
                 rm.EndTime = rm.LastTrapDT;

@@ -342,7 +342,7 @@ namespace ServerManagerService
     /// Returns false when the result's state is one the report hides. Healthy, Cancel, Initializing
     /// and Info all count as informational. Other states are always kept.
     /// </summary>
-    private bool Filter(ResultModel result)
+    private bool Filter(BaseResultModel result)
     {
       switch (result.State)
       {
@@ -863,7 +863,7 @@ namespace ServerManagerService
       }
     }
 
-    private void AddConsolidationMetaData<T>(SummaryReportGroupOptionsModel optionsModel, IRepositoryLog<T> logRep, ResultModel rm, bool isArchive) where T : BaseEntry
+    private void AddConsolidationMetaData<T>(SummaryReportGroupOptionsModel optionsModel, IRepositoryLog<T> logRep, BaseResultModel rm, bool isArchive) where T : BaseEntry
     {
       var dateRangeName = isArchive ? Resources.ARCHIVE_DATE_RANGE : Resources.DATE_RANGE;
       var dateDaysName = isArchive ? Resources.ARCHIVE_DAYS : Resources.DAYS;
@@ -1008,7 +1008,7 @@ namespace ServerManagerService
     /// This adds null placeholders for the enabled statistic columns only, for results that have no
     /// repository to read.
     /// </summary>
-    private void AddEmptyMetaData(SummaryReportGroupOptionsModel optionsModel, ResultModel resultModel, bool isArchive)
+    private void AddEmptyMetaData(SummaryReportGroupOptionsModel optionsModel, BaseResultModel resultModel, bool isArchive)
     {
       if (resultModel.MetaData == null)
       {

@@ -29,7 +29,7 @@ namespace ServerManagerService
         /// </summary>
         protected override SResultModel CreateResultModel(DWData<TextLogMonitorItemModel> dwData)
         {
-            ResultModel rm = new TextLogMonitorItemResultModel(dwData.ItemModel.Name, dwData.FileName, 
+            BaseResultModel rm = new TextLogMonitorItemResultModel(dwData.ItemModel.Name, dwData.FileName, 
                 ResultState.CONFIG_ERROR, Resources.TEXT_LOG_MONITOR_WATCHER_SHUTDOWN);
             return new SResultModel(rm);
         }
@@ -40,14 +40,14 @@ namespace ServerManagerService
         /// </summary>
         protected override SResultModel CreateResultModel(TextLogMonitorItemModel itemModel, DWData<TextLogMonitorItemModel> dwData)
         {
-            ResultModel rm = new TextLogMonitorItemResultModel(itemModel.Name, dwData.FileName,
+            BaseResultModel rm = new TextLogMonitorItemResultModel(itemModel.Name, dwData.FileName,
                 ResultState.CONFIG_ERROR, Resources.MONITOR_REAL_TIME_STARTED);
             return new SResultModel(rm);
         }
 
         protected override SResultModel CreateResultModel(TextLogMonitorItemResultModel resultItemModel)
         {
-            ResultModel resultModel = resultItemModel;
+            BaseResultModel resultModel = resultItemModel;
             return new SResultModel(resultModel);
         }
 

@@ -44,7 +44,7 @@ namespace ServerManagerService
             {
                 message = message + " " + kvps.ToLine();
             }
-            ResultModel resultModel = ResultFactory.Create(ResultTypes.FOLDER_MONITOR, parent.ItemModel.Name);
+            BaseResultModel resultModel = ResultFactory.Create(ResultTypes.FOLDER_MONITOR, parent.ItemModel.Name);
             resultModel.Message = message;
             resultModel.State = MonitorStatesHelper.MapToState(level);
             // A history record has no duration, so its end time equals its start time.

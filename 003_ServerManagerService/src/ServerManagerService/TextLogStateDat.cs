@@ -40,7 +40,7 @@ namespace ServerManagerService
         /// </summary>
         protected override SResultModel CreateResultModel(string key, string fileName, DateTime startTime)
         {
-            ResultModel resultItemModel = new TextLogMonitorItemResultModel(key, fileName)
+            BaseResultModel resultItemModel = new TextLogMonitorItemResultModel(key, fileName)
             {
                 EndTime = startTime
             };
@@ -75,7 +75,7 @@ namespace ServerManagerService
         /// </summary>
         protected override SResultModel CreateResultModel(string key, string fileName, DateTime startTime)
         {
-            ResultModel resultItemModel = new TextLogMonitorItemResultModel(key, fileName) { 
+            BaseResultModel resultItemModel = new TextLogMonitorItemResultModel(key, fileName) { 
                 EndTime = startTime };
             return new SResultModel(resultItemModel);
         }

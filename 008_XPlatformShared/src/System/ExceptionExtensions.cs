@@ -15,5 +15,13 @@ namespace System
         {
             return new Exception(message.AppendKvps(kvps), innerException);
         }
+
+        /// <summary>
+        /// Called as ExceptionExtensions.Create(message, key, value[, inner]): one detail.
+        /// </summary>
+        public static Exception Create(this string message, string key, object value, Exception innerException = null)
+        {
+            return new Exception(message.AppendKvp(key, value), innerException);
+        }
     }
 }

@@ -59,6 +59,8 @@ namespace XPlatformShared
         SystemError = Error,
         CRITICAL = Critical,
         Emergency = Critical,
+        Emergent = Critical,
+        Alert = Critical,
         Fatal = Critical,
         ALARM = Critical,
         ROAP_CRITICAL_AUDIT = Critical,

@@ -43,6 +43,7 @@ namespace ServerManagerLibrary
     {
         public HostModel Host { get; set; }
         public TemplateModel Template { get; set; }
+        public string KeyCode => GetType().Name;
 
         public MonitorModel() { }
         public MonitorModel(BinaryReader br) : base(br) { }
@@ -170,7 +171,7 @@ namespace ServerManagerLibrary
     public class BaseKeyResultModel : BaseItemResultModel
     {
         public string Caption { get; set; }
-        public string TriggerMessage { get; set; }
+        public override string TriggerMessage { get; set; }
 
         public BaseKeyResultModel() { }
         public BaseKeyResultModel(BinaryReader br) : base(br) { }

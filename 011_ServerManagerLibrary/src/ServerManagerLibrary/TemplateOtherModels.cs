@@ -51,29 +51,46 @@ namespace ServerManagerLibrary
     }
 
     /// <summary>
-    /// Fires the trigger actions on the SNMP traps the trap server receives from the host that
-    /// match the filter (every trap with no filter).
+    /// Fires the trigger actions on the SNMP traps the trap server receives from the host whose
+    /// trap OID is Oid, or, with Recurse, lies below it.
     /// </summary>
     [Serializable]
     public class SnmpTrapMonitorModel : BaseTemplateTypeModel
     {
-        public uint FilterId { get; set; }
+        public string Oid { get; set; }
+        /// <summary>The name the trap is shown under.</summary>
+        public string Name { get; set; }
+        public bool Recurse { get; set; }
 
         public SnmpTrapMonitorModel() { }
         public SnmpTrapMonitorModel(BinaryReader br) : base(br) { }
 
         public override ResultTypes ResultType => ResultTypes.SnmpTrapMonitor;
 
+        /// <summary>Whether a trap of that OID is one this template watches.</summary>
+        public bool IsMatch(string trapOid)
+        {
+            if (string.IsNullOrEmpty(Oid) || string.IsNullOrEmpty(trapOid))
+                return false;
+            var oid = Oid.TrimStart('.');
+            trapOid = trapOid.TrimStart('.');
+            return trapOid == oid || (Recurse && trapOid.StartsWith(oid + ".", StringComparison.Ordinal));
+        }
+
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);
-            FilterId = br.ReadUInt32();
+            Oid = br.ReadString();
+            Name = br.ReadString();
+            Recurse = br.ReadBoolean();
         }
 
         public override void SerializeOut(BinaryWriter bw)
         {
             base.SerializeOut(bw);
-            bw.Write(FilterId);
+            bw.WriteString(Oid);
+            bw.WriteString(Name);
+            bw.Write(Recurse);
         }
     }
 

@@ -38,6 +38,22 @@ namespace XPlatformShared.Data
         IpPortAddressV6 = 44,
         Enum = 45,
         Numeric = 46,
+        // the console's group-by grid column types (GroupByDataGridContainerView switches on them
+        // next to Number and Percent, so they are members of their own, not spellings of those)
+        Integer = 47,
+        Ratio = 48,
+        Decimal1 = 49,
+        Decimal2 = 50,
+        Decimal3 = 51,
+        Decimal4 = 52,
+        Decimal5 = 53,
+        Decimal6 = 54,
+        Decimal7 = 55,
+        ByteCount = 56,
+        PID = 57,
+        UserLevel = 58,
+        ActionFlags = 59,
+        Status = 60,
 
         // other spellings (the log repositories' column types)
         STRING = String,

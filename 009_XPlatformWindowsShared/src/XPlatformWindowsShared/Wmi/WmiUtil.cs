@@ -115,7 +115,7 @@ namespace XPlatformWindowsShared.Wmi
         /// <summary>
         /// An enumerator over the objects the query returns; the caller disposes it.
         /// </summary>
-        public static ManagementObjectCollection.ManagementObjectEnumerator GetEnumerator(ManagementScope ms, string wql)
+        public static ManagementObjectCollection.ManagementObjectEnumerator GetEnumerator(this ManagementScope ms, string wql)
         {
             return GetCollection(ms, wql).GetEnumerator();
         }

@@ -16,6 +16,12 @@ namespace ServerManagerLibrary
         LessThanEqualTo = LessThanOrEqual,
         EqualTo = Equal,
         NotEqualTo = NotEqual,
+        GREATER_THAN = GreaterThan,
+        GREATER_THAN_OR_EQUAL_TO = GreaterThanOrEqual,
+        LESS_THAN = LessThan,
+        LESS_THAN_OR_EQUAL_TO = LessThanOrEqual,
+        EQUAL_TO = Equal,
+        NOT_EQUAL_TO = NotEqual,
     }
 
     /// <summary>

@@ -63,7 +63,16 @@ namespace ServerManagerLibrary
         Locked = Critical,
         /// <summary>An account of the account lockout monitor was unlocked.</summary>
         Unlocked = Resolved,
+        /// <summary>A monitor whose alert has gone (the next result puts it back to listening).</summary>
+        Recovered = Resolved,
         /// <summary>Automatic re-enabling switched the item back on.</summary>
         AUTOMATION_ENABLED = OK,
+        NoState = Unknown,
+        /// <summary>A run that finished (an action told of a completed run).</summary>
+        Completed = OK,
+        /// <summary>A watched state changed without an alert (a logon).</summary>
+        StateChanged = OK,
+        /// <summary>The run did nothing this time (e.g. a backup whose log was locked).</summary>
+        Skipped = Ignore,
     }
 }

@@ -79,7 +79,7 @@ namespace ServerManagerLibrary
         MonitorMemoryUsage = MemoryMonitor,
         Process = ProcessMonitor,
         Service = ServiceMonitor,
-        SnmpTrap = SNMPTrapMonitor,
+        SnmpTrap = SNMPTrapConsolidation,
         SnmpTrapConsolidation = SNMPTrapConsolidation,
         TemplateSnmpTrapConsolidation = SNMPTrapConsolidation,
         LogConsolidation = TextLogConsolidation,

@@ -16,6 +16,8 @@ namespace ServerManagerLibrary
         public bool Batch { get; set; }
         public int? BatchHours { get; set; }
         public bool Clear { get; set; }
+        /// <summary>The retention templates that keep the log's repository copy.</summary>
+        public FkIdsModel RetentionIds { get; set; } = new FkIdsModel();
 
         public EventLogConsolidationItemModel() { }
         public EventLogConsolidationItemModel(string name) : base(name) { }
@@ -29,6 +31,7 @@ namespace ServerManagerLibrary
             Batch = br.ReadBoolean();
             BatchHours = br.ReadNullableInt32();
             Clear = br.ReadBoolean();
+            RetentionIds = new FkIdsModel(br);
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -39,6 +42,7 @@ namespace ServerManagerLibrary
             bw.Write(Batch);
             bw.Write(BatchHours);
             bw.Write(Clear);
+            RetentionIds.SerializeOut(bw);
         }
     }
 }

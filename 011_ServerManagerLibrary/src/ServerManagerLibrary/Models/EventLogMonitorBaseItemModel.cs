@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace ServerManagerLibrary
 {
@@ -16,6 +17,8 @@ namespace ServerManagerLibrary
         public ListModel<FilterActionModel> FilterActionModels { get; set; } = new ListModel<FilterActionModel>();
         public List<FilterActionModel> GetFilterActionModels(FilterModel filterModel, FilterModel proximityFilterModel) => LogMonitorItemModelHelper.GetFilterActionModels(FilterActionModels, filterModel, proximityFilterModel);
         public FilterActionModel GetFilterActionModel(FilterActionModel model) => LogMonitorItemModelHelper.GetFilterActionModel(FilterActionModels, model);
+        /// <summary>A filter of the log fires when too few entries match ("less than" frequency rules).</summary>
+        public bool ContainsLessThanFilterActionModel => FilterActionModels.Items.Any(f => f.FrequencyThresholdModel.ContainsLessThanRules);
 
         public EventLogMonitorBaseItemModel() { }
         public EventLogMonitorBaseItemModel(string name) : base(name) { }

@@ -85,6 +85,8 @@ namespace ServerManagerLibrary
         SchedulesModel SchedulesModel { get; }
         /// <summary>The ids that key its state and history (its id; a host's and template's ids for a monitor).</summary>
         uint[] GetKeyParameters();
+        /// <summary>The kind of executable, as its state and history file names start.</summary>
+        string KeyCode { get; }
     }
 
     /// <summary>
@@ -96,6 +98,7 @@ namespace ServerManagerLibrary
     public abstract class BaseExecutableModel : BaseGroupAssignmentModel, IExecutableModel
     {
         public string Description { get; set; }
+        public string KeyCode => GetType().Name;
         public ExecutionEnabledModel ExecutionEnabledModel { get; set; } = new ExecutionEnabledModel();
         public SchedulesModel SchedulesModel { get; set; } = new SchedulesModel();
         public FkIdsModel OnStartActionIdsModel { get; set; } = new FkIdsModel();

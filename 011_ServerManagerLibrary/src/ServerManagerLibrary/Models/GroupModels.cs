@@ -112,6 +112,20 @@ namespace ServerManagerLibrary
             RemoveId(fromGroupId);
             AddId(toGroupId);
         }
+
+        /// <summary>
+        /// Puts the item in that group alone (out of the groups it was in); false when it was
+        /// already there alone.
+        /// </summary>
+        public bool MoveGroup(uint toGroupId)
+        {
+            if (Ids.Count == 1 && Ids[0] == toGroupId)
+                return false;
+            Ids.Clear();
+            AddId(toGroupId);
+            IsDirty = true;
+            return true;
+        }
     }
 
     /// <summary>

@@ -33,6 +33,10 @@ namespace ServerManagerLibrary
         public bool IsDocker { get; set; }
         /// <summary>Templates of its groups that are not run on this host.</summary>
         public FkIdsModel TemplateExculsions { get; set; } = new FkIdsModel();
+        /// <summary>An auto-configuration created the host and keeps it up to date.</summary>
+        public bool IsManagedByAutoConfig { get; set; }
+        /// <summary>The auto-configuration that manages the host (0: any).</summary>
+        public uint AutoConfigId { get; set; }
 
         public bool Enabled
         {
@@ -126,6 +130,8 @@ namespace ServerManagerLibrary
             DayTimeXModel = new DayTimeXModel(br);
             IsDocker = br.ReadBoolean();
             TemplateExculsions = new FkIdsModel(br);
+            IsManagedByAutoConfig = br.ReadBoolean();
+            AutoConfigId = br.ReadUInt32();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -144,6 +150,8 @@ namespace ServerManagerLibrary
             DayTimeXModel.SerializeOut(bw);
             bw.Write(IsDocker);
             TemplateExculsions.SerializeOut(bw);
+            bw.Write(IsManagedByAutoConfig);
+            bw.Write(AutoConfigId);
         }
     }
 }

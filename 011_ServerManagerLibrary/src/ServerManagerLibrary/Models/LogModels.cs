@@ -197,7 +197,7 @@ namespace ServerManagerLibrary
         }
 
         public bool IsNew { get; set; }
-        public string Log => log;
+        public string Log { get => log; set => log = value; }
         public string Auxiliary => auxiliary;
         public uint RecordNumber { get; set; }
         public EventLogEntryType Level { get; set; }

@@ -36,6 +36,27 @@ namespace ServerManagerLibrary
         /// <summary>A monitor that can be run on demand (a scan); a log template runs only on its schedule.</summary>
         public bool SupportsScan => !(TypeModel is BaseTemplateLogCollectionModel);
 
+        /// <summary>
+        /// The heading of the item column of the template's history, for a template whose
+        /// results are collections of item results; null for one that has single results.
+        /// </summary>
+        public string CollectionKey
+        {
+            get
+            {
+                if (TypeModel == null)
+                    return null;
+                try
+                {
+                    return SResultModel.Create(TypeModel.ResultType) is IResultModelCollection ? Resources.KEY : null;
+                }
+                catch (NotSupportedException)
+                {
+                    return null;
+                }
+            }
+        }
+
         public override bool References(BasePkNameModel model)
         {
             return base.References(model) || (model is ActionModel
@@ -388,6 +409,28 @@ namespace ServerManagerLibrary
         public string Path { get; set; }
         public string UserName { get; set; }
         public string Pswd { get; set; }
+        /// <summary>The directory server (empty: the domain's own).</summary>
+        public string Host { get; set; }
+        public string Domain { get; set; }
+        /// <summary>Sign in with UserName and Pswd (else as the service's account).</summary>
+        public bool Authenticate { get; set; }
+        /// <summary>Ask for an encrypted connection when signing in.</summary>
+        public bool Encrypt { get; set; }
+
+        /// <summary>The LDAP path: Path itself when it is one, else LDAP://Host/Path.</summary>
+        public string ConnectionString
+        {
+            get
+            {
+                if (!string.IsNullOrEmpty(Path) && Path.StartsWith("LDAP://", StringComparison.OrdinalIgnoreCase))
+                    return Path;
+                var prefix = string.IsNullOrEmpty(Host) ? "LDAP://" : "LDAP://" + Host + "/";
+                return prefix + (Path ?? string.Empty);
+            }
+        }
+
+        /// <summary>The user with its domain (DOMAIN\\user) when a domain is set.</summary>
+        public string FQUserName => string.IsNullOrEmpty(Domain) || string.IsNullOrEmpty(UserName) || UserName.Contains("\\") || UserName.Contains("@") ? UserName : Domain + "\\" + UserName;
 
         public DirectoryServiceModel() { }
         public DirectoryServiceModel(BinaryReader br) : base(br) { }
@@ -405,6 +448,10 @@ namespace ServerManagerLibrary
             Path = br.ReadString();
             UserName = br.ReadString();
             Pswd = CryptographyCommands.Decrypt(br.ReadString());
+            Host = br.ReadString();
+            Domain = br.ReadString();
+            Authenticate = br.ReadBoolean();
+            Encrypt = br.ReadBoolean();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -413,6 +460,10 @@ namespace ServerManagerLibrary
             bw.WriteString(Path);
             bw.WriteString(UserName);
             bw.WriteString(CryptographyCommands.Encrypt(Pswd));
+            bw.WriteString(Host);
+            bw.WriteString(Domain);
+            bw.Write(Authenticate);
+            bw.Write(Encrypt);
         }
     }
 

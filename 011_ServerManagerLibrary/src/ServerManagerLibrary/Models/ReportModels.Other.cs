@@ -183,7 +183,7 @@ namespace ServerManagerLibrary
 
         public uint HostId => Host?.Id ?? 0;
         /// <summary>The inventory monitor's last result.</summary>
-        public ResultModel ResultModel => Status.SResultModel?.ResultModel as ResultModel ?? new ResultModel { State = Status.State };
+        public BaseResultModel ResultModel => Status.SResultModel?.ResultModel ?? new ResultModel { State = Status.State };
 
         public IEnumerable<object> ToRow() => Values;
 

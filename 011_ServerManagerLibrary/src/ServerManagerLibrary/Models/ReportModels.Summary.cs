@@ -79,7 +79,7 @@ namespace ServerManagerLibrary
         public MonitorModel MonitorModel => new MonitorModel(Host, Template);
 
         /// <summary>The monitor's last result (its state and message).</summary>
-        public ResultModel ResultModel => MonitorStatus?.SResultModel?.ResultModel as ResultModel
+        public BaseResultModel ResultModel => MonitorStatus?.SResultModel?.ResultModel
             ?? new ResultModel(MonitorStatus?.State ?? ResultState.None, MonitorStatus?.Message);
 
         /// <summary>The values of the table's columns for this monitor, in the table's column order.</summary>

@@ -28,6 +28,9 @@ namespace ServerManagerLibrary
         public DateTime DateTime => Entry.DateTime;
         public string Host => Entry.Host;
 
+        /// <summary>What happened: the first line of the event's message.</summary>
+        public string Description => Entry.Message?.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+
         /// <summary>The insertion string at the index, null when the entry has fewer.</summary>
         protected string Value(int index)
         {
@@ -40,6 +43,8 @@ namespace ServerManagerLibrary
         /// <summary>The account the event is about.</summary>
         public abstract string AccountName { get; }
         public virtual string Domain => null;
+        /// <summary>The domain of the account, as the logon monitor names it.</summary>
+        public string AccountDomain => Domain;
         /// <summary>The account that did it (the event's subject), where the event has one.</summary>
         public virtual string SubjectUserName => null;
         public virtual string SubjectDomainName => null;

@@ -165,6 +165,8 @@ namespace ServerManagerLibrary
     {
         public string Key { get; set; }
         public string FileName { get; set; }
+        /// <summary>The message of the item's trigger; each kind of item writes it out itself.</summary>
+        public virtual string TriggerMessage { get; set; }
 
         protected BaseItemResultModel()
         {

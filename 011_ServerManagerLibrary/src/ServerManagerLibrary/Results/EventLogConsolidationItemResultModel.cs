@@ -12,12 +12,12 @@ namespace ServerManagerLibrary
     public class EventLogConsolidationItemResultModel : BaseItemResultModel
     {
         public DateTime DownloadFromDT { get; set; }
-        public int NumberOfEntriesDownloaded { get; set; }
-        public int NumberOfDuplicateEntriesDownloaded { get; set; }
-        public int NumberOfEntriesFiltered { get; set; }
-        public int NumberOfEntriesWritten { get; set; }
+        public uint NumberOfEntriesDownloaded { get; set; }
+        public uint NumberOfDuplicateEntriesDownloaded { get; set; }
+        public uint NumberOfEntriesFiltered { get; set; }
+        public uint NumberOfEntriesWritten { get; set; }
         /// <summary>The message of the trigger of a filter on the log.</summary>
-        public string TriggerMessage { get; set; }
+        public override string TriggerMessage { get; set; }
         /// <summary>The newest entries kept (newest first) to find duplicates in the next download.</summary>
         public List<CBEventLogEntry> LastEntries { get; set; }
 
@@ -38,6 +38,11 @@ namespace ServerManagerLibrary
 
         public EventLogConsolidationItemResultModel() { }
         public EventLogConsolidationItemResultModel(string log) : base(log, null) { }
+        public EventLogConsolidationItemResultModel(string log, ResultState state, string message) : base(log, null)
+        {
+            State = state;
+            Message = message;
+        }
         public EventLogConsolidationItemResultModel(BinaryReader br) : base(br) { }
 
         /// <summary>
@@ -59,10 +64,10 @@ namespace ServerManagerLibrary
         {
             base.SerializeIn(br);
             DownloadFromDT = br.ReadDateTime();
-            NumberOfEntriesDownloaded = br.ReadInt32();
-            NumberOfDuplicateEntriesDownloaded = br.ReadInt32();
-            NumberOfEntriesFiltered = br.ReadInt32();
-            NumberOfEntriesWritten = br.ReadInt32();
+            NumberOfEntriesDownloaded = br.ReadUInt32();
+            NumberOfDuplicateEntriesDownloaded = br.ReadUInt32();
+            NumberOfEntriesFiltered = br.ReadUInt32();
+            NumberOfEntriesWritten = br.ReadUInt32();
             TriggerMessage = ReadNullableString(br);
             LastEntries = null;
             var count = br.ReadInt32();

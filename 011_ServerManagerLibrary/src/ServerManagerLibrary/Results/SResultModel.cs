@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Reflection;
+using XPlatformShared.Data;
 
 namespace ServerManagerLibrary
 {
@@ -57,8 +59,8 @@ namespace ServerManagerLibrary
         /// <summary>The message of the result's trigger, for a result that has one.</summary>
         public string TriggerMessage
         {
-            get { return (ResultModel as BaseKeyResultModel)?.TriggerMessage; }
-            set { if (ResultModel is BaseKeyResultModel keyResultModel) keyResultModel.TriggerMessage = value; }
+            get { return (ResultModel as BaseItemResultModel)?.TriggerMessage; }
+            set { if (ResultModel is BaseItemResultModel itemResultModel) itemResultModel.TriggerMessage = value; }
         }
 
         public string Message
@@ -87,10 +89,43 @@ namespace ServerManagerLibrary
 
         public string DisplayMessage => ResultModel?.DisplayMessage;
 
+        /// <summary>How long the run took (zero while it has not ended).</summary>
+        public TimeSpan Duration => EndTime.HasValue && StartTime != default(DateTime) ? EndTime.Value - StartTime : TimeSpan.Zero;
+
+        /// <summary>The item the result is about, for a result of one item of a collection.</summary>
+        public string Key => (ResultModel as IKeyedResultModel)?.Key;
+
+        private bool noContent;
+
         /// <summary>
-        /// True when the envelope holds no result.
+        /// True when the envelope holds no result, or the run had nothing to deliver (a report
+        /// dropped because it was empty); not written out.
         /// </summary>
-        public bool IsNoContent => ResultModel == null;
+        public bool IsNoContent
+        {
+            get { return noContent || ResultModel == null; }
+            set { noContent = value; }
+        }
+
+        /// <summary>
+        /// The columns of a history table: the time, the item (when the executable's results are
+        /// a collection, headed by its collectionKey), the state, the duration and the message.
+        /// </summary>
+        public static List<ColumnModel> ColumnModels(string collectionKey = null)
+        {
+            var columns = new List<ColumnModel>
+            {
+                new ColumnModel("START_TIME", DataTableDataTypes.DateTime, true) { Name = Resources.TIME },
+                new ColumnModel("STATE", DataTableDataTypes.String, true) { Name = Resources.STATE },
+                new ColumnModel("DURATION", DataTableDataTypes.TimeSpan, true) { Name = Resources.DURATION },
+                new ColumnModel("DISPLAY_MESSAGE", DataTableDataTypes.String, true) { Name = Resources.MESSAGE },
+            };
+            if (!string.IsNullOrEmpty(collectionKey))
+            {
+                columns.Insert(1, new ColumnModel("KEY", DataTableDataTypes.String, true) { Name = collectionKey });
+            }
+            return columns;
+        }
 
         /// <summary>
         /// The result model class of a result type, as its ResultModel attribute names it.

@@ -23,7 +23,7 @@ namespace ServerManagerLibrary
         public List<TextLogEntry> Entries { get; set; } = new List<TextLogEntry>();
         /// <summary>Why the file fired (a filter, the size, its growth, being idle).</summary>
         public TextLogMonitorTriggerTypes TriggerTypes { get; set; }
-        public string TriggerMessage { get; set; }
+        public override string TriggerMessage { get; set; }
         /// <summary>The values of the entries that fired, sent with the actions.</summary>
         public Dictionary<string, object> MetaData { get; set; }
         public int NumberOfEntriesFiltered { get; set; }

@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using XPlatformShared.Data;
 
@@ -30,6 +31,9 @@ namespace ServerManagerLibrary
     public interface IComplete
     {
         DataTableEx DataTable { get; }
+
+        /// <summary>Set by the grid that shows the rows; the view model calls it once its DataTable is filled, and the grid builds its columns.</summary>
+        Action OnComplete { get; set; }
     }
 
     /// <summary>An IComplete view model that sorts its rows itself once the DataTable's sorting changed.</summary>

@@ -11,9 +11,13 @@ namespace ServerManagerLibrary
         public LogViewerOptionsViewModel(LogTypes logType)
         {
             LogType = logType;
+            SelectFilterVM = new SelectLogViewerFilterViewModel(logType);
         }
 
         public LogTypes LogType { get; }
+
+        /// <summary>The filter the viewer applies; LogTypeFilterTemplateSelector picks its view by the log kind.</summary>
+        public SelectLogViewerFilterViewModel SelectFilterVM { get; }
 
         /// <summary>Whether the viewer offers paging; local files are read whole.</summary>
         public bool IsPagingOptionEnabled { get; set; } = true;

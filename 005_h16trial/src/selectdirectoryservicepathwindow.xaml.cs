@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace ServerManager
+{
+    /// <summary>
+    /// Interaction logic for SelectDirectoryServicePathWindow.xaml
+    /// </summary>
+    public partial class SelectDirectoryServicePathWindow : WindowBase
+    {
+    }
+}

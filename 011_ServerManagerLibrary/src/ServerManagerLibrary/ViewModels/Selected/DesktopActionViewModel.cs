@@ -1,0 +1,7 @@
+namespace ServerManagerLibrary
+{
+    /// <summary>A view model the console's template selectors pick a view for (ObjectTemplateSelector); it has no members of its own yet.</summary>
+    public class DesktopActionViewModel : BaseViewModel
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace ServerManagerLibrary
+{
+    /// <summary>A view model the console's template selectors pick a view for (DateRangeTemplateSelector); it has no members of its own yet.</summary>
+    public class LastXHoursViewModel : BaseViewModel
+    {
+    }
+}
