@@ -107,15 +107,15 @@ namespace ServerManager
                         case XPlatformShared.Data.DataTableDataTypes.PID:
                             // Numeric, duration, byte-count and PID columns use the right-aligned
                             // cell style.
-                            AddTextColumn(column, "CellRight", columnIndex);
+                            AddTextColumn(column, "CellRight", columnIndex, dir);
                             break;
 
                         case XPlatformShared.Data.DataTableDataTypes.UserLevel:
-                            dataGrid.AddLevelColumn(columnIndex);
+                            dataGrid.AddLevelColumn(columnIndex, dir);
                             break;
 
                         case XPlatformShared.Data.DataTableDataTypes.ActionFlags:
-                            dataGrid.AddFlagColumn(columnIndex);
+                            dataGrid.AddFlagColumn(columnIndex, dir);
                             break;
 
                         case XPlatformShared.Data.DataTableDataTypes.Status:
@@ -128,7 +128,7 @@ namespace ServerManager
                             break;
 
                         default:
-                            AddTextColumn(column, "CellText", columnIndex);
+                            AddTextColumn(column, "CellText", columnIndex, dir);
                             break;
                     }
                 }
@@ -149,12 +149,12 @@ namespace ServerManager
             }
         }
 
-        private void AddTextColumn(XPlatformShared.Data.DataColumnEx columnModel, string style, int i)
+        private void AddTextColumn(XPlatformShared.Data.DataColumnEx columnModel, string style, int i, System.ComponentModel.ListSortDirection? sortDirection)
         {
             // Binds to the row's DisplayValues at the column's data-table index, for example index
             // 3 gives the path "DisplayValues[3]".
             var binding = new System.Windows.Data.Binding(string.Format("{0}[{1}]", "DisplayValues", i)) { Mode = System.Windows.Data.BindingMode.OneWay };
-            dataGrid.AddTextColumn(columnModel.ColumnName, style, binding, i);
+            dataGrid.AddTextColumn(columnModel.ColumnName, style, binding, i, sortDirection);
         }
     }
 }

@@ -366,7 +366,7 @@ namespace ServerManagerService
                 {
                     timeSpan = DateTime.Now - lastFoundEntry.DateTime;
                 }
-                retVal = ProcessProximity(timeSpan, faModel.FrequencyThresholdModel.OperandType.Value, lastFoundEntry, proximityEntries, entriesToFire);
+                retVal = ProcessProximity(timeSpan, faModel.FrequencyThresholdModel.OperandType, lastFoundEntry, proximityEntries, entriesToFire);
 
                 if (retVal != null)
                 {
@@ -579,7 +579,7 @@ namespace ServerManagerService
                 }
 
                 var actionData = new EntryNotFoundActionData(faModel.TriggerLevel,
-                    monitor.Model, Mask, LogName, FilterModel, ts, faModel.FrequencyThresholdModel.FrequencyValue.Value,
+                    monitor.Model, Mask, LogName, FilterModel, ts, faModel.FrequencyThresholdModel.FrequencyValue,
                     entryCount);
 
                 // A frequency of 1 reports "no entry within" without expected or found counts.
@@ -748,35 +748,35 @@ namespace ServerManagerService
 
             switch (faModel.FrequencyThresholdModel.Units)
             {
-                case TimeSpanUnitTypes.MS:
+                case ClearFrequencyUnits.MS:
                     if (ts.TotalMilliseconds < faModel.FrequencyThresholdModel.Value)
                     {
                         retVal = e;
                     }
 
                     break;
-                case TimeSpanUnitTypes.SECONDS:
+                case ClearFrequencyUnits.SECONDS:
                     if (ts.TotalSeconds < faModel.FrequencyThresholdModel.Value)
                     {
                         retVal = e;
                     }
 
                     break;
-                case TimeSpanUnitTypes.MINUTES:
+                case ClearFrequencyUnits.MINUTES:
                     if (ts.TotalMinutes < faModel.FrequencyThresholdModel.Value)
                     {
                         retVal = e;
                     }
 
                     break;
-                case TimeSpanUnitTypes.HOURS:
+                case ClearFrequencyUnits.HOURS:
                     if (ts.TotalHours < faModel.FrequencyThresholdModel.Value)
                     {
                         retVal = e;
                     }
 
                     break;
-                case TimeSpanUnitTypes.DAYS:
+                case ClearFrequencyUnits.DAYS:
                     if (ts.TotalDays < faModel.FrequencyThresholdModel.Value)
                     {
                         retVal = e;

@@ -30,7 +30,7 @@ namespace ServerManagerService
             SetIntervalTicks(controlThread);
         }
 
-        protected override async Task<SResultModel> ExecuteExAsync(object e)
+        protected override async Task<SResultModel> ExecuteExAsync(object e = null)
         {
             collectionItem = e;
             SResultModel srm = Template.TypeModel.CreateResult();
@@ -139,7 +139,7 @@ namespace ServerManagerService
         /// Handles a result without a thrown failure. A result carrying an exception is rethrown so
         /// the failure path handles it.
         /// </summary>
-        protected virtual async Task ProcessResultAsync(SResultModel srm, bool saveState, SResultModel irm = null)
+        protected virtual async Task ProcessResultAsync(SResultModel srm, bool saveState = true, SResultModel irm = null)
         {
             ThrowIfCancellationRequested();
             
@@ -368,7 +368,7 @@ namespace ServerManagerService
         /// Handles a failed run. It returns false only when the run was cancelled or shut down, and
         /// true once the failure has been recorded.
         /// </summary>
-        public async Task<bool> ProcessExceptionAsync(SResultModel srm, Exception ex, bool setNextTime)
+        public async Task<bool> ProcessExceptionAsync(SResultModel srm, Exception ex, bool setNextTime = true)
         {
             // Cancellation and shutdown leave state unsaved and return false, so the caller
             // returns null.

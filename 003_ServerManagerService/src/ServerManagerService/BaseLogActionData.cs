@@ -28,6 +28,7 @@ namespace ServerManagerService
         /// <summary>The log the entries come from.</summary>
         public virtual string Log => filterImpl.ItemModelName;
 
+        public FilterModel FilterModel => FilterActionModel?.FilterId > 0 ? FiltersObject.Instance.dat.GetItem(FilterActionModel.FilterId) : null;
         public string FilterName => FilterActionModel?.FilterId > 0 ? FiltersObject.Instance.dat.GetItem(FilterActionModel.FilterId)?.Name : null;
 
         protected override Dictionary<string, object> SimpleMetaData

@@ -296,7 +296,7 @@ namespace ServerManagerService
         /// <summary>
         /// Subclasses that run scans must override this. The base version always throws.
         /// </summary>
-        protected virtual Task<SResultModel> ExecuteExAsync(object o)
+        protected virtual Task<SResultModel> ExecuteExAsync(object o = null)
         {
             throw new NotSupportedException();
         }
@@ -512,7 +512,7 @@ namespace ServerManagerService
         /// irm, when given, is what gets written to history, while rm is what gets saved as state.
         /// This lets the two differ.
         /// </summary>
-        protected void SaveState(SResultModel rm, bool setNextTime, SResultModel irm = null)
+        protected void SaveState(SResultModel rm, bool setNextTime = false, SResultModel irm = null)
         {
             // A template that is still new writes no history and no state.
             if (Template.IsNew) { return; }

@@ -1,4 +1,5 @@
 using System;
+using ServerManagerLibrary;
 using System.Threading;
 using System.Threading.Tasks;
 

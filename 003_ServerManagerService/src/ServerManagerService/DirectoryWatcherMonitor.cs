@@ -1,4 +1,5 @@
 using System;
+using ServerManagerLibrary;
 using System.Collections.Generic;
 
 namespace ServerManagerService

@@ -138,7 +138,7 @@ namespace ServerManagerService
             catch (WebException e)
             {
                 // No answer: refused, timed out, name not resolved or a failed TLS handshake.
-                kvps.Add(Resources.ERROR, e.InnerException?.Message ?? e.Message);
+                kvps.Add(Resources.ERROR, e.GetBaseException().Message);
                 rm.Exception = new MonitorException(Resources.MONITOR_TRIGGERED, kvps);
                 rm.State = ResultState.Critical;
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using ServerManagerLibrary;
 using XPlatformShared;
@@ -56,10 +57,10 @@ namespace ServerManagerService
                         rm.State = ResultState.Critical;
                     }
                 }
-                catch (PingException e)
+                catch (Exception e) when (e is PingException || e is SocketException)
                 {
                     // A name that does not resolve or a network that cannot be reached.
-                    kvps.Add(Resources.ERROR, e.InnerException?.Message ?? e.Message);
+                    kvps.Add(Resources.ERROR, e.GetBaseException().Message);
                     rm.Exception = new MonitorException(Resources.MONITOR_TRIGGERED, kvps);
                     rm.State = ResultState.Critical;
                 }

@@ -105,8 +105,8 @@ namespace ServerManagerService
             catch (Exception e) when (!(e is OperationCanceledException))
             {
                 // Refused, reset, or a handshake that failed or whose certificate did not
-                // validate.
-                kvps.Add(Resources.ERROR, e.InnerException?.Message ?? e.Message);
+                // validate (the validation's own message is the innermost one).
+                kvps.Add(Resources.ERROR, e.GetBaseException().Message);
                 rm.Exception = new MonitorException(Resources.MONITOR_TRIGGERED, kvps);
                 rm.State = ResultState.Critical;
             }

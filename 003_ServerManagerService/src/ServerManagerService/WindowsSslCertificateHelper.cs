@@ -26,7 +26,7 @@ namespace ServerManagerService
                 : new X509Store($@"\\{host.Name}\{StoreName.My}", storeLocation);
             try
             {
-                store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
+                store.Open(OpenFlags.ReadOnly);
                 var certificates = new List<X509Certificate2>();
                 foreach (var certificate in store.Certificates)
                 {

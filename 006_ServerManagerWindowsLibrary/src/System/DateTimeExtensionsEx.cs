@@ -8,7 +8,7 @@ namespace System
         /// Returns local midnight today minus maxDays whole days, so the time of day never shifts
         /// the cutoff. With maxDays 7 on the 10th at 15:00, the cutoff is the 3rd at 00:00.
         /// </summary>
-        public static DateTime GetMinimumTicks(ushort maxDays)
+        public static DateTime GetMinimumTicks(this ushort maxDays)
         {
             DateTime now = DateTime.Now;
             DateTime xDate = new DateTime(now.Year, now.Month, now.Day);

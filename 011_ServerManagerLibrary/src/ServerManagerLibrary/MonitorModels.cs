@@ -362,6 +362,8 @@ namespace ServerManagerLibrary
                     case ClearFrequencyUnits.Hours: return TimeSpan.FromHours(Value);
                     case ClearFrequencyUnits.Days: return TimeSpan.FromDays(Value);
                     case ClearFrequencyUnits.Weeks: return TimeSpan.FromDays(7 * Value);
+                    case ClearFrequencyUnits.Milliseconds: return TimeSpan.FromMilliseconds(Value);
+                    case ClearFrequencyUnits.Seconds: return TimeSpan.FromSeconds(Value);
                     default: return TimeSpan.FromMinutes(Value);
                 }
             }

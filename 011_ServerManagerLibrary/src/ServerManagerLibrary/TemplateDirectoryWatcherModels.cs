@@ -68,7 +68,6 @@ namespace ServerManagerLibrary
         public WatcherChangeTypes ChangeType { get; set; }
         public string TargetPath { get; set; }
         public string OldPath { get; set; }
-        public Dictionary<string, object> MetaData { get; set; }
 
         public DirectoryWatcherMonitorItemResultModel() { }
         public DirectoryWatcherMonitorItemResultModel(BinaryReader br) : base(br) { }

@@ -78,6 +78,8 @@ namespace ServerManagerLibrary
         public string Thumbprint { get; set; }
         public DateTime NotBefore { get; set; }
         public DateTime NotAfter { get; set; }
+        /// <summary>The certificate itself (written as its raw data).</summary>
+        public X509Certificate2 Certificate { get; set; }
 
         public X509Certificate2Model() { }
         public X509Certificate2Model(BinaryReader br) : base(br) { }
@@ -91,6 +93,7 @@ namespace ServerManagerLibrary
             Thumbprint = cert.Thumbprint;
             NotBefore = cert.NotBefore;
             NotAfter = cert.NotAfter;
+            Certificate = cert;
         }
 
         public override void SerializeIn(BinaryReader br)
@@ -103,6 +106,7 @@ namespace ServerManagerLibrary
             Thumbprint = br.ReadString();
             NotBefore = new DateTime(br.ReadInt64());
             NotAfter = new DateTime(br.ReadInt64());
+            Certificate = br.ReadBoolean() ? new X509Certificate2(br.ReadBytes(br.ReadInt32())) : null;
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -115,6 +119,12 @@ namespace ServerManagerLibrary
             bw.WriteString(Thumbprint);
             bw.Write(NotBefore.Ticks);
             bw.Write(NotAfter.Ticks);
+            bw.Write(Certificate != null);
+            if (Certificate != null)
+            {
+                bw.Write(Certificate.RawData.Length);
+                bw.Write(Certificate.RawData);
+            }
         }
     }
 

@@ -54,6 +54,8 @@ namespace XPlatformShared.Data
         UserLevel = 58,
         ActionFlags = 59,
         Status = 60,
+        // a column that DynamicFlatDetailsDataGrid leaves out
+        EMPTY = 61,
 
         // other spellings (the log repositories' column types)
         STRING = String,
@@ -119,5 +121,13 @@ namespace XPlatformShared.Data
         TYPE_IMAGE = Image,
         Flags = Flag,
         LogLevelImage = Image,
+        // other spellings (the console's flat details grid)
+        SBYTE = SByte,
+        USHORT = UInt16,
+        BIGINTEGER = Numeric,
+        HEARTBEAT = Level,
+        FLAG = Flag,
+        ISRUNNING = IsRunning,
+        PROGRESSBAR = Gauge,
     }
 }

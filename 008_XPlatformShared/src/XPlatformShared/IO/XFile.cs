@@ -13,5 +13,15 @@ namespace XPlatformShared.IO
             var fs = new FileStream(fileName, FileMode.Append, FileAccess.Write, share);
             return new StreamWriter(fs);
         }
+
+        /// <summary>Deletes the file even when it is read-only; a missing file is no error.</summary>
+        public static void ForceDelete(string fileName)
+        {
+            if (File.Exists(fileName))
+            {
+                File.SetAttributes(fileName, FileAttributes.Normal);
+                File.Delete(fileName);
+            }
+        }
     }
 }

@@ -9,7 +9,15 @@ namespace ServerManagerLibrary
         Hours,
         Days,
         Weeks,
+        /// <summary>The short units of a log filter's frequency rule.</summary>
+        Milliseconds,
+        Seconds,
 
         Minute = Minutes,
+        MS = Milliseconds,
+        SECONDS = Seconds,
+        MINUTES = Minutes,
+        HOURS = Hours,
+        DAYS = Days,
     }
 }

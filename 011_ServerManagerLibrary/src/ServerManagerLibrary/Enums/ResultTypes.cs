@@ -60,7 +60,9 @@ namespace ServerManagerLibrary
         GraphAuditLogConsolidation,
         GraphAuditLogTypeItem,
         EventLogMonitorItem,
+        [ResultModel(typeof(SyslogConsolidationResultModel))]
         SyslogConsolidation,
+        [ResultModel(typeof(SyslogMonitorResultModel))]
         SyslogMonitor,
         [ResultModel(typeof(LogonDownloadMonitorResultModel))]
         Logon,

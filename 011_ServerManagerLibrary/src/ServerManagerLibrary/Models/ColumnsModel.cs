@@ -13,6 +13,9 @@ namespace ServerManagerLibrary
     public class ColumnsModel : BaseModel, IEnumerable<ColumnModel>
     {
         public ListModel<ColumnModel> Columns { get; set; } = new ListModel<ColumnModel>();
+        /// <summary>The key of the column a table is sorted by (null: unsorted), and the direction.</summary>
+        public string SortByColumn { get; set; }
+        public System.ComponentModel.ListSortDirection SortDirection { get; set; }
 
         public ColumnsModel() { }
         public ColumnsModel(BinaryReader br) : base(br) { }
@@ -40,16 +43,30 @@ namespace ServerManagerLibrary
             return Columns.Items.FirstOrDefault(i => i.Key == key);
         }
 
+        /// <summary>
+        /// The column with that name (its heading), or null.
+        /// </summary>
+        public ColumnModel GetFromName(string name)
+        {
+            return Columns.Items.FirstOrDefault(i => i.Name == name);
+        }
+
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);
             Columns = new ListModel<ColumnModel>(br);
+            SortByColumn = br.ReadBoolean() ? br.ReadString() : null;
+            SortDirection = (System.ComponentModel.ListSortDirection)br.ReadByte();
         }
 
         public override void SerializeOut(BinaryWriter bw)
         {
             base.SerializeOut(bw);
             Columns.SerializeOut(bw);
+            bw.Write(SortByColumn != null);
+            if (SortByColumn != null)
+                bw.Write(SortByColumn);
+            bw.Write((byte)SortDirection);
         }
     }
 }

@@ -55,6 +55,21 @@ namespace ServerManagerLibrary
         /// </summary>
         public DateTime DateTime => Date;
 
+        /// <summary>The entry's text (the kinds of entries that have one keep it themselves).</summary>
+        public virtual string Message { get; set; }
+
+        /// <summary>The entry's text as a summary line names it.</summary>
+        public virtual string SummaryMessage => Message;
+
+        /// <summary>The entry's position among entries read together (ties of equal times).</summary>
+        public virtual int Index { get; set; }
+
+        /// <summary>How many entries this one stands for (collapsed duplicates); 0 or 1 for one.</summary>
+        public virtual int Count { get; set; }
+
+        /// <summary>The time between the start entry and this follow-up entry of a proximity rule.</summary>
+        public TimeSpan? ProximityTimeSpan { get; set; }
+
         /// <summary>
         /// The entry passed the report's filters (and their frequency rules).
         /// </summary>
@@ -228,7 +243,7 @@ namespace ServerManagerLibrary
         /// The formatted message; without one, the message file text, or else the insertion
         /// strings as they are.
         /// </summary>
-        public string Message
+        public override string Message
         {
             get
             {
@@ -261,7 +276,7 @@ namespace ServerManagerLibrary
         public int EventId => (int)(EventIdentifier & 0xFFFF);
 
         /// <summary>How often a report met this entry (or its equivalents); not stored.</summary>
-        public int Count { get; set; }
+        public override int Count { get; set; }
 
         /// <summary>The host, with the file the entry was read from when it came from one.</summary>
         public string DisplayHost => string.IsNullOrEmpty(auxiliary) ? Host : Host + " (" + auxiliary + ")";
@@ -421,10 +436,10 @@ namespace ServerManagerLibrary
         public DateTime DateTime { get => dt; set => dt = value; }
         public Priority Priority { get; set; }
         public Facility Facility { get; set; }
-        public string Message { get => message; set => message = value; }
+        public override string Message { get => message; set => message = value; }
         public string Auxiliary => auxiliary;
         /// <summary>The number the receiver gave the entry, counting from its start.</summary>
-        public int Index { get; set; }
+        public override int Index { get; set; }
         /// <summary>
         /// The parts of an RFC 5424 message besides its text: APP-NAME, PROCID, MSGID and
         /// STRUCTURED-DATA (null for RFC 3164 messages).
@@ -445,7 +460,7 @@ namespace ServerManagerLibrary
         public string Oid { get; set; }
         public string Value { get; set; }
         /// <summary>The number the trap receiver gave the entry, counting from its start.</summary>
-        public int Index { get; set; }
+        public override int Index { get; set; }
 
         public SnmpTrapEntry() { }
 
@@ -547,11 +562,11 @@ namespace ServerManagerLibrary
         protected string auxiliary;
 
         public DateTime DateTime { get => dt; set => dt = value; }
-        public string Message { get => message; set => message = value; }
+        public override string Message { get => message; set => message = value; }
         /// <summary>
         /// The line (or entry) number in the part of the file read.
         /// </summary>
-        public int Index { get; set; }
+        public override int Index { get; set; }
 
         public TextLogEntry() { }
 

@@ -142,7 +142,7 @@ namespace ServerManagerLibrary
         public string Log { get; set; }
         public LogTypes LogType { get; set; }
         public string Auxiliary { get; set; }
-        public string Message { get; set; }
+        public override string Message { get; set; }
         public HashStatusTypes HashStatus { get; set; }
         public string Database { get; set; }
         public string Table { get; set; }
@@ -197,7 +197,7 @@ namespace ServerManagerLibrary
         public string Auxiliary { get; set; }
         public string Level { get; set; }
         public string Source { get; set; }
-        public string Message { get; set; }
+        public override string Message { get; set; }
         public string Database { get; set; }
         public string Table { get; set; }
 

@@ -59,6 +59,23 @@ namespace ServerManagerLibrary
             Items.RemoveAll(i => IsMatch(i, key, fileName));
         }
 
+        /// <summary>Removes the item results of the key, whatever their file.</summary>
+        public void Remove(string key)
+        {
+            Items.RemoveAll(i => IsKey(i, key));
+        }
+
+        /// <summary>The first item result of the key (whatever its file), or null.</summary>
+        public SResultModel Get(string key)
+        {
+            return Items.FirstOrDefault(i => IsKey(i, key));
+        }
+
+        private static bool IsKey(SResultModel srm, string key)
+        {
+            return srm.ResultModel is BaseItemResultModel irm && string.Equals(irm.Key, key, StringComparison.OrdinalIgnoreCase);
+        }
+
         /// <summary>
         /// The item result for that key and file, or null.
         /// </summary>

@@ -84,8 +84,6 @@ namespace ServerManagerLibrary
         public byte Value { get; set; }
         /// <summary>The processes using the most processor time, by average.</summary>
         public List<CpuMonitorProcessModel> Processes { get; set; }
-        /// <summary>The processor's WMI properties, sent with the actions.</summary>
-        public Dictionary<string, object> MetaData { get; set; }
 
         public CpuMonitorResultModel() { }
         public CpuMonitorResultModel(BinaryReader br) : base(br) { }

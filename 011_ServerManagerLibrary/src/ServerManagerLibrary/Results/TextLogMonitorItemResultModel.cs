@@ -24,8 +24,6 @@ namespace ServerManagerLibrary
         /// <summary>Why the file fired (a filter, the size, its growth, being idle).</summary>
         public TextLogMonitorTriggerTypes TriggerTypes { get; set; }
         public override string TriggerMessage { get; set; }
-        /// <summary>The values of the entries that fired, sent with the actions.</summary>
-        public Dictionary<string, object> MetaData { get; set; }
         public int NumberOfEntriesFiltered { get; set; }
         public int NumberOfEntriesWritten { get; set; }
         /// <summary>The size of the previous run, which the change is measured from.</summary>

@@ -42,6 +42,9 @@ namespace ServerManagerLibrary
             }
         }
 
+        /// <summary>The values of a grid row by column index: the grids' columns sort on Values[i] (BaseDataGrid).</summary>
+        public object[] Values { get; set; }
+
         /// <summary>True once the view showing this view model has loaded it.</summary>
         public bool IsInitialized { get; private set; }
 
