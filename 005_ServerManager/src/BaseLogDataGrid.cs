@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
+using ServerManagerLibrary;
 
 namespace ServerManager
 {

@@ -101,7 +101,7 @@ namespace ServerManager
                 }
                 // Reached only when no root has a selected entry. The exception is caught just
                 // below and shown as an error, so the dialog stays open.
-                throw new Exception(Resources.SELECT_NO_ITEMS_SELECTED);
+                throw new Exception(ServerManagerLibrary.Resources.SELECT_NO_ITEMS_SELECTED);
             }
             catch (Exception ex)
             {

@@ -42,5 +42,11 @@ namespace ServerManager
         {
             return XPlatformWindowsShared.UIUtil.GetChildrenOfType<T>(parent);
         }
+
+        /// <summary>Every element of type T below the parent, depth first (the message-preview grid's groups).</summary>
+        public static System.Collections.Generic.List<T> GetChildrenOfType<T>(this DependencyObject parent) where T : DependencyObject
+        {
+            return XPlatformWindowsShared.UIUtil.GetChildrenOfType<T>(parent);
+        }
     }
 }

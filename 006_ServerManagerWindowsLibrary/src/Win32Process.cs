@@ -21,6 +21,10 @@ namespace ServerManagerWindowsLibrary
         /// The working set in bytes.
         /// </summary>
         public ulong WorkingSetSize { get; private set; }
+        /// <summary>
+        /// The program's path; read only when asked for (GetInstances with the property names).
+        /// </summary>
+        public string ExecutablePath { get; private set; }
 
         private Win32Process()
         {
@@ -73,6 +77,53 @@ namespace ServerManagerWindowsLibrary
             return result;
         }
 
+        /// <summary>
+        /// All processes, with the named Win32_Process properties (ExecutablePath) read besides
+        /// the name, id and working set.
+        /// </summary>
+        public static Win32ProcessCollection GetInstances(ManagementScope ms, string[] properties)
+        {
+            var readPath = Array.Exists(properties ?? new string[0], p => string.Equals(p, "ExecutablePath", StringComparison.OrdinalIgnoreCase));
+            if (!WmiUtil.IsAvailable)
+            {
+                WmiUtil.ThrowIfNotLocal(ms, "the processes");
+                var local = new Win32ProcessCollection();
+                foreach (var p in Process.GetProcesses())
+                {
+                    string path = null;
+                    if (readPath)
+                    {
+                        try
+                        {
+                            path = p.MainModule?.FileName;
+                        }
+                        catch (Exception)
+                        {
+                            // not readable (another user's process, or it ended)
+                        }
+                    }
+                    var process = FromProcess(p);
+                    process.ExecutablePath = path;
+                    local.Add(process);
+                }
+                return local;
+            }
+            var result = new Win32ProcessCollection();
+            var wql = "Select Name, ProcessId, WorkingSetSize" + (readPath ? ", ExecutablePath" : string.Empty) + " from Win32_Process";
+            foreach (ManagementObject mo in WmiUtil.GetCollection(ms, wql))
+            {
+                result.Add(new Win32Process
+                {
+                    managementObject = mo,
+                    Name = mo["Name"] as string,
+                    ProcessId = Convert.ToUInt32(mo["ProcessId"]),
+                    WorkingSetSize = Convert.ToUInt64(mo["WorkingSetSize"]),
+                    ExecutablePath = readPath ? mo["ExecutablePath"] as string : null,
+                });
+            }
+            return result;
+        }
+
         private static Win32Process FromProcess(Process p)
         {
             using (p)
@@ -119,7 +170,7 @@ namespace ServerManagerWindowsLibrary
         /// </summary>
         public static List<Win32Process> GetProcessDetail(ManagementScope ms)
         {
-            return Win32Process.GetInstances(ms, null);
+            return Win32Process.GetInstances(ms, (string)null);
         }
     }
 }

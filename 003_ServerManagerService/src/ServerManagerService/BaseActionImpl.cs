@@ -579,7 +579,7 @@ namespace ServerManagerService
                 }
 
                 var actionData = new EntryNotFoundActionData(faModel.TriggerLevel,
-                    monitor.Model, Mask, LogName, FilterModel, ts, faModel.FrequencyThresholdModel.FrequencyValue,
+                    monitor.Model, Mask, LogName, FilterModel, ts, (uint)faModel.FrequencyThresholdModel.FrequencyValue,
                     entryCount);
 
                 // A frequency of 1 reports "no entry within" without expected or found counts.

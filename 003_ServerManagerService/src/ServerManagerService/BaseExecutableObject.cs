@@ -438,7 +438,7 @@ namespace ServerManagerService
 
 			// Alerts are cleared only for monitors in a state above PAUSED; otherwise the call
 			// returns quietly.
-			if ( stateDat.MonitorState <= MonitorStates.PAUSED)//always ensure that the related monitor is running/monitoring.
+			if ( stateDat.MonitorState <= ResultState.Paused)//always ensure that the related monitor is running/monitoring.
 				return;
 
 			// Lock refuses entry while another operation holds the state, so a concurrent clear or
@@ -479,7 +479,7 @@ namespace ServerManagerService
 			if (stateDat == null)
 				return;
 
-			if (stateDat.MonitorState <= MonitorStates.PAUSED)//always ensure that the related monitor is running/monitoring.
+			if (stateDat.MonitorState <= ResultState.Paused)//always ensure that the related monitor is running/monitoring.
 				return;
 
 			// A busy state throws to the automatic caller rather than skipping the clear.
@@ -569,6 +569,20 @@ namespace ServerManagerService
 		}
 
 		#region History
+
+		///<summary>Writes the result to the executable's history and sends it to the history subscribers.</summary>
+		protected void LogHistory(M model, SResultModel result)
+		{
+			HistoryFileSystem.CreateInstance(model, this).Append(result);
+			OnHistoryAppended(model.Id, result);
+		}
+
+		///<summary>Writes the cleared alert to the history and tells the clients the executable's new state.</summary>
+		protected void LogHistoryAndNotifyUIAlertCleared(M model, SResultModel result)
+		{
+			LogHistory(model, result);
+			OnStateUpdated(model.GetKeyParameters(), GetStatus(null, model.Id));
+		}
 
 		///<summary>Gets the history of the file server object.</summary>
 		///<param name="sender">A reference to the client who initiated the command.</param>

@@ -328,10 +328,10 @@ namespace ServerManagerService
             // save messages with counts
             if (save)
             {
-                // The message is only replaced while the state is at or before PostExecute. The
+                // The message is only replaced while the run is not yet judged (Running or before). The
                 // counts are items, for example 2 files added and 1 removed gives "Added 2,
                 // Removed 1".
-                if (rm.State <= BaseModel.State.PostExecute)
+                if (rm.State <= ResultState.Running)
                 {
                     int removalsCount = removals == null ? 0 : removals.Count;
                     int additionsCount = additions == null ? 0 : additions.Count;

@@ -118,5 +118,15 @@ namespace ServerManagerService
         {
             return ex is FileNotFoundException || ex is DirectoryNotFoundException || ex is SftpPathNotFoundException;
         }
+
+        protected void Log(Level level, string message, string fileName)
+        {
+            Log(level, fileName + " - " + message);
+        }
+
+        protected void Log(Level level, string message, IM itemModel)
+        {
+            Log(level, string.Format("{0} - {1}", itemModel, message));
+        }
     }
 }

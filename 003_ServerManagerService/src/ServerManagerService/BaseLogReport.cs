@@ -27,7 +27,7 @@ namespace ServerManagerService
         //
         public BaseLogReport(ReportModel reportModel, DateTime startDateTime, ISenderLogger logger) : base(reportModel, startDateTime, logger) { }
         //
-        protected M TypeModel => (M)(object)Model.TypeModel;
+        public M TypeModel => (M)(object)Model.TypeModel;
         //
         public override async Task<SResultModel> ExecuteWithResult(object sender)
         {

@@ -554,7 +554,7 @@ namespace ServerManagerService
                 {
                     foreach (var model in rmc.ResultItems)
                     {
-                        Log(MonitorStatesHelper.MapToLevel(model.State), string.Format("{0} - {1}", model.ResultModel.Caption, model.ResultModel.DisplayMessage));
+                        Log(MonitorStatesHelper.MapToLevel(model.State), string.Format("{0} - {1}", (model.ResultModel as BaseItemResultModel)?.Caption, model.ResultModel.DisplayMessage));
                         historyFileSystem.Append(model);
                         MonitorsObject.Instance.OnHistoryAppended(Host.Id, Template.Id, model);
                     }
@@ -617,7 +617,7 @@ namespace ServerManagerService
                     
                     if(firstTriggered.ResultModel is IResultModelCollection rm2)
                     {
-                        var trigger = rm2.Get(result.ResultModel.Key, result.ResultModel.FileName);
+                        var trigger = rm2.Get((result.ResultModel as BaseItemResultModel)?.Key, (result.ResultModel as BaseItemResultModel)?.FileName);
                         if (trigger != null)
                         {
                             AutoClearAlert(result.ResultModel, dt, trigger.StartTime);

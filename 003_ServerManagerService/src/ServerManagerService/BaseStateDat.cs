@@ -453,7 +453,7 @@ namespace ServerManagerService
         {
             get
             {
-                return SResultModel.ResultModel.EndTime;
+                return SResultModel.ResultModel.EndTime ?? SResultModel.ResultModel.StartTime;
             }
         }
 
@@ -488,7 +488,6 @@ namespace ServerManagerService
                 case ResultState.Warning:
                 case ResultState.Critical:
                 case ResultState.Error:
-                case ResultState.Full:
                     // Triggers only when the new state is worse than the current one, which relies
                     // on the ResultState enum order. A repeat of the same state does not trigger
                     // again.

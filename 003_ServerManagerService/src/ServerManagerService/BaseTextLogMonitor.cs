@@ -1357,7 +1357,7 @@ namespace ServerManagerService
 
                 if (srms != null)
                 {
-                    ResultModel rm = State.SResultModel.ResultModel;
+                    BaseResultModel rm = State.SResultModel.ResultModel;
                     TextLogMonitorResultModel frm = rm as TextLogMonitorResultModel;
                     if (frm == null)
                         frm = new TextLogMonitorResultModel();

@@ -110,7 +110,7 @@ namespace ServerManagerService
                 }
                 // A failed read is retried once over a reconnected scope, but only if the first
                 // connect succeeded; a second failure propagates.
-                Dictionary<String, Byte> values;
+                List<KeyValuePair<String, Byte>> values;
                 try
                 {
                     values = CpuHelper.Get(this.ManagementScope);

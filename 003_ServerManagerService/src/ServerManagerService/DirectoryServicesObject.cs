@@ -156,9 +156,9 @@ namespace ServerManagerService
         public void Test(object sender, DirectoryServiceModel model, bool verbose)
         {
             Log(sender, Level.INFO, Resources.DIRECTORY_SERVICES_TESTING + "  " + Resources.PATH + ": " + model.ConnectionString + "  " + Resources.USER + ": " + model.FQUserName);
-            // The cast throws for any sender that is not a ResponseObjectSender, before the try
+            // The cast throws for any sender that is not a Sender, before the try
             // block, so no progress or error message is sent.
-            ResponseObjectSender responseObjectSender = (ResponseObjectSender)sender;
+            Sender responseObjectSender = (Sender)sender;
             try
             {
                 if (verbose) FireCommandProgress(responseObjectSender, Level.INFO, Resources.DIRECTORY_SERVICES_OPENING + "  " + Resources.PATH + ": " + model.ConnectionString + "  " + Resources.USER + ": " + model.FQUserName);

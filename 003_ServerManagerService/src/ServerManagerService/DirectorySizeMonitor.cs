@@ -191,7 +191,7 @@ namespace ServerManagerService
                                 // A directory that is already subscribed keeps its watcher; only
                                 // its latest item result is copied over.
                                 DirectorySizeMonitorItemResultModel irm =
-                                updatedResult.Get(subscriptions[directory].ItemModel.Name) as DirectorySizeMonitorItemResultModel;
+                                updatedResult.Get(subscriptions[directory].ItemModel.Name)?.ResultModel as DirectorySizeMonitorItemResultModel;
                                 if (irm != null)
                                 {
                                     rm.Set(irm);

@@ -217,7 +217,7 @@ namespace ServerManagerService {
               LogMonitorStatus finalStatus = null;
               foreach (ILogMonitorFilterImpl<CBEventLogEntry> fi in fis.FilterImpls) {
                 fi.HandleEntry(e);
-                LogMonitorStatus lmStatus = await fi.ExecuteAsync<CBEventLogEntry>(ExecutableState.Completed, this);
+                LogMonitorStatus lmStatus = await fi.ExecuteAsync(ExecutableState.Completed, this);
                 if (lmStatus == null)
                   continue;
                 // The most severe status across all filters wins. On a tie the first filter to
@@ -439,7 +439,7 @@ namespace ServerManagerService {
         // Reuse existing result objects if available 
         // while still replacing this.SResultModel for memory issues (dereference the node's data packet)
         SResultModel srm = this.typeState.SResultModel;
-        IResultModel resultModel = srm.ResultModel;
+        BaseResultModel resultModel = srm.ResultModel;
         var rm = resultModel as BaseCollectionResultModel;
         if (rm == null) {
           srm = new SResultModel(this.ResultType);
@@ -593,7 +593,7 @@ namespace ServerManagerService {
               LogMonitorStatus finalStatus = null;
               if (filters != null) {
                 foreach (EventLogMonitorFilterImpl filter in filters) {
-                  LogMonitorStatus lmStatus = await filter.ExecuteAsync<CBEventLogEntry>(ExecutableState.Completed, this);
+                  LogMonitorStatus lmStatus = await filter.ExecuteAsync(ExecutableState.Completed, this);
                   if (lmStatus == null)
                     continue;
                   if (finalStatus == null || lmStatus.State > finalStatus.State)
@@ -642,7 +642,7 @@ namespace ServerManagerService {
           if (e is EventLogNotFoundException && this.typeModel.IgnoreNotFoundErrors)
             throw;
           erm.Exception = e.InnerException ?? e;
-          this.Log(itemModel, erm.State.MapToLevel(), erm.Exception.Message);
+          this.Log(itemModel, MonitorStatesHelper.MapToLevel(erm.State), erm.Exception.Message);
         }
       }
       finally {
@@ -793,7 +793,7 @@ namespace ServerManagerService {
 
         try {
           SResultModel srm = this.typeState.SResultModel;
-          IResultModel resultModel = srm.ResultModel;
+          BaseResultModel resultModel = srm.ResultModel;
           var rm = (resultModel as BaseCollectionResultModel);
           if (rm == null) {
             srm = new SResultModel(this.ResultType);
@@ -865,7 +865,7 @@ namespace ServerManagerService {
               LogMonitorStatus finalSatus = null;
               if (filters != null) {
                 foreach (EventLogMonitorFilterImpl filter in filters) {
-                  LogMonitorStatus lmStatus = await filter.ExecuteAsync<CBEventLogEntry>(ExecutableState.Completed, this);
+                  LogMonitorStatus lmStatus = await filter.ExecuteAsync(ExecutableState.Completed, this);
                   if (lmStatus == null)
                     continue;
                   if (finalSatus == null || lmStatus.State > finalSatus.State)

@@ -292,9 +292,9 @@ namespace ServerManagerService
                 itemRM.Exception = ex.InnerException ?? ex;
 
                 if (Logger.Instance.LogDebug)
-                    Log(itemModel, itemRM.State.MapToLevel(), itemRM.Exception.Message);
+                    Log(itemModel, MonitorStatesHelper.MapToLevel(itemRM.State), itemRM.Exception.Message);
                 else
-                    Log(itemModel, itemRM.State.MapToLevel(), itemRM.Exception.Message);
+                    Log(itemModel, MonitorStatesHelper.MapToLevel(itemRM.State), itemRM.Exception.Message);
             }
             finally
             {
@@ -768,7 +768,7 @@ namespace ServerManagerService
                             itemRM = new GraphAuditLogConsolidationItemResultModel(status.Log)
                             {
                                 Message = status.Message,
-                                State = status.State.Map(),
+                                State = MonitorStatesHelper.Map(status.State),
                             };
 
                             itemRM.EndTime = DateTime.Now; 
@@ -777,7 +777,7 @@ namespace ServerManagerService
                         {
                             itemRM = new GraphAuditLogConsolidationItemResultModel(status.Log)
                             {
-                                State = status.State.Map(),
+                                State = MonitorStatesHelper.Map(status.State),
                                 TriggerMessage = status.Message,
                             };
 

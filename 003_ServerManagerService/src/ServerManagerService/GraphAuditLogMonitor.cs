@@ -514,7 +514,7 @@ namespace ServerManagerService
                             newItemRM = new GraphAuditLogMonitorItemResultModel(lms.Log)
                             {
                                 Message = lms.Message,
-                                State = lms.State.Map(),
+                                State = MonitorStatesHelper.Map(lms.State),
                                 EndTime = DateTime.Now
                             };
                         }
@@ -522,7 +522,7 @@ namespace ServerManagerService
                         {
                             newItemRM = new GraphAuditLogMonitorItemResultModel(lms.Log)
                             {
-                                State = lms.State.Map(),
+                                State = MonitorStatesHelper.Map(lms.State),
                                 TriggerMessage = lms.Message,
                                 EndTime = DateTime.Now
                             };

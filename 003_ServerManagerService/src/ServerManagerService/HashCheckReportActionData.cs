@@ -55,7 +55,7 @@ namespace ServerManagerService
         {
             // Groups are formed after sorting, so tables come out ordered by host, then log, and
             // each host and log pair gets exactly one table.
-            var groups = Entries.OrderBy(i => i.Host).ThenBy(i => i.Log).GroupBy(i => new k<string, string>(i.Host, i.Log));
+            var groups = Entries.OrderBy(i => i.Host).ThenBy(i => i.Log).GroupBy(i => new Tuple<string, string>(i.Host, i.Log));
 
             foreach (var group in groups)
             {

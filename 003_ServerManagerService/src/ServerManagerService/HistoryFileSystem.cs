@@ -127,7 +127,7 @@ namespace ServerManagerService
             }
         }
 
-        public SResultModel Log(ResultState monitorState, String message, DateTime? startedAt)
+        public SResultModel Log(ResultState monitorState, String message, DateTime? startedAt = null)
         {
             SResultModel crm = new SResultModel
             {

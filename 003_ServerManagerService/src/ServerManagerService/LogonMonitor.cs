@@ -502,9 +502,9 @@ namespace ServerManagerService
         private async Task ProcessLogonEvent(SuccessLogonMonitorModel model, CBEventLogEntry entry)
         {
             string message, user, domain, description;
-            switch (entry.EventId)
+            switch ((uint)entry.EventId)
             {
-                case (uint)LogonEventIds.An_account_was_logged_on_4624:
+                case (int)LogonEventIds.An_account_was_logged_on_4624:
                     if (model.Logon4624.Value)
                     {
                         var secEntry = new SecurityEntry4624(entry);
@@ -520,7 +520,7 @@ namespace ServerManagerService
                     }
                     else
                         return;
-                case (uint)LogonEventIds.An_account_was_logged_off_4634:
+                case (int)LogonEventIds.An_account_was_logged_off_4634:
                     if (model.Logon4634.Value)
                     {
                         var secEntry = new SecurityEntry4634(entry);
@@ -536,7 +536,7 @@ namespace ServerManagerService
                     }
                     else
                         return;
-                case (uint)LogonEventIds.User_initiated_logoff_4647:
+                case (int)LogonEventIds.User_initiated_logoff_4647:
                     if (model.Logon4647.Value)
                     {
                         var secEntry = new SecurityEntry4647(entry);
@@ -550,7 +550,7 @@ namespace ServerManagerService
                     }
                     else
                         return;
-                case (uint)LogonEventIds.A_Kerberos_authentication_ticket_TGT_was_requested_4768:
+                case (int)LogonEventIds.A_Kerberos_authentication_ticket_TGT_was_requested_4768:
                     if (model.Logon4768.Value)
                     {
                         var secEntry = new SecurityEntry4768(entry);
@@ -579,9 +579,9 @@ namespace ServerManagerService
         private async Task ProcessLogonEvent(FailedLogonMonitorModel model, CBEventLogEntry entry)
         {
             string message, user, domain, description;
-            switch (entry.EventId)
+            switch ((uint)entry.EventId)
             {
-                case (uint)LogonEventIds.An_account_failed_to_log_on_4625:
+                case (int)LogonEventIds.An_account_failed_to_log_on_4625:
                     if (model.Logon4625.Value)
                     {
                         var secEntry = new SecurityEntry4625(entry);
@@ -597,7 +597,7 @@ namespace ServerManagerService
                     }
                     else
                         return;
-                case (uint)LogonEventIds.A_Kerberos_authentication_ticket_TGT_was_requested_4768:
+                case (int)LogonEventIds.A_Kerberos_authentication_ticket_TGT_was_requested_4768:
                     if (model.Logon4768.Value)
                     {
                         var secEntry = new SecurityEntry4768(entry);
@@ -611,7 +611,7 @@ namespace ServerManagerService
                     }
                     else
                         return;
-                case (uint)LogonEventIds.Kerberos_preauthentication_failed_4771:
+                case (int)LogonEventIds.Kerberos_preauthentication_failed_4771:
                     if (model.Logon4771.Value)
                     {
                         var secEntry = new SecurityEntry4771(entry);
@@ -625,7 +625,7 @@ namespace ServerManagerService
                     }
                     else
                         return;
-                case (uint)LogonEventIds.An_account_failed_to_log_on_4776:
+                case (int)LogonEventIds.An_account_failed_to_log_on_4776:
                     if (model.Logon4776.Value)
                     {
                         var secEntry = new SecurityEntry4776(entry);

@@ -21,7 +21,7 @@ namespace ServerManagerService
 
 		public override IEnumerable<DataTableEx> GetDataTables(bool isHtml = false)
 		{
-			var dataTable = SRM.ResultModel.DataTable;
+			var dataTable = ((PowerShellMonitorResultModel)SRM.ResultModel).DataTable;
 
 			// When neither filter is set, the original table is returned unchanged, with no copy
 			// made.
@@ -120,7 +120,7 @@ namespace ServerManagerService
 					session.StartSession();
 					try
 					{
-						foreach (var row in srm.ResultModel.DataTable.Rows)
+						foreach (var row in ((PowerShellMonitorResultModel)srm.ResultModel).DataTable.Rows)
 						{
 							var e = new DataRowEntry();
 

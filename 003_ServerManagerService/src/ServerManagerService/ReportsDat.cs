@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System;
 using ServerManagerLibrary;
 using XPlatformShared.IO;
 
@@ -10,5 +12,25 @@ namespace ServerManagerService
 	{
         protected override DatFileTypes FileType { get { return DatFileTypes.Reports; } }
         public ReportsDat() : base("Reports.dat") { }
+
+        /// <summary>
+        /// Returns the stored reports that are assigned to the group. An unknown groupId yields an
+        /// empty list.
+        /// </summary>
+        public List<ReportModel> GetAssignedModels(UInt32 groupId)
+        {
+            var temp = new List<ReportModel>();
+            lock (synchObject)
+            {
+                foreach (var reportModel in items.Values)
+                {
+                    if (reportModel.GroupAssignmentsModel.ContainsId(groupId))
+                    {
+                        temp.Add(reportModel);
+                    }
+                }
+            }
+            return temp;
+        }
     }
 }

@@ -33,7 +33,9 @@ namespace ServerManagerService {
 
 		public override async Task<SResultModel> ExecuteWithResult(object sender) {
 			SResultModel = new SResultModel(ResultTypes.OK);
-			ResultModel = SResultModel.ResultModel;
+			// A collection of one result per host, starting from the plain OK result.
+			ResultModel = new BaseCollectionResultModel(SResultModel.ResultModel);
+			SResultModel.ResultModel = ResultModel;
 
 			foreach (HostModel hostModel in HostsObject.Instance.GetAssignedHostTree(Model)) {
 				cts.Token.ThrowIfCancellationRequested();

@@ -561,7 +561,7 @@ namespace ServerManagerService
     {
       // Groups are keyed by SubType, but the header and options come from the first item's Type,
       // so mixed types in one group share the first item's settings.
-      var groupedResults = resultModels.GroupBy((i) => new { SubType = i.Template.TypeModel.SubType });
+      var groupedResults = resultModels.GroupBy((i) => new { SubType = i.Template.SubType });
       foreach (var group in groupedResults)
       {
         SummaryReportGroupModel groupModel = null;

@@ -1,3 +1,4 @@
+using System;
 using ServerManagerLibrary;
 using System.Collections.Generic;
 using XPlatformShared;

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using XPlatformShared;
 using XPlatformShared.Data;
 using XPlatformShared.IO;
+using Formatting = XPlatformShared.Formatting;
 
 namespace ServerManagerService
 {
@@ -16,8 +17,10 @@ namespace ServerManagerService
 	/// </summary>
 	public class TextLogBackupMonitor : BaseFileFunctionMonitor<TextLogBackupItemModel, TextLogBackupResultModel, BaseFileResultModel>
 	{
+		private readonly TextLogBackupStateDat typeState;
 		public TextLogBackupMonitor(HostModel hostModel, TemplateModel template, DateTime startDateTime, ISenderLogger observer) : base(hostModel, template, startDateTime, observer)
 		{
+			typeState = (TextLogBackupStateDat)State;
 
 		}
 		protected override void Initialize(bool controlThread)

@@ -165,7 +165,7 @@ namespace ServerManagerService
                             {
                                 // Of all filter results, the one with the highest trigger level
                                 // wins; an equal level keeps the earlier one.
-                                ServerManagerLibrary.LogMonitorStatus lms = await f.ExecuteAsync(ServerManagerLibrary.ExecutableState.Completed, this);
+                                ServerManagerLibrary.LogMonitorStatus lms = await f.ExecuteAsync(ExecutableState.Completed, this);
                                 if (lms != null)
                                 {
                                     if (ret == null || lms.State > ret.State)

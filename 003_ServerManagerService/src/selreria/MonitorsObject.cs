@@ -1419,7 +1419,7 @@ using XPlatformShared.Protocols.Roap;
 		/// A null dt only updates the state. A non-null dt also writes a history entry and sends it
 		/// to subscribers.
 		/// </summary>
-		public void SetNextTime(HostModel hostModel, TemplateModel templateModel, DateTime? dt)
+		public void SetNextTime(HostModel hostModel, TemplateModel templateModel, DateTime? dt = null)
 		{
 			var stateDat = this.GetState(hostModel, templateModel);
 			// GetState always returns a state here, because the template id is assumed to be

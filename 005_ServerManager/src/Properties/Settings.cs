@@ -137,5 +137,157 @@ namespace ServerManager.Properties
             get => (byte)this[nameof(Theme)];
             set => this[nameof(Theme)] = value;
         }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool AutoAdvance
+        {
+            get => (bool)this[nameof(AutoAdvance)];
+            set => this[nameof(AutoAdvance)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool AutoAdvanceKeyboard
+        {
+            get => (bool)this[nameof(AutoAdvanceKeyboard)];
+            set => this[nameof(AutoAdvanceKeyboard)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("False")]
+        public bool LogViewerHideDuplicates
+        {
+            get => (bool)this[nameof(LogViewerHideDuplicates)];
+            set => this[nameof(LogViewerHideDuplicates)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("1")]
+        public int LogViewerDaysPerPage
+        {
+            get => (int)this[nameof(LogViewerDaysPerPage)];
+            set => this[nameof(LogViewerDaysPerPage)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("1000")]
+        public int LogViewerEntriesPerPage
+        {
+            get => (int)this[nameof(LogViewerEntriesPerPage)];
+            set => this[nameof(LogViewerEntriesPerPage)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("1")]
+        public byte DashboardDateRangeId
+        {
+            get => (byte)this[nameof(DashboardDateRangeId)];
+            set => this[nameof(DashboardDateRangeId)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("")]
+        public string FileSystemBrowserLeftWidth
+        {
+            get => (string)this[nameof(FileSystemBrowserLeftWidth)];
+            set => this[nameof(FileSystemBrowserLeftWidth)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("")]
+        public string SnmpBrowserLeftWidth
+        {
+            get => (string)this[nameof(SnmpBrowserLeftWidth)];
+            set => this[nameof(SnmpBrowserLeftWidth)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool LogViewerInfo
+        {
+            get => (bool)this[nameof(LogViewerInfo)];
+            set => this[nameof(LogViewerInfo)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool LogViewerWarning
+        {
+            get => (bool)this[nameof(LogViewerWarning)];
+            set => this[nameof(LogViewerWarning)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool LogViewerCritical
+        {
+            get => (bool)this[nameof(LogViewerCritical)];
+            set => this[nameof(LogViewerCritical)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool GraphAuditSuccess
+        {
+            get => (bool)this[nameof(GraphAuditSuccess)];
+            set => this[nameof(GraphAuditSuccess)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool GraphAuditNotice
+        {
+            get => (bool)this[nameof(GraphAuditNotice)];
+            set => this[nameof(GraphAuditNotice)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool GraphAuditFailure
+        {
+            get => (bool)this[nameof(GraphAuditFailure)];
+            set => this[nameof(GraphAuditFailure)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool EvtInformation
+        {
+            get => (bool)this[nameof(EvtInformation)];
+            set => this[nameof(EvtInformation)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool EvtWarning
+        {
+            get => (bool)this[nameof(EvtWarning)];
+            set => this[nameof(EvtWarning)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool EvtError
+        {
+            get => (bool)this[nameof(EvtError)];
+            set => this[nameof(EvtError)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool EvtSuccessAudit
+        {
+            get => (bool)this[nameof(EvtSuccessAudit)];
+            set => this[nameof(EvtSuccessAudit)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool EvtFailureAudit
+        {
+            get => (bool)this[nameof(EvtFailureAudit)];
+            set => this[nameof(EvtFailureAudit)] = value;
+        }
     }
 }

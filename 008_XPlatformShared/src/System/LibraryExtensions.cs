@@ -162,6 +162,13 @@ namespace System
             return string.Join(" ", parts);
         }
 
+        /// <summary>As ToDetailString(), followed by the milliseconds when showMilliseconds is set.</summary>
+        public static string ToDetailString(this TimeSpan ts, bool showMilliseconds)
+        {
+            var text = ts.ToDetailString();
+            return showMilliseconds ? $"{text} {ts.Milliseconds} {(Math.Abs(ts.Milliseconds) == 1 ? "millisecond" : "milliseconds")}" : text;
+        }
+
         /// <summary>
         /// A clock speed in MHz as GHz text, e.g. 3400 gives "3.40 GHz".
         /// </summary>

@@ -50,6 +50,12 @@ namespace System
             return s.AppendKvps(kvps);
         }
 
+        /// <summary>The string cut to at most maxLength characters.</summary>
+        public static string Truncate(this string s, int maxLength)
+        {
+            return s == null || s.Length <= maxLength ? s : s.Substring(0, maxLength);
+        }
+
         public static string ToIntegerString(this int value)
         {
             return value.ToString("N0", CultureInfo.CurrentCulture);

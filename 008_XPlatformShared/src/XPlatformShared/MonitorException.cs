@@ -21,6 +21,12 @@ namespace XPlatformShared
             Details = details ?? new Dictionary<string, object>();
         }
 
+        /// <summary>A threshold with one detail (what was measured and its value).</summary>
+        public MonitorException(string message, string key, object value)
+            : this(message, new Dictionary<string, object> { { key, value } })
+        {
+        }
+
         public Dictionary<string, object> Details { get; private set; }
     }
 }

@@ -78,5 +78,11 @@ namespace XPlatformShared
         {
             return AccessPath;
         }
+
+        /// <summary>How a path on an administrative share is shown ("\\srv\D$\a.log" gives "D:\a.log").</summary>
+        public static string GetCaptionFromUnc(string path)
+        {
+            return LibraryExtensions.GetCaptionFromUnc(path);
+        }
     }
 }

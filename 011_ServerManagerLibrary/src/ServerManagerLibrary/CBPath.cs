@@ -132,6 +132,23 @@ namespace ServerManagerLibrary
         }
 
         /// <summary>
+        /// The folder of the escaped path (see EscapePathEx); fileName gets the rest after the last
+        /// backslash (a file name or a mask). A path without a backslash is all file name.
+        /// </summary>
+        public static string GetEscapedPath(HostModel hostModel, string mask, bool usePreviousDay, out string fileName)
+        {
+            var path = EscapePathEx(hostModel, mask, usePreviousDay);
+            var position = path.LastIndexOf('\\');
+            if (position == -1)
+            {
+                fileName = path;
+                return string.Empty;
+            }
+            fileName = path.Substring(position + 1);
+            return path.Substring(0, position);
+        }
+
+        /// <summary>
         /// Opens the folder in the desktop's file browser.
         /// </summary>
         public static void Explore(string path)

@@ -39,6 +39,43 @@ namespace ServerManagerLibrary
             }
         }
 
+        /// <summary>
+        /// Encrypts the file with the password into "name.cbx2" beside it (the format Decrypt
+        /// reads: salt, IV and the AES-CBC cipher) and returns the new file's name; the file
+        /// itself is left as it is.
+        /// </summary>
+        public static string Encrypt(string fileName, string pswd)
+        {
+            var salt = new byte[SALT_SIZE];
+            var iv = new byte[IV_SIZE];
+            using (var rng = RandomNumberGenerator.Create())
+            {
+                rng.GetBytes(salt);
+                rng.GetBytes(iv);
+            }
+            using (var aes = Aes.Create())
+            {
+                aes.Mode = CipherMode.CBC;
+                aes.Padding = PaddingMode.PKCS7;
+                using (var kdf = new Rfc2898DeriveBytes(pswd ?? "", salt, ITERATIONS))
+                    aes.Key = kdf.GetBytes(KEY_SIZE);
+                aes.IV = iv;
+                using (var encryptor = aes.CreateEncryptor())
+                {
+                    var plain = File.ReadAllBytes(fileName);
+                    var cipher = encryptor.TransformFinalBlock(plain, 0, plain.Length);
+                    var outputFileName = fileName + ".cbx2";
+                    using (var fs = File.Create(outputFileName))
+                    {
+                        fs.Write(salt, 0, salt.Length);
+                        fs.Write(iv, 0, iv.Length);
+                        fs.Write(cipher, 0, cipher.Length);
+                    }
+                    return outputFileName;
+                }
+            }
+        }
+
         /// <summary>The older encrypted files (.cbx): their format is not known here, so this throws.</summary>
         public static string LegacyDecrypt(string fileName, string directoryName, string pswd)
         {

@@ -170,7 +170,7 @@ namespace ServerManagerLibrary
     [Serializable]
     public class BaseKeyResultModel : BaseItemResultModel
     {
-        public string Caption { get; set; }
+        public override string Caption { get; set; }
         public override string TriggerMessage { get; set; }
 
         public BaseKeyResultModel() { }
@@ -297,6 +297,10 @@ namespace ServerManagerLibrary
         public ClearFrequencyUnits Units { get; set; }
         public int FrequencyValue { get; set; }
         public DateTime? SinceDT { get; set; }
+        /// <summary>The suppression ends by itself after Interval (else it lasts until replaced).</summary>
+        public bool AutoClear { get; set; }
+        /// <summary>How many triggers it has suppressed.</summary>
+        public int Count { get; set; }
 
         public MonitorActionRulesModel() { }
         public MonitorActionRulesModel(BinaryReader br) : base(br) { }
@@ -323,6 +327,8 @@ namespace ServerManagerLibrary
             Units = (ClearFrequencyUnits)br.ReadByte();
             FrequencyValue = br.ReadInt32();
             SinceDT = br.ReadBoolean() ? new DateTime(br.ReadInt64()) : (DateTime?)null;
+            AutoClear = br.ReadBoolean();
+            Count = br.ReadInt32();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -334,6 +340,8 @@ namespace ServerManagerLibrary
             bw.Write(FrequencyValue);
             bw.Write(SinceDT.HasValue);
             if (SinceDT.HasValue) bw.Write(SinceDT.Value.Ticks);
+            bw.Write(AutoClear);
+            bw.Write(Count);
         }
     }
 

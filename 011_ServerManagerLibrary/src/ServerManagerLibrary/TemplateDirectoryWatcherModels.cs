@@ -65,9 +65,17 @@ namespace ServerManagerLibrary
     [Serializable]
     public class DirectoryWatcherMonitorItemResultModel : BaseFileResultModel
     {
-        public WatcherChangeTypes ChangeType { get; set; }
+        /// <summary>What changed; null for the result of the folder itself (no change).</summary>
+        public WatcherChangeTypes? ChangeType { get; set; }
         public string TargetPath { get; set; }
         public string OldPath { get; set; }
+
+        public string ChangeTypeString => ChangeType?.ToString();
+
+        /// <summary>The headings of the CSV export of a change, matching ToRow.</summary>
+        public string[] GetColumnHeaders() => new[] { Resources.CHANGE_TYPE, Resources.TEMPLATE_DIRECTORY_WATCHER_PATH, Resources.TEMPLATE_DIRECTORY_WATCHER_OLD_PATH };
+
+        public object[] ToRow() => new object[] { ChangeTypeString, TargetPath, OldPath };
 
         public DirectoryWatcherMonitorItemResultModel() { }
         public DirectoryWatcherMonitorItemResultModel(BinaryReader br) : base(br) { }
@@ -82,7 +90,7 @@ namespace ServerManagerLibrary
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);
-            ChangeType = (WatcherChangeTypes)br.ReadInt32();
+            ChangeType = br.ReadBoolean() ? (WatcherChangeTypes?)br.ReadInt32() : null;
             TargetPath = ReadNullableString(br);
             OldPath = ReadNullableString(br);
         }
@@ -90,7 +98,9 @@ namespace ServerManagerLibrary
         public override void SerializeOut(BinaryWriter bw)
         {
             base.SerializeOut(bw);
-            bw.Write((int)ChangeType);
+            bw.Write(ChangeType.HasValue);
+            if (ChangeType.HasValue)
+                bw.Write((int)ChangeType.Value);
             WriteNullableString(bw, TargetPath);
             WriteNullableString(bw, OldPath);
         }

@@ -8,11 +8,8 @@ namespace ServerManagerLibrary
     /// A list of file masks that a file monitor walks.
     /// </summary>
     [Serializable]
-    public class FilesModel<IM> : BaseModel where IM : NameItemModel
+    public class FilesModel<IM> : FileSystemBaseModel<IM> where IM : NameItemModel
     {
-        public ListModel<IM> ItemModels { get; set; } = new ListModel<IM>();
-        /// <summary>A mask that matches no file is then only logged, not reported as an error.</summary>
-        public bool IgnoreFileSystemNotFoundErrors { get; set; }
         /// <summary>The masks name yesterday's date instead of today's.</summary>
         public bool UsePreviousDay { get; set; }
 
@@ -22,16 +19,12 @@ namespace ServerManagerLibrary
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);
-            ItemModels = new ListModel<IM>(br);
-            IgnoreFileSystemNotFoundErrors = br.ReadBoolean();
             UsePreviousDay = br.ReadBoolean();
         }
 
         public override void SerializeOut(BinaryWriter bw)
         {
             base.SerializeOut(bw);
-            ItemModels.SerializeOut(bw);
-            bw.Write(IgnoreFileSystemNotFoundErrors);
             bw.Write(UsePreviousDay);
         }
     }
@@ -185,9 +178,9 @@ namespace ServerManagerLibrary
         public string SignCertificate { get; set; }
         public string SignCertificatePassword { get; set; }
         public bool SourceDeleteFiles { get; set; }
-        public int SourceMaxDays { get; set; }
+        public ushort SourceMaxDays { get; set; }
         public bool TargetDeleteFiles { get; set; }
-        public int TargetMaxDays { get; set; }
+        public ushort TargetMaxDays { get; set; }
 
         public TextLogBackupItemModel() { }
         public TextLogBackupItemModel(BinaryReader br) : base(br) { }
@@ -205,9 +198,9 @@ namespace ServerManagerLibrary
             SignCertificate = br.ReadString();
             SignCertificatePassword = br.ReadString();
             SourceDeleteFiles = br.ReadBoolean();
-            SourceMaxDays = br.ReadInt32();
+            SourceMaxDays = br.ReadUInt16();
             TargetDeleteFiles = br.ReadBoolean();
-            TargetMaxDays = br.ReadInt32();
+            TargetMaxDays = br.ReadUInt16();
         }
 
         public override void SerializeOut(BinaryWriter bw)

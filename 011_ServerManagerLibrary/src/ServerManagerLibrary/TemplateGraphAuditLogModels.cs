@@ -71,7 +71,7 @@ namespace ServerManagerLibrary
     public class GraphAuditLogConsolidationItemModel : GraphAuditLogMonitorBaseItemModel
     {
         public uint FilterId { get; set; }
-        public int InitialDownloadDays { get; set; } = 7;
+        public ushort InitialDownloadDays { get; set; } = 7;
         public FkIdsModel RetentionIds { get; set; } = new FkIdsModel();
 
         public GraphAuditLogConsolidationItemModel() { }
@@ -82,7 +82,7 @@ namespace ServerManagerLibrary
         {
             base.SerializeIn(br);
             FilterId = br.ReadUInt32();
-            InitialDownloadDays = br.ReadInt32();
+            InitialDownloadDays = br.ReadUInt16();
             RetentionIds = new FkIdsModel(br);
         }
 

@@ -187,7 +187,7 @@ namespace ServerManager.Tests.Library
             var srm = Run(host, model, null);
             var result = Assert.IsType<DirectorySizeMonitorResultModel>(srm.ResultModel);
             var itemResult = Assert.IsType<DirectorySizeMonitorItemResultModel>(Assert.Single(result.Items).ResultModel);
-            Assert.Equal((3, 3, 3048ul), (itemResult.DirectoryCount, itemResult.FileCount, itemResult.DirectorySize));
+            Assert.Equal((3, 3ul, 3048ul), (itemResult.DirectoryCount, itemResult.FileCount, itemResult.DirectorySize));
             Assert.Equal(ResultState.Warning, itemResult.State);
             Assert.Equal(ResultState.Warning, result.State);
             Assert.Equal(2048ul, itemResult.DirectorySizeWarningThreshold);
@@ -204,7 +204,7 @@ namespace ServerManager.Tests.Library
             // The result travels and is stored as bytes; it must read back the same.
             var copy = RoundTrip(second);
             var copyItem = (DirectorySizeMonitorItemResultModel)((DirectorySizeMonitorResultModel)copy.ResultModel).Items.Single().ResultModel;
-            Assert.Equal((secondItem.Key, secondItem.FileName, 6096ul, 4, ResultState.Critical), (copyItem.Key, copyItem.FileName, copyItem.DirectorySize, copyItem.FileCount, copyItem.State));
+            Assert.Equal((secondItem.Key, secondItem.FileName, 6096ul, 4ul, ResultState.Critical), (copyItem.Key, copyItem.FileName, copyItem.DirectorySize, copyItem.FileCount, copyItem.State));
             Assert.Equal(secondItem.Exception.Message, copyItem.Exception.Message);
         }
 

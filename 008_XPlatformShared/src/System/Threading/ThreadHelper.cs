@@ -9,9 +9,19 @@ namespace System.Threading
         /// first one after now) and returns that time, so a loop keeps its beat however long each
         /// pass takes. E.g. start 10:00:00, interval 60000, now 10:02:30: waits until 10:03:00.
         /// </summary>
-        public static async Task<DateTime> SleepAsync(DateTime startTime, int intervalMilliseconds, CancellationToken token)
+        public static Task<DateTime> SleepAsync(DateTime startTime, int intervalMilliseconds, CancellationToken token)
         {
-            var interval = TimeSpan.FromMilliseconds(intervalMilliseconds);
+            return SleepAsync(startTime, TimeSpan.FromMilliseconds(intervalMilliseconds), token);
+        }
+
+        /// <summary>The same, with the interval in ticks.</summary>
+        public static Task<DateTime> SleepAsync(DateTime startTime, long intervalTicks, CancellationToken token)
+        {
+            return SleepAsync(startTime, TimeSpan.FromTicks(intervalTicks), token);
+        }
+
+        private static async Task<DateTime> SleepAsync(DateTime startTime, TimeSpan interval, CancellationToken token)
+        {
             var now = DateTime.Now;
             var next = startTime + interval;
             if (next <= now)

@@ -59,6 +59,7 @@ namespace XPlatformShared.Data
 
         // other spellings (the log repositories' column types)
         STRING = String,
+        Text = String,
         TEXT = String,
         BIT = Bool,
         BOOLEAN = Bool,

@@ -88,6 +88,14 @@ namespace XPlatformShared.Data
 		{
 			AddColumn(new DataColumnEx(key, name, dataType, enabled));
 		}
+		public void AddColumn(string key, string name)
+		{
+			AddColumn(key, name, DataTableDataTypes.String, true);
+		}
+		public void AddColumn(string key, string name, DataTableDataTypes dataType)
+		{
+			AddColumn(key, name, dataType, true);
+		}
 		/// <summary>
 		/// Index is set to the next free position. Rows read cells by this Index, so columns must
 		/// be added in cell order.

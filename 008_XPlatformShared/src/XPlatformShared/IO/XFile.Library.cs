@@ -71,7 +71,7 @@ namespace XPlatformShared.IO
         /// Replaces the characters a file name may not hold (\ / : * ? " &lt; &gt; |) with "_", so a
         /// path or text can become part of a file name.
         /// </summary>
-        public static string ReplaceReservedCharacters(string value)
+        public static string ReplaceReservedCharacters(this string value)
         {
             if (value == null)
             {

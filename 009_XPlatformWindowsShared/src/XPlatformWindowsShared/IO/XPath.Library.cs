@@ -20,5 +20,11 @@ namespace XPlatformWindowsShared.IO
             var patterns = masks.Select(m => "^" + Regex.Escape(m).Replace(@"\*", ".*").Replace(@"\?", ".") + "$");
             return new Regex(string.Join("|", patterns), RegexOptions.IgnoreCase | RegexOptions.Compiled);
         }
+
+        /// <summary>The expression of one mask; null for none.</summary>
+        public static Regex CreateRegEx(string mask)
+        {
+            return string.IsNullOrEmpty(mask) ? null : CreateRegEx(new List<string> { mask });
+        }
     }
 }

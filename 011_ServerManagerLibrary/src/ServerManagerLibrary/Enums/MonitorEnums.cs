@@ -28,6 +28,13 @@ namespace ServerManagerLibrary
     /// Units of a size threshold. The names are the unit names BinarySize converts from, so
     /// ToString() of a member can be passed to it.
     /// </summary>
+    /// <summary>How two thresholds are joined.</summary>
+    public enum LogicalTypes : byte
+    {
+        Or = 0,
+        And = 1,
+    }
+
     public enum SizeThresholdUnitTypes : byte
     {
         Bytes = 0,

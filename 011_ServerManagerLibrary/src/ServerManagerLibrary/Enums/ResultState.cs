@@ -68,6 +68,25 @@ namespace ServerManagerLibrary
         /// <summary>Automatic re-enabling switched the item back on.</summary>
         AUTOMATION_ENABLED = OK,
         NoState = Unknown,
+        Healthy = OK,
+        COMPLETE = OK,
+        Initializing = Executing,
+        /// <summary>Watching with nothing to report (informational results).</summary>
+        Listening = NotTriggeredYet,
+        Info = NotTriggeredYet,
+        /// <summary>The host cannot be reached or read.</summary>
+        NoAccess = Disabled,
+        WAITING = Idle,
+        ALERT = Triggered,
+        Unexpected = Error,
+        Failure = Error,
+        Done = OK,
+        TRIGGERED_INFO = Triggered,
+        TRIGGERED_WARNING = Warning,
+        /// <summary>A folder or disk over its size limit.</summary>
+        Full = Critical,
+        /// <summary>A monitor whose problem has gone and whose recovered actions are due.</summary>
+        Recovering = Resolved,
         /// <summary>A run that finished (an action told of a completed run).</summary>
         Completed = OK,
         /// <summary>A watched state changed without an alert (a logon).</summary>

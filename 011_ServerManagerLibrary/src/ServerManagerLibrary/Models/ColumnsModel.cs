@@ -16,6 +16,8 @@ namespace ServerManagerLibrary
         /// <summary>The key of the column a table is sorted by (null: unsorted), and the direction.</summary>
         public string SortByColumn { get; set; }
         public System.ComponentModel.ListSortDirection SortDirection { get; set; }
+        /// <summary>The key of the column a table is grouped by (null: not grouped).</summary>
+        public string GroupByColumn { get; set; }
 
         public ColumnsModel() { }
         public ColumnsModel(BinaryReader br) : base(br) { }
@@ -43,6 +45,21 @@ namespace ServerManagerLibrary
             return Columns.Items.FirstOrDefault(i => i.Key == key);
         }
 
+        public bool ContainsKey(string key) => GetFromKey(key) != null;
+
+        public bool ContainsGroupByKey(string key) => GroupByColumn == key;
+
+        /// <summary>Adds the columns, the sort column and the group-by column to the (empty) table.</summary>
+        public void CopyDataTableDefinition(XPlatformShared.Data.DataTableEx dt)
+        {
+            foreach (ColumnModel column in Columns.Items)
+                dt.AddColumn(column.Key, column.Name ?? column.Key, column.DataType, column.Enabled);
+            if (SortByColumn != null)
+                dt.SortByColumns.Add(new XPlatformShared.ColumnDescriptionEx(SortByColumn, GetFromKey(SortByColumn)?.Name ?? SortByColumn, SortDirection));
+            if (GroupByColumn != null)
+                dt.GroupByColumns.Add(new XPlatformShared.ColumnDescriptionEx(GroupByColumn, GetFromKey(GroupByColumn)?.Name ?? GroupByColumn, System.ComponentModel.ListSortDirection.Ascending));
+        }
+
         /// <summary>
         /// The column with that name (its heading), or null.
         /// </summary>
@@ -57,6 +74,7 @@ namespace ServerManagerLibrary
             Columns = new ListModel<ColumnModel>(br);
             SortByColumn = br.ReadBoolean() ? br.ReadString() : null;
             SortDirection = (System.ComponentModel.ListSortDirection)br.ReadByte();
+            GroupByColumn = br.ReadBoolean() ? br.ReadString() : null;
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -67,6 +85,9 @@ namespace ServerManagerLibrary
             if (SortByColumn != null)
                 bw.Write(SortByColumn);
             bw.Write((byte)SortDirection);
+            bw.Write(GroupByColumn != null);
+            if (GroupByColumn != null)
+                bw.Write(GroupByColumn);
         }
     }
 }

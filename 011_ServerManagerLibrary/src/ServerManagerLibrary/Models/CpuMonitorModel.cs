@@ -11,6 +11,10 @@ namespace ServerManagerLibrary
     {
         public FloatThresholdModel WarningThresholdModel { get; set; } = new FloatThresholdModel();
         public FloatThresholdModel CritcalThresholdModel { get; set; } = new FloatThresholdModel();
+        /// <summary>Whether the processor's description, architecture, clock speed and cores are read and shown.</summary>
+        public bool ShowDetail { get; set; }
+        /// <summary>Whether the processes using the most CPU are read and shown.</summary>
+        public bool ShowProcessDetail { get; set; }
 
         public CpuMonitorModel() { }
         public CpuMonitorModel(BinaryReader br) : base(br) { }
@@ -24,6 +28,8 @@ namespace ServerManagerLibrary
             base.SerializeIn(br);
             WarningThresholdModel = new FloatThresholdModel(br);
             CritcalThresholdModel = new FloatThresholdModel(br);
+            ShowDetail = br.ReadBoolean();
+            ShowProcessDetail = br.ReadBoolean();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -31,6 +37,8 @@ namespace ServerManagerLibrary
             base.SerializeOut(bw);
             WarningThresholdModel.SerializeOut(bw);
             CritcalThresholdModel.SerializeOut(bw);
+            bw.Write(ShowDetail);
+            bw.Write(ShowProcessDetail);
         }
     }
 }

@@ -11,6 +11,8 @@ namespace ServerManagerLibrary
     {
         public ListModel<EventLogBackupItemModel> ItemModels { get; set; } = new ListModel<EventLogBackupItemModel>();
         public bool Clear { get; set; }
+        /// <summary>A missing log is then only logged, not reported as an error.</summary>
+        public bool IgnoreNotFoundErrors { get; set; }
 
         public EventLogBackupModel() { }
         public EventLogBackupModel(BinaryReader br) : base(br) { }
@@ -20,6 +22,7 @@ namespace ServerManagerLibrary
             base.SerializeIn(br);
             ItemModels = new ListModel<EventLogBackupItemModel>(br);
             Clear = br.ReadBoolean();
+            IgnoreNotFoundErrors = br.ReadBoolean();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -27,6 +30,7 @@ namespace ServerManagerLibrary
             base.SerializeOut(bw);
             ItemModels.SerializeOut(bw);
             bw.Write(Clear);
+            bw.Write(IgnoreNotFoundErrors);
         }
     }
 }

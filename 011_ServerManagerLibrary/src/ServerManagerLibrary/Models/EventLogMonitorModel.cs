@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 
 namespace ServerManagerLibrary
 {
@@ -14,6 +15,11 @@ namespace ServerManagerLibrary
 
         public EventLogMonitorModel() { }
         public EventLogMonitorModel(BinaryReader br) : base(br) { }
+
+        /// <summary>The item of the event log (by name); null when the template has none.</summary>
+        public EventLogMonitorItemModel GetLog(string log) => ItemModels.Items.FirstOrDefault(i => string.Equals(i.Name, log, StringComparison.OrdinalIgnoreCase));
+
+        public bool ContainsLog(string log) => GetLog(log) != null;
 
         public override void SerializeIn(BinaryReader br)
         {

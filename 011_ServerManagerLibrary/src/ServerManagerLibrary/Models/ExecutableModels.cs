@@ -55,6 +55,8 @@ namespace ServerManagerLibrary
         public bool SuppressDuplicateTriggers { get; set; }
         public bool AutoClear { get; set; }
         public long Interval { get; set; }
+        /// <summary>Fire the error actions only while the host's other monitors are OK.</summary>
+        public bool OnlyFireWhenSiblingsAreOK { get; set; }
 
         public ActionRulesModel() { }
         public ActionRulesModel(BinaryReader br) : base(br) { }
@@ -65,6 +67,7 @@ namespace ServerManagerLibrary
             SuppressDuplicateTriggers = br.ReadBoolean();
             AutoClear = br.ReadBoolean();
             Interval = br.ReadInt64();
+            OnlyFireWhenSiblingsAreOK = br.ReadBoolean();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -73,6 +76,7 @@ namespace ServerManagerLibrary
             bw.Write(SuppressDuplicateTriggers);
             bw.Write(AutoClear);
             bw.Write(Interval);
+            bw.Write(OnlyFireWhenSiblingsAreOK);
         }
     }
 

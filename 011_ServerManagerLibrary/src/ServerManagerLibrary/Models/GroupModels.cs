@@ -260,6 +260,7 @@ namespace ServerManagerLibrary
         Text = 6,
 
         TEXT = Text,
+        TEXT_LOG_FILE = TextLogMonitorFile,
     }
 
     /// <summary>
@@ -273,6 +274,12 @@ namespace ServerManagerLibrary
         public NodeTypes Type { get; set; }
         public string Name { get; set; }
         public string Key { get; set; }
+        /// <summary>A file node's file: the node's name.</summary>
+        public string FileName { get => Name; set => Name = value; }
+        /// <summary>The caption the tree shows (null: the name).</summary>
+        public string Text { get; set; }
+        /// <summary>The state of a file node's last result.</summary>
+        public ResultState State { get; set; }
 
         public NodeModel() { }
         public NodeModel(BinaryReader br) : base(br) { }
@@ -311,6 +318,8 @@ namespace ServerManagerLibrary
             Type = (NodeTypes)br.ReadByte();
             Name = br.ReadString();
             Key = br.ReadString();
+            Text = br.ReadBoolean() ? br.ReadString() : null;
+            State = (ResultState)br.ReadByte();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -320,6 +329,10 @@ namespace ServerManagerLibrary
             bw.Write((byte)Type);
             bw.WriteString(Name);
             bw.WriteString(Key);
+            bw.Write(Text != null);
+            if (Text != null)
+                bw.Write(Text);
+            bw.Write((byte)State);
         }
 
         public override string ToString() => Name;

@@ -19,8 +19,16 @@ namespace ServerManagerLibrary
         public CpuMonitorResultModel CpuMonitorRM { get; set; }
         public MemoryMonitorResultModel MemoryMonitorRM { get; set; }
         public DiskSpaceMonitorResultModel DiskSpaceMonitorRM { get; set; }
+        /// <summary>The error of the last inventory, if it failed.</summary>
+        public string LastError { get; set; }
+        /// <summary>How many templates the host had when it was last inventoried.</summary>
+        public int TemplateCount { get; set; }
+        public DateTime? LastInventory { get; set; }
+        /// <summary>When the host's agent last connected.</summary>
+        public DateTime? LastConnection { get; set; }
 
         public HostInventoryModel() { }
+        public HostInventoryModel(HostModel host) { Id = host.Id; }
         public HostInventoryModel(BinaryReader br) : base(br) { }
 
         public override void SerializeIn(BinaryReader br)
@@ -35,6 +43,10 @@ namespace ServerManagerLibrary
             CpuMonitorRM = (CpuMonitorResultModel)br.ReadNullableSerializable();
             MemoryMonitorRM = (MemoryMonitorResultModel)br.ReadNullableSerializable();
             DiskSpaceMonitorRM = (DiskSpaceMonitorResultModel)br.ReadNullableSerializable();
+            LastError = br.ReadBoolean() ? br.ReadString() : null;
+            TemplateCount = br.ReadInt32();
+            LastInventory = br.ReadNullableDateTime();
+            LastConnection = br.ReadNullableDateTime();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -49,6 +61,12 @@ namespace ServerManagerLibrary
             bw.WriteNullableSerializable(CpuMonitorRM);
             bw.WriteNullableSerializable(MemoryMonitorRM);
             bw.WriteNullableSerializable(DiskSpaceMonitorRM);
+            bw.Write(LastError != null);
+            if (LastError != null)
+                bw.Write(LastError);
+            bw.Write(TemplateCount);
+            bw.WriteNullableDateTime(LastInventory);
+            bw.WriteNullableDateTime(LastConnection);
         }
     }
 }

@@ -13,6 +13,8 @@ namespace ServerManagerLibrary
     public class HostModel : BaseGroupAssignmentModel
     {
         public string Description { get; set; }
+        /// <summary>Another name the host is known by (shown with its name).</summary>
+        public string Alias { get; set; }
         public bool IsUnix { get; set; }
         /// <summary>
         /// Connect with UserName, Pswd and Domain instead of the account the program runs as.
@@ -132,6 +134,7 @@ namespace ServerManagerLibrary
             TemplateExculsions = new FkIdsModel(br);
             IsManagedByAutoConfig = br.ReadBoolean();
             AutoConfigId = br.ReadUInt32();
+            Alias = br.ReadString();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -152,6 +155,7 @@ namespace ServerManagerLibrary
             TemplateExculsions.SerializeOut(bw);
             bw.Write(IsManagedByAutoConfig);
             bw.Write(AutoConfigId);
+            bw.WriteString(Alias);
         }
     }
 }

@@ -29,6 +29,7 @@ namespace ServerManagerLibrary
         }
 
         public int Count => Items.Count;
+        public int Length => Items.Count;
 
         public T this[int index]
         {

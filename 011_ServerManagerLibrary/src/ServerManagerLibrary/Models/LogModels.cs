@@ -96,6 +96,11 @@ namespace ServerManagerLibrary
             ColumnValueModels[column.Key] = new ColumnValueModel { Column = column, Value = value };
         }
 
+        public void AddColumn(ColumnModel column, object value)
+        {
+            ColumnValueModels[column.Key] = new ColumnValueModel { Column = column, Value = value };
+        }
+
         /// <summary>
         /// Takes the column's value from a row read from a repository table, when the table has
         /// the column and the value is not NULL.
@@ -136,6 +141,17 @@ namespace ServerManagerLibrary
         public CBEventLogEntry()
         {
         }
+
+        /// <summary>The entry a "less than" rule reports when no entry matched within the time.</summary>
+        public CBEventLogEntry(TimeSpan timeSpan)
+        {
+            timeGenerated = DateTime.Now.Ticks;
+            message = $"{Resources.LOG_MONITOR_ENTRY_NOT_FOUND_WITHIN} {timeSpan}";
+        }
+
+        public void SetDateTime(DateTime dateTime) => timeGenerated = dateTime.Ticks;
+
+        public void SetLog(string log) => this.log = log;
 
         /// <summary>
         /// An empty entry of that log; isNew marks an entry not yet stored.
@@ -362,6 +378,13 @@ namespace ServerManagerLibrary
 
         public SyslogEntry() { }
 
+        /// <summary>The entry a "less than" rule reports when no entry matched within the time.</summary>
+        public SyslogEntry(TimeSpan timeSpan)
+        {
+            DateTime = DateTime.Now;
+            message = $"{Resources.LOG_MONITOR_ENTRY_NOT_FOUND_WITHIN} {timeSpan}";
+        }
+
         /// <summary>
         /// An empty entry of the syslog receiver with these settings.
         /// </summary>
@@ -444,6 +467,13 @@ namespace ServerManagerLibrary
         /// The parts of an RFC 5424 message besides its text: APP-NAME, PROCID, MSGID and
         /// STRUCTURED-DATA (null for RFC 3164 messages).
         /// </summary>
+        /// <summary>The log a host's syslog messages are kept in.</summary>
+        public string Log => "Syslog";
+
+        /// <summary>The row of the syslog monitor's default table (level, priority, time, host,
+        /// facility, application, process, message id, data, message).</summary>
+        public object[] ToRealTimeMonitorRow() => new object[] { Priority, Priority.ToString(), DateTime, Host, Facility.ToString(), Application, ProcessId, MessageId, Data, Message };
+
         public string Application { get; set; }
         public string ProcessId { get; set; }
         public string MessageId { get; set; }
@@ -576,6 +606,12 @@ namespace ServerManagerLibrary
             DateTime = DateTime.Now;
         }
 
+        /// <summary>The row of the text log monitor's default table (its message).</summary>
+        public object[] ToRealTimeMonitorRow() => new object[] { Message };
+
+        /// <summary>The entry a "less than" rule reports when no entry matched within the time.</summary>
+        public TextLogEntry(TimeSpan timeSpan) : this($"{Resources.LOG_MONITOR_ENTRY_NOT_FOUND_WITHIN} {timeSpan}") { }
+
         public string Log { get; set; }
         public string Auxiliary { get => auxiliary; set => auxiliary = value; }
 
@@ -667,6 +703,41 @@ namespace ServerManagerLibrary
         public string Auxiliary { get; set; }
 
         public GraphAuditLogEntry() { }
+
+        /// <summary>The entry a "less than" rule reports when no entry matched within the time.</summary>
+        public GraphAuditLogEntry(TimeSpan timeSpan)
+        {
+            DateTime = DateTime.Now;
+            Detail = $"{Resources.LOG_MONITOR_ENTRY_NOT_FOUND_WITHIN} {timeSpan}";
+            Message = Detail;
+        }
+
+        public void SetDateTime(DateTime dateTime) => DateTime = dateTime;
+
+        /// <summary>The string properties of the entry's metadata (the JSON Graph returned), in order.</summary>
+        public List<KeyValuePair<string, string>> ListOfKeyValuePairs
+        {
+            get
+            {
+                var list = new List<KeyValuePair<string, string>>();
+                if (string.IsNullOrEmpty(MetaData))
+                    return list;
+                foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(MetaData, "\"(?<key>[^\"]+)\"\\s*:\\s*\"(?<value>[^\"]*)\""))
+                    list.Add(new KeyValuePair<string, string>(m.Groups["key"].Value, m.Groups["value"].Value));
+                return list;
+            }
+        }
+
+        /// <summary>The row of the Graph audit log monitor's default table: status, time, each
+        /// metadata value, correlation id and message.</summary>
+        public object[] ToRow()
+        {
+            var row = new List<object> { Status, DateTime };
+            row.AddRange(ListOfKeyValuePairs.Select(kp => (object)kp.Value));
+            row.Add(CorrelationId);
+            row.Add(Message);
+            return row.ToArray();
+        }
 
         /// <summary>
         /// A row of a Graph audit log table: status, correlationId, metaData, json, date, id, flag,
@@ -1118,6 +1189,12 @@ namespace ServerManagerLibrary
         }
 
         public FilterModel FilterModel { get; }
+
+        /// <summary>The filter, as the reports name it.</summary>
+        public FilterModel Model => FilterModel;
+
+        /// <summary>The matches the filter's frequency rule holds back, when it has one.</summary>
+        public FrequencyRuleCache<T> Cache { get; set; }
 
         /// <summary>
         /// True when the entry passes the filter. The filter model holds no criteria yet, so every

@@ -11,6 +11,8 @@ namespace ServerManagerLibrary
     {
         public FloatThresholdModel WarningThresholdModel { get; set; } = new FloatThresholdModel();
         public FloatThresholdModel CritcalThresholdModel { get; set; } = new FloatThresholdModel();
+        /// <summary>Whether the processes using the most memory are read and shown.</summary>
+        public bool ShowProcessDetail { get; set; }
 
         public MemoryMonitorModel() { }
         public MemoryMonitorModel(BinaryReader br) : base(br) { }
@@ -24,6 +26,7 @@ namespace ServerManagerLibrary
             base.SerializeIn(br);
             WarningThresholdModel = new FloatThresholdModel(br);
             CritcalThresholdModel = new FloatThresholdModel(br);
+            ShowProcessDetail = br.ReadBoolean();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -31,6 +34,7 @@ namespace ServerManagerLibrary
             base.SerializeOut(bw);
             WarningThresholdModel.SerializeOut(bw);
             CritcalThresholdModel.SerializeOut(bw);
+            bw.Write(ShowProcessDetail);
         }
     }
 }

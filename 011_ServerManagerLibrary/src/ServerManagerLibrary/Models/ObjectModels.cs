@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using XPlatformShared.Data;
 
@@ -566,7 +567,8 @@ namespace ServerManagerLibrary
     }
 
     /// <summary>
-    /// A chart handed to the image generator: titles and the data type of its values.
+    /// A chart handed to the image generator: titles, the data type of its values and the
+    /// samples (a time and a named value each; the name is the series).
     /// </summary>
     [Serializable]
     public class ChartModel : BaseModel
@@ -574,9 +576,12 @@ namespace ServerManagerLibrary
         public string Title { get; set; }
         public string YAxixTitle { get; set; }
         public DataTableDataTypes DataType { get; set; }
+        public List<Tuple<DateTime, VariableModel>> Points { get; private set; } = new List<Tuple<DateTime, VariableModel>>();
 
         public ChartModel() { }
         public ChartModel(BinaryReader br) : base(br) { }
+
+        public void Add(DateTime time, VariableModel value) => Points.Add(Tuple.Create(time, value));
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -584,6 +589,9 @@ namespace ServerManagerLibrary
             Title = br.ReadString();
             YAxixTitle = br.ReadString();
             DataType = (DataTableDataTypes)br.ReadByte();
+            Points = new List<Tuple<DateTime, VariableModel>>();
+            for (int i = br.ReadInt32(); i > 0; i--)
+                Points.Add(Tuple.Create(new DateTime(br.ReadInt64()), new VariableModel(br)));
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -592,6 +600,12 @@ namespace ServerManagerLibrary
             bw.WriteString(Title);
             bw.WriteString(YAxixTitle);
             bw.Write((byte)DataType);
+            bw.Write(Points.Count);
+            foreach (var point in Points)
+            {
+                bw.Write(point.Item1.Ticks);
+                point.Item2.SerializeOut(bw);
+            }
         }
     }
 

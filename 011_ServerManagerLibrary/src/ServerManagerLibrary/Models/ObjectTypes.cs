@@ -7,6 +7,9 @@ namespace ServerManagerLibrary
         ORGANIZATIONAL_UNIT = 1,
         COMPUTER = 2,
         /// <summary>A directory service itself, the root of a browse.</summary>
-        Other = 3
+        Other = 3,
+
+        // other spellings (the console's directory path window)
+        OrganizationalUnit = ORGANIZATIONAL_UNIT,
     }
 }

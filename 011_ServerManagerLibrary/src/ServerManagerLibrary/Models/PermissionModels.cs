@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace ServerManagerLibrary
 {
@@ -11,6 +12,7 @@ namespace ServerManagerLibrary
     public enum AccessMask : uint
     {
         UNKNOWN = 0,
+        None = UNKNOWN,
         FILE_READ_DATA = 0x1,
         FILE_WRITE_DATA = 0x2,
         FILE_APPEND_DATA = 0x4,
@@ -118,6 +120,8 @@ namespace ServerManagerLibrary
         /// Separate rows for allow and deny entries.
         /// </summary>
         public bool AccessType { get; set; }
+        /// <summary>The files of each folder get rows too, not only the folders.</summary>
+        public bool IncludeFiles { get; set; }
 
         public PermissionFilesReportModel() { }
         public PermissionFilesReportModel(BinaryReader br) : base(br) { }
@@ -133,6 +137,7 @@ namespace ServerManagerLibrary
             AccessFlags = br.ReadBoolean();
             AccessType = br.ReadBoolean();
             AccessMaskEnabled = br.ReadBoolean();
+            IncludeFiles = br.ReadBoolean();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -146,6 +151,7 @@ namespace ServerManagerLibrary
             bw.Write(AccessFlags);
             bw.Write(AccessType);
             bw.Write(AccessMaskEnabled);
+            bw.Write(IncludeFiles);
         }
     }
 
@@ -199,6 +205,28 @@ namespace ServerManagerLibrary
             {
                 AceType = aceType.ToString();
             }
+        }
+
+        /// <summary>
+        /// The row for the table's columns, by key (HOST, PATH, USER, ACCESS_MASK, ACE_FLAGS,
+        /// ACE_TYPE, IS_OWNER); an unknown key gives an empty cell.
+        /// </summary>
+        public object[] ToRow(XPlatformShared.Data.DataTableEx dt)
+        {
+            return dt.Columns.Select(c =>
+            {
+                switch (c.Key)
+                {
+                    case "HOST": return Host;
+                    case "PATH": return Path;
+                    case "USER": return User;
+                    case "ACCESS_MASK": return AccessMask.ToString();
+                    case "ACE_FLAGS": return AceFlags.ToString();
+                    case "ACE_TYPE": return AceType;
+                    case "IS_OWNER": return (object)IsOwner;
+                    default: return null;
+                }
+            }).ToArray();
         }
 
         public bool Equals(AccessPermissionsReportItemModel other)

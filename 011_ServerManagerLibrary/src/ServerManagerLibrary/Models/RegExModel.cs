@@ -15,6 +15,9 @@ namespace ServerManagerLibrary
         public RegExModel() { }
         public RegExModel(BinaryReader br) : base(br) { }
 
+        /// <summary>The expression as it is matched.</summary>
+        public string GetActualValue() => Pattern ?? string.Empty;
+
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);

@@ -75,6 +75,7 @@ namespace ServerManagerLibrary
 
         public uint HostId => Host?.Id ?? 0;
         public uint TemplateId => Template?.Id ?? 0;
+        public TemplateSubTypes TemplateSubType => Template?.SubType ?? TemplateSubTypes.None;
         public ulong HashCode => MonitorModel.GetHashCode(HostId, TemplateId);
         public MonitorModel MonitorModel => new MonitorModel(Host, Template);
 

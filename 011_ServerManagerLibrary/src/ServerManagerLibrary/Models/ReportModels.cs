@@ -56,6 +56,8 @@ namespace ServerManagerLibrary
         Invert = 3,
 
         INCLUDE = Include,
+        INCLUDING = Include,
+        In = Include,
         EXCLUDE = Exclude,
         INVERT = Invert,
     }
@@ -137,9 +139,15 @@ namespace ServerManagerLibrary
     }
 
     [Serializable]
-    public abstract class BaseStandardLogReportModel : BaseReportTypeModel, ILogReportModel
+    public abstract class BaseStandardLogReportModel : BaseReportTypeModel, ILogReportModel, IStandardLogReportModel
     {
         public FkIdsModel FilterIds { get; set; } = new FkIdsModel();
+        /// <summary>The expressions that split an entry's text into the report's columns.</summary>
+        public ListModel<RegExModel> RegExsModel { get; set; } = new ListModel<RegExModel>();
+        /// <summary>The frequency rules of the report's filters.</summary>
+        public ListModel<FrequencyRuleModel> FrequencyRulesModel { get; set; } = new ListModel<FrequencyRuleModel>();
+
+        public FrequencyRuleModel GetFrequencyRuleModel(uint filterId) => FrequencyRulesModel.Items.FirstOrDefault(r => r.FilterId == filterId);
         public FilterOptionTypes FilterOption { get; set; }
         public DateCriteriaModel DateCriteriaModel { get; set; } = new DateCriteriaModel();
         public DayTimeXModel DayTimeXModel { get; set; } = new DayTimeXModel();
@@ -160,6 +168,8 @@ namespace ServerManagerLibrary
             UserFiltersModel = new UserFiltersModel(br);
             ExplicitModels = new ListModel<LogRepositoryLogModel>(br);
             ColumnsModel = new ColumnsModel(br);
+            RegExsModel = new ListModel<RegExModel>(br);
+            FrequencyRulesModel = new ListModel<FrequencyRuleModel>(br);
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -172,10 +182,66 @@ namespace ServerManagerLibrary
             UserFiltersModel.SerializeOut(bw);
             ExplicitModels.SerializeOut(bw);
             ColumnsModel.SerializeOut(bw);
+            RegExsModel.SerializeOut(bw);
+            FrequencyRulesModel.SerializeOut(bw);
         }
     }
 
-    [Serializable] public class EventLogReportModel : BaseStandardLogReportModel { public EventLogReportModel() { } public EventLogReportModel(BinaryReader br) : base(br) { } }
+    /// <summary>
+    /// An event log report: the log names read on every assigned host, .evtx files, and whether
+    /// repeats of an entry (host, log, source, event id) collapse into one that carries the count.
+    /// </summary>
+    [Serializable]
+    public class EventLogReportModel : BaseStandardLogReportModel
+    {
+        public EventLogItemsReportModel EventLogItemsReportModel { get; set; } = new EventLogItemsReportModel();
+        public StringListModel EvtxFilesModel { get; set; } = new StringListModel();
+        public bool HideDuplicates { get; set; }
+        public CollapseOrderTypes CollapseOrder { get; set; }
+
+        public EventLogReportModel() { }
+        public EventLogReportModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            EventLogItemsReportModel = new EventLogItemsReportModel(br);
+            EvtxFilesModel = new StringListModel(br);
+            HideDuplicates = br.ReadBoolean();
+            CollapseOrder = (CollapseOrderTypes)br.ReadByte();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            EventLogItemsReportModel.SerializeOut(bw);
+            EvtxFilesModel.SerializeOut(bw);
+            bw.Write(HideDuplicates);
+            bw.Write((byte)CollapseOrder);
+        }
+    }
+
+    /// <summary>The event log names an event log report reads on each assigned host.</summary>
+    [Serializable]
+    public class EventLogItemsReportModel : BaseModel
+    {
+        public ListModel<NameItemModel> ItemModels { get; set; } = new ListModel<NameItemModel>();
+
+        public EventLogItemsReportModel() { }
+        public EventLogItemsReportModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            ItemModels = new ListModel<NameItemModel>(br);
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            ItemModels.SerializeOut(bw);
+        }
+    }
     [Serializable] public class SyslogReportModel : BaseStandardLogReportModel { public SyslogReportModel() { } public SyslogReportModel(BinaryReader br) : base(br) { } }
     [Serializable] public class TextLogReportModel : BaseStandardLogReportModel { public TextLogReportModel() { } public TextLogReportModel(BinaryReader br) : base(br) { } }
     [Serializable] public class GraphAuditLogReportModel : BaseStandardLogReportModel { public GraphAuditLogReportModel() { } public GraphAuditLogReportModel(BinaryReader br) : base(br) { } }

@@ -151,6 +151,27 @@ namespace ServerManagerLibrary
 
         public HashCheckEntry() { }
 
+        /// <summary>The row for the table's columns, by key; an unknown key gives an empty cell.</summary>
+        public object[] ToRow(DataTableEx dt)
+        {
+            return dt.Columns.Select(c =>
+            {
+                switch (c.Key)
+                {
+                    case "TIME": case "DATE": return Time;
+                    case "HOST": return Host;
+                    case "LOG": return Log;
+                    case "STATUS": return HashStatus;
+                    case "MESSAGE": return Message;
+                    case "DATABASE": return Database;
+                    case "TABLE": return Table;
+                    case "AUXILIARY": return Auxiliary;
+                    case "RECORD_ID": return Id;
+                    default: return (object)null;
+                }
+            }).ToArray();
+        }
+
         public HashCheckEntry(HostLog hostLog, LogTypes logType, DbDataReader dr)
             : this(hostLog, logType, n => RepositoryRowReader.GetValue(dr, n))
         {

@@ -15,6 +15,13 @@ namespace ServerManagerLibrary
 
         public CpuMonitorProcessModel() { }
         public CpuMonitorProcessModel(BinaryReader br) : base(br) { }
+        /// <summary>The same process with another value (an average over several samples).</summary>
+        public CpuMonitorProcessModel(CpuMonitorProcessModel model, int value)
+        {
+            ProcessId = model.ProcessId;
+            Name = model.Name;
+            Value = value;
+        }
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -42,6 +49,13 @@ namespace ServerManagerLibrary
 
         public MemoryMonitorProcessModel() { }
         public MemoryMonitorProcessModel(BinaryReader br) : base(br) { }
+        /// <summary>The same process with another value (an average over several samples).</summary>
+        public MemoryMonitorProcessModel(MemoryMonitorProcessModel model, ulong value)
+        {
+            ProcessId = model.ProcessId;
+            Name = model.Name;
+            Value = value;
+        }
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -113,6 +127,8 @@ namespace ServerManagerLibrary
         public DateTime ModifiedTime { get; set; }
         public DateTime LastAccessTime { get; set; }
         public FileSystemItemTypes Type { get; set; }
+        /// <summary>The file's extension (with its dot), as the sorted files report groups it.</summary>
+        public string Extention => Path.GetExtension(Name ?? string.Empty);
 
         public FileSystemItemModel() { }
         public FileSystemItemModel(BinaryReader br) : base(br) { }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using XPlatformShared.Formatting;
 
 namespace ServerManagerLibrary
 {
@@ -19,6 +20,12 @@ namespace ServerManagerLibrary
         /// The template's service reads the host through WMI and needs a management scope.
         /// </summary>
         public virtual bool UsesManagementScope => false;
+
+        /// <summary>
+        /// A summary report may run the monitor to refresh its state; a log template runs only on
+        /// its schedule (as TemplateModel.SupportsScan).
+        /// </summary>
+        public virtual bool SupportsReportExecution => !(this is BaseTemplateLogCollectionModel);
 
         /// <summary>The kind of template, as messages name it.</summary>
         public virtual string DisplayType => GetType().Name;
@@ -159,6 +166,11 @@ namespace ServerManagerLibrary
         public bool DeltaEnabled { get; set; }
         public decimal DeltaThreshold { get; set; }
         public SizeThresholdUnitTypes DeltaUnits { get; set; } = SizeThresholdUnitTypes.Percent;
+        /// <summary>A second maximum in a size (MaxOrThreshold MaxOrUnits), joined to a percent maximum by MaxLogicalType.</summary>
+        public bool MaxOrEnabled { get; set; }
+        public LogicalTypes MaxLogicalType { get; set; } = LogicalTypes.Or;
+        public decimal MaxOrThreshold { get; set; }
+        public SizeThresholdUnitTypes MaxOrUnits { get; set; } = SizeThresholdUnitTypes.GB;
 
         public DiskMonitorSizeModel() { }
         public DiskMonitorSizeModel(BinaryReader br) : base(br) { }
@@ -169,6 +181,19 @@ namespace ServerManagerLibrary
         public string MaxTheshold => $"{OperandText(MaxOperandType)} {MaxThreshold:0.##}{(MaxUnits == SizeThresholdUnitTypes.Percent ? "%" : " " + MaxUnits)}";
 
         public string DeltaThresholdPercent => $"{DeltaThreshold:0.##}%";
+
+        public string MaxThresholdPercent => $"{MaxThreshold:0.##}%";
+
+        /// <summary>
+        /// The free bytes below which the percent maximum joined with the size maximum fires on a
+        /// disk of this size: the larger of the two with Or, the smaller with And.
+        /// </summary>
+        public ulong GetThesholdBytes(ulong size)
+        {
+            var percentBytes = (ulong)(size * MaxThreshold / 100m);
+            var sizeBytes = BinarySize.ConvertToBytes(MaxOrThreshold, MaxOrUnits.ToString());
+            return MaxLogicalType == LogicalTypes.And ? Math.Min(percentBytes, sizeBytes) : Math.Max(percentBytes, sizeBytes);
+        }
 
         internal static string OperandText(OperandTypes operand)
         {
@@ -193,6 +218,10 @@ namespace ServerManagerLibrary
             DeltaEnabled = br.ReadBoolean();
             DeltaThreshold = br.ReadDecimal();
             DeltaUnits = (SizeThresholdUnitTypes)br.ReadByte();
+            MaxOrEnabled = br.ReadBoolean();
+            MaxLogicalType = (LogicalTypes)br.ReadByte();
+            MaxOrThreshold = br.ReadDecimal();
+            MaxOrUnits = (SizeThresholdUnitTypes)br.ReadByte();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -205,6 +234,10 @@ namespace ServerManagerLibrary
             bw.Write(DeltaEnabled);
             bw.Write(DeltaThreshold);
             bw.Write((byte)DeltaUnits);
+            bw.Write(MaxOrEnabled);
+            bw.Write((byte)MaxLogicalType);
+            bw.Write(MaxOrThreshold);
+            bw.Write((byte)MaxOrUnits);
         }
     }
 
@@ -216,7 +249,7 @@ namespace ServerManagerLibrary
     {
         public bool Enabled { get; set; }
         public OperandTypes OperandType { get; set; }
-        public int Count { get; set; }
+        public ulong Count { get; set; }
 
         public CountMonitorModel() { }
         public CountMonitorModel(BinaryReader br) : base(br) { }
@@ -228,7 +261,7 @@ namespace ServerManagerLibrary
             base.SerializeIn(br);
             Enabled = br.ReadBoolean();
             OperandType = (OperandTypes)br.ReadByte();
-            Count = br.ReadInt32();
+            Count = br.ReadUInt64();
         }
 
         public override void SerializeOut(BinaryWriter bw)

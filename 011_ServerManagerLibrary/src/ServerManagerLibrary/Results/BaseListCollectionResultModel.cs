@@ -59,6 +59,11 @@ namespace ServerManagerLibrary
             Items.RemoveAll(i => IsMatch(i, key, fileName));
         }
 
+        public void Remove(SResultModel srm)
+        {
+            Items.Remove(srm);
+        }
+
         /// <summary>Removes the item results of the key, whatever their file.</summary>
         public void Remove(string key)
         {
@@ -84,6 +89,12 @@ namespace ServerManagerLibrary
             return Items.FirstOrDefault(i => IsMatch(i, key, fileName));
         }
 
+        /// <summary>The item result for that key and file, or null.</summary>
+        public BaseItemResultModel GetResultItemModel(string key, string fileName)
+        {
+            return Get(key, fileName)?.ResultModel as BaseItemResultModel;
+        }
+
         public T Get<T>(string key, string fileName) where T : BaseItemResultModel
         {
             return Get(key, fileName)?.ResultModel as T;
@@ -96,6 +107,16 @@ namespace ServerManagerLibrary
         {
             Remove(itemResultModel.Key, itemResultModel.FileName);
             Add(new SResultModel(itemResultModel));
+        }
+
+        /// <summary>Adds the item result's envelope, replacing one with the same key and file.</summary>
+        public void Set(SResultModel srm)
+        {
+            if (srm.ResultModel is BaseItemResultModel irm)
+            {
+                Remove(irm.Key, irm.FileName);
+            }
+            Add(srm);
         }
 
         /// <summary>

@@ -167,6 +167,8 @@ namespace ServerManagerLibrary
         public string FileName { get; set; }
         /// <summary>The message of the item's trigger; each kind of item writes it out itself.</summary>
         public virtual string TriggerMessage { get; set; }
+        /// <summary>What the item is, as messages show it; each kind of item writes it out itself.</summary>
+        public virtual string Caption { get; set; }
 
         protected BaseItemResultModel()
         {

@@ -14,6 +14,8 @@ namespace ServerManagerLibrary
     {
         public DirectorySizeMonitorResultModel() { }
         public DirectorySizeMonitorResultModel(BinaryReader br) : base(br) { }
+        /// <summary>A copy, made by writing the model out and reading it back.</summary>
+        public DirectorySizeMonitorResultModel(DirectorySizeMonitorResultModel model) { Copy(model); }
     }
 
     /// <summary>
@@ -24,7 +26,7 @@ namespace ServerManagerLibrary
     public class DirectorySizeMonitorItemResultModel : BaseFileResultModel
     {
         public int DirectoryCount { get; set; }
-        public int FileCount { get; set; }
+        public ulong FileCount { get; set; }
         public ulong DirectorySize { get; set; }
         /// <summary>
         /// Capacity of the disk the folder is on; set only for Windows disk shares.
@@ -32,11 +34,18 @@ namespace ServerManagerLibrary
         public ulong? DiskSize { get; set; }
         public ulong? DirectorySizeWarningThreshold { get; set; }
         public ulong? DirectorySizeCriticalThreshold { get; set; }
-        public int? FileCountWarningThreshold { get; set; }
-        public int? FileCountCriticalThreshold { get; set; }
+        public ulong? FileCountWarningThreshold { get; set; }
+        public ulong? FileCountCriticalThreshold { get; set; }
+        /// <summary>The files tracked since the baseline (name, size, time), attached when processing a change failed.</summary>
+        public List<Tuple<string, ulong, DateTime>> FileNames { get; set; }
 
         public DirectorySizeMonitorItemResultModel() { }
         public DirectorySizeMonitorItemResultModel(string mask, string directory) : base(mask, directory) { }
+        public DirectorySizeMonitorItemResultModel(string mask, string directory, ResultState state, string message) : base(mask, directory)
+        {
+            State = state;
+            Message = message;
+        }
         public DirectorySizeMonitorItemResultModel(BinaryReader br) : base(br) { }
 
         /// <summary>
@@ -52,13 +61,13 @@ namespace ServerManagerLibrary
         {
             base.SerializeIn(br);
             DirectoryCount = br.ReadInt32();
-            FileCount = br.ReadInt32();
+            FileCount = br.ReadUInt64();
             DirectorySize = br.ReadUInt64();
             DiskSize = br.ReadNullableUInt64();
             DirectorySizeWarningThreshold = br.ReadNullableUInt64();
             DirectorySizeCriticalThreshold = br.ReadNullableUInt64();
-            FileCountWarningThreshold = br.ReadNullableInt32();
-            FileCountCriticalThreshold = br.ReadNullableInt32();
+            FileCountWarningThreshold = br.ReadNullableUInt64();
+            FileCountCriticalThreshold = br.ReadNullableUInt64();
         }
 
         public override void SerializeOut(BinaryWriter bw)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using XPlatformShared.Data;
 
 namespace ServerManagerLibrary
 {
@@ -11,6 +12,8 @@ namespace ServerManagerLibrary
     {
         public int ExitCode { get; set; }
         public string Output { get; set; }
+        /// <summary>The script's output as a table (null: none).</summary>
+        public DataTableEx DataTable { get; set; }
 
         public PowerShellMonitorResultModel() { }
         public PowerShellMonitorResultModel(BinaryReader br) : base(br) { }
@@ -20,6 +23,7 @@ namespace ServerManagerLibrary
             base.SerializeIn(br);
             ExitCode = br.ReadInt32();
             Output = br.ReadString();
+            DataTable = br.ReadBoolean() ? new DataTableEx(br) : null;
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -27,6 +31,8 @@ namespace ServerManagerLibrary
             base.SerializeOut(bw);
             bw.Write(ExitCode);
             bw.WriteString(Output);
+            bw.Write(DataTable != null);
+            DataTable?.SerializeOut(bw);
         }
     }
 }

@@ -169,6 +169,12 @@ namespace ServerManagerLibrary
             bw.Write((ushort)Type);
         }
 
+        /// <summary>Writes the result as one entry of a history file (read back with new SResultModel(br)).</summary>
+        public void SerializeOutToHistory(BinaryWriter bw)
+        {
+            SerializeOut(bw);
+        }
+
         public override string ToString()
         {
             return ResultModel?.ToString() ?? string.Empty;

@@ -32,6 +32,8 @@ namespace ServerManagerLibrary
         /// <summary>The change of the used space since the previous run, in bytes and in percent of the size.</summary>
         public long DeltaSize { get; set; }
         public int DeltaPercent { get; set; }
+        /// <summary>The kind of the disk's file system.</summary>
+        public FileSystemItemTypes FileSystemType { get; set; }
 
         public DiskSpaceMonitorItemResultModel() { }
         public DiskSpaceMonitorItemResultModel(string name) : base(name, name) { }
@@ -40,6 +42,37 @@ namespace ServerManagerLibrary
         public string SizeString => BinarySize.Format(Size);
         public string UsedSpaceString => BinarySize.Format(UsedSpace);
         public string FreeSpaceString => BinarySize.Format(FreeSpace);
+        public string PercentUsedString => $"{PercentUsed:0.#}%";
+        public string PercentFreeString => $"{PercentFree:0.#}%";
+        public string LastKnownUsedSpaceString => BinarySize.Format(LastKnownUsedSpace);
+        /// <summary>The change in used space since the last run, signed ("-2 MB" when it shrank).</summary>
+        public string DeltaSizeString => (DeltaSize < 0 ? "-" : "") + BinarySize.Format((ulong)Math.Abs(DeltaSize));
+        public string DeltaPercentString => $"{DeltaPercent}%";
+
+        /// <summary>
+        /// The row of a disks table by column key ({LEVEL_IMG}, STATUS, NAME, FREE, GAUGE, USED,
+        /// TOTAL, MESSAGE); an unknown key gives an empty cell.
+        /// </summary>
+        public object[] ToRow(XPlatformShared.Data.DataTableEx dt)
+        {
+            var row = new List<object>();
+            foreach (var column in dt.Columns)
+            {
+                switch (column.Key)
+                {
+                    case "{LEVEL_IMG}": row.Add(State.ToLevel()); break;
+                    case "STATUS": row.Add(State.ToString()); break;
+                    case "NAME": row.Add(Caption ?? Key); break;
+                    case "FREE": row.Add(FreeSpace); break;
+                    case "GAUGE": row.Add(PercentUsed); break;
+                    case "USED": row.Add(UsedSpace); break;
+                    case "TOTAL": row.Add(Size); break;
+                    case "MESSAGE": row.Add(Message); break;
+                    default: row.Add(null); break;
+                }
+            }
+            return row.ToArray();
+        }
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -53,6 +86,7 @@ namespace ServerManagerLibrary
             LastKnownUsedSpace = br.ReadUInt64();
             DeltaSize = br.ReadInt64();
             DeltaPercent = br.ReadInt32();
+            FileSystemType = (FileSystemItemTypes)br.ReadByte();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -67,6 +101,7 @@ namespace ServerManagerLibrary
             bw.Write(LastKnownUsedSpace);
             bw.Write(DeltaSize);
             bw.Write(DeltaPercent);
+            bw.Write((byte)FileSystemType);
         }
     }
 
@@ -87,11 +122,16 @@ namespace ServerManagerLibrary
 
         public CpuMonitorResultModel() { }
         public CpuMonitorResultModel(BinaryReader br) : base(br) { }
+        public CpuMonitorResultModel(string key) { Key = key; }
 
         /// <summary>Whether the processor's details have been read.</summary>
         public bool IsDataValid => !string.IsNullOrEmpty(Name) && NumberOfCores > 0;
 
         public string ValueString => $"{Value}%";
+        /// <summary>The unused share of the processor, e.g. "75%" at a load of 25%.</summary>
+        public string FreeString => $"{100 - Value}%";
+        /// <summary>The message of a run that fired: the result's message.</summary>
+        public string TriggerMessage => Message;
         public string MaxClockSpeedString => $"{MaxClockSpeed} MHz";
         public string NumberOfCoresString => NumberOfCores.ToString();
 
@@ -147,8 +187,12 @@ namespace ServerManagerLibrary
 
         public MemoryMonitorResultModel() { }
         public MemoryMonitorResultModel(BinaryReader br) : base(br) { }
+        public MemoryMonitorResultModel(string key) { Key = key; }
 
         public string ValueString => $"{Load}%";
+        /// <summary>Whether the sample was read: a host always has some memory.</summary>
+        public bool IsDataValid => Total > 0;
+        public uint PercentUsed => Load;
         public string TotalString => BinarySize.Format(Total);
         public string FreeString => BinarySize.Format(Free);
         public string ConsumedString => BinarySize.Format(Total > Free ? Total - Free : 0);

@@ -13,5 +13,8 @@ namespace ServerManagerLibrary
         public TextLogConsolidationItemResultModel(string mask) : base(mask) { }
         public TextLogConsolidationItemResultModel(string mask, string fileName) : base(mask, fileName) { }
         public TextLogConsolidationItemResultModel(BinaryReader br) : base(br) { }
+        public TextLogConsolidationItemResultModel(string mask, string fileName, ResultState state, string message) : base(mask, fileName, state, message) { }
+        public TextLogConsolidationItemResultModel(string mask, ResultState state, string message) : base(mask, state, message) { }
+        public TextLogConsolidationItemResultModel(string mask, Exception ex) : base(mask, ex) { }
     }
 }

@@ -13,6 +13,8 @@ namespace ServerManagerLibrary
     [Serializable]
     public class TextLogMonitorItemResultModel : BaseItemResultModel
     {
+        /// <summary>The name of the item (its mask): the key.</summary>
+        public string Name => Key;
         public ulong Size { get; set; }
         public DateTime LastModifiedDT { get; set; }
         public long From { get; set; }
@@ -36,10 +38,25 @@ namespace ServerManagerLibrary
 
         public string SizeString => XPlatformShared.Formatting.BinarySize.Format(Size);
 
+        /// <summary>The row of a text log monitor's files table: level, status, name, size, message.</summary>
+        public object[] ToRow() => new object[] { State.ToLevel(), State.ToString(), FileName ?? Key, SizeString, TriggerMessage ?? Message };
+
         public TextLogMonitorItemResultModel() { }
         public TextLogMonitorItemResultModel(string mask) : base(mask, null) { }
         public TextLogMonitorItemResultModel(string mask, string fileName) : base(mask, fileName) { }
         public TextLogMonitorItemResultModel(BinaryReader br) : base(br) { }
+        public TextLogMonitorItemResultModel(string mask, string fileName, ResultState state, string message) : base(mask, fileName)
+        {
+            State = state;
+            Message = message;
+        }
+        public TextLogMonitorItemResultModel(string mask, ResultState state, string message) : this(mask, null, state, message) { }
+        /// <summary>The result of a file mask whose reading failed.</summary>
+        public TextLogMonitorItemResultModel(string mask, Exception ex) : base(mask, null)
+        {
+            Exception = ex;
+            Message = ex?.Message;
+        }
 
         /// <summary>
         /// E.g. "Reading  Entries: 12  From: 0  To: 512".

@@ -11,5 +11,7 @@ namespace ServerManagerLibrary
     {
         public TextLogMonitorResultModel() { }
         public TextLogMonitorResultModel(BinaryReader br) : base(br) { }
+        /// <summary>A copy, made by writing the model out and reading it back.</summary>
+        public TextLogMonitorResultModel(TextLogMonitorResultModel model) { Copy(model); }
     }
 }

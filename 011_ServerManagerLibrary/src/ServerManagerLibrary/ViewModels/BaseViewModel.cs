@@ -45,6 +45,19 @@ namespace ServerManagerLibrary
         /// <summary>The values of a grid row by column index: the grids' columns sort on Values[i] (BaseDataGrid).</summary>
         public object[] Values { get; set; }
 
+        private bool isSelected;
+
+        /// <summary>True while the item is selected in the grid or tree that shows it.</summary>
+        public virtual bool IsSelected
+        {
+            get => isSelected;
+            set
+            {
+                isSelected = value;
+                NotifyPropertyChanged();
+            }
+        }
+
         /// <summary>True once the view showing this view model has loaded it.</summary>
         public bool IsInitialized { get; private set; }
 

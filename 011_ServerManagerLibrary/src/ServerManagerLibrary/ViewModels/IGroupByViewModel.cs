@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using XPlatformShared.Data;
 
@@ -51,7 +52,13 @@ namespace ServerManagerLibrary
     public enum SelectPosition
     {
         First,
-        Last
+        Last,
+
+        // other spellings (the message-preview and log grids)
+        Top = First,
+        Bottom = Last,
+        SelectFirstItemIfSelectionCleared = First,
+        SelectLastItemIfSelectionCleared = Last,
     }
 
     /// <summary>
@@ -60,7 +67,19 @@ namespace ServerManagerLibrary
     /// </summary>
     public interface IBaseLogEntryPageCollectionDetailViewModel
     {
-        bool? AutoAdvanceKeyboard { get; }
+        bool? AutoAdvanceKeyboard { get; set; }
+
+        /// <summary>Whether the view moves on to the next page by itself; null until the log view sets it from the user's settings.</summary>
+        bool? AutoAdvance { get; set; }
+
+        /// <summary>The entries (or days, see IsDaysPerPage) a page holds; the paging control sets it.</summary>
+        int XPerPage { get; set; }
+
+        /// <summary>The page sizes the paging control offers; a chosen one is kept in the user's settings.</summary>
+        IEnumerable<int> AvailableXPerPage { get; }
+
+        /// <summary>True when a page holds days of entries rather than a count of entries.</summary>
+        bool IsDaysPerPage { get; }
 
         Task NextPage(SelectPosition selectPosition);
 

@@ -24,5 +24,40 @@ namespace ServerManagerLibrary
 
         /// <summary>The entries read per page.</summary>
         public int PageSize { get; set; } = DEFAULT_PAGE_SIZE;
+
+        /// <summary>Which levels the viewer shows (for a cloud audit log: success, notice, failure); the filter controls keep them in the user's settings.</summary>
+        public bool Info
+        {
+            get => info;
+            set
+            {
+                info = value;
+                NotifyPropertyChanged();
+            }
+        }
+
+        public bool Warning
+        {
+            get => warning;
+            set
+            {
+                warning = value;
+                NotifyPropertyChanged();
+            }
+        }
+
+        public bool Critical
+        {
+            get => critical;
+            set
+            {
+                critical = value;
+                NotifyPropertyChanged();
+            }
+        }
+
+        private bool info = true;
+        private bool warning = true;
+        private bool critical = true;
     }
 }

@@ -49,7 +49,7 @@ namespace ServerManagerLibrary
             }
         }
 
-        public bool IsSelected
+        public override bool IsSelected
         {
             get => isSelected;
             set

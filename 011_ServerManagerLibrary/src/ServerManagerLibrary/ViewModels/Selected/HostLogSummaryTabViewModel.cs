@@ -1,7 +1,9 @@
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (DashboardTemplateSelector, TabItemSelector); it has no members of its own yet.</summary>
+    /// <summary>A view model the console's template selectors pick a view for (DashboardTemplateSelector, TabItemSelector).</summary>
     public class HostLogSummaryTabViewModel : BaseViewModel
     {
+        /// <summary>The date range the summary reads (a DateRangeTypes value); HostLogSummaryTabView keeps it in the user's settings.</summary>
+        public byte DateRangeId { get; set; }
     }
 }

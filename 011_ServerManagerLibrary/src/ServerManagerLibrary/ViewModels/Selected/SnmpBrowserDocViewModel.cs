@@ -1,7 +1,13 @@
+using System;
+
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (DocumentItemTemplateSelector); it has no members of its own yet.</summary>
-    public class SnmpBrowserDocViewModel : BaseViewModel
+    /// <summary>The SNMP browser document (DocumentItemTemplateSelector shows it in SnmpBrowserDocView): its tree's selected variable.</summary>
+    public class SnmpBrowserDocViewModel : BaseViewModel, ITreeViewViewModel
     {
+        /// <summary>Set by the view: gives the tree the focus and selects the variable.</summary>
+        public Action<SnmpVariableViewModel> SetFocus { get; set; }
+
+        public TreeNodeViewModel SelectedItem { get; set; }
     }
 }
