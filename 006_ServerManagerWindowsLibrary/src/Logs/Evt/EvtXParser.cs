@@ -1,4 +1,5 @@
 using ServerManagerLibrary;
+using XPlatformShared.Data;
 using ServerManagerWindowsLibrary.LogRepository;
 using System;
 using System.Collections.Generic;
@@ -67,6 +68,7 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
         public DataProviderModel DataProviderModel { get => throw new NotImplementedException(); set { } }
         public BaseDataProviderModel BaseDataProviderModel => throw new NotImplementedException();
         public string Host { get; set; }
+        public string LogName { get; set; }
         public HashSet<int> EventIds { get; set; }
         public EvriVio.EventLogEntryType? EventLogEntryType { get; set; }
 

@@ -60,11 +60,13 @@ namespace XPlatformServer.Protocols
             // are parsed.
             base.Initialize(id, assembly, classPath, xmlNode);
 
-            // Every child node becomes one ObjectConfiguration. A repeated Id throws
-            // ArgumentException and aborts initialization, leaving the entries added before it in
-            // place.
+            // Every child element becomes one ObjectConfiguration (comments are skipped). A
+            // repeated Id throws ArgumentException and aborts initialization, leaving the entries
+            // added before it in place.
             foreach(System.Xml.XmlNode node in xmlNode.ChildNodes)
             {
+                if (node.NodeType != System.Xml.XmlNodeType.Element)
+                    continue;
                 ObjectConfiguration cfg = new ObjectConfiguration(node);
                 this.Items.Add(cfg.Id, cfg);
             }
