@@ -102,7 +102,7 @@ namespace ServerManagerService
                 // inserted into databases created after that change.
                 foreach (var syslogFacility in Enum.GetValues(typeof(Facility)))
                 {
-                    db.Execute(string.Format(SqliteResources.INSERT_ID_NAME_REF, TABLE_FACILITY, (int)syslogFacility, syslogFacility.ToString()));
+                    db.Execute(string.Format(SqliteResources.INSERT_ID_NAME_REF, TABLE_FACILITY, Convert.ToInt32(syslogFacility), syslogFacility.ToString()));
                 }
             }
         }
@@ -124,7 +124,7 @@ namespace ServerManagerService
                 db.Execute(SqliteResources.CREATE_TABLE_PRIORITY);
                 foreach (var syslogPriority in Enum.GetValues(typeof(Priority)))
                 {
-                    db.Execute(string.Format(SqliteResources.INSERT_ID_NAME_REF, TABLE_PRIORITY, (int)syslogPriority, syslogPriority.ToString()));
+                    db.Execute(string.Format(SqliteResources.INSERT_ID_NAME_REF, TABLE_PRIORITY, Convert.ToInt32(syslogPriority), syslogPriority.ToString()));
                 }
             }
         }
