@@ -181,8 +181,19 @@ namespace XPlatformServer
                 {
                     continue;
                 }
+                Method method;
+                try
+                {
+                    method = new Method(mi.Name, mi.GetParameters().Select(p => ToVariable(p.Name, p.ParameterType)).ToArray(), ToVariable("return", UnwrapTask(mi.ReturnType)));
+                }
+                catch (TypeLoadException ex)
+                {
+                    // A method whose types this host lacks (e.g. the Windows event-log reader under Mono) is not offered.
+                    Log(Level.Warning, $"{Name}: {mi.Name} is not available on this host. {ex.Message}");
+                    continue;
+                }
                 infos.Add(mi.Name, mi);
-                methods.Add(new Method(mi.Name, mi.GetParameters().Select(p => ToVariable(p.Name, p.ParameterType)).ToArray(), ToVariable("return", UnwrapTask(mi.ReturnType))));
+                methods.Add(method);
             }
 
             Event[] events = type.GetEvents(BindingFlags.Public | BindingFlags.Instance)
