@@ -125,7 +125,7 @@ namespace ServerManagerLibrary
     /// a batch of entries names the log once, and each entry is read back with it.
     /// </summary>
     [Serializable]
-    public class CBEventLogEntry : BaseEntry, IEventLogEntry
+    public class CBEventLogEntry : BaseEntry, IEventLogEntry, XPlatformShared.Protocols.ISerializable
     {
         /// <summary>
         /// Message file of each source and value name (key: hash of both), or null where there is
