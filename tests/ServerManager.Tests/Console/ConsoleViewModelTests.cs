@@ -110,6 +110,7 @@ namespace ServerManager.Tests.Console
     }
 
     /// <summary>The console's sign-in, connection, explorer loading and template command, against an object server on 127.0.0.1.</summary>
+    [Collection("Service")]
     public class ConsoleViewModelTests : IClassFixture<ConsoleServerFixture>
     {
         private readonly ConsoleServerFixture fixture;
@@ -216,6 +217,48 @@ namespace ServerManager.Tests.Console
                 await vm.CloseAsync();
             }
         }
+
+        /// <summary>
+        /// The same path against the started service: sign-in, the explorer filled from the service's own objects,
+        /// and the template command changing the service's state.
+        /// </summary>
+        [Fact]
+        public async Task AgainstTheStartedService_TheExplorerShowsItsTemplateAndTheCommandDisablesIt()
+        {
+            string user = "console" + Guid.NewGuid().ToString("N").Substring(0, 8), password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            string name = "Console test " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var process = Service.ServiceStartTests.Start(lockFile, new System.Text.StringBuilder());
+            try
+            {
+                var (client, roap, templates) = Service.ServiceStartTests.SignIn(user, password);
+                await roap.InvokeMethodAsync(templates, "Create", new object[] { this, new TemplateModel(TemplateTypes.DirectorySize) { Name = name } });
+
+                var vm = MainViewModel.CreateInstance(new string[0], new Logger());
+                await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = user, Pswd = password });
+                try
+                {
+                    var template = Find(vm.TemplateVMs).OfType<TemplateViewModel>().Single(t => t.Name == name);
+                    Assert.True(template.Enabled);
+                    await template.MenuItemVMs.First().Execute();
+                    Assert.False(template.Enabled);
+                    var models = (TemplateModel[])await roap.InvokeMethodAsync(templates, "Read", new object[] { this });
+                    Assert.False(models.Single(t => t.Name == name).ExecutionEnabledModel.Enabled);
+                }
+                finally
+                {
+                    await vm.CloseAsync();
+                    client.Close();
+                }
+            }
+            finally
+            {
+                Service.ServiceStartTests.Stop(process, lockFile);
+            }
+        }
+
+        private static IEnumerable<TreeNodeViewModel> Find(TreeNodeViewModel node) => new[] { node }.Concat(node.Children.SelectMany(Find));
 
         [Fact]
         public async Task Connect_WithAWrongPassword_IsRefused()
