@@ -34,9 +34,9 @@ namespace XPlatformShared
             {
                 Server = NetworkUtil.LocalHostName;
                 IsLocalDisk = true;
-                IsDiskShare = true;
                 if (path != null && path.Length >= 2 && path[1] == ':' && char.IsLetter(path[0]))
                 {
+                    IsDiskShare = true;
                     DriveLetter = char.ToUpperInvariant(path[0]) + ":";
                     NetName = DriveLetter[0] + "$";
                     Root = new DirectoryInfo(DriveLetter + "\\");
@@ -65,7 +65,8 @@ namespace XPlatformShared
         public string NetName { get; }
         public bool IsLocalDisk { get; }
         /// <summary>
-        /// A whole disk (an administrative share or a local path) rather than a folder share.
+        /// A whole Windows disk (an administrative share or a local drive path) rather than a folder share
+        /// or a Unix path.
         /// </summary>
         public bool IsDiskShare { get; }
         /// <summary>

@@ -19,8 +19,12 @@ namespace ServerManagerLibrary
         /// <summary>The kind of result the envelope stands for (a monitor state's tag).</summary>
         public ResultTypes Type { get; set; }
 
+        /// <summary>
+        /// An envelope with a plain result (no state yet), as a new monitor state starts with.
+        /// </summary>
         public SResultModel()
         {
+            ResultModel = new ResultModel();
         }
 
         /// <summary>
