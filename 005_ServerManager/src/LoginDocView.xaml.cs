@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using XPlatformShared;
+using VersionException = XPlatformShared.VersionException;
 
 namespace ServerManager
 {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using XPlatformShared;
+using VersionException = XPlatformShared.VersionException;
 using XPlatformShared.IO;
 
 namespace ServerManagerWindowsLibrary

@@ -3,6 +3,7 @@ using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using ServerManagerLibrary;
 using XPlatformShared;
+using VersionException = XPlatformShared.VersionException;
 using XPlatformShared.IO;
 
 namespace ServerManagerWindowsLibrary

@@ -19,6 +19,9 @@ namespace ServerManagerLibrary
         Elf = 5,
         Slf = 6,
         PdfAttachment = 7,
+
+        /// <summary>The 2018 edition's XML attachment of an email action.</summary>
+        IXXml = Xml,
     }
 
     /// <summary>

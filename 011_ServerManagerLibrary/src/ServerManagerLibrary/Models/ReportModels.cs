@@ -305,6 +305,9 @@ namespace ServerManagerLibrary
     [Serializable]
     public class ObjectAccessReportModel : BaseSecurityEventLogReportModel
     {
+        /// <summary>What the object-access report groups its rows by.</summary>
+        public enum GroupBy : byte { Accessmask, Handle, Process, User }
+
         public bool ShowCount { get; set; }
 
         public ObjectAccessReportModel() { }

@@ -1,4 +1,5 @@
 using ServerManager.Lib.Filters.Complex;
+using BaseCriteria = ServerManager.Lib.Filters.Complex.BaseCriteria;
 using ServerManagerLibrary;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,5 @@
 using ServerManager.Lib.Filters;
+using FilterTypes = ServerManager.Lib.Filters.FilterTypes;
 using ServerManagerLibrary;
 using System;
 using System.IO;
