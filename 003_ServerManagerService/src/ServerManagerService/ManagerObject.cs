@@ -52,10 +52,32 @@ namespace ServerManagerService
             SchedulesObject.Instance.CreateDefaultObjects(this);
             FiltersObject.Instance.CreateDefaultObjects(this);
             ActionsObject.Instance.CreateDefaultObjects(this);
+            UpgradeServerManager2018();
             lastPass = DateTime.Now;
             SchedulesObject.Instance.ReSchedule(lastPass);
             loop = Task.Run(() => Loop(cts.Token));
             Log(Level.Info, Resources.STARTED);
+        }
+
+        /// <summary>
+        /// When the data folder of Server Manager 2018 is found, its licences and configuration
+        /// are brought over (and the old product, when still installed, is uninstalled).
+        /// </summary>
+        private void UpgradeServerManager2018()
+        {
+            var legacyPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager");
+            if (!System.IO.Directory.Exists(legacyPath))
+            {
+                return;
+            }
+            try
+            {
+                new ServerManager2018UpgradeService(this, true, true, ServerManager2018UpgradeService.IsInstalled(), Log).Execute();
+            }
+            catch (Exception e)
+            {
+                Log(Level.Error, e.Message);
+            }
         }
 
         public override void Close()

@@ -381,7 +381,7 @@ namespace ServerManagerService
                 Enabled = legacy.Enabled,
                 BindAddress = legacy.BindAddress,
                 Port = legacy.Port,
-                Communities = legacy.Communities,
+                Communities = new List<string>(legacy.Communities),
                 Mappings = legacy.Mappings,
                 IdMethodType = dnsLookup
             };
@@ -419,7 +419,7 @@ namespace ServerManagerService
                 TcpBindAddress = legacy.TcpBindAddress,
                 TcpPort = legacy.TcpPort,
                 TcpIdleTimeout = legacy.TcpIdleTimeout,
-                TcpMessageDelimiter = legacy.TcpMessageDelimiter,
+                TcpMessageDelimiter = (char)legacy.TcpMessageDelimiter,
                 IdMethodType = dnsLookup,
                 Verbose = legacy.Verbose
             };
@@ -588,7 +588,7 @@ namespace ServerManagerService
 
                     if (model.IsNew)
                     {
-                        model = HostsObject.Instance.Create(sender, model, false);
+                        model = HostsObject.Instance.Create(sender, model);
                         Log(XPlatformShared.Level.Low, Resources.ADDED.AppendKvp(Resources.HOST, model));
 
                         // The first host seen for a legacy id wins; later duplicates keep the
@@ -931,7 +931,7 @@ namespace ServerManagerService
                         ServerManagerLibrary.EventLogActionModel eventLogAction = (ServerManagerLibrary.EventLogActionModel)m.TypeModel;
                         var eventLogLegacyAction = (EventLogEntryCfg)cfg.BaseCfg;
                         eventLogAction.Category = (ushort)eventLogLegacyAction.Category;
-                        eventLogAction.EventId = eventLogLegacyAction.EventId;
+                        eventLogAction.EventId = (ushort)eventLogLegacyAction.EventId;
                         eventLogAction.Host = eventLogLegacyAction.Computer;
                         eventLogAction.Level = MapLevel(eventLogLegacyAction.EntryType);
                         eventLogAction.Log = eventLogLegacyAction.LogName;
@@ -1408,7 +1408,7 @@ namespace ServerManagerService
                         }
 
                         // Rebuilds the legacy criteria tree inside the new root group.
-                        RecurseConvertDirectoryServicesFilter((ServerManagerLibrary.GenericCriteriaGroup)childGroup.Group, childCfg);
+                        RecurseConvertDirectoryServicesFilter((ServerManagerLibrary.CriteriaGroup)childGroup.Group, childCfg);
                         break;
 
                     case ServerManager.Lib.Filters.FilterTypes.EventLogComplex:
@@ -1448,10 +1448,6 @@ namespace ServerManagerService
                         {
                             ServerManagerLibrary.EventLogFilterCriteriaModel criteria = new ServerManagerLibrary.EventLogFilterCriteriaModel
                             {
-                                MatchCase = eventLogCriteria.MatchCase,
-                                Text = eventLogCriteria.Message,
-                                TextRule = ServerManagerLibrary.FilterTextRuleTypes.And,
-                                UseRegEx = eventLogCriteria.UseRegEx
                             };
                             // A visibility other than Include or Exclude keeps the model default.
                             switch (eventLogCriteria.Visibility)
@@ -1465,7 +1461,6 @@ namespace ServerManagerService
                                     break;
                             }
                             criteria.Sources = eventLogCriteria.Source;
-                            criteria.Categories = eventLogCriteria.Category;
                             criteria.Events = eventLogCriteria.Event;
                             criteria.Users = eventLogCriteria.User;
                             criteria.Info = eventLogCriteria.Information;
@@ -1490,7 +1485,7 @@ namespace ServerManagerService
                             continue;
                         }
 
-                        var complexSyslogChildGroup = syslogFilterModel.TypeModel as ServerManagerLibrary.SyslogComplexFilterModel;
+                        var complexSyslogChildGroup = syslogFilterModel.TypeModel as ServerManagerLibrary.GenericComplexFilterModel;
                         if (complexSyslogChildGroup == null)
                         {
                             continue;
@@ -1510,7 +1505,7 @@ namespace ServerManagerService
                             continue;
                         }
 
-                        var complexTextLogChildGroup = textLogFilterModel.TypeModel as ServerManagerLibrary.TextLogComplexFilterModel;
+                        var complexTextLogChildGroup = textLogFilterModel.TypeModel as ServerManagerLibrary.GenericComplexFilterModel;
                         if (complexTextLogChildGroup == null)
                         {
                             continue;
@@ -1554,7 +1549,7 @@ namespace ServerManagerService
                             eidCriteria = new ServerManagerLibrary.Criteria
                             {
                                 CriteriaType = ServerManagerLibrary.CriteriaType.Message,
-                                Operand = ServerManagerLibrary.OperandTypes.Contains.ToString(),
+                                Operand = ServerManagerLibrary.BaseCriteria.CONTAINS,
                                 Value = eventAccountSecurityLegacyFilterCfg.GroupName
                             };
                             eventAccountSecurityLogChildGroup.Group.AddChild(eidCriteria);
@@ -1587,7 +1582,7 @@ namespace ServerManagerService
                             uidCriteria = new ServerManagerLibrary.Criteria
                             {
                                 CriteriaType = ServerManagerLibrary.CriteriaType.Message,
-                                Operand = ServerManagerLibrary.OperandTypes.Contains.ToString(),
+                                Operand = ServerManagerLibrary.BaseCriteria.CONTAINS,
                                 Value = eventAccountUserLegacyFilterCfg.User
                             };
                             eventAccountUserLogChildGroup.Group.AddChild(uidCriteria);
@@ -1663,7 +1658,7 @@ namespace ServerManagerService
                             fleidCriteria = new ServerManagerLibrary.Criteria
                             {
                                 CriteriaType = ServerManagerLibrary.CriteriaType.Message,
-                                Operand = ServerManagerLibrary.OperandTypes.Contains.ToString(),
+                                Operand = ServerManagerLibrary.BaseCriteria.CONTAINS,
                                 Value = eventFailedLogonLegacyFilterCfg.User
                             };
                             eventFailedLogonLogChildGroup.Group.AddChild(fleidCriteria);
@@ -1674,7 +1669,7 @@ namespace ServerManagerService
                             fleidCriteria = new ServerManagerLibrary.Criteria
                             {
                                 CriteriaType = ServerManagerLibrary.CriteriaType.Message,
-                                Operand = ServerManagerLibrary.OperandTypes.Contains.ToString(),
+                                Operand = ServerManagerLibrary.BaseCriteria.CONTAINS,
                                 Value = eventFailedLogonLegacyFilterCfg.ClientWorkstation
                             };
                             eventFailedLogonLogChildGroup.Group.AddChild(fleidCriteria);
@@ -1685,7 +1680,7 @@ namespace ServerManagerService
                             fleidCriteria = new ServerManagerLibrary.Criteria
                             {
                                 CriteriaType = ServerManagerLibrary.CriteriaType.Message,
-                                Operand = ServerManagerLibrary.OperandTypes.Contains.ToString(),
+                                Operand = ServerManagerLibrary.BaseCriteria.CONTAINS,
                                 Value = eventFailedLogonLegacyFilterCfg.Failure
                             };
                             eventFailedLogonLogChildGroup.Group.AddChild(fleidCriteria);
@@ -1765,7 +1760,7 @@ namespace ServerManagerService
                             securityLogCriteria = new ServerManagerLibrary.Criteria
                             {
                                 CriteriaType = ServerManagerLibrary.CriteriaType.Message,
-                                Operand = ServerManagerLibrary.OperandTypes.Contains.ToString(),
+                                Operand = ServerManagerLibrary.BaseCriteria.CONTAINS,
                                 Value = eventSuccessLogonLegacyFilterCfg.User
                             };
                             eventSuccessLogonLogChildGroup.Group.AddChild(securityLogCriteria);
@@ -1776,7 +1771,7 @@ namespace ServerManagerService
                             securityLogCriteria = new ServerManagerLibrary.Criteria
                             {
                                 CriteriaType = ServerManagerLibrary.CriteriaType.Message,
-                                Operand = ServerManagerLibrary.OperandTypes.Contains.ToString(),
+                                Operand = ServerManagerLibrary.BaseCriteria.CONTAINS,
                                 Value = eventSuccessLogonLegacyFilterCfg.ClientWorkstation
                             };
                             eventSuccessLogonLogChildGroup.Group.AddChild(securityLogCriteria);
@@ -1882,7 +1877,7 @@ namespace ServerManagerService
         /// Copies the legacy directory-service criteria tree depth first. Nested groups are created
         /// under their parent before their children are added.
         /// </summary>
-        private void RecurseConvertDirectoryServicesFilter(ServerManagerLibrary.GenericCriteriaGroup childGroup, ServerManager.Lib.DirectoryServices.Filters.CriteriaGroup legacyChildGroup)
+        private void RecurseConvertDirectoryServicesFilter(ServerManagerLibrary.CriteriaGroup childGroup, ServerManager.Lib.DirectoryServices.Filters.CriteriaGroup legacyChildGroup)
         {
             // A null logical operator becomes an empty string.
             childGroup.Logical = string.IsNullOrEmpty(legacyChildGroup.Logical) ? string.Empty : legacyChildGroup.Logical;
@@ -1893,7 +1888,7 @@ namespace ServerManagerService
                 var childItemGroup = legacyChildItem.Value as ServerManager.Lib.DirectoryServices.Filters.CriteriaGroup;
                 if (childItemGroup != null)
                 {
-                    ServerManagerLibrary.GenericCriteriaGroup addGroup = new ServerManagerLibrary.GenericCriteriaGroup(childGroup, childItemGroup.IsEndOfGroup)
+                    ServerManagerLibrary.CriteriaGroup addGroup = new ServerManagerLibrary.CriteriaGroup(childGroup, childItemGroup.IsEndOfGroup)
                     {
                         Logical = string.IsNullOrEmpty(childItemGroup.Logical) ? string.Empty : childItemGroup.Logical,
                         Not = childItemGroup.Not,
@@ -1915,17 +1910,17 @@ namespace ServerManagerService
                         case ServerManagerLibrary.DataTypes.Int:
                             // Int values are stored as text, so int.Parse throws on non-numeric
                             // text, and nothing here catches that exception.
-                            addCriteria.GenericPropertyModel.Value = int.Parse(c.StringValue);
+                            addCriteria.GenericPropertyModel.Value = int.Parse(c.StringValue).ToString();
                             break;
                         case ServerManagerLibrary.DataTypes.String:
                             addCriteria.GenericPropertyModel.Value = c.StringValue;
                             break;
                         case ServerManagerLibrary.DataTypes.Bool:
-                            addCriteria.GenericPropertyModel.Value = c.BoolValue;
+                            addCriteria.GenericPropertyModel.Value = c.BoolValue.ToString();
                             break;
                         case ServerManagerLibrary.DataTypes.DateTime:
                             // The stored value is read as ticks.
-                            addCriteria.GenericPropertyModel.Value = new DateTime(c.DateTimeValue);
+                            addCriteria.GenericPropertyModel.Value = new DateTime(c.DateTimeValue).ToString("o");
                             break;
                     }
                     addCriteria.MatchCase = c.MatchCase;
@@ -2329,6 +2324,88 @@ namespace ServerManagerService
         }
 
         /// <summary>
+        /// Converts the legacy templates of one pass: the log consolidation templates when
+        /// consolidations is set, the others when not. Name, description, enabling, schedules,
+        /// day/time exclusions, retention, action ids and rules and groups are taken for every
+        /// type, whose value is the same in both editions; an equivalent existing template is
+        /// reused, and a template of a type this edition lacks is logged and skipped.
+        /// </summary>
+        private void ImportTemplates(ServerManagerLibrary.GroupModel importGroupModel, ServerManagerLibrary.GroupModel actionImportGroupModel, ServerManagerLibrary.GroupModel scheduleImportGroupModel, ServerManager.Lib.Dat.TemplatesDat legacyDat, bool consolidations)
+        {
+            foreach (var cfg in legacyDat.Items)
+            {
+                if (cfg.BaseCfg == null || cfg.TemplateType.ToString().EndsWith("Consolidation") != consolidations)
+                {
+                    continue;
+                }
+
+                var type = (ServerManagerLibrary.TemplateTypes)(ushort)cfg.TemplateType;
+                if (!Enum.IsDefined(typeof(ServerManagerLibrary.TemplateTypes), type))
+                {
+                    Log(XPlatformShared.Level.Medium, "Template not imported.  Template type no longer supported.".AppendKvp(Resources.NAME, cfg.Name));
+                    continue;
+                }
+
+                ServerManagerLibrary.TemplateModel m = new ServerManagerLibrary.TemplateModel(type)
+                {
+                    Name = cfg.Name,
+                    Description = cfg.Description
+                };
+                var typeCfg = cfg.BaseCfg;
+
+                Convert(m.ExecutionEnabledModel, cfg.EnableDisableCfg);
+                if (scheduleMappings.ContainsKey(typeCfg.SchedulesCfg.ScheduleId))
+                {
+                    m.SchedulesModel.ScheduleId = scheduleMappings[typeCfg.SchedulesCfg.ScheduleId].Id;
+                }
+                m.SchedulesModel.ErrorFrequencyEnabled = typeCfg.SchedulesCfg.FailureFrequencyEnabled;
+                if (scheduleMappings.ContainsKey(typeCfg.SchedulesCfg.FailureScheduleId))
+                {
+                    m.SchedulesModel.ErrorScheduleId = scheduleMappings[typeCfg.SchedulesCfg.FailureScheduleId].Id;
+                }
+                m.RetainHistoryDays = typeCfg.RetainHistory ? typeCfg.RetainHistoryDays : (ushort)0;
+                m.ActionRulesModel.OnlyFireWhenSiblingsAreOK = typeCfg.OnlyFireWhenSiblingsAreOK;
+
+                Convert(m.OnCompleteActionIdsModel, typeCfg.CompleteActionIdsCfg);
+                Convert(m.OnRecoverActionIdsModel, typeCfg.RecoveryActionIdsCfg);
+                Convert(m.OnErrorActionIdsModel, typeCfg.ErrorActionsCfg.ActionIdsCfg);
+                Convert(m.ActionRulesModel, typeCfg.ErrorActionsCfg.ActionRulesCfg);
+
+                if (typeCfg is ServerManager.Lib.Templates.ServerMonitors.BaseServerMonitorTemplateCfg serverMonitorCfg && serverMonitorCfg.ErrorRateCfg != null)
+                {
+                    Convert(m.ErrorRateModel, serverMonitorCfg.ErrorRateCfg);
+                }
+
+                if (typeCfg is ServerManager.Lib.Templates.ServerMonitors.Ping.PingTemplateCfg pingCfg)
+                {
+                    m.TypeModel = new ServerManagerLibrary.PingMonitorModel
+                    {
+                        Timeout = pingCfg.Timeout,
+                        BufferLength = pingCfg.BufferLength
+                    };
+                }
+
+                Convert(m.GroupAssignmentsModel, cfg.GroupAssignmentsCfg, templateGroupMappings);
+
+                var existing = FindEquivalentModel(m);
+                if (existing != null && existing.Name == m.Name)
+                {
+                    templateMappings[cfg.Id] = existing;
+                    Log(XPlatformShared.Level.VeryLow, "Already exists".AppendKvp(Resources.TEMPLATE, existing));
+                    continue;
+                }
+                if (TemplatesObject.Instance.dat.GetItem(m.Name) != null)
+                {
+                    m.Name = ServerManagerLibrary.BasePkNameModel.GetNextAvailableName(TemplatesObject.Instance.dat.Items, m.Name);
+                }
+
+                m = TemplatesObject.Instance.Create(sender, m);
+                Log(XPlatformShared.Level.Low, Resources.CREATED.AppendKvp(Resources.TEMPLATE, m));
+                templateMappings[cfg.Id] = m;
+            }
+        }
+
+        /// <summary>
         /// Builds an OR-ed set of greater-than criteria for process resources. The warning filter
         /// uses half of each critical threshold, with integer division: a limit of 91 gives 45.
         /// </summary>
@@ -2353,7 +2430,7 @@ namespace ServerManagerService
                     Operand = ">",
                     GenericPropertyModel = new ServerManagerLibrary.GenericPropertyModel("CPUUtilization", XPlatformShared.Data.DataTableDataTypes.Int)
                     {
-                        Value = (isCritical) ? cfg.MaxCpuLoad : cfg.MaxCpuLoad / 2
+                        Value = ((isCritical) ? cfg.MaxCpuLoad : cfg.MaxCpuLoad / 2).ToString()
                     }
                 });
             }
@@ -2366,7 +2443,7 @@ namespace ServerManagerService
                     Operand = ">",
                     GenericPropertyModel = new ServerManagerLibrary.GenericPropertyModel("ThreadCount", XPlatformShared.Data.DataTableDataTypes.UInt)
                     {
-                        Value = (isCritical) ? cfg.MaxThreadCount : cfg.MaxThreadCount / 2
+                        Value = ((isCritical) ? cfg.MaxThreadCount : cfg.MaxThreadCount / 2).ToString()
                     }
                 });
             }
@@ -2379,7 +2456,7 @@ namespace ServerManagerService
                     Operand = ">",
                     GenericPropertyModel = new ServerManagerLibrary.GenericPropertyModel("HandleCount", XPlatformShared.Data.DataTableDataTypes.UInt)
                     {
-                        Value = (isCritical) ? cfg.MaxHandleCount : cfg.MaxHandleCount / 2
+                        Value = ((isCritical) ? cfg.MaxHandleCount : cfg.MaxHandleCount / 2).ToString()
                     }
                 });
             }
@@ -2397,7 +2474,7 @@ namespace ServerManagerService
                     Operand = ">",
                     GenericPropertyModel = new ServerManagerLibrary.GenericPropertyModel("PeakWorkingSetSize", XPlatformShared.Data.DataTableDataTypes.UInt)
                     {
-                        Value = (isCritical) ? (uint)converted : ((uint)converted / 2)
+                        Value = ((isCritical) ? (uint)converted : ((uint)converted / 2)).ToString()
                     }
                 });
             }
@@ -2406,7 +2483,7 @@ namespace ServerManagerService
         private void Convert(ServerManagerLibrary.ErrorRateModel errorRateModel, ServerManager.Lib.Templates.ServerMonitors.ErrorRateCfg errorRateCfg)
         {
             errorRateModel.Enabled = errorRateCfg.ErrorRateEnabled;
-            errorRateModel.Units = errorRateCfg.ErrorRateUnits;
+            errorRateModel.Units = ServerManagerLibrary.ThrottlePeriodHelper.Convert(errorRateCfg.ErrorRateUnits);
             errorRateModel.PeriodValue = errorRateCfg.ErrorRatePeriodValue;
             errorRateModel.ThresholdValue = errorRateCfg.ErrorRateThresholdValue;
         }
@@ -2547,7 +2624,7 @@ namespace ServerManagerService
         private ServerManagerLibrary.FilterActionModel CreateFilterActionModel(ServerManager.Lib.Templates.LogMonitors.BaseFilterActionAssignmentCfg logMonitor)
         {
             ServerManagerLibrary.FilterActionModel filterActionModel = new ServerManagerLibrary.FilterActionModel();
-            filterActionModel.FilterId = (logMonitor.FilterId > 0 && filterMappings.ContainsKey(logMonitor.FilterId)) ? (uint?)filterMappings[logMonitor.FilterId].Id : null;
+            filterActionModel.FilterId = (logMonitor.FilterId > 0 && filterMappings.ContainsKey(logMonitor.FilterId)) ? filterMappings[logMonitor.FilterId].Id : 0;
 
             foreach (var actionId in logMonitor.ActionIdsCfg.Ids)
             {
@@ -2560,14 +2637,14 @@ namespace ServerManagerService
             filterActionModel.SortValue = logMonitor.SortValue;
             filterActionModel.FrequencyThresholdModel.Enabled = logMonitor.FrequencyEnabled;
             filterActionModel.FrequencyThresholdModel.OperandType = ServerManagerLibrary.OperandHelper.Import(logMonitor.FrequencyOperand);
-            filterActionModel.FrequencyThresholdModel.FrequencyValue = logMonitor.FrequencyValue;
-            filterActionModel.FrequencyThresholdModel.Value = logMonitor.FrequencyPeriod;
+            filterActionModel.FrequencyThresholdModel.FrequencyValue = (int)logMonitor.FrequencyValue;
+            filterActionModel.FrequencyThresholdModel.Value = (int)logMonitor.FrequencyPeriod;
             filterActionModel.FrequencyThresholdModel.Units = ServerManagerLibrary.ThrottlePeriodHelper.Convert(logMonitor.FrequencyPeriodUnits);
             filterActionModel.SuppressionThresholdModel.Enabled = logMonitor.SuppressionEnabled;
             // Suppression always uses Equal, whatever the legacy operand.
             filterActionModel.SuppressionThresholdModel.OperandType = ServerManagerLibrary.OperandTypes.Equal;
-            filterActionModel.SuppressionThresholdModel.FrequencyValue = logMonitor.SuppressionValue;
-            filterActionModel.SuppressionThresholdModel.Value = logMonitor.SuppressionPeriod;
+            filterActionModel.SuppressionThresholdModel.FrequencyValue = (int)logMonitor.SuppressionValue;
+            filterActionModel.SuppressionThresholdModel.Value = (int)logMonitor.SuppressionPeriod;
             filterActionModel.SuppressionThresholdModel.Units = ServerManagerLibrary.ThrottlePeriodHelper.Convert(logMonitor.SuppressionPeriodUnits);
 
             // The trigger level is set only when the legacy assignment changed the monitor state.
@@ -2960,15 +3037,8 @@ namespace ServerManagerService
                         accessPermissionsModel.IgnoreFileSystemNotFoundErrors = accessPermissionsReportCfg.DirectoriesCfg.IgnoreDirectoryNotFoundErrors;
 
                         // aceMask
-                        foreach (ACEMask enumValue in Enum.GetValues(typeof(ACEMask)))
-                        {
-                            if (enumValue == ACEMask.ALL)
-                            {
-                                continue;
-                            }
-
-                            accessPermissionsModel.AceMaskOptions.SetColumnOption("enumValue", accessPermissionsReportCfg.OptionsCfg.AceMaskFilter.HasFlag(enumValue));
-                        }
+                        accessPermissionsModel.AccessMaskEnabled = accessPermissionsReportCfg.OptionsCfg.AceMaskFilter != ACEMask.None;
+                        accessPermissionsModel.AccessMaskFilter = accessPermissionsReportCfg.OptionsCfg.AceMaskFilter;
 
                         if (accessPermissionsReportCfg.DirectoriesCfg.MonitorSubDirectories)
                         {
@@ -3402,14 +3472,15 @@ namespace ServerManagerService
                 {
                     uint id = filterMappings[filterItemCfg.FilterCfgId].Id;
                     tm.FilterIds.AddId(id);
-                    tm.FrequencyRuleModels.Add(id, new ServerManagerLibrary.FrequencyRuleModel
+                    tm.FrequencyRulesModel.Add(new ServerManagerLibrary.FrequencyRuleModel
                     {
+                        FilterId = id,
                         Enabled = filterItemCfg.FrequencyRuleCfg.Enabled,
-                        Value = filterItemCfg.FrequencyRuleCfg.Value,
-                        Period = filterItemCfg.FrequencyRuleCfg.Period,
-                        PeriodUnits = filterItemCfg.FrequencyRuleCfg.PeriodUnits,
-                        CollapseOrder = ServerManagerLibrary.CollapseOrderTypes.Before
-                    });
+                        Count = (int)filterItemCfg.FrequencyRuleCfg.Value,
+                        Value = (int)filterItemCfg.FrequencyRuleCfg.Period,
+                        Units = ServerManagerLibrary.ThrottlePeriodHelper.Convert(filterItemCfg.FrequencyRuleCfg.PeriodUnits),
+                        CollapseOrder = ServerManagerLibrary.CollapseOrderTypes.FirstEvent
+                    }, true);
                 }
             }
         }
@@ -3451,21 +3522,21 @@ namespace ServerManagerService
             }
         }
 
-        private void Convert(ServerManagerLibrary.BaseLogReportModel model, ServerManager.Lib.Reports.LogMonitors.TextLogs.BaseTextLogReportCfg cfg)
+        private void Convert(ServerManagerLibrary.ILogReportModel model, ServerManager.Lib.Reports.LogMonitors.TextLogs.BaseTextLogReportCfg cfg)
         {
             Convert(model.DateCriteriaModel, cfg.DateCriteriaCfg);
             Convert(model.DayTimeXModel, cfg.DayTimeXCfg);
             Convert(model.ExplicitModels, cfg.RepLogIds);
         }
 
-        private void Convert(ServerManagerLibrary.BaseLogReportModel model, ServerManager.Lib.Reports.LogMonitors.Syslogs.BaseSyslogReportCfg cfg)
+        private void Convert(ServerManagerLibrary.ILogReportModel model, ServerManager.Lib.Reports.LogMonitors.Syslogs.BaseSyslogReportCfg cfg)
         {
             Convert(model.DateCriteriaModel, cfg.DateCriteriaCfg);
             Convert(model.DayTimeXModel, cfg.DayTimeXCfg);
             Convert(model.ExplicitModels, cfg.RepLogIds);
         }
 
-        private void Convert(ServerManagerLibrary.BaseLogReportModel model, BaseEventLogReportCfg cfg)
+        private void Convert(ServerManagerLibrary.ILogReportModel model, BaseEventLogReportCfg cfg)
         {
             Convert(model.DateCriteriaModel, cfg.DateCriteriaCfg);
             Convert(model.DayTimeXModel, cfg.DayTimeXCfg);
@@ -3658,7 +3729,7 @@ namespace ServerManagerService
                     }
                 }
 
-                m.HostAssignmentsModel.Exclusions.AddRange(legacyAutoConfig.Exclusions, true);
+                m.HostAssignmentsModel.Exclusions.AddRange(legacyAutoConfig.Exclusions);
 
                 Convert(m.HostAssignmentsModel.HostGroupsModel, legacyAutoConfig.HostGroupsCfg, hostGroupMappings);
                 Convert(m.HostAssignmentsModel.TemplateGroupsModel, legacyAutoConfig.TemplateGroupsCfg, templateGroupMappings);
@@ -3776,8 +3847,8 @@ namespace ServerManagerService
         {
             m.Enabled = cfg.Enabled;
             m.AutoReEnable = cfg.AutoReEnable;
-            m.AutoReEnableFrequency = cfg.AutoReEnableFrequency;
-            m.AutoReEnableUnits = cfg.AutoReEnableUnits;
+            m.AutoReEnableFrequency = (ushort)cfg.AutoReEnableFrequency;
+            m.AutoReEnableUnits = ServerManagerLibrary.ThrottlePeriodHelper.Convert(cfg.AutoReEnableUnits);
         }
 
         /// <summary>

@@ -67,5 +67,10 @@ namespace XPlatformShared
         EXCEPTION = Exception,
         RESTART = Restart,
         SHUTDOWN = Shutdown,
+        /// <summary>The levels the Server Manager 2018 upgrade logs with.</summary>
+        VeryLow = Verbose,
+        Low = Info,
+        Medium = Warning,
+        High = Error,
     }
 }

@@ -135,6 +135,11 @@ namespace ServerManagerLibrary
 
         public GenericPropertyModel() { }
         public GenericPropertyModel(BinaryReader br) : base(br) { }
+        public GenericPropertyModel(string name, DataTableDataTypes dataType)
+        {
+            Name = name;
+            DataType = dataType;
+        }
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -210,6 +215,7 @@ namespace ServerManagerLibrary
 
         public Criteria() { }
         public Criteria(BinaryReader br) : base(br) { }
+        public Criteria(CriteriaGroup parent) { Parent = parent; }
 
         public override void SerializeIn(BinaryReader br)
         {
@@ -275,6 +281,11 @@ namespace ServerManagerLibrary
 
         public CriteriaGroup() { }
         public CriteriaGroup(BinaryReader br) : base(br) { }
+        public CriteriaGroup(CriteriaGroup parent, bool isEndOfGroup)
+        {
+            Parent = parent;
+            IsEndOfGroup = isEndOfGroup;
+        }
 
         public void AddChild(BaseCriteria criteria)
         {

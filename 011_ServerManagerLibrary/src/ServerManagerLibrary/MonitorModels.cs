@@ -591,6 +591,9 @@ namespace ServerManagerLibrary
         public ErrorRateModel() { }
         public ErrorRateModel(BinaryReader br) : base(br) { }
 
+        /// <summary>The 2018 name of Value.</summary>
+        public int PeriodValue { get => Value; set => Value = value; }
+
         public TimeSpan TimeSpan
         {
             get

@@ -144,6 +144,16 @@ namespace ServerManagerLibrary
     [Serializable]
     public class EmailOptionsModel : BaseModel
     {
+        public string FromName { get; set; }
+        /// <summary>The 2018 names of Server and UserName.</summary>
+        public string Host { get => Server; set => Server = value; }
+        public string User { get => UserName; set => UserName = value; }
+        public EmailSecurityTypes SecurityType { get => EnableSsl ? EmailSecurityTypes.Ssl : EmailSecurityTypes.None; set => EnableSsl = value != EmailSecurityTypes.None; }
+        /// <summary>At most ThrottleCount mails per ThrottlePeriod (ThrottlePeriodType units).</summary>
+        public bool Throttle { get; set; }
+        public uint ThrottleCount { get; set; }
+        public uint ThrottlePeriod { get; set; }
+        public ThrottlePeriodTypes ThrottlePeriodType { get; set; }
         public string Server { get; set; }
         public int Port { get; set; } = 25;
         public bool EnableSsl { get; set; }
@@ -195,6 +205,13 @@ namespace ServerManagerLibrary
 
         public EmailOptionsExModel() { }
         public EmailOptionsExModel(BinaryReader br) : base(br) { }
+
+        /// <summary>A copy, made by writing the model out and reading it back.</summary>
+        public EmailOptionsExModel(EmailOptionsExModel model)
+        {
+            Copy(model);
+            IsDirty = false;
+        }
 
         public EmailOptionsExModel(EmailOptionsModel primaryModel, bool isBackupEnabled, EmailOptionsModel backupModel)
         {

@@ -75,6 +75,14 @@ namespace ServerManagerLibrary
 
         public DayTimeXItemModel() { }
         public DayTimeXItemModel(BinaryReader br) : base(br) { }
+
+        /// <summary>The 2018 edition's names of Day, Start and End; EndDay is kept only in memory (a period ends on its own day).</summary>
+        public DayOfWeek BeginDay { get => Day; set => Day = value; }
+        public int BeginHour { get => Start.Hour; set => Start.Hour = value; }
+        public int BeginMinute { get => Start.Minute; set => Start.Minute = value; }
+        public DayOfWeek EndDay { get; set; }
+        public int EndHour { get => End.Hour; set => End.Hour = value; }
+        public int EndMinute { get => End.Minute; set => End.Minute = value; }
         public DayTimeXItemModel(DayTimeXItemModel model)
         {
             Day = model.Day;
@@ -119,6 +127,12 @@ namespace ServerManagerLibrary
 
         public DayTimeXModel() { }
         public DayTimeXModel(BinaryReader br) : base(br) { }
+
+        public void Add(DayTimeXItemModel item, bool isDirty)
+        {
+            Items.Add(item);
+            IsDirty |= isDirty;
+        }
 
         public bool Contains(DateTime dt) => Items.Any(i => i.Contains(dt));
 

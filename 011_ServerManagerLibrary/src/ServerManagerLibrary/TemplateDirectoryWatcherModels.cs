@@ -12,6 +12,19 @@ namespace ServerManagerLibrary
     [Serializable]
     public class DirectoryWatcherMonitorItemModel : DirectoryItemModel
     {
+        /// <summary>The watched changes as one set of flags (the 2018 form).</summary>
+        public WatcherChangeTypes WatcherChangeTypes
+        {
+            get => (WatchChange ? WatcherChangeTypes.Changed : 0) | (WatchCreated ? WatcherChangeTypes.Created : 0) | (WatchDeleted ? WatcherChangeTypes.Deleted : 0) | (WatchRenamed ? WatcherChangeTypes.Renamed : 0);
+            set
+            {
+                WatchChange = value.HasFlag(WatcherChangeTypes.Changed);
+                WatchCreated = value.HasFlag(WatcherChangeTypes.Created);
+                WatchDeleted = value.HasFlag(WatcherChangeTypes.Deleted);
+                WatchRenamed = value.HasFlag(WatcherChangeTypes.Renamed);
+            }
+        }
+        
         public bool WatchChange { get; set; } = true;
         public bool WatchCreated { get; set; } = true;
         public bool WatchDeleted { get; set; } = true;

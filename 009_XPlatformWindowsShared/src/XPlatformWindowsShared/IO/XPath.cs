@@ -9,6 +9,12 @@ namespace XPlatformWindowsShared.IO
     /// </summary>
     public static partial class XPath
     {
+        /// <summary>The common application data folder itself (ProgramData on Windows).</summary>
+        public static string BaseCommonApplicationDataPath
+        {
+            get { return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData); }
+        }
+        
         public const string COMPANY_NAME = "EvriVio";
 
         /// <summary>The product's folder name; the server takes it from its first argument.</summary>

@@ -77,3 +77,21 @@ namespace ServerManagerLibrary
         Exclude,
     }
 }
+
+namespace ServerManagerLibrary
+{
+    public static class DataTypeExtensions
+    {
+        /// <summary>The column type a directory attribute of this type is compared as.</summary>
+        public static XPlatformShared.Data.DataTableDataTypes ToDataTableDataType(DataTypes dataType)
+        {
+            switch (dataType)
+            {
+                case DataTypes.Int: return XPlatformShared.Data.DataTableDataTypes.Int;
+                case DataTypes.Bool: return XPlatformShared.Data.DataTableDataTypes.Bool;
+                case DataTypes.DateTime: return XPlatformShared.Data.DataTableDataTypes.DateTime;
+                default: return XPlatformShared.Data.DataTableDataTypes.String;
+            }
+        }
+    }
+}

@@ -56,6 +56,13 @@ namespace ServerManagerLibrary
     [Serializable]
     public class EmailActionModel : BaseModel
     {
+        /// <summary>What the 2018 edition also kept of a mail action (not saved): its address list, whether the host's addresses are added, attachments, zipping and Unicode.</summary>
+        public StringListModel Addresses { get; set; } = new StringListModel();
+        public AddressOptions AddressOptions { get; set; }
+        public bool AttachFiles { get; set; }
+        public bool Compress { get; set; }
+        public bool Unicode { get; set; }
+        
         public string To { get; set; }
         public string Cc { get; set; }
         public string Bcc { get; set; }
@@ -111,6 +118,8 @@ namespace ServerManagerLibrary
     [Serializable]
     public class FileActionModel : BaseModel
     {
+        /// <summary>Write the file as Unicode (not saved).</summary>
+        public bool Unicode { get; set; }
         public string FileName { get; set; }
         public SaveOptions SaveOptions { get; set; } = SaveOptions.Create;
         public bool IsMetaDataEnabled { get; set; } = true;
@@ -149,6 +158,8 @@ namespace ServerManagerLibrary
     [Serializable]
     public class SyslogActionModel : BaseModel
     {
+        /// <summary>Whether the message carries Priority (not saved).</summary>
+        public bool SetPriority { get; set; }
         public string Host { get; set; } = "localhost";
         public ushort Port { get; set; } = 514;
         public bool UseTcp { get; set; }
@@ -190,6 +201,8 @@ namespace ServerManagerLibrary
     [Serializable]
     public class EventLogActionModel : BaseModel
     {
+        /// <summary>The entry's category (not saved).</summary>
+        public ushort Category { get; set; }
         public string Host { get; set; }
         public string Log { get; set; } = "Application";
         public string Source { get; set; } = "Server Manager";
@@ -273,6 +286,12 @@ namespace ServerManagerLibrary
     [Serializable]
     public class SmsActionModel : BaseModel
     {
+        /// <summary>What the 2018 gateways also needed (not saved): account, API id, gateway and the list of numbers.</summary>
+        public string UserName { get; set; }
+        public string Pswd { get; set; }
+        public string ApiId { get; set; }
+        public SmsTypes SmsType { get; set; }
+        public StringListModel PhoneNumbers { get; set; } = new StringListModel();
         public string Url { get; set; } = "https://sms2.cdyne.com/sms.svc";
         public string LicenseKey { get; set; }
         public string PhoneNumber { get; set; }
@@ -308,6 +327,9 @@ namespace ServerManagerLibrary
     [Serializable]
     public class ServiceActionModel : BaseModel
     {
+        /// <summary>The 2018 names: Key is the service's name, Name its display name (not saved).</summary>
+        public string Key { get => ServiceName; set => ServiceName = value; }
+        public string Name { get; set; }
         public string Host { get; set; }
         public string ServiceName { get; set; }
         public ExecutableActionTypes ExecutableActionType { get; set; } = ExecutableActionTypes.Restart;

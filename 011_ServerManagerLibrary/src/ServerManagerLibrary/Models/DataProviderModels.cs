@@ -41,6 +41,9 @@ namespace ServerManagerLibrary
     [Serializable]
     public class DataProviderModel : BaseGroupAssignmentModel
     {
+        /// <summary>What the provider is for (not saved).</summary>
+        public string Description { get; set; }
+        
         public DataProviderTypes Type { get; set; }
 
         private BaseDataProviderModel typeModel;
@@ -60,6 +63,13 @@ namespace ServerManagerLibrary
 
         public DataProviderModel() { }
         public DataProviderModel(BinaryReader br) : base(br) { }
+
+        /// <summary>A copy, made by writing the model out and reading it back.</summary>
+        public DataProviderModel(DataProviderModel model)
+        {
+            Copy(model);
+            IsDirty = false;
+        }
 
         /// <summary>
         /// A provider of that kind with the default settings of the kind.

@@ -52,6 +52,21 @@ namespace ServerManagerLibrary
     [Serializable]
     public class ActionRulesModel : BaseModel
     {
+        /// <summary>The 2018 form of Interval: FrequencyValue Units.</summary>
+        public uint FrequencyValue
+        {
+            get => frequencyValue;
+            set { frequencyValue = value; Interval = ToInterval(); }
+        }
+        private uint frequencyValue;
+        public ThrottlePeriodTypes Units
+        {
+            get => units;
+            set { units = value; Interval = ToInterval(); }
+        }
+        private ThrottlePeriodTypes units = ThrottlePeriodTypes.MINUTE;
+        private long ToInterval() => new FrequencyThresholdModel { Value = (int)frequencyValue, Units = ThrottlePeriodHelper.Convert(units) }.Duration.Ticks;
+        
         public bool SuppressDuplicateTriggers { get; set; }
         public bool AutoClear { get; set; }
         public long Interval { get; set; }
@@ -101,6 +116,9 @@ namespace ServerManagerLibrary
     [Serializable]
     public abstract class BaseExecutableModel : BaseGroupAssignmentModel, IExecutableModel
     {
+        /// <summary>Days the run history is kept (the 2018 setting; not saved).</summary>
+        public ushort RetainHistoryDays { get; set; }
+        
         public string Description { get; set; }
         public string KeyCode => GetType().Name;
         public ExecutionEnabledModel ExecutionEnabledModel { get; set; } = new ExecutionEnabledModel();

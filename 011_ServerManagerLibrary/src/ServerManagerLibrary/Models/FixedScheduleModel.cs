@@ -13,6 +13,8 @@ namespace ServerManagerLibrary
         public int EveryXMinutes { get; set; } = 1;
         public int EveryXSeconds { get; set; } = 30;
         public int EveryXHours { get; set; } = 1;
+        /// <summary>The minute an hourly schedule fires at (not saved: the next time is counted from the hour).</summary>
+        public int MinutesAfterTheHour { get; set; }
         public TimeOfDay TimeOfDay { get; set; } = new TimeOfDay();
         public DayOfWeek DayOfWeek { get; set; }
         public int DayOfMonth { get; set; } = 1;

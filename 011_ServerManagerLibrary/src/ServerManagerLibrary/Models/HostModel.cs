@@ -12,6 +12,8 @@ namespace ServerManagerLibrary
     [Serializable]
     public class HostModel : BaseGroupAssignmentModel
     {
+        /// <summary>Mail addresses of the host's contacts; not saved.</summary>
+        public StringListModel EmailAddresses { get; set; } = new StringListModel();
         public string Description { get; set; }
         /// <summary>Another name the host is known by (shown with its name).</summary>
         public string Alias { get; set; }

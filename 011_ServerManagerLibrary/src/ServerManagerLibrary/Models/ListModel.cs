@@ -50,6 +50,12 @@ namespace ServerManagerLibrary
             IsDirty |= isDirty;
         }
 
+        public void AddRange(IEnumerable<T> items, bool isDirty)
+        {
+            foreach (var item in items)
+                Add(item, isDirty);
+        }
+
         public bool Remove(T item)
         {
             var removed = Items.Remove(item);
@@ -117,6 +123,13 @@ namespace ServerManagerLibrary
     [Serializable]
     public class StringListModel : ListModel<string>
     {
+        /// <summary>Replaces the items with these.</summary>
+        public void ReplaceRange(IEnumerable<string> items)
+        {
+            Items = new List<string>(items);
+            IsDirty = true;
+        }
+        
         public StringListModel()
         {
         }

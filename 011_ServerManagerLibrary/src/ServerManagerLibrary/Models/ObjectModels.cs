@@ -337,6 +337,17 @@ namespace ServerManagerLibrary
         public ScheduleModel() { }
         public ScheduleModel(BinaryReader br) : base(br) { }
 
+        public ScheduleModel(ScheduleTypes type, FrequencyTypes frequencyType, bool isDirty)
+        {
+            Type = type;
+            FixedModel.FrequencyType = frequencyType;
+            RangeModel.FrequencyType = frequencyType;
+            IsDirty = isDirty;
+        }
+
+        /// <summary>A name made from what the schedule does.</summary>
+        public string GenerateNameFromValues() => ConfigurationString();
+
         /// <summary>A copy, made by writing the model out and reading it back.</summary>
         public ScheduleModel(ScheduleModel model)
         {
@@ -435,6 +446,9 @@ namespace ServerManagerLibrary
 
         public DirectoryServiceModel() { }
         public DirectoryServiceModel(BinaryReader br) : base(br) { }
+
+        /// <summary>A name made from the path, or the domain or server when there is none.</summary>
+        public string GenerateNameFromValues() => !string.IsNullOrEmpty(Path) ? Path : !string.IsNullOrEmpty(Domain) ? Domain : Host;
 
         /// <summary>A copy, made by writing the model out and reading it back.</summary>
         public DirectoryServiceModel(DirectoryServiceModel model)

@@ -225,6 +225,8 @@ namespace ServerManagerLibrary
     [Serializable]
     public class EventLogItemsReportModel : BaseModel
     {
+        public void AddLog(string name, bool isDirty) => ItemModels.Add(new NameItemModel(name), isDirty);
+        
         public ListModel<NameItemModel> ItemModels { get; set; } = new ListModel<NameItemModel>();
 
         public EventLogItemsReportModel() { }
@@ -338,6 +340,30 @@ namespace ServerManagerLibrary
     [Serializable]
     public class LogonTypesModel : BaseModel
     {
+        /// <summary>No logon type chosen: every type matches.</summary>
+        public void SelectAll() => LogonTypes.Clear();
+        
+        /// <summary>The logon types one by one.</summary>
+        public bool Interactive { get => Has(ServerManagerLibrary.LogonTypes.Interactive); set => Set(ServerManagerLibrary.LogonTypes.Interactive, value); }
+        public bool Network { get => Has(ServerManagerLibrary.LogonTypes.Network); set => Set(ServerManagerLibrary.LogonTypes.Network, value); }
+        public bool Batch { get => Has(ServerManagerLibrary.LogonTypes.Batch); set => Set(ServerManagerLibrary.LogonTypes.Batch, value); }
+        public bool Service { get => Has(ServerManagerLibrary.LogonTypes.Service); set => Set(ServerManagerLibrary.LogonTypes.Service, value); }
+        public bool Unlock { get => Has(ServerManagerLibrary.LogonTypes.Unlock); set => Set(ServerManagerLibrary.LogonTypes.Unlock, value); }
+        public bool NetworkClearText { get => Has(ServerManagerLibrary.LogonTypes.NetworkClearText); set => Set(ServerManagerLibrary.LogonTypes.NetworkClearText, value); }
+        public bool NewCredentials { get => Has(ServerManagerLibrary.LogonTypes.NewCredentials); set => Set(ServerManagerLibrary.LogonTypes.NewCredentials, value); }
+        public bool RemoteInteractive { get => Has(ServerManagerLibrary.LogonTypes.RemoteInteractive); set => Set(ServerManagerLibrary.LogonTypes.RemoteInteractive, value); }
+        public bool CachedInteractive { get => Has(ServerManagerLibrary.LogonTypes.CachedInteractive); set => Set(ServerManagerLibrary.LogonTypes.CachedInteractive, value); }
+        
+        private bool Has(ServerManagerLibrary.LogonTypes type) => LogonTypes.Contains((int)type);
+        
+        private void Set(ServerManagerLibrary.LogonTypes type, bool value)
+        {
+            if (value && !Has(type))
+                LogonTypes.Add((int)type);
+            else if (!value)
+                LogonTypes.Remove((int)type);
+        }
+        
         public List<int> LogonTypes { get; set; } = new List<int>();
 
         public LogonTypesModel() { }
@@ -365,6 +391,7 @@ namespace ServerManagerLibrary
     [Serializable]
     public class FailedLogonsReportModel : BaseSecurityEventLogReportModel
     {
+        public LogonTypesModel LogonTypesModel { get; set; } = new LogonTypesModel();
         public bool Logon4625 { get; set; } = true;
         public bool Logon4768 { get; set; } = true;
         public bool Logon4771 { get; set; } = true;
@@ -460,6 +487,10 @@ namespace ServerManagerLibrary
     [Serializable]
     public class AccountLockoutReportModel : BaseReportTypeModel
     {
+        /// <summary>The 2018 settings: scan the hosts as well, leave out hosts that failed (not saved).</summary>
+        public bool ScanHosts { get; set; }
+        public bool HideErrors { get; set; }
+        
         public uint DirectoryServiceId { get; set; }
         public bool ScanActiveDirectory { get; set; } = true;
         public UserFiltersModel UserFiltersModel { get; set; } = new UserFiltersModel();

@@ -58,6 +58,7 @@ namespace ServerManagerLibrary
         Undefined = None,
         LogRepository = Primary,
         ArchiveLogRepository = Archive,
+        AuxilaryLogRepository = Optional,
     }
 
     /// <summary>

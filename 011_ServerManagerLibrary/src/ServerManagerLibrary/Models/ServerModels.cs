@@ -175,6 +175,8 @@ namespace ServerManagerLibrary
     [Serializable]
     public class SnmpTrapServerModel : BaseModel
     {
+        /// <summary>Names given to trap OIDs (OID, name); not saved.</summary>
+        public Dictionary<string, string> Mappings { get; set; } = new Dictionary<string, string>();
         public bool Enabled { get; set; } = true;
         public string BindAddress { get; set; }
         public ushort Port { get; set; } = 162;

@@ -12,6 +12,7 @@ namespace ServerManager.Lib.Templates {
 
 		public EnableDisableCfg EnableDisableCfg;
 		public bool AutoOpen;
+		public TemplateTypes TemplateType;
 		public BaseTemplateTypeCfg BaseCfg;
 
 		public TemplateCfg(BinaryReader br):base(br) {
@@ -25,6 +26,7 @@ namespace ServerManager.Lib.Templates {
 				AutoOpen = br.ReadBoolean();
 			// The stored type picks which derived config reads the rest of the stream.
 			TemplateTypes templateType = (TemplateTypes)br.ReadUInt16();
+			TemplateType = templateType;
 			BaseCfg = TemplateFactory.CreateBaseCfg(templateType, br);
 		}
 	}
