@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using ServerManagerLibrary;
 using XPlatformShared.Protocols;
@@ -21,6 +25,10 @@ namespace ServerManager.Tests.Service
         private const string EMAIL_OBJECT_ID = "28958E4471EC469FBCF55932F279FAD4";
         private const string SNMP_TRAP_SERVER_OBJECT_ID = "403F99B5E06F478788F245095B343549";
         private const string SYSLOG_SERVER_OBJECT_ID = "3EDE9FBA047A48BC9F57DCF854E23F15";
+        private const string SSH_SHELL_OBJECT_ID = "0100DF8D756040919484856D413A365A";
+        private const string FILE_SYSTEM_OBJECT_ID = "FCF630019EFB4B1185504DDB776C3260";
+        private const string SSH_USER = "smsshell";
+        private const int SSH_PORT = 31222;
 
         private static string DataDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio");
 
@@ -158,6 +166,198 @@ namespace ServerManager.Tests.Service
             finally
             {
                 Directory.Delete(legacyDirectory, true);
+            }
+        }
+
+        /// <summary>
+        /// The SSH shell object opens a shell on a host through the host's SFTP/SSH credentials,
+        /// runs a line the client writes and sends the output back as events. The test runs its own
+        /// sshd (config and host key written here) on a loopback address, with a password it sets for
+        /// the local account smsshell.
+        /// </summary>
+        [Fact]
+        public async Task SshShellRunsEchoOnThisMachine()
+        {
+            string user = "ssh" + Guid.NewGuid().ToString("N").Substring(0, 8), password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(Path.Combine(DataDirectory, "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            string name = "ssh-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            using (var sshd = new Sshd())
+            {
+                var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+                try
+                {
+                    var (client, roap, templates) = ServiceStartTests.SignIn(user, password);
+                    var hosts = Object(roap, HOSTS_OBJECT_ID);
+                    var shell = Object(roap, SSH_SHELL_OBJECT_ID);
+                    var template = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, new TemplateModel(TemplateTypes.SSH) { Name = name, TypeModel = new SshMonitorModel() } });
+                    var host = (HostModel)await roap.InvokeMethodAsync(hosts, "Create", new object[] { this, sshd.HostModel() });
+                    try
+                    {
+                        var output = new BlockingCollection<string>();
+                        // The shell's output goes to the event subscription whose id the shell is opened with.
+                        var subscriptionId = await roap.SubscribeAsync(shell, "SshResponseEvent", (oid, e, p) => output.Add((string)p[1]));
+                        await roap.InvokeMethodAsync(shell, "SubscribeToShell", new object[] { this, subscriptionId, host.Id, template.Id });
+                        await roap.InvokeMethodAsync(shell, "WriteLine", new object[] { this, subscriptionId, "echo $((6*7))-" + name });
+
+                        var text = new StringBuilder();
+                        var until = DateTime.Now.AddSeconds(30);
+                        while (!text.ToString().Contains("42-" + name) && output.TryTake(out var line, until - DateTime.Now > TimeSpan.Zero ? until - DateTime.Now : TimeSpan.Zero))
+                            text.Append(line);
+                        Assert.Contains("42-" + name, text.ToString());
+                        await roap.InvokeMethodAsync(shell, "UnSubscribeFromShell", new object[] { this, subscriptionId });
+                    }
+                    finally
+                    {
+                        await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
+                        client.Close();
+                    }
+                }
+                finally
+                {
+                    ServiceStartTests.Stop(process, lockFile);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The file system object lists a folder of this machine through the service's host of this
+        /// machine (made at its start), and the same folder over SFTP through a Unix host (the test's sshd).
+        /// </summary>
+        [Fact]
+        public async Task FileSystemObjectListsALocalAndAnSftpFolder()
+        {
+            string user = "fso" + Guid.NewGuid().ToString("N").Substring(0, 8), password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(Path.Combine(DataDirectory, "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            var folder = Path.Combine(Path.GetTempPath(), "sms-fso-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            try
+            {
+                using (var sshd = new Sshd())
+                {
+                    var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+                    try
+                    {
+                        var (client, roap, _) = ServiceStartTests.SignIn(user, password);
+                        var hosts = Object(roap, HOSTS_OBJECT_ID);
+                        var fileSystem = Object(roap, FILE_SYSTEM_OBJECT_ID);
+                        var localhost = ((HostModel[])await roap.InvokeMethodAsync(hosts, "Read", new object[] { this })).Single(h => h.Name == XPlatformShared.NetworkUtil.LocalHostName);
+                        var local = (FileSystemItemModel[])await roap.InvokeMethodAsync(fileSystem, "ReadEx", new object[] { this, localhost.Id, folder, true });
+                        Assert.Equal(new[] { "a.txt", "sub" }, local.Select(i => i.Name).OrderBy(n => n));
+                        Assert.True(local.Single(i => i.Name == "sub").IsDirectory);
+
+                        var host = (HostModel)await roap.InvokeMethodAsync(hosts, "Create", new object[] { this, sshd.HostModel() });
+                        try
+                        {
+                            var remote = (FileSystemItemModel[])await roap.InvokeMethodAsync(fileSystem, "ReadEx", new object[] { this, host.Id, folder, true });
+                            Assert.Equal(new[] { "..", "a.txt", "sub" }, remote.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
+                            Assert.True(remote.Single(i => i.Name == "sub").IsDirectory);
+                        }
+                        finally
+                        {
+                            await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
+                            client.Close();
+                        }
+                    }
+                    finally
+                    {
+                        ServiceStartTests.Stop(process, lockFile);
+                    }
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>
+        /// An sshd of this test on a loopback address of its own and port 31222, with its config and
+        /// host key in a temporary folder; it lets in the local account smsshell (made when missing)
+        /// with a password set for this run, and serves SFTP.
+        /// </summary>
+        private sealed class Sshd : IDisposable
+        {
+            private readonly string directory = Path.Combine(Path.GetTempPath(), "sms-sshd-" + Guid.NewGuid().ToString("N"));
+            private readonly Process process;
+            private readonly string password = Guid.NewGuid().ToString("N");
+            private readonly string address;
+
+            public Sshd()
+            {
+                Assert.True(File.Exists("/usr/sbin/sshd"), "openssh-server is not installed");
+                var random = new Random();
+                address = $"127.{random.Next(1, 250)}.{random.Next(1, 250)}.{random.Next(1, 250)}";
+                Run("/bin/sh", $"-c \"id {SSH_USER} || useradd -m -s /bin/sh {SSH_USER}\"");
+                Run("/usr/sbin/chpasswd", null, $"{SSH_USER}:{password}\n");
+                Directory.CreateDirectory(directory);
+                Directory.CreateDirectory("/run/sshd");
+                Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {directory}/host_key");
+                File.WriteAllText(Path.Combine(directory, "sshd_config"), string.Join("\n",
+                    $"ListenAddress {address}:{SSH_PORT}", $"HostKey {directory}/host_key", $"PidFile {directory}/sshd.pid", "UsePAM no",
+                    "PasswordAuthentication yes", "KbdInteractiveAuthentication no", $"AllowUsers {SSH_USER}", "Subsystem sftp internal-sftp", ""));
+                process = Process.Start(new ProcessStartInfo("/usr/sbin/sshd", $"-D -e -f {directory}/sshd_config") { UseShellExecute = false, RedirectStandardError = true });
+                WaitForPort(address, SSH_PORT);
+            }
+
+            /// <summary>A Unix host of that address that signs in to the sshd.</summary>
+            public HostModel HostModel()
+            {
+                var hostModel = new HostModel(address) { IsUnix = true };
+                hostModel.SftpClientModel.Enabled = true;
+                hostModel.SftpClientModel.Port = SSH_PORT;
+                hostModel.SftpClientModel.User = SSH_USER;
+                hostModel.SftpClientModel.Pswd = password;
+                return hostModel;
+            }
+
+            public void Dispose()
+            {
+                if (!process.HasExited)
+                    process.Kill();
+                process.WaitForExit(10000);
+                process.Dispose();
+                Directory.Delete(directory, true);
+            }
+        }
+
+        private static void Run(string file, string arguments, string input = null)
+        {
+            var psi = new ProcessStartInfo(file, arguments ?? string.Empty) { UseShellExecute = false, RedirectStandardInput = input != null, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var process = Process.Start(psi))
+            {
+                if (input != null)
+                {
+                    process.StandardInput.Write(input);
+                    process.StandardInput.Close();
+                }
+                var text = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                Assert.True(process.WaitForExit(30000), text);
+                Assert.True(process.ExitCode == 0, $"{file} {arguments}: {text}");
+            }
+        }
+
+        /// <summary>Waits until something listens on the address and port.</summary>
+        private static void WaitForPort(string address, int port)
+        {
+            var until = DateTime.Now.AddSeconds(20);
+            while (true)
+            {
+                try
+                {
+                    using (var tcp = new TcpClient())
+                    {
+                        tcp.Connect(address, port);
+                        return;
+                    }
+                }
+                catch (SocketException) when (DateTime.Now < until)
+                {
+                    Thread.Sleep(100);
+                }
             }
         }
 
