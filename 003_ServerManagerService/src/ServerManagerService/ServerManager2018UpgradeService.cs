@@ -2328,7 +2328,7 @@ namespace ServerManagerService
         /// consolidations is set, the others when not. Name, description, enabling, schedules,
         /// day/time exclusions, retention, action ids and rules and groups are taken for every
         /// type, whose value is the same in both editions; an equivalent existing template is
-        /// reused, and a template of a type this edition lacks is logged and skipped.
+        /// reused, and a template of a kind this edition has no monitor for is logged and skipped.
         /// </summary>
         private void ImportTemplates(ServerManagerLibrary.GroupModel importGroupModel, ServerManagerLibrary.GroupModel actionImportGroupModel, ServerManagerLibrary.GroupModel scheduleImportGroupModel, ServerManager.Lib.Dat.TemplatesDat legacyDat, bool consolidations)
         {
@@ -2339,8 +2339,8 @@ namespace ServerManagerService
                     continue;
                 }
 
-                var type = (ServerManagerLibrary.TemplateTypes)(ushort)cfg.TemplateType;
-                if (!Enum.IsDefined(typeof(ServerManagerLibrary.TemplateTypes), type))
+                var type = Convert(cfg.TemplateType);
+                if (type == ServerManagerLibrary.TemplateTypes.All)
                 {
                     Log(XPlatformShared.Level.Medium, "Template not imported.  Template type no longer supported.".AppendKvp(Resources.NAME, cfg.Name));
                     continue;
@@ -2402,6 +2402,63 @@ namespace ServerManagerService
                 m = TemplatesObject.Instance.Create(sender, m);
                 Log(XPlatformShared.Level.Low, Resources.CREATED.AppendKvp(Resources.TEMPLATE, m));
                 templateMappings[cfg.Id] = m;
+            }
+        }
+
+        /// <summary>
+        /// The monitor of this edition that does the work of a 2018 template type; All when there
+        /// is none (FTP, Oracle, process creation, the event-log and syslog monitors, syslog
+        /// consolidation and backup, file size and idle file).
+        /// </summary>
+        private ServerManagerLibrary.TemplateTypes Convert(ServerManager.Lib.Templates.TemplateTypes legacyType)
+        {
+            switch (legacyType)
+            {
+                case ServerManager.Lib.Templates.TemplateTypes.Ping: return ServerManagerLibrary.TemplateTypes.PingMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.ActiveDirectory: return ServerManagerLibrary.TemplateTypes.ADUserMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.Dns: return ServerManagerLibrary.TemplateTypes.DNSMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.Tcp: return ServerManagerLibrary.TemplateTypes.TCPPortMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.Cpu: return ServerManagerLibrary.TemplateTypes.CpuMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.Memory: return ServerManagerLibrary.TemplateTypes.MemoryMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.Throughput: return ServerManagerLibrary.TemplateTypes.TRMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.Http: return ServerManagerLibrary.TemplateTypes.HTTPMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.DomainExpiration: return ServerManagerLibrary.TemplateTypes.DomainExpiration;
+                case ServerManager.Lib.Templates.TemplateTypes.SslCertExpiration: return ServerManagerLibrary.TemplateTypes.SSLCertificate;
+                case ServerManager.Lib.Templates.TemplateTypes.DigitalSignatureExpiration: return ServerManagerLibrary.TemplateTypes.DigitalSignature;
+                case ServerManager.Lib.Templates.TemplateTypes.Smtp: return ServerManagerLibrary.TemplateTypes.SMTPMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.Imap: return ServerManagerLibrary.TemplateTypes.IMAPMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.Pop3: return ServerManagerLibrary.TemplateTypes.POP3Monitor;
+                case ServerManager.Lib.Templates.TemplateTypes.Dnsbl: return ServerManagerLibrary.TemplateTypes.DNSBLMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.Email: return ServerManagerLibrary.TemplateTypes.EmailMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.SqlServer: return ServerManagerLibrary.TemplateTypes.SqlServer;
+                case ServerManager.Lib.Templates.TemplateTypes.MySql:
+                case ServerManager.Lib.Templates.TemplateTypes.Odbc: return ServerManagerLibrary.TemplateTypes.DatabaseMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.TempFiles: return ServerManagerLibrary.TemplateTypes.UnusedTempFiles;
+                case ServerManager.Lib.Templates.TemplateTypes.WindowsService: return ServerManagerLibrary.TemplateTypes.ServiceMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.Process:
+                case ServerManager.Lib.Templates.TemplateTypes.ProcessResources: return ServerManagerLibrary.TemplateTypes.ProcessMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.Ntp: return ServerManagerLibrary.TemplateTypes.NTPMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.Registry: return ServerManagerLibrary.TemplateTypes.RegistryMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.WindowsSslCertExpiration: return ServerManagerLibrary.TemplateTypes.WindowsSSLCertificate;
+                case ServerManager.Lib.Templates.TemplateTypes.AccountLockout: return ServerManagerLibrary.TemplateTypes.AccountLockouts;
+                case ServerManager.Lib.Templates.TemplateTypes.PerformanceCounter: return ServerManagerLibrary.TemplateTypes.PerformanceCounterMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.DiskSpace: return ServerManagerLibrary.TemplateTypes.DiskSpace;
+                case ServerManager.Lib.Templates.TemplateTypes.Smart: return ServerManagerLibrary.TemplateTypes.Smart;
+                case ServerManager.Lib.Templates.TemplateTypes.Defrag: return ServerManagerLibrary.TemplateTypes.DefragAnalysis;
+                case ServerManager.Lib.Templates.TemplateTypes.DirectorySize:
+                case ServerManager.Lib.Templates.TemplateTypes.FileCount:
+                case ServerManager.Lib.Templates.TemplateTypes.DirectorySizeWatcher: return ServerManagerLibrary.TemplateTypes.DirectorySize;
+                case ServerManager.Lib.Templates.TemplateTypes.DirectoryCleaner: return ServerManagerLibrary.TemplateTypes.DirectoryCleaner;
+                case ServerManager.Lib.Templates.TemplateTypes.DirectoryWatcher: return ServerManagerLibrary.TemplateTypes.DirectoryWatcher;
+                case ServerManager.Lib.Templates.TemplateTypes.SnmpGet: return ServerManagerLibrary.TemplateTypes.SNMPGetMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.SnmpTrap: return ServerManagerLibrary.TemplateTypes.SNMPTrapMonitor;
+                case ServerManager.Lib.Templates.TemplateTypes.EventLogConsolidation: return ServerManagerLibrary.TemplateTypes.EventLogConsolidation;
+                case ServerManager.Lib.Templates.TemplateTypes.EventLogBackup: return ServerManagerLibrary.TemplateTypes.EventLogBackupItem;
+                case ServerManager.Lib.Templates.TemplateTypes.FileConsolidation: return ServerManagerLibrary.TemplateTypes.FileConsolidation;
+                case ServerManager.Lib.Templates.TemplateTypes.LogRepositoryRetentionPolicy: return ServerManagerLibrary.TemplateTypes.LogBackup;
+                case ServerManager.Lib.Templates.TemplateTypes.TextLogConsolidation: return ServerManagerLibrary.TemplateTypes.TextLogConsolidation;
+                case ServerManager.Lib.Templates.TemplateTypes.TextLogMonitor: return ServerManagerLibrary.TemplateTypes.TextLogMonitor;
+                default: return ServerManagerLibrary.TemplateTypes.All;
             }
         }
 

@@ -85,44 +85,10 @@ namespace ServerManager.Tests.Service
                 WriteDat(legacyDirectory, "templates.dat", 25, bw =>
                 {
                     WritePkIdDat(bw);
-                    bw.Write(1);
-                    WriteGroupAssignment(bw, 9, name);
-                    bw.Write((byte)2);
-                    WriteEnableDisable(bw);
-                    bw.Write(false);
-                    bw.Write((ushort)1001);
-                    // The base template, its schedules, exclusions, history, error actions and action ids.
-                    bw.Write((byte)1);
-                    bw.Write((byte)1);
-                    bw.Write(true);
-                    bw.Write((byte)1);
-                    bw.Write(0u);
-                    bw.Write(false);
-                    bw.Write(0u);
-                    bw.Write((byte)1);
-                    bw.Write((ushort)0);
-                    bw.Write(true);
-                    bw.Write((ushort)30);
-                    bw.Write((byte)1);
-                    WriteFkIds(bw);
-                    bw.Write((byte)1);
-                    bw.Write(false);
-                    bw.Write(false);
-                    bw.Write(0u);
-                    bw.Write((byte)1);
-                    bw.Write(false);
-                    WriteFkIds(bw);
-                    WriteFkIds(bw);
-                    // The server monitor's error rate, then the ping settings.
-                    bw.Write((byte)1);
-                    bw.Write((byte)1);
-                    bw.Write(false);
-                    bw.Write((ushort)3);
-                    bw.Write((ushort)15);
-                    bw.Write((byte)1);
-                    bw.Write((byte)1);
-                    bw.Write(1234);
-                    bw.Write(64);
+                    bw.Write(2);
+                    WriteServerMonitorTemplate(bw, 9, name, 1001, (byte)1, 1234, 64);
+                    // An FTP template: this edition has no FTP monitor, so it is not imported.
+                    WriteServerMonitorTemplate(bw, 10, name + "-ftp", 1004, (byte)1, (ushort)21, true, string.Empty, string.Empty, "/");
                 });
                 WriteDat(legacyDirectory, "hosttemplatelinks.dat", 19, bw =>
                 {
@@ -145,6 +111,7 @@ namespace ServerManager.Tests.Service
                         Assert.Equal(TemplateTypes.PingMonitor, template.Type);
                         Assert.Equal(1234, ((PingMonitorModel)template.TypeModel).Timeout);
                         Assert.Equal(64, ((PingMonitorModel)template.TypeModel).BufferLength);
+                        Assert.DoesNotContain((TemplateModel[])await roap.InvokeMethodAsync(templates, "Read", new object[] { this }), t => t.Name == name + "-ftp");
                         var links = (AssignmentsModel)await roap.InvokeMethodAsync(hosts, "ReadHostTemplateLinks", new object[] { this });
                         Assert.Contains(template.Id, links.Links[host.Id]);
                         await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
@@ -374,6 +341,58 @@ namespace ServerManager.Tests.Service
                 bw.Write((byte)1);
                 bw.Write(fileType);
                 content(bw);
+            }
+        }
+
+        /// <summary>
+        /// A 2018 server monitor template: its header, type, the base template (schedules,
+        /// exclusions, history, error actions, action ids), the error rate, then the type's own
+        /// settings.
+        /// </summary>
+        private static void WriteServerMonitorTemplate(BinaryWriter bw, uint id, string name, ushort type, params object[] settings)
+        {
+            WriteGroupAssignment(bw, id, name);
+            bw.Write((byte)2);
+            WriteEnableDisable(bw);
+            bw.Write(false);
+            bw.Write(type);
+            bw.Write((byte)1);
+            bw.Write((byte)1);
+            bw.Write(true);
+            bw.Write((byte)1);
+            bw.Write(0u);
+            bw.Write(false);
+            bw.Write(0u);
+            bw.Write((byte)1);
+            bw.Write((ushort)0);
+            bw.Write(true);
+            bw.Write((ushort)30);
+            bw.Write((byte)1);
+            WriteFkIds(bw);
+            bw.Write((byte)1);
+            bw.Write(false);
+            bw.Write(false);
+            bw.Write(0u);
+            bw.Write((byte)1);
+            bw.Write(false);
+            WriteFkIds(bw);
+            WriteFkIds(bw);
+            bw.Write((byte)1);
+            bw.Write((byte)1);
+            bw.Write(false);
+            bw.Write((ushort)3);
+            bw.Write((ushort)15);
+            bw.Write((byte)1);
+            foreach (var setting in settings)
+            {
+                switch (setting)
+                {
+                    case byte b: bw.Write(b); break;
+                    case ushort u: bw.Write(u); break;
+                    case int i: bw.Write(i); break;
+                    case bool f: bw.Write(f); break;
+                    default: bw.Write((string)setting); break;
+                }
             }
         }
 
