@@ -42,6 +42,82 @@ namespace ServerManagerService
             }
         }
         /// <summary>
+        /// Syncs the filter sets with the current host and template: sets of items the template no
+        /// longer has go, each item's sets take its current filters, and each file now matching the
+        /// item's name gets a set of its own (one gone drops out); an item with no matching file here
+        /// (a mask with none yet, or the files of an agent's host) keeps one set with no file. The
+        /// result list follows. A deleted host or template clears all sets; a disabled one leaves
+        /// them as they are.
+        /// </summary>
+        public override void Refresh(BaseMonitor monitor)
+        {
+            lock (filterImplss)
+            {
+                HostModel hostModel = HostsObject.Instance.dat.GetItem(HostModel.Id);
+                TemplateModel templateModel = TemplatesObject.Instance.dat.GetItem(TemplateModel.Id);
+                if (hostModel == null || templateModel == null)
+                {
+                    filterImplss.Clear();
+                    return;
+                }
+                HostModel = hostModel;
+                TemplateModel = templateModel;
+                var typeModel = (TemplateModel.TypeModel as TBaseTemplateLogCollectionModel)?.TypeModel as TTextLogBaseModel;
+                if (!HostModel.ExecutionEnabledModel.Enabled || !TemplateModel.ExecutionEnabledModel.Enabled || typeModel == null)
+                {
+                    return;
+                }
+
+                filterImplss.RemoveAll(impls => typeModel.GetItemModel(impls.ItemModel.Name) == null);
+                try
+                {
+                    using (FileSystemService fss = new FileSystemService(HostModel, cts))
+                    {
+                        foreach (TItemModel itemModel in typeModel.ItemModels)
+                        {
+                            List<string> matchingFiles = fss.GetMatchingFiles(itemModel.Name, (itemModel as IUsePreviousDayModel)?.UsePreviousDay ?? false);
+                            foreach (TextLogItemModelFilterImpls impls in GetItemModelFilterImpls(itemModel))
+                            {
+                                foreach (string removal in impls.FileNames.Where(f => !matchingFiles.Contains(f)).ToArray())
+                                {
+                                    impls.RemoveFile(removal);
+                                    MonitorsObject.Instance.ChildItemDeleted(HostModel.Id, CreateNodeModel(TemplateModel, itemModel.Name, removal));
+                                }
+                            }
+                            filterImplss.RemoveAll(impls => impls.ItemModel.Name == itemModel.Name && impls.FileNames.Count == 0);
+                            foreach (string matchingFile in matchingFiles)
+                            {
+                                if (GetItemModelFilterImpls(itemModel, matchingFile) == null)
+                                {
+                                    var impls = new TextLogItemModelFilterImpls(monitor, itemModel);
+                                    impls.AddFile(matchingFile);
+                                    filterImplss.Add(impls);
+                                    MonitorsObject.Instance.ChildItemCreated(HostModel.Id, CreateNodeModel(TemplateModel, itemModel.Name, matchingFile));
+                                }
+                            }
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    monitor.Log(e);
+                }
+                foreach (TItemModel itemModel in typeModel.ItemModels)
+                {
+                    List<TextLogItemModelFilterImpls> implses = GetItemModelFilterImpls(itemModel);
+                    foreach (TextLogItemModelFilterImpls impls in implses)
+                    {
+                        impls.Refresh(monitor, itemModel);
+                    }
+                    if (implses.Count == 0)
+                    {
+                        filterImplss.Add(new TextLogItemModelFilterImpls(monitor, itemModel));
+                    }
+                }
+                SynchronizeResult();
+            }
+        }
+        /// <summary>
         /// Clears the watchers when a schedule exclusion starts; the history warning is written
         /// only if something was actually running.
         /// </summary>
