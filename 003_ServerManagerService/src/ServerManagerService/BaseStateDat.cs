@@ -453,7 +453,7 @@ namespace ServerManagerService
         {
             get
             {
-                return SResultModel.ResultModel.EndTime ?? SResultModel.ResultModel.StartTime;
+                return SResultModel.EndTime ?? SResultModel.StartTime;
             }
         }
 
@@ -461,7 +461,7 @@ namespace ServerManagerService
         {
             get
             {
-                return SResultModel.ResultModel.State;
+                return SResultModel.ResultModel?.State ?? ResultState.Unknown;
             }
         }
 
@@ -469,7 +469,7 @@ namespace ServerManagerService
         {
             get
             {
-                return (byte)SResultModel.ResultModel.State;
+                return (byte)MonitorState;
             }
         }
 
@@ -477,7 +477,7 @@ namespace ServerManagerService
         {
             get
             {
-                return SResultModel.ResultModel.DisplayMessage;
+                return SResultModel.DisplayMessage;
             }
         }
 
