@@ -78,7 +78,9 @@ namespace ServerManager.Tests.Service
                         template = (TemplateModel)await roap.InvokeMethodAsync(templatesObject, "Create", new object[] { this, template });
                         created.Add(template);
                         Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, template.Id }));
-                        await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, template.Id } });
+                        // A template with no schedule also runs on the service's own passes: one may be under way.
+                        try { await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, template.Id } }); }
+                        catch (Exception e) when (e.Message == ServerManagerLibrary.Resources.ALREADY_RUNNING) { }
                     }
                     var sw = Stopwatch.StartNew();
                     foreach (var template in created)
