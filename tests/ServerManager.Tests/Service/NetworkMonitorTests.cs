@@ -560,9 +560,10 @@ namespace ServerManager.Tests.Service
         }
 
         /// <summary>
-        /// The database monitor against MariaDB: the query's value (OK, and critical when the trigger's
-        /// comparison meets it) and a wrong password; SQL Server, Oracle and ODBC, LDAP, SSH and the AD user
-        /// monitor have no peer here and end in their client's connection failure.
+        /// The database monitor against MariaDB, through MySql.Data and through ODBC (unixODBC with MariaDB's
+        /// driver): the query's value (OK, and critical when the trigger's comparison meets it) and a wrong
+        /// password; SQL Server, Oracle, LDAP, SSH and the AD user monitor have no peer here and end in their
+        /// client's connection failure.
         /// </summary>
         [Fact]
         public async Task DatabaseMonitorsQueryMariaDbAndReportClientFailures()
@@ -578,7 +579,7 @@ namespace ServerManager.Tests.Service
                     ("mysql wrong password", new DatabaseMonitorModel { DatabaseType = DatabaseMonitorTypes.MySql, ConnectionString = mysql.Replace(password, "wrong"), Query = "SELECT 1" }),
                     ("sqlserver", new DatabaseMonitorModel { DatabaseType = DatabaseMonitorTypes.SqlServer, ConnectionString = $"Server=127.0.0.1,{CLOSED_PORT};User Id=sa;Password=x;Connect Timeout=5", Query = "SELECT 1" }),
                     ("oracle", new DatabaseMonitorModel { DatabaseType = DatabaseMonitorTypes.Oracle, ConnectionString = $"Data Source=127.0.0.1:{CLOSED_PORT}/XE;User Id=system;Password=x", Query = "SELECT 1 FROM DUAL" }),
-                    ("odbc", new DatabaseMonitorModel { DatabaseType = DatabaseMonitorTypes.Odbc, ConnectionString = "Driver={MariaDB};Server=127.0.0.1", Query = "SELECT 1" }),
+                    ("odbc", new DatabaseMonitorModel { DatabaseType = DatabaseMonitorTypes.Odbc, ConnectionString = $"Driver={{MariaDB Unicode}};Server=127.0.0.1;Port=3306;Uid={user};Pwd={password}", Query = "SELECT 6 * 7" }),
                     ("ldap", new LdapMonitorModel { Port = CLOSED_PORT }),
                     ("ssh", new SshMonitorModel { Command = "echo h9", Timeout = 5000 }),
                     ("ad user", new ADUserMonitorModel { UserNames = new StringListModel { "h9" } }));
@@ -588,11 +589,11 @@ namespace ServerManager.Tests.Service
                 AssertResult(results, "mysql wrong password", ResultState.Error, "Access denied");
                 AssertResult(results, "sqlserver", ResultState.Error);
                 AssertResult(results, "oracle", ResultState.Error);
-                AssertResult(results, "odbc", ResultState.Error);
+                AssertResult(results, "odbc", ResultState.OK, "42");
                 AssertResult(results, "ldap", ResultState.Critical);
                 AssertResult(results, "ssh", ResultState.Critical, "30999");
                 AssertResult(results, "ad user", ResultState.Error);
-                foreach (var name in new[] { "sqlserver", "oracle", "odbc", "ldap", "ssh", "ad user" })
+                foreach (var name in new[] { "sqlserver", "oracle", "ldap", "ssh", "ad user" })
                     output.WriteLine($"{name}: {results[name].State} {results[name].DisplayMessage}");
             }
             finally
