@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Diagnostics;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using ServerManagerLibrary;
 using XPlatform.Client;
@@ -71,6 +74,154 @@ namespace ServerManager.Tests.Service
             finally
             {
                 ServiceStartTests.Stop(process, lockFile);
+            }
+        }
+
+        private static string AgentDirectory => Path.Combine(ServiceStartTests.RootDirectory, "001_ServerManagerAgent", "bin", "Debug", "net48");
+
+        private static string AgentLog => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Server Manager Agent 2022", "Logs", "Agent.log");
+
+        /// <summary>What the agent logged since the given length of its log.</summary>
+        private static string AgentLogSince(long length)
+        {
+            using (var stream = new FileStream(AgentLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            {
+                stream.Position = Math.Min(length, stream.Length);
+                return new StreamReader(stream).ReadToEnd();
+            }
+        }
+
+        private static long AgentLogLength => File.Exists(AgentLog) ? new FileInfo(AgentLog).Length : 0;
+
+        /// <summary>Starts the agent as README says; what it prints goes to output.</summary>
+        private static Process StartAgent(string lockFile, StringBuilder output)
+        {
+            var psi = new ProcessStartInfo("mono-service", $"--no-daemon -l:{lockFile} \"{Path.Combine(AgentDirectory, "ServerManagerAgent.exe")}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = AgentDirectory,
+            };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            var process = Process.Start(psi);
+            DataReceivedEventHandler onLine = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            process.OutputDataReceived += onLine;
+            process.ErrorDataReceived += onLine;
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        private static async Task<T> Poll<T>(Func<Task<T>> read, Func<T, bool> done, string what, Func<T, string> describe = null)
+        {
+            var until = DateTime.Now.AddSeconds(90);
+            T value = await read();
+            while (!done(value) && DateTime.Now < until)
+            {
+                await Task.Delay(1000);
+                value = await read();
+            }
+            Assert.True(done(value), what + " " + describe?.Invoke(value));
+            return value;
+        }
+
+        /// <summary>
+        /// The agent, started as README says with the service running: its hello makes this machine a host; a
+        /// directory-size template and a text-log template assigned to that host run on the agent, and their
+        /// result and log lines reach the service. With the service stopped the agent logs the failure.
+        /// </summary>
+        [Fact]
+        public async Task TheAgentRunsItsTemplatesAndTheServiceKeepsTheirResults()
+        {
+            var usersFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml");
+            string user = "agt" + Guid.NewGuid().ToString("N").Substring(0, 8), password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(usersFile, "anonymous", null, null);
+            WinAuthUserStore.SetUser(usersFile, user, null, password, "Administrators");
+            string name = "agent test " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var folder = Path.Combine(Path.GetTempPath(), name.Replace(' ', '-'));
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, "a.bin"), new byte[3000]);
+            var logFile = Path.Combine(folder, "app.log");
+            File.WriteAllText(logFile, "first line\r\nsecond line\r\n");
+
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var agentLock = Path.Combine(Path.GetTempPath(), $"agent-test-{Guid.NewGuid():N}.lock");
+            var agentOutput = new StringBuilder();
+            var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+            Process agent = null;
+            HostModel host = null;
+            var templateIds = new List<uint>();
+            var (client, roap, templates) = ServiceStartTests.SignIn(user, password);
+            var hosts = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == "5B0E60D6C1A94B0C9B1B3F8E2A7D4C11");
+            var monitors = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == "CD56E278DCDF43A692AD9E20C383F192");
+            var logs = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == "7A738BDEB9B54565AD2607F7F38BC1D6");
+            var providers = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == "C76BED8F7B7A4011AC6029E12B32A9B9");
+            var schedules = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == "E7372729096D4D80A2BDAB93E1C830EE");
+            ScheduleModel schedule = null;
+            try
+            {
+                var hostName = Dns.GetHostName();
+                host = ((HostModel[])await roap.InvokeMethodAsync(hosts, "Read", new object[] { this })).SingleOrDefault(h => h.Name == hostName)
+                    ?? (HostModel)await roap.InvokeMethodAsync(hosts, "Create", new object[] { this, new HostModel(hostName) });
+
+                schedule = (ScheduleModel)await roap.InvokeMethodAsync(schedules, "Create", new object[] { this, new ScheduleModel { Name = name, FixedModel = new FixedScheduleModel { FrequencyType = FrequencyTypes.MinuteIncrements, EveryXMinutes = 1 } } });
+                var sizeItem = new DirectorySizeMonitorItemModel(folder);
+                sizeItem.WarningSizeModel = new DiskMonitorSizeModel { MaxEnabled = true, MaxOperandType = OperandTypes.GreaterThan, MaxThreshold = 2, MaxUnits = SizeThresholdUnitTypes.KB };
+                var sizeModel = new DirectorySizeMonitorAgentModel();
+                sizeModel.ItemModels.Add(sizeItem);
+                var textModel = new TextLogConsolidationModel();
+                textModel.ItemModels.Add(new TextLogConsolidationItemModel { Mask = Path.Combine(folder, "*.log") });
+                foreach (var (type, typeModel) in new (TemplateTypes, BaseModel)[]
+                {
+                    (TemplateTypes.DirectorySize, sizeModel),
+                    (TemplateTypes.LogConsolidation, new LogConsolidationModel { LogType = LogTypes.TextLogs, TypeModel = textModel }),
+                })
+                {
+                    var template = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, new TemplateModel(type) { Name = name + " " + type, IsAgentTemplate = true, TypeModel = (BaseTemplateTypeModel)typeModel, SchedulesModel = new SchedulesModel { ScheduleId = schedule.Id } } });
+                    templateIds.Add(template.Id);
+                    Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, template.Id }));
+                }
+
+                // The agent gets the templates that are due when it says hello; by then the service's
+                // minute timer has also set up the text-log template's state.
+                await Poll(async () => (MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { host.Id, templateIds[0] } }),
+                    s => s.NextTimeToExecute <= DateTime.Now.AddSeconds(-5), "The directory size template was not scheduled");
+                agent = StartAgent(agentLock, agentOutput);
+
+                var size = await Poll(async () => (SResultModel[])await roap.InvokeMethodAsync(monitors, "GetResultModels", new object[] { this, host.Id, templateIds[0] }),
+                    r => r.Any(i => i?.ResultModel is DirectorySizeMonitorItemResultModel), "No directory size result");
+                var sizeResult = (DirectorySizeMonitorItemResultModel)size.Single().ResultModel;
+                Assert.Equal((3025ul, ResultState.Warning), (sizeResult.DirectorySize, sizeResult.State));
+
+                var primary = ((DataProviderModel[])await roap.InvokeMethodAsync(providers, "Read", new object[] { this })).First(p => p.TypeModel.Role == DataProviderRoleTypes.Primary);
+                var lines = await Poll(async () => (TableReadResponse)await roap.InvokeMethodAsync(logs, "GetTextLogTable", new object[] { this, primary.Id, hostName, textModel.ItemModels[0].Mask, logFile, new TextLogReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 100 }, false }),
+                    r => r?.DataTable?.Rows.Count == 2, "The log lines did not reach the store", r => $"{r?.DataTable?.Rows.Count} {r?.Error}");
+                Assert.Equal(new[] { "second line", "first line" }, lines.DataTable.Rows.Select(r => r.Cells.OfType<string>().Single(c => c.EndsWith(" line"))));
+            }
+            finally
+            {
+                foreach (var id in templateIds)
+                    await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, id });
+                if (schedule != null)
+                    await roap.InvokeMethodAsync(schedules, "Delete", new object[] { this, schedule.Id });
+                client.Close();
+                if (agent != null)
+                    ServiceStartTests.Stop(agent, agentLock);
+                ServiceStartTests.Stop(process, lockFile);
+                Directory.Delete(folder, true);
+            }
+
+            // With no service the agent logs why it could not connect, and tries again later.
+            var logLength = AgentLogLength;
+            agent = StartAgent(agentLock, new StringBuilder());
+            try
+            {
+                await Poll(() => Task.FromResult(AgentLogSince(logLength)), o => o.Contains("Connection refused"), "The agent did not log the failure");
+            }
+            finally
+            {
+                ServiceStartTests.Stop(agent, agentLock);
             }
         }
     }
