@@ -162,7 +162,6 @@ namespace ServerManager
                             case DataTableDataTypes.NotSet:
                             case DataTableDataTypes.Int:
                             case DataTableDataTypes.Byte:
-                            case DataTableDataTypes.Date:
                             case DataTableDataTypes.DateTime:
                             case DataTableDataTypes.BigInt:
                             case DataTableDataTypes.Enum:

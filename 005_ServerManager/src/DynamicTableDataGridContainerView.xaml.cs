@@ -147,7 +147,7 @@ namespace ServerManager
                     // A trailing message column is left out only when the table has more than four
                     // columns and it is the last one; tables with four or fewer columns still show
                     // it.
-                    if (i == (table.Columns.Count - 1) && table.Columns.Count > 4 && columnModel.ColumnName == Resources.MESSAGE) continue;
+                    if (i == (table.Columns.Count - 1) && table.Columns.Count > 4 && columnModel.ColumnName == ServerManagerLibrary.Resources.MESSAGE) continue;
                     switch (columnModel.DataType)
                     {
                         case DataTableDataTypes.Hidden:

@@ -69,75 +69,75 @@ namespace ServerManager
                             {
                                 this.vm.TypeModel.StatusImage = true;
                             }
-                            else if (colName == Resources.STATUS)
+                            else if (colName == ServerManagerLibrary.Resources.STATUS)
                             {
                                 this.vm.TypeModel.Status = true;
                             }
-                            else if (colName == Resources.HOST)
+                            else if (colName == ServerManagerLibrary.Resources.HOST)
                             {
                                 this.vm.TypeModel.Host = true;
                             }
-                            else if (colName == Resources.HOST_INVENTORY_OS_VERSION)
+                            else if (colName == ServerManagerLibrary.Resources.HOST_INVENTORY_OS_VERSION)
                             {
                                 this.vm.TypeModel.OSVersion = true;
                             }
-                            else if (colName == Resources.HOST_INVENTORY_OS_BUILD)
+                            else if (colName == ServerManagerLibrary.Resources.HOST_INVENTORY_OS_BUILD)
                             {
                                 this.vm.TypeModel.OSBuildNumber = true;
                             }
-                            else if (colName == Resources.MAC_ADDRESS)
+                            else if (colName == ServerManagerLibrary.Resources.MAC_ADDRESS)
                             {
                                 this.vm.TypeModel.MacAddress = true;
                             }
-                            else if (colName == Resources.IP_LOCAL)
+                            else if (colName == ServerManagerLibrary.Resources.IP_LOCAL)
                             {
                                 this.vm.TypeModel.LocalIp = true;
                             }
-                            else if (colName == Resources.IP_REMOTE)
+                            else if (colName == ServerManagerLibrary.Resources.IP_REMOTE)
                             {
                                 this.vm.TypeModel.RemoteIp = true;
                             }
-                            else if (colName == Resources.LOCALE)
+                            else if (colName == ServerManagerLibrary.Resources.LOCALE)
                             {
                                 this.vm.TypeModel.Locale = true;
                             }
-                            else if (colName == Resources.HOST_INVENTORY_CLIENT_PRODUCT)
+                            else if (colName == ServerManagerLibrary.Resources.HOST_INVENTORY_CLIENT_PRODUCT)
                             {
                                 this.vm.TypeModel.ClientProduct = true;
                             }
-                            else if (colName == Resources.CLIENT_VERSION)
+                            else if (colName == ServerManagerLibrary.Resources.CLIENT_VERSION)
                             {
                                 this.vm.TypeModel.ClientVersion = true;
                             }
-                            else if (colName == Resources.HOST_INVENTORY_LAST_CONNECTED)
+                            else if (colName == ServerManagerLibrary.Resources.HOST_INVENTORY_LAST_CONNECTED)
                             {
                                 this.vm.TypeModel.LastConnection = true;
                             }
-                            else if (colName == Resources.HOST_INVENTORY_LAST_INVENTORY)
+                            else if (colName == ServerManagerLibrary.Resources.HOST_INVENTORY_LAST_INVENTORY)
                             {
                                 this.vm.TypeModel.LastInventory = true;
                             }
-                            else if (colName == Resources.ARCHITECTURE)
+                            else if (colName == ServerManagerLibrary.Resources.ARCHITECTURE)
                             {
                                 this.vm.TypeModel.Architecture = true;
                             }
-                            else if (colName == Resources.CLOCK_SPEED)
+                            else if (colName == ServerManagerLibrary.Resources.CLOCK_SPEED)
                             {
                                 this.vm.TypeModel.ClockSpeed = true;
                             }
-                            else if (colName == Resources.CORES)
+                            else if (colName == ServerManagerLibrary.Resources.CORES)
                             {
                                 this.vm.TypeModel.Cores = true;
                             }
-                            else if (colName == Resources.MEMORY)
+                            else if (colName == ServerManagerLibrary.Resources.MEMORY)
                             {
                                 this.vm.TypeModel.Memory = true;
                             }
-                            else if (colName == Resources.MESSAGE)
+                            else if (colName == ServerManagerLibrary.Resources.MESSAGE)
                             {
                                 this.vm.TypeModel.Message = true;
                             }
-                            else if (colName == Resources.TEMPLATE_COUNT)
+                            else if (colName == ServerManagerLibrary.Resources.TEMPLATE_COUNT)
                             {
                                 this.vm.TypeModel.TemplateCount = true;
                             }
@@ -176,92 +176,92 @@ namespace ServerManager
 
                     if (this.vm.TypeModel.Status == true)
                     {
-                        columns.Add(Resources.STATUS);
+                        columns.Add(ServerManagerLibrary.Resources.STATUS);
                     }
 
                     if (this.vm.TypeModel.Host == true)
                     {
-                        columns.Add(Resources.HOST);
+                        columns.Add(ServerManagerLibrary.Resources.HOST);
                     }
 
                     if (this.vm.TypeModel.OSVersion == true)
                     {
-                        columns.Add(Resources.HOST_INVENTORY_OS_VERSION);
+                        columns.Add(ServerManagerLibrary.Resources.HOST_INVENTORY_OS_VERSION);
                     }
 
                     if (this.vm.TypeModel.OSBuildNumber == true)
                     {
-                        columns.Add(Resources.HOST_INVENTORY_OS_BUILD);
+                        columns.Add(ServerManagerLibrary.Resources.HOST_INVENTORY_OS_BUILD);
                     }
 
                     if (this.vm.TypeModel.MacAddress == true)
                     {
-                        columns.Add(Resources.MAC_ADDRESS);
+                        columns.Add(ServerManagerLibrary.Resources.MAC_ADDRESS);
                     }
 
                     if (this.vm.TypeModel.LocalIp == true)
                     {
-                        columns.Add(Resources.IP_LOCAL);
+                        columns.Add(ServerManagerLibrary.Resources.IP_LOCAL);
                     }
 
                     if (this.vm.TypeModel.RemoteIp == true)
                     {
-                        columns.Add(Resources.IP_REMOTE);
+                        columns.Add(ServerManagerLibrary.Resources.IP_REMOTE);
                     }
 
                     if (this.vm.TypeModel.Locale == true)
                     {
-                        columns.Add(Resources.LOCALE);
+                        columns.Add(ServerManagerLibrary.Resources.LOCALE);
                     }
 
                     if (this.vm.TypeModel.ClientProduct == true)
                     {
-                        columns.Add(Resources.HOST_INVENTORY_CLIENT_PRODUCT);
+                        columns.Add(ServerManagerLibrary.Resources.HOST_INVENTORY_CLIENT_PRODUCT);
                     }
 
                     if (this.vm.TypeModel.ClientVersion == true)
                     {
-                        columns.Add(Resources.CLIENT_VERSION);
+                        columns.Add(ServerManagerLibrary.Resources.CLIENT_VERSION);
                     }
 
                     if (this.vm.TypeModel.LastConnection == true)
                     {
-                        columns.Add(Resources.HOST_INVENTORY_LAST_CONNECTED);
+                        columns.Add(ServerManagerLibrary.Resources.HOST_INVENTORY_LAST_CONNECTED);
                     }
 
                     if (this.vm.TypeModel.LastInventory == true)
                     {
-                        columns.Add(Resources.HOST_INVENTORY_LAST_INVENTORY);
+                        columns.Add(ServerManagerLibrary.Resources.HOST_INVENTORY_LAST_INVENTORY);
                     }
 
                     if (this.vm.TypeModel.Architecture == true)
                     {
-                        columns.Add(Resources.ARCHITECTURE);
+                        columns.Add(ServerManagerLibrary.Resources.ARCHITECTURE);
                     }
 
                     if (this.vm.TypeModel.ClockSpeed == true)
                     {
-                        columns.Add(Resources.CLOCK_SPEED);
+                        columns.Add(ServerManagerLibrary.Resources.CLOCK_SPEED);
                     }
 
                     if (this.vm.TypeModel.Cores == true)
                     {
-                        columns.Add(Resources.CORES);
+                        columns.Add(ServerManagerLibrary.Resources.CORES);
                     }
 
                     if (this.vm.TypeModel.Memory == true)
                     {
-                        columns.Add(Resources.MEMORY);
+                        columns.Add(ServerManagerLibrary.Resources.MEMORY);
                     }
 
                     if (this.vm.TypeModel.Message == true)
                     {
-                        columns.Add(Resources.MESSAGE);
+                        columns.Add(ServerManagerLibrary.Resources.MESSAGE);
                     }
 
                     if (this.vm.TypeModel.TemplateCount == true)
                     {
-                        columns.Add(Resources.TEMPLATE_COUNT);
+                        columns.Add(ServerManagerLibrary.Resources.TEMPLATE_COUNT);
                     }
 
                     StringCollection savedColumns = new StringCollection();

@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
+using ServerManagerWindowsLibrary.Tray;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -4,8 +4,6 @@ using Newtonsoft.Json;
 using Microsoft.Win32;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
-using Ookii.Dialogs.Wpf;
-using RoslynPad.Editor;
 using GongSolutions.Wpf.DragDrop;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;

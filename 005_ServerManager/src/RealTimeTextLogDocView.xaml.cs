@@ -1,4 +1,3 @@
-using ServerManagerLibrary.UnixLogs;
 using ServerManagerLibrary;
 using System;
 using System.Windows;

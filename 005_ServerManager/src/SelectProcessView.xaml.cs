@@ -1,4 +1,3 @@
-using ServerManagerIO;
 using ServerManagerLibrary;
 using System;
 using System.CodeDom;

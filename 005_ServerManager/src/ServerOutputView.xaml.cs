@@ -1,6 +1,5 @@
 namespace ServerManager
 {
-    using FlatBaseViewItemControls;
     using ServerManagerLibrary;
     using System;
     using System.Collections.Specialized;

@@ -73,7 +73,7 @@ namespace ServerManager
             {
                 // Any failure, including impersonation failure, is reported as the UAC error
                 // message with the original message appended.
-                throw new Exception(Resources.ERROR_UAC.AppendKvp(Resources.ERROR, e.Message));
+                throw new Exception(ServerManagerLibrary.Resources.ERROR_UAC.AppendKvp(ServerManagerLibrary.Resources.ERROR, e.Message));
             }
         }
 
@@ -110,9 +110,9 @@ namespace ServerManager
             {                                         
                 // Validation runs before the busy flag is set, so a validation failure is reported
                 // through the catch block without showing the wait state.
-                if (!vm.Validate()) throw new Exception(Resources.VALIDATION_ERRORS);                
+                if (!vm.Validate()) throw new Exception(ServerManagerLibrary.Resources.VALIDATION_ERRORS);                
                 vm.IsWaitingForResult = true;
-                Commands.DisplayInformation(Resources.RESTARTING_SERVICE_LOGON_AS);
+                Commands.DisplayInformation(ServerManagerLibrary.Resources.RESTARTING_SERVICE_LOGON_AS);
                 var hostModel = new HostModel(MainViewModel.Instance.IpcHost);
                 Exception ex = null;
                 await Task.Run(async () =>
@@ -141,7 +141,7 @@ namespace ServerManager
                 // A worker failure is rethrown on the UI thread, so it shows through the same
                 // catch block and SaveAsync returns false.
                 if (ex != null) throw ex;
-                Commands.DisplaySuccess(Resources.RESTART_SERVICE_SUCCESS);
+                Commands.DisplaySuccess(ServerManagerLibrary.Resources.RESTART_SERVICE_SUCCESS);
                 return true;
             }
             catch (Exception ex)

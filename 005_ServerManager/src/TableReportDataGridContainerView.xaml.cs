@@ -154,7 +154,7 @@ namespace ServerManager
                     // than four enabled columns have been counted, including itself. Example: five
                     // enabled columns with Message last means Message is dropped; four means it is
                     // kept.
-                    if (i == dataTable.Columns.Count - 1 && addedColumnCount > 4 && columnModel.ColumnName == Resources.MESSAGE)
+                    if (i == dataTable.Columns.Count - 1 && addedColumnCount > 4 && columnModel.ColumnName == ServerManagerLibrary.Resources.MESSAGE)
                     {
                         continue;
                     }
@@ -162,7 +162,6 @@ namespace ServerManager
                     switch (columnModel.DataType)
                     {
                         case DataTableDataTypes.BYTE:
-                        case DataTableDataTypes.DATE:
                         case DataTableDataTypes.DATE_TIME:
                         case DataTableDataTypes.DECIMAL:
                         case DataTableDataTypes.DOUBLE:

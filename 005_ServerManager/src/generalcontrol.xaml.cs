@@ -1,4 +1,3 @@
-using ActiproSoftware.Windows.Controls.PropertyGrid.Controls;
 using ServerManagerLibrary;
 using System;
 using System.Windows;

@@ -29,7 +29,7 @@ namespace ServerManagerWindowsLibrary
         /// <summary>For a host given by name only: no account to sign in with, so none is taken.</summary>
         public Impersonation(string host, IBaseLogger logger) : this(new HostModel(host), logger) { }
 
-        public Impersonation(HostModel hostModel, IBaseLogger logger)
+        public Impersonation(HostModel hostModel, IBaseLogger logger = null)
         {
             if (hostModel == null || !hostModel.LogonAs || string.IsNullOrEmpty(hostModel.UserName))
             {

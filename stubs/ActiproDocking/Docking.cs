@@ -76,6 +76,11 @@ namespace ActiproSoftware.Windows.Controls.Docking
     /// Makes a tool window for each item of ToolItemsSource and a document window for each item of
     /// DocumentItemsSource, with the view the template selectors choose for the item.
     /// </summary>
+    /// <summary>The document area of a dock site: what it holds fills the site.</summary>
+    public class Workspace : ContentControl
+    {
+    }
+
     public class DockSite : ContentControl
     {
         private readonly StackPanel toolPanel = new StackPanel();

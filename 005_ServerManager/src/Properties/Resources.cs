@@ -35,6 +35,8 @@ namespace ServerManager.Properties
 
         public static string VALIDATION_ERROR_HOST => ServerManagerLibrary.Resources.VALIDATION_ERROR_HOST;
 
+        public static string MESSAGE => ServerManagerLibrary.Resources.MESSAGE;
+
         public static string SELECT_NO_ITEMS_SELECTED => ServerManagerLibrary.Resources.SELECT_NO_ITEMS_SELECTED;
     }
 }

@@ -289,5 +289,29 @@ namespace ServerManager.Properties
             get => (bool)this[nameof(EvtFailureAudit)];
             set => this[nameof(EvtFailureAudit)] = value;
         }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool FimOK
+        {
+            get => (bool)this[nameof(FimOK)];
+            set => this[nameof(FimOK)] = value;
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool FimWarning
+        {
+            get => (bool)this[nameof(FimWarning)];
+            set => this[nameof(FimWarning)] = value;
+        }
+
+        /// <summary>The columns the host inventory grid shows (none saved: all).</summary>
+        [UserScopedSetting]
+        public System.Collections.Specialized.StringCollection HostSummaryColumns
+        {
+            get => (System.Collections.Specialized.StringCollection)this[nameof(HostSummaryColumns)];
+            set => this[nameof(HostSummaryColumns)] = value;
+        }
     }
 }

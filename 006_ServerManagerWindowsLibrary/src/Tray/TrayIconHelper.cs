@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Microsoft.Win32;
 
 namespace ServerManagerWindowsLibrary.Tray
 {
@@ -31,6 +32,38 @@ namespace ServerManagerWindowsLibrary.Tray
                         process.Kill();
                 }
             }
+        }
+    
+        private const string RUN_KEY = @"Software\Microsoft\Windows\CurrentVersion\Run";
+
+        /// <summary>Whether the tray icon starts when the user signs in (its value under the user's Run key).</summary>
+        public static bool IsEnabled()
+        {
+            using (var key = Registry.CurrentUser.OpenSubKey(RUN_KEY))
+                return key?.GetValue(PROCESS_NAME) != null;
+        }
+
+        /// <summary>Starts the tray icon now and whenever the user signs in.</summary>
+        public static void EnableTrayIcon()
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(RUN_KEY))
+                key.SetValue(PROCESS_NAME, "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, PROCESS_NAME + ".exe") + "\"");
+            Start();
+        }
+
+        /// <summary>Closes the tray icon and no longer starts it when the user signs in.</summary>
+        public static void DisableTrayIcon()
+        {
+            using (var key = Registry.CurrentUser.OpenSubKey(RUN_KEY, true))
+                key?.DeleteValue(PROCESS_NAME, false);
+            Close();
+        }
+
+        /// <summary>Closes and starts the tray icon again (it reads the language when it starts).</summary>
+        public static void Restart()
+        {
+            Close();
+            Start();
         }
     }
 }

@@ -56,6 +56,31 @@ namespace XPlatformShared.Data
         Status = 60,
         // a column that DynamicFlatDetailsDataGrid leaves out
         EMPTY = 61,
+        // the console's table and dynamic grids' column types (DynamicTable-, DynamicGroupByTable- and
+        // TableReportDataGridContainerView switch on them next to the ones above)
+        NotSet = 62,
+        DateNullable = 63,
+        CrossTabLevel = 64,
+        CellEnum = 65,
+        Hidden = 66,
+        NumKb = 67,
+        NumKbYesNo = 68,
+        NumKbShared = 69,
+        NumKbYesNoShared = 70,
+        IntTb = 71,
+        TimeSpanMSec = 72,
+        TimeSpanSec = 73,
+        TimeSpanDHMS = 74,
+        RankAsc = 75,
+        Generic = 76,
+        DiagnosticsLevel = 77,
+        IsFlagged = 78,
+        RelativeUsage = 79,
+        MONEY = 80,
+        SMALL_DATE_TIME = 81,
+        MESSAGE_COUNT = 82,
+        MEGABYTES = 83,
+        INTENT = 84,
 
         // other spellings (the log repositories' column types)
         STRING = String,
@@ -130,5 +155,13 @@ namespace XPlatformShared.Data
         FLAG = Flag,
         ISRUNNING = IsRunning,
         PROGRESSBAR = Gauge,
+        // other spellings (the console's table and dynamic grids)
+        ComboBox = DropDown,
+        BigInt = Int64,
+        Timer = TimeSpan,
+        Pid = PID,
+        DATE = DateTime,
+        IS_RUNNING = IsRunning,
+        PERCENT = Percent,
     }
 }

@@ -125,6 +125,9 @@ namespace ServerManagerLibrary
         /// <summary>A report that finds nothing fires no completion actions.</summary>
         public bool DropEmptyReports { get; set; }
 
+        /// <summary>Not stored in the service yet (as the dashboard's own host inventory report).</summary>
+        public bool IsNew => Id == 0;
+
         public ReportModel() { }
         public ReportModel(BinaryReader br) : base(br) { }
 

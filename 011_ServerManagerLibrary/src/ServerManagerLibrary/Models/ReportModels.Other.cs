@@ -116,6 +116,8 @@ namespace ServerManagerLibrary
         public bool Message { get; set; } = true;
         public bool HideInfoResults { get; set; }
         public bool HideErrorResults { get; set; }
+        /// <summary>The console's host inventory grid shows the number of templates of each host; it is the console's own choice (its HostSummaryColumns setting), not stored with the report.</summary>
+        public bool TemplateCount { get; set; }
 
         public HostInventoryReportModel() { }
         public HostInventoryReportModel(BinaryReader br) : base(br) { }

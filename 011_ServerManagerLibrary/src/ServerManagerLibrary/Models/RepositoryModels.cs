@@ -643,7 +643,7 @@ namespace ServerManagerLibrary
     /// A name and a value, as one row of a result list.
     /// </summary>
     [Serializable]
-    public class MetaDataRow
+    public class MetaDataRow : BaseViewModel
     {
         public string Name { get; set; }
         public string Value { get; set; }
@@ -655,6 +655,25 @@ namespace ServerManagerLibrary
             Name = name;
             Value = value;
         }
+
+        /// <summary>The row's attribute (its Name) when it is edited, as in the SNMP OID alias window.</summary>
+        public string Attribute
+        {
+            get => Name;
+            set
+            {
+                Name = value;
+                NotifyPropertyChanged();
+            }
+        }
+
+        /// <summary>The captions the edit window shows for the attribute and the value.</summary>
+        public string AttributeLabel { get; set; }
+
+        public string ValueLabel { get; set; }
+
+        /// <summary>An edited row needs both its attribute and its value.</summary>
+        public bool Validate() => !string.IsNullOrWhiteSpace(Name) && !string.IsNullOrWhiteSpace(Value);
 
         public override string ToString()
         {

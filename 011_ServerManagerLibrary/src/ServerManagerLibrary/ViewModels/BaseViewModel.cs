@@ -45,6 +45,19 @@ namespace ServerManagerLibrary
         /// <summary>The values of a grid row by column index: the grids' columns sort on Values[i] (BaseDataGrid).</summary>
         public object[] Values { get; set; }
 
+        private bool isExpanded;
+
+        /// <summary>True while the item's children are shown (a node of a tree).</summary>
+        public bool IsExpanded
+        {
+            get => isExpanded;
+            set
+            {
+                isExpanded = value;
+                NotifyPropertyChanged();
+            }
+        }
+
         private bool isSelected;
 
         /// <summary>True while the item is selected in the grid or tree that shows it.</summary>

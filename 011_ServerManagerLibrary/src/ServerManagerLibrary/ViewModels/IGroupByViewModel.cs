@@ -35,6 +35,9 @@ namespace ServerManagerLibrary
 
         /// <summary>Set by the grid that shows the rows; the view model calls it once its DataTable is filled, and the grid builds its columns.</summary>
         Action OnComplete { get; set; }
+
+        /// <summary>Whether the grid, once filled again, takes its grouping and sorting from the DataTable's saved state.</summary>
+        bool SyncFromState { get; }
     }
 
     /// <summary>An IComplete view model that sorts its rows itself once the DataTable's sorting changed.</summary>
@@ -90,5 +93,17 @@ namespace ServerManagerLibrary
     public class ColumnFilterViewModel : BaseViewModel
     {
         public string Text { get; set; }
+
+        /// <summary>Filters the rows by this column; set by the view model that made the header.</summary>
+        public Func<ColumnFilterViewModel, Task> Filter { get; set; }
+
+        /// <summary>Runs the filter (the header's drop-down Apply button).</summary>
+        public Task ApplyFilterAsync() => Filter?.Invoke(this) ?? Task.CompletedTask;
+    }
+
+    /// <summary>A view model whose grid columns can be filtered: the header of a column, or null for a plain column.</summary>
+    public interface IColumnFilterViewModel
+    {
+        ColumnFilterViewModel GetColumnFilterVM(string key);
     }
 }

@@ -11,9 +11,9 @@ namespace ServerManagerLibrary
     /// <summary>
     /// What the console's shell asks of the session besides the explorer: the documents it opens,
     /// the start-up steps (evaluation, Server Manager 2018, start-up windows), the service menu and
-    /// the configuration commands. The documents of the log viewers, the dashboard, the start-up
-    /// wizard and the 2018 import are not built yet (issue 16): asking for them throws
-    /// NotSupportedException, which the shell shows.
+    /// the configuration commands. The documents that are not built yet (issue 16: the paged log
+    /// viewers, the merge, the start-up wizard, ...) throw NotSupportedException when asked for,
+    /// which the shell shows.
     /// </summary>
     public partial class MainViewModel
     {
@@ -28,8 +28,10 @@ namespace ServerManagerLibrary
 
         private bool isServiceRunning;
 
-        /// <summary>The dashboard document; null while it is not built (issue 16), so it does not open.</summary>
-        public DocumentViewModel DashboardVM => null;
+        private DashboardDocViewModel dashboardVM;
+
+        /// <summary>The dashboard, made once.</summary>
+        public DocumentViewModel DashboardVM => dashboardVM ?? (dashboardVM = new DashboardDocViewModel());
 
         /// <summary>Whether the service of the signed-in host runs (read when the Service menu opens).</summary>
         public bool IsServiceRunning
@@ -112,13 +114,25 @@ namespace ServerManagerLibrary
 
         public void ViewMergeDoc(TreeNodeViewModel vm) => throw NotBuilt(nameof(ViewMergeDoc));
 
-        public void WatchTextLog(FileInfo fi, EntryPatternModel model, bool tail) => throw NotBuilt(nameof(WatchTextLog));
+        /// <summary>Watches a text log of this machine through the service (its file system object reads it).</summary>
+        public void WatchTextLog(FileInfo fi, EntryPatternModel model, bool tail) => ViewDetail(new RealTimeTextLogDocViewModel(Environment.MachineName, fi.FullName, model, tail), true);
 
-        public void ViewServiceLogonAsDocument() => throw NotBuilt(nameof(ViewServiceLogonAsDocument));
+        /// <summary>Shows the service log-on document, opening it once.</summary>
+        public void ViewServiceLogonAsDocument() => ViewDetail(DocumentVMs.OfType<ServiceLogonAsDocViewModel>().FirstOrDefault() ?? new ServiceLogonAsDocViewModel(), true);
+
+        /// <summary>Closes a document.</summary>
+        public void CloseDocumentView(DocumentViewModel doc) => DocumentVMs.Remove(doc);
+
+        /// <summary>Closes the documents of a kind.</summary>
+        public void CloseDocumentView<T>() where T : DocumentViewModel
+        {
+            foreach (var doc in DocumentVMs.OfType<T>().ToList())
+                DocumentVMs.Remove(doc);
+        }
 
         public void DisplayServerManager2018Doc() => throw NotBuilt(nameof(DisplayServerManager2018Doc));
 
-        public void DisplayServerManagerImport2018Doc() => throw NotBuilt(nameof(DisplayServerManagerImport2018Doc));
+        public void DisplayServerManagerImport2018Doc() => ViewDetail(new ServerManager2018ImportDocViewModel(), true);
 
         public void OpenSnmp() => throw NotBuilt(nameof(OpenSnmp));
 

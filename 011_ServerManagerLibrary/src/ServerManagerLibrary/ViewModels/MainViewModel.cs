@@ -129,6 +129,7 @@ namespace ServerManagerLibrary
             ExplorerViewModel = Commands.CreateExplorerViewModel();
             ToolViewModels.Clear();
             ToolViewModels.Add(ExplorerViewModel);
+            ToolViewModels.Add(new HistoryToolItemViewModel(ExplorerViewModel));
             await LoadExplorerAsync();
             NotifyPropertyChanged(nameof(IpcHostName));
         }
@@ -165,6 +166,24 @@ namespace ServerManagerLibrary
         }
 
         public bool HasObject(string objectId) => objects.ContainsKey(objectId);
+
+        /// <summary>Subscribes to an event of one of the service's objects; the handler gets the event's arguments. Returns the subscription's id.</summary>
+        public Task<uint> SubscribeAsync(string objectId, string eventName, Action<object[]> handler)
+        {
+            if (roap == null)
+                throw new InvalidOperationException(Resources.DISCONNECTED);
+            if (!objects.TryGetValue(objectId, out var oid))
+                throw new KeyNotFoundException(Resources.ERROR_OBJECT_NOT_FOUND.AppendKvp(Resources.OBJECT, objectId));
+            return roap.SubscribeAsync(oid, eventName, (o, e, args) => handler(args));
+        }
+
+        /// <summary>Ends a subscription made with SubscribeAsync; nothing to do once disconnected.</summary>
+        public Task UnSubscribeAsync(string objectId, uint subscriptionId)
+        {
+            if (roap == null || !objects.TryGetValue(objectId, out var oid))
+                return Task.CompletedTask;
+            return roap.UnSubscribeFromEventAsync(oid, subscriptionId);
+        }
 
         #endregion
 

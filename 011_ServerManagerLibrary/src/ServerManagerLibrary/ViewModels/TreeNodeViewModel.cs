@@ -10,7 +10,6 @@ namespace ServerManagerLibrary
     /// </summary>
     public abstract class TreeNodeViewModel : BaseViewModel
     {
-        private bool isExpanded;
         private bool isSelected;
         private bool isInRenameMode;
         private bool isChecked;
@@ -38,16 +37,6 @@ namespace ServerManagerLibrary
 
         /// <summary>The commands of the node's context menu.</summary>
         public virtual IEnumerable<MenuItemViewModel> MenuItemVMs => new MenuItemViewModel[0];
-
-        public bool IsExpanded
-        {
-            get => isExpanded;
-            set
-            {
-                isExpanded = value;
-                NotifyPropertyChanged();
-            }
-        }
 
         public override bool IsSelected
         {

@@ -1,7 +1,17 @@
+using System.Collections.ObjectModel;
+
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (DocumentItemTemplateSelector); it has no members of its own yet.</summary>
-    public class DashboardDocViewModel : BaseViewModel
+    /// <summary>The dashboard (DashboardDocView): its tabs, each a view of the service's state (the host inventory, ...).</summary>
+    public class DashboardDocViewModel : DocumentViewModel
     {
+        public DashboardDocViewModel() : base(null)
+        {
+            TabVMs.Add(new DashboardHostInventoryTabViewModel());
+        }
+
+        public ObservableCollection<BaseViewModel> TabVMs { get; } = new ObservableCollection<BaseViewModel>();
+
+        public override string ToString() => Resources.DASHBOARD;
     }
 }

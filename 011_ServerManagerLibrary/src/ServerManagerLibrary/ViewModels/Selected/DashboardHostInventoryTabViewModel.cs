@@ -1,7 +1,7 @@
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (DashboardTemplateSelector); it has no members of its own yet.</summary>
-    public class DashboardHostInventoryTabViewModel : BaseViewModel
+    /// <summary>The dashboard's host inventory tab (DashboardHostInventoryTabView): the service's hosts and their inventory.</summary>
+    public class DashboardHostInventoryTabViewModel : HostInventoryReportContentViewModel
     {
     }
 }

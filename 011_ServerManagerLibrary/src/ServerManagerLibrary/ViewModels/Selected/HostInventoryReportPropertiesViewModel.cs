@@ -1,7 +1,40 @@
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (HelpContainerTemplateSelector); it has no members of its own yet.</summary>
+    /// <summary>The columns and results a host inventory report shows (its HostInventoryReportModel); IsDirty once changed.</summary>
     public class HostInventoryReportPropertiesViewModel : BaseViewModel
     {
+        public HostInventoryReportPropertiesViewModel(HostInventoryReportModel model)
+        {
+            Model = model;
+            PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName != nameof(IsDirty))
+                    IsDirty = true;
+            };
+        }
+
+        public HostInventoryReportModel Model { get; }
+
+        public bool IsDirty { get; set; }
+
+        public bool HideInfoResults
+        {
+            get => Model.HideInfoResults;
+            set
+            {
+                Model.HideInfoResults = value;
+                NotifyPropertyChanged();
+            }
+        }
+
+        public bool HideErrorResults
+        {
+            get => Model.HideErrorResults;
+            set
+            {
+                Model.HideErrorResults = value;
+                NotifyPropertyChanged();
+            }
+        }
     }
 }

@@ -1,7 +1,24 @@
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (DocumentItemTemplateSelector); it has no members of its own yet.</summary>
-    public class MergeDocViewModel : BaseViewModel
+    /// <summary>
+    /// Merging the logs under an explorer node (MergeDocView): the filter the merged view applies, picked by the log kind
+    /// (LogTypeFilterTemplateSelector shows its control); OK closes the document and shows the node's logs.
+    /// </summary>
+    public class MergeDocViewModel : DocumentViewModel
     {
+        public MergeDocViewModel(TreeNodeViewModel node, LogViewerOptionsViewModel optionsVM) : base(node)
+        {
+            OptionsVM = optionsVM;
+        }
+
+        public LogViewerOptionsViewModel OptionsVM { get; }
+
+        public void OK(object sender)
+        {
+            MainViewModel.Instance.CloseDocumentView(this);
+            Node.ViewDetail();
+        }
+
+        public override string ToString() => Node?.Name;
     }
 }

@@ -1,0 +1,18 @@
+namespace ServerManagerLibrary
+{
+    /// <summary>The strings of the console's documents and dialogs (issue 16).</summary>
+    public static partial class Resources
+    {
+        public static string SERVICE_LOGON_AS => "Service Log On As";
+        public static string RESTARTING_SERVICE_LOGON_AS => "The service's log-on account is being changed and the service restarted.";
+        public static string RESTART_SERVICE_SUCCESS => "The service was restarted.";
+        public static string COLUMN => "Column";
+        public static string HOST_INVENTORY => "Host Inventory";
+        public static string DASHBOARD => "Dashboard";
+        public static string TEMPLATE_COUNT => "Templates";
+        public static string CONFIRM_DISABLE_TRAY_ICON => "The tray icon will no longer start when you sign in to Windows. Continue?";
+        public static string MISC_OPTIONS_CLIENT_LOCALE_UPDATED => "The language was changed; restart the console to see all of it in the new language.";
+        public static string SNMP_OID => "SNMP OID";
+        public static string IMPORT_SERVER_MANAGER_2018 => "Import Server Manager 2018";
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using XPlatformShared.Data;
+
+namespace ServerManagerLibrary
+{
+    /// <summary>A row of a report's table as its grid shows it: the row and each cell's text (DisplayValues[i] for column i).</summary>
+    public class RowData : BaseViewModel
+    {
+        public RowData(DataRowEx row)
+        {
+            Row = row;
+            DisplayValues = row.Cells.Select(c => c is DateTime dt ? dt.ToString("g", CultureInfo.CurrentCulture) : Convert.ToString(c, CultureInfo.CurrentCulture)).ToArray();
+        }
+
+        public DataRowEx Row { get; }
+
+        public string[] DisplayValues { get; }
+    }
+}

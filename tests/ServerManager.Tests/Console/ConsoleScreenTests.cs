@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using ServerManagerLibrary;
+using XPlatformShared;
+using XPlatformWindowsShared.Protocols;
+using Xunit;
+
+namespace ServerManager.Tests.Console
+{
+    /// <summary>Starts the service once for the console screen tests and signs a user of its own in to it.</summary>
+    public class StartedServiceFixture : IDisposable
+    {
+        public readonly string User = "screens" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        public readonly string Password = Guid.NewGuid().ToString("N");
+        private readonly string lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+        private readonly Process process;
+
+        public StartedServiceFixture()
+        {
+            WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), User, null, Password, "Administrators");
+            process = Service.ServiceStartTests.Start(lockFile, new StringBuilder());
+        }
+
+        public void Dispose() => Service.ServiceStartTests.Stop(process, lockFile);
+    }
+
+    /// <summary>
+    /// The console's screens, read from the command that opens them to the service object they call and back, against
+    /// the started service: the history tool, the text-log viewer and the dashboard's host inventory.
+    /// </summary>
+    [Collection("Service")]
+    public class ConsoleScreenTests : IClassFixture<StartedServiceFixture>
+    {
+        private readonly StartedServiceFixture fixture;
+
+        public ConsoleScreenTests(StartedServiceFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        private async Task<MainViewModel> SignIn()
+        {
+            var vm = MainViewModel.CreateInstance(new string[0], new Logger());
+            await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = fixture.User, Pswd = fixture.Password });
+            return vm;
+        }
+
+        private static async Task Until(Func<bool> condition, string what)
+        {
+            var until = DateTime.Now.AddSeconds(20);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < until, what);
+                await Task.Delay(100);
+            }
+        }
+
+        private static IEnumerable<TreeNodeViewModel> Nodes(TreeNodeViewModel node) => new[] { node }.Concat(node.Children.SelectMany(Nodes));
+
+        /// <summary>Selecting a report in the explorer shows its history, a page read through the reports object; other nodes have none.</summary>
+        [Fact]
+        public async Task HistoryTool_ShowsTheSelectedReportsHistoryFromTheService()
+        {
+            var vm = await SignIn();
+            string name = "History test " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            ReportModel created = null;
+            try
+            {
+                created = (ReportModel)await vm.InvokeAsync(ReportsViewModel.OBJECT_ID, "Create", new ReportModel(ReportTypes.HostInventory) { Name = name });
+                await vm.LoadExplorerAsync();
+                var history = vm.ToolViewModels.OfType<HistoryToolItemViewModel>().Single();
+
+                vm.HostVMs.IsSelected = true;
+                Assert.Null(history.HistoryVM);
+
+                Nodes(vm.ReportVMs).OfType<ReportViewModel>().Single(r => r.Name == name).IsSelected = true;
+                Assert.Equal(new[] { created.Id }, history.HistoryVM.KeyIds);
+                var completed = false;
+                history.HistoryVM.OnComplete = () => completed = true;
+                await history.HistoryVM.LoadAsync();
+                Assert.True(completed);
+                Assert.NotEmpty(history.HistoryVM.DataTable.Columns);
+                Assert.Equal(history.HistoryVM.DataTable.Rows.Count, history.HistoryVM.ItemVMs.Count);
+            }
+            finally
+            {
+                if (created != null)
+                    await vm.InvokeAsync(ReportsViewModel.OBJECT_ID, "Delete", created.Id);
+                await vm.CloseAsync();
+            }
+        }
+
+        /// <summary>
+        /// File, Watch Text Log: the service's file system object reads the log and sends its entries, one per line, which
+        /// the viewer shows; a log that is not there gives the service's error instead of rows.
+        /// </summary>
+        [Fact]
+        public async Task TextLogViewer_ShowsTheLinesOfTheLogTheServiceReads()
+        {
+            var vm = await SignIn();
+            var log = Path.Combine(Path.GetTempPath(), $"screens-{Guid.NewGuid():N}.log");
+            try
+            {
+                File.WriteAllLines(log, new[] { "first entry", "second entry", "third entry" });
+                vm.WatchTextLog(new FileInfo(log), new EntryPatternModel(), false);
+                var doc = vm.DocumentVMs.OfType<RealTimeTextLogDocViewModel>().Single();
+                await doc.StartAsync();
+                await Until(() => doc.ItemVMs.Count == 3, "The three lines did not arrive: " + doc.Error);
+                Assert.Equal(new[] { "first entry", "second entry", "third entry" }, doc.ItemVMs.Select(r => r.DisplayValues[1]));
+                Assert.Equal(3, doc.TotalEntryCount);
+                await doc.CloseAsync();
+
+                var missing = new RealTimeTextLogDocViewModel(Environment.MachineName, log + ".missing", new EntryPatternModel(), false);
+                await missing.StartAsync();
+                await Until(() => missing.Error != null, "No error for a log that is not there");
+                Assert.Empty(missing.ItemVMs);
+                await missing.CloseAsync();
+            }
+            finally
+            {
+                File.Delete(log);
+                await vm.CloseAsync();
+            }
+        }
+
+        /// <summary>
+        /// The dashboard's host inventory lists the service's hosts with the columns its report turns on; hiding the results
+        /// without an error leaves out a host that has none.
+        /// </summary>
+        [Fact]
+        public async Task DashboardHostInventory_ListsTheServicesHosts()
+        {
+            var vm = await SignIn();
+            string name = "inventory-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            HostModel created = null;
+            try
+            {
+                created = (HostModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Create", new HostModel(name));
+                var tab = ((DashboardDocViewModel)vm.DashboardVM).TabVMs.OfType<DashboardHostInventoryTabViewModel>().Single();
+                await tab.RefreshAsync();
+                Assert.Equal(Resources.HOST, tab.DataTable.Columns[0].ColumnName);
+                Assert.Contains(tab.ItemVMs, r => r.DisplayValues[0] == name);
+                Assert.DoesNotContain(tab.DataTable.Columns, c => c.ColumnName == Resources.MAC_ADDRESS);
+
+                tab.OptionsVM.HideInfoResults = true;
+                Assert.True(tab.OptionsVM.IsDirty);
+                await tab.RefreshAsync();
+                Assert.DoesNotContain(tab.ItemVMs, r => r.DisplayValues[0] == name);
+            }
+            finally
+            {
+                if (created != null)
+                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", created.Id);
+                await vm.CloseAsync();
+            }
+        }
+    }
+}
