@@ -159,5 +159,49 @@ namespace ServerManager.Tests.Console
                 await vm.CloseAsync();
             }
         }
+
+        /// <summary>
+        /// The key values window: a key added and given a value is created in the service, a changed value updated and a
+        /// removed key deleted, as the key values object reads them back; two keys of one name are refused.
+        /// </summary>
+        [Fact]
+        public async Task KeyValuesWindow_SavesAddedChangedAndRemovedKeysInTheService()
+        {
+            var vm = await SignIn();
+            uint id = 0;
+            try
+            {
+                var window = new SelectKeyValueViewModel();
+                window.AddCommand.Execute(null);
+                var added = window.SelectedItem;
+                added.Value = "first";
+                await window.SaveAsync();
+                id = added.Model.Id;
+                Assert.NotEqual(0u, id);
+                Assert.Equal("first", ((KeyValueModel[])await vm.InvokeAsync(KeyValuesViewModel.OBJECT_ID, "Read")).Single(k => k.Id == id).Value);
+
+                window = new SelectKeyValueViewModel();
+                var edited = window.ItemVMs.Single(i => i.Model.Id == id);
+                edited.Value = "second";
+                window.AddItem(new KeyValueViewModel(window, new KeyValueModel { Name = edited.Name.ToLowerInvariant(), Value = "clash" }));
+                Assert.False(window.Validate());
+                await Assert.ThrowsAsync<ArgumentException>(() => window.SaveAsync());
+                window.RemoveItem(window.SelectedItem);
+                await window.SaveAsync();
+                Assert.Equal("second", ((KeyValueModel[])await vm.InvokeAsync(KeyValuesViewModel.OBJECT_ID, "Read")).Single(k => k.Id == id).Value);
+
+                window = new SelectKeyValueViewModel();
+                window.RemoveItem(window.ItemVMs.Single(i => i.Model.Id == id));
+                await window.SaveAsync();
+                Assert.DoesNotContain((KeyValueModel[])await vm.InvokeAsync(KeyValuesViewModel.OBJECT_ID, "Read"), k => k.Id == id);
+                id = 0;
+            }
+            finally
+            {
+                if (id != 0)
+                    await vm.InvokeAsync(KeyValuesViewModel.OBJECT_ID, "Delete", id);
+                await vm.CloseAsync();
+            }
+        }
     }
 }

@@ -40,7 +40,7 @@ namespace ServerManagerLibrary
 
         public ICommand AddCommand { get; }
 
-        /// <summary>A new item, which Add appends and selects.</summary>
+        /// <summary>A new item, which Add appends and selects; null when there is nothing to add.</summary>
         protected abstract T CreateItem();
 
         /// <summary>Writes the list back to the model it edits.</summary>
@@ -49,6 +49,8 @@ namespace ServerManagerLibrary
         public T Add()
         {
             var item = CreateItem();
+            if (item == null)
+                return null;
             ItemVMs.Add(item);
             SelectedItem = item;
             Changed();
