@@ -13,6 +13,7 @@ namespace ServerManagerLibrary
         public static string CONFIRM_DISABLE_TRAY_ICON => "The tray icon will no longer start when you sign in to Windows. Continue?";
         public static string MISC_OPTIONS_CLIENT_LOCALE_UPDATED => "The language was changed; restart the console to see all of it in the new language.";
         public static string SNMP_OID => "SNMP OID";
+        public static string SNMP_ERROR_INVALID_COMMUNITY_NAME => "A community name cannot be empty or hold spaces.";
         public static string IMPORT_SERVER_MANAGER_2018 => "Import Server Manager 2018";
     }
 }

@@ -203,5 +203,43 @@ namespace ServerManager.Tests.Console
                 await vm.CloseAsync();
             }
         }
+
+        /// <summary>
+        /// Load CSV columns: the first file the mask finds on the host is read through the file system object; its header
+        /// names the columns (a quoted name may hold a comma; a database column loses its spaces) and the lines after it are
+        /// the rows.
+        /// </summary>
+        [Fact]
+        public async Task LoadCsvColumns_ReadsTheHeaderOfTheFileTheMaskFinds()
+        {
+            var vm = await SignIn();
+            var dir = Path.Combine(Path.GetTempPath(), $"screens-{Guid.NewGuid():N}");
+            HostModel created = null;
+            try
+            {
+                Directory.CreateDirectory(dir);
+                File.WriteAllLines(Path.Combine(dir, "access.csv"), new[] { "Time,\"User name, full\",Level", "10:00,\"Doe, Jane\",Info" });
+                created = (HostModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Create", new HostModel("127.0.0.1"));
+                await vm.LoadExplorerAsync();
+                var select = new SelectHostViewModel();
+                select.ObjectVMs.Single(h => h.Id == created.Id).IsChecked = true;
+
+                var csv = new LoadCSVColumnsWindowViewModel(select, Path.Combine(dir, "*.csv"), false, LogTypes.TextLog, true);
+                var completed = false;
+                csv.OnComplete = () => completed = true;
+                await csv.LoadAsync();
+                await Until(() => completed, "The columns were not shown");
+                Assert.Equal(new[] { "Time", "User name, full", "Level" }, csv.Columns.Select(c => c.Name));
+                Assert.Equal("Username,full", csv.Columns[1].Key);
+                Assert.Equal(new[] { "10:00", "Doe, Jane", "Info" }, Assert.Single(csv.ItemVMs).DisplayValues);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+                if (created != null)
+                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", created.Id);
+                await vm.CloseAsync();
+            }
+        }
     }
 }

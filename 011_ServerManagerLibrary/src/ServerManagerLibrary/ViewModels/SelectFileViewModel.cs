@@ -54,7 +54,7 @@ namespace ServerManagerLibrary
                 Items.Add(model);
         }
 
-        public void UpdateFileName()
+        public virtual void UpdateFileName()
         {
             if (SelectedItem == null || SelectedItem.IsDirectory)
                 throw new FileNotFoundException(Resources.SELECT_NO_ITEM_SELECTED);
