@@ -1,6 +1,7 @@
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary.LiveCharts;
 using ServerManagerWindowsLibrary.LiveCharts.Wpf;
+using Configurations = ServerManagerWindowsLibrary.LiveCharts.Configurations;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -9,6 +9,11 @@ namespace ServerManagerLibrary
         public static string COLUMN => "Column";
         public static string HOST_INVENTORY => "Host Inventory";
         public static string DASHBOARD => "Dashboard";
+        public static string FIRST => "First";
+        public static string MINIMUM => "Minimum";
+        public static string MAXIMUM => "Maximum";
+        public static string THRESHOLD_WARNING_TITLE => "Warning threshold";
+        public static string THRESHOLD_CRITICAL_TITLE => "Critical threshold";
         public static string TEMPLATE_COUNT => "Templates";
         public static string CONFIRM_DISABLE_TRAY_ICON => "The tray icon will no longer start when you sign in to Windows. Continue?";
         public static string MISC_OPTIONS_CLIENT_LOCALE_UPDATED => "The language was changed; restart the console to see all of it in the new language.";

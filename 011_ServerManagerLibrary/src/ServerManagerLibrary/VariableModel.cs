@@ -14,6 +14,9 @@ namespace ServerManagerLibrary
         public string Name { get; set; }
         public double Value { get; set; }
 
+        /// <summary>The value as a chart plots it.</summary>
+        public double DoubleValue => Value;
+
         public VariableModel() { }
         public VariableModel(BinaryReader br) : base(br) { }
         public VariableModel(string name, double value)

@@ -188,6 +188,14 @@ namespace ServerManagerLibrary
         /// The free bytes below which the percent maximum joined with the size maximum fires on a
         /// disk of this size: the larger of the two with Or, the smaller with And.
         /// </summary>
+        /// <summary>The size limit in GB on a disk of maxGBs GB (a percent limit is that share of the disk), as the disk chart draws it.</summary>
+        public double GetThresholdGBs(double maxGBs)
+        {
+            if (MaxUnits == SizeThresholdUnitTypes.Percent)
+                return maxGBs * (double)MaxThreshold / 100;
+            return BinarySize.ConvertToUnits(BinarySize.ConvertToBytes(MaxThreshold, MaxUnits.ToString()), "GB");
+        }
+
         public ulong GetThesholdBytes(ulong size)
         {
             var percentBytes = (ulong)(size * MaxThreshold / 100m);
@@ -316,6 +324,9 @@ namespace ServerManagerLibrary
         public FloatThresholdModel(BinaryReader br) : base(br) { }
 
         public string Threshold => $"{DiskMonitorSizeModel.OperandText(OperandType)} {Value}";
+
+        /// <summary>The threshold a chart draws as a line, or null while it is off.</summary>
+        public double? GetValue() => Enabled ? Value : (double?)null;
 
         public bool IsTriggered(float value)
         {

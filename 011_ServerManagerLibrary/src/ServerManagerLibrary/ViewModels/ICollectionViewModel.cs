@@ -59,6 +59,12 @@ namespace ServerManagerLibrary
         IList<TreeNodeViewModel> ItemVMs { get; }
 
         ICommand RemoveCommand { get; }
+
+        /// <summary>Adds the node picked in the drop-down's tree (SelectObjectsControl); its parameter is the node.</summary>
+        ICommand AddCommand { get; }
+
+        /// <summary>The list keeps the height of its toolbar instead of growing with its items.</summary>
+        bool FixedSize { get; }
     }
 
     /// <summary>Find in a grid: the next, the previous or every item that matches, from the selected one.</summary>
