@@ -1,4 +1,4 @@
-// Stand-in for Actipro's WPF docking (ActiproSoftware.Windows.Controls.Docking: DockSite, DockingWindow,
+// Stand-in for Actipro's WPF docking (ActiproSoftware.Windows.Controls.Docking: DockSite, Workspace, DockingWindow,
 // ToolWindow, DockSiteLayoutSerializer), a paid library that no registry here serves. Only the members the
 // console (005_ServerManager) uses. The dock site shows its tool windows in a column on the left and its
 // documents as tabs; the layout serializer keeps which tool windows are open, not where they dock.
