@@ -30,7 +30,7 @@ namespace ServerManagerService
                     {
                         case LogTypes.EventLog:
                         {
-                            return new EventLogConsolidationMonitor(host, template, startDateTime, logger);
+                            return Deferred(() => new EventLogConsolidationMonitor(host, template, startDateTime, logger));
                         }
                         case LogTypes.Syslog:
                         {
@@ -60,7 +60,7 @@ namespace ServerManagerService
                     {
                         case LogTypes.EventLog:
                         {
-                            return new EventLogMonitor(host, template, startDateTime, logger);
+                            return Deferred(() => new EventLogMonitor(host, template, startDateTime, logger));
                         }
                         case LogTypes.Syslog:
                         {
@@ -102,7 +102,7 @@ namespace ServerManagerService
                 }
                 case TemplateTypes.LogonMonitor:
                 {
-                    return new LogonMonitor(host, template, startDateTime, logger);
+                    return Deferred(() => new LogonMonitor(host, template, startDateTime, logger));
                 }
                 case TemplateTypes.CpuMonitor:
                 {
@@ -292,6 +292,13 @@ namespace ServerManagerService
 
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Mono has no System.Diagnostics.Eventing.Reader, a field type of the event-log download
+        /// monitors' base class: they are made in lambdas, compiled apart from Create, so that Create
+        /// compiles under Mono and the other monitors run.
+        /// </summary>
+        private static BaseMonitor Deferred(Func<BaseMonitor> create) => create();
 
         /// <summary>
         /// Picks the state object for a template. Unlisted types fall back to a plain

@@ -19,8 +19,13 @@ namespace ServerManagerLibrary
         /// <summary>The kind of result the envelope stands for (a monitor state's tag).</summary>
         public ResultTypes Type { get; set; }
 
+        /// <summary>
+        /// An envelope with an empty result, started now, whose state, message and exception the
+        /// caller sets.
+        /// </summary>
         public SResultModel()
         {
+            ResultModel = new ResultModel();
         }
 
         /// <summary>
