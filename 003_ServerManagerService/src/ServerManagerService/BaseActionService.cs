@@ -8,9 +8,9 @@ using XPlatformShared.Protocols.Roap;
 namespace ServerManagerService
 {
     /// <summary>
-    /// Runs one action of its kind. ExecuteAsync does not throw: a failure is logged (with the
-    /// action's name, kind and error) and kept in LastException. TestAsync runs the action with
-    /// test data and lets a failure through, so the caller sees it.
+    /// Runs one action of its kind. A failure is kept in LastException and let through to the
+    /// caller, which records it (the action's name, kind and error) in the executable's history.
+    /// TestAsync runs the action with test data.
     /// </summary>
     public abstract class BaseActionService
     {
@@ -43,12 +43,7 @@ namespace ServerManagerService
             catch (Exception ex)
             {
                 LastException = ex;
-                Log(Level.Error, Resources.ACTION_ERROR.AppendKvps(new Dictionary<string, object>
-                {
-                    { Resources.NAME, model.Name },
-                    { Resources.TYPE, model.Type },
-                    { Resources.ERROR, ex.Message }
-                }));
+                throw;
             }
         }
 

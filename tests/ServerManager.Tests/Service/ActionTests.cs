@@ -43,7 +43,7 @@ namespace ServerManager.Tests.Service
 
         /// <summary>
         /// The primary SMTP server is wrong: the action mails the HTML report through the backup
-        /// server. With the backup off, the action's test gives the action's error.
+        /// server. With the backup off, the template's history has the action's error.
         /// </summary>
         [Fact]
         public async Task FailingMonitorMailsTheHtmlReportThroughTheBackupServer()
@@ -76,10 +76,13 @@ namespace ServerManager.Tests.Service
                             Assert.Contains(template.Name, body);
                             lock (output) Assert.Contains(WRONG_SMTP_PORT.ToString(), output.ToString());
 
+                            // With no backup the failure is the action's error in the template's history.
                             options.IsBackupEnabled = false;
                             await roap.InvokeMethodAsync(email, "UpdateEx", new object[] { this, options });
-                            var error = await Assert.ThrowsAnyAsync<Exception>(() => roap.InvokeMethodAsync(roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == ACTIONS_OBJECT_ID), "Test", new object[] { this, run.Actions[0], false }));
-                            Assert.False(string.IsNullOrEmpty(error.Message));
+                            Assert.True(Poll(() => Try(run.Execute)), "The template did not run again:\n" + output);
+                            var monitors = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == MONITORS_OBJECT_ID);
+                            Assert.True(Poll(() => ((SResultModel[])Task.Run(() => roap.InvokeMethodAsync(monitors, "GetHistory", new object[] { this, new[] { run.Host.Id, template.Id }, true, true, true, true, true, 100 })).Result)
+                                .Any(r => r.State == ResultState.Error && r.Message.Contains("Action error") && r.Message.Contains(run.Actions[0].Name))), "No action error in the history:\n" + output);
                         }
                         finally
                         {
@@ -279,6 +282,20 @@ namespace ServerManager.Tests.Service
                 Thread.Sleep(200);
             }
             return true;
+        }
+
+        /// <summary>Whether the call succeeds (a template still running refuses to run again).</summary>
+        private static bool Try(Func<Task> call)
+        {
+            try
+            {
+                Task.Run(call).Wait();
+                return true;
+            }
+            catch (AggregateException)
+            {
+                return false;
+            }
         }
 
         /// <summary>Runs SQL in MariaDB as this machine's root (socket authentication); returns the rows, tab separated.</summary>
