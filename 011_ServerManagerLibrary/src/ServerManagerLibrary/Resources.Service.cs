@@ -300,7 +300,7 @@ namespace ServerManagerLibrary
         public static string FITLER_GROUP_POLICY_CHANGE => "Fitler group policy change.";
         public static string FITLER_GROUP_PRIVILEGE_USE => "Fitler group privilege use.";
         public static string FITLER_GROUP_SYSTEM => "Fitler group system.";
-        public static string FOOTER_DOCUMENT => "{0}";
+        public static string FOOTER_DOCUMENT => "Footer document.";
         public static string FOOTER_INSTALLATION_LOCATION => "Footer installation location.";
         public static string FORMAT => "Format";
         public static string FRIENDLY_NAME => "Friendly name";

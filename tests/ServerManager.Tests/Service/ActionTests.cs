@@ -74,6 +74,7 @@ namespace ServerManager.Tests.Service
                             var body = Body(mail);
                             Assert.Contains("<html", body, StringComparison.OrdinalIgnoreCase);
                             Assert.Contains(template.Name, body);
+                            Assert.DoesNotMatch(@"\{[A-Z_0-9]*\}", body);
                             lock (output) Assert.Contains(WRONG_SMTP_PORT.ToString(), output.ToString());
 
                             // With no backup the failure is the action's error in the template's history.
@@ -178,6 +179,7 @@ namespace ServerManager.Tests.Service
                     var files = formats.ToDictionary(f => f, f => File.ReadAllText(Path.Combine(exports, $"{run.Host.Name} {template.Name}.{f}")));
                     Assert.Contains("<html", files["html"], StringComparison.OrdinalIgnoreCase);
                     Assert.Contains(template.Name, files["html"]);
+                    Assert.All(files.Values, f => Assert.DoesNotMatch(@"\{[A-Z_0-9]*\}", f));
                     Assert.Contains(template.Name, files["csv"]);
                     Assert.Contains(template.Name, files["txt"]);
                     Assert.StartsWith("%PDF", files["pdf"]);
@@ -341,6 +343,7 @@ namespace ServerManager.Tests.Service
                             writer.WriteLine("354 End data with <CR><LF>.<CR><LF>");
                             while ((line = reader.ReadLine()) != null && line != ".")
                                 mail.AppendLine(line);
+                            mail.AppendLine(".");
                             writer.WriteLine("250 OK");
                         }
                         else if (line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase))
@@ -356,11 +359,11 @@ namespace ServerManager.Tests.Service
             });
         }
 
-        /// <summary>The mail's body after its headers, decoded when it is base64.</summary>
+        /// <summary>The mail's body between its headers and the end of the data, decoded when it is base64.</summary>
         private static string Body(string mail)
         {
             var start = mail.IndexOf("\n\n", mail.IndexOf("DATA", StringComparison.Ordinal), StringComparison.Ordinal);
-            var body = mail.Substring(start + 2);
+            var body = mail.Substring(start + 2, mail.IndexOf("\n.\n", start, StringComparison.Ordinal) - start - 2);
             if (mail.Contains("Content-Transfer-Encoding: base64"))
                 body = Encoding.UTF8.GetString(Convert.FromBase64String(string.Concat(body.Split('\r', '\n'))));
             return body;
