@@ -20,8 +20,7 @@ namespace ServerManagerLibrary
         public ResultTypes Type { get; set; }
 
         /// <summary>
-        /// An envelope with an empty result, started now, whose state, message and exception the
-        /// caller sets.
+        /// An envelope with a plain result (no state yet), as a new monitor state starts with.
         /// </summary>
         public SResultModel()
         {
