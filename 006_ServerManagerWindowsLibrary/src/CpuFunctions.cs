@@ -183,6 +183,13 @@ namespace ServerManagerWindowsLibrary
 		public static List<KeyValuePair<string, byte>> Get(ManagementScope ms)
 		{
 			var list = new List<KeyValuePair<string, byte>>();
+			if (!WmiUtil.IsAvailable)
+			{
+				// Under Mono: this machine's load, as one processor.
+				WmiUtil.ThrowIfNotLocal(ms, "the processor load");
+				list.Add(new KeyValuePair<string, byte>("CPU0", GetLocalLoadPercentage()));
+				return list;
+			}
 			using (var collection = WmiUtil.GetCollection(ms, WMI_PERF_QUERY))
 			{
 				foreach (ManagementBaseObject o in collection)
@@ -237,6 +244,20 @@ namespace ServerManagerWindowsLibrary
 			}
 
 			return list;
+		}
+
+		/// <summary>
+		/// This machine's processor load in percent over one second, from the Processor counter
+		/// (which Mono reads from the system).
+		/// </summary>
+		private static byte GetLocalLoadPercentage()
+		{
+			using (var counter = new System.Diagnostics.PerformanceCounter("Processor", "% Processor Time", "_Total"))
+			{
+				counter.NextValue();
+				System.Threading.Thread.Sleep(1000);
+				return (byte)Math.Min(100, Math.Round(counter.NextValue()));
+			}
 		}
 
 		private static byte GetLoadPercentage(ManagementObject mo)

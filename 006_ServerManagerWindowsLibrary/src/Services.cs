@@ -49,6 +49,19 @@ namespace ServerManagerWindowsLibrary
         private List<DiskInfoModel> GetLogicalDisksEx()
         {
             var results = new List<DiskInfoModel>();
+            if (!WmiUtil.IsAvailable)
+            {
+                // Under Mono: this machine's fixed disks and RAM disks.
+                WmiUtil.ThrowIfNotLocal(ms, "the disks");
+                foreach (var drive in System.IO.DriveInfo.GetDrives())
+                {
+                    if (drive.IsReady && (drive.DriveType == System.IO.DriveType.Fixed || drive.DriveType == System.IO.DriveType.Ram))
+                    {
+                        results.Add(CreateModel(drive));
+                    }
+                }
+                return results;
+            }
 
             var wql = @"Select * from Win32_LogicalDisk where DriveType=3 Or DriveType=6";
 
@@ -100,6 +113,20 @@ namespace ServerManagerWindowsLibrary
 
         public DiskInfoModel GetLogicalDiskEx(string name)
         {
+            if (!WmiUtil.IsAvailable)
+            {
+                // Under Mono: the disk of this machine mounted at that name.
+                WmiUtil.ThrowIfNotLocal(ms, "the disks");
+                foreach (var drive in System.IO.DriveInfo.GetDrives())
+                {
+                    if (drive.IsReady && string.Equals(drive.Name, name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return CreateModel(drive);
+                    }
+                }
+                return null;
+            }
+
             // Escaping backslashes and quotes keeps the name inside the WQL string literal.
             var wql = @"Select * from Win32_LogicalDisk Where Name='" + EscapeWqlString(name) + @"'";
 
@@ -126,6 +153,21 @@ namespace ServerManagerWindowsLibrary
             }
 
             return value.Replace(@"\", @"\\").Replace("'", @"\'");
+        }
+
+        private static DiskInfoModel CreateModel(System.IO.DriveInfo drive)
+        {
+            return new DiskInfoModel()
+            {
+                Capacity = (UInt64)drive.TotalSize,
+                Free = (UInt64)drive.AvailableFreeSpace,
+                Name = drive.Name,
+                Caption = drive.Name,
+                Description = drive.DriveFormat,
+                DriveType = drive.DriveType == System.IO.DriveType.Ram ? DriveTypes.RamDisk : DriveTypes.LocalDisk,
+                VolumeName = drive.VolumeLabel,
+                FileSystem = drive.DriveFormat
+            };
         }
 
         private DiskInfoModel CreateModel(ManagementBaseObject mo)

@@ -703,12 +703,14 @@ namespace ServerManagerService
         protected bool ConnectToManagementScope()
         {
             
-            if (ManagementScope == null || !ManagementScope.IsConnected)
+            // Under Mono there is no WMI to connect to: the scope only names the host, and the
+            // helpers read this machine from it.
+            if (ManagementScope == null || (WmiUtil.IsAvailable && !ManagementScope.IsConnected))
             {
                 ManagementScope = WmiHelper.GetManagementScope(Host);
                 try
                 {
-                    ManagementScope.Connect();
+                    if (WmiUtil.IsAvailable) ManagementScope.Connect();
                     return true;
                 }
                 catch (Exception)

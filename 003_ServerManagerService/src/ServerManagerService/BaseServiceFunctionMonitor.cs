@@ -9,7 +9,8 @@ namespace ServerManagerService
     /// <summary>
     /// A check monitor whose check is done by a monitor service of the Windows library. The
     /// subclass makes the service, in its constructor or in InitializeService, which runs before
-    /// the first check; each check is the service's ExecuteAsync.
+    /// each check (a service is for one run: it is given the last stored result); each check is
+    /// the service's ExecuteAsync.
     /// </summary>
     public abstract class BaseServiceFunctionMonitor<M, S> : BaseFunctionMonitor
         where M : BaseTemplateTypeModel
@@ -26,16 +27,18 @@ namespace ServerManagerService
             typeModel = (M)template.TypeModel;
         }
 
-        /// <summary>Makes the service when the subclass has not made it in its constructor.</summary>
+        /// <summary>Makes the service for the next check when the subclass has not made it in its constructor.</summary>
         protected virtual void InitializeService()
         {
         }
 
         public override async Task<SResultModel> ExecuteWithResult(object sender)
         {
-            if (service == null)
+            var previous = service;
+            InitializeService();
+            if (previous != null && previous != service)
             {
-                InitializeService();
+                previous.Dispose();
             }
             return await service.ExecuteAsync();
         }

@@ -461,7 +461,8 @@ namespace ServerManagerService
         {
             get
             {
-                return SResultModel.ResultModel.State;
+                // A new state holds no result yet.
+                return SResultModel.ResultModel?.State ?? ResultState.Unknown;
             }
         }
 

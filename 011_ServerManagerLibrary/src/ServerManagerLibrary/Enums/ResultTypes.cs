@@ -9,9 +9,9 @@ namespace ServerManagerLibrary
     public enum ResultTypes : ushort
     {
         None = 0,
-        [ResultModel(typeof(CpuMonitorResultModel))]
+        [ResultModel(typeof(BaseCollectionResultModel))]
         Cpu,
-        [ResultModel(typeof(MemoryMonitorResultModel))]
+        [ResultModel(typeof(BaseCollectionResultModel))]
         Memory,
         [ResultModel(typeof(DiskSpaceMonitorResultModel))]
         DiskSpaceMonitor,

@@ -84,6 +84,19 @@ namespace ServerManagerLibrary
             IsDirty = false;
         }
 
+        /// <summary>
+        /// The same template with the same settings: a copy read again from the store is equal to
+        /// the template it was made from until one of them changes (monitors compare them to see a
+        /// change).
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            return obj is TemplateModel model && (ReferenceEquals(this, model)
+                || System.Linq.Enumerable.SequenceEqual(ActionModel.Bytes(this), ActionModel.Bytes(model)));
+        }
+
+        public override int GetHashCode() => Id.GetHashCode();
+
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);
@@ -291,7 +304,7 @@ namespace ServerManagerLibrary
                 && System.Linq.Enumerable.SequenceEqual(Bytes(TypeModel), Bytes(model.TypeModel));
         }
 
-        private static byte[] Bytes(BaseModel model)
+        internal static byte[] Bytes(BaseModel model)
         {
             using (var ms = new MemoryStream())
             {

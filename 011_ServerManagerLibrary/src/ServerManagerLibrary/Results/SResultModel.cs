@@ -16,8 +16,30 @@ namespace ServerManagerLibrary
     {
         public BaseResultModel ResultModel { get; set; }
 
-        /// <summary>The kind of result the envelope stands for (a monitor state's tag).</summary>
-        public ResultTypes Type { get; set; }
+        private ResultTypes type;
+
+        /// <summary>
+        /// The kind of result the envelope stands for (a monitor state's tag). Set on an empty
+        /// envelope, it gives it a new result model of that kind, where the kind has one.
+        /// </summary>
+        public ResultTypes Type
+        {
+            get { return type; }
+            set
+            {
+                type = value;
+                if (ResultModel == null && value != ResultTypes.None)
+                {
+                    try
+                    {
+                        ResultModel = Create(value);
+                    }
+                    catch (NotSupportedException)
+                    {
+                    }
+                }
+            }
+        }
 
         public SResultModel()
         {
@@ -159,7 +181,7 @@ namespace ServerManagerLibrary
         {
             base.SerializeIn(br);
             ResultModel = (BaseResultModel)br.ReadNullableSerializable();
-            Type = (ResultTypes)br.ReadUInt16();
+            type = (ResultTypes)br.ReadUInt16();
         }
 
         public override void SerializeOut(BinaryWriter bw)
