@@ -9,6 +9,8 @@ namespace ServerManagerWindowsLibrary
         public static async Task<float> Get(HostModel hostModel, string category, string instance, string counter, bool impersonate = true)
         {
             float value;
+            // This machine is named ".": Mono reads no counters of a machine given by its name.
+            var machineName = NetworkUtil.IsHostNameOrIpLocal(hostModel.Name) ? "." : hostModel.Name;
 
             // With impersonation the value is calculated from two samples one second apart, since
             // rate counters need an interval.
@@ -17,7 +19,7 @@ namespace ServerManagerWindowsLibrary
                 using (var iso = new Impersonation(hostModel, null))
                 {
                     // important to declare system.diagnostics !
-                    var pc = new System.Diagnostics.PerformanceCounter(category, counter, instance, hostModel.Name);
+                    var pc = new System.Diagnostics.PerformanceCounter(category, counter, instance, machineName);
 
                     var sample1 = pc.NextSample();
 
@@ -32,7 +34,7 @@ namespace ServerManagerWindowsLibrary
             {
                 // Without impersonation a single NextValue is taken; for rate counters a first
                 // read like this is typically 0.
-                value = new System.Diagnostics.PerformanceCounter(category, counter, instance, hostModel.Name).NextValue();
+                value = new System.Diagnostics.PerformanceCounter(category, counter, instance, machineName).NextValue();
             }
 
             return value;

@@ -71,15 +71,28 @@ namespace ServerManager.Tests.Service
                 var cleanerModel = new DirectoryCleanerModel();
                 cleanerModel.ItemModels.Add(cleanerItem);
                 var cleaner = await s.Add(TemplateTypes.DirectoryCleaner, cleanerModel, every5Seconds);
+                var counter = await s.Add(TemplateTypes.PerformanceCounterMonitor, new PerformanceCounterMonitorModel { Category = "Mono Memory", Counter = "Total Physical Memory", Instance = "" }, every5Seconds);
+                var process = await s.Add(TemplateTypes.ProcessMonitor, new ProcessMonitorModel { ProcessName = "no-such-process-" + s.Tag }, every5Seconds);
 
                 var cpuResult = (CpuMonitorResultModel)(await s.Results(cpu, r => r.Any(i => i.ResultModel is CpuMonitorResultModel c && c.EndTime != null))).Single().ResultModel;
                 Assert.Equal(ResultState.Success, cpuResult.State);
                 Assert.InRange(cpuResult.Value, 0, 100);
 
+
+                // A process that does not run crosses the monitor's threshold: the result fails.
+                var processResult = (ProcessMonitorResultModel)(await s.Results(process, r => r.Any(i => i.EndTime != null))).Single().ResultModel;
+                Assert.Equal(ResultState.Critical, processResult.State);
+                Assert.Equal(0, processResult.Count);
+
                 var memoryResult = (MemoryMonitorResultModel)(await s.Results(memory, r => r.Any(i => i.ResultModel is MemoryMonitorResultModel m && m.Total > 0))).Single().ResultModel;
                 var memTotal = ulong.Parse(File.ReadLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]) * 1024;
                 Assert.Equal(memTotal, memoryResult.Total);
                 Assert.InRange(memoryResult.Free, 1UL, memTotal);
+
+                // A counter of this machine as Mono gives it.
+                var counterResult = (PerformanceCounterMonitorResultModel)(await s.Results(counter, r => r.Any(i => i.EndTime != null))).Single().ResultModel;
+                Assert.Equal(ResultState.Success, counterResult.State);
+                Assert.InRange(counterResult.Value.Value, memTotal * 0.99f, memTotal * 1.01f);
 
                 var drive = new DriveInfo("/");
                 var diskResult = (DiskSpaceMonitorItemResultModel)(await s.Results(disk, r => r.Any(i => i.ResultModel is DiskSpaceMonitorItemResultModel d && d.Key == "/" && d.Size > 0)))
