@@ -24,9 +24,10 @@ namespace ServerManager.Tests.Service
         private const string SCHEDULES_OBJECT_ID = "E7372729096D4D80A2BDAB93E1C830EE";
 
         /// <summary>
-        /// CPU, memory, disk space, directory size, file integrity, directory watcher and directory cleaner
-        /// templates on a host of this machine: each runs on its schedule (every 5 seconds, the watcher in
-        /// real time) and its result gives this machine's figures and the changes made to the folders.
+        /// CPU, memory, performance counter, process, registry, disk space, directory size, file integrity,
+        /// directory watcher and directory cleaner templates on a host of this machine: each runs on its
+        /// schedule (every 5 seconds, the watcher in real time) and its result gives this machine's figures,
+        /// the thresholds crossed and the changes made to the folders.
         /// </summary>
         [Fact]
         public async Task MonitorsOfThisMachineRunOnScheduleAndReportTheirResults()
@@ -43,91 +44,107 @@ namespace ServerManager.Tests.Service
             File.WriteAllText(oldLog, "old");
             File.SetLastWriteTime(oldLog, DateTime.Now.AddDays(-10));
             File.WriteAllText(newLog, "new");
+            // A registry value (Mono's registry of this user, which the service shares).
+            var registryKey = @"Software\ServerManagerTests\" + Path.GetFileName(root);
+            Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\" + registryKey, "State", "running");
 
-            await WithService(root, async (s, every5Seconds, realTime) =>
+            try
             {
-                var cpu = await s.Add(TemplateTypes.CpuMonitor, new CpuMonitorModel(), every5Seconds);
-                var memory = await s.Add(TemplateTypes.MemoryMonitor, new MemoryMonitorModel(), every5Seconds);
-                var diskModel = new DiskSpaceMonitorModel { ScanMethodType = DiskMonitorScanMethodTypes.AllInfoButExcluding };
-                diskModel.ItemModels.Add(new DiskSpaceMonitorItemModel(Resources.PARENTHESIS_ALL));
-                var disk = await s.Add(TemplateTypes.DiskSpace, diskModel, every5Seconds);
-                var sizeItem = new DirectorySizeMonitorItemModel(sizeDir);
-                sizeItem.CriticalSizeModel.MaxEnabled = true;
-                sizeItem.CriticalSizeModel.MaxThreshold = 200;
-                sizeItem.CriticalSizeModel.MaxUnits = SizeThresholdUnitTypes.KB;
-                var sizeModel = new DirectorySizeMonitorModel();
-                sizeModel.ItemModels.Add(sizeItem);
-                var size = await s.Add(TemplateTypes.DirectorySize, sizeModel, every5Seconds);
-                var integrityItem = new FileIntegrityMonitorItemModel(integrityDir) { Size = true, ContentsHash = true };
-                integrityItem.IncludeFiles.Add("*.txt");
-                var integrityModel = new FileIntegrityMonitorModel();
-                integrityModel.ItemModels.Add(integrityItem);
-                var integrity = await s.Add(TemplateTypes.FileIntegrity, integrityModel, every5Seconds);
-                var watcherModel = new DirectoryWatcherMonitorModel();
-                watcherModel.ItemModels.Add(new DirectoryWatcherMonitorItemModel(watchDir) { SetState = true });
-                var watcher = await s.Add(TemplateTypes.DirectoryWatcher, watcherModel, realTime);
-                var cleanerItem = new DirectoryCleanerItemModel(cleanDir) { TargetMaxDays = 5 };
-                cleanerItem.IncludeFiles.Add("*.log");
-                var cleanerModel = new DirectoryCleanerModel();
-                cleanerModel.ItemModels.Add(cleanerItem);
-                var cleaner = await s.Add(TemplateTypes.DirectoryCleaner, cleanerModel, every5Seconds);
-                var counter = await s.Add(TemplateTypes.PerformanceCounterMonitor, new PerformanceCounterMonitorModel { Category = "Mono Memory", Counter = "Total Physical Memory", Instance = "" }, every5Seconds);
-                var process = await s.Add(TemplateTypes.ProcessMonitor, new ProcessMonitorModel { ProcessName = "no-such-process-" + s.Tag }, every5Seconds);
+                await WithService(root, async (s, every5Seconds, realTime) =>
+                {
+                    var cpu = await s.Add(TemplateTypes.CpuMonitor, new CpuMonitorModel(), every5Seconds);
+                    var memory = await s.Add(TemplateTypes.MemoryMonitor, new MemoryMonitorModel(), every5Seconds);
+                    var diskModel = new DiskSpaceMonitorModel { ScanMethodType = DiskMonitorScanMethodTypes.AllInfoButExcluding };
+                    diskModel.ItemModels.Add(new DiskSpaceMonitorItemModel(Resources.PARENTHESIS_ALL));
+                    var disk = await s.Add(TemplateTypes.DiskSpace, diskModel, every5Seconds);
+                    var sizeItem = new DirectorySizeMonitorItemModel(sizeDir);
+                    sizeItem.CriticalSizeModel.MaxEnabled = true;
+                    sizeItem.CriticalSizeModel.MaxThreshold = 200;
+                    sizeItem.CriticalSizeModel.MaxUnits = SizeThresholdUnitTypes.KB;
+                    var sizeModel = new DirectorySizeMonitorModel();
+                    sizeModel.ItemModels.Add(sizeItem);
+                    var size = await s.Add(TemplateTypes.DirectorySize, sizeModel, every5Seconds);
+                    var integrityItem = new FileIntegrityMonitorItemModel(integrityDir) { Size = true, ContentsHash = true };
+                    integrityItem.IncludeFiles.Add("*.txt");
+                    var integrityModel = new FileIntegrityMonitorModel();
+                    integrityModel.ItemModels.Add(integrityItem);
+                    var integrity = await s.Add(TemplateTypes.FileIntegrity, integrityModel, every5Seconds);
+                    var watcherModel = new DirectoryWatcherMonitorModel();
+                    watcherModel.ItemModels.Add(new DirectoryWatcherMonitorItemModel(watchDir) { SetState = true });
+                    var watcher = await s.Add(TemplateTypes.DirectoryWatcher, watcherModel, realTime);
+                    var cleanerItem = new DirectoryCleanerItemModel(cleanDir) { TargetMaxDays = 5 };
+                    cleanerItem.IncludeFiles.Add("*.log");
+                    var cleanerModel = new DirectoryCleanerModel();
+                    cleanerModel.ItemModels.Add(cleanerItem);
+                    var cleaner = await s.Add(TemplateTypes.DirectoryCleaner, cleanerModel, every5Seconds);
+                    var counter = await s.Add(TemplateTypes.PerformanceCounterMonitor, new PerformanceCounterMonitorModel { Category = "Mono Memory", Counter = "Total Physical Memory", Instance = "" }, every5Seconds);
+                    var registry = await s.Add(TemplateTypes.RegistryMonitor, new RegistryMonitorModel { Key = @"HKEY_CURRENT_USER\" + registryKey, ValueName = "State", Value = "stopped" }, every5Seconds);
+                    var process = await s.Add(TemplateTypes.ProcessMonitor, new ProcessMonitorModel { ProcessName = "no-such-process-" + s.Tag }, every5Seconds);
 
-                var cpuResult = (CpuMonitorResultModel)(await s.Results(cpu, r => r.Any(i => i.ResultModel is CpuMonitorResultModel c && c.EndTime != null))).Single().ResultModel;
-                Assert.Equal(ResultState.Success, cpuResult.State);
-                Assert.InRange(cpuResult.Value, 0, 100);
+                    var cpuResult = (CpuMonitorResultModel)(await s.Results(cpu, r => r.Any(i => i.ResultModel is CpuMonitorResultModel c && c.EndTime != null))).Single().ResultModel;
+                    Assert.Equal(ResultState.Success, cpuResult.State);
+                    Assert.InRange(cpuResult.Value, 0, 100);
 
 
-                // A process that does not run crosses the monitor's threshold: the result fails.
-                var processResult = (ProcessMonitorResultModel)(await s.Results(process, r => r.Any(i => i.EndTime != null))).Single().ResultModel;
-                Assert.Equal(ResultState.Critical, processResult.State);
-                Assert.Equal(0, processResult.Count);
+                    // A process that does not run crosses the monitor's threshold: the result fails.
+                    var processResult = (ProcessMonitorResultModel)(await s.Results(process, r => r.Any(i => i.EndTime != null))).Single().ResultModel;
+                    Assert.Equal(ResultState.Critical, processResult.State);
+                    Assert.Equal(0, processResult.Count);
 
-                var memoryResult = (MemoryMonitorResultModel)(await s.Results(memory, r => r.Any(i => i.ResultModel is MemoryMonitorResultModel m && m.Total > 0))).Single().ResultModel;
-                var memTotal = ulong.Parse(File.ReadLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]) * 1024;
-                Assert.Equal(memTotal, memoryResult.Total);
-                Assert.InRange(memoryResult.Free, 1UL, memTotal);
+                    // The value read differs from the one the template expects.
+                    var registryResult = (RegistryMonitorResultModel)(await s.Results(registry, r => r.Any(i => i.EndTime != null))).Single().ResultModel;
+                    Assert.Equal("running", registryResult.Value);
+                    Assert.Equal(ResultState.Critical, registryResult.State);
 
-                // A counter of this machine as Mono gives it.
-                var counterResult = (PerformanceCounterMonitorResultModel)(await s.Results(counter, r => r.Any(i => i.EndTime != null))).Single().ResultModel;
-                Assert.Equal(ResultState.Success, counterResult.State);
-                Assert.InRange(counterResult.Value.Value, memTotal * 0.99f, memTotal * 1.01f);
+                    var memoryResult = (MemoryMonitorResultModel)(await s.Results(memory, r => r.Any(i => i.ResultModel is MemoryMonitorResultModel m && m.Total > 0))).Single().ResultModel;
+                    var memTotal = ulong.Parse(File.ReadLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]) * 1024;
+                    Assert.Equal(memTotal, memoryResult.Total);
+                    Assert.InRange(memoryResult.Free, 1UL, memTotal);
 
-                var drive = new DriveInfo("/");
-                var diskResult = (DiskSpaceMonitorItemResultModel)(await s.Results(disk, r => r.Any(i => i.ResultModel is DiskSpaceMonitorItemResultModel d && d.Key == "/" && d.Size > 0)))
-                    .Select(i => i.ResultModel).OfType<DiskSpaceMonitorItemResultModel>().Single(d => d.Key == "/");
-                Assert.Equal((ulong)drive.TotalSize, diskResult.Size);
-                Assert.InRange((long)diskResult.FreeSpace, drive.AvailableFreeSpace - (1L << 30), drive.AvailableFreeSpace + (1L << 30));
+                    // A counter of this machine as Mono gives it.
+                    var counterResult = (PerformanceCounterMonitorResultModel)(await s.Results(counter, r => r.Any(i => i.EndTime != null))).Single().ResultModel;
+                    Assert.Equal(ResultState.Success, counterResult.State);
+                    Assert.InRange(counterResult.Value.Value, memTotal * 0.99f, memTotal * 1.01f);
 
-                var sizeResult = (DirectorySizeMonitorItemResultModel)(await s.Results(size, r => r.Any(i => i.ResultModel is DirectorySizeMonitorItemResultModel d && d.FileCount > 0))).Single().ResultModel;
-                Assert.Equal(ResultState.Critical, sizeResult.State);
-                Assert.Equal(3UL, sizeResult.FileCount);
-                Assert.Equal(300UL * 1024, sizeResult.DirectorySize);
+                    var drive = new DriveInfo("/");
+                    var diskResult = (DiskSpaceMonitorItemResultModel)(await s.Results(disk, r => r.Any(i => i.ResultModel is DiskSpaceMonitorItemResultModel d && d.Key == "/" && d.Size > 0)))
+                        .Select(i => i.ResultModel).OfType<DiskSpaceMonitorItemResultModel>().Single(d => d.Key == "/");
+                    Assert.Equal((ulong)drive.TotalSize, diskResult.Size);
+                    Assert.InRange((long)diskResult.FreeSpace, drive.AvailableFreeSpace - (1L << 30), drive.AvailableFreeSpace + (1L << 30));
 
-                // The first run takes the baseline; a run after the file changed reports it.
-                await s.Results(integrity, r => r.Any(i => i.ResultModel is FileIntegrityMonitorItemResultModel f && f.BaselineSize == 8));
-                File.WriteAllText(watched, "changed contents");
-                var integrityResult = (FileIntegrityMonitorItemResultModel)(await s.Results(integrity, r => r.Any(i => i.ResultModel is FileIntegrityMonitorItemResultModel f && f.Size == 16))).Single().ResultModel;
-                Assert.Equal(8UL, integrityResult.BaselineSize);
-                Assert.NotEqual(integrityResult.BaselineContentsHash, integrityResult.ContentsHash);
-                Assert.True(integrityResult.State >= ResultState.Warning, integrityResult.State.ToString());
+                    var sizeResult = (DirectorySizeMonitorItemResultModel)(await s.Results(size, r => r.Any(i => i.ResultModel is DirectorySizeMonitorItemResultModel d && d.FileCount > 0))).Single().ResultModel;
+                    Assert.Equal(ResultState.Critical, sizeResult.State);
+                    Assert.Equal(3UL, sizeResult.FileCount);
+                    Assert.Equal(300UL * 1024, sizeResult.DirectorySize);
 
-                // The watcher is started by the scheduler in real time; a file created then raises its state.
-                await s.Results(watcher, r => r.Length > 0);
-                var created = Path.Combine(watchDir, "created.txt");
-                File.WriteAllText(created, "x");
-                var watcherResult = (DirectoryWatcherMonitorItemResultModel)(await s.Results(watcher, r => r.Any(i => i.ResultModel is DirectoryWatcherMonitorItemResultModel w && w.TargetPath == created))).Single().ResultModel;
-                // Mono's watcher may report the write that follows the creation as the last change.
-                Assert.Contains(watcherResult.ChangeType, new WatcherChangeTypes?[] { WatcherChangeTypes.Created, WatcherChangeTypes.Changed });
-                Assert.Equal(ResultState.Warning, watcherResult.State);
+                    // The first run takes the baseline; a run after the file changed reports it.
+                    await s.Results(integrity, r => r.Any(i => i.ResultModel is FileIntegrityMonitorItemResultModel f && f.BaselineSize == 8));
+                    File.WriteAllText(watched, "changed contents");
+                    var integrityResult = (FileIntegrityMonitorItemResultModel)(await s.Results(integrity, r => r.Any(i => i.ResultModel is FileIntegrityMonitorItemResultModel f && f.Size == 16))).Single().ResultModel;
+                    Assert.Equal(8UL, integrityResult.BaselineSize);
+                    Assert.NotEqual(integrityResult.BaselineContentsHash, integrityResult.ContentsHash);
+                    Assert.True(integrityResult.State >= ResultState.Warning, integrityResult.State.ToString());
 
-                var cleanerResult = (DirectoryCleanerItemResultModel)(await s.Results(cleaner, r => !File.Exists(oldLog) && r.Any(i => i.ResultModel is DirectoryCleanerItemResultModel))).Single().ResultModel;
-                Assert.False(File.Exists(oldLog));
-                Assert.True(File.Exists(newLog));
-                Assert.Equal(1, cleanerResult.FileCount);
-                Assert.Null(cleanerResult.Exception);
-            });
+                    // The watcher is started by the scheduler in real time; a file created then raises its state.
+                    await s.Results(watcher, r => r.Length > 0);
+                    var created = Path.Combine(watchDir, "created.txt");
+                    File.WriteAllText(created, "x");
+                    var watcherResult = (DirectoryWatcherMonitorItemResultModel)(await s.Results(watcher, r => r.Any(i => i.ResultModel is DirectoryWatcherMonitorItemResultModel w && w.TargetPath == created))).Single().ResultModel;
+                    // Mono's watcher may report the write that follows the creation as the last change.
+                    Assert.Contains(watcherResult.ChangeType, new WatcherChangeTypes?[] { WatcherChangeTypes.Created, WatcherChangeTypes.Changed });
+                    Assert.Equal(ResultState.Warning, watcherResult.State);
+
+                    var cleanerResult = (DirectoryCleanerItemResultModel)(await s.Results(cleaner, r => !File.Exists(oldLog) && r.Any(i => i.ResultModel is DirectoryCleanerItemResultModel))).Single().ResultModel;
+                    Assert.False(File.Exists(oldLog));
+                    Assert.True(File.Exists(newLog));
+                    Assert.Equal(1, cleanerResult.FileCount);
+                    Assert.Null(cleanerResult.Exception);
+                });
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(registryKey, false);
+            }
         }
 
         /// <summary>
