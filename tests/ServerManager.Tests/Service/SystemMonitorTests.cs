@@ -24,7 +24,7 @@ namespace ServerManager.Tests.Service
         private const string SCHEDULES_OBJECT_ID = "E7372729096D4D80A2BDAB93E1C830EE";
 
         /// <summary>
-        /// CPU, memory, performance counter, process, registry, disk space, directory size, file integrity,
+        /// CPU, memory, performance counter, process, registry, disk space, directory size, file monitor, file integrity,
         /// directory watcher and directory cleaner templates on a host of this machine: each runs on its
         /// schedule (every 5 seconds, the watcher in real time) and its result gives this machine's figures,
         /// the thresholds crossed and the changes made to the folders.
@@ -64,6 +64,14 @@ namespace ServerManager.Tests.Service
                     var sizeModel = new DirectorySizeMonitorModel();
                     sizeModel.ItemModels.Add(sizeItem);
                     var size = await s.Add(TemplateTypes.DirectorySize, sizeModel, every5Seconds);
+                    var fileItem = new FileMonitorItemModel(sizeDir);
+                    fileItem.IncludeFiles.Add("*.bin");
+                    fileItem.CriticalSizeModel.MaxEnabled = true;
+                    fileItem.CriticalSizeModel.MaxThreshold = 50;
+                    fileItem.CriticalSizeModel.MaxUnits = SizeThresholdUnitTypes.KB;
+                    var fileModel = new FileMonitorModel();
+                    fileModel.ItemModels.Add(fileItem);
+                    var file = await s.Add(TemplateTypes.FileMonitor, fileModel, every5Seconds);
                     var integrityItem = new FileIntegrityMonitorItemModel(integrityDir) { Size = true, ContentsHash = true };
                     integrityItem.IncludeFiles.Add("*.txt");
                     var integrityModel = new FileIntegrityMonitorModel();
@@ -116,6 +124,10 @@ namespace ServerManager.Tests.Service
                     Assert.Equal(ResultState.Critical, sizeResult.State);
                     Assert.Equal(3UL, sizeResult.FileCount);
                     Assert.Equal(300UL * 1024, sizeResult.DirectorySize);
+
+                    var fileResults = (await s.Results(file, r => r.Length == 3)).Select(i => (FileMonitorItemResultModel)i.ResultModel).ToList();
+                    Assert.All(fileResults, f => Assert.Equal(ResultState.Critical, f.State));
+                    Assert.All(fileResults, f => Assert.Equal(100UL * 1024, f.Size));
 
                     // The first run takes the baseline; a run after the file changed reports it.
                     await s.Results(integrity, r => r.Any(i => i.ResultModel is FileIntegrityMonitorItemResultModel f && f.BaselineSize == 8));
