@@ -461,7 +461,8 @@ namespace ServerManagerService
         {
             get
             {
-                return SResultModel.ResultModel.State;
+                // A new state holds an empty result (no result model yet): Unknown.
+                return SResultModel.ResultModel?.State ?? ResultState.Unknown;
             }
         }
 

@@ -41,7 +41,7 @@ namespace ServerManagerService
 
             foreach (T entry in entries)
             {
-                object[] cells = columnList.Select(c => GetValue(entry, c.Key)).ToArray();
+                object[] cells = columnList.Select(c => ToCell(GetValue(entry, c.Key), c.DataType)).ToArray();
                 if (entry is BaseEntry baseEntry)
                 {
                     table.AddRow(baseEntry.Id, cells);
@@ -85,7 +85,7 @@ namespace ServerManagerService
             }
             foreach (T entry in entries ?? Enumerable.Empty<T>())
             {
-                object[] cells = columnList.Select(c => GetValue(entry, c.Key)).ToArray();
+                object[] cells = columnList.Select(c => ToCell(GetValue(entry, c.Key), c.DataType)).ToArray();
                 if (entry is BaseEntry baseEntry)
                 {
                     table.AddRow(baseEntry.Id, cells);
@@ -131,6 +131,28 @@ namespace ServerManagerService
                 property = entry.GetType().GetProperty(alias, BindingFlags.Public | BindingFlags.Instance);
             }
             return property?.GetValue(entry);
+        }
+
+        /// <summary>
+        /// The value in the form the table writes for the column's type: the text of a text column,
+        /// the byte of a level or flag column, the value itself otherwise.
+        /// </summary>
+        private static object ToCell(object value, DataTableDataTypes type)
+        {
+            if (value == null)
+            {
+                return null;
+            }
+            switch (type)
+            {
+                case DataTableDataTypes.String:
+                case DataTableDataTypes.DropDown:
+                    return value.ToString();
+                case DataTableDataTypes.Level:
+                case DataTableDataTypes.Flag:
+                    return Convert.ToByte(value);
+            }
+            return value;
         }
 
         private static PropertyInfo FindProperty(Type type, string key)

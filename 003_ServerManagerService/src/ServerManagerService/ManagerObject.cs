@@ -123,6 +123,12 @@ namespace ServerManagerService
                     if (monitor == null)
                         continue;
                     monitor.Refresh(now);
+                    // A real-time monitor runs on its own subscription thread, which is started here.
+                    if (!monitor.IsRunning && hostModel.ExecutionEnabledModel.Enabled && templateModel.ExecutionEnabledModel.Enabled && monitor.RequiresSubscriptionThread)
+                    {
+                        AddMonitor(monitor);
+                        monitor.Start();
+                    }
                     if (!monitor.IsRunning && !IsRunning(monitor) && hostModel.ExecutionEnabledModel.Enabled && templateModel.ExecutionEnabledModel.Enabled
                         && monitor.State.PendingExecution(now) && !monitor.RequiresDedicatedThread && !monitor.RequiresSubscriptionThread)
                     {

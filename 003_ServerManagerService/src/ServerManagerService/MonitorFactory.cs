@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 using ServerManagerLibrary;
@@ -30,7 +31,7 @@ namespace ServerManagerService
                     {
                         case LogTypes.EventLog:
                         {
-                            return new EventLogConsolidationMonitor(host, template, startDateTime, logger);
+                            return CreateEventLogMonitor(template.Type, host, template, startDateTime, logger);
                         }
                         case LogTypes.Syslog:
                         {
@@ -60,7 +61,7 @@ namespace ServerManagerService
                     {
                         case LogTypes.EventLog:
                         {
-                            return new EventLogMonitor(host, template, startDateTime, logger);
+                            return CreateEventLogMonitor(template.Type, host, template, startDateTime, logger);
                         }
                         case LogTypes.Syslog:
                         {
@@ -102,7 +103,7 @@ namespace ServerManagerService
                 }
                 case TemplateTypes.LogonMonitor:
                 {
-                    return new LogonMonitor(host, template, startDateTime, logger);
+                    return CreateEventLogMonitor(template.Type, host, template, startDateTime, logger);
                 }
                 case TemplateTypes.CpuMonitor:
                 {
@@ -291,6 +292,24 @@ namespace ServerManagerService
             }
 
             throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The monitors that read event logs through System.Diagnostics.Eventing, which Mono lacks: they
+        /// are made here and not in Create, so that under Mono only they fail to load, not every monitor.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static BaseMonitor CreateEventLogMonitor(TemplateTypes type, HostModel host, TemplateModel template, DateTime startDateTime, ISenderLogger logger)
+        {
+            switch (type)
+            {
+                case TemplateTypes.TextLogConsolidation:
+                    return new EventLogConsolidationMonitor(host, template, startDateTime, logger);
+                case TemplateTypes.TextLogMonitor:
+                    return new EventLogMonitor(host, template, startDateTime, logger);
+                default:
+                    return new LogonMonitor(host, template, startDateTime, logger);
+            }
         }
 
         /// <summary>

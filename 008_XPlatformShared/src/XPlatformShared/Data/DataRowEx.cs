@@ -172,10 +172,14 @@ namespace XPlatformShared.Data
                             this.Cells.Add(br.ReadNullableBool());
                             break;
 
-                        // A column type with no case here reads nothing, which leaves the stream
-                        // out of step for every later cell.
                         case DataTableDataTypes.ISerializable:
                             this.Cells.Add(br.ReadNullableSerializable());
+                            break;
+
+                        // A column type that SerializeOut does not write (an image, ...) is read as
+                        // an empty cell, so the later cells keep their column's index.
+                        default:
+                            this.Cells.Add(null);
                             break;
                     }
                 }
