@@ -197,6 +197,99 @@ namespace ServerManager.Tests.Service
         }
 
         /// <summary>
+        /// The rules the syslog listeners read by: an octet-counted TCP frame (RFC 6587) is one message, a
+        /// message without "&lt;PRI&gt;" is user.notice, and a sender in the exclusions becomes no host and
+        /// stores nothing (UDP datagrams are read in order, so it is handled before the next sender's).
+        /// </summary>
+        [Fact]
+        public async Task SyslogReadsFramesAndDefaultsAndDropsExcludedSenders()
+        {
+            var user = NewUser(out var password);
+            var name = "Syslog rules test " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var source = NewLoopbackAddress();
+            var excluded = NewLoopbackAddress();
+            var hostName = source.ToString();
+            var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+            BaseClient client = null;
+            RemoteObjectAccessProtocolClient roap = null;
+            ObjectInterfaceDefinition templates = null, hosts = null, syslog = null, repository = null;
+            SyslogServerModel original = null;
+            TemplateModel consolidation = null;
+            try
+            {
+                (client, roap, templates) = ServiceStartTests.SignIn(user, password);
+                var definitions = roap.GetInterfaceDefinitions();
+                hosts = definitions.Single(d => d.ObjectInterface.Id == HOSTS);
+                syslog = definitions.Single(d => d.ObjectInterface.Id == SYSLOG_SERVER);
+                repository = definitions.Single(d => d.ObjectInterface.Id == LOG_REPOSITORY);
+                var monitors = definitions.Single(d => d.ObjectInterface.Id == MONITORS);
+
+                consolidation = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, new TemplateModel(TemplateTypes.TextLogConsolidation)
+                {
+                    Name = name,
+                    SchedulesModel = await RealTime(roap),
+                    TypeModel = new LogConsolidationModel { LogType = LogTypes.Syslog, TypeModel = new SyslogConsolidationModel() },
+                } });
+                original = (SyslogServerModel)await roap.InvokeMethodAsync(syslog, "Read", new object[] { this });
+                var settings = new SyslogServerModel(original) { UdpBindAddress = "127.0.0.1", UdpPort = SYSLOG_UDP_PORT, TcpBindAddress = "127.0.0.1", TcpPort = SYSLOG_TCP_PORT, SaveAll = true };
+                settings.HostAssignmentsModel.TemplatesModel.AddId(consolidation.Id);
+                settings.HostAssignmentsModel.Exclusions.Add(excluded.ToString());
+                await roap.InvokeMethodAsync(syslog, "Update", new object[] { this, settings });
+                await Poll(async () => { try { using (var c = new TcpClient()) { await c.ConnectAsync(IPAddress.Loopback, SYSLOG_TCP_PORT); return true; } } catch (SocketException) { return false; } }, ok => ok, "the TCP listener");
+
+                using (var udp = new UdpClient(new IPEndPoint(source, 0)))
+                using (var other = new UdpClient(new IPEndPoint(excluded, 0)))
+                {
+                    var first = Encoding.UTF8.GetBytes("<14>hello " + tag);
+                    await udp.SendAsync(first, first.Length, new IPEndPoint(IPAddress.Loopback, SYSLOG_UDP_PORT));
+                    var host = await Poll(async () => ((HostModel[])await roap.InvokeMethodAsync(hosts, "Read", new object[] { this })).SingleOrDefault(h => h.Name == hostName), h => h != null, "the sender's host");
+                    await Started(roap, monitors, host.Id, consolidation);
+
+                    var dropped = Encoding.UTF8.GetBytes("<11>excluded " + tag);
+                    await other.SendAsync(dropped, dropped.Length, new IPEndPoint(IPAddress.Loopback, SYSLOG_UDP_PORT));
+                    var plain = Encoding.UTF8.GetBytes("no priority " + tag);
+                    await udp.SendAsync(plain, plain.Length, new IPEndPoint(IPAddress.Loopback, SYSLOG_UDP_PORT));
+                    using (var tcp = new TcpClient(new IPEndPoint(source, 0)))
+                    {
+                        await tcp.ConnectAsync(IPAddress.Loopback, SYSLOG_TCP_PORT);
+                        var text = $"<10>framed\nline {tag}";
+                        var frame = Encoding.UTF8.GetBytes($"{Encoding.UTF8.GetByteCount(text)} {text}");
+                        await tcp.GetStream().WriteAsync(frame, 0, frame.Length);
+                    }
+
+                    var readerParams = new ReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 100, MoveToPage = 1, ShowInfo = true, ShowWarning = true, ShowCritical = true };
+                    var table = (await Poll(async () => (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetSyslogTable", new object[] { this, 0u, hostName, readerParams, false }),
+                        r => r.DataTable?.Rows.Count(row => Cell(r.DataTable, row, "MESSAGE").EndsWith(tag)) >= 2, "the stored entries")).DataTable;
+                    var plainRow = table.Rows.Single(row => Cell(table, row, "MESSAGE") == "no priority " + tag);
+                    Assert.Equal(EvriVio.Priority.Notice, Enum.Parse(typeof(EvriVio.Priority), Cell(table, plainRow, "PRIORITY")));
+                    Assert.Equal(EvriVio.Facility.User, Enum.Parse(typeof(EvriVio.Facility), Cell(table, plainRow, "FACILITY")));
+                    var framedRow = table.Rows.Single(row => Cell(table, row, "MESSAGE") == $"framed\nline {tag}");
+                    Assert.Equal(EvriVio.Priority.Critical, Enum.Parse(typeof(EvriVio.Priority), Cell(table, framedRow, "PRIORITY")));
+                    Assert.DoesNotContain(((HostModel[])await roap.InvokeMethodAsync(hosts, "Read", new object[] { this })), h => h.Name == excluded.ToString());
+                }
+            }
+            finally
+            {
+                if (roap != null)
+                {
+                    if (original != null)
+                        await Try(() => roap.InvokeMethodAsync(syslog, "Update", new object[] { this, original }));
+                    await Try(() => roap.InvokeMethodAsync(repository, "DeleteLog", new object[] { this, new LogRepositoryLogModel(0, LogTypes.Syslog, hostName, "Syslog") }));
+                    var host = ((HostModel[])await roap.InvokeMethodAsync(hosts, "Read", new object[] { this })).SingleOrDefault(h => h.Name == hostName);
+                    if (host != null)
+                        await Try(() => roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id }));
+                    if (consolidation != null)
+                        await Try(() => roap.InvokeMethodAsync(templates, "Delete", new object[] { this, consolidation.Id }));
+                    client.Close();
+                }
+                ServiceStartTests.Stop(process, lockFile);
+            }
+        }
+
+        /// <summary>
         /// The SNMP trap server set to an unprivileged port: a v2c trap sent with Debian's snmptrap makes the
         /// sender a host with the assigned trap consolidation template; the next trap is stored and read back
         /// through the log repository.
