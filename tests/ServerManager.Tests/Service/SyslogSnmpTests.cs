@@ -292,7 +292,7 @@ namespace ServerManager.Tests.Service
         /// <summary>
         /// The SNMP trap server set to an unprivileged port: a v2c trap sent with Debian's snmptrap makes the
         /// sender a host with the assigned trap consolidation template; the next trap is stored and read back
-        /// through the log repository.
+        /// through the log repository, as is a v1 trap, while a trap with an unknown community is dropped.
         /// </summary>
         [Fact]
         public async Task SnmpTrapIsReceivedStoredAndQueried()
@@ -341,6 +341,13 @@ namespace ServerManager.Tests.Service
                     r => r.DataTable?.Rows.Any(row => Cell(r.DataTable, row, "VALUE") == "trap " + tag) == true, "the stored trap")).DataTable;
                 var trap = table.Rows.Single(row => Cell(table, row, "VALUE") == "trap " + tag);
                 Assert.Equal(hostName, Cell(table, trap, "HOST"));
+
+                // A trap with a community the server does not know is dropped; a v1 trap is stored too.
+                Run("snmptrap", $"-v 2c -c wrong --clientaddr={hostName} 127.0.0.1:{SNMP_TRAP_PORT} '' 1.3.6.1.4.1.8072.2.3.0.1 1.3.6.1.4.1.8072.2.3.2.1 s \"wrong {tag}\"");
+                Run("snmptrap", $"-v 1 -c public --clientaddr={hostName} 127.0.0.1:{SNMP_TRAP_PORT} 1.3.6.1.4.1.8072.2.3 '' 6 17 '' 1.3.6.1.4.1.8072.2.3.2.1 s \"v1 {tag}\"");
+                table = (await Poll(async () => (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetSnmpTrapTable", new object[] { this, 0u, hostName, readerParams, false }),
+                    r => r.DataTable?.Rows.Any(row => Cell(r.DataTable, row, "VALUE") == "v1 " + tag) == true, "the stored v1 trap")).DataTable;
+                Assert.DoesNotContain(table.Rows, row => Cell(table, row, "VALUE") == "wrong " + tag);
             }
             finally
             {
