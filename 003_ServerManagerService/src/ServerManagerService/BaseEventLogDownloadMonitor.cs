@@ -20,8 +20,12 @@ namespace ServerManagerService
     /// </summary>
     public abstract class BaseEventLogDownloadMonitor : BaseFunctionMonitor
     {
-        /// <summary>The reader of an iteration over an event log session, when one is used.</summary>
-        protected EventLogReader reader;
+        /// <summary>
+        /// The reader (an EventLogReader) of an iteration over an event log session, when one is used.
+        /// Held as IDisposable: Mono has no EventLogReader, and a field of that type would stop every
+        /// event-log monitor, and the monitor factory that names them, from loading.
+        /// </summary>
+        protected IDisposable reader;
         /// <summary>The unsorted WMI results of the current iteration.</summary>
         protected ManagementObjectCollection.ManagementObjectEnumerator mgmtObjEnumerator;
         /// <summary>The sorted entries of the current iteration.</summary>
@@ -99,7 +103,7 @@ namespace ServerManagerService
             }
             if (reader != null)
             {
-                using (var record = reader.ReadEvent())
+                using (var record = ((EventLogReader)reader).ReadEvent())
                 {
                     return record == null ? null : new CBEventLogEntryEx(record);
                 }

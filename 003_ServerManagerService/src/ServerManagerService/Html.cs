@@ -142,6 +142,10 @@ namespace ServerManagerService
             }
 
             html = AddLevelImage(html, ad.Level);
+            if (html.Contains("{TITLE}"))
+            {
+                html = html.Replace("{TITLE}", AboutViewModel.ProductName);
+            }
             if (html.Contains("{LEVEL}"))
             {
                 html = html.Replace("{LEVEL}", ad.Level.ToString());

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using ServerManagerLibrary;
 using XPlatformServer;
 using XPlatformShared;
 using XPlatformShared.Protocols;
+using XPlatformShared.Protocols.Roap;
 
 namespace ServerManagerService
 {
@@ -33,6 +35,19 @@ namespace ServerManagerService
         protected override ReportStateDat CreateStateDat(ReportModel model)
         {
             return new ReportStateDat(model);
+        }
+
+        /// <summary>Runs the report now, for the caller (a client's Execute); keyIds holds the report's id.</summary>
+        [ObjectInterface]
+        public void Execute(object sender, uint[] keyIds)
+        {
+            var model = Get(keyIds[0]);
+            if (ManagerObject.Instance.IsRunning(model))
+                throw new Exception(Resources.ALREADY_RUNNING);
+            var report = ServiceReportFactory.Create(model, DateTime.Now, this);
+            report.Sender = sender as Sender;
+            ManagerObject.Instance.AddMonitor(report);
+            Task.Run(report.ExecuteAsync);
         }
 
         /// <summary>Removes the report with its host and host-group links and its state.</summary>

@@ -68,6 +68,8 @@ namespace ServerManagerLibrary
         Logon,
         LogonDownload,
         AutoConfig,
+        /// <summary>A report's run: a state and a message (its content goes with its action data).</summary>
+        [ResultModel(typeof(ResultModel))]
         Report,
         /// <summary>A plain result: a state and a message.</summary>
         [ResultModel(typeof(ResultModel))]
