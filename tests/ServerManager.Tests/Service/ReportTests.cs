@@ -138,6 +138,65 @@ namespace ServerManager.Tests.Service
         }
 
         /// <summary>
+        /// Running a report the service does not hold fails for the caller; a duplicate-files
+        /// report over a folder that is not there ends in error, unless it is told to ignore
+        /// missing folders (the state read back through the reports object).
+        /// </summary>
+        [Fact]
+        public async Task ReportOverAMissingFolderEndsInErrorUnlessIgnored()
+        {
+            var (user, password) = CreateUser();
+            var missing = Path.Combine(Path.GetTempPath(), Unique("rpt-missing-"));
+
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var output = new StringBuilder();
+            var process = ServiceStartTests.Start(lockFile, output);
+            var (client, roap, _) = ServiceStartTests.SignIn(user, password);
+            HostModel host = null;
+            var reports = new List<ReportModel>();
+            try
+            {
+                await Assert.ThrowsAnyAsync<Exception>(() => roap.InvokeMethodAsync(Object(roap, REPORTS), "Execute", new object[] { this, new[] { uint.MaxValue } }));
+
+                host = (HostModel)await roap.InvokeMethodAsync(Object(roap, HOSTS), "Create", new object[] { this, new HostModel(Unique("rpt-host-")) });
+                foreach (var ignore in new[] { false, true })
+                {
+                    var typeModel = new DuplicateFilesReportModel { IgnoreFileSystemNotFoundErrors = ignore };
+                    typeModel.ItemModels.Add(new DirectoryItemModel(missing));
+                    var report = (ReportModel)await roap.InvokeMethodAsync(Object(roap, REPORTS), "Create", new object[] { this, new ReportModel(ReportTypes.DuplicateFiles) { Name = Unique("Missing "), TypeModel = typeModel } });
+                    reports.Add(report);
+                    Assert.True((bool)await roap.InvokeMethodAsync(Object(roap, HOSTS), "AssignReportToHost", new object[] { this, host.Id, report.Id }));
+                    await roap.InvokeMethodAsync(Object(roap, REPORTS), "Execute", new object[] { this, new[] { report.Id } });
+                }
+
+                var states = new List<ResultState>();
+                foreach (var report in reports)
+                {
+                    MonitorStatusModel status = null;
+                    var until = DateTime.Now.AddSeconds(60);
+                    while (DateTime.Now < until)
+                    {
+                        status = (MonitorStatusModel)await roap.InvokeMethodAsync(Object(roap, REPORTS), "GetStatus", new object[] { this, new[] { report.Id } });
+                        if (status.LastTimeExecuted != null && !status.IsRunning)
+                            break;
+                        await Task.Delay(250);
+                    }
+                    states.Add(status.SResultModel.State);
+                }
+                Assert.Equal(ResultState.Error, states[0]);
+                Assert.Equal(ResultState.OK, states[1]);
+            }
+            finally
+            {
+                foreach (var report in reports)
+                    await Delete(roap, REPORTS, report.Id);
+                await Delete(roap, HOSTS, host?.Id);
+                client.Close();
+                ServiceStartTests.Stop(process, lockFile);
+            }
+        }
+
+        /// <summary>
         /// A summary report on a schedule of a few seconds, over a host whose agent has sent the
         /// results of its two monitors (one OK, one in error): its exports list each monitor with
         /// its status and message.
