@@ -167,7 +167,7 @@ namespace ServerManagerService
             {
                 E existingItem = dictionary[itm];
                 // A newer item replaces the stored one and takes over its count; an older or
-                // equally timed item only raises the stored count.
+                // equally timed item only raises the stored count, when this merge counts.
                 if (existingItem.Entry.DateTime < itm.Entry.DateTime)
                 {
                     dictionary.Remove(existingItem);
@@ -179,7 +179,7 @@ namespace ServerManagerService
                     }
                     dictionary.Add(itm, itm);
                 }
-                else
+                else if (incrementCount)
                 {
                     existingItem.Entry.Count++;
                 }

@@ -276,6 +276,91 @@ namespace ServerManager.Tests.Service
             return (agent, agentServer);
         }
 
+        /// <summary>A 4625 (failed logon) or 4624 (logon) security event of the account, as Windows writes its insertion strings.</summary>
+        private static CBEventLogEntry SecurityEntry(string host, int eventId, string account, DateTime time)
+        {
+            var strings = Enumerable.Repeat("-", 21).ToArray();
+            strings[5] = account;
+            strings[6] = "LAB";
+            strings[eventId == 4625 ? 10 : 8] = "3";
+            var entry = new CBEventLogEntry
+            {
+                Host = host,
+                EventIdentifier = (uint)eventId,
+                Level = eventId == 4625 ? EvriVio.EventLogEntryType.FailureAudit : EvriVio.EventLogEntryType.SuccessAudit,
+                Source = "Microsoft-Windows-Security-Auditing",
+                InsertionStrings = strings,
+            };
+            entry.SetDateTime(time);
+            return entry;
+        }
+
+        /// <summary>
+        /// Failed logons of a host in the service's SQLite log store: a failed-logons report over
+        /// that host, run on demand, counts them per user and leaves out the successful logon.
+        /// </summary>
+        [Fact]
+        public async Task FailedLogonsReportCountsTheStoredFailuresPerUser()
+        {
+            var (user, password) = CreateUser();
+            var folder = Path.Combine(Path.GetTempPath(), Unique("rpt-logon-"));
+            string hostName = Unique("rpt-agent-"), alice = Unique("alice"), bob = Unique("bob"), carol = Unique("carol");
+
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var output = new StringBuilder();
+            var process = ServiceStartTests.Start(lockFile, output);
+            var (client, roap, _) = ServiceStartTests.SignIn(user, password);
+            var primary = new SqliteDataProviderModel { Path = Path.Combine(CBPath.CommonApplicationDataPath, "Log Databases", "seltania.db") };
+            HostModel host = null;
+            ReportModel report = null;
+            var actions = new List<ActionModel>();
+            try
+            {
+                host = (HostModel)await roap.InvokeMethodAsync(Object(roap, HOSTS), "Create", new object[] { this, new HostModel(hostName) });
+                // The host's security log, written to the service's primary log store (the SQLite
+                // database its data providers object makes) by the store class the service uses.
+                var now = DateTime.Now;
+                var entries = new List<CBEventLogEntry>
+                {
+                    SecurityEntry(hostName, 4625, alice, now.AddMinutes(-5)),
+                    SecurityEntry(hostName, 4625, bob, now.AddMinutes(-4)),
+                    SecurityEntry(hostName, 4625, alice, now.AddMinutes(-3)),
+                    SecurityEntry(hostName, 4624, carol, now.AddMinutes(-2)),
+                    SecurityEntry(hostName, 4625, alice, now.AddMinutes(-1)),
+                };
+                using (var store = new ServerManagerService.SqliteEventLogDatabase(hostName, "Security", primary, new XPlatformShared.Logger(), CancellationToken.None))
+                    await store.AppendAsync(entries);
+
+                actions = await CreateFileActions(roap, folder, "failed", "csv");
+                var typeModel = new FailedLogonsReportModel { Summary = true };
+                report = new ReportModel(ReportTypes.FailedLogons) { Name = Unique("Failed logons "), TypeModel = typeModel };
+                report.OnCompleteActionIdsModel.Ids.AddRange(actions.Select(a => a.Id));
+                report = (ReportModel)await roap.InvokeMethodAsync(Object(roap, REPORTS), "Create", new object[] { this, report });
+                Assert.True((bool)await roap.InvokeMethodAsync(Object(roap, HOSTS), "AssignReportToHost", new object[] { this, host.Id, report.Id }));
+
+                await roap.InvokeMethodAsync(Object(roap, REPORTS), "Execute", new object[] { this, new[] { report.Id } });
+
+                var lines = ReadExport(Path.Combine(folder, "failed.csv"), output).Split('\n');
+                // The per-user table (and the 4625 table) end each row with the count.
+                Assert.Contains(lines, l => l.Contains("LAB\\" + alice) && l.TrimEnd().EndsWith(",3"));
+                Assert.Contains(lines, l => l.Contains("LAB\\" + bob) && l.TrimEnd().EndsWith(",1"));
+                Assert.DoesNotContain(lines, l => l.Contains(carol));
+            }
+            finally
+            {
+                await Delete(roap, REPORTS, report?.Id);
+                await Delete(roap, HOSTS, host?.Id);
+                foreach (var action in actions)
+                    await Delete(roap, ACTIONS, action.Id);
+                client.Close();
+                ServiceStartTests.Stop(process, lockFile);
+                using (var store = new ServerManagerService.SqliteEventLogDatabase(hostName, "Security", primary, new XPlatformShared.Logger(), CancellationToken.None))
+                    store.Delete();
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+            }
+        }
+
         private async Task Delete(RemoteObjectAccessProtocolClient roap, string objectId, uint? id)
         {
             if (id == null)

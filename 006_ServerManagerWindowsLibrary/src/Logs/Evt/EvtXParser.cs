@@ -16,7 +16,11 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
     /// </summary>
     public class EvtXParser : IDisposable, IRepositoryEventLog
     {
-        private EventLogReader reader;
+        /// <summary>
+        /// The EventLogReader, held as IDisposable: Mono has no EventLogReader, and a field of that
+        /// type would stop this class, and the repository factory that names it, from loading.
+        /// </summary>
+        private IDisposable reader;
         private DateTime oldestDT;
         private DateTime latestDT;
         private int currentId;
@@ -34,8 +38,8 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
         /// <summary>The computer of the first record; null for an empty file.</summary>
         public string GetFirstHost()
         {
-            reader.Seek(SeekOrigin.Begin, 0);
-            using (var record = reader.ReadEvent())
+            ((EventLogReader)reader).Seek(SeekOrigin.Begin, 0);
+            using (var record = ((EventLogReader)reader).ReadEvent())
                 return record?.MachineName;
         }
 
@@ -95,7 +99,7 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
         public CBEventLogEntry GetNext()
         {
             if (reader == null) { return null; }
-            for (var record = reader.ReadEvent(); record != null; record = reader.ReadEvent())
+            for (var record = ((EventLogReader)reader).ReadEvent(); record != null; record = ((EventLogReader)reader).ReadEvent())
             {
                 using (record)
                 {
