@@ -146,7 +146,7 @@ namespace ServerManagerService
                         continue;
                     monitor.Refresh(now);
                     // A real-time monitor runs on its own subscription thread, which is started here.
-                    if (!monitor.IsRunning && hostModel.ExecutionEnabledModel.Enabled && templateModel.ExecutionEnabledModel.Enabled && monitor.RequiresSubscriptionThread)
+                    if (!monitor.IsRunning && !IsRunning(monitor) && hostModel.ExecutionEnabledModel.Enabled && templateModel.ExecutionEnabledModel.Enabled && monitor.RequiresSubscriptionThread)
                     {
                         AddMonitor(monitor);
                         monitor.Start();

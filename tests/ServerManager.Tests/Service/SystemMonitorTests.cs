@@ -46,7 +46,11 @@ namespace ServerManager.Tests.Service
             File.WriteAllText(newLog, "new");
             // A registry value (Mono's registry of this user, which the service shares).
             var registryKey = @"Software\ServerManagerTests\" + Path.GetFileName(root);
-            Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\" + registryKey, "State", "running");
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registryKey))
+            {
+                key.SetValue("State", "running");
+                key.Flush(); // Mono keeps its registry in files: written now, so that the service reads it
+            }
 
             try
             {
