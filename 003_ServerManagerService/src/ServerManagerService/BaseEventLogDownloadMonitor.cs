@@ -20,8 +20,11 @@ namespace ServerManagerService
     /// </summary>
     public abstract class BaseEventLogDownloadMonitor : BaseFunctionMonitor
     {
-        /// <summary>The reader of an iteration over an event log session, when one is used.</summary>
-        protected EventLogReader reader;
+        /// <summary>
+        /// The reader (an EventLogReader) of an iteration over an event log session, when one is
+        /// used; held as IDisposable so that the monitors load where that type is missing (Mono).
+        /// </summary>
+        protected IDisposable reader;
         /// <summary>The unsorted WMI results of the current iteration.</summary>
         protected ManagementObjectCollection.ManagementObjectEnumerator mgmtObjEnumerator;
         /// <summary>The sorted entries of the current iteration.</summary>
@@ -99,12 +102,17 @@ namespace ServerManagerService
             }
             if (reader != null)
             {
-                using (var record = reader.ReadEvent())
-                {
-                    return record == null ? null : new CBEventLogEntryEx(record);
-                }
+                return ReadEvent();
             }
             return null;
+        }
+
+        private CBEventLogEntry ReadEvent()
+        {
+            using (var record = ((EventLogReader)reader).ReadEvent())
+            {
+                return record == null ? null : new CBEventLogEntryEx(record);
+            }
         }
 
         /// <summary>Logs the message with the name of the log it is about.</summary>

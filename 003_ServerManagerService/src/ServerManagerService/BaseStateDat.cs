@@ -461,7 +461,7 @@ namespace ServerManagerService
         {
             get
             {
-                return SResultModel.ResultModel.State;
+                return SResultModel.State;
             }
         }
 

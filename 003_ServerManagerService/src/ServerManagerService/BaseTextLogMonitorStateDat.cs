@@ -137,6 +137,65 @@ namespace ServerManagerService
             }
         }
         /// <summary>
+        /// Brings the filter sets in line with the template and the file system: sets whose item is
+        /// gone are dropped, the others take the item's current filters and lose the files that no
+        /// longer match, and each newly matching file gets a set of its own; then the stored
+        /// results follow. Errors are logged and leave the results as they were.
+        /// </summary>
+        public override void Refresh(BaseMonitor monitor)
+        {
+            base.Refresh(monitor);
+            TTextLogBaseModel typeModel = (TTextLogBaseModel)((TBaseTemplateLogCollectionModel)TemplateModel.TypeModel).TypeModel;
+            try
+            {
+                lock (filterImplss)
+                {
+                    using (FileSystemService fss = new FileSystemService(HostModel, cts))
+                    {
+                        foreach (TextLogItemModelFilterImpls impls in filterImplss.ToArray())
+                        {
+                            TItemModel itemModel = typeModel.GetItemModel(impls.ItemModel.Name);
+                            if (itemModel == null)
+                            {
+                                filterImplss.Remove(impls);
+                                continue;
+                            }
+                            impls.Refresh(monitor, itemModel);
+                            List<string> matchingFiles = fss.GetMatchingFiles(itemModel.Name, (itemModel as IUsePreviousDayModel)?.UsePreviousDay ?? false);
+                            foreach (string fileName in impls.FileNames.Where(f => !matchingFiles.Contains(f)).ToList())
+                            {
+                                impls.RemoveFile(fileName);
+                                MonitorsObject.Instance.ChildItemDeleted(HostModel.Id, CreateNodeModel(TemplateModel, itemModel.Name, fileName));
+                            }
+                            if (impls.FileNames.Count == 0)
+                                filterImplss.Remove(impls);
+                        }
+
+                        foreach (TItemModel itemModel in typeModel.ItemModels)
+                        {
+                            foreach (string fileName in fss.GetMatchingFiles(itemModel.Name, (itemModel as IUsePreviousDayModel)?.UsePreviousDay ?? false))
+                            {
+                                if (!ContainsFileName(itemModel, fileName))
+                                {
+                                    TextLogItemModelFilterImpls impls = new TextLogItemModelFilterImpls(monitor, itemModel);
+                                    impls.AddFile(fileName);
+                                    filterImplss.Add(impls);
+                                    MonitorsObject.Instance.ChildItemCreated(HostModel.Id, CreateNodeModel(TemplateModel, itemModel.Name, fileName));
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                monitor.Log(e);
+                return;
+            }
+            SynchronizeResult();
+        }
+
+        /// <summary>
         /// Reconciles the stored result list with the current watchers: entries with no matching
         /// item and file are removed, and watched files with no entry are added. Results for
         /// clientItemModel are left untouched in both passes.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using EvriVio;
 using XPlatformShared.Data;
 
@@ -1197,12 +1198,128 @@ namespace ServerManagerLibrary
         public FrequencyRuleCache<T> Cache { get; set; }
 
         /// <summary>
-        /// True when the entry passes the filter. The filter model holds no criteria yet, so every
-        /// entry passes.
+        /// True when the entry passes the filter: a simple filter when it meets one of the criteria
+        /// models, a complex filter when its tree of criteria holds (read left to right, each child
+        /// joined to the result so far by its Logical, an IsEndOfGroup group only closing a
+        /// bracket). Criteria that do not apply to the entry's log type are left out; a filter
+        /// without criteria passes every entry, no filter none.
         /// </summary>
         public bool IsMatch(T entry)
         {
-            return FilterModel != null;
+            if (FilterModel == null)
+                return false;
+            var typeModel = (FilterModel.TypeModel as BaseSubTypeFilterModel)?.TypeModel ?? FilterModel.TypeModel;
+            if (typeModel is BaseComplexFilterModel complex)
+                return IsMatch(complex.Group, entry) ?? true;
+            if (typeModel is EventLogSimpleFilterModel simple && simple.CriteriaModels.Any())
+                return entry is CBEventLogEntry e && simple.CriteriaModels.Any(c => IsMatch(c, e));
+            return true;
+        }
+
+        private static bool? IsMatch(CriteriaGroup group, T entry)
+        {
+            bool? result = null;
+            foreach (var child in group.Children)
+            {
+                bool? match = null;
+                if (child is CriteriaGroup g && !g.IsEndOfGroup)
+                    match = IsMatch(g, entry);
+                else if (child is Criteria c)
+                    match = IsMatch(c, entry);
+                if (!match.HasValue)
+                    continue;
+                if (child.Not)
+                    match = !match.Value;
+                if (!result.HasValue)
+                    result = match;
+                else if (string.Equals(child.Logical, "OR", StringComparison.OrdinalIgnoreCase))
+                    result = result.Value || match.Value;
+                else
+                    result = result.Value && match.Value;
+            }
+            return result;
+        }
+
+        /// <summary>Tests one criterion; null when it does not apply to the entry.</summary>
+        private static bool? IsMatch(Criteria c, T entry)
+        {
+            switch (c.CriteriaType)
+            {
+                case CriteriaType.Message:
+                case CriteriaType.TextLogPattern:
+                    return IsMatch(c, entry.Message, c.Value);
+                case CriteriaType.LogName:
+                    var log = (entry as CBEventLogEntry)?.Log ?? (entry as TextLogEntry)?.Log ?? (entry as GraphAuditLogEntry)?.Log;
+                    return log == null ? (bool?)null : IsMatch(c, log, c.Value);
+                case CriteriaType.EventLogEventId:
+                    return entry is CBEventLogEntry id ? IsMatch(c, id.EventIdentifier.ToString(), c.Value) : (bool?)null;
+                case CriteriaType.EventLogSeverity:
+                    // The value holds the levels as flags (Error 1, Warning 2, Information 4, ...).
+                    return entry is CBEventLogEntry level ? ((int)level.Level & c.IntValue) != 0 : (bool?)null;
+                case CriteriaType.EventLogMessageToken:
+                    return entry is CBEventLogEntry token ? IsMatch(c, GetMessageToken(token.Message, c.GenericPropertyModel), c.GenericPropertyModel.Value) : (bool?)null;
+                case CriteriaType.SyslogSeverity:
+                    return entry is SyslogEntry severity ? c.ByteValues.Contains((byte)severity.Priority) : (bool?)null;
+                case CriteriaType.Facility:
+                    return entry is SyslogEntry facility ? (int)facility.Facility == c.IntValue : (bool?)null;
+                case CriteriaType.GraphAuditLogLogResult:
+                    return entry is GraphAuditLogEntry result ? IsMatch(c, result.Status, c.Value) : (bool?)null;
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>Compares a value of the entry with the criterion's, through its operand.</summary>
+        private static bool IsMatch(Criteria c, string value, string expected)
+        {
+            if (value == null)
+                return false;
+            expected = expected ?? string.Empty;
+            var negated = c.Operand == BaseCriteria.DOES_NOT_CONTAIN || c.Operand == "!=" || c.Operand == "<>";
+            if (c.UseRegEx)
+                return Regex.IsMatch(value, expected, c.MatchCase ? RegexOptions.None : RegexOptions.IgnoreCase) != negated;
+            var comparison = c.MatchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+            if (c.Operand == BaseCriteria.CONTAINS || c.Operand == BaseCriteria.DOES_NOT_CONTAIN)
+                return value.IndexOf(expected, comparison) >= 0 != negated;
+            return string.Equals(value, expected, comparison) != negated;
+        }
+
+        /// <summary>
+        /// The value of a field of an event log message ("Account Name:  SYSTEM"), looked up under
+        /// its section ("New Logon:") when the property names one.
+        /// </summary>
+        private static string GetMessageToken(string message, GenericPropertyModel property)
+        {
+            if (message == null || string.IsNullOrEmpty(property.Name))
+                return null;
+            var start = string.IsNullOrEmpty(property.Group) ? 0 : message.IndexOf(property.Group + ":", StringComparison.OrdinalIgnoreCase);
+            if (start < 0)
+                return null;
+            var match = Regex.Match(message.Substring(start), "^\\s*" + Regex.Escape(property.Name) + ":[ \\t]*(.*?)\\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+            return match.Success ? match.Groups[1].Value : null;
+        }
+
+        /// <summary>
+        /// An event log entry meets a simple filter's criteria model when its level is one of those
+        /// checked (any, when none is) and its event id, source and user are among those listed
+        /// (comma separated; a list left empty takes any), or, with Exclude, among none of them.
+        /// </summary>
+        private static bool IsMatch(EventLogFilterCriteriaModel c, CBEventLogEntry e)
+        {
+            var levels = (c.Error ? EventLogEntryType.Error : 0) | (c.Warning ? EventLogEntryType.Warning : 0) | (c.Info ? EventLogEntryType.Information : 0)
+                | (c.SuccessAudit ? EventLogEntryType.SuccessAudit : 0) | (c.FailureAudit ? EventLogEntryType.FailureAudit : 0);
+            if (levels != 0 && (levels & e.Level) == 0)
+                return false;
+            var exclude = c.Visibility == FilterVisibiliyTypes.Exclude;
+            return IsListed(c.Events, e.EventIdentifier.ToString(), exclude) && IsListed(c.Sources, e.Source, exclude) && IsListed(c.Users, e.User, exclude);
+        }
+
+        private static bool IsListed(string list, string value, bool exclude)
+        {
+            var items = (list ?? string.Empty).Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(i => i.Trim()).Where(i => i.Length > 0).ToList();
+            if (items.Count == 0)
+                return true;
+            return items.Contains(value ?? string.Empty, StringComparer.OrdinalIgnoreCase) != exclude;
         }
     }
 

@@ -1,0 +1,204 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using ServerManagerLibrary;
+using XPlatform.Client;
+using XPlatformShared.Protocols;
+using XPlatformWindowsShared.Protocols;
+using Xunit;
+
+namespace ServerManager.Tests.Service
+{
+    /// <summary>
+    /// Issue 7: the log monitors and log repositories, run through the started service.
+    /// </summary>
+    [Collection("Service")]
+    public class LogRepositoryTests
+    {
+        private const string FILTERS_OBJECT_ID = "830F946ACE34415780100A5DE63D2F4D";
+        private const string HOSTS_OBJECT_ID = "5B0E60D6C1A94B0C9B1B3F8E2A7D4C11";
+        private const string MONITORS_OBJECT_ID = "CD56E278DCDF43A692AD9E20C383F192";
+
+        /// <summary>
+        /// A text-log monitor with a filter ("contains" the test's word) on a file the test writes:
+        /// the first run takes the file's end, lines appended without the word leave the result
+        /// untriggered, a line with it raises the filter action's warning.
+        /// </summary>
+        [Fact]
+        public async Task TextLogMonitorFiresOnMatchingLinesOnly()
+        {
+            string user = "tlm" + Guid.NewGuid().ToString("N").Substring(0, 8), password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            string name = "Text log test " + Guid.NewGuid().ToString("N").Substring(0, 8), word = "ALARM" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var directory = Path.Combine(Path.GetTempPath(), "sms-textlog-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            var file = Path.Combine(directory, "app.log");
+            File.WriteAllText(file, "start\r\n");
+
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+            BaseClient client = null;
+            RemoteObjectAccessProtocolClient roap = null;
+            ObjectInterfaceDefinition templates = null, hosts = null, filters = null;
+            TemplateModel template = null;
+            HostModel host = null;
+            FilterModel filter = null;
+            try
+            {
+                var (c, r, t) = ServiceStartTests.SignIn(user, password);
+                client = c;
+                roap = r;
+                templates = t;
+                hosts = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == HOSTS_OBJECT_ID);
+                filters = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == FILTERS_OBJECT_ID);
+                var monitors = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == MONITORS_OBJECT_ID);
+
+                filter = new FilterModel(FilterTypes.TextLog) { Name = name };
+                var complex = (BaseComplexFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel;
+                complex.Group.AddChild(new Criteria { CriteriaType = CriteriaType.TextLogPattern, Operand = BaseCriteria.CONTAINS, Value = word });
+                filter = (FilterModel)await roap.InvokeMethodAsync(filters, "Create", new object[] { this, filter });
+
+                var item = new TextLogMonitorItemModel { Mask = file };
+                item.FilterActionModels.Add(new FilterActionModel { FilterId = filter.Id, TriggerLevel = TriggerLevelTypes.Warning });
+                var textLogs = new TextLogMonitorModel();
+                textLogs.ItemModels.Add(item);
+                template = new TemplateModel(TemplateTypes.TextLogMonitor) { Name = name, TypeModel = new LogMonitorModel { LogType = LogTypes.TextLog, TypeModel = textLogs } };
+                template = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, template });
+                host = (HostModel)await roap.InvokeMethodAsync(hosts, "Create", new object[] { this, new HostModel("localhost") { Name = name } });
+                Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, template.Id }));
+
+                async Task<TextLogMonitorItemResultModel> Run()
+                {
+                    var started = DateTime.Now;
+                    var deadline = DateTime.Now.AddSeconds(30);
+                    // A run that has given its result may still be finishing: the service then answers "Already running".
+                    while (true)
+                    {
+                        try
+                        {
+                            await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, template.Id } });
+                            break;
+                        }
+                        catch (Exception e) when (e.Message.Contains("Already running") && DateTime.Now < deadline)
+                        {
+                            await Task.Delay(200);
+                        }
+                    }
+                    while (true)
+                    {
+                        try
+                        {
+                            var results = (SResultModel[])await roap.InvokeMethodAsync(monitors, "GetResultModels", new object[] { this, host.Id, template.Id });
+                            var result = results.Select(s => s.ResultModel).OfType<TextLogMonitorItemResultModel>().FirstOrDefault(i => i.StartTime >= started);
+                            if (result != null)
+                                return result;
+                        }
+                        catch (Exception) when (DateTime.Now < deadline) { }
+                        Assert.True(DateTime.Now < deadline, "The text-log monitor gave no result");
+                        await Task.Delay(200);
+                    }
+                }
+
+                var first = await Run();
+                Assert.Null(first.Exception);
+                File.AppendAllText(file, "a quiet line\r\nanother line\r\n");
+                var quiet = await Run();
+                Assert.Equal(2, quiet.NumberOfEntriesDownloaded);
+                Assert.Null(((MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { host.Id, template.Id } })).LastTriggeredResultModel);
+                File.AppendAllText(file, "one more\r\nthe " + word + " line\r\n");
+                await Run();
+                // The run that fires is kept as the monitor's last triggered result (a run after it may already have recovered).
+                SResultModel triggered = null;
+                for (var deadline = DateTime.Now.AddSeconds(30); triggered == null; await Task.Delay(200))
+                {
+                    triggered = ((MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { host.Id, template.Id } })).LastTriggeredResultModel;
+                    Assert.True(triggered != null || DateTime.Now < deadline, "The text-log monitor did not fire");
+                }
+                var fired = ((TextLogMonitorResultModel)triggered.ResultModel).ResultItems.Select(i => i.ResultModel).OfType<TextLogMonitorItemResultModel>().Single();
+                Assert.Equal(ResultState.Warning, fired.State);
+                Assert.Equal(2, fired.NumberOfEntriesDownloaded);
+            }
+            finally
+            {
+                try
+                {
+                    if (host != null)
+                        await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
+                    if (template?.Id > 0)
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
+                    if (filter?.Id > 0)
+                        await roap.InvokeMethodAsync(filters, "Delete", new object[] { this, filter.Id });
+                }
+                finally
+                {
+                    client?.Close();
+                    ServiceStartTests.Stop(process, lockFile);
+                    Directory.Delete(directory, true);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The filter rules the log monitors rest on: a complex filter's tree (AND/OR, negated
+        /// brackets closed by an end marker, regular expressions, case), criteria that do not apply
+        /// to an entry's log type, event log levels as flags and message fields, and a simple
+        /// event log filter with listed and excluded event ids.
+        /// </summary>
+        [Fact]
+        public void FilterMatchesEntriesByItsCriteria()
+        {
+            Assert.False(new FilterExecuter<TextLogEntry>(null).IsMatch(new TextLogEntry("x")));
+            Assert.True(new FilterExecuter<TextLogEntry>(new FilterModel(FilterTypes.TextLog)).IsMatch(new TextLogEntry("x")));
+
+            // disk AND NOT (ok at the end) OR PANIC (case kept)
+            var filter = new FilterModel(FilterTypes.TextLog);
+            var group = ((BaseComplexFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel).Group;
+            group.AddChild(new Criteria { CriteriaType = CriteriaType.TextLogPattern, Operand = BaseCriteria.CONTAINS, Value = "DISK" });
+            var bracket = new CriteriaGroup { Logical = "AND", Not = true };
+            bracket.AddChild(new Criteria { CriteriaType = CriteriaType.Message, Operand = "=", Value = "ok$", UseRegEx = true });
+            group.AddChild(bracket);
+            group.AddChild(new CriteriaGroup { IsEndOfGroup = true });
+            group.AddChild(new Criteria { Logical = "OR", CriteriaType = CriteriaType.Message, Operand = "=", Value = "PANIC", MatchCase = true });
+            group.AddChild(new Criteria { Logical = "AND", CriteriaType = CriteriaType.EventLogEventId, Operand = "=", Value = "1" });
+            var text = new FilterExecuter<TextLogEntry>(filter);
+            Assert.True(text.IsMatch(new TextLogEntry("disk full")));
+            Assert.False(text.IsMatch(new TextLogEntry("disk check ok")));
+            Assert.False(text.IsMatch(new TextLogEntry("cpu high")));
+            Assert.True(text.IsMatch(new TextLogEntry("PANIC")));
+            Assert.False(text.IsMatch(new TextLogEntry("panic")));
+
+            // Warning and Error (flags 2 and 1) and the account under "New Logon", not the one under "Subject"
+            filter = new FilterModel(FilterTypes.EventLog);
+            ((BaseSubTypeFilterModel)filter.TypeModel).Type = FilterSubTypes.Complex;
+            group = ((BaseComplexFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel).Group;
+            group.AddChild(new Criteria { CriteriaType = CriteriaType.EventLogSeverity, Operand = "=", IntValue = 3 });
+            var token = new Criteria { Logical = "AND", CriteriaType = CriteriaType.EventLogMessageToken, Operand = "=" };
+            token.GenericPropertyModel.Group = "New Logon";
+            token.GenericPropertyModel.Name = "Account Name";
+            token.GenericPropertyModel.Value = "SYSTEM";
+            group.AddChild(token);
+            CBEventLogEntry Entry(EvriVio.EventLogEntryType level, string text)
+            {
+                var entry = new CBEventLogEntry { Level = level };
+                entry.SetMessage(text);
+                return entry;
+            }
+            var events = new FilterExecuter<CBEventLogEntry>(filter);
+            var message = "Subject:\r\n\tAccount Name:\t\tadmin\r\nNew Logon:\r\n\tAccount Name:\t\tSYSTEM\r\n";
+            Assert.True(events.IsMatch(Entry(EvriVio.EventLogEntryType.Warning, message)));
+            Assert.False(events.IsMatch(Entry(EvriVio.EventLogEntryType.Information, message)));
+            Assert.False(events.IsMatch(Entry(EvriVio.EventLogEntryType.Error, message.Replace("SYSTEM", "bob"))));
+
+            // a simple filter: failure audits of any event but 4625 and 4771
+            filter = new FilterModel(FilterTypes.EventLog);
+            ((EventLogSimpleFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel).CriteriaModels.Add(
+                new EventLogFilterCriteriaModel { Events = "4625, 4771", FailureAudit = true, Visibility = FilterVisibiliyTypes.Exclude }, true);
+            events = new FilterExecuter<CBEventLogEntry>(filter);
+            Assert.True(events.IsMatch(new CBEventLogEntry { Level = EvriVio.EventLogEntryType.FailureAudit, EventIdentifier = 4776 }));
+            Assert.False(events.IsMatch(new CBEventLogEntry { Level = EvriVio.EventLogEntryType.FailureAudit, EventIdentifier = 4771 }));
+            Assert.False(events.IsMatch(new CBEventLogEntry { Level = EvriVio.EventLogEntryType.SuccessAudit, EventIdentifier = 4776 }));
+        }
+    }
+}
