@@ -20,6 +20,8 @@ namespace ServerManager.Tests.Service
         private const string FILTERS_OBJECT_ID = "830F946ACE34415780100A5DE63D2F4D";
         private const string HOSTS_OBJECT_ID = "5B0E60D6C1A94B0C9B1B3F8E2A7D4C11";
         private const string MONITORS_OBJECT_ID = "CD56E278DCDF43A692AD9E20C383F192";
+        private const string DATA_PROVIDERS_OBJECT_ID = "C76BED8F7B7A4011AC6029E12B32A9B9";
+        private const string LOG_REPOSITORY_OBJECT_ID = "7A738BDEB9B54565AD2607F7F38BC1D6";
 
         /// <summary>
         /// A text-log monitor with a filter ("contains" the test's word) on a file the test writes:
@@ -130,6 +132,87 @@ namespace ServerManager.Tests.Service
                         await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
                     if (filter?.Id > 0)
                         await roap.InvokeMethodAsync(filters, "Delete", new object[] { this, filter.Id });
+                }
+                finally
+                {
+                    client?.Close();
+                    ServiceStartTests.Stop(process, lockFile);
+                    Directory.Delete(directory, true);
+                }
+            }
+        }
+
+        /// <summary>
+        /// A text-log consolidation template copies the lines of a file the test writes into the
+        /// primary (SQLite) store; the log repository object reads them back through a filter, two
+        /// entries a page.
+        /// </summary>
+        [Fact]
+        public async Task TextLogConsolidationIsReadBackWithFilterAndPaging()
+        {
+            string user = "tlc" + Guid.NewGuid().ToString("N").Substring(0, 8), password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            string name = "Text log test " + Guid.NewGuid().ToString("N").Substring(0, 8), word = "ALARM" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var directory = Path.Combine(Path.GetTempPath(), "sms-textlog-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            var file = Path.Combine(directory, "app.log");
+            File.WriteAllText(file, $"one {word}\r\ntwo\r\nthree {word}\r\nfour\r\nfive {word}\r\n");
+
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+            BaseClient client = null;
+            RemoteObjectAccessProtocolClient roap = null;
+            ObjectInterfaceDefinition templates = null, hosts = null;
+            TemplateModel template = null;
+            HostModel host = null;
+            try
+            {
+                var (c, r, t) = ServiceStartTests.SignIn(user, password);
+                client = c;
+                roap = r;
+                templates = t;
+                hosts = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == HOSTS_OBJECT_ID);
+                var monitors = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == MONITORS_OBJECT_ID);
+                var providers = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == DATA_PROVIDERS_OBJECT_ID);
+                var repository = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == LOG_REPOSITORY_OBJECT_ID);
+                var primary = ((DataProviderModel[])await roap.InvokeMethodAsync(providers, "Read", new object[] { this })).Single(p => p.TypeModel.Role == DataProviderRoleTypes.Primary);
+
+                var textLogs = new TextLogConsolidationModel();
+                textLogs.ItemModels.Add(new TextLogConsolidationItemModel { Mask = file, ReadMethod = ReadMethodTypes.Tail });
+                template = new TemplateModel(TemplateTypes.TextLogConsolidation) { Name = name, TypeModel = new LogConsolidationModel { LogType = LogTypes.TextLog, TypeModel = textLogs } };
+                template = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, template });
+                host = (HostModel)await roap.InvokeMethodAsync(hosts, "Create", new object[] { this, new HostModel("localhost") { Name = name } });
+                Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, template.Id }));
+                await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, template.Id } });
+
+                var filter = new FilterModel(FilterTypes.TextLog);
+                ((BaseComplexFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel).Group.AddChild(new Criteria { CriteriaType = CriteriaType.TextLogPattern, Operand = BaseCriteria.CONTAINS, Value = word });
+                // Positions count entries, newest first; a page short of matches reads on (auto advance).
+                async Task<string[]> Read(int position)
+                {
+                    var response = (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetTextLogTable", new object[] { this, primary.Id, name, file, file,
+                        new TextLogReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 2, MoveToPage = position, AutoAdvance = true, ShowInfo = true, ShowWarning = true, ShowCritical = true, FilterModel = filter }, false });
+                    Assert.True(response.DataTable != null, response.Error);
+                    var message = response.DataTable.Columns.FindIndex(c => c.Key == "MESSAGE");
+                    return response.DataTable.Rows.Select(r => ((string)r.Cells[message]).Split(' ')[0]).ToArray();
+                }
+                var first = await Read(1);
+                for (var deadline = DateTime.Now.AddSeconds(30); first.Length == 0; first = await Read(1))
+                {
+                    Assert.True(DateTime.Now < deadline, "Nothing was consolidated");
+                    await Task.Delay(200);
+                }
+                Assert.Equal(new[] { "five", "three" }, first);
+                Assert.Equal(new[] { "one" }, await Read(5));
+            }
+            finally
+            {
+                try
+                {
+                    if (host != null)
+                        await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
+                    if (template?.Id > 0)
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
                 }
                 finally
                 {
