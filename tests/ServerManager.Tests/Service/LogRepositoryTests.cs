@@ -106,18 +106,19 @@ namespace ServerManager.Tests.Service
                 var first = await Run();
                 Assert.Null(first.Exception);
                 File.AppendAllText(file, "a quiet line\r\nanother line\r\n");
-                var quiet = await Run();
-                Assert.Equal(2, quiet.NumberOfEntriesDownloaded);
-                Assert.Null(((MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { host.Id, template.Id } })).LastTriggeredResultModel);
+                // Runs on request and the monitor's own runs read the same state: the lines are read
+                // once, by whichever run comes first; the monitor's last triggered result tells whether
+                // a run fired.
+                async Task<SResultModel> Triggered() => ((MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { host.Id, template.Id } })).LastTriggeredResultModel;
+                await Run();
+                for (var deadline = DateTime.Now.AddSeconds(30); (await Run()).LastKnownLength < new FileInfo(file).Length; await Task.Delay(200))
+                    Assert.True(DateTime.Now < deadline, "The quiet lines were not read");
+                Assert.Null(await Triggered());
                 File.AppendAllText(file, "one more\r\nthe " + word + " line\r\n");
                 await Run();
-                // The run that fires is kept as the monitor's last triggered result (a run after it may already have recovered).
                 SResultModel triggered = null;
-                for (var deadline = DateTime.Now.AddSeconds(30); triggered == null; await Task.Delay(200))
-                {
-                    triggered = ((MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { host.Id, template.Id } })).LastTriggeredResultModel;
-                    Assert.True(triggered != null || DateTime.Now < deadline, "The text-log monitor did not fire");
-                }
+                for (var deadline = DateTime.Now.AddSeconds(30); (triggered = await Triggered()) == null; await Task.Delay(200))
+                    Assert.True(DateTime.Now < deadline, "The text-log monitor did not fire");
                 var fired = ((TextLogMonitorResultModel)triggered.ResultModel).ResultItems.Select(i => i.ResultModel).OfType<TextLogMonitorItemResultModel>().Single();
                 Assert.Equal(ResultState.Warning, fired.State);
                 Assert.Equal(2, fired.NumberOfEntriesDownloaded);
@@ -204,6 +205,71 @@ namespace ServerManager.Tests.Service
                 }
                 Assert.Equal(new[] { "five", "three" }, first);
                 Assert.Equal(new[] { "one" }, await Read(5));
+            }
+            finally
+            {
+                try
+                {
+                    if (host != null)
+                        await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
+                    if (template?.Id > 0)
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
+                }
+                finally
+                {
+                    client?.Close();
+                    ServiceStartTests.Stop(process, lockFile);
+                    Directory.Delete(directory, true);
+                }
+            }
+        }
+
+        /// <summary>
+        /// A text-log backup template run on a file the test writes copies it into the backup
+        /// folder.
+        /// </summary>
+        [Fact]
+        public async Task TextLogBackupWritesTheBackupFile()
+        {
+            string user = "tlb" + Guid.NewGuid().ToString("N").Substring(0, 8), password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            string name = "Text log test " + Guid.NewGuid().ToString("N").Substring(0, 8), text = "backed up " + Guid.NewGuid().ToString("N") + "\r\n";
+            var directory = Path.Combine(Path.GetTempPath(), "sms-textlog-" + Guid.NewGuid().ToString("N"));
+            var backups = Path.Combine(directory, "backups");
+            Directory.CreateDirectory(backups);
+            var file = Path.Combine(directory, "app.log");
+            File.WriteAllText(file, text);
+
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+            BaseClient client = null;
+            RemoteObjectAccessProtocolClient roap = null;
+            ObjectInterfaceDefinition templates = null, hosts = null;
+            TemplateModel template = null;
+            HostModel host = null;
+            try
+            {
+                var (c, r, t) = ServiceStartTests.SignIn(user, password);
+                client = c;
+                roap = r;
+                templates = t;
+                hosts = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == HOSTS_OBJECT_ID);
+                var monitors = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == MONITORS_OBJECT_ID);
+
+                var textLogs = new TextLogBackupModel();
+                textLogs.ItemModels.Add(new TextLogBackupItemModel { Name = file, DirectoryName = Path.Combine(backups, "{LOG}") });
+                template = new TemplateModel(TemplateTypes.TextLogBackup) { Name = name, TypeModel = new LogBackupModel { LogType = LogTypes.TextLog, TypeModel = textLogs } };
+                template = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, template });
+                host = (HostModel)await roap.InvokeMethodAsync(hosts, "Create", new object[] { this, new HostModel("localhost") { Name = name } });
+                Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, template.Id }));
+                await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, template.Id } });
+
+                for (var deadline = DateTime.Now.AddSeconds(30); Directory.GetFiles(backups).Length == 0; await Task.Delay(200))
+                    Assert.True(DateTime.Now < deadline, "No backup file was written");
+                var backup = Directory.GetFiles(backups).Single();
+                Assert.Equal("app.log", Path.GetFileName(backup));
+                for (var deadline = DateTime.Now.AddSeconds(10); !File.ReadAllText(backup).Contains(text.Trim()); await Task.Delay(200))
+                    Assert.True(DateTime.Now < deadline, "The backup file does not hold the log");
             }
             finally
             {

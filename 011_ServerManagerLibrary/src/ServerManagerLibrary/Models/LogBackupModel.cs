@@ -12,6 +12,6 @@ namespace ServerManagerLibrary
         public LogBackupModel() { }
         public LogBackupModel(BinaryReader br) : base(br) { }
 
-        public override ResultTypes ResultType => ResultTypes.EventLogBackup;
+        public override ResultTypes ResultType => LogType == LogTypes.EventLogs ? ResultTypes.EventLogBackup : ResultTypes.TextLogBackup;
     }
 }
