@@ -1,0 +1,353 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using ServerManagerLibrary;
+using XPlatform.Client;
+using XPlatformShared.Protocols;
+using XPlatformWindowsShared.Protocols;
+using Xunit;
+
+namespace ServerManager.Tests.Service
+{
+    /// <summary>
+    /// Issue 7: the log monitors and log repositories, run through the started service.
+    /// </summary>
+    [Collection("Service")]
+    public class LogRepositoryTests
+    {
+        private const string FILTERS_OBJECT_ID = "830F946ACE34415780100A5DE63D2F4D";
+        private const string HOSTS_OBJECT_ID = "5B0E60D6C1A94B0C9B1B3F8E2A7D4C11";
+        private const string MONITORS_OBJECT_ID = "CD56E278DCDF43A692AD9E20C383F192";
+        private const string DATA_PROVIDERS_OBJECT_ID = "C76BED8F7B7A4011AC6029E12B32A9B9";
+        private const string LOG_REPOSITORY_OBJECT_ID = "7A738BDEB9B54565AD2607F7F38BC1D6";
+
+        /// <summary>
+        /// A text-log monitor with a filter ("contains" the test's word) on a file the test writes:
+        /// the first run takes the file's end, lines appended without the word leave the result
+        /// untriggered, a line with it raises the filter action's warning.
+        /// </summary>
+        [Fact]
+        public async Task TextLogMonitorFiresOnMatchingLinesOnly()
+        {
+            string user = "tlm" + Guid.NewGuid().ToString("N").Substring(0, 8), password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            string name = "Text log test " + Guid.NewGuid().ToString("N").Substring(0, 8), word = "ALARM" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var directory = Path.Combine(Path.GetTempPath(), "sms-textlog-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            var file = Path.Combine(directory, "app.log");
+            File.WriteAllText(file, "start\r\n");
+
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+            BaseClient client = null;
+            RemoteObjectAccessProtocolClient roap = null;
+            ObjectInterfaceDefinition templates = null, hosts = null, filters = null;
+            TemplateModel template = null;
+            HostModel host = null;
+            FilterModel filter = null;
+            try
+            {
+                var (c, r, t) = ServiceStartTests.SignIn(user, password);
+                client = c;
+                roap = r;
+                templates = t;
+                hosts = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == HOSTS_OBJECT_ID);
+                filters = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == FILTERS_OBJECT_ID);
+                var monitors = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == MONITORS_OBJECT_ID);
+
+                filter = new FilterModel(FilterTypes.TextLog) { Name = name };
+                var complex = (BaseComplexFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel;
+                complex.Group.AddChild(new Criteria { CriteriaType = CriteriaType.TextLogPattern, Operand = BaseCriteria.CONTAINS, Value = word });
+                filter = (FilterModel)await roap.InvokeMethodAsync(filters, "Create", new object[] { this, filter });
+
+                var item = new TextLogMonitorItemModel { Mask = file };
+                item.FilterActionModels.Add(new FilterActionModel { FilterId = filter.Id, TriggerLevel = TriggerLevelTypes.Warning });
+                var textLogs = new TextLogMonitorModel();
+                textLogs.ItemModels.Add(item);
+                template = new TemplateModel(TemplateTypes.TextLogMonitor) { Name = name, TypeModel = new LogMonitorModel { LogType = LogTypes.TextLog, TypeModel = textLogs } };
+                template = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, template });
+                host = (HostModel)await roap.InvokeMethodAsync(hosts, "Create", new object[] { this, new HostModel("localhost") { Name = name } });
+                Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, template.Id }));
+
+                async Task<TextLogMonitorItemResultModel> Run()
+                {
+                    var started = DateTime.Now;
+                    var deadline = DateTime.Now.AddSeconds(30);
+                    // A run that has given its result may still be finishing: the service then answers "Already running".
+                    while (true)
+                    {
+                        try
+                        {
+                            await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, template.Id } });
+                            break;
+                        }
+                        catch (Exception e) when (e.Message.Contains("Already running") && DateTime.Now < deadline)
+                        {
+                            await Task.Delay(200);
+                        }
+                    }
+                    while (true)
+                    {
+                        try
+                        {
+                            var results = (SResultModel[])await roap.InvokeMethodAsync(monitors, "GetResultModels", new object[] { this, host.Id, template.Id });
+                            var result = results.Select(s => s.ResultModel).OfType<TextLogMonitorItemResultModel>().FirstOrDefault(i => i.StartTime >= started);
+                            if (result != null)
+                                return result;
+                        }
+                        catch (Exception) when (DateTime.Now < deadline) { }
+                        Assert.True(DateTime.Now < deadline, "The text-log monitor gave no result");
+                        await Task.Delay(200);
+                    }
+                }
+
+                var first = await Run();
+                Assert.Null(first.Exception);
+                File.AppendAllText(file, "a quiet line\r\nanother line\r\n");
+                // Runs on request and the monitor's own runs read the same state: the lines are read
+                // once, by whichever run comes first; the monitor's last triggered result tells whether
+                // a run fired.
+                async Task<SResultModel> Triggered() => ((MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { host.Id, template.Id } })).LastTriggeredResultModel;
+                await Run();
+                for (var deadline = DateTime.Now.AddSeconds(30); (await Run()).LastKnownLength < new FileInfo(file).Length; await Task.Delay(200))
+                    Assert.True(DateTime.Now < deadline, "The quiet lines were not read");
+                Assert.Null(await Triggered());
+                File.AppendAllText(file, "one more\r\nthe " + word + " line\r\n");
+                await Run();
+                SResultModel triggered = null;
+                for (var deadline = DateTime.Now.AddSeconds(30); (triggered = await Triggered()) == null; await Task.Delay(200))
+                    Assert.True(DateTime.Now < deadline, "The text-log monitor did not fire");
+                var fired = ((TextLogMonitorResultModel)triggered.ResultModel).ResultItems.Select(i => i.ResultModel).OfType<TextLogMonitorItemResultModel>().Single();
+                Assert.Equal(ResultState.Warning, fired.State);
+                Assert.Equal(2, fired.NumberOfEntriesDownloaded);
+            }
+            finally
+            {
+                try
+                {
+                    if (host != null)
+                        await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
+                    if (template?.Id > 0)
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
+                    if (filter?.Id > 0)
+                        await roap.InvokeMethodAsync(filters, "Delete", new object[] { this, filter.Id });
+                }
+                finally
+                {
+                    client?.Close();
+                    ServiceStartTests.Stop(process, lockFile);
+                    Directory.Delete(directory, true);
+                }
+            }
+        }
+
+        /// <summary>
+        /// A text-log consolidation template copies the lines of a file the test writes into the
+        /// primary (SQLite) store; the log repository object reads them back through a filter, two
+        /// entries a page.
+        /// </summary>
+        [Fact]
+        public async Task TextLogConsolidationIsReadBackWithFilterAndPaging()
+        {
+            string user = "tlc" + Guid.NewGuid().ToString("N").Substring(0, 8), password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            string name = "Text log test " + Guid.NewGuid().ToString("N").Substring(0, 8), word = "ALARM" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var directory = Path.Combine(Path.GetTempPath(), "sms-textlog-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            var file = Path.Combine(directory, "app.log");
+            File.WriteAllText(file, $"one {word}\r\ntwo\r\nthree {word}\r\nfour\r\nfive {word}\r\n");
+
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+            BaseClient client = null;
+            RemoteObjectAccessProtocolClient roap = null;
+            ObjectInterfaceDefinition templates = null, hosts = null;
+            TemplateModel template = null;
+            HostModel host = null;
+            try
+            {
+                var (c, r, t) = ServiceStartTests.SignIn(user, password);
+                client = c;
+                roap = r;
+                templates = t;
+                hosts = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == HOSTS_OBJECT_ID);
+                var monitors = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == MONITORS_OBJECT_ID);
+                var providers = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == DATA_PROVIDERS_OBJECT_ID);
+                var repository = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == LOG_REPOSITORY_OBJECT_ID);
+                var primary = ((DataProviderModel[])await roap.InvokeMethodAsync(providers, "Read", new object[] { this })).Single(p => p.TypeModel.Role == DataProviderRoleTypes.Primary);
+
+                var textLogs = new TextLogConsolidationModel();
+                textLogs.ItemModels.Add(new TextLogConsolidationItemModel { Mask = file, ReadMethod = ReadMethodTypes.Tail });
+                template = new TemplateModel(TemplateTypes.TextLogConsolidation) { Name = name, TypeModel = new LogConsolidationModel { LogType = LogTypes.TextLog, TypeModel = textLogs } };
+                template = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, template });
+                host = (HostModel)await roap.InvokeMethodAsync(hosts, "Create", new object[] { this, new HostModel("localhost") { Name = name } });
+                Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, template.Id }));
+                await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, template.Id } });
+
+                var filter = new FilterModel(FilterTypes.TextLog);
+                ((BaseComplexFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel).Group.AddChild(new Criteria { CriteriaType = CriteriaType.TextLogPattern, Operand = BaseCriteria.CONTAINS, Value = word });
+                // Positions count entries, newest first; a page short of matches reads on (auto advance).
+                async Task<string[]> Read(int position)
+                {
+                    var response = (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetTextLogTable", new object[] { this, primary.Id, name, file, file,
+                        new TextLogReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 2, MoveToPage = position, AutoAdvance = true, ShowInfo = true, ShowWarning = true, ShowCritical = true, FilterModel = filter }, false });
+                    Assert.True(response.DataTable != null, response.Error);
+                    var message = response.DataTable.Columns.FindIndex(c => c.Key == "MESSAGE");
+                    return response.DataTable.Rows.Select(r => ((string)r.Cells[message]).Split(' ')[0]).ToArray();
+                }
+                var first = await Read(1);
+                for (var deadline = DateTime.Now.AddSeconds(30); first.Length == 0; first = await Read(1))
+                {
+                    Assert.True(DateTime.Now < deadline, "Nothing was consolidated");
+                    await Task.Delay(200);
+                }
+                Assert.Equal(new[] { "five", "three" }, first);
+                Assert.Equal(new[] { "one" }, await Read(5));
+            }
+            finally
+            {
+                try
+                {
+                    if (host != null)
+                        await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
+                    if (template?.Id > 0)
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
+                }
+                finally
+                {
+                    client?.Close();
+                    ServiceStartTests.Stop(process, lockFile);
+                    Directory.Delete(directory, true);
+                }
+            }
+        }
+
+        /// <summary>
+        /// A text-log backup template run on a file the test writes copies it into the backup
+        /// folder.
+        /// </summary>
+        [Fact]
+        public async Task TextLogBackupWritesTheBackupFile()
+        {
+            string user = "tlb" + Guid.NewGuid().ToString("N").Substring(0, 8), password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            string name = "Text log test " + Guid.NewGuid().ToString("N").Substring(0, 8), text = "backed up " + Guid.NewGuid().ToString("N") + "\r\n";
+            var directory = Path.Combine(Path.GetTempPath(), "sms-textlog-" + Guid.NewGuid().ToString("N"));
+            var backups = Path.Combine(directory, "backups");
+            Directory.CreateDirectory(backups);
+            var file = Path.Combine(directory, "app.log");
+            File.WriteAllText(file, text);
+
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+            BaseClient client = null;
+            RemoteObjectAccessProtocolClient roap = null;
+            ObjectInterfaceDefinition templates = null, hosts = null;
+            TemplateModel template = null;
+            HostModel host = null;
+            try
+            {
+                var (c, r, t) = ServiceStartTests.SignIn(user, password);
+                client = c;
+                roap = r;
+                templates = t;
+                hosts = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == HOSTS_OBJECT_ID);
+                var monitors = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == MONITORS_OBJECT_ID);
+
+                var textLogs = new TextLogBackupModel();
+                textLogs.ItemModels.Add(new TextLogBackupItemModel { Name = file, DirectoryName = Path.Combine(backups, "{LOG}") });
+                template = new TemplateModel(TemplateTypes.TextLogBackup) { Name = name, TypeModel = new LogBackupModel { LogType = LogTypes.TextLog, TypeModel = textLogs } };
+                template = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, template });
+                host = (HostModel)await roap.InvokeMethodAsync(hosts, "Create", new object[] { this, new HostModel("localhost") { Name = name } });
+                Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, template.Id }));
+                await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, template.Id } });
+
+                for (var deadline = DateTime.Now.AddSeconds(30); Directory.GetFiles(backups).Length == 0; await Task.Delay(200))
+                    Assert.True(DateTime.Now < deadline, "No backup file was written");
+                var backup = Directory.GetFiles(backups).Single();
+                Assert.Equal("app.log", Path.GetFileName(backup));
+                for (var deadline = DateTime.Now.AddSeconds(10); !File.ReadAllText(backup).Contains(text.Trim()); await Task.Delay(200))
+                    Assert.True(DateTime.Now < deadline, "The backup file does not hold the log");
+            }
+            finally
+            {
+                try
+                {
+                    if (host != null)
+                        await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
+                    if (template?.Id > 0)
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
+                }
+                finally
+                {
+                    client?.Close();
+                    ServiceStartTests.Stop(process, lockFile);
+                    Directory.Delete(directory, true);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The filter rules the log monitors rest on: a complex filter's tree (AND/OR, negated
+        /// brackets closed by an end marker, regular expressions, case), criteria that do not apply
+        /// to an entry's log type, event log levels as flags and message fields, and a simple
+        /// event log filter with listed and excluded event ids.
+        /// </summary>
+        [Fact]
+        public void FilterMatchesEntriesByItsCriteria()
+        {
+            Assert.False(new FilterExecuter<TextLogEntry>(null).IsMatch(new TextLogEntry("x")));
+            Assert.True(new FilterExecuter<TextLogEntry>(new FilterModel(FilterTypes.TextLog)).IsMatch(new TextLogEntry("x")));
+
+            // disk AND NOT (ok at the end) OR PANIC (case kept)
+            var filter = new FilterModel(FilterTypes.TextLog);
+            var group = ((BaseComplexFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel).Group;
+            group.AddChild(new Criteria { CriteriaType = CriteriaType.TextLogPattern, Operand = BaseCriteria.CONTAINS, Value = "DISK" });
+            var bracket = new CriteriaGroup { Logical = "AND", Not = true };
+            bracket.AddChild(new Criteria { CriteriaType = CriteriaType.Message, Operand = "=", Value = "ok$", UseRegEx = true });
+            group.AddChild(bracket);
+            group.AddChild(new CriteriaGroup { IsEndOfGroup = true });
+            group.AddChild(new Criteria { Logical = "OR", CriteriaType = CriteriaType.Message, Operand = "=", Value = "PANIC", MatchCase = true });
+            group.AddChild(new Criteria { Logical = "AND", CriteriaType = CriteriaType.EventLogEventId, Operand = "=", Value = "1" });
+            var text = new FilterExecuter<TextLogEntry>(filter);
+            Assert.True(text.IsMatch(new TextLogEntry("disk full")));
+            Assert.False(text.IsMatch(new TextLogEntry("disk check ok")));
+            Assert.False(text.IsMatch(new TextLogEntry("cpu high")));
+            Assert.True(text.IsMatch(new TextLogEntry("PANIC")));
+            Assert.False(text.IsMatch(new TextLogEntry("panic")));
+
+            // Warning and Error (flags 2 and 1) and the account under "New Logon", not the one under "Subject"
+            filter = new FilterModel(FilterTypes.EventLog);
+            ((BaseSubTypeFilterModel)filter.TypeModel).Type = FilterSubTypes.Complex;
+            group = ((BaseComplexFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel).Group;
+            group.AddChild(new Criteria { CriteriaType = CriteriaType.EventLogSeverity, Operand = "=", IntValue = 3 });
+            var token = new Criteria { Logical = "AND", CriteriaType = CriteriaType.EventLogMessageToken, Operand = "=" };
+            token.GenericPropertyModel.Group = "New Logon";
+            token.GenericPropertyModel.Name = "Account Name";
+            token.GenericPropertyModel.Value = "SYSTEM";
+            group.AddChild(token);
+            CBEventLogEntry Entry(EvriVio.EventLogEntryType level, string text)
+            {
+                var entry = new CBEventLogEntry { Level = level };
+                entry.SetMessage(text);
+                return entry;
+            }
+            var events = new FilterExecuter<CBEventLogEntry>(filter);
+            var message = "Subject:\r\n\tAccount Name:\t\tadmin\r\nNew Logon:\r\n\tAccount Name:\t\tSYSTEM\r\n";
+            Assert.True(events.IsMatch(Entry(EvriVio.EventLogEntryType.Warning, message)));
+            Assert.False(events.IsMatch(Entry(EvriVio.EventLogEntryType.Information, message)));
+            Assert.False(events.IsMatch(Entry(EvriVio.EventLogEntryType.Error, message.Replace("SYSTEM", "bob"))));
+
+            // a simple filter: failure audits of any event but 4625 and 4771
+            filter = new FilterModel(FilterTypes.EventLog);
+            ((EventLogSimpleFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel).CriteriaModels.Add(
+                new EventLogFilterCriteriaModel { Events = "4625, 4771", FailureAudit = true, Visibility = FilterVisibiliyTypes.Exclude }, true);
+            events = new FilterExecuter<CBEventLogEntry>(filter);
+            Assert.True(events.IsMatch(new CBEventLogEntry { Level = EvriVio.EventLogEntryType.FailureAudit, EventIdentifier = 4776 }));
+            Assert.False(events.IsMatch(new CBEventLogEntry { Level = EvriVio.EventLogEntryType.FailureAudit, EventIdentifier = 4771 }));
+            Assert.False(events.IsMatch(new CBEventLogEntry { Level = EvriVio.EventLogEntryType.SuccessAudit, EventIdentifier = 4776 }));
+        }
+    }
+}
