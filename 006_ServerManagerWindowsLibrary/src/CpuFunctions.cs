@@ -43,6 +43,13 @@ namespace ServerManagerWindowsLibrary
 		public static CpuMonitorResultModel GetDetail(ManagementScope ms)
 		{
 			CpuMonitorResultModel result = null;
+			if (!WmiUtil.IsAvailable)
+			{
+				// Under Mono: this machine's processors, as one.
+				WmiUtil.ThrowIfNotLocal(ms, "the processor");
+				var modelName = System.IO.File.ReadLines("/proc/cpuinfo").Select(l => l.Split(':')).FirstOrDefault(p => p.Length > 1 && p[0].Trim() == "model name");
+				return new CpuMonitorResultModel { Name = modelName?[1].Trim() ?? string.Empty, Architecture = Environment.Is64BitOperatingSystem ? "x64" : "x86", NumberOfCores = (uint)Environment.ProcessorCount };
+			}
 			using (var collection = WmiUtil.GetCollection(ms, WMI_DETAIL_QUERY))
 			{
 				foreach (ManagementObject mo in collection)

@@ -70,6 +70,9 @@ namespace ServerManagerService
                 reportModel.ReplaceReferencedActionIds(actionMappings);
                 Import(ReportsObject.Instance, reportMappings, reportModel);
             }
+
+            foreach (HostModel hostModel in exportDat.HostModels)
+                Import(HostsObject.Instance, hostMappings, hostModel);
         }
 
         /// <summary>

@@ -35,6 +35,9 @@ namespace ServerManagerService
         /// <summary>Monitors run on behalf of another monitor (a backup's consolidation, ...).</summary>
         private readonly List<BaseMonitor> dependents = new List<BaseMonitor>();
 
+        /// <summary>The hosts whose inventory is being collected.</summary>
+        private readonly HashSet<uint> inventories = new HashSet<uint>();
+
         private int refreshRequested;
         private Task loop;
         private DateTime lastPass;
@@ -137,6 +140,7 @@ namespace ServerManagerService
 
             foreach (var hostModel in HostsObject.Instance.dat.Items)
             {
+                Inventory(hostModel, now);
                 foreach (var templateModel in HostsObject.Instance.GetAssignedTemplateTree(hostModel))
                 {
                     if (templateModel.IsAgentTemplate || templateModel.TypeModel == null)
@@ -182,6 +186,36 @@ namespace ServerManagerService
                     Task.Run(service.ExecuteAsync);
                 }
             }
+        }
+
+        /// <summary>
+        /// A host the service reaches itself gets an inventory (InventoryService) when it has none or
+        /// it is older than a day, as an agent's host is asked for one at Hello.
+        /// </summary>
+        private void Inventory(HostModel hostModel, DateTime now)
+        {
+            var inventoryModel = HostsObject.Instance.GetInventory(hostModel);
+            if (inventoryModel?.LastInventory != null && now - inventoryModel.LastInventory.Value <= TimeSpan.FromDays(1))
+                return;
+            if (HostsObject.Instance.GetAssignedTemplateTree(hostModel).Any(t => t.IsAgentTemplate))
+                return;
+            lock (inventories)
+            {
+                if (!inventories.Add(hostModel.Id))
+                    return;
+            }
+            Task.Run(() =>
+            {
+                try
+                {
+                    new InventoryService(hostModel, inventoryModel, this).Execute();
+                }
+                finally
+                {
+                    lock (inventories)
+                        inventories.Remove(hostModel.Id);
+                }
+            });
         }
 
         /// <summary>The pair's monitor, made on first use; null when the template's type has no monitor.</summary>

@@ -251,5 +251,25 @@ namespace ServerManagerService
         }
 
         #endregion
+
+        #region Import
+
+        /// <summary>
+        /// An export package the console sent (File, Import): its templates and what they refer to,
+        /// reports and hosts are imported (ImportService). A failure goes back to the console.
+        /// </summary>
+        public override void OnStreamUploaded(SessionBase session, ushort commandId, System.IO.FileInfo fi, uint userCommand, string fileName)
+        {
+            try
+            {
+                new ImportService(new Sender(session), Log).Execute(fi);
+            }
+            finally
+            {
+                fi.Delete();
+            }
+        }
+
+        #endregion
     }
 }

@@ -328,6 +328,101 @@ namespace ServerManager.Tests.Service
             }
         }
 
+        /// <summary>
+        /// File, Import: the console sends an export package (a host and a template) to the service,
+        /// which imports both; importing the same package again finds them already there and makes
+        /// no second copy.
+        /// </summary>
+        [Fact]
+        public async Task ConsoleImportsAnExportPackage()
+        {
+            string user = "imp" + Guid.NewGuid().ToString("N").Substring(0, 8), password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(Path.Combine(DataDirectory, "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            string name = "import-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var file = new FileInfo(Path.Combine(Path.GetTempPath(), name + ".dat"));
+            var export = new ServerManagerWindowsLibrary.ExportDat(file);
+            export.HostModels.Add(new HostModel(name) { Id = 7, IsUnix = true, UserName = "admin" });
+            export.TemplateModels.Add(new TemplateModel { Id = 3, Name = name, TypeModel = new DirectorySizeMonitorModel() });
+            Assert.True(export.Save());
+
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+            try
+            {
+                var vm = MainViewModel.CreateInstance(new string[0], new XPlatformShared.Logger());
+                await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = user, Pswd = password });
+                var (client, roap, templates) = ServiceStartTests.SignIn(user, password);
+                var hosts = Object(roap, HOSTS_OBJECT_ID);
+                try
+                {
+                    await vm.ImportAsync(file.FullName);
+                    await vm.ImportAsync(file.FullName);
+
+                    var host = Assert.Single((HostModel[])await roap.InvokeMethodAsync(hosts, "Read", new object[] { this }), h => h.Name == name);
+                    Assert.True(host.IsUnix);
+                    Assert.Equal("admin", host.UserName);
+                    var template = Assert.Single((TemplateModel[])await roap.InvokeMethodAsync(templates, "Read", new object[] { this }), t => t.Name == name);
+                    Assert.IsType<DirectorySizeMonitorModel>(template.TypeModel);
+                }
+                finally
+                {
+                    foreach (var h in ((HostModel[])await roap.InvokeMethodAsync(hosts, "Read", new object[] { this })).Where(h => h.Name.StartsWith(name)))
+                        await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, h.Id });
+                    foreach (var t in ((TemplateModel[])await roap.InvokeMethodAsync(templates, "Read", new object[] { this })).Where(t => t.Name.StartsWith(name)))
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, t.Id });
+                    client.Close();
+                    await vm.CloseAsync();
+                }
+            }
+            finally
+            {
+                ServiceStartTests.Stop(process, lockFile);
+                file.Delete();
+            }
+        }
+
+        /// <summary>
+        /// A host of this machine that the service reaches itself gets an inventory from the
+        /// scheduler: its processor count and memory are this machine's.
+        /// </summary>
+        [Fact]
+        public async Task HostOfThisMachineGetsItsInventory()
+        {
+            string user = "inv" + Guid.NewGuid().ToString("N").Substring(0, 8), password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(Path.Combine(DataDirectory, "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            var memTotal = ulong.Parse(File.ReadLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]) * 1024;
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+            try
+            {
+                var (client, roap, _) = ServiceStartTests.SignIn(user, password);
+                var hosts = Object(roap, HOSTS_OBJECT_ID);
+                // This machine, by its name followed by a domain part of this test.
+                var host = (HostModel)await roap.InvokeMethodAsync(hosts, "Create", new object[] { this, new HostModel(System.Net.Dns.GetHostName() + ".inv" + Guid.NewGuid().ToString("N").Substring(0, 8)) });
+                try
+                {
+                    HostInventoryModel inventory = null;
+                    var until = DateTime.Now.AddSeconds(30);
+                    while ((inventory = (HostInventoryModel)await roap.InvokeMethodAsync(hosts, "GetInventory", new object[] { this, host.Id }))?.LastInventory == null)
+                    {
+                        Assert.True(DateTime.Now < until, "no inventory of " + host.Name);
+                        await Task.Delay(200);
+                    }
+                    Assert.Equal((uint)Environment.ProcessorCount, inventory.CpuMonitorRM.NumberOfCores);
+                    Assert.Equal(memTotal, inventory.MemoryMonitorRM.Total);
+                }
+                finally
+                {
+                    await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
+                    client.Close();
+                }
+            }
+            finally
+            {
+                ServiceStartTests.Stop(process, lockFile);
+            }
+        }
+
         private static ObjectInterfaceDefinition Object(RemoteObjectAccessProtocolClient roap, string id)
         {
             return roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == id);

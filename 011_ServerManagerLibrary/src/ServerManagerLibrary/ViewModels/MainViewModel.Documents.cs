@@ -225,7 +225,17 @@ namespace ServerManagerLibrary
 
         public Task RestoreBackupConfigurationAsync(string fileName) => throw NotBuilt(nameof(RestoreBackupConfigurationAsync));
 
-        public Task ImportAsync(string fileName) => throw NotBuilt(nameof(ImportAsync));
+        /// <summary>
+        /// Sends an export package to the service's templates object, which imports it, then shows
+        /// the explorer again.
+        /// </summary>
+        public async Task ImportAsync(string fileName)
+        {
+            if (roap == null)
+                throw new InvalidOperationException(Resources.DISCONNECTED);
+            await roap.SendFileAsync(objects[TemplatesViewModel.OBJECT_ID], new FileInfo(fileName), 0);
+            await LoadExplorerAsync();
+        }
 
         /// <summary>
         /// Has the service's log repository import .evt files the user picks (their host read from
