@@ -23,6 +23,12 @@ namespace ServerManagerWindowsLibrary
             rm.Count = processes.Length;
             foreach (var process in processes)
             {
+                // The resources of the processes, summed under their Win32_Process names.
+                AddValue(rm, "WorkingSetSize", process.WorkingSet64);
+                AddValue(rm, "VirtualSize", process.VirtualMemorySize64);
+                AddValue(rm, "ThreadCount", process.Threads.Count);
+                AddValue(rm, "KernelModeTime", process.PrivilegedProcessorTime.Ticks);
+                AddValue(rm, "UserModeTime", process.UserProcessorTime.Ticks);
                 process.Dispose();
             }
 
@@ -39,6 +45,11 @@ namespace ServerManagerWindowsLibrary
             }
             rm.EndTime = DateTime.Now;
             return Task.FromResult(srm);
+        }
+
+        private static void AddValue(ProcessMonitorResultModel rm, string name, double value)
+        {
+            rm.Values[name] = new VariableModel(name, (rm.Values.TryGetValue(name, out var sum) ? sum.Value : 0) + value);
         }
     }
 }

@@ -198,6 +198,113 @@ namespace ServerManager.Tests.Service
             });
         }
 
+        /// <summary>
+        /// Service, process (with its resources), digital signature, temp files, file consolidation, SMART and
+        /// defrag templates on a host of this machine, and a CPU template on a Docker host with no engine
+        /// behind its address: each runs on its schedule and reports its result, or the error the code gives
+        /// where this machine lacks what it asks (Windows services, WMI, the Docker engine).
+        /// </summary>
+        [Fact]
+        public async Task ServiceProcessSignatureTempFileConsolidationDiskAndDockerMonitorsReport()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "sysmon-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            string signedDir = Path.Combine(root, "signed"), sourceDir = Path.Combine(root, "source"), targetDir = Path.Combine(root, "target");
+            foreach (var dir in new[] { signedDir, sourceDir, targetDir })
+                Directory.CreateDirectory(dir);
+            // Newtonsoft.Json.dll is signed with a certificate that expired on 29 October 2024.
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(Newtonsoft.Json.JsonConvert).Assembly.Location), "Newtonsoft.Json.dll"), Path.Combine(signedDir, "signed.dll"));
+            File.WriteAllText(Path.Combine(sourceDir, "a.txt"), "first");
+            File.WriteAllText(Path.Combine(sourceDir, "b.txt"), "second");
+            // A process of this test's own name: a copy of sleep.
+            var processName = "sm" + Path.GetFileName(root).Substring(7);
+            File.Copy("/bin/sleep", Path.Combine(root, processName));
+            var sleeper = System.Diagnostics.Process.Start("/bin/sh", $"-c \"chmod +x '{Path.Combine(root, processName)}' && exec '{Path.Combine(root, processName)}' 120\"");
+
+            try
+            {
+                await WithService(root, async (s, every5Seconds, realTime) =>
+                {
+                    var service = await s.Add(TemplateTypes.ServiceMonitor, new ServiceMonitorModel { ServiceName = "cron" }, every5Seconds);
+                    var process = await s.Add(TemplateTypes.ProcessMonitor, new ProcessMonitorModel { ProcessName = processName }, every5Seconds);
+                    var signatureModel = new DigitalSignatureMonitorModel();
+                    signatureModel.FilesModel.ItemModels.Add(new NameItemModel(Path.Combine(signedDir, "*.dll")));
+                    var signature = await s.Add(TemplateTypes.DigitalSignature, signatureModel, every5Seconds);
+                    var temp = await s.Add(TemplateTypes.UnusedTempFiles, new DeleteTempFilesModel(), every5Seconds);
+                    var consolidationItem = new FileConsolidationItemModel(sourceDir) { DirectoryName = targetDir };
+                    consolidationItem.IncludeFiles.Add("*.txt");
+                    var consolidationModel = new FileConsolidationModel();
+                    consolidationModel.ItemModels.Add(consolidationItem);
+                    var consolidation = await s.Add(TemplateTypes.FileConsolidation, consolidationModel, every5Seconds);
+                    var smartModel = new SmartMonitorModel();
+                    smartModel.ItemModels.Add(new DiskMonitorBaseItemModel("/"));
+                    var smart = await s.Add(TemplateTypes.Smart, smartModel, every5Seconds);
+                    var defragModel = new DefragMonitorModel();
+                    defragModel.ItemModels.Add(new DiskMonitorBaseItemModel("/"));
+                    var defrag = await s.Add(TemplateTypes.DefragAnalysis, defragModel, every5Seconds);
+
+                    // Mono has no Windows service manager: the service monitor reports what its controller throws.
+                    var serviceError = (await s.Results(service, r => r.Any(i => i.Exception != null))).Single();
+                    Assert.Equal(ResultState.Error, serviceError.State);
+                    Assert.Contains("not implemented", serviceError.Exception.Message);
+
+                    // The process runs once; the monitor's resources of it are read back through the monitors object.
+                    var processResult = (ProcessMonitorResultModel)(await s.Results(process, r => r.Any(i => i.EndTime != null))).Single().ResultModel;
+                    Assert.Equal(1, processResult.Count);
+                    Assert.Equal(ResultState.OK, processResult.State);
+                    var resources = ((VariableModel[])await s.Roap.InvokeMethodAsync(s.Monitors, "GetProcessResources", new object[] { this, s.Host.Id, process.Id })).ToDictionary(v => v.Name, v => v.Value);
+                    Assert.Equal(1, resources["ThreadCount"]);
+                    Assert.True(resources["WorkingSetSize"] > 0);
+
+                    var signatureResult = (DigitalSignatureMonitorItemResultModel)(await s.Results(signature, r => r.Any(i => i.Exception != null))).Single().ResultModel;
+                    Assert.Equal(ResultState.Error, signatureResult.State);
+                    Assert.StartsWith(Resources.CERTIFICATE_MONITOR_EXPIRED_ON, signatureResult.Exception.Message);
+                    Assert.Contains("Json.NET", signatureResult.Model.Subject);
+
+                    // The temp folders are read through WMI, which fails before any folder is touched.
+                    var tempError = (await s.Results(temp, r => r.Any(i => i.Exception != null))).Single();
+                    Assert.Contains("not implemented", tempError.Exception.Message);
+
+                    var consolidationResult = (FileConsolidationItemResultModel)(await s.Results(consolidation, r => r.Any(i => i.EndTime != null))).Single().ResultModel;
+                    Assert.Null(consolidationResult.Exception);
+                    Assert.Equal(2UL, consolidationResult.NumberOfFilesCopied);
+                    Assert.Equal("second", File.ReadAllText(Path.Combine(targetDir, "b.txt")));
+                    Assert.True(File.Exists(Path.Combine(sourceDir, "a.txt")));
+
+                    // SMART and defrag ask WMI for the disk: each disk's result holds the error.
+                    var smartError = (await s.Results(smart, r => r.Any(i => i.Exception != null))).Single();
+                    Assert.Equal(ResultState.Error, smartError.State);
+                    Assert.Contains("not implemented", smartError.Exception.Message);
+                    var defragError = (await s.Results(defrag, r => r.Any(i => i.Exception != null))).Single();
+                    Assert.Equal(ResultState.Error, defragError.State);
+                    Assert.Contains("Win32_Volume", defragError.Exception.Message);
+
+                    // A Docker host: its name is the engine's address, where nothing listens.
+                    var dockerHost = (HostModel)await s.Roap.InvokeMethodAsync(s.Hosts, "Create", new object[] { this, new HostModel("http://127.0.0.1:31799") { IsDocker = true } });
+                    try
+                    {
+                        var docker = new TemplateModel(TemplateTypes.CpuMonitor) { Name = "Docker CPU " + s.Tag, TypeModel = new CpuMonitorModel() };
+                        docker.SchedulesModel.ScheduleId = every5Seconds.Id;
+                        docker = (TemplateModel)await s.Roap.InvokeMethodAsync(s.Templates, "Create", new object[] { this, docker });
+                        s.Created.Add(docker);
+                        Assert.True((bool)await s.Roap.InvokeMethodAsync(s.Hosts, "AssignTemplateToHost", new object[] { this, dockerHost.Id, docker.Id }));
+                        MonitorStatusModel status = null;
+                        for (var until = DateTime.Now.AddSeconds(40); DateTime.Now < until && status?.SResultModel?.Exception == null; await Task.Delay(500))
+                            status = (MonitorStatusModel)await s.Roap.InvokeMethodAsync(s.Monitors, "GetStatus", new object[] { this, new[] { dockerHost.Id, docker.Id } });
+                        Assert.NotNull(status.SResultModel.Exception);
+                    }
+                    finally
+                    {
+                        await s.Roap.InvokeMethodAsync(s.Hosts, "Delete", new object[] { this, dockerHost.Id });
+                    }
+                });
+            }
+            finally
+            {
+                if (!sleeper.HasExited)
+                    sleeper.Kill();
+            }
+        }
+
         /// <summary>A signed-in client of the started service with a host of this machine.</summary>
         private class Session
         {
