@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using ServerManagerLibrary;
 using XPlatform.Client;
@@ -220,6 +221,231 @@ namespace ServerManager.Tests.Service
                     client?.Close();
                     ServiceStartTests.Stop(process, lockFile);
                     Directory.Delete(directory, true);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The same consolidation into MariaDB: a MySQL data provider on a database and user the
+        /// test makes is initialized and made the primary (the SQLite primary loses the role), a
+        /// text-log consolidation writes the lines there and the log repository reads them back;
+        /// the SQLite primary gets its role back at the end.
+        /// </summary>
+        [Fact]
+        public async Task TextLogConsolidationIntoMariaDbIsReadBack()
+        {
+            var id = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string user = "tlm" + id, password = Guid.NewGuid().ToString("N"), database = "sms_textlog_" + id;
+            WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            string name = "Text log test " + id;
+            var directory = Path.Combine(Path.GetTempPath(), "sms-textlog-" + id);
+            Directory.CreateDirectory(directory);
+            var file = Path.Combine(directory, "app.log");
+            File.WriteAllText(file, "one\r\ntwo\r\nthree\r\n");
+            NetworkMonitorTests.MariaDb($"CREATE DATABASE {database}; CREATE USER '{user}'@'localhost' IDENTIFIED BY '{password}'; CREATE USER '{user}'@'127.0.0.1' IDENTIFIED BY '{password}'; " +
+                $"GRANT ALL ON {database}.* TO '{user}'@'localhost'; GRANT ALL ON {database}.* TO '{user}'@'127.0.0.1';");
+
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+            BaseClient client = null;
+            RemoteObjectAccessProtocolClient roap = null;
+            ObjectInterfaceDefinition templates = null, hosts = null, providers = null;
+            TemplateModel template = null;
+            HostModel host = null;
+            DataProviderModel sqlite = null, mySql = null;
+            try
+            {
+                var (c, r, t) = ServiceStartTests.SignIn(user, password);
+                client = c;
+                roap = r;
+                templates = t;
+                hosts = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == HOSTS_OBJECT_ID);
+                providers = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == DATA_PROVIDERS_OBJECT_ID);
+                var monitors = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == MONITORS_OBJECT_ID);
+                var repository = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == LOG_REPOSITORY_OBJECT_ID);
+                sqlite = ((DataProviderModel[])await roap.InvokeMethodAsync(providers, "Read", new object[] { this })).Single(p => p.TypeModel.Role == DataProviderRoleTypes.Primary);
+
+                var model = new DataProviderModel(DataProviderTypes.MySql) { Name = name };
+                var typeModel = (MySqlDataProviderModel)model.TypeModel;
+                typeModel.Host = "127.0.0.1";
+                typeModel.Database = database;
+                typeModel.UserName = user;
+                typeModel.Pswd = password;
+                typeModel.Role = DataProviderRoleTypes.Primary;
+                await roap.InvokeMethodAsync(providers, "Initialize", new object[] { this, model, false });
+                mySql = (DataProviderModel)await roap.InvokeMethodAsync(providers, "Create", new object[] { this, model });
+                var roles = ((DataProviderModel[])await roap.InvokeMethodAsync(providers, "Read", new object[] { this })).ToDictionary(p => p.Id, p => p.TypeModel.Role);
+                Assert.Equal(DataProviderRoleTypes.Primary, roles[mySql.Id]);
+                Assert.Equal(DataProviderRoleTypes.Unassigned, roles[sqlite.Id]);
+
+                var textLogs = new TextLogConsolidationModel();
+                textLogs.ItemModels.Add(new TextLogConsolidationItemModel { Mask = file, ReadMethod = ReadMethodTypes.Tail });
+                template = new TemplateModel(TemplateTypes.TextLogConsolidation) { Name = name, TypeModel = new LogConsolidationModel { LogType = LogTypes.TextLog, TypeModel = textLogs } };
+                template = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, template });
+                host = (HostModel)await roap.InvokeMethodAsync(hosts, "Create", new object[] { this, new HostModel("localhost") { Name = name } });
+                Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, template.Id }));
+                await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, template.Id } });
+
+                async Task<string[]> Read()
+                {
+                    var response = (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetTextLogTable", new object[] { this, mySql.Id, name, file, file,
+                        new TextLogReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 10, MoveToPage = 1, ShowInfo = true, ShowWarning = true, ShowCritical = true }, false });
+                    Assert.True(response.DataTable != null, response.Error);
+                    var message = response.DataTable.Columns.FindIndex(c => c.Key == "MESSAGE");
+                    return response.DataTable.Rows.Select(r => (string)r.Cells[message]).ToArray();
+                }
+                var lines = await Read();
+                for (var deadline = DateTime.Now.AddSeconds(30); lines.Length < 3; lines = await Read())
+                {
+                    Assert.True(DateTime.Now < deadline, "Nothing was consolidated into MariaDB");
+                    await Task.Delay(200);
+                }
+                Assert.Equal(new[] { "three", "two", "one" }, lines);
+            }
+            finally
+            {
+                try
+                {
+                    if (host != null)
+                        await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
+                    if (template?.Id > 0)
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
+                    if (sqlite != null)
+                        await roap.InvokeMethodAsync(providers, "Update", new object[] { this, sqlite });
+                    if (mySql != null)
+                        await roap.InvokeMethodAsync(providers, "Delete", new object[] { this, mySql.Id });
+                }
+                finally
+                {
+                    client?.Close();
+                    ServiceStartTests.Stop(process, lockFile);
+                    Directory.Delete(directory, true);
+                    NetworkMonitorTests.MariaDb($"DROP DATABASE IF EXISTS {database}; DROP USER IF EXISTS '{user}'@'localhost'; DROP USER IF EXISTS '{user}'@'127.0.0.1';");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Retention of the primary store: rows the test writes into a consolidated text log with
+        /// old and new dates; a retention template with a filter removes only the old rows that
+        /// match it, without the filter all old rows go, and the new rows stay.
+        /// </summary>
+        [Fact]
+        public async Task RetentionRemovesOldRowsAndKeepsNewOnes()
+        {
+            var id = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string user = "tlr" + id, password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            string name = "Text log test " + id, log = "retention-" + id + ".log";
+
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+            BaseClient client = null;
+            RemoteObjectAccessProtocolClient roap = null;
+            ObjectInterfaceDefinition templates = null, hosts = null, filters = null;
+            TemplateModel consolidation = null, retention = null;
+            HostModel host = null;
+            FilterModel filter = null;
+            DataProviderModel primary = null;
+            try
+            {
+                var (c, r, t) = ServiceStartTests.SignIn(user, password);
+                client = c;
+                roap = r;
+                templates = t;
+                hosts = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == HOSTS_OBJECT_ID);
+                filters = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == FILTERS_OBJECT_ID);
+                var monitors = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == MONITORS_OBJECT_ID);
+                var providers = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == DATA_PROVIDERS_OBJECT_ID);
+                var repository = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == LOG_REPOSITORY_OBJECT_ID);
+                primary = ((DataProviderModel[])await roap.InvokeMethodAsync(providers, "Read", new object[] { this })).Single(p => p.TypeModel.Role == DataProviderRoleTypes.Primary);
+
+                // The host's consolidation template names the log (retention truncates the logs of these templates).
+                var textLogs = new TextLogConsolidationModel();
+                textLogs.ItemModels.Add(new TextLogConsolidationItemModel { Mask = Path.Combine(Path.GetTempPath(), log), LogicalFileName = log });
+                consolidation = new TemplateModel(TemplateTypes.TextLogConsolidation) { Name = name, TypeModel = new LogConsolidationModel { LogType = LogTypes.TextLog, TypeModel = textLogs } };
+                consolidation = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, consolidation });
+                host = (HostModel)await roap.InvokeMethodAsync(hosts, "Create", new object[] { this, new HostModel("localhost") { Name = name } });
+                Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, consolidation.Id }));
+                var now = DateTime.Now;
+                using (var store = new ServerManagerService.SqliteTextLogDatabase(name, log, (SqliteDataProviderModel)primary.TypeModel, new XPlatformShared.Logger(), CancellationToken.None))
+                {
+                    store.StartSession();
+                    store.WriteToSession(new TextLogEntry("old drop") { DateTime = now.AddDays(-40) });
+                    store.WriteToSession(new TextLogEntry("old keep") { DateTime = now.AddDays(-35) });
+                    store.WriteToSession(new TextLogEntry("new drop") { DateTime = now.AddHours(-1) });
+                    store.CommitSession();
+                }
+
+                filter = new FilterModel(FilterTypes.TextLog) { Name = name };
+                ((BaseComplexFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel).Group.AddChild(new Criteria { CriteriaType = CriteriaType.TextLogPattern, Operand = BaseCriteria.CONTAINS, Value = "drop" });
+                filter = (FilterModel)await roap.InvokeMethodAsync(filters, "Create", new object[] { this, filter });
+                var policy = new LogRetentionModel { MaxDays = 30, FilterId = filter.Id };
+                retention = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, new TemplateModel(TemplateTypes.LogBackup) { Name = name + " retention", TypeModel = policy } });
+                Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, retention.Id }));
+
+                // The template also runs on its own schedule: a run is awaited, then the rows are read.
+                async Task Run()
+                {
+                    var started = DateTime.Now;
+                    await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, retention.Id } });
+                    for (var deadline = DateTime.Now.AddSeconds(30); ; await Task.Delay(200))
+                    {
+                        var results = (SResultModel[])await roap.InvokeMethodAsync(monitors, "GetResultModels", new object[] { this, host.Id, retention.Id });
+                        var result = results.Select(s => s.ResultModel).OfType<BaseCollectionResultModel>().SelectMany(m => m.ResultItems).Select(s => s.ResultModel).OfType<TextLogRetentionResultModel>().FirstOrDefault(i => i.EndTime >= started);
+                        if (result != null)
+                        {
+                            Assert.True(result.Exception == null, result.Exception?.ToString());
+                            return;
+                        }
+                        Assert.True(DateTime.Now < deadline, "The retention gave no result");
+                    }
+                }
+                async Task<string[]> Read()
+                {
+                    var response = (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetTextLogTable", new object[] { this, primary.Id, name, log, log,
+                        new TextLogReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 10, MoveToPage = 1, ShowInfo = true, ShowWarning = true, ShowCritical = true }, false });
+                    Assert.True(response.DataTable != null, response.Error);
+                    var message = response.DataTable.Columns.FindIndex(c => c.Key == "MESSAGE");
+                    return response.DataTable.Rows.Select(r => (string)r.Cells[message]).ToArray();
+                }
+
+                async Task RunUntil(params string[] expected)
+                {
+                    for (var deadline = DateTime.Now.AddSeconds(30); ; Assert.True(DateTime.Now < deadline, "Retention left " + string.Join(", ", await Read())))
+                    {
+                        await Run();
+                        if ((await Read()).SequenceEqual(expected))
+                            return;
+                    }
+                }
+
+                await RunUntil("new drop", "old keep");
+                policy.FilterId = 0;
+                retention.TypeModel = policy;
+                await roap.InvokeMethodAsync(templates, "Update", new object[] { this, retention });
+                await RunUntil("new drop");
+            }
+            finally
+            {
+                try
+                {
+                    if (host != null)
+                        await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
+                    if (retention?.Id > 0)
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, retention.Id });
+                    if (consolidation?.Id > 0)
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, consolidation.Id });
+                    if (filter?.Id > 0)
+                        await roap.InvokeMethodAsync(filters, "Delete", new object[] { this, filter.Id });
+                }
+                finally
+                {
+                    client?.Close();
+                    ServiceStartTests.Stop(process, lockFile);
+                    if (primary != null)
+                        using (var store = new ServerManagerService.SqliteTextLogDatabase(name, log, (SqliteDataProviderModel)primary.TypeModel, new XPlatformShared.Logger(), CancellationToken.None))
+                            store.Delete();
                 }
             }
         }

@@ -544,7 +544,7 @@ namespace ServerManager.Tests.Service
         }
 
         /// <summary>Runs SQL as MariaDB's root through its client (the test's user is made and dropped this way).</summary>
-        private static void MariaDb(string sql)
+        internal static void MariaDb(string sql)
         {
             var psi = new ProcessStartInfo("mariadb", "-u root") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true, RedirectStandardOutput = true };
             using (var process = Process.Start(psi))
