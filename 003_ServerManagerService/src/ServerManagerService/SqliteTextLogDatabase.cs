@@ -62,6 +62,14 @@ namespace ServerManagerService
             db.BeginTransaction();
         }
 
+        /// <summary>Like StartSession, the archive's table is created first (a new archive has none).</summary>
+        public override void StartArchiveSession(DateTime oldesdDT, DateTime latestDT)
+        {
+            Open(oldesdDT, latestDT);
+            this.CreateTable();
+            db.BeginTransaction();
+        }
+
         public void WriteToSession(TextLogEntry e)
         {
             string columnNames = this.ConvertColumnNamesToInsert(e);

@@ -328,7 +328,8 @@ namespace ServerManager.Tests.Service
         /// <summary>
         /// Retention of the primary store: rows the test writes into a consolidated text log with
         /// old and new dates; a retention template with a filter removes only the old rows that
-        /// match it, without the filter all old rows go, and the new rows stay.
+        /// match it, without the filter (moving to the archive) all old rows go into the archive
+        /// store, and the new rows stay.
         /// </summary>
         [Fact]
         public async Task RetentionRemovesOldRowsAndKeepsNewOnes()
@@ -346,7 +347,7 @@ namespace ServerManager.Tests.Service
             TemplateModel consolidation = null, retention = null;
             HostModel host = null;
             FilterModel filter = null;
-            DataProviderModel primary = null;
+            DataProviderModel primary = null, archive = null;
             try
             {
                 var (c, r, t) = ServiceStartTests.SignIn(user, password);
@@ -359,6 +360,7 @@ namespace ServerManager.Tests.Service
                 var providers = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == DATA_PROVIDERS_OBJECT_ID);
                 var repository = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == LOG_REPOSITORY_OBJECT_ID);
                 primary = ((DataProviderModel[])await roap.InvokeMethodAsync(providers, "Read", new object[] { this })).Single(p => p.TypeModel.Role == DataProviderRoleTypes.Primary);
+                archive = ((DataProviderModel[])await roap.InvokeMethodAsync(providers, "Read", new object[] { this })).Single(p => p.TypeModel.Role == DataProviderRoleTypes.Archive);
 
                 // The host's consolidation template names the log (retention truncates the logs of these templates).
                 var textLogs = new TextLogConsolidationModel();
@@ -401,9 +403,9 @@ namespace ServerManager.Tests.Service
                         Assert.True(DateTime.Now < deadline, "The retention gave no result");
                     }
                 }
-                async Task<string[]> Read()
+                async Task<string[]> Read(DataProviderModel store = null)
                 {
-                    var response = (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetTextLogTable", new object[] { this, primary.Id, name, log, log,
+                    var response = (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetTextLogTable", new object[] { this, (store ?? primary).Id, name, log, log,
                         new TextLogReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 10, MoveToPage = 1, ShowInfo = true, ShowWarning = true, ShowCritical = true }, false });
                     Assert.True(response.DataTable != null, response.Error);
                     var message = response.DataTable.Columns.FindIndex(c => c.Key == "MESSAGE");
@@ -422,9 +424,11 @@ namespace ServerManager.Tests.Service
 
                 await RunUntil("new drop", "old keep");
                 policy.FilterId = 0;
+                policy.TruncateOption = TruncateOptionTypes.ArchiveSizeExceedsDays;
                 retention.TypeModel = policy;
                 await roap.InvokeMethodAsync(templates, "Update", new object[] { this, retention });
                 await RunUntil("new drop");
+                Assert.Equal(new[] { "old keep" }, await Read(archive));
             }
             finally
             {
@@ -443,8 +447,8 @@ namespace ServerManager.Tests.Service
                 {
                     client?.Close();
                     ServiceStartTests.Stop(process, lockFile);
-                    if (primary != null)
-                        using (var store = new ServerManagerService.SqliteTextLogDatabase(name, log, (SqliteDataProviderModel)primary.TypeModel, new XPlatformShared.Logger(), CancellationToken.None))
+                    foreach (var provider in new[] { primary, archive }.Where(p => p != null))
+                        using (var store = new ServerManagerService.SqliteTextLogDatabase(name, log, (SqliteDataProviderModel)provider.TypeModel, new XPlatformShared.Logger(), CancellationToken.None))
                             store.Delete();
                 }
             }
