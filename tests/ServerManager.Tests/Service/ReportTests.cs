@@ -59,8 +59,14 @@ namespace ServerManager.Tests.Service
             {
                 try
                 {
-                    if (File.Exists(fileName))
-                        return File.ReadAllText(fileName);
+                    // The export is read once it has been written and stays the same for a moment.
+                    if (File.Exists(fileName) && new FileInfo(fileName).Length > 0)
+                    {
+                        var text = File.ReadAllText(fileName);
+                        Thread.Sleep(500);
+                        if (text == File.ReadAllText(fileName))
+                            return text;
+                    }
                 }
                 catch (IOException)
                 {
