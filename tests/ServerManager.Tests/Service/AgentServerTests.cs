@@ -93,38 +93,8 @@ namespace ServerManager.Tests.Service
 
         private static long AgentLogLength => File.Exists(AgentLog) ? new FileInfo(AgentLog).Length : 0;
 
-        /// <summary>Starts the agent as README says; what it prints goes to output.</summary>
-        private static Process StartAgent(string lockFile, StringBuilder output)
-        {
-            var psi = new ProcessStartInfo("mono-service", $"--no-daemon -l:{lockFile} \"{Path.Combine(AgentDirectory, "ServerManagerAgent.exe")}\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = AgentDirectory,
-            };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            var process = Process.Start(psi);
-            DataReceivedEventHandler onLine = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
-            process.OutputDataReceived += onLine;
-            process.ErrorDataReceived += onLine;
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            return process;
-        }
-
-        private static async Task<T> Poll<T>(Func<Task<T>> read, Func<T, bool> done, string what, Func<T, string> describe = null)
-        {
-            var until = DateTime.Now.AddSeconds(90);
-            T value = await read();
-            while (!done(value) && DateTime.Now < until)
-            {
-                await Task.Delay(1000);
-                value = await read();
-            }
-            Assert.True(done(value), what + " " + describe?.Invoke(value));
-            return value;
-        }
+        /// <summary>Starts the agent as README says (it logs to its log file).</summary>
+        private static Process StartAgent(string lockFile) => ServiceStartTests.Launch(Path.Combine(AgentDirectory, "ServerManagerAgent.exe"), lockFile, line => { });
 
         /// <summary>
         /// The agent, started as README says with the service running: its hello makes this machine a host; a
@@ -147,7 +117,6 @@ namespace ServerManager.Tests.Service
 
             var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
             var agentLock = Path.Combine(Path.GetTempPath(), $"agent-test-{Guid.NewGuid():N}.lock");
-            var agentOutput = new StringBuilder();
             var process = ServiceStartTests.Start(lockFile, new StringBuilder());
             Process agent = null;
             HostModel host = null;
@@ -185,18 +154,18 @@ namespace ServerManager.Tests.Service
 
                 // The agent gets the templates that are due when it says hello; by then the service's
                 // minute timer has also set up the text-log template's state.
-                await Poll(async () => (MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { host.Id, templateIds[0] } }),
-                    s => s.NextTimeToExecute <= DateTime.Now.AddSeconds(-5), "The directory size template was not scheduled");
-                agent = StartAgent(agentLock, agentOutput);
+                await SyslogSnmpTests.Poll(async () => (MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { host.Id, templateIds[0] } }),
+                    s => s.NextTimeToExecute <= DateTime.Now.AddSeconds(-5), "the directory size template to be due", 90);
+                agent = StartAgent(agentLock);
 
-                var size = await Poll(async () => (SResultModel[])await roap.InvokeMethodAsync(monitors, "GetResultModels", new object[] { this, host.Id, templateIds[0] }),
-                    r => r.Any(i => i?.ResultModel is DirectorySizeMonitorItemResultModel), "No directory size result");
+                var size = await SyslogSnmpTests.Poll(async () => (SResultModel[])await roap.InvokeMethodAsync(monitors, "GetResultModels", new object[] { this, host.Id, templateIds[0] }),
+                    r => r.Any(i => i?.ResultModel is DirectorySizeMonitorItemResultModel), "a directory size result", 90);
                 var sizeResult = (DirectorySizeMonitorItemResultModel)size.Single().ResultModel;
                 Assert.Equal((3025ul, ResultState.Warning), (sizeResult.DirectorySize, sizeResult.State));
 
                 var primary = ((DataProviderModel[])await roap.InvokeMethodAsync(providers, "Read", new object[] { this })).First(p => p.TypeModel.Role == DataProviderRoleTypes.Primary);
-                var lines = await Poll(async () => (TableReadResponse)await roap.InvokeMethodAsync(logs, "GetTextLogTable", new object[] { this, primary.Id, hostName, textModel.ItemModels[0].Mask, logFile, new TextLogReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 100 }, false }),
-                    r => r?.DataTable?.Rows.Count == 2, "The log lines did not reach the store", r => $"{r?.DataTable?.Rows.Count} {r?.Error}");
+                var lines = await SyslogSnmpTests.Poll(async () => (TableReadResponse)await roap.InvokeMethodAsync(logs, "GetTextLogTable", new object[] { this, primary.Id, hostName, textModel.ItemModels[0].Mask, logFile, new TextLogReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 100 }, false }),
+                    r => r?.DataTable?.Rows.Count == 2, "the log lines in the store", 90);
                 Assert.Equal(new[] { "second line", "first line" }, lines.DataTable.Rows.Select(r => r.Cells.OfType<string>().Single(c => c.EndsWith(" line"))));
             }
             finally
@@ -214,10 +183,10 @@ namespace ServerManager.Tests.Service
 
             // With no service the agent logs why it could not connect, and tries again later.
             var logLength = AgentLogLength;
-            agent = StartAgent(agentLock, new StringBuilder());
+            agent = StartAgent(agentLock);
             try
             {
-                await Poll(() => Task.FromResult(AgentLogSince(logLength)), o => o.Contains("Connection refused"), "The agent did not log the failure");
+                await SyslogSnmpTests.Poll(() => Task.FromResult(AgentLogSince(logLength)), o => o.Contains("Connection refused"), "the agent to log the failure", 90);
             }
             finally
             {

@@ -68,9 +68,9 @@ namespace ServerManager.Tests.Service
 
         private static string Cell(DataTableEx table, DataRowEx row, string key) => row[table.GetColumnIndexFromKey(key)]?.ToString() ?? "";
 
-        private static async Task<T> Poll<T>(Func<Task<T>> read, Func<T, bool> done, string what)
+        internal static async Task<T> Poll<T>(Func<Task<T>> read, Func<T, bool> done, string what, int seconds = 60)
         {
-            var until = DateTime.UtcNow.AddSeconds(60);
+            var until = DateTime.UtcNow.AddSeconds(seconds);
             while (true)
             {
                 var value = await read();
