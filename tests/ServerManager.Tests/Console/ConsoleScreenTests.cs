@@ -136,11 +136,22 @@ namespace ServerManager.Tests.Console
         public async Task DashboardHostInventory_ListsTheServicesHosts()
         {
             var vm = await SignIn();
-            string name = "inventory-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            // A host of this machine, whose inventory the service takes without an error.
+            string name = System.Net.Dns.GetHostName() + ".inventory-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             HostModel created = null;
             try
             {
                 created = (HostModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Create", new HostModel(name));
+                // The service inventories the new host in the background; the tab is read once it has.
+                HostInventoryModel inventory = null;
+                var until = DateTime.Now.AddSeconds(30);
+                while (inventory?.LastInventory == null)
+                {
+                    Assert.True(DateTime.Now < until, "The service took no inventory of the host");
+                    await Task.Delay(250);
+                    inventory = (HostInventoryModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "GetInventory", created.Id);
+                }
+                Assert.True(string.IsNullOrEmpty(inventory.LastError), inventory.LastError);
                 var tab = ((DashboardDocViewModel)vm.DashboardVM).TabVMs.OfType<DashboardHostInventoryTabViewModel>().Single();
                 await tab.RefreshAsync();
                 Assert.Equal(Resources.HOST, tab.DataTable.Columns[0].ColumnName);
