@@ -80,10 +80,10 @@ namespace ServerManager.Tests.Service
                             // With no backup the failure is the action's error in the template's history.
                             options.IsBackupEnabled = false;
                             await roap.InvokeMethodAsync(email, "UpdateEx", new object[] { this, options });
-                            Assert.True(Poll(() => Try(run.Execute)), "The template did not run again:\n" + output);
+                            await SyslogSnmpTests.Poll(() => Task.FromResult(Try(run.Execute)), ran => ran, "the template to run again");
                             var monitors = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == MONITORS_OBJECT_ID);
-                            Assert.True(Poll(() => ((SResultModel[])Task.Run(() => roap.InvokeMethodAsync(monitors, "GetHistory", new object[] { this, new[] { run.Host.Id, template.Id }, true, true, true, true, true, 100 })).Result)
-                                .Any(r => r.State == ResultState.Error && r.Message.Contains("Action error") && r.Message.Contains(run.Actions[0].Name))), "No action error in the history:\n" + output);
+                            await SyslogSnmpTests.Poll(async () => (SResultModel[])await roap.InvokeMethodAsync(monitors, "GetHistory", new object[] { this, new[] { run.Host.Id, template.Id }, true, true, true, true, true, 100 }),
+                                h => h.Any(r => r.State == ResultState.Error && r.Message.Contains("Action error") && r.Message.Contains(run.Actions[0].Name)), "an action error in the history");
                         }
                         finally
                         {
@@ -173,7 +173,7 @@ namespace ServerManager.Tests.Service
 
                     await run.Execute();
 
-                    Assert.True(Poll(() => Sql($"SELECT name, state FROM {database}.alerts").Contains(template.Name + "\tCriticalTriggered")), "No row was inserted:\n" + output);
+                    await SyslogSnmpTests.Poll(() => Task.FromResult(Sql($"SELECT name, state FROM {database}.alerts")), rows => rows.Contains(template.Name + "\tCriticalTriggered"), "the row to be inserted");
                     Assert.True(File.Exists(Path.Combine(folder, "CriticalTriggered.started")), "The process did not run:\n" + output);
                     // {NAME} of a monitor's file is its host and template.
                     var files = formats.ToDictionary(f => f, f => File.ReadAllText(Path.Combine(exports, $"{run.Host.Name} {template.Name}.{f}")));
@@ -272,18 +272,6 @@ namespace ServerManager.Tests.Service
                 var monitors = Roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == MONITORS_OBJECT_ID);
                 return Roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { Host.Id, Template.Id } });
             }
-        }
-
-        private static bool Poll(Func<bool> condition)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (sw.Elapsed > Wait)
-                    return false;
-                Thread.Sleep(200);
-            }
-            return true;
         }
 
         /// <summary>Whether the call succeeds (a template still running refuses to run again).</summary>
