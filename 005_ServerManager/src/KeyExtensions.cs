@@ -5,7 +5,7 @@ namespace ServerManager
     public static class KeyExtensions
     {
         /// <summary>The letter or digit a key types ('\0' for other keys).</summary>
-        public static char GetCharFromKey(Key key)
+        public static char GetCharFromKey(this Key key)
         {
             if (key >= Key.A && key <= Key.Z)
                 return (char)('a' + (key - Key.A));

@@ -33,6 +33,7 @@ namespace ServerManager
       if (DataContext is SshShellTabViewModel ssh)
       {
         ssh.WriteOutput = WriteOutput;
+        ssh.InitializationComplete();
       }
       else if (DataContext is SshMonitorTabViewModel sshm)
       {

@@ -738,7 +738,8 @@ namespace ServerManagerLibrary
     /// <summary>
     /// Runs Command on the host over SSH (the host's SFTP settings give the port and the
     /// credentials): error when it exits with a code other than 0. The terminal settings are those
-    /// of the interactive shell the console opens with the template.
+    /// of the interactive shell the console opens with the template; Commands is the script the
+    /// console's test plays in that shell (the service's monitor runs Command only).
     /// </summary>
     [Serializable]
     public class SshMonitorModel : BaseTemplateTypeModel
@@ -751,6 +752,7 @@ namespace ServerManagerLibrary
         public uint Width { get; set; } = 800;
         public uint Height { get; set; } = 600;
         public int BufferSize { get; set; } = 1024;
+        public ListModel<SshCommandModel> Commands { get; set; } = new ListModel<SshCommandModel>();
 
         public SshMonitorModel() { }
         public SshMonitorModel(BinaryReader br) : base(br) { }
@@ -768,6 +770,7 @@ namespace ServerManagerLibrary
             Width = br.ReadUInt32();
             Height = br.ReadUInt32();
             BufferSize = br.ReadInt32();
+            Commands = new ListModel<SshCommandModel>(br);
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -781,6 +784,39 @@ namespace ServerManagerLibrary
             bw.Write(Width);
             bw.Write(Height);
             bw.Write(BufferSize);
+            Commands.SerializeOut(bw);
+        }
+    }
+
+    /// <summary>
+    /// A step of the SSH monitor's script: the command line written to the shell, then, after
+    /// Timeout milliseconds, the Response (when not empty) written as the answer to its prompt (a
+    /// password prompt's answer is shown as asterisks).
+    /// </summary>
+    [Serializable]
+    public class SshCommandModel : BaseModel
+    {
+        public string Command { get; set; }
+        public string Response { get; set; }
+        public int Timeout { get; set; } = 1000;
+
+        public SshCommandModel() { }
+        public SshCommandModel(BinaryReader br) : base(br) { }
+
+        public override void SerializeIn(BinaryReader br)
+        {
+            base.SerializeIn(br);
+            Command = br.ReadString();
+            Response = br.ReadString();
+            Timeout = br.ReadInt32();
+        }
+
+        public override void SerializeOut(BinaryWriter bw)
+        {
+            base.SerializeOut(bw);
+            bw.WriteString(Command);
+            bw.WriteString(Response);
+            bw.Write(Timeout);
         }
     }
 

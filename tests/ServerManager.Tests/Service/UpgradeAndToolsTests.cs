@@ -246,7 +246,7 @@ namespace ServerManager.Tests.Service
         /// host key in a temporary folder; it lets in the local account smsshell (made when missing)
         /// with a password set for this run, and serves SFTP.
         /// </summary>
-        private sealed class Sshd : IDisposable
+        internal sealed class Sshd : IDisposable
         {
             private readonly string directory = Path.Combine(Path.GetTempPath(), "sms-sshd-" + Guid.NewGuid().ToString("N"));
             private readonly Process process;

@@ -10,7 +10,8 @@ namespace ServerManagerLibrary
 {
     /// <summary>
     /// The explorer's commands that store objects and their links through the service's objects
-    /// (create, assign to groups, hosts to templates and reports, paste), and the save-as event.
+    /// (create, assign to groups, hosts to templates and reports, paste), the save-as event and the
+    /// SSH shell.
     /// Each reads the explorer again afterwards, so the tree shows the service's state.
     /// </summary>
     public partial class MainViewModel
@@ -194,6 +195,40 @@ namespace ServerManagerLibrary
         public Task CancelSaveAsSummaryReport(int taskId)
         {
             return InvokeAsync(ReportsViewModel.OBJECT_ID, "CancelSaveAsSummaryReport", taskId);
+        }
+
+        #endregion
+
+        #region SSH shell
+
+        /// <summary>The service's SSH shell object: shells on hosts through their SSH monitor templates.</summary>
+        public const string SSH_SHELL_OBJECT_ID = "0100DF8D756040919484856D413A365A";
+
+        /// <summary>
+        /// Opens a shell on the host with the SSH monitor template's terminal settings: subscribes to the
+        /// shell object's output event, whose subscription id the shell is opened with, so the handler gets
+        /// (subscription id, output). Returns the subscription's id.
+        /// </summary>
+        public async Task<uint> SubscribeToSshShell(HostModel host, TemplateModel template, Action<ObjectInterfaceDefinition, Event, object[]> handler)
+        {
+            var subscriptionId = await roap.SubscribeAsync(objects[SSH_SHELL_OBJECT_ID], "SshResponseEvent", handler);
+            await InvokeAsync(SSH_SHELL_OBJECT_ID, "SubscribeToShell", subscriptionId, host.Id, template.Id);
+            return subscriptionId;
+        }
+
+        /// <summary>Closes the shell and ends its output event; nothing to do once disconnected.</summary>
+        public async Task UnsubscribeFromSshShell(uint subscriptionId)
+        {
+            if (roap == null || !objects.ContainsKey(SSH_SHELL_OBJECT_ID))
+                return;
+            await InvokeAsync(SSH_SHELL_OBJECT_ID, "UnSubscribeFromShell", subscriptionId);
+            await roap.UnSubscribeFromEventAsync(objects[SSH_SHELL_OBJECT_ID], subscriptionId);
+        }
+
+        /// <summary>Writes a line (a command, or the answer to a prompt) to the shell.</summary>
+        public Task SshShellWriteLine(uint subscriptionId, string line)
+        {
+            return InvokeAsync(SSH_SHELL_OBJECT_ID, "WriteLine", subscriptionId, line);
         }
 
         #endregion
