@@ -66,5 +66,50 @@ namespace ServerManager.Tests.Console
                 }
             }
         }
+
+        /// <summary>
+        /// The shell is refused, and the tab's caller gets the service's error, for a template that is
+        /// not an SSH monitor and for a host whose sshd does not take the password.
+        /// </summary>
+        [Fact]
+        public async Task TheShellTabGetsTheServicesRefusal()
+        {
+            string user = "sshc" + Guid.NewGuid().ToString("N").Substring(0, 8), password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            string name = "ssh-console-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            using (var sshd = new UpgradeAndToolsTests.Sshd())
+            {
+                var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+                try
+                {
+                    var vm = MainViewModel.CreateInstance(new string[0], new Logger());
+                    await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = user, Pswd = password });
+                    var ssh = (TemplateModel)await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Create", new TemplateModel(TemplateTypes.SSH) { Name = name, TypeModel = new SshMonitorModel() });
+                    var ping = (TemplateModel)await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Create", new TemplateModel(TemplateTypes.PingMonitor) { Name = name + "-ping", TypeModel = new PingMonitorModel() });
+                    var wrong = sshd.HostModel();
+                    wrong.SftpClientModel.Pswd = "wrong";
+                    var host = (HostModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Create", wrong);
+                    try
+                    {
+                        var notSsh = await Assert.ThrowsAnyAsync<Exception>(() => new SshShellTabViewModel(host, ping).OpenAsync());
+                        var refused = await Assert.ThrowsAnyAsync<Exception>(() => new SshShellTabViewModel(host, ssh).OpenAsync());
+                        Assert.Contains("key was not present", notSsh.Message);
+                        Assert.Contains("Permission denied", refused.Message);
+                    }
+                    finally
+                    {
+                        await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", host.Id);
+                        await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Delete", ssh.Id);
+                        await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Delete", ping.Id);
+                        await vm.CloseAsync();
+                    }
+                }
+                finally
+                {
+                    ServiceStartTests.Stop(process, lockFile);
+                }
+            }
+        }
     }
 }
