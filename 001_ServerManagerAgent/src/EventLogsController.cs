@@ -1,10 +1,11 @@
+extern alias eventing;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
-using System.Diagnostics.Eventing.Reader;
+using eventing::System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Management;
 using System.Runtime.ExceptionServices;
@@ -264,7 +265,7 @@ namespace ServerManagerAgent
             {
                 // With IgnoreNotFoundErrors set, a missing log propagates to the caller instead of
                 // being recorded on the result model.
-                if ((e is System.Diagnostics.Eventing.Reader.EventLogNotFoundException) && typeModel.IgnoreNotFoundErrors)
+                if ((e is eventing::System.Diagnostics.Eventing.Reader.EventLogNotFoundException) && typeModel.IgnoreNotFoundErrors)
                 {
                     throw;
                 }

@@ -1,8 +1,9 @@
+extern alias eventing;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
 using System.Collections.Generic;
 using System.Data;
-using System.Diagnostics.Eventing.Reader;
+using eventing::System.Diagnostics.Eventing.Reader;
 using System.DirectoryServices;
 using System.Management;
 using System.Runtime.CompilerServices;
@@ -175,7 +176,7 @@ namespace ServerManagerAgent
                 // EventLogNotFoundException is rethrown depending on IgnoreNotFoundErrors. Every
                 // other exception is recorded on the result and logged, and the loop goes on to
                 // the next log.
-                if (e is System.Diagnostics.Eventing.Reader.EventLogNotFoundException)
+                if (e is eventing::System.Diagnostics.Eventing.Reader.EventLogNotFoundException)
                 {
                     if (this.typeModel.IgnoreNotFoundErrors)
                     {

@@ -1,7 +1,8 @@
+extern alias eventing;
 using EvriVio;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
+using eventing::System.Diagnostics.Eventing.Reader;
 using XPlatformServer;
 using XPlatformServer.Protocols;
 using XPlatformShared;

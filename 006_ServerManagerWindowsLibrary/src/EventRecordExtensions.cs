@@ -1,6 +1,7 @@
+extern alias eventing;
 using ServerManagerLibrary;
 using System;
-using System.Diagnostics.Eventing.Reader;
+using eventing::System.Diagnostics.Eventing.Reader;
 
 namespace ServerManagerWindowsLibrary
 {

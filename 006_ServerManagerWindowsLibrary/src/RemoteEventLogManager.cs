@@ -1,8 +1,9 @@
+extern alias eventing;
 using EvriVio;
 using ServerManagerLibrary;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
+using eventing::System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Linq;
 using System.Management;

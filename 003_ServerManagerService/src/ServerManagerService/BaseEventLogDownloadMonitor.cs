@@ -1,30 +1,33 @@
+extern alias eventing;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics.Eventing.Reader;
+using eventing::System.Diagnostics.Eventing.Reader;
 using System.Linq;
 using System.Management;
+using System.Security;
 using System.Text.RegularExpressions;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
+using XPlatformWindowsShared.Wmi;
 using XPlatformShared;
 
 namespace ServerManagerService
 {
     /// <summary>
     /// What the monitors that download Windows event logs share: the iteration over a log's
-    /// entries from a start time, read through WMI (Win32_NTLogEvent) on the monitor's management
-    /// scope. Without a sort order the entries come as WMI returns them; with one they are read
+    /// entries from a start time, read through an EventLogReader on the host's event log session
+    /// for application logs (IsApplicationLog), through WMI (Win32_NTLogEvent) on the monitor's
+    /// management scope for the others. Without a sort order the entries come as WMI returns them; with one they are read
     /// first, sorted by time (and record number) and counted in sortedCount. InitializeEntryIteration
     /// starts an iteration and GetNextEntry gives its entries until it returns null.
     /// </summary>
     public abstract class BaseEventLogDownloadMonitor : BaseFunctionMonitor
     {
         /// <summary>
-        /// The reader (an EventLogReader) of an iteration over an event log session, when one is
-        /// used; held as IDisposable so that the monitors load where that type is missing (Mono).
+        /// The reader of an unsorted iteration over an application log's event log session.
         /// </summary>
-        protected IDisposable reader;
+        protected EventLogReader reader;
         /// <summary>The unsorted WMI results of the current iteration.</summary>
         protected ManagementObjectCollection.ManagementObjectEnumerator mgmtObjEnumerator;
         /// <summary>The sorted entries of the current iteration.</summary>
@@ -56,6 +59,11 @@ namespace ServerManagerService
             mgmtObjEnumerator = null;
             drsEnumerator = null;
 
+            if (itemModel.IsApplicationLog)
+            {
+                return InitializeReaderIteration(itemModel, sortDirection, startDT);
+            }
+
             DateTime? endDT = null;
             var query = string.Format("SELECT * FROM Win32_NTLogEvent WHERE Logfile = '{0}' AND TimeGenerated > '{1}'",
                 itemModel.Name.Replace("'", "\\'"), ManagementDateTimeConverter.ToDmtfDateTime(startDT));
@@ -79,13 +87,49 @@ namespace ServerManagerService
                 ThrowIfCancellationRequested();
                 entries.Add(new CBEventLogEntryEx(itemModel.Name, mo, isSecurityLog));
             }
+            SetSorted(entries, sortDirection);
+            return endDT;
+        }
+
+        /// <summary>
+        /// Starts an iteration over an application log's entries written since startDT (no batches),
+        /// read through an EventLogReader; sorted ones are read at once.
+        /// </summary>
+        private DateTime? InitializeReaderIteration(EventLogBaseItemModel itemModel, ListSortDirection? sortDirection, DateTime startDT)
+        {
+            // timediff compares in milliseconds; "&lt;" is the "<" escaped inside the QueryList.
+            var query = string.Format("<QueryList><Query Id=\"0\" Path=\"{0}\"><Select Path=\"{0}\">*[System[TimeCreated[timediff(@SystemTime) &lt;={1}]]]</Select></Query></QueryList>",
+                SecurityElement.Escape(itemModel.Name), (DateTime.Now.Ticks - startDT.Ticks) / TimeSpan.TicksPerMillisecond);
+            var elq = new EventLogQuery(itemModel.Name, PathType.LogName, query) { Session = RemoteEventLogManager.GetEventLogSession(Host) };
+            reader = new EventLogReader(elq) { BatchSize = WmiUtil.DEFAULT_BLOCKSIZE };
+            if (sortDirection == null)
+            {
+                return null;
+            }
+
+            var entries = new List<CBEventLogEntry>();
+            using (reader)
+            {
+                for (var entry = ReadEvent(); entry != null; entry = ReadEvent())
+                {
+                    ThrowIfCancellationRequested();
+                    entries.Add(entry);
+                }
+            }
+            reader = null;
+            SetSorted(entries, sortDirection);
+            return null;
+        }
+
+        /// <summary>Sorts the entries by time (and record number) for GetNextEntry.</summary>
+        private void SetSorted(List<CBEventLogEntry> entries, ListSortDirection? sortDirection)
+        {
             var sorted = sortDirection == ListSortDirection.Ascending
                 ? entries.OrderBy(e => e.TimeGenerated).ThenBy(e => e.RecordNumber)
                 : entries.OrderByDescending(e => e.TimeGenerated).ThenByDescending(e => e.RecordNumber);
             var list = sorted.ToList();
             sortedCount = list.Count;
             drsEnumerator = list.GetEnumerator();
-            return endDT;
         }
 
         /// <summary>The next entry of the current iteration, or null at its end.</summary>
@@ -109,7 +153,7 @@ namespace ServerManagerService
 
         private CBEventLogEntry ReadEvent()
         {
-            using (var record = ((EventLogReader)reader).ReadEvent())
+            using (var record = reader.ReadEvent())
             {
                 return record == null ? null : new CBEventLogEntryEx(record);
             }

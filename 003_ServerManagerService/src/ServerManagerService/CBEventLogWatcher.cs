@@ -1,7 +1,8 @@
+extern alias eventing;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
 using System;
-using System.Diagnostics.Eventing.Reader;
+using eventing::System.Diagnostics.Eventing.Reader;
 using System.Management;
 using System.Security;
 using System.Threading;

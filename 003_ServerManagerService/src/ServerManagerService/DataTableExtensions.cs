@@ -12,7 +12,7 @@ namespace ServerManagerService
     /// models) and column models. A cell is found by the column's key: first among the entry's
     /// own column values (the template columns), then as a property whose name is the key in
     /// Pascal case ("EVENT_ID" reads EventId); "TIME" reads the entry's time, "LEVEL_IMAGE" its
-    /// level and "RECORD_ID" its id. A key with no value gives an empty cell.
+    /// level, "RECORD_ID" its id and "EVENT" its event id. A key with no value gives an empty cell.
     /// </summary>
     public static class DataTableExtensions
     {
@@ -22,6 +22,7 @@ namespace ServerManagerService
             { "DATE", "DateTime" },
             { "LEVEL_IMAGE", "Level" },
             { "RECORD_ID", "Id" },
+            { "EVENT", "EventIdentifier" },
             { "STATUS", "HashStatus" },
         };
 

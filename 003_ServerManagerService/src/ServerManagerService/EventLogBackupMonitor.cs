@@ -1,6 +1,7 @@
+extern alias eventing;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
+using eventing::System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Security;
 using System.Threading.Tasks;

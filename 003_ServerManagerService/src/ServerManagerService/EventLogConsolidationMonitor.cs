@@ -1,10 +1,11 @@
+extern alias eventing;
 using ServerManagerLibrary;
 using ServerManagerWindowsLibrary;
 using ServerManagerWindowsLibrary.LogRepository;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics.Eventing.Reader;
+using eventing::System.Diagnostics.Eventing.Reader;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;

@@ -1,8 +1,9 @@
+extern alias eventing;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.DirectoryServices;
-using System.Diagnostics.Eventing.Reader;
+using eventing::System.Diagnostics.Eventing.Reader;
 using System.Linq;
 using System.Management;
 using System.Threading.Tasks;

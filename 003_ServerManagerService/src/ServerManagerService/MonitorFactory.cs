@@ -30,7 +30,7 @@ namespace ServerManagerService
                     {
                         case LogTypes.EventLog:
                         {
-                            return CreateEventLogConsolidationMonitor(host, template, startDateTime, logger);
+                            return new EventLogConsolidationMonitor(host, template, startDateTime, logger);
                         }
                         case LogTypes.Syslog:
                         {
@@ -60,7 +60,7 @@ namespace ServerManagerService
                     {
                         case LogTypes.EventLog:
                         {
-                            return CreateEventLogMonitor(host, template, startDateTime, logger);
+                            return new EventLogMonitor(host, template, startDateTime, logger);
                         }
                         case LogTypes.Syslog:
                         {
@@ -102,7 +102,7 @@ namespace ServerManagerService
                 }
                 case TemplateTypes.LogonMonitor:
                 {
-                    return CreateLogonMonitor(host, template, startDateTime, logger);
+                    return new LogonMonitor(host, template, startDateTime, logger);
                 }
                 case TemplateTypes.CpuMonitor:
                 {
@@ -292,12 +292,6 @@ namespace ServerManagerService
 
             throw new NotImplementedException();
         }
-
-        // The monitors that read event logs hold a type Mono lacks (EventLogReader): they are made in
-        // methods of their own, so that Create itself compiles and makes the other monitors there.
-        private static BaseMonitor CreateEventLogConsolidationMonitor(HostModel host, TemplateModel template, DateTime startDateTime, ISenderLogger logger) => new EventLogConsolidationMonitor(host, template, startDateTime, logger);
-        private static BaseMonitor CreateEventLogMonitor(HostModel host, TemplateModel template, DateTime startDateTime, ISenderLogger logger) => new EventLogMonitor(host, template, startDateTime, logger);
-        private static BaseMonitor CreateLogonMonitor(HostModel host, TemplateModel template, DateTime startDateTime, ISenderLogger logger) => new LogonMonitor(host, template, startDateTime, logger);
 
         /// <summary>
         /// Picks the state object for a template. Unlisted types fall back to a plain

@@ -188,7 +188,7 @@ namespace XPlatformServer
                 }
                 catch (TypeLoadException ex)
                 {
-                    // A method whose types this host lacks (e.g. the Windows event-log reader under Mono) is not offered.
+                    // A method whose types this host lacks (a type Mono does not have) is not offered.
                     Log(Level.Warning, $"{Name}: {mi.Name} is not available on this host. {ex.Message}");
                     continue;
                 }

@@ -1,5 +1,6 @@
+extern alias eventing;
 using System;
-using System.Diagnostics.Eventing.Reader;
+using eventing::System.Diagnostics.Eventing.Reader;
 using System.IO;
 using XPlatformShared.Data;
 

@@ -1,26 +1,23 @@
+extern alias eventing;
 using ServerManagerLibrary;
 using XPlatformShared.Data;
 using ServerManagerWindowsLibrary.LogRepository;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
+using eventing::System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Threading.Tasks;
 
 namespace ServerManagerWindowsLibrary.Logs.Evt
 {
     /// <summary>
-    /// Reads an exported event log file (.evtx) through Windows' event log reader; where there is
-    /// none (Mono), opening the file fails. As a repository it is read front to back like the
+    /// Reads an exported event log file (.evtx) through Windows' event log reader; under Mono its
+    /// stand-in reads no .evtx files, and opening one fails. As a repository it is read front to back like the
     /// .evt reader: Open, then GetNext until it returns null; it takes no writes.
     /// </summary>
     public class EvtXParser : IDisposable, IRepositoryEventLog
     {
-        /// <summary>
-        /// The EventLogReader, held as IDisposable: Mono has no EventLogReader, and a field of that
-        /// type would stop this class, and the repository factory that names it, from loading.
-        /// </summary>
-        private IDisposable reader;
+        private EventLogReader reader;
         private DateTime oldestDT;
         private DateTime latestDT;
         private int currentId;
@@ -38,8 +35,8 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
         /// <summary>The computer of the first record; null for an empty file.</summary>
         public string GetFirstHost()
         {
-            ((EventLogReader)reader).Seek(SeekOrigin.Begin, 0);
-            using (var record = ((EventLogReader)reader).ReadEvent())
+            reader.Seek(SeekOrigin.Begin, 0);
+            using (var record = reader.ReadEvent())
                 return record?.MachineName;
         }
 
@@ -99,7 +96,7 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
         public CBEventLogEntry GetNext()
         {
             if (reader == null) { return null; }
-            for (var record = ((EventLogReader)reader).ReadEvent(); record != null; record = ((EventLogReader)reader).ReadEvent())
+            for (var record = reader.ReadEvent(); record != null; record = reader.ReadEvent())
             {
                 using (record)
                 {

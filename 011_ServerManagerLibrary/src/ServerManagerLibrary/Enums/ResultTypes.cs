@@ -31,6 +31,7 @@ namespace ServerManagerLibrary
         TextLogConsolidation,
         [ResultModel(typeof(TextLogMonitorResultModel))]
         TextLogMonitor,
+        [ResultModel(typeof(BaseCollectionResultModel))]
         EventLogConsolidation,
         EventLogMonitor,
         EventLogBackup,

@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using ServerManagerLibrary;
+using XPlatform.Client;
+using XPlatformShared.Protocols;
+using XPlatformWindowsShared.Protocols;
+using Xunit;
+
+namespace ServerManager.Tests.Service
+{
+    /// <summary>
+    /// Issues 7 and 12: the event logs of this machine (Mono's file-backed store, read through the
+    /// stand-in of System.Diagnostics.Eventing.Reader), consolidated into the repository and watched live.
+    /// </summary>
+    [Collection("Service")]
+    public class EventLogTests
+    {
+        private const string HOSTS_OBJECT_ID = "5B0E60D6C1A94B0C9B1B3F8E2A7D4C11";
+        private const string MONITORS_OBJECT_ID = "CD56E278DCDF43A692AD9E20C383F192";
+        private const string DATA_PROVIDERS_OBJECT_ID = "C76BED8F7B7A4011AC6029E12B32A9B9";
+        private const string LOG_REPOSITORY_OBJECT_ID = "7A738BDEB9B54565AD2607F7F38BC1D6";
+        private const string EVENT_LOG_WATCHER_OBJECT_ID = "86C375BA7A46469FB129383D275F3818";
+
+        /// <summary>
+        /// Entries written to an application log of this machine are consolidated by an event-log
+        /// consolidation template of the host "localhost" and read back from the primary store
+        /// through the log repository with a filter on their event id.
+        /// </summary>
+        [Fact]
+        public async Task EventLogEntriesAreConsolidatedAndReadBackWithAFilter()
+        {
+            await WithEventLogTemplate(async (roap, host, template, write) =>
+            {
+                var log = template.Name;
+                write("quiet " + log, EventLogEntryType.Information, 7001);
+                write("alert " + log, EventLogEntryType.Warning, 7002);
+                var monitors = Object(roap, MONITORS_OBJECT_ID);
+                var repository = Object(roap, LOG_REPOSITORY_OBJECT_ID);
+                var primary = ((DataProviderModel[])await roap.InvokeMethodAsync(Object(roap, DATA_PROVIDERS_OBJECT_ID), "Read", new object[] { this })).Single(p => p.TypeModel.Role == DataProviderRoleTypes.Primary);
+                try
+                {
+                    await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, template.Id } });
+                    var filter = new FilterModel(FilterTypes.EventLog);
+                    ((EventLogSimpleFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel).CriteriaModels.Add(
+                        new EventLogFilterCriteriaModel { Events = "7002", Info = true, Warning = true, Error = true }, true);
+                    var response = await SyslogSnmpTests.Poll(async () => (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetEventLogTable", new object[] { this, primary.Id, "localhost", log,
+                        new EventLogReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 10, MoveToPage = 1, ShowInfo = true, ShowWarning = true, ShowCritical = true, FilterModel = filter }, false }),
+                        r => r.DataTable?.Rows.Count > 0, "the consolidated entries", 30);
+                    var table = response.DataTable;
+                    Assert.Equal(new[] { "alert " + log }, table.Rows.Select(r => r[table.GetColumnIndexFromKey("MESSAGE")]?.ToString().Trim()).ToArray());
+                    Assert.Equal("7002", table.Rows[0][table.GetColumnIndexFromKey("EVENT")]?.ToString());
+                }
+                finally
+                {
+                    await roap.InvokeMethodAsync(repository, "DeleteLog", new object[] { this, new LogRepositoryLogModel(primary.Id, LogTypes.EventLog, "localhost", log) });
+                }
+            });
+        }
+
+        /// <summary>
+        /// A subscriber of the live event log of an application log (the event-log watcher object,
+        /// subscribed as the console does: event subscription, SubscribeToEventLog, then the levels
+        /// it shows) receives an entry written after it subscribed.
+        /// </summary>
+        [Fact]
+        public async Task LiveEventLogSubscriberReceivesANewEntry()
+        {
+            await WithEventLogTemplate(async (roap, host, template, write) =>
+            {
+                var log = template.Name;
+                write("before " + log, EventLogEntryType.Information, 7003);
+                var watcher = Object(roap, EVENT_LOG_WATCHER_OBJECT_ID);
+                var received = new BlockingCollection<CBEventLogEntry>();
+                var subscriptionId = await roap.SubscribeAsync(watcher, "EntriesReceivedEvent", (oid, e, p) => { foreach (var entry in (CBEventLogEntry[])p[1]) received.Add(entry); });
+                await roap.InvokeMethodAsync(watcher, "SubscribeToEventLog", new object[] { this, subscriptionId, "localhost", log });
+                await roap.InvokeMethodAsync(watcher, "ReadSetFilter", new object[] { this, subscriptionId, true, true, true, true, true, null });
+                write("live " + log, EventLogEntryType.Error, 7004);
+
+                Assert.True(received.TryTake(out var first, TimeSpan.FromSeconds(30)), "No entry reached the subscriber");
+                Assert.Equal("live " + log, first.Message.Trim());
+                Assert.Equal(7004u, first.EventIdentifier);
+                Assert.Equal(EvriVio.EventLogEntryType.Error, first.Level);
+                await roap.InvokeMethodAsync(watcher, "UnSubscribeFromEventLog", new object[] { this, subscriptionId });
+            });
+        }
+
+        private static ObjectInterfaceDefinition Object(RemoteObjectAccessProtocolClient roap, string id) => roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == id);
+
+        /// <summary>
+        /// Makes an application log of this machine in a store of its own (MONO_EVENTLOG_TYPE for
+        /// this process and the service), starts the service, and assigns an event-log
+        /// consolidation template of that log (named as the log) to the host "localhost"; runs the
+        /// check with a writer of entries to the log, then deletes all it made.
+        /// </summary>
+        private async Task WithEventLogTemplate(Func<RemoteObjectAccessProtocolClient, HostModel, TemplateModel, Action<string, EventLogEntryType, int>, Task> check)
+        {
+            var id = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string user = "evt" + id, password = Guid.NewGuid().ToString("N"), log = "SmsEvt" + id, source = "SmsEvtSource" + id;
+            WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            var store = Path.Combine(Path.GetTempPath(), "sms-eventlog-" + id);
+            var eventLogType = "local:" + store;
+            var previous = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", eventLogType);
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            Process process = null;
+            try
+            {
+                EventLog.CreateEventSource(source, log);
+                process = ServiceStartTests.Start(lockFile, new StringBuilder(), new Dictionary<string, string> { { "MONO_EVENTLOG_TYPE", eventLogType } });
+                var (client, roap, templates) = ServiceStartTests.SignIn(user, password);
+                var hosts = Object(roap, HOSTS_OBJECT_ID);
+                TemplateModel template = null;
+                HostModel host = null;
+                var hostCreated = false;
+                try
+                {
+                    var logs = new EventLogConsolidationModel();
+                    logs.ItemModels.Add(new EventLogConsolidationItemModel(log) { IsApplicationLog = true });
+                    template = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, new TemplateModel(TemplateTypes.LogConsolidation) { Name = log, TypeModel = new LogConsolidationModel { LogType = LogTypes.EventLog, TypeModel = logs } } });
+                    host = ((HostModel[])await roap.InvokeMethodAsync(hosts, "Read", new object[] { this })).FirstOrDefault(h => h.Name == "localhost");
+                    if (hostCreated = host == null)
+                        host = (HostModel)await roap.InvokeMethodAsync(hosts, "Create", new object[] { this, new HostModel("localhost") });
+                    Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, template.Id }));
+
+                    await check(roap, host, template, (message, type, eventId) => EventLog.WriteEntry(source, message, type, eventId));
+                }
+                finally
+                {
+                    if (template != null)
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
+                    if (hostCreated)
+                        await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
+                    client.Close();
+                }
+            }
+            finally
+            {
+                if (process != null)
+                    ServiceStartTests.Stop(process, lockFile);
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", previous);
+                if (Directory.Exists(store))
+                    Directory.Delete(store, true);
+            }
+        }
+    }
+}
