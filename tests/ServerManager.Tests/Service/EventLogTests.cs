@@ -26,6 +26,7 @@ namespace ServerManager.Tests.Service
         private const string DATA_PROVIDERS_OBJECT_ID = "C76BED8F7B7A4011AC6029E12B32A9B9";
         private const string LOG_REPOSITORY_OBJECT_ID = "7A738BDEB9B54565AD2607F7F38BC1D6";
         private const string EVENT_LOG_WATCHER_OBJECT_ID = "86C375BA7A46469FB129383D275F3818";
+        private const string TEMPLATES_OBJECT_ID = "1F42B579F1ED4B59B91A56D975086957";
 
         /// <summary>
         /// Entries written to an application log of this machine are consolidated by an event-log
@@ -66,7 +67,7 @@ namespace ServerManager.Tests.Service
         /// <summary>
         /// A subscriber of the live event log of an application log (the event-log watcher object,
         /// subscribed as the console does: event subscription, SubscribeToEventLog, then the levels
-        /// it shows) receives an entry written after it subscribed.
+        /// it shows) receives an entry written after it subscribed, and not one of a level it hides.
         /// </summary>
         [Fact]
         public async Task LiveEventLogSubscriberReceivesANewEntry()
@@ -79,14 +80,52 @@ namespace ServerManager.Tests.Service
                 var received = new BlockingCollection<CBEventLogEntry>();
                 var subscriptionId = await roap.SubscribeAsync(watcher, "EntriesReceivedEvent", (oid, e, p) => { foreach (var entry in (CBEventLogEntry[])p[1]) received.Add(entry); });
                 await roap.InvokeMethodAsync(watcher, "SubscribeToEventLog", new object[] { this, subscriptionId, "localhost", log });
-                await roap.InvokeMethodAsync(watcher, "ReadSetFilter", new object[] { this, subscriptionId, true, true, true, true, true, null });
+                await roap.InvokeMethodAsync(watcher, "ReadSetFilter", new object[] { this, subscriptionId, false, true, true, true, true, null });
+                write("hidden " + log, EventLogEntryType.Information, 7005);
                 write("live " + log, EventLogEntryType.Error, 7004);
 
                 Assert.True(received.TryTake(out var first, TimeSpan.FromSeconds(30)), "No entry reached the subscriber");
                 Assert.Equal("live " + log, first.Message.Trim());
                 Assert.Equal(7004u, first.EventIdentifier);
                 Assert.Equal(EvriVio.EventLogEntryType.Error, first.Level);
+                Assert.Empty(received);
                 await roap.InvokeMethodAsync(watcher, "UnSubscribeFromEventLog", new object[] { this, subscriptionId });
+            });
+        }
+
+        /// <summary>
+        /// A log this machine does not have, beside one it has: the download of the missing log
+        /// reports it in its item's result while the other log is read; with IgnoreNotFoundErrors
+        /// the missing log is left out of the result.
+        /// </summary>
+        [Fact]
+        public async Task MissingEventLogIsReportedUnlessIgnored()
+        {
+            await WithEventLogTemplate(async (roap, host, template, write) =>
+            {
+                var missing = template.Name + "Missing";
+                var logs = (EventLogConsolidationModel)((LogConsolidationModel)template.TypeModel).TypeModel;
+                logs.ItemModels.Add(new EventLogConsolidationItemModel(missing) { IsApplicationLog = true });
+                var templates = Object(roap, TEMPLATES_OBJECT_ID);
+                var monitors = Object(roap, MONITORS_OBJECT_ID);
+                // The results of a run are those of its logs (items) that started after it was asked for.
+                async Task<Dictionary<string, EventLogConsolidationItemResultModel>> Run(params string[] read)
+                {
+                    await roap.InvokeMethodAsync(templates, "Update", new object[] { this, template });
+                    var started = DateTime.Now;
+                    await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, template.Id } });
+                    var results = await SyslogSnmpTests.Poll(async () => ((SResultModel[])await roap.InvokeMethodAsync(monitors, "GetResultModels", new object[] { this, host.Id, template.Id }))
+                        .Select(r => r.ResultModel).OfType<EventLogConsolidationItemResultModel>().Where(i => i.StartTime >= started).ToDictionary(i => i.Key),
+                        r => read.All(r.ContainsKey), "the consolidation's result", 30);
+                    return results;
+                }
+
+                var items = await Run(template.Name, missing);
+                Assert.Null(items[template.Name].Exception);
+                Assert.Contains("could not be found", items[missing].Exception?.Message);
+                logs.IgnoreNotFoundErrors = true;
+                items = await Run(template.Name);
+                Assert.Equal(new[] { template.Name }, items.Keys.ToArray());
             });
         }
 
