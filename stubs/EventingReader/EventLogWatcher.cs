@@ -56,21 +56,23 @@ namespace System.Diagnostics.Eventing.Reader
         {
             lock (sync)
             {
-                if (log == null)
+                // A handler may disable the watcher: no entry is given after that.
+                var current = log;
+                if (current == null)
                 {
                     return;
                 }
                 try
                 {
-                    var entries = log.Entries;
+                    var entries = current.Entries;
                     // A cleared log starts again from its first entry.
                     if (entries.Count < seen)
                     {
                         seen = 0;
                     }
-                    for (; seen < entries.Count; seen++)
+                    for (; seen < entries.Count && log != null; seen++)
                     {
-                        EventRecordWritten?.Invoke(this, new EventRecordWrittenEventArgs(new EventRecord(log.Log, entries[seen]), null));
+                        EventRecordWritten?.Invoke(this, new EventRecordWrittenEventArgs(new EventRecord(current.Log, entries[seen]), null));
                     }
                 }
                 catch (Exception e)
