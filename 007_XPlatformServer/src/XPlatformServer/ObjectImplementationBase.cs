@@ -181,17 +181,7 @@ namespace XPlatformServer
                 {
                     continue;
                 }
-                Method method;
-                try
-                {
-                    method = new Method(mi.Name, mi.GetParameters().Select(p => ToVariable(p.Name, p.ParameterType)).ToArray(), ToVariable("return", UnwrapTask(mi.ReturnType)));
-                }
-                catch (TypeLoadException ex)
-                {
-                    // A method whose types this host lacks (a type Mono does not have) is not offered.
-                    Log(Level.Warning, $"{Name}: {mi.Name} is not available on this host. {ex.Message}");
-                    continue;
-                }
+                var method = new Method(mi.Name, mi.GetParameters().Select(p => ToVariable(p.Name, p.ParameterType)).ToArray(), ToVariable("return", UnwrapTask(mi.ReturnType)));
                 infos.Add(mi.Name, mi);
                 methods.Add(method);
             }
