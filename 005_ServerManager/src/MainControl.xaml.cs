@@ -2167,6 +2167,10 @@ namespace ServerManager {
                 Commands.DisplayException(ex);
             }
         }
+
+        private void Options(object sender, RoutedEventArgs e) {
+            MainViewModel.Instance.ViewOptionsDocument().FireAndForget();
+        }
         #endregion
         #endregion
         /// <summary>

@@ -11,8 +11,9 @@ namespace ServerManagerService
 	public class SnmpServerDat : BaseDat
 	{
 		private const byte VERSION_1 = 1;
+		private const byte VERSION_2 = 2;
 
-		protected override byte Version { get { return VERSION_1; } }
+		protected override byte Version { get { return VERSION_2; } }
 		protected override DatFileTypes FileType { get { return DatFileTypes.SSnmpTrapServer; } }
 
 		public SnmpTrapServerModel Model { get; set; } = new SnmpTrapServerModel();
@@ -37,6 +38,15 @@ namespace ServerManagerService
 			lock (synchObject)
 			{
 				base.SerializeIn(br);
+				// A version 1 file ends before the OID aliases: it is read as one with none.
+				if (version < VERSION_2)
+				{
+					var ms = new MemoryStream();
+					br.BaseStream.CopyTo(ms);
+					new BinaryWriter(ms).Write(0);
+					ms.Position = 0;
+					br = new BinaryReader(ms, System.Text.Encoding.UTF8);
+				}
 				Model = new SnmpTrapServerModel(br);
 			}
 		}

@@ -20,5 +20,6 @@ namespace ServerManagerLibrary
         public static string SNMP_OID => "SNMP OID";
         public static string SNMP_ERROR_INVALID_COMMUNITY_NAME => "A community name cannot be empty or hold spaces.";
         public static string IMPORT_SERVER_MANAGER_2018 => "Import Server Manager 2018";
+        public static string OPTIONS => "Options";
     }
 }

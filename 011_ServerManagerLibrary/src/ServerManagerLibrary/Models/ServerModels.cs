@@ -175,7 +175,7 @@ namespace ServerManagerLibrary
     [Serializable]
     public class SnmpTrapServerModel : BaseModel
     {
-        /// <summary>Names given to trap OIDs (OID, name); not saved.</summary>
+        /// <summary>Names given to trap OIDs (OID, alias).</summary>
         public Dictionary<string, string> Mappings { get; set; } = new Dictionary<string, string>();
         public bool Enabled { get; set; } = true;
         public string BindAddress { get; set; }
@@ -209,6 +209,10 @@ namespace ServerManagerLibrary
             SaveAll = br.ReadBoolean();
             MonitorAll = br.ReadBoolean();
             HostAssignmentsModel = new HostAssignmentsModel(br);
+            Mappings = new Dictionary<string, string>();
+            var count = br.ReadInt32();
+            for (var i = 0; i < count; i++)
+                Mappings[br.ReadString()] = br.ReadString();
         }
 
         public override void SerializeOut(BinaryWriter bw)
@@ -223,6 +227,12 @@ namespace ServerManagerLibrary
             bw.Write(SaveAll);
             bw.Write(MonitorAll);
             HostAssignmentsModel.SerializeOut(bw);
+            bw.Write(Mappings.Count);
+            foreach (var kvp in Mappings)
+            {
+                bw.WriteString(kvp.Key);
+                bw.WriteString(kvp.Value);
+            }
         }
     }
 

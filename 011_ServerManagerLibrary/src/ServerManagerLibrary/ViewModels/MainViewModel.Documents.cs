@@ -120,6 +120,18 @@ namespace ServerManagerLibrary
         /// <summary>Shows the service log-on document, opening it once.</summary>
         public void ViewServiceLogonAsDocument() => ViewDetail(DocumentVMs.OfType<ServiceLogonAsDocViewModel>().FirstOrDefault() ?? new ServiceLogonAsDocViewModel(), true);
 
+        /// <summary>Shows the options document, opening it once with the service's options read into it.</summary>
+        public async Task ViewOptionsDocument()
+        {
+            var doc = DocumentVMs.OfType<OptionsDocViewModel>().FirstOrDefault();
+            if (doc == null)
+            {
+                doc = new OptionsDocViewModel();
+                await doc.LoadAsync();
+            }
+            ViewDetail(doc, true);
+        }
+
         /// <summary>Closes a document.</summary>
         public void CloseDocumentView(DocumentViewModel doc) => DocumentVMs.Remove(doc);
 

@@ -1,0 +1,126 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using ServerManagerLibrary;
+using XPlatformShared;
+using Xunit;
+
+namespace ServerManager.Tests.Console
+{
+    /// <summary>
+    /// Tools, Options: the options document reads the service's email options and SNMP trap server settings (communities,
+    /// OID aliases) and saves them back, against the started service.
+    /// </summary>
+    [Collection("Service")]
+    public class OptionsTests : IClassFixture<StartedServiceFixture>
+    {
+        private readonly StartedServiceFixture fixture;
+
+        public OptionsTests(StartedServiceFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        private async Task<MainViewModel> SignIn()
+        {
+            var vm = MainViewModel.CreateInstance(new string[0], new Logger());
+            await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = fixture.User, Pswd = fixture.Password });
+            return vm;
+        }
+
+        /// <summary>The email server, a community and an OID alias changed in the options document are read back when it opens again.</summary>
+        [Fact]
+        public async Task OptionsDocument_SavesEmailOptionsCommunitiesAndOidAliasesInTheService()
+        {
+            var vm = await SignIn();
+            var email = (EmailOptionsExModel)await vm.InvokeAsync(EmailPropertiesTabItemViewModel.OBJECT_ID, "ReadEx");
+            var snmp = (SnmpTrapServerModel)await vm.InvokeAsync(SnmpTrapServerPropertiesTabViewModel.OBJECT_ID, "Read");
+            var unique = Guid.NewGuid().ToString("N").Substring(0, 8);
+            try
+            {
+                await vm.ViewOptionsDocument();
+                await vm.ViewOptionsDocument();
+                var doc = Assert.Single(vm.DocumentVMs.OfType<OptionsDocViewModel>());
+                doc.EmailTabVM.Model.PrimaryModel.Server = $"smtp-{unique}.test";
+                doc.EmailTabVM.Model.PrimaryModel.Port = 2525;
+                doc.EmailTabVM.Model.PrimaryModel.From = "sender@example.com";
+                doc.SnmpTrapServerTabVM.CommunityVMs.Add(new ListItemViewModel("c" + unique));
+                doc.SnmpTrapServerTabVM.OidAliasVMs.Add(new MetaDataRow("1.3.6.1.4.1.31900.8", "alias-" + unique));
+                await doc.SaveAsync();
+
+                vm.CloseDocumentView<OptionsDocViewModel>();
+                await vm.ViewOptionsDocument();
+                doc = Assert.Single(vm.DocumentVMs.OfType<OptionsDocViewModel>());
+                Assert.Equal($"smtp-{unique}.test", doc.EmailTabVM.Model.PrimaryModel.Server);
+                Assert.Equal(2525, doc.EmailTabVM.Model.PrimaryModel.Port);
+                Assert.Contains(doc.SnmpTrapServerTabVM.CommunityVMs, c => c.Name == "c" + unique);
+                Assert.Contains(doc.SnmpTrapServerTabVM.OidAliasVMs, a => a.Attribute == "1.3.6.1.4.1.31900.8" && a.Value == "alias-" + unique);
+            }
+            finally
+            {
+                await vm.InvokeAsync(EmailPropertiesTabItemViewModel.OBJECT_ID, "UpdateEx", email);
+                await vm.InvokeAsync(SnmpTrapServerPropertiesTabViewModel.OBJECT_ID, "Update", snmp);
+                await vm.CloseAsync();
+            }
+        }
+
+        /// <summary>
+        /// The options are saved only when every tab is valid: an email server needs a name, a port and a sender address (the
+        /// backup too, when it is used); a community no spaces; an OID alias both parts, and one alias per OID.
+        /// </summary>
+        [Fact]
+        public async Task OptionsDocument_RejectsWhatItsTabsRulesReject()
+        {
+            var vm = await SignIn();
+            try
+            {
+                await vm.ViewOptionsDocument();
+                var doc = Assert.Single(vm.DocumentVMs.OfType<OptionsDocViewModel>());
+                var email = doc.EmailTabVM;
+                var primary = email.Model.PrimaryModel;
+                primary.Server = "smtp.test";
+                primary.Port = 25;
+                primary.From = "sender@example.com";
+                primary.AdminEmail = "";
+                email.Model.IsBackupEnabled = false;
+                Assert.True(email.Validate());
+                primary.From = "not an address";
+                Assert.False(email.Validate());
+                primary.From = "sender@example.com";
+                primary.Port = 0;
+                Assert.False(email.Validate());
+                primary.Port = 25;
+                primary.AdminEmail = "admin@";
+                Assert.False(email.Validate());
+                primary.AdminEmail = "";
+                email.Model.IsBackupEnabled = true;
+                email.Model.BackupModel.Server = "";
+                Assert.False(email.Validate());
+                email.Model.IsBackupEnabled = false;
+
+                var snmp = doc.SnmpTrapServerTabVM;
+                Assert.True(snmp.Validate());
+                var unique = "c" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                var community = new ListItemViewModel(unique + " x");
+                snmp.CommunityVMs.Add(community);
+                Assert.False(snmp.Validate());
+                await Assert.ThrowsAsync<Exception>(() => doc.SaveAsync());
+                Assert.DoesNotContain(((SnmpTrapServerModel)await vm.InvokeAsync(SnmpTrapServerPropertiesTabViewModel.OBJECT_ID, "Read")).Communities, c => c.StartsWith(unique));
+                community.Name = unique;
+                Assert.True(snmp.Validate());
+
+                var alias = new MetaDataRow("1.3.6.1.4.1.31901", null);
+                snmp.OidAliasVMs.Add(alias);
+                Assert.False(snmp.Validate());
+                alias.Value = "first";
+                Assert.True(snmp.Validate());
+                snmp.OidAliasVMs.Add(new MetaDataRow("1.3.6.1.4.1.31901 ", "second"));
+                Assert.False(snmp.Validate());
+            }
+            finally
+            {
+                await vm.CloseAsync();
+            }
+        }
+    }
+}
