@@ -1,15 +1,19 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using ServerManagerLibrary;
 using XPlatformShared;
+using XPlatformShared.Data;
 using Xunit;
 
 namespace ServerManager.Tests.Console
 {
     /// <summary>
     /// Tools, Options: the options document reads the service's email options and SNMP trap server settings (communities,
-    /// OID aliases) and saves them back, against the started service.
+    /// OID aliases) and saves them back; the email document mails a table through the service's email object; against the
+    /// started service.
     /// </summary>
     [Collection("Service")]
     public class OptionsTests : IClassFixture<StartedServiceFixture>
@@ -119,6 +123,48 @@ namespace ServerManager.Tests.Console
             }
             finally
             {
+                await vm.CloseAsync();
+            }
+        }
+
+        /// <summary>The email document mails the table's page through the service's SMTP server, to the address and under the subject given.</summary>
+        [Fact]
+        public async Task EmailDocument_MailsTheTablePageThroughTheService()
+        {
+            var vm = await SignIn();
+            var saved = (EmailOptionsExModel)await vm.InvokeAsync(EmailPropertiesTabItemViewModel.OBJECT_ID, "ReadEx");
+            var listener = new TcpListener(IPAddress.Loopback, 31910);
+            listener.Start();
+            var unique = Guid.NewGuid().ToString("N").Substring(0, 8);
+            try
+            {
+                var received = Service.ActionTests.ReceiveMail(listener);
+                await vm.InvokeAsync(EmailPropertiesTabItemViewModel.OBJECT_ID, "UpdateEx", new EmailOptionsExModel(
+                    new EmailOptionsModel { Server = "127.0.0.1", Port = 31910, From = "sms@example.test", AdminEmail = "admin@example.test" }, false, new EmailOptionsModel()));
+                var dt = new DataTableEx("Entries");
+                dt.AddColumn("HOST", Resources.HOST, DataTableDataTypes.String, true);
+                dt.AddColumn("MESSAGE", Resources.MESSAGE, DataTableDataTypes.String, true);
+                dt.AddRow(new object[] { "web01", "entry-" + unique });
+
+                vm.ViewEmailDocument(dt, new PageCollectionModel { Name = "Entries", CurrentPage = 1, TotalPages = 1, FilteredCount = 1, TotalEntryCount = 1 });
+                var doc = Assert.Single(vm.DocumentVMs.OfType<EmailDocViewModel>());
+                doc.To = "ops@example.test; not an address";
+                Assert.False(doc.Validate());
+                doc.To = "ops@example.test";
+                doc.Subject = "";
+                Assert.False(doc.Validate());
+                doc.Subject = "Table " + unique;
+                await doc.SendAsync();
+
+                Assert.True(received.Wait(TimeSpan.FromSeconds(30)), "No mail arrived");
+                Assert.Contains("RCPT TO:<ops@example.test>", received.Result);
+                Assert.Contains("Table " + unique, received.Result);
+                Assert.Contains("entry-" + unique, Service.ActionTests.Body(received.Result));
+            }
+            finally
+            {
+                listener.Stop();
+                await vm.InvokeAsync(EmailPropertiesTabItemViewModel.OBJECT_ID, "UpdateEx", saved);
                 await vm.CloseAsync();
             }
         }

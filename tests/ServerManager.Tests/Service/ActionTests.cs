@@ -323,7 +323,7 @@ namespace ServerManager.Tests.Service
         }
 
         /// <summary>A minimal SMTP server for one mail: returns the commands and the message as received.</summary>
-        private static Task<string> ReceiveMail(TcpListener listener)
+        internal static Task<string> ReceiveMail(TcpListener listener)
         {
             return Task.Run(async () =>
             {
@@ -360,7 +360,7 @@ namespace ServerManager.Tests.Service
         }
 
         /// <summary>The mail's body between its headers and the end of the data, decoded when it is base64.</summary>
-        private static string Body(string mail)
+        internal static string Body(string mail)
         {
             var start = mail.IndexOf("\n\n", mail.IndexOf("DATA", StringComparison.Ordinal), StringComparison.Ordinal);
             var body = mail.Substring(start + 2, mail.IndexOf("\n.\n", start, StringComparison.Ordinal) - start - 2);

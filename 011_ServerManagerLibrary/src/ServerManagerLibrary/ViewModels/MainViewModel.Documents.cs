@@ -132,6 +132,9 @@ namespace ServerManagerLibrary
             ViewDetail(doc, true);
         }
 
+        /// <summary>Opens the email document that mails the page of a table a viewer shows.</summary>
+        public void ViewEmailDocument(XPlatformShared.Data.DataTableEx dataTable, PageCollectionModel pageCollectionModel) => ViewDetail(new EmailDocViewModel(dataTable, pageCollectionModel), true);
+
         /// <summary>Closes a document.</summary>
         public void CloseDocumentView(DocumentViewModel doc) => DocumentVMs.Remove(doc);
 

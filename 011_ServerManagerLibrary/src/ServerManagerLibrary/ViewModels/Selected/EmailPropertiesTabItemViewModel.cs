@@ -43,7 +43,7 @@ namespace ServerManagerLibrary
                 && IsAddress(options.From) && (string.IsNullOrEmpty(options.AdminEmail) || IsAddress(options.AdminEmail));
         }
 
-        private static bool IsAddress(string address)
+        internal static bool IsAddress(string address)
         {
             if (string.IsNullOrWhiteSpace(address))
                 return false;
