@@ -168,5 +168,50 @@ namespace ServerManager.Tests.Console
                 await vm.CloseAsync();
             }
         }
+
+        /// <summary>
+        /// Assign Hosts to Template: the host picker lists the service's hosts from the explorer; the ones ticked are
+        /// linked to the template in the service, the others not; picking none is refused, a single picker keeps one.
+        /// </summary>
+        [Fact]
+        public async Task HostPicker_AssignsThePickedHostsToTheTemplateInTheService()
+        {
+            var vm = await SignIn();
+            var unique = Guid.NewGuid().ToString("N").Substring(0, 8);
+            HostModel picked = null, other = null;
+            TemplateModel template = null;
+            try
+            {
+                picked = (HostModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Create", new HostModel("picked-" + unique));
+                other = (HostModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Create", new HostModel("other-" + unique));
+                template = (TemplateModel)await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Create",
+                    new TemplateModel(TemplateTypes.DirectorySize) { Name = "picker " + unique, IsAgentTemplate = true, TypeModel = new DirectorySizeMonitorModel() });
+                await vm.LoadExplorerAsync();
+
+                var picker = new SelectObjectsViewModel<HostViewModel>(ExplorerObjectTypes.Host, true);
+                Assert.Throws<ArgumentException>(() => picker.Select());
+                picker.ObjectVMs.Single(h => h.Id == picked.Id).IsChecked = true;
+                picker.Select();
+                var templateVM = vm.ExplorerNodes.OfType<TemplateViewModel>().First(t => t.Id == template.Id);
+                await vm.AssignHostsToTemplate(templateVM, picker.SelectedObjectVMs, true);
+                var links = (AssignmentsModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "ReadHostTemplateLinks");
+                Assert.Contains(template.Id, links.Links[picked.Id]);
+                Assert.False(links.Links.TryGetValue(other.Id, out var ids) && ids.Contains(template.Id));
+
+                var single = new SelectObjectsViewModel<HostViewModel>(ExplorerObjectTypes.Host, false);
+                foreach (var host in single.ObjectVMs.Where(h => h.Id == picked.Id || h.Id == other.Id))
+                    host.IsChecked = true;
+                single.Select();
+                Assert.Single(single.SelectedObjectVMs);
+            }
+            finally
+            {
+                if (template != null)
+                    await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Delete", template.Id);
+                foreach (var host in new[] { picked, other }.Where(h => h != null))
+                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", host.Id);
+                await vm.CloseAsync();
+            }
+        }
     }
 }
