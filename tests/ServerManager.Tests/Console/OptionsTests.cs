@@ -213,5 +213,47 @@ namespace ServerManager.Tests.Console
                 await vm.CloseAsync();
             }
         }
+
+        /// <summary>
+        /// The column editor on a log report's document: a new column is named after the first free place, the order,
+        /// names and types given and a removed column are what the reports object stores when the document is saved.
+        /// </summary>
+        [Fact]
+        public async Task ColumnsEditor_SavesTheReportsColumnsInTheService()
+        {
+            var vm = await SignIn();
+            ReportModel created = null;
+            try
+            {
+                var model = new ReportModel(ReportTypes.TextLog) { Name = "Columns " + Guid.NewGuid().ToString("N").Substring(0, 8) };
+                ((ILogReportModel)model.TypeModel).ColumnsModel.Columns.Add(new ColumnModel(Resources.COLUMN + 1, DataTableDataTypes.String, true));
+                created = (ReportModel)await vm.InvokeAsync(ReportsViewModel.OBJECT_ID, "Create", model);
+                await vm.LoadExplorerAsync();
+                vm.ViewDoc(vm.ExplorerNodes.OfType<ReportViewModel>().Single(r => r.Id == created.Id));
+                var doc = vm.DocumentVMs.Single(d => d.Node?.Id == created.Id && d.Node is ReportViewModel);
+
+                var columns = new ColumnsViewModelEx(((ILogReportModel)((ReportViewModel)doc.Node).Model.TypeModel).ColumnsModel);
+                var first = Assert.Single(columns.ItemVMs);
+                Assert.Equal(Resources.COLUMN + 2, columns.Add().Key);
+                var level = columns.Add();
+                level.Name = "Level";
+                level.DataType = DataTableDataTypes.Int32;
+                columns.MoveUp(level);
+                columns.RemoveItem(first);
+                await vm.Save(doc);
+
+                var stored = ((ReportModel[])await vm.InvokeAsync(ReportsViewModel.OBJECT_ID, "Read")).Single(r => r.Id == created.Id);
+                var storedColumns = ((ILogReportModel)stored.TypeModel).ColumnsModel.Columns.Items;
+                Assert.Equal(new[] { Resources.COLUMN + 3, Resources.COLUMN + 2 }, storedColumns.Select(c => c.Key));
+                Assert.Equal(new[] { "Level", Resources.COLUMN + 2 }, storedColumns.Select(c => c.Name));
+                Assert.Equal(DataTableDataTypes.Int32, storedColumns[0].DataType);
+            }
+            finally
+            {
+                if (created != null)
+                    await vm.InvokeAsync(ReportsViewModel.OBJECT_ID, "Delete", created.Id);
+                await vm.CloseAsync();
+            }
+        }
     }
 }
