@@ -12,6 +12,7 @@ namespace ServerManagerLibrary
         public OptionsDocViewModel() : base(null)
         {
             TabVMs = new List<BaseViewModel> { EmailTabVM, SnmpTrapServerTabVM, MiscTabVM };
+            SaveCommand = new AsyncCommand(SaveAsync);
         }
 
         public EmailPropertiesTabItemViewModel EmailTabVM { get; } = new EmailPropertiesTabItemViewModel();
@@ -21,6 +22,9 @@ namespace ServerManagerLibrary
         public MiscPropertiesTabItemViewModel MiscTabVM { get; } = new MiscPropertiesTabItemViewModel();
 
         public List<BaseViewModel> TabVMs { get; }
+
+        /// <summary>The document's Save button.</summary>
+        public System.Windows.Input.ICommand SaveCommand { get; }
 
         public async Task LoadAsync()
         {
