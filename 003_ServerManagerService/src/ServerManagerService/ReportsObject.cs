@@ -41,13 +41,33 @@ namespace ServerManagerService
         [ObjectInterface]
         public void Execute(object sender, uint[] keyIds)
         {
+            Task.Run(StartReport(sender, keyIds).ExecuteAsync);
+        }
+
+        /// <summary>
+        /// Runs the report now and returns what it produced (a table report's tables), for the console's report
+        /// document; a run that ends in error throws its message.
+        /// </summary>
+        [ObjectInterface]
+        public async Task<BaseModel> ExecuteAndWait(object sender, uint[] keyIds)
+        {
+            var report = StartReport(sender, keyIds);
+            await report.ExecuteAsync();
+            var srm = report.State.SResultModel;
+            if (srm.State == ResultState.Error)
+                throw new Exception(srm.DisplayMessage);
+            return (report.CreateCompleteActionData(srm) as ReportActionData)?.BaseContent;
+        }
+
+        private BaseReport StartReport(object sender, uint[] keyIds)
+        {
             var model = Get(keyIds[0]);
             if (ManagerObject.Instance.IsRunning(model))
                 throw new Exception(Resources.ALREADY_RUNNING);
             var report = ServiceReportFactory.Create(model, DateTime.Now, this);
             report.Sender = sender as Sender;
             ManagerObject.Instance.AddMonitor(report);
-            Task.Run(report.ExecuteAsync);
+            return report;
         }
 
         /// <summary>Removes the report with its host and host-group links and its state.</summary>

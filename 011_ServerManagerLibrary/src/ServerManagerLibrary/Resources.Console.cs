@@ -13,6 +13,7 @@ namespace ServerManagerLibrary
         public static string MONITOR_HIERARCHY => "Monitor Hierarchy";
         public static string NEW_GROUP => "New Group";
         public static string REPORTS => "Reports";
+        public static string RUN => "Run";
         public static string SCHEDULES => "Schedules";
         public static string SELECT_NO_ITEM_SELECTED => "No item is selected.";
         public static string VALIDATION_ERRORS => "Please correct the validation errors.";

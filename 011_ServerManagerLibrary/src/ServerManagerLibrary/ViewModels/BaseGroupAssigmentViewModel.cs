@@ -115,6 +115,16 @@ namespace ServerManagerLibrary
     public class ReportViewModel : BaseGroupAssigmentViewModel<ReportModel>
     {
         public ReportViewModel(TreeNodeViewModel parent, ReportModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
+
+        public override IEnumerable<MenuItemViewModel> MenuItemVMs
+        {
+            get
+            {
+                yield return new MenuItemViewModel(Resources.RUN, () => MainViewModel.Instance.ExecuteReport(this));
+                foreach (var item in base.MenuItemVMs)
+                    yield return item;
+            }
+        }
     }
 
     public class FilterViewModel : BaseGroupAssigmentViewModel<FilterModel>

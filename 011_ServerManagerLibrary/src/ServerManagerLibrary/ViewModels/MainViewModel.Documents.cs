@@ -114,6 +114,18 @@ namespace ServerManagerLibrary
 
         public void ViewMergeDoc(TreeNodeViewModel vm) => throw NotBuilt(nameof(ViewMergeDoc));
 
+        /// <summary>
+        /// Runs the report in the service now (the reports object's ExecuteAndWait) and shows the tables it produced in
+        /// a report document; the documents of the other report contents are not built yet.
+        /// </summary>
+        public async Task ExecuteReport(ReportViewModel vm)
+        {
+            var content = await InvokeAsync(ReportsViewModel.OBJECT_ID, "ExecuteAndWait", new[] { vm.Id });
+            if (!(content is TableReportContentModel tableContent))
+                throw NotBuilt(content?.GetType().Name ?? nameof(ExecuteReport));
+            ViewDetail(new TableReportContentViewModel(vm.Model, tableContent), true);
+        }
+
         /// <summary>Watches a text log of this machine through the service (its file system object reads it).</summary>
         public void WatchTextLog(FileInfo fi, EntryPatternModel model, bool tail) => ViewDetail(new RealTimeTextLogDocViewModel(Environment.MachineName, fi.FullName, model, tail), true);
 

@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using ServerManagerLibrary;
+using XPlatformShared;
+using XPlatformShared.Data;
+using Xunit;
+
+namespace ServerManager.Tests.Console
+{
+    /// <summary>
+    /// The console's report screens, from the explorer's command to the reports object of the started service and back
+    /// into the report document's view model.
+    /// </summary>
+    [Collection("Service")]
+    public class ReportScreenTests : IClassFixture<StartedServiceFixture>
+    {
+        private readonly StartedServiceFixture fixture;
+
+        public ReportScreenTests(StartedServiceFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        private async Task<MainViewModel> SignIn()
+        {
+            var vm = MainViewModel.CreateInstance(new string[0], new Logger());
+            await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = fixture.User, Pswd = fixture.Password });
+            return vm;
+        }
+
+        private static ReportModel DuplicateFilesReport(string folder, bool ignoreMissing)
+        {
+            var typeModel = new DuplicateFilesReportModel { MatchContentsHash = true, IgnoreFileSystemNotFoundErrors = ignoreMissing };
+            typeModel.ItemModels.Add(new DirectoryItemModel(folder) { Recurse = true });
+            foreach (var key in new[] { "FILENAME", "DIRECTORY" })
+                typeModel.ColumnsModel.Columns.Add(new ColumnModel(key, DataTableDataTypes.Text, true) { Name = key });
+            typeModel.ColumnsModel.Columns.Add(new ColumnModel("SIZE", DataTableDataTypes.FileSystemSize, true) { Name = "SIZE" });
+            return new ReportModel(ReportTypes.DuplicateFiles) { Name = "Report screen " + Guid.NewGuid().ToString("N").Substring(0, 8), TypeModel = typeModel };
+        }
+
+        /// <summary>
+        /// A report's Run command in the explorer runs it in the service and opens a report document whose tab shows the
+        /// table the report produced (only the duplicates); a run that ends in error gives the service's error and opens
+        /// no document.
+        /// </summary>
+        [Fact]
+        public async Task RunReport_ShowsTheTableTheServiceProducedInTheReportDocument()
+        {
+            var vm = await SignIn();
+            var folder = Path.Combine(Path.GetTempPath(), $"screens-{Guid.NewGuid():N}");
+            HostModel host = null;
+            ReportModel duplicates = null, missing = null;
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(folder, "a"));
+                Directory.CreateDirectory(Path.Combine(folder, "b"));
+                File.WriteAllText(Path.Combine(folder, "a", "twin.txt"), "same contents");
+                File.WriteAllText(Path.Combine(folder, "b", "twin.txt"), "same contents");
+                File.WriteAllText(Path.Combine(folder, "a", "lookalike.txt"), "contents one");
+                File.WriteAllText(Path.Combine(folder, "b", "lookalike.txt"), "contents two");
+                host = (HostModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Create", new HostModel("screens-" + Guid.NewGuid().ToString("N").Substring(0, 8)));
+                duplicates = (ReportModel)await vm.InvokeAsync(ReportsViewModel.OBJECT_ID, "Create", DuplicateFilesReport(folder, false));
+                missing = (ReportModel)await vm.InvokeAsync(ReportsViewModel.OBJECT_ID, "Create", DuplicateFilesReport(folder + "-missing", false));
+                foreach (var report in new[] { duplicates, missing })
+                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "AssignReportToHost", host.Id, report.Id);
+                await vm.LoadExplorerAsync();
+                var reports = vm.ReportVMs.Children.OfType<ReportViewModel>().ToList();
+
+                await reports.Single(r => r.Id == duplicates.Id).MenuItemVMs.Single(m => m.Header == Resources.RUN).Execute();
+                var doc = vm.DocumentVMs.OfType<TableReportContentViewModel>().Single();
+                Assert.Equal(duplicates.Name, doc.ToString());
+                var completed = false;
+                doc.OnComplete = () => completed = true;
+                doc.InitializationComplete();
+                Assert.True(completed);
+                Assert.Same(doc.TabVMs[0], doc.SelectedTabVM);
+                Assert.Contains(doc.DataTable.Columns, c => c.ColumnName == "FILENAME");
+                var names = doc.ItemVMs.SelectMany(r => r.DisplayValues).ToList();
+                Assert.Equal(2, names.Count(v => v == "twin.txt"));
+                Assert.DoesNotContain("lookalike.txt", names);
+
+                var error = await Assert.ThrowsAnyAsync<Exception>(() => reports.Single(r => r.Id == missing.Id).MenuItemVMs.Single(m => m.Header == Resources.RUN).Execute());
+                Assert.False(string.IsNullOrEmpty(error.Message));
+                Assert.Single(vm.DocumentVMs.OfType<TableReportContentViewModel>());
+            }
+            finally
+            {
+                foreach (var report in new[] { duplicates, missing }.Where(r => r != null))
+                    await vm.InvokeAsync(ReportsViewModel.OBJECT_ID, "Delete", report.Id);
+                if (host != null)
+                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", host.Id);
+                Directory.Delete(folder, true);
+                await vm.CloseAsync();
+            }
+        }
+    }
+}
