@@ -95,5 +95,47 @@ namespace ServerManager.Tests.Console
                 await vm.CloseAsync();
             }
         }
+
+        /// <summary>
+        /// A summary report's Run command: the service runs the host's monitor (a TCP port that is closed) and the report
+        /// document shows one tab per host with the monitor's row, critical.
+        /// </summary>
+        [Fact]
+        public async Task RunSummaryReport_ShowsEachHostsMonitorsInTheReportDocument()
+        {
+            var vm = await SignIn();
+            string name = "Summary screen " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            HostModel host = null;
+            TemplateModel template = null;
+            ReportModel report = null;
+            try
+            {
+                host = (HostModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Create", new HostModel("127.0.0.1"));
+                template = (TemplateModel)await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Create", new TemplateModel(TemplateTypes.TCPPortMonitor) { Name = name, TypeModel = new TcpPortMonitorModel { Port = 31801, Timeout = 5000 } });
+                await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "AssignTemplateToHost", host.Id, template.Id);
+                var typeModel = new SummaryReportModel { Execute = true, GroupBy = SummaryReportGroupByTypes.Host };
+                typeModel.TemplatesModel.AddId(template.Id);
+                report = (ReportModel)await vm.InvokeAsync(ReportsViewModel.OBJECT_ID, "Create", new ReportModel(ReportTypes.Summary) { Name = name, TypeModel = typeModel });
+                await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "AssignReportToHost", host.Id, report.Id);
+                await vm.LoadExplorerAsync();
+
+                await vm.ReportVMs.Children.OfType<ReportViewModel>().Single(r => r.Id == report.Id).MenuItemVMs.Single(m => m.Header == Resources.RUN).Execute();
+                var doc = vm.DocumentVMs.OfType<SummaryReportContentViewModel>().Single();
+                doc.InitializationComplete();
+                Assert.Equal("127.0.0.1", Assert.Single(doc.TabVMs).ToString());
+                var row = Assert.Single(doc.ItemVMs, r => r.DisplayValues.Contains(name)).DisplayValues;
+                Assert.Contains(row, v => v == ResultState.Critical.ToString());
+            }
+            finally
+            {
+                if (report != null)
+                    await vm.InvokeAsync(ReportsViewModel.OBJECT_ID, "Delete", report.Id);
+                if (template != null)
+                    await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Delete", template.Id);
+                if (host != null)
+                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", host.Id);
+                await vm.CloseAsync();
+            }
+        }
     }
 }

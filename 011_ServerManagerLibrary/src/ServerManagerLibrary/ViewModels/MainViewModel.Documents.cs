@@ -115,15 +115,24 @@ namespace ServerManagerLibrary
         public void ViewMergeDoc(TreeNodeViewModel vm) => throw NotBuilt(nameof(ViewMergeDoc));
 
         /// <summary>
-        /// Runs the report in the service now (the reports object's ExecuteAndWait) and shows the tables it produced in
-        /// a report document; the documents of the other report contents are not built yet.
+        /// Runs the report in the service now (the reports object's ExecuteAndWait) and shows what it produced in a
+        /// report document: a table report's tables, a summary report's groups; the documents of the other report
+        /// contents are not built yet.
         /// </summary>
         public async Task ExecuteReport(ReportViewModel vm)
         {
             var content = await InvokeAsync(ReportsViewModel.OBJECT_ID, "ExecuteAndWait", new[] { vm.Id });
-            if (!(content is TableReportContentModel tableContent))
-                throw NotBuilt(content?.GetType().Name ?? nameof(ExecuteReport));
-            ViewDetail(new TableReportContentViewModel(vm.Model, tableContent), true);
+            switch (content)
+            {
+                case TableReportContentModel tableContent:
+                    ViewDetail(new TableReportContentViewModel(vm.Model, tableContent), true);
+                    break;
+                case SummaryReportContentModel summaryContent:
+                    ViewDetail(new SummaryReportContentViewModel(vm.Model, summaryContent), true);
+                    break;
+                default:
+                    throw NotBuilt(content?.GetType().Name ?? nameof(ExecuteReport));
+            }
         }
 
         /// <summary>Watches a text log of this machine through the service (its file system object reads it).</summary>
