@@ -45,8 +45,9 @@ namespace ServerManagerService
         }
 
         /// <summary>
-        /// Runs the report now and returns what it produced (a table report's tables), for the console's report
-        /// document; a run that ends in error throws its message.
+        /// Runs the report now and returns what it produced, for the console's report document: its content model (a
+        /// table report's tables, a summary), or else the tables its exports write (a log report's entries); a run
+        /// that ends in error throws its message.
         /// </summary>
         [ObjectInterface]
         public async Task<BaseModel> ExecuteAndWait(object sender, uint[] keyIds)
@@ -56,7 +57,8 @@ namespace ServerManagerService
             var srm = report.State.SResultModel;
             if (srm.State == ResultState.Error)
                 throw new Exception(srm.DisplayMessage);
-            return (report.CreateCompleteActionData(srm) as ReportActionData)?.BaseContent;
+            var ad = (ReportActionData)report.CreateCompleteActionData(srm);
+            return ad.BaseContent ?? new TableReportContentModel(ad.GetDataTables(false));
         }
 
         private BaseReport StartReport(object sender, uint[] keyIds)

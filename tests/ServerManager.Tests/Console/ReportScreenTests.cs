@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using ServerManagerLibrary;
 using XPlatformShared;
@@ -134,6 +136,55 @@ namespace ServerManager.Tests.Console
                     await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Delete", template.Id);
                 if (host != null)
                     await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", host.Id);
+                await vm.CloseAsync();
+            }
+        }
+
+        /// <summary>
+        /// An event-log report's Run command: the report document's table holds the entries of the host's System log in
+        /// the service's log store (in the report's columns), and not those of another log.
+        /// </summary>
+        [Fact]
+        public async Task RunEventLogReport_ShowsTheStoredEntriesInTheReportDocument()
+        {
+            var vm = await SignIn();
+            string hostName = "screens-" + Guid.NewGuid().ToString("N").Substring(0, 8), source = "source-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var primary = new SqliteDataProviderModel { Path = Path.Combine(CBPath.CommonApplicationDataPath, "Log Databases", "seltania.db") };
+            HostModel host = null;
+            ReportModel report = null;
+            try
+            {
+                host = (HostModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Create", new HostModel(hostName));
+                foreach (var (log, id) in new[] { ("System", 7036u), ("System", 7040u), ("Application", 1000u) })
+                {
+                    var entry = new CBEventLogEntry { Host = hostName, EventIdentifier = id, Level = EvriVio.EventLogEntryType.Information, Source = source, InsertionStrings = new string[0] };
+                    entry.SetDateTime(DateTime.Now.AddMinutes(-1));
+                    using (var store = new ServerManagerService.SqliteEventLogDatabase(hostName, log, primary, new Logger(), CancellationToken.None))
+                        await store.AppendAsync(new List<CBEventLogEntry> { entry });
+                }
+                var typeModel = new EventLogReportModel();
+                typeModel.EventLogItemsReportModel.AddLog("System", false);
+                foreach (var key in new[] { "Source", "EventIdentifier" })
+                    typeModel.ColumnsModel.Columns.Add(new ColumnModel(key, DataTableDataTypes.Text, true) { Name = key });
+                report = (ReportModel)await vm.InvokeAsync(ReportsViewModel.OBJECT_ID, "Create", new ReportModel(ReportTypes.EventLog) { Name = "Event log screen " + hostName, TypeModel = typeModel });
+                await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "AssignReportToHost", host.Id, report.Id);
+                await vm.LoadExplorerAsync();
+
+                await vm.ReportVMs.Children.OfType<ReportViewModel>().Single(r => r.Id == report.Id).MenuItemVMs.Single(m => m.Header == Resources.RUN).Execute();
+                var doc = vm.DocumentVMs.OfType<TableReportContentViewModel>().Single();
+                doc.InitializationComplete();
+                Assert.Equal(new[] { "Source", "EventIdentifier" }, doc.DataTable.Columns.Select(c => c.ColumnName));
+                Assert.Equal(new[] { "7036", "7040" }, doc.ItemVMs.Where(r => r.DisplayValues[0] == source).Select(r => r.DisplayValues[1]).OrderBy(v => v));
+            }
+            finally
+            {
+                if (report != null)
+                    await vm.InvokeAsync(ReportsViewModel.OBJECT_ID, "Delete", report.Id);
+                if (host != null)
+                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", host.Id);
+                foreach (var log in new[] { "System", "Application" })
+                    using (var store = new ServerManagerService.SqliteEventLogDatabase(hostName, log, primary, new Logger(), CancellationToken.None))
+                        store.Delete();
                 await vm.CloseAsync();
             }
         }

@@ -116,8 +116,8 @@ namespace ServerManagerLibrary
 
         /// <summary>
         /// Runs the report in the service now (the reports object's ExecuteAndWait) and shows what it produced in a
-        /// report document: a table report's tables, a summary report's groups; the documents of the other report
-        /// contents are not built yet.
+        /// report document: a table report's tables (a log report's entries come as one), a summary report's groups; the
+        /// documents of the other report contents (host inventory) are not built yet.
         /// </summary>
         public async Task ExecuteReport(ReportViewModel vm)
         {
