@@ -11,9 +11,6 @@ namespace ServerManagerLibrary
         public SummaryReportContentViewModel(ReportModel reportModel, SummaryReportContentModel contentModel)
             : base(reportModel, new TableReportContentModel(contentModel.GroupModels.Select(g => g.DataTable)))
         {
-            SummaryContentModel = contentModel;
         }
-
-        public SummaryReportContentModel SummaryContentModel { get; }
     }
 }
