@@ -112,7 +112,7 @@ namespace ServerManager.Tests.Console
             ReportModel report = null;
             try
             {
-                host = (HostModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Create", new HostModel("127.0.0.1"));
+                host = (HostModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Create", new HostModel("127.0.0.3"));
                 template = (TemplateModel)await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Create", new TemplateModel(TemplateTypes.TCPPortMonitor) { Name = name, TypeModel = new TcpPortMonitorModel { Port = 31801, Timeout = 5000 } });
                 await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "AssignTemplateToHost", host.Id, template.Id);
                 var typeModel = new SummaryReportModel { Execute = true, GroupBy = SummaryReportGroupByTypes.Host };
@@ -124,7 +124,7 @@ namespace ServerManager.Tests.Console
                 await vm.ReportVMs.Children.OfType<ReportViewModel>().Single(r => r.Id == report.Id).MenuItemVMs.Single(m => m.Header == Resources.RUN).Execute();
                 var doc = vm.DocumentVMs.OfType<SummaryReportContentViewModel>().Single();
                 doc.InitializationComplete();
-                Assert.Equal("127.0.0.1", Assert.Single(doc.TabVMs).ToString());
+                Assert.Equal("127.0.0.3", Assert.Single(doc.TabVMs).ToString());
                 var row = Assert.Single(doc.ItemVMs, r => r.DisplayValues.Contains(name)).DisplayValues;
                 Assert.Contains(row, v => v == ResultState.Critical.ToString());
             }
