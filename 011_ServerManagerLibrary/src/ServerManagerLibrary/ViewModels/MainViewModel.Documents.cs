@@ -90,7 +90,7 @@ namespace ServerManagerLibrary
         public void CreateTemplate(object sender, TemplateTypes type, TemplateSubTypes? subType)
         {
             var parent = (TreeNodeViewModel)(sender as TemplateGroupViewModel) ?? TemplateVMs;
-            ViewDoc(new TemplateViewModel(parent, new TemplateModel { Name = Resources.NEW_TEMPLATE }, false));
+            ViewDoc(new TemplateViewModel(parent, new TemplateModel { Name = Resources.NEW_TEMPLATE, Type = type, SubType = subType.GetValueOrDefault() }, false));
         }
 
         public void CreateReport(object sender)
