@@ -437,6 +437,7 @@ namespace ServerManagerService {
       if (!await this.typeState.LockAsync())
         throw new Exception(Resources.ALREADY_RUNNING);
       try {
+        this.typeState.Refresh(this);
         // Reuse existing result objects if available 
         // while still replacing this.SResultModel for memory issues (dereference the node's data packet)
         SResultModel srm = this.typeState.SResultModel;
@@ -588,7 +589,6 @@ namespace ServerManagerService {
           // to make sure we didn't bypass trigger criteria raised by later entries.
           // eg: Invalid logon followed by success.  If success was hit first, we'd miss the threshold of the invalid logons.
           if (erm.NumberOfEntriesWritten > 0) {
-            // Filter doesn't exist until the first download is complete
             this.Log(Level.Debug, string.Format("Processing {0} entries...", erm.NumberOfEntriesWritten, itemModel));
             if (fis != null) {
               LogMonitorStatus finalStatus = null;

@@ -27,6 +27,8 @@ namespace ServerManager.Tests.Service
         private const string LOG_REPOSITORY_OBJECT_ID = "7A738BDEB9B54565AD2607F7F38BC1D6";
         private const string EVENT_LOG_WATCHER_OBJECT_ID = "86C375BA7A46469FB129383D275F3818";
         private const string TEMPLATES_OBJECT_ID = "1F42B579F1ED4B59B91A56D975086957";
+        private const string FILTERS_OBJECT_ID = "830F946ACE34415780100A5DE63D2F4D";
+        private const string SCHEDULES_OBJECT_ID = "E7372729096D4D80A2BDAB93E1C830EE";
 
         /// <summary>
         /// Entries written to an application log of this machine are consolidated by an event-log
@@ -126,6 +128,139 @@ namespace ServerManager.Tests.Service
                 logs.IgnoreNotFoundErrors = true;
                 items = await Run(template.Name);
                 Assert.Equal(new[] { template.Name }, items.Keys.ToArray());
+            });
+        }
+
+        /// <summary>
+        /// A scheduled event-log monitor of an application log with a filter on an event id, run on
+        /// request (its daily schedule keeps the scheduler's own runs out of the test): an entry of
+        /// another id is read and fires nothing; an entry of that id fires the filter's warning.
+        /// </summary>
+        [Fact]
+        public async Task EventLogMonitorFiresOnMatchingEntriesOnly()
+        {
+            await WithEventLogTemplate(async (roap, host, consolidation, write) =>
+            {
+                var log = consolidation.Name;
+                var templates = Object(roap, TEMPLATES_OBJECT_ID);
+                var filters = Object(roap, FILTERS_OBJECT_ID);
+                var schedules = Object(roap, SCHEDULES_OBJECT_ID);
+                var monitors = Object(roap, MONITORS_OBJECT_ID);
+                var filter = new FilterModel(FilterTypes.EventLog) { Name = log };
+                ((EventLogSimpleFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel).CriteriaModels.Add(
+                    new EventLogFilterCriteriaModel { Events = "7012", Info = true, Warning = true, Error = true }, true);
+                filter = (FilterModel)await roap.InvokeMethodAsync(filters, "Create", new object[] { this, filter });
+                var schedule = (ScheduleModel)await roap.InvokeMethodAsync(schedules, "Create", new object[] { this, new ScheduleModel { Name = log, FixedModel = new FixedScheduleModel { FrequencyType = FrequencyTypes.Daily } } });
+                TemplateModel template = null;
+                try
+                {
+                    var item = new EventLogMonitorItemModel(log) { IsApplicationLog = true };
+                    item.FilterActionModels.Add(new FilterActionModel { FilterId = filter.Id, TriggerLevel = TriggerLevelTypes.Warning });
+                    var logs = new EventLogMonitorModel();
+                    logs.ItemModels.Add(item);
+                    template = new TemplateModel(TemplateTypes.TextLogMonitor) { Name = log + "Monitor", TypeModel = new LogMonitorModel { LogType = LogTypes.EventLog, TypeModel = logs } };
+                    template.SchedulesModel.ScheduleId = schedule.Id;
+                    template = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, template });
+                    Assert.True((bool)await roap.InvokeMethodAsync(Object(roap, HOSTS_OBJECT_ID), "AssignTemplateToHost", new object[] { this, host.Id, template.Id }));
+
+                    // A run on request, read back once it has saved its result (null when one was
+                    // running already); the log's result keeps the entries read so far, and the
+                    // monitor's status the last result that fired.
+                    async Task<EventLogMonitorItemResultModel> Run()
+                    {
+                        var started = DateTime.Now;
+                        try { await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, template.Id } }); }
+                        catch (Exception e) when (e.Message.Contains("Already running")) { return null; }
+                        var status = await SyslogSnmpTests.Poll(async () => (MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { host.Id, template.Id } }),
+                            s => s.LastTimeExecuted >= started, "the monitor's run", 30);
+                        return (status.SResultModel.ResultModel as BaseCollectionResultModel)?.ResultItems.Select(i => i.ResultModel).OfType<EventLogMonitorItemResultModel>().SingleOrDefault();
+                    }
+                    Task<EventLogMonitorItemResultModel> RunUntil(Func<EventLogMonitorItemResultModel, bool> done, string what) => SyslogSnmpTests.Poll(Run, r => r != null && done(r), what, 30);
+                    async Task<EventLogMonitorItemResultModel> Fired() => (((MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { host.Id, template.Id } }))
+                        .LastTriggeredResultModel?.ResultModel as BaseCollectionResultModel)?.ResultItems.Select(i => i.ResultModel).OfType<EventLogMonitorItemResultModel>().SingleOrDefault(i => i.TriggerMessage != null);
+                    Func<EventLogMonitorItemResultModel, bool> Read(string message) => r => r.LastEntries?.Any(e => e.Message?.Trim() == message) == true;
+
+                    var first = await RunUntil(r => r.DownloadFromDT > DateTime.MinValue, "the monitor's first run");
+                    Assert.Null(first.Exception);
+                    write("quiet " + log, EventLogEntryType.Information, 7011);
+                    await RunUntil(Read("quiet " + log), "the quiet entry to be read");
+                    Assert.Null(await Fired());
+                    write("alarm " + log, EventLogEntryType.Information, 7012);
+                    await RunUntil(Read("alarm " + log), "the matching entry to be read");
+                    var fired = await SyslogSnmpTests.Poll(Fired, t => t != null, "the monitor to fire", 30);
+                    Assert.Equal(ResultState.Warning, fired.State);
+                }
+                finally
+                {
+                    if (template != null)
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
+                    await roap.InvokeMethodAsync(filters, "Delete", new object[] { this, filter.Id });
+                    await roap.InvokeMethodAsync(schedules, "Delete", new object[] { this, schedule.Id });
+                }
+            });
+        }
+
+        /// <summary>
+        /// An event-log backup that clears an application log first consolidates it through the
+        /// host's consolidation template of that log; the export, which this machine cannot write,
+        /// is then reported in the log's result and the log is kept. A consolidation that clears
+        /// the log leaves that to the backup template of the log, so the log is kept then too.
+        /// </summary>
+        [Fact]
+        public async Task EventLogBackupReportsTheExportErrorAndKeepsTheLog()
+        {
+            await WithEventLogTemplate(async (roap, host, consolidation, write) =>
+            {
+                var log = consolidation.Name;
+                write("kept " + log, EventLogEntryType.Information, 7021);
+                var templates = Object(roap, TEMPLATES_OBJECT_ID);
+                var monitors = Object(roap, MONITORS_OBJECT_ID);
+                var repository = Object(roap, LOG_REPOSITORY_OBJECT_ID);
+                var primary = ((DataProviderModel[])await roap.InvokeMethodAsync(Object(roap, DATA_PROVIDERS_OBJECT_ID), "Read", new object[] { this })).Single(p => p.TypeModel.Role == DataProviderRoleTypes.Primary);
+                var directory = Path.Combine(Path.GetTempPath(), "sms-evtbackup-" + log);
+                var backups = new EventLogBackupModel();
+                backups.ItemModels.Add(new EventLogBackupItemModel(log) { IsApplicationLog = true, Clear = true, DirectoryName = Path.Combine(directory, "{LOG}") });
+                TemplateModel template = null;
+                try
+                {
+                    template = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, new TemplateModel(TemplateTypes.TextLogBackup) { Name = log + "Backup", TypeModel = new LogBackupModel { LogType = LogTypes.EventLog, TypeModel = backups } } });
+                    Assert.True((bool)await roap.InvokeMethodAsync(Object(roap, HOSTS_OBJECT_ID), "AssignTemplateToHost", new object[] { this, host.Id, template.Id }));
+                    // Templates without a schedule also run on the scheduler's own: a run may be going already.
+                    async Task Execute(uint id)
+                    {
+                        try { await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, id } }); }
+                        catch (Exception e) when (e.Message.Contains("Already running")) { }
+                    }
+                    var started = DateTime.Now;
+                    await Execute(template.Id);
+                    var result = await SyslogSnmpTests.Poll(async () => ((SResultModel[])await roap.InvokeMethodAsync(monitors, "GetResultModels", new object[] { this, host.Id, template.Id }))
+                        .Select(r => r.ResultModel).OfType<BaseKeyResultModel>().SingleOrDefault(r => r.Key == log && r.StartTime >= started), r => r != null, "the backup's result", 30);
+                    Assert.Contains("not available here", result.Exception?.Message);
+                    var table = (await roap.InvokeMethodAsync(repository, "GetEventLogTable", new object[] { this, primary.Id, "localhost", log,
+                        new EventLogReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 10, MoveToPage = 1, ShowInfo = true, ShowWarning = true, ShowCritical = true }, false }) as TableReadResponse)?.DataTable;
+                    Assert.Equal(new[] { "kept " + log }, table.Rows.Select(r => r[table.GetColumnIndexFromKey("MESSAGE")]?.ToString().Trim()).ToArray());
+                    using (var eventLog = new EventLog(log))
+                        Assert.Equal(1, eventLog.Entries.Count);
+
+                    var item = ((EventLogConsolidationModel)((LogConsolidationModel)consolidation.TypeModel).TypeModel).ItemModels.Items.Single();
+                    item.Clear = true;
+                    await roap.InvokeMethodAsync(templates, "Update", new object[] { this, consolidation });
+                    write("later " + log, EventLogEntryType.Information, 7022);
+                    started = DateTime.Now;
+                    await Execute(consolidation.Id);
+                    await SyslogSnmpTests.Poll(async () => ((SResultModel[])await roap.InvokeMethodAsync(monitors, "GetResultModels", new object[] { this, host.Id, consolidation.Id }))
+                        .Select(r => r.ResultModel).OfType<EventLogConsolidationItemResultModel>().Any(r => r.StartTime >= started), r => r, "the consolidation's result", 30);
+                    using (var eventLog = new EventLog(log))
+                        Assert.Equal(2, eventLog.Entries.Count);
+                }
+                finally
+                {
+                    if (template != null)
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
+                    await roap.InvokeMethodAsync(repository, "DeleteLog", new object[] { this, new LogRepositoryLogModel(primary.Id, LogTypes.EventLog, "localhost", log) });
+                    if (Directory.Exists(directory))
+                        Directory.Delete(directory, true);
+                }
             });
         }
 

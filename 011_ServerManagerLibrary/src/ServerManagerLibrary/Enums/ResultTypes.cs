@@ -33,7 +33,9 @@ namespace ServerManagerLibrary
         TextLogMonitor,
         [ResultModel(typeof(BaseCollectionResultModel))]
         EventLogConsolidation,
+        [ResultModel(typeof(BaseCollectionResultModel))]
         EventLogMonitor,
+        [ResultModel(typeof(BaseCollectionResultModel))]
         EventLogBackup,
         [ResultModel(typeof(ProcessMonitorResultModel))]
         Process,
@@ -67,6 +69,7 @@ namespace ServerManagerLibrary
         SyslogMonitor,
         [ResultModel(typeof(LogonDownloadMonitorResultModel))]
         Logon,
+        [ResultModel(typeof(LogonDownloadMonitorResultModel))]
         LogonDownload,
         AutoConfig,
         /// <summary>A report's run: a state and a message (its content goes with its action data).</summary>

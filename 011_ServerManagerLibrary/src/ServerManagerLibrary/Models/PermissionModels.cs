@@ -76,6 +76,15 @@ namespace ServerManagerLibrary
         public UserFiltersModel() { }
         public UserFiltersModel(BinaryReader br) : base(br) { }
 
+        /// <summary>The same users and validation (monitors compare them to see a change).</summary>
+        public override bool Equals(object obj)
+        {
+            return obj is UserFiltersModel m && m.ExcludeUsers.Items.SequenceEqual(ExcludeUsers.Items)
+                && m.IncludeUsers.Items.SequenceEqual(IncludeUsers.Items) && m.ValidateADUsers == ValidateADUsers;
+        }
+
+        public override int GetHashCode() => (ExcludeUsers.Items.Count, IncludeUsers.Items.Count, ValidateADUsers).GetHashCode();
+
         public override void SerializeIn(BinaryReader br)
         {
             base.SerializeIn(br);
