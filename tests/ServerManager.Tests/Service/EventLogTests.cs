@@ -220,12 +220,19 @@ namespace ServerManager.Tests.Service
                 var directory = Path.Combine(Path.GetTempPath(), "sms-evtbackup-" + log);
                 var backups = new EventLogBackupModel();
                 backups.ItemModels.Add(new EventLogBackupItemModel(log) { IsApplicationLog = true, Clear = true, DirectoryName = Path.Combine(directory, "{LOG}") });
+                // The backup's own runs would consolidate (and, once the consolidation clears, clear)
+                // the log: its daily schedule keeps them out of the test.
+                var schedules = Object(roap, SCHEDULES_OBJECT_ID);
+                var schedule = (ScheduleModel)await roap.InvokeMethodAsync(schedules, "Create", new object[] { this, new ScheduleModel { Name = log, FixedModel = new FixedScheduleModel { FrequencyType = FrequencyTypes.Daily } } });
                 TemplateModel template = null;
                 try
                 {
-                    template = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, new TemplateModel(TemplateTypes.TextLogBackup) { Name = log + "Backup", TypeModel = new LogBackupModel { LogType = LogTypes.EventLog, TypeModel = backups } } });
+                    template = new TemplateModel(TemplateTypes.TextLogBackup) { Name = log + "Backup", TypeModel = new LogBackupModel { LogType = LogTypes.EventLog, TypeModel = backups } };
+                    template.SchedulesModel.ScheduleId = schedule.Id;
+                    template = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, template });
                     Assert.True((bool)await roap.InvokeMethodAsync(Object(roap, HOSTS_OBJECT_ID), "AssignTemplateToHost", new object[] { this, host.Id, template.Id }));
-                    // Templates without a schedule also run on the scheduler's own: a run may be going already.
+                    // The consolidation template has no schedule and also runs on the scheduler's own:
+                    // a run may be going already.
                     async Task Execute(uint id)
                     {
                         try { await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, id } }); }
@@ -258,6 +265,7 @@ namespace ServerManager.Tests.Service
                     if (template != null)
                         await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
                     await roap.InvokeMethodAsync(repository, "DeleteLog", new object[] { this, new LogRepositoryLogModel(primary.Id, LogTypes.EventLog, "localhost", log) });
+                    await roap.InvokeMethodAsync(schedules, "Delete", new object[] { this, schedule.Id });
                     if (Directory.Exists(directory))
                         Directory.Delete(directory, true);
                 }
