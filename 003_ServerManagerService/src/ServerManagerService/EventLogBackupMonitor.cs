@@ -141,7 +141,7 @@ namespace ServerManagerService
                 // and never reset.
                 if (itemModel.Clear && !calledItemModelExternally)
                 {
-                    var consolidationTemplateModel = HostsObject.Instance.GetActiveEventLogTemplateModel<EventLogConsolidationItemModel>(Host, TemplateTypes.LogConsolidation, itemModel.Name, itemModel.IsApplicationLog, out var nestedItemModel);
+                    var consolidationTemplateModel = HostsObject.Instance.GetActiveEventLogTemplateModel<EventLogConsolidationItemModel>(Host, TemplateTypes.EventLogConsolidation, itemModel.Name, itemModel.IsApplicationLog, out var nestedItemModel);
                     if (consolidationTemplateModel != null)
                     {
                         Log(Level.Info, Resources.LOG_BACKUP_MONITOR_DOWNLOAD, itemModel);

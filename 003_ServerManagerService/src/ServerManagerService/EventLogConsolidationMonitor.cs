@@ -296,7 +296,7 @@ namespace ServerManagerService
                             // template.
                             if (!calledItemModelExternally)
                             {
-                                TemplateModel backupTemplateModel = HostsObject.Instance.GetActiveEventLogTemplateModel<EventLogBackupItemModel>(Host, TemplateTypes.TextLogBackup, itemModel.Name, itemModel.IsApplicationLog, out EventLogBackupItemModel backupItemModel);
+                                TemplateModel backupTemplateModel = HostsObject.Instance.GetActiveEventLogTemplateModel<EventLogBackupItemModel>(Host, TemplateTypes.EventLogBackupItem, itemModel.Name, itemModel.IsApplicationLog, out EventLogBackupItemModel backupItemModel);
 
                                 if (backupItemModel != null)
                                 {

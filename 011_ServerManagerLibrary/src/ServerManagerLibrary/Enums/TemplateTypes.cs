@@ -62,8 +62,6 @@ namespace ServerManagerLibrary
         SNMPTrapConsolidation = 6003,
         SNMPHostDevicesObsolete = 6004,
 
-        EventLogConsolidation = 7001,
-        EventLogBackupItem = 7004,
         LogBackup = 7207,
         TextLogConsolidation = 7301,
         TextLogMonitor = 7303,
@@ -83,6 +81,8 @@ namespace ServerManagerLibrary
         SnmpTrapConsolidation = SNMPTrapConsolidation,
         TemplateSnmpTrapConsolidation = SNMPTrapConsolidation,
         LogConsolidation = TextLogConsolidation,
+        EventLogConsolidation = TextLogConsolidation,
+        EventLogBackupItem = TextLogBackup,
         TemplateLogConsolidation = TextLogConsolidation,
         TEXTLOG_CONSOLIDATION = TextLogConsolidation,
         LogRetention = LogBackup,
