@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace ServerManagerLibrary
@@ -142,9 +143,38 @@ namespace ServerManagerLibrary
         public ScheduleViewModel(TreeNodeViewModel parent, ScheduleModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
     }
 
+    /// <summary>A data provider node: its children are the logs it holds, read when it is first expanded.</summary>
     public class DataProviderViewModel : BaseGroupAssigmentViewModel<DataProviderModel>
     {
-        public DataProviderViewModel(TreeNodeViewModel parent, DataProviderModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren) { }
+        /// <summary>The kinds of the log repository's indexes, in the order GetLogIndex returns them.</summary>
+        private static readonly LogTypes[] INDEX_LOG_TYPES = { LogTypes.EventLog, LogTypes.Syslog, LogTypes.TextLog, LogTypes.GraphAuditLog, LogTypes.SnmpTrap, LogTypes.Monitor };
+
+        private bool logsLoaded;
+
+        public DataProviderViewModel(TreeNodeViewModel parent, DataProviderModel model, bool lazyLoadChildren) : base(parent, model, lazyLoadChildren)
+        {
+            PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(IsExpanded) && IsExpanded && LazyLoadChildren && !logsLoaded)
+                    LoadLogsAsync().FireAndForget();
+            };
+        }
+
+        /// <summary>Reads the logs the data provider holds (the log repository's GetLogIndex) and shows a node for each.</summary>
+        public async Task LoadLogsAsync()
+        {
+            logsLoaded = true;
+            var indexes = (LogIndexModel[])await MainViewModel.Instance.InvokeAsync(MainViewModel.LOG_REPOSITORY_OBJECT_ID, "GetLogIndex", Id);
+            Children.Clear();
+            for (var i = 0; i < indexes.Length && i < INDEX_LOG_TYPES.Length; i++)
+            {
+                foreach (var host in indexes[i].Index.OrderBy(h => h.Key))
+                    foreach (var log in host.Value)
+                        Children.Add(new LogRepositoryLogViewModel(this, new LogRepositoryLogModel(Id, INDEX_LOG_TYPES[i], host.Key, log)));
+                foreach (var host in indexes[i].Hosts.OrderBy(h => h))
+                    Children.Add(new LogRepositoryLogViewModel(this, new LogRepositoryLogModel(Id, INDEX_LOG_TYPES[i], host, indexes[i].Log)));
+            }
+        }
     }
 
     public class DirectoryServiceViewModel : BaseGroupAssigmentViewModel<DirectoryServiceModel>

@@ -9,5 +9,8 @@ namespace ServerManagerLibrary
         }
 
         public LogTypes LogType { get; }
+
+        /// <summary>The filter applied; null shows every entry.</summary>
+        public FilterModel FilterModel { get; set; }
     }
 }

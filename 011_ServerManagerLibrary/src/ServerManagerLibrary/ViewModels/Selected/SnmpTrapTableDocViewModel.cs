@@ -1,7 +1,12 @@
+using System.Threading.Tasks;
+
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (DocumentItemTemplateSelector); it has no members of its own yet.</summary>
-    public class SnmpTrapTableDocViewModel : BaseViewModel
+    /// <summary>The table document of a host's SNMP traps in the log repository (GetSnmpTrapTable).</summary>
+    public class SnmpTrapTableDocViewModel : BaseLogTableDocViewModel<SnmpTrapReaderParams>
     {
+        public SnmpTrapTableDocViewModel(LogRepositoryLogViewModel node, LogViewerOptionsViewModel optionsVM) : base(node, optionsVM) { }
+
+        protected override Task<object> ReadTableAsync(SnmpTrapReaderParams readerParams) => InvokeAsync("GetSnmpTrapTable", LogModel.DataProviderId, LogModel.Host, readerParams, false);
     }
 }

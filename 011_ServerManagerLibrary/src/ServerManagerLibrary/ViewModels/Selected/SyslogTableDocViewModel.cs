@@ -1,7 +1,12 @@
+using System.Threading.Tasks;
+
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (DocumentItemTemplateSelector); it has no members of its own yet.</summary>
-    public class SyslogTableDocViewModel : BaseViewModel
+    /// <summary>The table document of a host's syslog in the log repository (GetSyslogTable).</summary>
+    public class SyslogTableDocViewModel : BaseLogTableDocViewModel<ReaderParams>
     {
+        public SyslogTableDocViewModel(LogRepositoryLogViewModel node, LogViewerOptionsViewModel optionsVM) : base(node, optionsVM) { }
+
+        protected override Task<object> ReadTableAsync(ReaderParams readerParams) => InvokeAsync("GetSyslogTable", LogModel.DataProviderId, LogModel.Host, readerParams, false);
     }
 }
