@@ -113,14 +113,20 @@ namespace ServerManager.Tests.Console
             finally
             {
                 Commands.GetTextLogViewerOptionsViewModel = null;
-                if (node != null)
-                    await vm.InvokeAsync(MainViewModel.LOG_REPOSITORY_OBJECT_ID, "DeleteLog", node.Model);
-                if (host != null)
-                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", host.Id);
-                if (template != null)
-                    await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Delete", template.Id);
-                await vm.CloseAsync();
-                Directory.Delete(directory, true);
+                try
+                {
+                    if (node != null)
+                        await vm.InvokeAsync(MainViewModel.LOG_REPOSITORY_OBJECT_ID, "DeleteLog", node.Model);
+                }
+                finally
+                {
+                    if (host != null)
+                        await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", host.Id);
+                    if (template != null)
+                        await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Delete", template.Id);
+                    await vm.CloseAsync();
+                    Directory.Delete(directory, true);
+                }
             }
         }
     }
