@@ -371,7 +371,7 @@ namespace ServerManagerLibrary
     }
 
     [Serializable]
-    public class SyslogEntry : BaseEntry
+    public class SyslogEntry : BaseEntry, XPlatformShared.Protocols.ISerializable
     {
         protected DateTime dt;
         protected string message;
@@ -430,6 +430,12 @@ namespace ServerManagerLibrary
         /// An entry of a file-system syslog file, in the order SerializeOut writes it.
         /// </summary>
         public SyslogEntry(BinaryReader br)
+        {
+            SerializeIn(br);
+        }
+
+        /// <summary>Reads what SerializeOut writes (the syslog server sends entries to real-time viewers so).</summary>
+        public void SerializeIn(BinaryReader br)
         {
             dt = new DateTime(br.ReadInt64());
             Host = br.ReadString();

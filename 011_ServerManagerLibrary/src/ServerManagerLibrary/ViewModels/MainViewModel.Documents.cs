@@ -136,7 +136,8 @@ namespace ServerManagerLibrary
 
         public void OpenSnmp() => throw NotBuilt(nameof(OpenSnmp));
 
-        public void OpenSyslog() => throw NotBuilt(nameof(OpenSyslog));
+        /// <summary>Shows the syslog messages of every host as the service receives them, opening the document once.</summary>
+        public void OpenSyslog() => ViewDetail(DocumentVMs.OfType<RealTimeSyslogDocViewModel>().FirstOrDefault(d => d.Host == "") ?? new RealTimeSyslogDocViewModel(""), true);
 
         public void OpenErrors(bool activate) => throw NotBuilt(nameof(OpenErrors));
 

@@ -130,6 +130,9 @@ namespace ServerManagerLibrary
             ToolViewModels.Clear();
             ToolViewModels.Add(ExplorerViewModel);
             ToolViewModels.Add(new HistoryToolItemViewModel(ExplorerViewModel));
+            var output = new ServerOutputViewModel();
+            ToolViewModels.Add(output);
+            await output.StartAsync();
             await LoadExplorerAsync();
             NotifyPropertyChanged(nameof(IpcHostName));
         }
@@ -261,13 +264,13 @@ namespace ServerManagerLibrary
             }
         }
 
-        /// <summary>Shows the node's document, opening it once.</summary>
+        /// <summary>Shows the node's document (a monitor's: its history and results), opening it once.</summary>
         public void ViewDoc(TreeNodeViewModel vm)
         {
             var doc = DocumentVMs.FirstOrDefault(d => d.Node == vm);
             if (doc == null)
             {
-                doc = new DocumentViewModel(vm);
+                doc = vm is HostViewModel host && host.IsMonitor ? new MonitorDocViewModel(host) : new DocumentViewModel(vm);
                 DocumentVMs.Add(doc);
             }
             Commands.SetFocusToDocumentView(doc);

@@ -1,7 +1,28 @@
+using System.Collections.Generic;
+using System.Linq;
+
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (TabItemSelector); it has no members of its own yet.</summary>
-    public class MemoryMonitorHistoryTabViewModel : BaseViewModel
+    /// <summary>A memory monitor's history (ChartViewModelChartControl): the memory load in percent of each run, with the template's thresholds.</summary>
+    public class MemoryMonitorHistoryTabViewModel : BaseChartsTabViewModel<ChartViewModel>
     {
+        public MemoryMonitorHistoryTabViewModel(HostViewModel monitorVM) : base(monitorVM) { }
+
+        public override void Load(IList<SResultModel> history)
+        {
+            var model = MonitorVM.Template.TypeModel as MemoryMonitorModel;
+            ChartVMs.Clear();
+            ChartVMs.Add(new ChartViewModel(Resources.MEMORY, 1)
+            {
+                Models = history.Where(r => r.ResultModel is MemoryMonitorResultModel)
+                    .Select(r => new VariableDataPoint(r.StartTime, new VariableModel(Resources.MEMORY, ((MemoryMonitorResultModel)r.ResultModel).Load))).ToList(),
+                WarningCriteria = model?.WarningThresholdModel,
+                CriticalCriteria = model?.CritcalThresholdModel,
+                MinValue = 0,
+                MaxValue = 100
+            });
+        }
+
+        public override string ToString() => Resources.MEMORY;
     }
 }

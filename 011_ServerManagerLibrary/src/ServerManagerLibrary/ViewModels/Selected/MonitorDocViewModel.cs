@@ -1,7 +1,78 @@
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading.Tasks;
+
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (DocumentItemTemplateSelector); it has no members of its own yet.</summary>
-    public class MonitorDocViewModel : BaseViewModel
+    /// <summary>
+    /// A monitor's document (MonitorDocView): a host under one template, with the tabs the template's kind has (the charts
+    /// of its history, the disks of a disk space monitor, the files a file integrity monitor checked), filled from the
+    /// service's monitors object.
+    /// </summary>
+    public class MonitorDocViewModel : DocumentViewModel
     {
+        /// <summary>The results of the history read.</summary>
+        public const int MAX_HISTORY = 500;
+
+        public MonitorDocViewModel(HostViewModel monitorVM) : base(monitorVM)
+        {
+            MonitorVM = monitorVM;
+            switch (monitorVM.Template.Type)
+            {
+                case TemplateTypes.CpuMonitor:
+                    TabVMs.Add(new CpuMonitorHistoryTabViewModel(monitorVM));
+                    break;
+                case TemplateTypes.MemoryMonitor:
+                    TabVMs.Add(new MemoryMonitorHistoryTabViewModel(monitorVM));
+                    break;
+                case TemplateTypes.DiskSpace:
+                    TabVMs.Add(new DiskSpaceMonitorHistoryTabViewModel(monitorVM));
+                    break;
+            }
+            TabVMs.Add(new MonitorDurationChartTabViewModel(monitorVM));
+        }
+
+        public HostViewModel MonitorVM { get; }
+
+        /// <summary>The monitor's keys: the host's id and the template's.</summary>
+        public uint[] KeyIds => new[] { MonitorVM.Id, MonitorVM.Template.Id };
+
+        public ObservableCollection<BaseViewModel> TabVMs { get; } = new ObservableCollection<BaseViewModel>();
+
+        public override void InitializationComplete()
+        {
+            base.InitializationComplete();
+            LoadAsync().FireAndForget();
+        }
+
+        /// <summary>
+        /// Reads the monitor's history (every level but debug) into the tabs; a file integrity monitor's files come from its
+        /// last run, as the monitor's status gives it.
+        /// </summary>
+        public async Task LoadAsync()
+        {
+            IsWaitingForResult = true;
+            try
+            {
+                var history = (SResultModel[])await MainViewModel.Instance.InvokeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "GetHistory", KeyIds, false, true, true, true, true, MAX_HISTORY) ?? new SResultModel[0];
+                foreach (var tab in TabVMs.OfType<BaseChartsTabViewModel<ChartViewModel>>())
+                    tab.Load(history);
+                foreach (var tab in TabVMs.OfType<DiskSpaceMonitorHistoryTabViewModel>())
+                    tab.Load(history);
+                if (MonitorVM.Template.Type == TemplateTypes.FileIntegrity)
+                {
+                    var status = (MonitorStatusModel)await MainViewModel.Instance.InvokeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "GetStatus", KeyIds);
+                    foreach (var old in TabVMs.OfType<FileIntegrityMonitorDetailTabViewModel>().ToList())
+                        TabVMs.Remove(old);
+                    TabVMs.Insert(0, new FileIntegrityMonitorDetailTabViewModel(status.SResultModel.ResultModel as FileIntegrityMonitorResultModel));
+                }
+            }
+            finally
+            {
+                IsWaitingForResult = false;
+            }
+        }
+
+        public override string ToString() => $"{MonitorVM.Name} - {MonitorVM.Template.Name}";
     }
 }

@@ -1,7 +1,29 @@
+using System.Collections.Generic;
+using System.Linq;
+
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (TabItemSelector); it has no members of its own yet.</summary>
-    public class MonitorDurationChartTabViewModel : BaseViewModel
+    /// <summary>
+    /// How long each run of a monitor took, in seconds (ChartViewModelChartControl); the service's notes in the history
+    /// (plain results: starting, next time to execute) are no runs.
+    /// </summary>
+    public class MonitorDurationChartTabViewModel : BaseChartsTabViewModel<ChartViewModel>
     {
+        public MonitorDurationChartTabViewModel(HostViewModel monitorVM) : base(monitorVM) { }
+
+        public override void Load(IList<SResultModel> history)
+        {
+            var points = history.Where(r => r.EndTime.HasValue && r.ResultModel.GetType() != typeof(ResultModel))
+                .Select(r => new VariableDataPoint(r.StartTime, new VariableModel(Resources.DURATION, r.Duration.TotalSeconds))).ToList();
+            ChartVMs.Clear();
+            ChartVMs.Add(new ChartViewModel(Resources.DURATION, 2)
+            {
+                Models = points,
+                MinValue = 0,
+                MaxValue = points.Count == 0 ? 1 : points.Max(p => p.Model.Value)
+            });
+        }
+
+        public override string ToString() => Resources.DURATION;
     }
 }

@@ -1,0 +1,194 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using ServerManager.Tests.Service;
+using ServerManagerLibrary;
+using XPlatformShared;
+using Xunit;
+
+namespace ServerManager.Tests.Console
+{
+    /// <summary>
+    /// The console's monitor and real-time screens against the started service: a monitor's document filled from its
+    /// history and results, and the syslog messages and service output that arrive while the console watches.
+    /// </summary>
+    [Collection("Service")]
+    public class MonitorScreenTests : IClassFixture<StartedServiceFixture>
+    {
+        private const ushort SYSLOG_UDP_PORT = 31850, SYSLOG_TCP_PORT = 31851;
+        private readonly StartedServiceFixture fixture;
+
+        public MonitorScreenTests(StartedServiceFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        private async Task<MainViewModel> SignIn()
+        {
+            var vm = MainViewModel.CreateInstance(new string[0], new Logger());
+            await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = fixture.User, Pswd = fixture.Password });
+            return vm;
+        }
+
+        /// <summary>
+        /// A monitor's document (its node opened from the explorer) reads the monitor's history once it has run: the CPU
+        /// chart has a point per run with the load and the template's thresholds, the disk space history groups the runs by
+        /// disk with this machine's root disk, and the file integrity detail lists the files checked, hiding the unchanged
+        /// and the changed ones when asked.
+        /// </summary>
+        [Fact]
+        public async Task MonitorDocument_ShowsTheHistoryAndResultsOfTheMonitor()
+        {
+            var vm = await SignIn();
+            var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            var dir = Path.Combine(Path.GetTempPath(), "screens-" + tag);
+            HostModel host = null;
+            var created = new TemplateModel[3];
+            try
+            {
+                Directory.CreateDirectory(dir);
+                File.WriteAllText(Path.Combine(dir, "watched.txt"), "original");
+                var schedules = (ScheduleModel[])await vm.InvokeAsync(SchedulesViewModel.OBJECT_ID, "Read");
+                var every5Seconds = schedules.Single(m => m.Type == ScheduleTypes.Fixed && m.FixedModel.FrequencyType == FrequencyTypes.EveryXSeconds && m.FixedModel.EveryXSeconds == 5);
+                host = (HostModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Create", new HostModel(Dns.GetHostName() + ".charts-" + tag));
+                var cpuModel = new CpuMonitorModel();
+                cpuModel.WarningThresholdModel.Value = 90;
+                var diskModel = new DiskSpaceMonitorModel { ScanMethodType = DiskMonitorScanMethodTypes.AllInfoButExcluding };
+                diskModel.ItemModels.Add(new DiskSpaceMonitorItemModel(Resources.PARENTHESIS_ALL));
+                var integrityItem = new FileIntegrityMonitorItemModel(dir) { Size = true, ContentsHash = true };
+                integrityItem.IncludeFiles.Add("*.txt");
+                var integrityModel = new FileIntegrityMonitorModel();
+                integrityModel.ItemModels.Add(integrityItem);
+                var types = new (TemplateTypes, BaseTemplateTypeModel)[] { (TemplateTypes.CpuMonitor, cpuModel), (TemplateTypes.DiskSpace, diskModel), (TemplateTypes.FileIntegrity, integrityModel) };
+                for (var i = 0; i < types.Length; i++)
+                {
+                    var model = new TemplateModel(types[i].Item1) { Name = $"{types[i].Item1} {tag}", TypeModel = types[i].Item2 };
+                    model.SchedulesModel.ScheduleId = every5Seconds.Id;
+                    created[i] = (TemplateModel)await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Create", model);
+                    Assert.True((bool)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "AssignTemplateToHost", host.Id, created[i].Id), "assigned " + model.Name);
+                }
+                // Two runs of each (the history also holds the service's notes): the charts have more than one point.
+                var ranTwice = new Func<SResultModel[], bool>[]
+                {
+                    h => h.Count(r => r.ResultModel is CpuMonitorResultModel) >= 2,
+                    h => h.SelectMany(r => r.ResultModel is DiskSpaceMonitorResultModel run ? run.Items.ToArray() : new[] { r }).Count(r => r.ResultModel is DiskSpaceMonitorItemResultModel d && d.Key == "/") >= 2,
+                    h => h.Count(r => r.ResultModel.GetType() != typeof(ResultModel)) >= 2,
+                };
+                for (var i = 0; i < created.Length; i++)
+                    await SyslogSnmpTests.Poll(async () => (SResultModel[])await vm.InvokeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "GetHistory", new[] { host.Id, created[i].Id }, false, true, true, true, true, 100),
+                        ranTwice[i], created[i].Name + " ran twice", 40);
+
+                MonitorDocViewModel Open(TemplateModel template)
+                {
+                    var node = new HostViewModel(vm.HostVMs, host, false) { Template = template };
+                    node.ViewDetail();
+                    return vm.DocumentVMs.OfType<MonitorDocViewModel>().Single(d => d.MonitorVM == node);
+                }
+
+                var cpu = Open(created[0]);
+                await cpu.LoadAsync();
+                var history = (SResultModel[])await vm.InvokeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "GetHistory", cpu.KeyIds, false, true, true, true, true, MonitorDocViewModel.MAX_HISTORY);
+                var chart = cpu.TabVMs.OfType<CpuMonitorHistoryTabViewModel>().Single().ChartVMs.Single();
+                var loads = history.Select(r => r.ResultModel).OfType<CpuMonitorResultModel>().ToList();
+                Assert.True(chart.Models.Count >= 2, "CPU points: " + chart.Models.Count + " " + string.Join(";", history.Select(h => h.ResultModel?.GetType().Name + " " + h.StartTime + " " + h.EndTime + " " + h.DisplayMessage)));
+                Assert.Equal(loads.Take(chart.Models.Count).Select(r => (double)r.Value), chart.Models.Select(p => p.Model.Value));
+                Assert.Equal(loads.Take(chart.Models.Count).Select(r => r.StartTime), chart.Models.Select(p => p.DateTime));
+                Assert.Equal(90, chart.WarningCriteria.Value);
+                Assert.True(cpu.TabVMs.OfType<MonitorDurationChartTabViewModel>().Single().ChartVMs.Single().Models.Count >= 2, "duration points");
+
+                var disk = Open(created[1]);
+                await disk.LoadAsync();
+                var disks = disk.TabVMs.OfType<DiskSpaceMonitorHistoryTabViewModel>().Single();
+                var root = disks.ItemVMs.SingleOrDefault(d => d.Title == "/");
+                Assert.True(root != null, string.Join(";", disks.Groups.Keys));
+                Assert.Equal((ulong)new DriveInfo("/").TotalSize, root.ItemVM.Size);
+                Assert.True(disks.Groups["/"].Count >= 2, "runs of the disk: " + disks.Groups["/"].Count);
+                Assert.Equal(disks.Groups["/"].Count.ToString(), root.MetaDataVMs.First().Value);
+
+                var integrity = Open(created[2]);
+                await integrity.LoadAsync();
+                var files = integrity.TabVMs.OfType<FileIntegrityMonitorDetailTabViewModel>().Single();
+                Assert.Contains(files.ItemVMs, i => i.ResultModel is FileIntegrityMonitorItemResultModel f && f.FileName.EndsWith("watched.txt"));
+                files.ShowInfo = false;
+                files.ShowNotice = false;
+                Assert.All(files.ItemVMs, i => Assert.DoesNotContain(i.State, new[] { ResultState.OK, ResultState.Warning }));
+                Assert.Equal(files.ResultModel.Items.Count(i => i.State != ResultState.OK && i.State != ResultState.Warning), files.ItemVMs.Count);
+            }
+            finally
+            {
+                foreach (var template in created.Where(t => t != null))
+                    await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Delete", template.Id);
+                if (host != null)
+                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", host.Id);
+                Directory.Delete(dir, true);
+                await vm.CloseAsync();
+            }
+        }
+
+        /// <summary>
+        /// The real-time syslog document (opened at start-up or from the View menu) shows the messages the service's syslog
+        /// server receives, of the levels it is set to (information off: an informational message is left out), and the
+        /// server output pane shows the service's log line of the subscription.
+        /// </summary>
+        [Fact]
+        public async Task RealTimeSyslog_ShowsTheMessagesTheServiceReceivesAndTheServerOutput()
+        {
+            var vm = await SignIn();
+            var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            var r = new Random();
+            var source = IPAddress.Parse($"127.{r.Next(1, 255)}.{r.Next(1, 255)}.{r.Next(1, 255)}");
+            SyslogServerModel original = null;
+            RealTimeSyslogDocViewModel doc = null;
+            try
+            {
+                original = (SyslogServerModel)await vm.InvokeAsync(RealTimeSyslogDocViewModel.OBJECT_ID, "Read");
+                await vm.InvokeAsync(RealTimeSyslogDocViewModel.OBJECT_ID, "Update", new SyslogServerModel(original)
+                {
+                    UdpEnabled = true, UdpBindAddress = "127.0.0.1", UdpPort = SYSLOG_UDP_PORT,
+                    TcpEnabled = true, TcpBindAddress = "127.0.0.1", TcpPort = SYSLOG_TCP_PORT, SaveAll = true,
+                });
+                vm.OpenSyslog();
+                doc = vm.DocumentVMs.OfType<RealTimeSyslogDocViewModel>().Single();
+                doc.ShowInfo = false;
+                await doc.StartAsync();
+
+                var output = vm.ToolViewModels.OfType<ServerOutputViewModel>().Single();
+                await SyslogSnmpTests.Poll(() => Task.FromResult(output.OutputVM.ItemVMs.ToList()), items => items.Any(i => i.Message.Contains(Resources.SYSLOG_SERVER_SUBSCRIBED)), "the subscription's line in the server output", 20);
+
+                // The listener rebinds after Update returns: sent until the error message arrives.
+                using (var udp = new UdpClient(new IPEndPoint(source, 0)))
+                {
+                    await SyslogSnmpTests.Poll(async () =>
+                    {
+                        foreach (var line in new[] { $"<14>Dec 14 02:00:00 box app: info {tag}", $"<11>Dec 14 02:00:01 box app[7]: error {tag}" })
+                        {
+                            var bytes = Encoding.UTF8.GetBytes(line);
+                            await udp.SendAsync(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, SYSLOG_UDP_PORT));
+                        }
+                        await Task.Delay(500);
+                        return doc.ItemVMs.ToList();
+                    }, rows => rows.Any(row => row.DisplayValues.Last().EndsWith("error " + tag)), "the error message in the real-time syslog document", 30);
+                }
+                var received = doc.ItemVMs.First(row => row.DisplayValues.Last().EndsWith("error " + tag)).DisplayValues;
+                Assert.Equal(source.ToString(), received[3]);
+                Assert.Equal(EvriVio.Priority.Error.ToString(), received[1]);
+                Assert.DoesNotContain(doc.ItemVMs.ToList(), row => row.DisplayValues.Last().EndsWith("info " + tag));
+                Assert.Equal(doc.ItemVMs.Count, doc.DataTable.Rows.Count);
+            }
+            finally
+            {
+                doc?.Dispose();
+                if (original != null)
+                    await vm.InvokeAsync(RealTimeSyslogDocViewModel.OBJECT_ID, "Update", original);
+                var sender = ((HostModel[])await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Read")).SingleOrDefault(h => h.Name == source.ToString());
+                if (sender != null)
+                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", sender.Id);
+                await vm.CloseAsync();
+            }
+        }
+    }
+}
