@@ -36,7 +36,8 @@ namespace ServerManager.Tests.Console
 
         /// <summary>
         /// A monitor's document (its node opened from the explorer) reads the monitor's history once it has run: the CPU
-        /// chart has a point per run with the load and the template's thresholds, the disk space history groups the runs by
+        /// chart has a point per run with the load and the template's thresholds, and its real-time chart gets the next run
+        /// as the service sends it; the disk space history groups the runs by
         /// disk with this machine's root disk, and the file integrity detail lists the files checked, hiding the unchanged
         /// and the changed ones when asked.
         /// </summary>
@@ -99,6 +100,15 @@ namespace ServerManager.Tests.Console
                 Assert.Equal(loads.Take(chart.Models.Count).Select(r => r.StartTime), chart.Models.Select(p => p.DateTime));
                 Assert.Equal(90, chart.WarningCriteria.Value);
                 Assert.True(cpu.TabVMs.OfType<MonitorDurationChartTabViewModel>().Single().ChartVMs.Single().Models.Count >= 2, "duration points");
+                // The real-time chart gets the monitor's next run as the service sends it.
+                var live = cpu.TabVMs.OfType<BaseRealTimeChartCollectionViewModel>().Single().ChartVMs.Single();
+                var arrived = new System.Collections.Concurrent.ConcurrentQueue<VariableDataPoint>();
+                live.OnNewValueReceived = arrived.Enqueue;
+                await cpu.StartAsync();
+                var next = (await SyslogSnmpTests.Poll(() => Task.FromResult(arrived.ToArray()), a => a.Length > 0, "the CPU monitor's next run in the real-time chart", 20)).First();
+                Assert.True(next.DateTime > chart.Models.Last().DateTime);
+                Assert.InRange(next.Model.Value, 0, 100);
+                cpu.Dispose();
 
                 var disk = Open(created[1]);
                 await disk.LoadAsync();

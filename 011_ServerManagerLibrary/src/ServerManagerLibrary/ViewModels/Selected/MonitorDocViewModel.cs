@@ -1,3 +1,4 @@
+using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -6,11 +7,13 @@ namespace ServerManagerLibrary
 {
     /// <summary>
     /// A monitor's document (MonitorDocView): a host under one template, with the tabs the template's kind has (the charts
-    /// of its history, the disks of a disk space monitor, the files a file integrity monitor checked), filled from the
-    /// service's monitors object.
+    /// of its history and of its values as they arrive, the disks of a disk space monitor, the files a file integrity
+    /// monitor checked), filled from the service's monitors object.
     /// </summary>
-    public class MonitorDocViewModel : DocumentViewModel
+    public class MonitorDocViewModel : DocumentViewModel, IDisposable
     {
+        private uint subscriptionId;
+
         /// <summary>The results of the history read.</summary>
         public const int MAX_HISTORY = 500;
 
@@ -20,9 +23,11 @@ namespace ServerManagerLibrary
             switch (monitorVM.Template.Type)
             {
                 case TemplateTypes.CpuMonitor:
+                    TabVMs.Add(new BaseRealTimeChartCollectionViewModel(monitorVM));
                     TabVMs.Add(new CpuMonitorHistoryTabViewModel(monitorVM));
                     break;
                 case TemplateTypes.MemoryMonitor:
+                    TabVMs.Add(new BaseRealTimeChartCollectionViewModel(monitorVM));
                     TabVMs.Add(new MemoryMonitorHistoryTabViewModel(monitorVM));
                     break;
                 case TemplateTypes.DiskSpace:
@@ -43,6 +48,29 @@ namespace ServerManagerLibrary
         {
             base.InitializationComplete();
             LoadAsync().FireAndForget();
+            StartAsync().FireAndForget();
+        }
+
+        /// <summary>Subscribes to the monitor's new results (HistoryAppendedEvent), which the real-time charts show.</summary>
+        public async Task StartAsync()
+        {
+            subscriptionId = await MainViewModel.Instance.SubscribeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "HistoryAppendedEvent",
+                args => MainViewModel.Instance.Context.Post(x => OnHistoryAppended((SResultModel[])args[0]), null));
+            await MainViewModel.Instance.InvokeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "Subscribe", subscriptionId, KeyIds);
+        }
+
+        public void OnHistoryAppended(SResultModel[] results)
+        {
+            foreach (var tab in TabVMs.OfType<BaseRealTimeChartCollectionViewModel>())
+                foreach (var result in results)
+                    tab.Add(result);
+        }
+
+        /// <summary>The document closed: the monitors object stops sending the monitor's results.</summary>
+        public void Dispose()
+        {
+            if (MainViewModel.Instance.IsConnected)
+                MainViewModel.Instance.InvokeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "UnSubscribe", subscriptionId).FireAndForget();
         }
 
         /// <summary>
@@ -58,6 +86,8 @@ namespace ServerManagerLibrary
                 foreach (var tab in TabVMs.OfType<BaseChartsTabViewModel<ChartViewModel>>())
                     tab.Load(history);
                 foreach (var tab in TabVMs.OfType<DiskSpaceMonitorHistoryTabViewModel>())
+                    tab.Load(history);
+                foreach (var tab in TabVMs.OfType<BaseRealTimeChartCollectionViewModel>())
                     tab.Load(history);
                 if (MonitorVM.Template.Type == TemplateTypes.FileIntegrity)
                 {
