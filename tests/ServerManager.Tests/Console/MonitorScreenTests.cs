@@ -19,7 +19,7 @@ namespace ServerManager.Tests.Console
     [Collection("Service")]
     public class MonitorScreenTests : IClassFixture<StartedServiceFixture>
     {
-        private const ushort SYSLOG_UDP_PORT = 31850, SYSLOG_TCP_PORT = 31851;
+        private const ushort SYSLOG_UDP_PORT = 31850, SYSLOG_TCP_PORT = 31851, SNMP_TRAP_PORT = 31852;
         private readonly StartedServiceFixture fixture;
 
         public MonitorScreenTests(StartedServiceFixture fixture)
@@ -195,6 +195,52 @@ namespace ServerManager.Tests.Console
                 if (original != null)
                     await vm.InvokeAsync(RealTimeSyslogDocViewModel.OBJECT_ID, "Update", original);
                 var sender = ((HostModel[])await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Read")).SingleOrDefault(h => h.Name == source.ToString());
+                if (sender != null)
+                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", sender.Id);
+                await vm.CloseAsync();
+            }
+        }
+
+        /// <summary>
+        /// The real-time SNMP trap document (opened at start-up or from the View menu) shows the variables of the traps the
+        /// service's trap server receives, with the sender as the host.
+        /// </summary>
+        [Fact]
+        public async Task RealTimeSnmpTraps_ShowsTheTrapsTheServiceReceives()
+        {
+            var vm = await SignIn();
+            var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            var r = new Random();
+            var source = $"127.{r.Next(1, 255)}.{r.Next(1, 255)}.{r.Next(1, 255)}";
+            SnmpTrapServerModel original = null;
+            RealTimeSnmpTrapServerDocViewModel doc = null;
+            try
+            {
+                original = (SnmpTrapServerModel)await vm.InvokeAsync(RealTimeSnmpTrapServerDocViewModel.OBJECT_ID, "Read");
+                var settings = new SnmpTrapServerModel(original) { Enabled = true, BindAddress = "127.0.0.1", Port = SNMP_TRAP_PORT, SaveAll = true, IdMethodType = HostIdMethodTypes.TrapDispatcherInformation };
+                settings.Communities = new System.Collections.Generic.List<string> { "public" };
+                await vm.InvokeAsync(RealTimeSnmpTrapServerDocViewModel.OBJECT_ID, "Update", settings);
+                vm.OpenSnmp();
+                doc = vm.DocumentVMs.OfType<RealTimeSnmpTrapServerDocViewModel>().Single();
+                await doc.StartAsync();
+
+                // The server restarts after Update returns: sent until the trap arrives.
+                await SyslogSnmpTests.Poll(async () =>
+                {
+                    SyslogSnmpTests.Run("snmptrap", $"-v 2c -c public --clientaddr={source} 127.0.0.1:{SNMP_TRAP_PORT} '' 1.3.6.1.4.1.8072.2.3.0.1 1.3.6.1.4.1.8072.2.3.2.1 s \"trap {tag}\"");
+                    await Task.Delay(500);
+                    return doc.ItemVMs.ToList();
+                }, rows => rows.Any(row => row.DisplayValues[4] == "trap " + tag), "the trap in the real-time SNMP trap document", 30);
+                var trap = doc.ItemVMs.First(row => row.DisplayValues[4] == "trap " + tag).DisplayValues;
+                Assert.Equal(source, trap[1]);
+                Assert.Equal("1.3.6.1.4.1.8072.2.3.2.1", trap[3]);
+            }
+            finally
+            {
+                doc?.Dispose();
+                if (original != null)
+                    await vm.InvokeAsync(RealTimeSnmpTrapServerDocViewModel.OBJECT_ID, "Update", original);
+                var sender = ((HostModel[])await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Read")).SingleOrDefault(h => h.Name == source);
                 if (sender != null)
                     await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", sender.Id);
                 await vm.CloseAsync();

@@ -373,7 +373,7 @@ namespace ServerManager.Tests.Service
             Run("snmptrap", $"-v 2c -c public --clientaddr={source} 127.0.0.1:{SNMP_TRAP_PORT} '' 1.3.6.1.4.1.8072.2.3.0.1 1.3.6.1.4.1.8072.2.3.2.1 s \"{text}\"");
         }
 
-        private static void Run(string file, string arguments)
+        internal static void Run(string file, string arguments)
         {
             using (var p = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardError = true }))
             {

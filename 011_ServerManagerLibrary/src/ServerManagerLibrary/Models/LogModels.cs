@@ -490,7 +490,7 @@ namespace ServerManagerLibrary
     }
 
     [Serializable]
-    public class SnmpTrapEntry : BaseEntry
+    public class SnmpTrapEntry : BaseEntry, XPlatformShared.Protocols.ISerializable
     {
         public DateTime DateTime { get; set; }
         public string TrapOid { get; set; }
@@ -559,6 +559,12 @@ namespace ServerManagerLibrary
         /// An entry of a file-system SNMP trap file, in the order SerializeOut writes it.
         /// </summary>
         public SnmpTrapEntry(LogRepository.FileSystem.SNMPTrapFVersion version, BinaryReader br, SnmpTrapServerModel model)
+        {
+            SerializeIn(br);
+        }
+
+        /// <summary>Reads what SerializeOut writes (the trap server sends entries to real-time viewers so).</summary>
+        public void SerializeIn(BinaryReader br)
         {
             DateTime = new DateTime(br.ReadInt64());
             Host = br.ReadString();

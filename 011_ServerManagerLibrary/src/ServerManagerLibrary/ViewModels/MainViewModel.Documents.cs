@@ -134,7 +134,8 @@ namespace ServerManagerLibrary
 
         public void DisplayServerManagerImport2018Doc() => ViewDetail(new ServerManager2018ImportDocViewModel(), true);
 
-        public void OpenSnmp() => throw NotBuilt(nameof(OpenSnmp));
+        /// <summary>Shows the SNMP traps of every host as the service receives them, opening the document once.</summary>
+        public void OpenSnmp() => ViewDetail(DocumentVMs.OfType<RealTimeSnmpTrapServerDocViewModel>().FirstOrDefault(d => d.Host == "") ?? new RealTimeSnmpTrapServerDocViewModel(""), true);
 
         /// <summary>Shows the syslog messages of every host as the service receives them, opening the document once.</summary>
         public void OpenSyslog() => ViewDetail(DocumentVMs.OfType<RealTimeSyslogDocViewModel>().FirstOrDefault(d => d.Host == "") ?? new RealTimeSyslogDocViewModel(""), true);
