@@ -51,6 +51,16 @@ namespace ServerManager.Tests.Console
         {
             TemplateLinks.AddRange(hostIds.Select(h => (templateId, h)));
         }
+
+        /// <summary>The links by host, as HostsObject.ReadHostTemplateLinks gives them.</summary>
+        [ObjectInterface]
+        public AssignmentsModel ReadHostTemplateLinks(object sender)
+        {
+            var model = new AssignmentsModel();
+            foreach (var link in TemplateLinks)
+                (model.Links.TryGetValue(link.HostId, out var ids) ? ids : model.Links[link.HostId] = new List<uint>()).Add(link.TemplateId);
+            return model;
+        }
     }
 
     /// <summary>Stands for the service's templates object: Read, and Enable by name as TemplatesObject does.</summary>

@@ -27,6 +27,8 @@ namespace ServerManager.Tests.Console
             this.fixture = fixture;
         }
 
+        private static System.Collections.Generic.IEnumerable<TreeNodeViewModel> Nodes(TreeNodeViewModel node) => new[] { node }.Concat(node.Children.SelectMany(Nodes));
+
         private async Task<MainViewModel> SignIn()
         {
             var vm = MainViewModel.CreateInstance(new string[0], new Logger());
@@ -83,9 +85,12 @@ namespace ServerManager.Tests.Console
                     await SyslogSnmpTests.Poll(async () => (SResultModel[])await vm.InvokeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "GetHistory", new[] { host.Id, created[i].Id }, false, true, true, true, true, 100),
                         ranTwice[i], created[i].Name + " ran twice", 40);
 
+                // The explorer shows each monitor under its template; opening one shows its document.
+                await vm.LoadExplorerAsync();
                 MonitorDocViewModel Open(TemplateModel template)
                 {
-                    var node = new HostViewModel(vm.HostVMs, host, false) { Template = template };
+                    var node = Nodes(vm.TemplateVMs).OfType<TemplateViewModel>().Single(t => t.Id == template.Id).Children.OfType<HostViewModel>().Single(h => h.Id == host.Id);
+                    Assert.Equal(template.Id, node.Template.Id);
                     node.ViewDetail();
                     return vm.DocumentVMs.OfType<MonitorDocViewModel>().Single(d => d.MonitorVM == node);
                 }

@@ -205,6 +205,24 @@ namespace ServerManagerLibrary
                 await root.LoadAsync(groups);
                 ExplorerViewModel.Children.Add((TreeNodeViewModel)root);
             }
+            if (HasObject(HostsViewModel.OBJECT_ID) && HasObject(TemplatesViewModel.OBJECT_ID))
+                await LoadMonitorsAsync();
+        }
+
+        /// <summary>Shows each template's monitors under it: a node for every host the template is assigned to.</summary>
+        private async Task LoadMonitorsAsync()
+        {
+            var links = (AssignmentsModel)await InvokeAsync(HostsViewModel.OBJECT_ID, "ReadHostTemplateLinks");
+            IEnumerable<TreeNodeViewModel> Nodes(TreeNodeViewModel node) => new[] { node }.Concat(node.Children.SelectMany(Nodes));
+            foreach (var template in Nodes(TemplateVMs).OfType<TemplateViewModel>().ToList())
+            {
+                foreach (var link in links.Links.Where(l => l.Value.Contains(template.Id)))
+                {
+                    var host = HostVMs.GetObjectModel(link.Key);
+                    if (host != null)
+                        template.Children.Add(new HostViewModel(template, host, false) { Template = template.Model });
+                }
+            }
         }
 
         /// <summary>
