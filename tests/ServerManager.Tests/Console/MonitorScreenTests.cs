@@ -251,5 +251,25 @@ namespace ServerManager.Tests.Console
                 await vm.CloseAsync();
             }
         }
+
+        /// <summary>The dashboard's log repository tab shows the figures of the Primary data provider's store.</summary>
+        [Fact]
+        public async Task DashboardLogRepositorySummary_ShowsThePrimaryStore()
+        {
+            var vm = await SignIn();
+            try
+            {
+                var primary = ((DataProviderModel[])await vm.InvokeAsync(DataProvidersViewModel.OBJECT_ID, "Read")).Single(p => p.TypeModel.Role == DataProviderRoleTypes.Primary);
+                var tab = ((DashboardDocViewModel)vm.DashboardVM).TabVMs.OfType<DashboardLogRepositorySummaryTabViewModel>().Single();
+                await tab.RefreshAsync();
+                Assert.Equal(primary.Id, tab.MetaDataModel.Id);
+                Assert.Equal(primary.Type.GetDescription(), tab.MetaDataModel.MetaData[Resources.TYPE]);
+                Assert.True(tab.MetaDataModel.MetaData.Count > 1, string.Join(", ", tab.MetaDataModel.MetaData.Keys));
+            }
+            finally
+            {
+                await vm.CloseAsync();
+            }
+        }
     }
 }
