@@ -38,8 +38,8 @@ namespace ServerManager.Tests.Console
 
         /// <summary>
         /// A monitor's document (its node opened from the explorer) reads the monitor's history once it has run: the CPU
-        /// chart has a point per run with the load and the template's thresholds, and its real-time chart gets the next run
-        /// as the service sends it; the disk space history groups the runs by
+        /// chart has a point per run with the load and the template's thresholds, and its real-time chart and status get the
+        /// next run as the service sends it; the disk space history groups the runs by
         /// disk with this machine's root disk, and the file integrity detail lists the files checked, hiding the unchanged
         /// and the changed ones when asked.
         /// </summary>
@@ -113,6 +113,10 @@ namespace ServerManager.Tests.Console
                 var next = (await SyslogSnmpTests.Poll(() => Task.FromResult(arrived.ToArray()), a => a.Length > 0, "the CPU monitor's next run in the real-time chart", 20)).First();
                 Assert.True(next.DateTime > chart.Models.Last().DateTime);
                 Assert.InRange(next.Model.Value, 0, 100);
+                // So does the status tab, through the service's state changes.
+                var ranAt = cpu.StatusVM.StatusModel.LastTimeExecuted;
+                Assert.NotNull(ranAt);
+                await SyslogSnmpTests.Poll(() => Task.FromResult(cpu.StatusVM.StatusModel), st => st.LastTimeExecuted > ranAt, "the CPU monitor's new state in the status tab", 20);
                 cpu.Dispose();
 
                 var disk = Open(created[1]);

@@ -6,13 +6,13 @@ using System.Threading.Tasks;
 namespace ServerManagerLibrary
 {
     /// <summary>
-    /// A monitor's document (MonitorDocView): a host under one template, with the tabs the template's kind has (the charts
+    /// A monitor's document (MonitorDocView): a host under one template, with its status and the tabs the template's kind has (the charts
     /// of its history and of its values as they arrive, the disks of a disk space monitor, the files a file integrity
     /// monitor checked), filled from the service's monitors object.
     /// </summary>
     public class MonitorDocViewModel : DocumentViewModel, IDisposable
     {
-        private uint subscriptionId;
+        private uint subscriptionId, stateSubscriptionId;
 
         /// <summary>The results of the history read.</summary>
         public const int MAX_HISTORY = 500;
@@ -20,6 +20,7 @@ namespace ServerManagerLibrary
         public MonitorDocViewModel(HostViewModel monitorVM) : base(monitorVM)
         {
             MonitorVM = monitorVM;
+            TabVMs.Add(StatusVM = new MonitorStatusTabViewModel(monitorVM));
             switch (monitorVM.Template.Type)
             {
                 case TemplateTypes.CpuMonitor:
@@ -39,6 +40,8 @@ namespace ServerManagerLibrary
 
         public HostViewModel MonitorVM { get; }
 
+        public MonitorStatusTabViewModel StatusVM { get; }
+
         /// <summary>The monitor's keys: the host's id and the template's.</summary>
         public uint[] KeyIds => new[] { MonitorVM.Id, MonitorVM.Template.Id };
 
@@ -51,9 +54,14 @@ namespace ServerManagerLibrary
             StartAsync().FireAndForget();
         }
 
-        /// <summary>Subscribes to the monitor's new results (HistoryAppendedEvent), which the real-time charts show.</summary>
+        /// <summary>
+        /// Subscribes to the monitor's new results (HistoryAppendedEvent), which the real-time charts show, and to the
+        /// service's state changes (StateUpdatedEvent), which the status tab takes its monitor's from.
+        /// </summary>
         public async Task StartAsync()
         {
+            stateSubscriptionId = await MainViewModel.Instance.SubscribeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "StateUpdatedEvent",
+                args => MainViewModel.Instance.Context.Post(x => StatusVM.OnStateUpdated((uint[])args[0], (MonitorStatusModel)args[1]), null));
             subscriptionId = await MainViewModel.Instance.SubscribeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "HistoryAppendedEvent",
                 args => MainViewModel.Instance.Context.Post(x => OnHistoryAppended((SResultModel[])args[0]), null));
             await MainViewModel.Instance.InvokeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "Subscribe", subscriptionId, KeyIds);
@@ -66,16 +74,17 @@ namespace ServerManagerLibrary
                     tab.Add(result);
         }
 
-        /// <summary>The document closed: the monitors object stops sending the monitor's results.</summary>
+        /// <summary>The document closed: the monitors object stops sending the monitor's results and state changes.</summary>
         public void Dispose()
         {
             if (MainViewModel.Instance.IsConnected)
                 MainViewModel.Instance.InvokeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "UnSubscribe", subscriptionId).FireAndForget();
+            MainViewModel.Instance.UnSubscribeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, stateSubscriptionId).FireAndForget();
         }
 
         /// <summary>
-        /// Reads the monitor's history (every level but debug) into the tabs; a file integrity monitor's files come from its
-        /// last run, as the monitor's status gives it.
+        /// Reads the monitor's history (every level but debug) into the tabs and its status; a file integrity monitor's files
+        /// come from its last run, as the status gives it.
         /// </summary>
         public async Task LoadAsync()
         {
@@ -89,12 +98,13 @@ namespace ServerManagerLibrary
                     tab.Load(history);
                 foreach (var tab in TabVMs.OfType<BaseRealTimeChartCollectionViewModel>())
                     tab.Load(history);
+                var status = (MonitorStatusModel)await MainViewModel.Instance.InvokeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "GetStatus", KeyIds);
+                StatusVM.StatusModel = status;
                 if (MonitorVM.Template.Type == TemplateTypes.FileIntegrity)
                 {
-                    var status = (MonitorStatusModel)await MainViewModel.Instance.InvokeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "GetStatus", KeyIds);
                     foreach (var old in TabVMs.OfType<FileIntegrityMonitorDetailTabViewModel>().ToList())
                         TabVMs.Remove(old);
-                    TabVMs.Insert(0, new FileIntegrityMonitorDetailTabViewModel(status.SResultModel.ResultModel as FileIntegrityMonitorResultModel));
+                    TabVMs.Insert(1, new FileIntegrityMonitorDetailTabViewModel(status.SResultModel.ResultModel as FileIntegrityMonitorResultModel));
                 }
             }
             finally
