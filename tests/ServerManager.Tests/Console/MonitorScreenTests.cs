@@ -39,9 +39,9 @@ namespace ServerManager.Tests.Console
         /// <summary>
         /// A monitor's document (its node opened from the explorer) reads the monitor's history once it has run: the CPU
         /// chart has a point per run with the load and the template's thresholds, and its real-time chart and status get the
-        /// next run as the service sends it; the disk space history groups the runs by
-        /// disk with this machine's root disk, and the file integrity detail lists the files checked, hiding the unchanged
-        /// and the changed ones when asked.
+        /// next run as the service sends it; a directory size chart has a line per directory; the disk space history groups
+        /// the runs by disk with this machine's root disk, and the file integrity detail lists the files checked, hiding the
+        /// unchanged and the changed ones when asked.
         /// </summary>
         [Fact]
         public async Task MonitorDocument_ShowsTheHistoryAndResultsOfTheMonitor()
@@ -50,7 +50,7 @@ namespace ServerManager.Tests.Console
             var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
             var dir = Path.Combine(Path.GetTempPath(), "screens-" + tag);
             HostModel host = null;
-            var created = new TemplateModel[3];
+            var created = new TemplateModel[4];
             try
             {
                 Directory.CreateDirectory(dir);
@@ -66,7 +66,9 @@ namespace ServerManager.Tests.Console
                 integrityItem.IncludeFiles.Add("*.txt");
                 var integrityModel = new FileIntegrityMonitorModel();
                 integrityModel.ItemModels.Add(integrityItem);
-                var types = new (TemplateTypes, BaseTemplateTypeModel)[] { (TemplateTypes.CpuMonitor, cpuModel), (TemplateTypes.DiskSpace, diskModel), (TemplateTypes.FileIntegrity, integrityModel) };
+                var sizeModel = new DirectorySizeMonitorModel();
+                sizeModel.ItemModels.Add(new DirectorySizeMonitorItemModel(dir));
+                var types = new (TemplateTypes, BaseTemplateTypeModel)[] { (TemplateTypes.CpuMonitor, cpuModel), (TemplateTypes.DiskSpace, diskModel), (TemplateTypes.FileIntegrity, integrityModel), (TemplateTypes.DirectorySize, sizeModel) };
                 for (var i = 0; i < types.Length; i++)
                 {
                     var model = new TemplateModel(types[i].Item1) { Name = $"{types[i].Item1} {tag}", TypeModel = types[i].Item2 };
@@ -79,6 +81,7 @@ namespace ServerManager.Tests.Console
                 {
                     h => h.Count(r => r.ResultModel is CpuMonitorResultModel) >= 2,
                     h => h.SelectMany(r => r.ResultModel is DiskSpaceMonitorResultModel run ? run.Items.ToArray() : new[] { r }).Count(r => r.ResultModel is DiskSpaceMonitorItemResultModel d && d.Key == "/") >= 2,
+                    h => h.Count(r => r.ResultModel.GetType() != typeof(ResultModel)) >= 2,
                     h => h.Count(r => r.ResultModel.GetType() != typeof(ResultModel)) >= 2,
                 };
                 for (var i = 0; i < created.Length; i++)
@@ -127,6 +130,15 @@ namespace ServerManager.Tests.Console
                 Assert.Equal((ulong)new DriveInfo("/").TotalSize, root.ItemVM.Size);
                 Assert.True(disks.Groups["/"].Count >= 2, "runs of the disk: " + disks.Groups["/"].Count);
                 Assert.Equal(disks.Groups["/"].Count.ToString(), root.MetaDataVMs.First().Value);
+
+                // A chart of one line per directory: its size at each run.
+                var size = Open(created[3]);
+                await size.LoadAsync();
+                var sizes = size.TabVMs.OfType<DirectorySizeMonitorHistoryTabViewModel>().Single().ChartVMs.First();
+                var line = Assert.Single(sizes.SeriesModels);
+                Assert.Contains(Path.GetFileName(dir), line.Key);
+                Assert.True(line.Value.Count >= 2, "runs of the directory: " + line.Value.Count);
+                Assert.All(line.Value, p => Assert.Equal(8, p.Model.Value));
 
                 var integrity = Open(created[2]);
                 await integrity.LoadAsync();

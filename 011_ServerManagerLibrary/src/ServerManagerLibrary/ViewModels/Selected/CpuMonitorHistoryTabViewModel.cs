@@ -12,15 +12,11 @@ namespace ServerManagerLibrary
         {
             var model = MonitorVM.Template.TypeModel as CpuMonitorModel;
             ChartVMs.Clear();
-            ChartVMs.Add(new ChartViewModel(Resources.CPU, 0)
-            {
-                Models = history.Where(r => r.ResultModel is CpuMonitorResultModel)
-                    .Select(r => new VariableDataPoint(r.StartTime, new VariableModel(Resources.CPU, ((CpuMonitorResultModel)r.ResultModel).Value))).ToList(),
-                WarningCriteria = model?.WarningThresholdModel,
-                CriticalCriteria = model?.CritcalThresholdModel,
-                MinValue = 0,
-                MaxValue = 100
-            });
+            var chart = CreateChart<CpuMonitorResultModel>(Resources.CPU, 0, history, r => r.Value);
+            chart.WarningCriteria = model?.WarningThresholdModel;
+            chart.CriticalCriteria = model?.CritcalThresholdModel;
+            chart.MaxValue = 100;
+            ChartVMs.Add(chart);
         }
 
         public override string ToString() => Resources.CPU;

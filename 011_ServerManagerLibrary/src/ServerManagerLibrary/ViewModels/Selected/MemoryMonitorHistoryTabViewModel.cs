@@ -12,15 +12,11 @@ namespace ServerManagerLibrary
         {
             var model = MonitorVM.Template.TypeModel as MemoryMonitorModel;
             ChartVMs.Clear();
-            ChartVMs.Add(new ChartViewModel(Resources.MEMORY, 1)
-            {
-                Models = history.Where(r => r.ResultModel is MemoryMonitorResultModel)
-                    .Select(r => new VariableDataPoint(r.StartTime, new VariableModel(Resources.MEMORY, ((MemoryMonitorResultModel)r.ResultModel).Load))).ToList(),
-                WarningCriteria = model?.WarningThresholdModel,
-                CriticalCriteria = model?.CritcalThresholdModel,
-                MinValue = 0,
-                MaxValue = 100
-            });
+            var chart = CreateChart<MemoryMonitorResultModel>(Resources.MEMORY, 1, history, r => r.Load);
+            chart.WarningCriteria = model?.WarningThresholdModel;
+            chart.CriticalCriteria = model?.CritcalThresholdModel;
+            chart.MaxValue = 100;
+            ChartVMs.Add(chart);
         }
 
         public override string ToString() => Resources.MEMORY;

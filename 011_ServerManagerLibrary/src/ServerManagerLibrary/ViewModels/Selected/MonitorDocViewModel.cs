@@ -34,6 +34,28 @@ namespace ServerManagerLibrary
                 case TemplateTypes.DiskSpace:
                     TabVMs.Add(new DiskSpaceMonitorHistoryTabViewModel(monitorVM));
                     break;
+                case TemplateTypes.PingMonitor:
+                    TabVMs.Add(new PingMonitorChartTabViewModel(monitorVM));
+                    break;
+                case TemplateTypes.PerformanceCounterMonitor:
+                    TabVMs.Add(new PerformanceCounterMonitorChartTabViewModel(monitorVM));
+                    break;
+                case TemplateTypes.DatabaseMonitor:
+                case TemplateTypes.SqlServer:
+                    TabVMs.Add(new DatabaseMonitorHistoryTabViewModel(monitorVM));
+                    break;
+                case TemplateTypes.TRMonitor:
+                    TabVMs.Add(new TRMonitorChartTabViewModel(monitorVM));
+                    break;
+                case TemplateTypes.UnusedTempFiles:
+                    TabVMs.Add(new DeleteTempFileChartTabViewModel(monitorVM));
+                    break;
+                case TemplateTypes.DirectorySize:
+                    TabVMs.Add(new DirectorySizeMonitorHistoryTabViewModel(monitorVM));
+                    break;
+                case TemplateTypes.FileMonitor:
+                    TabVMs.Add(new FileMonitorHistoryTabViewModel(monitorVM));
+                    break;
             }
             TabVMs.Add(new MonitorDurationChartTabViewModel(monitorVM));
         }

@@ -20,7 +20,7 @@ namespace ServerManagerLibrary
             {
                 Models = points,
                 MinValue = 0,
-                MaxValue = points.Count == 0 ? 1 : points.Max(p => p.Model.Value)
+                MaxValue = MaxOf(points)
             });
         }
 
