@@ -40,8 +40,8 @@ namespace ServerManager.Tests.Console
         /// A monitor's document (its node opened from the explorer) reads the monitor's history once it has run: the CPU
         /// chart has a point per run with the load and the template's thresholds, and its real-time chart and status get the
         /// next run as the service sends it; a directory size chart has a line per directory; the disk space history groups
-        /// the runs by disk with this machine's root disk, and the file integrity detail lists the files checked, hiding the
-        /// unchanged and the changed ones when asked.
+        /// the runs by disk with this machine's root disk; the running monitors document shows a monitor while it runs; and
+        /// the file integrity detail lists the files checked, hiding the unchanged and the changed ones when asked.
         /// </summary>
         [Fact]
         public async Task MonitorDocument_ShowsTheHistoryAndResultsOfTheMonitor()
@@ -139,6 +139,19 @@ namespace ServerManager.Tests.Console
                 Assert.Contains(Path.GetFileName(dir), line.Key);
                 Assert.True(line.Value.Count >= 2, "runs of the directory: " + line.Value.Count);
                 Assert.All(line.Value, p => Assert.Equal(8, p.Model.Value));
+
+                // The running monitors document shows a monitor run on demand while it runs, and then no longer.
+                vm.OpenMonitors();
+                var running = vm.DocumentVMs.OfType<RunningMonitorsDocViewModel>().Single();
+                var started = new System.Collections.Concurrent.ConcurrentQueue<MonitorStatusTabViewModel>();
+                running.ItemVMs.CollectionChanged += (o, e) => { foreach (var item in e.NewItems?.Cast<MonitorStatusTabViewModel>() ?? new MonitorStatusTabViewModel[0]) started.Enqueue(item); };
+                await running.StartAsync();
+                await vm.InvokeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "Execute", new[] { host.Id, created[3].Id });
+                var run = await SyslogSnmpTests.Poll(() => Task.FromResult(started.FirstOrDefault(i => i.MonitorVM.Template.Id == created[3].Id)), i => i != null, "the directory size monitor among the running ones", 20);
+                Assert.Equal(host.Id, run.MonitorVM.Id);
+                Assert.True(run.StatusModel.IsRunning);
+                await SyslogSnmpTests.Poll(() => Task.FromResult(running.ItemVMs.ToList()), items => !items.Contains(run), "the directory size monitor's end", 20);
+                running.Dispose();
 
                 var integrity = Open(created[2]);
                 await integrity.LoadAsync();

@@ -144,7 +144,8 @@ namespace ServerManagerLibrary
 
         public void OpenReports() => throw NotBuilt(nameof(OpenReports));
 
-        public void OpenMonitors() => throw NotBuilt(nameof(OpenMonitors));
+        /// <summary>Shows the monitors running now, opening the document once.</summary>
+        public void OpenMonitors() => ViewDetail(DocumentVMs.OfType<RunningMonitorsDocViewModel>().FirstOrDefault() ?? new RunningMonitorsDocViewModel(), true);
 
         private static NotSupportedException NotBuilt(string what) => new NotSupportedException(Resources.NOT_BUILT_YET.AppendKvp(Resources.NAME, what));
 
