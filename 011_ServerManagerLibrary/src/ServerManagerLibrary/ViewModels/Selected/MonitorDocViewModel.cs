@@ -35,7 +35,12 @@ namespace ServerManagerLibrary
                     TabVMs.Add(new DiskSpaceMonitorHistoryTabViewModel(monitorVM));
                     break;
                 case TemplateTypes.PingMonitor:
+                    TabVMs.Add(new PingMonitorRealTimeTabViewModel(monitorVM));
                     TabVMs.Add(new PingMonitorChartTabViewModel(monitorVM));
+                    break;
+                case TemplateTypes.SNMPGetMonitor:
+                    TabVMs.Add(new SnmpGetMonitorRealTimeTabViewModel(monitorVM));
+                    TabVMs.Add(new SnmpGetMonitorChartTabViewModel(monitorVM));
                     break;
                 case TemplateTypes.PerformanceCounterMonitor:
                     TabVMs.Add(new PerformanceCounterMonitorChartTabViewModel(monitorVM));

@@ -1,7 +1,16 @@
+using System.Collections.Generic;
+
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (TabItemSelector); it has no members of its own yet.</summary>
-    public class PingMonitorRealTimeTabViewModel : BaseViewModel
+    /// <summary>A ping monitor's round trip times as its runs arrive (a real-time tab of its document).</summary>
+    public class PingMonitorRealTimeTabViewModel : BaseRealTimeChartCollectionViewModel
     {
+        public PingMonitorRealTimeTabViewModel(HostViewModel monitorVM) : base(monitorVM) { }
+
+        protected override IEnumerable<VariableModel> GetValues(SResultModel result)
+        {
+            if (result.ResultModel is PingMonitorResultModel ping)
+                yield return new VariableModel(Resources.ROUND_TRIP_TIME, ping.RoundTripTime);
+        }
     }
 }
