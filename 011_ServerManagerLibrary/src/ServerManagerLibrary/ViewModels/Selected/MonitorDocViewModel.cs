@@ -61,6 +61,10 @@ namespace ServerManagerLibrary
                 case TemplateTypes.FileMonitor:
                     TabVMs.Add(new FileMonitorHistoryTabViewModel(monitorVM));
                     break;
+                case TemplateTypes.ProcessMonitor:
+                case TemplateTypes.ServiceMonitor:
+                    TabVMs.Add(new Win32ProcessMonitorChartTabViewModel(monitorVM));
+                    break;
             }
             TabVMs.Add(new MonitorDurationChartTabViewModel(monitorVM));
         }
