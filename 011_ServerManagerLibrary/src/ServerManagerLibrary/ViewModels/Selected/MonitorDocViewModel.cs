@@ -6,16 +6,16 @@ using System.Threading.Tasks;
 namespace ServerManagerLibrary
 {
     /// <summary>
-    /// A monitor's document (MonitorDocView): a host under one template, with its status and the tabs the template's kind has (the charts
-    /// of its history and of its values as they arrive, the disks of a disk space monitor, the files a file integrity
-    /// monitor checked), filled from the service's monitors object.
+    /// A monitor's document (MonitorDocView): a host under one template, with its status and the tabs the template's kind
+    /// has (the charts of its history and of its values as they arrive, the disks of a disk space monitor, the files a file
+    /// integrity monitor checked), filled from the service's monitors object.
     /// </summary>
     public class MonitorDocViewModel : DocumentViewModel, IDisposable
     {
-        private uint subscriptionId, stateSubscriptionId;
-
         /// <summary>The results of the history read.</summary>
         public const int MAX_HISTORY = 500;
+
+        private uint subscriptionId, stateSubscriptionId;
 
         public MonitorDocViewModel(HostViewModel monitorVM) : base(monitorVM)
         {
