@@ -170,15 +170,18 @@ namespace ServerManagerLibrary
 
         public void DisplayServerManagerImport2018Doc() => ViewDetail(new ServerManager2018ImportDocViewModel(), true);
 
-        public void OpenSnmp() => throw NotBuilt(nameof(OpenSnmp));
+        /// <summary>Shows the SNMP traps of every host as the service receives them, opening the document once.</summary>
+        public void OpenSnmp() => ViewDetail(DocumentVMs.OfType<RealTimeSnmpTrapServerDocViewModel>().FirstOrDefault(d => d.Host == "") ?? new RealTimeSnmpTrapServerDocViewModel(""), true);
 
-        public void OpenSyslog() => throw NotBuilt(nameof(OpenSyslog));
+        /// <summary>Shows the syslog messages of every host as the service receives them, opening the document once.</summary>
+        public void OpenSyslog() => ViewDetail(DocumentVMs.OfType<RealTimeSyslogDocViewModel>().FirstOrDefault(d => d.Host == "") ?? new RealTimeSyslogDocViewModel(""), true);
 
         public void OpenErrors(bool activate) => throw NotBuilt(nameof(OpenErrors));
 
         public void OpenReports() => throw NotBuilt(nameof(OpenReports));
 
-        public void OpenMonitors() => throw NotBuilt(nameof(OpenMonitors));
+        /// <summary>Shows the monitors running now, opening the document once.</summary>
+        public void OpenMonitors() => ViewDetail(DocumentVMs.OfType<RunningMonitorsDocViewModel>().FirstOrDefault() ?? new RunningMonitorsDocViewModel(), true);
 
         private static NotSupportedException NotBuilt(string what) => new NotSupportedException(Resources.NOT_BUILT_YET.AppendKvp(Resources.NAME, what));
 

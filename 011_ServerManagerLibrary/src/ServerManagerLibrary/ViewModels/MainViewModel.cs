@@ -130,6 +130,9 @@ namespace ServerManagerLibrary
             ToolViewModels.Clear();
             ToolViewModels.Add(ExplorerViewModel);
             ToolViewModels.Add(new HistoryToolItemViewModel(ExplorerViewModel));
+            var output = new ServerOutputViewModel();
+            ToolViewModels.Add(output);
+            await output.StartAsync();
             await LoadExplorerAsync();
             NotifyPropertyChanged(nameof(IpcHostName));
         }
@@ -202,6 +205,24 @@ namespace ServerManagerLibrary
                 await root.LoadAsync(groups);
                 ExplorerViewModel.Children.Add((TreeNodeViewModel)root);
             }
+            if (HasObject(HostsViewModel.OBJECT_ID) && HasObject(TemplatesViewModel.OBJECT_ID))
+                await LoadMonitorsAsync();
+        }
+
+        /// <summary>Shows each template's monitors under it: a node for every host the template is assigned to.</summary>
+        private async Task LoadMonitorsAsync()
+        {
+            var links = (AssignmentsModel)await InvokeAsync(HostsViewModel.OBJECT_ID, "ReadHostTemplateLinks");
+            IEnumerable<TreeNodeViewModel> Nodes(TreeNodeViewModel node) => new[] { node }.Concat(node.Children.SelectMany(Nodes));
+            foreach (var template in Nodes(TemplateVMs).OfType<TemplateViewModel>().ToList())
+            {
+                foreach (var link in links.Links.Where(l => l.Value.Contains(template.Id)))
+                {
+                    var host = HostVMs.GetObjectModel(link.Key);
+                    if (host != null)
+                        template.Children.Add(new HostViewModel(template, host, false) { Template = template.Model });
+                }
+            }
         }
 
         /// <summary>
@@ -261,13 +282,13 @@ namespace ServerManagerLibrary
             }
         }
 
-        /// <summary>Shows the node's document, opening it once.</summary>
+        /// <summary>Shows the node's document (a monitor's: its history and results), opening it once.</summary>
         public void ViewDoc(TreeNodeViewModel vm)
         {
             var doc = DocumentVMs.FirstOrDefault(d => d.Node == vm);
             if (doc == null)
             {
-                doc = new DocumentViewModel(vm);
+                doc = vm is HostViewModel host && host.IsMonitor ? new MonitorDocViewModel(host) : new DocumentViewModel(vm);
                 DocumentVMs.Add(doc);
             }
             Commands.SetFocusToDocumentView(doc);

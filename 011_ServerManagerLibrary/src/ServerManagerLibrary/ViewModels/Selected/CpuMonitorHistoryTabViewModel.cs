@@ -1,7 +1,24 @@
+using System.Collections.Generic;
+using System.Linq;
+
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (TabItemSelector); it has no members of its own yet.</summary>
-    public class CpuMonitorHistoryTabViewModel : BaseViewModel
+    /// <summary>A CPU monitor's history (ChartViewModelChartControl): the load in percent of each run, with the template's thresholds.</summary>
+    public class CpuMonitorHistoryTabViewModel : BaseChartsTabViewModel<ChartViewModel>
     {
+        public CpuMonitorHistoryTabViewModel(HostViewModel monitorVM) : base(monitorVM) { }
+
+        public override void Load(IList<SResultModel> history)
+        {
+            var model = MonitorVM.Template.TypeModel as CpuMonitorModel;
+            ChartVMs.Clear();
+            var chart = CreateChart<CpuMonitorResultModel>(Resources.CPU, 0, history, r => r.Value);
+            chart.WarningCriteria = model?.WarningThresholdModel;
+            chart.CriticalCriteria = model?.CritcalThresholdModel;
+            chart.MaxValue = 100;
+            ChartVMs.Add(chart);
+        }
+
+        public override string ToString() => Resources.CPU;
     }
 }

@@ -1,7 +1,24 @@
+using System.Collections.Generic;
+using System.Linq;
+
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (TabItemSelector); it has no members of its own yet.</summary>
-    public class MemoryMonitorHistoryTabViewModel : BaseViewModel
+    /// <summary>A memory monitor's history (ChartViewModelChartControl): the memory load in percent of each run, with the template's thresholds.</summary>
+    public class MemoryMonitorHistoryTabViewModel : BaseChartsTabViewModel<ChartViewModel>
     {
+        public MemoryMonitorHistoryTabViewModel(HostViewModel monitorVM) : base(monitorVM) { }
+
+        public override void Load(IList<SResultModel> history)
+        {
+            var model = MonitorVM.Template.TypeModel as MemoryMonitorModel;
+            ChartVMs.Clear();
+            var chart = CreateChart<MemoryMonitorResultModel>(Resources.MEMORY, 1, history, r => r.Load);
+            chart.WarningCriteria = model?.WarningThresholdModel;
+            chart.CriticalCriteria = model?.CritcalThresholdModel;
+            chart.MaxValue = 100;
+            ChartVMs.Add(chart);
+        }
+
+        public override string ToString() => Resources.MEMORY;
     }
 }
