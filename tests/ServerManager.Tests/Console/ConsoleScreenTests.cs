@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using ServerManager.Tests.Service;
 using ServerManagerLibrary;
 using XPlatformShared;
 using XPlatformWindowsShared.Protocols;
@@ -48,16 +49,6 @@ namespace ServerManager.Tests.Console
             var vm = MainViewModel.CreateInstance(new string[0], new Logger());
             await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = fixture.User, Pswd = fixture.Password });
             return vm;
-        }
-
-        private static async Task Until(Func<bool> condition, string what)
-        {
-            var until = DateTime.Now.AddSeconds(20);
-            while (!condition())
-            {
-                Assert.True(DateTime.Now < until, what);
-                await Task.Delay(100);
-            }
         }
 
         private static IEnumerable<TreeNodeViewModel> Nodes(TreeNodeViewModel node) => new[] { node }.Concat(node.Children.SelectMany(Nodes));
@@ -110,14 +101,14 @@ namespace ServerManager.Tests.Console
                 vm.WatchTextLog(new FileInfo(log), new EntryPatternModel(), false);
                 var doc = vm.DocumentVMs.OfType<RealTimeTextLogDocViewModel>().Single();
                 await doc.StartAsync();
-                await Until(() => doc.ItemVMs.Count == 3, "The three lines did not arrive: " + doc.Error);
+                await SyslogSnmpTests.Poll(() => Task.FromResult(doc), d => d.ItemVMs.Count == 3, "the three lines (error: " + doc.Error + ")", 20);
                 Assert.Equal(new[] { "first entry", "second entry", "third entry" }, doc.ItemVMs.Select(r => r.DisplayValues[1]));
                 Assert.Equal(3, doc.TotalEntryCount);
                 await doc.CloseAsync();
 
                 var missing = new RealTimeTextLogDocViewModel(Environment.MachineName, log + ".missing", new EntryPatternModel(), false);
                 await missing.StartAsync();
-                await Until(() => missing.Error != null, "No error for a log that is not there");
+                await SyslogSnmpTests.Poll(() => Task.FromResult(missing.Error), e => e != null, "an error for a log that is not there", 20);
                 Assert.Empty(missing.ItemVMs);
                 await missing.CloseAsync();
             }
@@ -239,7 +230,7 @@ namespace ServerManager.Tests.Console
                 var completed = false;
                 csv.OnComplete = () => completed = true;
                 await csv.LoadAsync();
-                await Until(() => completed, "The columns were not shown");
+                await SyslogSnmpTests.Poll(() => Task.FromResult(completed), c => c, "the columns to be shown", 20);
                 Assert.Equal(new[] { "Time", "User name, full", "Level" }, csv.Columns.Select(c => c.Name));
                 Assert.Equal("Username,full", csv.Columns[1].Key);
                 Assert.Equal(new[] { "10:00", "Doe, Jane", "Info" }, Assert.Single(csv.ItemVMs).DisplayValues);
