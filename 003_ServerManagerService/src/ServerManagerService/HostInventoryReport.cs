@@ -41,7 +41,8 @@ namespace ServerManagerService
 
             foreach (var hostModel in hostModels)
             {
-                var hostInventory = HostsObject.Instance.GetInventory(hostModel);
+                // A host whose inventory has not been taken yet has none: it gets an empty one.
+                var hostInventory = HostsObject.Instance.GetInventory(hostModel) ?? new HostInventoryModel(hostModel);
                 var monitorStatusModel = HostsObject.Instance.GetHostStatus(hostModel.Id);
 
                 // Missing CPU and memory results are replaced with empty ones so the result model

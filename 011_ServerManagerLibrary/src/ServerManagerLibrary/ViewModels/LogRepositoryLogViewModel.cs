@@ -30,41 +30,60 @@ namespace ServerManagerLibrary
         public override bool IsLastNode => true;
 
         /// <summary>Shows the log's table document, opening it once with the viewer options the console asks for (none opens when they are cancelled).</summary>
-        public override void ViewDetail()
+        public override void ViewDetail() => ViewDetail(null);
+
+        /// <summary>Shows the log's table document, opening it once with the options given (the merge document's), or else those the console asks for.</summary>
+        public void ViewDetail(LogViewerOptionsViewModel optionsVM)
         {
-            var doc = MainViewModel.Instance.DocumentVMs.FirstOrDefault(d => d.Node == this) ?? CreateTableDoc();
+            var doc = MainViewModel.Instance.DocumentVMs.FirstOrDefault(d => d.Node == this && !(d is MergeDocViewModel)) ?? CreateTableDoc(optionsVM);
             if (doc != null)
                 MainViewModel.Instance.ViewDetail(doc, true);
         }
 
-        private DocumentViewModel CreateTableDoc()
+        /// <summary>The viewer options of the log's kind, as they start (the merge document shows them).</summary>
+        public LogViewerOptionsViewModel CreateOptionsVM()
         {
             switch (Model.LogType)
             {
                 case LogTypes.EventLog:
-                    var eventLogOptions = Options(Commands.GetEventLogViewerOptionsViewModel, () => new EventLogViewerOptionsViewModel());
+                    return new EventLogViewerOptionsViewModel();
+                case LogTypes.TextLog:
+                    return new TextLogViewerOptionsViewModel();
+                case LogTypes.SnmpTrap:
+                    return new SnmpTrapViewerOptionsViewModel();
+                default:
+                    return new LogViewerOptionsViewModel(Model.LogType);
+            }
+        }
+
+        private DocumentViewModel CreateTableDoc(LogViewerOptionsViewModel optionsVM)
+        {
+            switch (Model.LogType)
+            {
+                case LogTypes.EventLog:
+                    var eventLogOptions = Options(optionsVM, Commands.GetEventLogViewerOptionsViewModel);
                     return eventLogOptions == null ? null : new EventLogTableDocViewModel(this, eventLogOptions);
                 case LogTypes.Syslog:
-                    var syslogOptions = Options(Commands.GetSyslogViewerOptionsViewModel, () => new LogViewerOptionsViewModel(LogTypes.Syslog));
+                    var syslogOptions = Options(optionsVM, Commands.GetSyslogViewerOptionsViewModel);
                     return syslogOptions == null ? null : new SyslogTableDocViewModel(this, syslogOptions);
                 case LogTypes.TextLog:
-                    var textLogOptions = Options(Commands.GetTextLogViewerOptionsViewModel, () => new TextLogViewerOptionsViewModel());
+                    var textLogOptions = Options(optionsVM, Commands.GetTextLogViewerOptionsViewModel);
                     return textLogOptions == null ? null : new TextLogTableDocViewModel(this, textLogOptions);
                 case LogTypes.GraphAuditLog:
-                    var graphAuditLogOptions = Options(Commands.GetGraphAuditLogViewerOptionsViewModel, () => new LogViewerOptionsViewModel(LogTypes.GraphAuditLog));
+                    var graphAuditLogOptions = Options(optionsVM, Commands.GetGraphAuditLogViewerOptionsViewModel);
                     return graphAuditLogOptions == null ? null : new GraphAuditLogTableDocViewModel(this, graphAuditLogOptions);
                 case LogTypes.SnmpTrap:
-                    var snmpTrapOptions = Options(Commands.GetSnmpTrapViewerOptionsViewModel, () => new SnmpTrapViewerOptionsViewModel());
+                    var snmpTrapOptions = Options(optionsVM, Commands.GetSnmpTrapViewerOptionsViewModel);
                     return snmpTrapOptions == null ? null : new SnmpTrapTableDocViewModel(this, snmpTrapOptions);
                 case LogTypes.Monitor:
-                    var monitorOptions = Options(Commands.GetMonitorViewerOptionsViewModel, () => new LogViewerOptionsViewModel(LogTypes.Monitor));
+                    var monitorOptions = Options(optionsVM, Commands.GetMonitorViewerOptionsViewModel);
                     return monitorOptions == null ? null : new MonitorTableDocViewModel(this, monitorOptions);
                 default:
                     throw new NotSupportedException(Model.LogType.ToString());
             }
         }
 
-        /// <summary>The options the console asks the user for (null when cancelled); the defaults where the console asks nothing.</summary>
-        private T Options<T>(Func<object, T> ask, Func<T> defaults) where T : LogViewerOptionsViewModel => ask != null ? ask(this) : defaults();
+        /// <summary>The options given; else those the console asks the user for (null when cancelled); the defaults where the console asks nothing.</summary>
+        private T Options<T>(LogViewerOptionsViewModel given, Func<object, T> ask) where T : LogViewerOptionsViewModel => given as T ?? (ask != null ? ask(this) : (T)CreateOptionsVM());
     }
 }

@@ -11,8 +11,8 @@ namespace ServerManagerLibrary
     /// <summary>
     /// What the console's shell asks of the session besides the explorer: the documents it opens,
     /// the start-up steps (evaluation, Server Manager 2018, start-up windows), the service menu and
-    /// the configuration commands. The documents that are not built yet (issue 16: the paged log
-    /// viewers, the merge, the start-up wizard, ...) throw NotSupportedException when asked for,
+    /// the configuration commands. The documents that are not built yet (issue 16: the merge of a
+    /// node that is not a log, the start-up wizard, ...) throw NotSupportedException when asked for,
     /// which the shell shows.
     /// </summary>
     public partial class MainViewModel
@@ -112,12 +112,21 @@ namespace ServerManagerLibrary
         /// <summary>The data providers to pick logs from.</summary>
         public DataProvidersViewModel GetDataProviderViewModels(object sender) => DataProviderVMs;
 
-        public void ViewMergeDoc(TreeNodeViewModel vm) => throw NotBuilt(nameof(ViewMergeDoc));
+        /// <summary>
+        /// The merge document of an explorer node (Ctrl+M): for a log of a data provider, the viewer options of its kind,
+        /// which OK takes to open the log's table document; opened once. No other node carries a log (not built yet).
+        /// </summary>
+        public void ViewMergeDoc(TreeNodeViewModel vm)
+        {
+            if (!(vm is LogRepositoryLogViewModel log))
+                throw NotBuilt(nameof(ViewMergeDoc));
+            ViewDetail(DocumentVMs.OfType<MergeDocViewModel>().FirstOrDefault(d => d.Node == vm) ?? new MergeDocViewModel(vm, log.CreateOptionsVM()), true);
+        }
 
         /// <summary>
         /// Runs the report in the service now (the reports object's ExecuteAndWait) and shows what it produced in a
-        /// report document: a table report's tables (a log report's entries come as one), a summary report's groups; the
-        /// documents of the other report contents (host inventory) are not built yet.
+        /// report document: a table report's tables (a log report's entries come as one), a summary report's groups, a
+        /// host inventory report's hosts.
         /// </summary>
         public async Task ExecuteReport(ReportViewModel vm)
         {
@@ -129,6 +138,9 @@ namespace ServerManagerLibrary
                     break;
                 case SummaryReportContentModel summaryContent:
                     ViewDetail(new SummaryReportContentViewModel(vm.Model, summaryContent), true);
+                    break;
+                case HostInventoryReportContentModel inventoryContent:
+                    ViewDetail(new HostInventoryReportContentViewModel(vm.Model, inventoryContent), true);
                     break;
                 default:
                     throw NotBuilt(content?.GetType().Name ?? nameof(ExecuteReport));
@@ -178,7 +190,8 @@ namespace ServerManagerLibrary
 
         public void OpenErrors(bool activate) => throw NotBuilt(nameof(OpenErrors));
 
-        public void OpenReports() => throw NotBuilt(nameof(OpenReports));
+        /// <summary>Shows the reports running now, opening the document once.</summary>
+        public void OpenReports() => ViewDetail(DocumentVMs.OfType<RunningReportsDocViewModel>().FirstOrDefault() ?? new RunningReportsDocViewModel(), true);
 
         /// <summary>Shows the monitors running now, opening the document once.</summary>
         public void OpenMonitors() => ViewDetail(DocumentVMs.OfType<RunningMonitorsDocViewModel>().FirstOrDefault() ?? new RunningMonitorsDocViewModel(), true);

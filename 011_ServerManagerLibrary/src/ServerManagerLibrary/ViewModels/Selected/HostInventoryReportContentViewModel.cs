@@ -9,21 +9,30 @@ namespace ServerManagerLibrary
 {
     /// <summary>
     /// The inventory of the service's hosts as a table (the dashboard's host inventory tab, HostInventoryDataGridContainerView):
-    /// the hosts read from the hosts object, each with the inventory its GetInventory gives, in the columns the report's
-    /// HostInventoryReportModel turns on.
+    /// the hosts read from the hosts object, each with the inventory its GetInventory gives, or the hosts and inventories a
+    /// host inventory report's run gave (its report document), in the columns the report's HostInventoryReportModel turns on.
     /// </summary>
-    public class HostInventoryReportContentViewModel : BaseViewModel, IComplete, IDataTable, IReportContentViewModel, IDisposable
+    public class HostInventoryReportContentViewModel : DocumentViewModel, IComplete, IDataTable, IReportContentViewModel, IDisposable
     {
-        public HostInventoryReportContentViewModel(ReportModel reportModel)
+        public HostInventoryReportContentViewModel(ReportModel reportModel) : base(null)
         {
             ReportModel = reportModel;
             OptionsVM = new HostInventoryReportPropertiesViewModel(TypeModel);
+        }
+
+        /// <summary>The content a run of the report gave (the reports object's ExecuteAndWait).</summary>
+        public HostInventoryReportContentViewModel(ReportModel reportModel, HostInventoryReportContentModel contentModel) : this(reportModel)
+        {
+            ContentModel = contentModel;
         }
 
         /// <summary>The dashboard's own report: not stored, with the default columns.</summary>
         public HostInventoryReportContentViewModel() : this(new ReportModel { Name = Resources.HOST_INVENTORY, TypeModel = new HostInventoryReportModel() }) { }
 
         public ReportModel ReportModel { get; }
+
+        /// <summary>The hosts and inventories of a report's run; null reads them from the hosts object.</summary>
+        public HostInventoryReportContentModel ContentModel { get; }
 
         public HostInventoryReportModel TypeModel => (HostInventoryReportModel)ReportModel.TypeModel;
 
@@ -46,17 +55,20 @@ namespace ServerManagerLibrary
         /// <summary>Tells the views that the columns or the rows changed.</summary>
         public void NotifyPropertiesChanged() => NotifyPropertyChanged(string.Empty);
 
-        /// <summary>Reads the hosts and their inventories again and shows them.</summary>
+        /// <summary>Reads the hosts and their inventories again (a report's content: shows its own again) and shows them.</summary>
         public async Task RefreshAsync()
         {
             IsWaitingForResult = true;
             try
             {
-                var hosts = (HostModel[])await MainViewModel.Instance.InvokeAsync(HostsViewModel.OBJECT_ID, "Read") ?? new HostModel[0];
                 var columns = Columns().Where(c => c.Enabled).ToList();
                 var table = new DataTableEx(ReportModel.Name);
                 foreach (var column in columns)
                     table.AddColumn(column.Name, column.Type);
+                // The service has left out the hosts the report hides.
+                foreach (var result in ContentModel?.ResultModels ?? new List<HostInventoryReportResultModel>())
+                    table.Rows.Add(new DataRowEx(table, columns.Select(c => c.Value(result.Host, result.Inventory ?? new HostInventoryModel(result.Host)))));
+                var hosts = ContentModel != null ? new HostModel[0] : (HostModel[])await MainViewModel.Instance.InvokeAsync(HostsViewModel.OBJECT_ID, "Read") ?? new HostModel[0];
                 foreach (var host in hosts.OrderBy(h => h.Name))
                 {
                     var inventory = (HostInventoryModel)await MainViewModel.Instance.InvokeAsync(HostsViewModel.OBJECT_ID, "GetInventory", host.Id) ?? new HostInventoryModel(host);

@@ -2,7 +2,8 @@ namespace ServerManagerLibrary
 {
     /// <summary>
     /// Merging the logs under an explorer node (MergeDocView): the filter the merged view applies, picked by the log kind
-    /// (LogTypeFilterTemplateSelector shows its control); OK closes the document and shows the node's logs.
+    /// (LogTypeFilterTemplateSelector shows its control); OK closes the document and shows the node's logs (a log node's
+    /// table document with these options).
     /// </summary>
     public class MergeDocViewModel : DocumentViewModel
     {
@@ -16,7 +17,10 @@ namespace ServerManagerLibrary
         public void OK(object sender)
         {
             MainViewModel.Instance.CloseDocumentView(this);
-            Node.ViewDetail();
+            if (Node is LogRepositoryLogViewModel log)
+                log.ViewDetail(OptionsVM);
+            else
+                Node.ViewDetail();
         }
 
         public override string ToString() => Node?.Name;
