@@ -178,6 +178,7 @@ namespace ServerManagerLibrary
                 DocumentVMs.Remove(doc);
         }
 
+        /// <summary>The Server Manager 2018 upgrade document: the service converts the 2018 data only when it starts, and none of its objects' methods does it; not built.</summary>
         public void DisplayServerManager2018Doc() => throw NotBuilt(nameof(DisplayServerManager2018Doc));
 
         public void DisplayServerManagerImport2018Doc() => ViewDetail(new ServerManager2018ImportDocViewModel(), true);
@@ -188,6 +189,7 @@ namespace ServerManagerLibrary
         /// <summary>Shows the syslog messages of every host as the service receives them, opening the document once.</summary>
         public void OpenSyslog() => ViewDetail(DocumentVMs.OfType<RealTimeSyslogDocViewModel>().FirstOrDefault(d => d.Host == "") ?? new RealTimeSyslogDocViewModel(""), true);
 
+        /// <summary>The errors document (ErrorReportDocViewModel): no view of it and no service method that serves it; not built.</summary>
         public void OpenErrors(bool activate) => throw NotBuilt(nameof(OpenErrors));
 
         /// <summary>Shows the reports running now, opening the document once.</summary>
@@ -272,7 +274,7 @@ namespace ServerManagerLibrary
             await LoadExplorerAsync();
         }
 
-        /// <summary>The service has no configuration backup yet; asking for one throws.</summary>
+        /// <summary>The service has no configuration backup or restore yet (no object method reads or replaces its configuration); asking for one throws.</summary>
         public Task<byte[]> BackupConfigurationAsync(string outputDirectory) => throw NotBuilt(nameof(BackupConfigurationAsync));
 
         public Task RestoreBackupConfigurationAsync(string fileName) => throw NotBuilt(nameof(RestoreBackupConfigurationAsync));
