@@ -289,8 +289,56 @@ namespace ServerManagerLibrary
             InvokeAsync(LOG_REPOSITORY_OBJECT_ID, "ImportEvtFile", fileNames, false, !string.IsNullOrEmpty(host), host ?? "", "", 0u).FireAndForget();
         }
 
-        /// <summary>Tests an entry pattern on a log file of the host; not built yet (issue 16).</summary>
-        public Task Test(HostModel hostModel, string fileName, bool verbose, EntryPatternModel model, Action<int, Level, string, int> onProgress) => throw NotBuilt(nameof(Test));
+        /// <summary>
+        /// Tests an entry pattern on a log file of the host (a path or a mask): the service's file system object reads the
+        /// first entries of the file as the pattern splits them and reports the file found, each entry and the count or the
+        /// error as its progress, which it writes to its log with the caller. The lines of that object for this user that the
+        /// log object sends go to onProgress; the test ends with its last line (the count or the error). A mask that finds
+        /// no file throws the service's error. The service's test has no verbose mode: every line is passed.
+        /// </summary>
+        public async Task Test(HostModel hostModel, string fileName, bool verbose, EntryPatternModel model, Action<int, Level, string, int> onProgress)
+        {
+            var prefix = objects.TryGetValue(SelectFileViewModel.FILE_SYSTEM_OBJECT_ID, out var fileSystem) ? fileSystem.ObjectInterface.Name + " - " : null;
+            var done = new TaskCompletionSource<bool>();
+            void OnLine(Level level, string line)
+            {
+                var user = line.LastIndexOf("  User: ", StringComparison.Ordinal);
+                if (prefix == null || !line.StartsWith(prefix, StringComparison.Ordinal) || user < 0 || !line.Substring(user).Contains(IpcServerModel.User + "  IP: "))
+                    return;
+                onProgress?.Invoke(0, level, line.Substring(prefix.Length, user - prefix.Length), 0);
+                if (level == Level.Success || level == Level.Warning)
+                    done.TrySetResult(true);
+            }
+
+            var hasLog = HasObject(ServerOutputViewModel.LOG_OBJECT_ID);
+            uint logEventId = 0, logEventsId = 0;
+            if (hasLog)
+            {
+                logEventId = await SubscribeAsync(ServerOutputViewModel.LOG_OBJECT_ID, "LogEvent", args => OnLine((Level)(byte)args[0], (string)args[1]));
+                logEventsId = await SubscribeAsync(ServerOutputViewModel.LOG_OBJECT_ID, "LogEvents", args =>
+                {
+                    var levels = (byte[])args[0];
+                    var messages = (string[])args[1];
+                    for (var i = 0; i < messages.Length; i++)
+                        OnLine((Level)levels[i], messages[i]);
+                });
+            }
+            try
+            {
+                await InvokeAsync(SelectFileViewModel.FILE_SYSTEM_OBJECT_ID, "Test", hostModel.Id, fileName, model);
+                // The log object sends its lines in batches after the call has returned.
+                if (hasLog)
+                    await Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                if (hasLog)
+                {
+                    await UnSubscribeAsync(ServerOutputViewModel.LOG_OBJECT_ID, logEventId);
+                    await UnSubscribeAsync(ServerOutputViewModel.LOG_OBJECT_ID, logEventsId);
+                }
+            }
+        }
 
         #endregion
 
