@@ -256,13 +256,17 @@ namespace ServerManagerService
 
         /// <summary>
         /// An export package the console sent (File, Import): its templates and what they refer to,
-        /// reports and hosts are imported (ImportService). A failure goes back to the console.
+        /// reports and hosts are imported (ImportService); a zip of a Server Manager 2018 data folder
+        /// (File, Import Server Manager 2018) is upgraded. A failure goes back to the console.
         /// </summary>
         public override void OnStreamUploaded(SessionBase session, ushort commandId, System.IO.FileInfo fi, uint userCommand, string fileName)
         {
             try
             {
-                new ImportService(new Sender(session), Log).Execute(fi);
+                if (fileName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
+                    new ServerManager2018UpgradeService(new Sender(session), Log).Execute(fi);
+                else
+                    new ImportService(new Sender(session), Log).Execute(fi);
             }
             finally
             {

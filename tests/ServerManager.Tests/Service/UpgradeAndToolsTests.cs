@@ -34,12 +34,12 @@ namespace ServerManager.Tests.Service
 
         /// <summary>
         /// A 2018 data folder (a host, a ping template and their link, in the 2018 .dat format) is
-        /// upgraded at the start: the host, the template with its settings and the link are read back
+        /// upgraded at the start, and again when the console imports it: the host, the template with its settings and the link are read back
         /// through the objects. The upgrade also overwrites the mail, SNMP trap and syslog settings,
         /// so the test puts back what the service had.
         /// </summary>
         [Fact]
-        public async Task OldDataFolderIsUpgradedAtStart()
+        public async Task OldDataFolderIsUpgradedAtStartAndFromTheConsole()
         {
             string user = "upg" + Guid.NewGuid().ToString("N").Substring(0, 8), password = Guid.NewGuid().ToString("N");
             WinAuthUserStore.SetUser(Path.Combine(DataDirectory, "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
@@ -114,6 +114,16 @@ namespace ServerManager.Tests.Service
                         Assert.DoesNotContain((TemplateModel[])await roap.InvokeMethodAsync(templates, "Read", new object[] { this }), t => t.Name == name + "-ftp");
                         var links = (AssignmentsModel)await roap.InvokeMethodAsync(hosts, "ReadHostTemplateLinks", new object[] { this });
                         Assert.Contains(template.Id, links.Links[host.Id]);
+                        await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
+
+                        // File, Import Server Manager 2018: the console sends the folder, and the service upgrades it again.
+                        var vm = MainViewModel.CreateInstance(new string[0], new XPlatformShared.Logger());
+                        await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = user, Pswd = password });
+                        await new ServerManager2018ImportDocViewModel().ExecuteAsync(legacyDirectory);
+                        await vm.CloseAsync();
+                        host = ((HostModel[])await roap.InvokeMethodAsync(hosts, "Read", new object[] { this })).Single(h => h.Name == name);
+                        template = ((TemplateModel[])await roap.InvokeMethodAsync(templates, "Read", new object[] { this })).Single(t => t.Name == name);
                         await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
                         await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id });
                     }

@@ -280,7 +280,7 @@ namespace ServerManagerLibrary
         public Task RestoreBackupConfigurationAsync(string fileName) => throw NotBuilt(nameof(RestoreBackupConfigurationAsync));
 
         /// <summary>
-        /// Sends an export package to the service's templates object, which imports it, then shows
+        /// Sends an export package (or a zip of a 2018 data folder) to the service's templates object, which imports it, then shows
         /// the explorer again.
         /// </summary>
         public async Task ImportAsync(string fileName)

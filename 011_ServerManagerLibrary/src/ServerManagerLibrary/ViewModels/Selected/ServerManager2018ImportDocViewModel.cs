@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using System.Threading.Tasks;
+using XPlatformShared.IO;
 
 namespace ServerManagerLibrary
 {
@@ -10,12 +13,20 @@ namespace ServerManagerLibrary
         /// <summary>The folder imported from, once picked.</summary>
         public string Path { get; private set; }
 
-        /// <summary>Imports the configuration files of the folder into the service.</summary>
-        public Task ExecuteAsync(string path)
+        /// <summary>Imports the configuration files of the folder into the service: they are sent as one zip, which the service upgrades.</summary>
+        public async Task ExecuteAsync(string path)
         {
             Path = path;
             NotifyPropertyChanged(nameof(Path));
-            return MainViewModel.Instance.ImportAsync(path);
+            var zip = XFile.Compress(System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N")), Directory.GetFiles(path));
+            try
+            {
+                await MainViewModel.Instance.ImportAsync(zip);
+            }
+            finally
+            {
+                File.Delete(zip);
+            }
         }
 
         public override string ToString() => Resources.IMPORT_SERVER_MANAGER_2018;
