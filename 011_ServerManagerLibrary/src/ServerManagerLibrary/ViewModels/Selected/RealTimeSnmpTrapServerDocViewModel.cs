@@ -1,5 +1,3 @@
-using System;
-using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using XPlatformShared.Data;
 
@@ -10,17 +8,13 @@ namespace ServerManagerLibrary
     /// of the host (an empty host: of every host) that pass the filter, to this subscription. Its columns are those of the
     /// service's trap tables.
     /// </summary>
-    public class RealTimeSnmpTrapServerDocViewModel : DocumentViewModel, IComplete, IDataTable, IRealTimeDocViewModel, IDisposable
+    public class RealTimeSnmpTrapServerDocViewModel : BaseRealTimeLogDocViewModel<SnmpTrapEntry>
     {
         /// <summary>The service's SNMP trap object.</summary>
         public const string OBJECT_ID = "403F99B5E06F478788F245095B343549";
 
-        private uint subscriptionId;
-
-        public RealTimeSnmpTrapServerDocViewModel(string host) : base(null)
+        public RealTimeSnmpTrapServerDocViewModel(string host) : base(OBJECT_ID, "UnSubscribeFromSnmpTraps", host, Resources.SNMP_TRAP)
         {
-            Host = host ?? "";
-            DataTable = new DataTableEx(Resources.SNMP_TRAP);
             DataTable.AddColumn("TIME", DataTableDataTypes.DateTime);
             DataTable.AddColumn("HOST", DataTableDataTypes.String);
             DataTable.AddColumn("SNMP_TRAP_OID", DataTableDataTypes.String);
@@ -29,61 +23,14 @@ namespace ServerManagerLibrary
             DataTable.AddColumn("DATA_TYPE", DataTableDataTypes.String);
         }
 
-        /// <summary>The host whose traps are shown; empty for every host.</summary>
-        public string Host { get; }
-
-        /// <summary>The filter the service applies to the traps' variables; null for none.</summary>
-        public FilterModel FilterModel { get; set; }
-
-        /// <summary>The rows kept; the oldest go first.</summary>
-        public int MaxEntries { get; set; } = LogViewerOptionsViewModel.DEFAULT_PAGE_SIZE;
-
-        public DataTableEx DataTable { get; }
-
-        public ObservableCollection<RowData> ItemVMs { get; } = new ObservableCollection<RowData>();
-
-        public Action OnComplete { get; set; }
-
-        public bool SyncFromState => false;
-
-        public override void InitializationComplete()
+        public override async Task StartAsync()
         {
-            base.InitializationComplete();
-            OnComplete?.Invoke();
-            StartAsync().FireAndForget();
-        }
-
-        /// <summary>Subscribes to the traps the SNMP trap object sends, for the host, with the filter shown.</summary>
-        public async Task StartAsync()
-        {
-            subscriptionId = await MainViewModel.Instance.SubscribeAsync(OBJECT_ID, "TrapReceivedEvent",
-                args => MainViewModel.Instance.Context.Post(x => OnTrapReceived((SnmpTrapEntry[])args[2]), null));
+            subscriptionId = await SubscribeAsync("TrapReceivedEvent", 2);
             await MainViewModel.Instance.InvokeAsync(OBJECT_ID, "SubscribeToSnmpTraps", subscriptionId, Host);
             await MainViewModel.Instance.InvokeAsync(OBJECT_ID, "ReadSetFilter", subscriptionId, FilterModel);
         }
 
-        /// <summary>Adds a trap's variables, keeping the newest MaxEntries rows.</summary>
-        public void OnTrapReceived(SnmpTrapEntry[] entries)
-        {
-            foreach (var entry in entries)
-            {
-                var row = new DataRowEx(DataTable, new object[] { entry.DateTime, entry.Host, entry.TrapOid, entry.Oid, entry.Value, entry.DataType.ToString() });
-                DataTable.Rows.Add(row);
-                ItemVMs.Add(new RowData(row));
-            }
-            while (ItemVMs.Count > MaxEntries)
-            {
-                DataTable.Rows.Remove(ItemVMs[0].Row);
-                ItemVMs.RemoveAt(0);
-            }
-        }
-
-        /// <summary>The document closed: the subscription ends.</summary>
-        public void Dispose()
-        {
-            if (MainViewModel.Instance.IsConnected)
-                MainViewModel.Instance.InvokeAsync(OBJECT_ID, "UnSubscribeFromSnmpTraps", subscriptionId).FireAndForget();
-        }
+        protected override object[] ToRow(SnmpTrapEntry entry) => new object[] { entry.DateTime, entry.Host, entry.TrapOid, entry.Oid, entry.Value, entry.DataType.ToString() };
 
         public override string ToString() => string.IsNullOrEmpty(Host) ? Resources.SNMP_TRAP : Resources.SNMP_TRAP + " - " + Host;
     }
