@@ -67,7 +67,7 @@ namespace ServerManagerService
             {
                 hosts[((Sender)sender).Session] = hostModel;
             }
-            var inventoryModel = HostsObject.Instance.GetInventory(hostModel) ?? new HostInventoryModel(hostModel);
+            var inventoryModel = HostsObject.Instance.GetInventory(hostModel);
             inventoryModel.LastConnection = DateTime.Now;
             HostsObject.Instance.Set(hostModel, inventoryModel);
             Log(sender, Level.Info, Resources.AGENT_SESSION_STARTED, new Dictionary<string, object>

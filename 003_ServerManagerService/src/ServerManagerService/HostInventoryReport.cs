@@ -41,8 +41,7 @@ namespace ServerManagerService
 
             foreach (var hostModel in hostModels)
             {
-                // A host whose inventory has not been taken yet has none: it gets an empty one.
-                var hostInventory = HostsObject.Instance.GetInventory(hostModel) ?? new HostInventoryModel(hostModel);
+                var hostInventory = HostsObject.Instance.GetInventory(hostModel);
                 var monitorStatusModel = HostsObject.Instance.GetHostStatus(hostModel.Id);
 
                 // Missing CPU and memory results are replaced with empty ones so the result model

@@ -546,9 +546,10 @@ namespace ServerManagerService
             return GetInventory(Get(hostId));
         }
 
+        /// <summary>The host's inventory; an empty one while none has been taken.</summary>
         public HostInventoryModel GetInventory(HostModel hostModel)
         {
-            return GetHostState(hostModel).Model;
+            return GetHostState(hostModel).Model ?? new HostInventoryModel(hostModel);
         }
 
         /// <summary>

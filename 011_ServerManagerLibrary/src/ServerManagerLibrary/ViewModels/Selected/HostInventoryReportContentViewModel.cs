@@ -67,11 +67,11 @@ namespace ServerManagerLibrary
                     table.AddColumn(column.Name, column.Type);
                 // The service has left out the hosts the report hides.
                 foreach (var result in ContentModel?.ResultModels ?? new List<HostInventoryReportResultModel>())
-                    table.Rows.Add(new DataRowEx(table, columns.Select(c => c.Value(result.Host, result.Inventory ?? new HostInventoryModel(result.Host)))));
+                    table.Rows.Add(new DataRowEx(table, columns.Select(c => c.Value(result.Host, result.Inventory))));
                 var hosts = ContentModel != null ? new HostModel[0] : (HostModel[])await MainViewModel.Instance.InvokeAsync(HostsViewModel.OBJECT_ID, "Read") ?? new HostModel[0];
                 foreach (var host in hosts.OrderBy(h => h.Name))
                 {
-                    var inventory = (HostInventoryModel)await MainViewModel.Instance.InvokeAsync(HostsViewModel.OBJECT_ID, "GetInventory", host.Id) ?? new HostInventoryModel(host);
+                    var inventory = (HostInventoryModel)await MainViewModel.Instance.InvokeAsync(HostsViewModel.OBJECT_ID, "GetInventory", host.Id);
                     if (TypeModel.HideErrorResults && !string.IsNullOrEmpty(inventory.LastError))
                         continue;
                     if (TypeModel.HideInfoResults && string.IsNullOrEmpty(inventory.LastError))
