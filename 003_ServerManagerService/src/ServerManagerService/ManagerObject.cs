@@ -246,12 +246,19 @@ namespace ServerManagerService
             }
         }
 
-        private void Run(BaseMonitor monitor)
+        /// <summary>Starts the monitor unless one of its pair runs already (checked and added in one step); false then.</summary>
+        private bool Run(BaseMonitor monitor)
         {
             if (monitor == null)
-                return;
-            AddMonitor(monitor);
+                return false;
+            lock (running)
+            {
+                if (IsRunning(monitor))
+                    return false;
+                running.Add(monitor);
+            }
             Task.Run(() => monitor.ExecuteAsync(null));
+            return true;
         }
 
         /// <summary>Asks for a pass of every monitor's timer now (after a change of assignments or templates).</summary>
@@ -333,10 +340,9 @@ namespace ServerManagerService
             if (templateModel.IsAgentTemplate)
                 throw new Exception(Resources.TEMPLATE_AGENT_MANUAL_EXECUTION_ERROR);
             var monitor = MonitorFactory.Create(hostModel, templateModel, DateTime.Now, MonitorsObject.Instance);
-            if (IsRunning(monitor))
-                throw new Exception(Resources.ALREADY_RUNNING);
             monitor.Sender = sender;
-            Run(monitor);
+            if (!Run(monitor))
+                throw new Exception(Resources.ALREADY_RUNNING);
         }
 
         /// <summary>
