@@ -66,6 +66,15 @@ namespace ServerManagerService
             db.BeginTransaction();
         }
 
+        /// <summary>Like StartSession, the archive's index row and table are made first (a new archive has none).</summary>
+        public override void StartArchiveSession(DateTime oldesdDT, DateTime latestDT)
+        {
+            Open(oldesdDT, latestDT);
+            AddLogToIndex();
+            CreateTable();
+            db.BeginTransaction();
+        }
+
         /// <summary>
         /// Insertion strings are kept (as UTF-16 strings, each ended by two zero bytes) only when
         /// the entry has no message of its own.
