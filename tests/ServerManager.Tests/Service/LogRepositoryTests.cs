@@ -356,9 +356,7 @@ namespace ServerManager.Tests.Service
                 templates = t;
                 hosts = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == HOSTS_OBJECT_ID);
                 filters = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == FILTERS_OBJECT_ID);
-                var monitors = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == MONITORS_OBJECT_ID);
                 var providers = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == DATA_PROVIDERS_OBJECT_ID);
-                var repository = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == LOG_REPOSITORY_OBJECT_ID);
                 primary = ((DataProviderModel[])await roap.InvokeMethodAsync(providers, "Read", new object[] { this })).Single(p => p.TypeModel.Role == DataProviderRoleTypes.Primary);
                 archive = ((DataProviderModel[])await roap.InvokeMethodAsync(providers, "Read", new object[] { this })).Single(p => p.TypeModel.Role == DataProviderRoleTypes.Archive);
 
@@ -386,49 +384,13 @@ namespace ServerManager.Tests.Service
                 retention = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, new TemplateModel(TemplateTypes.LogBackup) { Name = name + " retention", TypeModel = policy } });
                 Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, retention.Id }));
 
-                // The template also runs on its own schedule: a run is awaited, then the rows are read.
-                async Task Run()
-                {
-                    var started = DateTime.Now;
-                    await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, retention.Id } });
-                    for (var deadline = DateTime.Now.AddSeconds(30); ; await Task.Delay(200))
-                    {
-                        var results = (SResultModel[])await roap.InvokeMethodAsync(monitors, "GetResultModels", new object[] { this, host.Id, retention.Id });
-                        var result = results.Select(s => s.ResultModel).OfType<BaseCollectionResultModel>().SelectMany(m => m.ResultItems).Select(s => s.ResultModel).OfType<TextLogRetentionResultModel>().FirstOrDefault(i => i.EndTime >= started);
-                        if (result != null)
-                        {
-                            Assert.True(result.Exception == null, result.Exception?.ToString());
-                            return;
-                        }
-                        Assert.True(DateTime.Now < deadline, "The retention gave no result");
-                    }
-                }
-                async Task<string[]> Read(DataProviderModel store = null)
-                {
-                    var response = (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetTextLogTable", new object[] { this, (store ?? primary).Id, name, log, log,
-                        new TextLogReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 10, MoveToPage = 1, ShowInfo = true, ShowWarning = true, ShowCritical = true }, false });
-                    Assert.True(response.DataTable != null, response.Error);
-                    var message = response.DataTable.Columns.FindIndex(c => c.Key == "MESSAGE");
-                    return response.DataTable.Rows.Select(r => (string)r.Cells[message]).ToArray();
-                }
-
-                async Task RunUntil(params string[] expected)
-                {
-                    for (var deadline = DateTime.Now.AddSeconds(30); ; Assert.True(DateTime.Now < deadline, "Retention left " + string.Join(", ", await Read())))
-                    {
-                        await Run();
-                        if ((await Read()).SequenceEqual(expected))
-                            return;
-                    }
-                }
-
-                await RunUntil("new drop", "old keep");
+                await RunRetentionUntil(roap, host, retention, primary, log, LogTypes.TextLog, "new drop", "old keep");
                 policy.FilterId = 0;
                 policy.TruncateOption = TruncateOptionTypes.ArchiveSizeExceedsDays;
                 retention.TypeModel = policy;
                 await roap.InvokeMethodAsync(templates, "Update", new object[] { this, retention });
-                await RunUntil("new drop");
-                Assert.Equal(new[] { "old keep" }, await Read(archive));
+                await RunRetentionUntil(roap, host, retention, primary, log, LogTypes.TextLog, "new drop");
+                Assert.Equal(new[] { "old keep" }, await ReadLog(roap, archive, name, log, LogTypes.TextLog));
             }
             finally
             {
@@ -452,6 +414,131 @@ namespace ServerManager.Tests.Service
                             store.Delete();
                 }
             }
+        }
+
+        /// <summary>
+        /// Retention with the archive option for an event log: rows the test writes into the
+        /// primary store of a consolidated event log, one older than the policy's days and one
+        /// new; the run moves the old row into the archive store and keeps the new one.
+        /// </summary>
+        [Fact]
+        public async Task EventLogRetentionMovesOldRowsToTheArchive()
+        {
+            var id = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string user = "elr" + id, password = Guid.NewGuid().ToString("N");
+            WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), user, null, password, "Administrators");
+            string name = "Event log test " + id, log = "SmsRetention" + id;
+
+            var lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
+            var process = ServiceStartTests.Start(lockFile, new StringBuilder());
+            BaseClient client = null;
+            RemoteObjectAccessProtocolClient roap = null;
+            ObjectInterfaceDefinition templates = null, hosts = null;
+            TemplateModel consolidation = null, retention = null;
+            HostModel host = null;
+            DataProviderModel primary = null, archive = null;
+            try
+            {
+                var (c, r, t) = ServiceStartTests.SignIn(user, password);
+                client = c;
+                roap = r;
+                templates = t;
+                hosts = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == HOSTS_OBJECT_ID);
+                var providers = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == DATA_PROVIDERS_OBJECT_ID);
+                primary = ((DataProviderModel[])await roap.InvokeMethodAsync(providers, "Read", new object[] { this })).Single(p => p.TypeModel.Role == DataProviderRoleTypes.Primary);
+                archive = ((DataProviderModel[])await roap.InvokeMethodAsync(providers, "Read", new object[] { this })).Single(p => p.TypeModel.Role == DataProviderRoleTypes.Archive);
+
+                var eventLogs = new EventLogConsolidationModel();
+                eventLogs.ItemModels.Add(new EventLogConsolidationItemModel(log) { IsApplicationLog = true });
+                consolidation = new TemplateModel(TemplateTypes.LogConsolidation) { Name = name, TypeModel = new LogConsolidationModel { LogType = LogTypes.EventLog, TypeModel = eventLogs } };
+                consolidation = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, consolidation });
+                host = (HostModel)await roap.InvokeMethodAsync(hosts, "Create", new object[] { this, new HostModel("localhost") { Name = name } });
+                Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, consolidation.Id }));
+                var now = DateTime.Now;
+                using (var store = new ServerManagerService.SqliteEventLogDatabase(name, log, (SqliteDataProviderModel)primary.TypeModel, new XPlatformShared.Logger(), CancellationToken.None))
+                {
+                    store.StartSession();
+                    foreach (var (message, date) in new[] { ("old", now.AddDays(-40)), ("new", now.AddHours(-1)) })
+                    {
+                        var entry = new CBEventLogEntry { Host = name, Level = EvriVio.EventLogEntryType.Information, EventIdentifier = 7031, TimeGenerated = date.Ticks };
+                        entry.SetMessage(message);
+                        store.WriteToSession(entry);
+                    }
+                    store.CommitSession();
+                }
+
+                var policy = new LogRetentionModel { MaxDays = 30, TruncateOption = TruncateOptionTypes.ArchiveSizeExceedsDays };
+                retention = (TemplateModel)await roap.InvokeMethodAsync(templates, "Create", new object[] { this, new TemplateModel(TemplateTypes.LogBackup) { Name = name + " retention", TypeModel = policy } });
+                Assert.True((bool)await roap.InvokeMethodAsync(hosts, "AssignTemplateToHost", new object[] { this, host.Id, retention.Id }));
+
+                await RunRetentionUntil(roap, host, retention, primary, log, LogTypes.EventLog, "new");
+                Assert.Equal(new[] { "old" }, await ReadLog(roap, archive, name, log, LogTypes.EventLog));
+            }
+            finally
+            {
+                try
+                {
+                    if (host != null)
+                        await roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id });
+                    if (retention?.Id > 0)
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, retention.Id });
+                    if (consolidation?.Id > 0)
+                        await roap.InvokeMethodAsync(templates, "Delete", new object[] { this, consolidation.Id });
+                }
+                finally
+                {
+                    client?.Close();
+                    ServiceStartTests.Stop(process, lockFile);
+                    foreach (var provider in new[] { primary, archive }.Where(p => p != null))
+                        using (var store = new ServerManagerService.SqliteEventLogDatabase(name, log, (SqliteDataProviderModel)provider.TypeModel, new XPlatformShared.Logger(), CancellationToken.None))
+                            store.Delete();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs the host's retention template until the primary store holds just the expected
+        /// messages, newest first. The template also runs on its own schedule: each run on request
+        /// is awaited, then the rows are read.
+        /// </summary>
+        private async Task RunRetentionUntil(RemoteObjectAccessProtocolClient roap, HostModel host, TemplateModel retention, DataProviderModel primary, string log, LogTypes kind, params string[] expected)
+        {
+            var monitors = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == MONITORS_OBJECT_ID);
+            for (var deadline = DateTime.Now.AddSeconds(30); ; Assert.True(DateTime.Now < deadline, "Retention left " + string.Join(", ", await ReadLog(roap, primary, host.Name, log, kind))))
+            {
+                var started = DateTime.Now;
+                await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, retention.Id } });
+                for (var runDeadline = DateTime.Now.AddSeconds(30); ; await Task.Delay(200))
+                {
+                    var results = (SResultModel[])await roap.InvokeMethodAsync(monitors, "GetResultModels", new object[] { this, host.Id, retention.Id });
+                    var result = results.Select(s => s.ResultModel).OfType<BaseCollectionResultModel>().SelectMany(m => m.ResultItems).Select(s => s.ResultModel).OfType<BaseLogRetentionResultModel>().FirstOrDefault(i => i.EndTime >= started);
+                    if (result != null)
+                    {
+                        Assert.True(result.Exception == null, result.Exception?.ToString());
+                        break;
+                    }
+                    Assert.True(DateTime.Now < runDeadline, "The retention gave no result");
+                }
+                if ((await ReadLog(roap, primary, host.Name, log, kind)).SequenceEqual(expected))
+                    return;
+            }
+        }
+
+        /// <summary>The messages of a text or event log in a store, newest first.</summary>
+        private async Task<string[]> ReadLog(RemoteObjectAccessProtocolClient roap, DataProviderModel store, string host, string log, LogTypes kind)
+        {
+            var repository = roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == LOG_REPOSITORY_OBJECT_ID);
+            var readerParams = kind == LogTypes.TextLog ? new TextLogReaderParams() : (ReaderParams)new EventLogReaderParams();
+            readerParams.PageType = LogViewerPageTypes.Entries;
+            readerParams.XPerPage = 10;
+            readerParams.MoveToPage = 1;
+            readerParams.ShowInfo = readerParams.ShowWarning = readerParams.ShowCritical = true;
+            var response = (TableReadResponse)await roap.InvokeMethodAsync(repository, kind == LogTypes.TextLog ? "GetTextLogTable" : "GetEventLogTable", kind == LogTypes.TextLog
+                ? new object[] { this, store.Id, host, log, log, readerParams, false }
+                : new object[] { this, store.Id, host, log, readerParams, false });
+            Assert.True(response.DataTable != null, response.Error);
+            var message = response.DataTable.Columns.FindIndex(c => c.Key == "MESSAGE");
+            return response.DataTable.Rows.Select(r => (string)r.Cells[message]).ToArray();
         }
 
         /// <summary>
