@@ -26,13 +26,6 @@ namespace ServerManager.Tests.Console
             this.fixture = fixture;
         }
 
-        private async Task<MainViewModel> SignIn()
-        {
-            var vm = MainViewModel.CreateInstance(new string[0], new Logger());
-            await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = fixture.User, Pswd = fixture.Password });
-            return vm;
-        }
-
         private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         /// <summary>
@@ -42,7 +35,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task RunHostInventoryReport_ShowsTheReportsHostsInItsDocument()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             HostModel host = null, other = null;
             ReportModel report = null;
             try
@@ -77,7 +70,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task OpenReports_ShowsAReportWhileTheServiceRunsIt()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             HostModel host = null;
             ReportModel report = null;
             try
@@ -117,7 +110,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task MergeDoc_OfALogNode_OpensTheLogWithTheOptionsChosen()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             string hostName = Unique("merge-"), source = Unique("source-");
             var primary = new SqliteDataProviderModel { Path = Path.Combine(CBPath.CommonApplicationDataPath, "Log Databases", "seltania.db") };
             var asked = 0;

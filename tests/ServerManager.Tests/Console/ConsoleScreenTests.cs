@@ -21,13 +21,24 @@ namespace ServerManager.Tests.Console
         private readonly string lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
         private readonly Process process;
 
-        public StartedServiceFixture()
+        public StartedServiceFixture() : this(null) { }
+
+        /// <summary>The service started with these environment variables set.</summary>
+        protected StartedServiceFixture(IDictionary<string, string> environment)
         {
             WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), User, null, Password, "Administrators");
-            process = Service.ServiceStartTests.Start(lockFile, new StringBuilder());
+            process = Service.ServiceStartTests.Start(lockFile, new StringBuilder(), environment);
         }
 
-        public void Dispose() => Service.ServiceStartTests.Stop(process, lockFile);
+        /// <summary>The console's view model, signed in to the started service as the fixture's user.</summary>
+        public async Task<MainViewModel> SignIn()
+        {
+            var vm = MainViewModel.CreateInstance(new string[0], new Logger());
+            await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = User, Pswd = Password });
+            return vm;
+        }
+
+        public virtual void Dispose() => Service.ServiceStartTests.Stop(process, lockFile);
     }
 
     /// <summary>
@@ -44,20 +55,13 @@ namespace ServerManager.Tests.Console
             this.fixture = fixture;
         }
 
-        private async Task<MainViewModel> SignIn()
-        {
-            var vm = MainViewModel.CreateInstance(new string[0], new Logger());
-            await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = fixture.User, Pswd = fixture.Password });
-            return vm;
-        }
-
         private static IEnumerable<TreeNodeViewModel> Nodes(TreeNodeViewModel node) => new[] { node }.Concat(node.Children.SelectMany(Nodes));
 
         /// <summary>Selecting a report in the explorer shows its history, a page read through the reports object; other nodes have none.</summary>
         [Fact]
         public async Task HistoryTool_ShowsTheSelectedReportsHistoryFromTheService()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             string name = "History test " + Guid.NewGuid().ToString("N").Substring(0, 8);
             ReportModel created = null;
             try
@@ -93,7 +97,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task TextLogViewer_ShowsTheLinesOfTheLogTheServiceReads()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             var log = Path.Combine(Path.GetTempPath(), $"screens-{Guid.NewGuid():N}.log");
             try
             {
@@ -126,7 +130,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task DashboardHostInventory_ListsTheServicesHosts()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             // A host of this machine, whose inventory the service takes without an error.
             string name = System.Net.Dns.GetHostName() + ".inventory-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             HostModel created = null;
@@ -169,7 +173,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task KeyValuesWindow_SavesAddedChangedAndRemovedKeysInTheService()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             uint id = 0;
             try
             {
@@ -214,7 +218,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task LoadCsvColumns_ReadsTheHeaderOfTheFileTheMaskFinds()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             var dir = Path.Combine(Path.GetTempPath(), $"screens-{Guid.NewGuid():N}");
             HostModel created = null;
             try

@@ -15,25 +15,19 @@ using Xunit;
 namespace ServerManager.Tests.Console
 {
     /// <summary>The service started with a private Mono event-log store (MONO_EVENTLOG_TYPE), which this process writes to too.</summary>
-    public class EventLogServiceFixture : IDisposable
+    public class EventLogServiceFixture : StartedServiceFixture
     {
-        public readonly string User = "livelog" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        public readonly string Password = Guid.NewGuid().ToString("N");
-        private readonly string store = Path.Combine(Path.GetTempPath(), "sms-eventlog-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        private static readonly string store = Path.Combine(Path.GetTempPath(), "sms-eventlog-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         private readonly string previous = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
-        private readonly string lockFile = Path.Combine(Path.GetTempPath(), $"sms-test-{Guid.NewGuid():N}.lock");
-        private readonly Process process;
 
-        public EventLogServiceFixture()
+        public EventLogServiceFixture() : base(new Dictionary<string, string> { { "MONO_EVENTLOG_TYPE", "local:" + store } })
         {
-            WinAuthUserStore.SetUser(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvriVio", "Server Manager 2022", "Users.xml"), User, null, Password, "Administrators");
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + store);
-            process = ServiceStartTests.Start(lockFile, new StringBuilder(), new Dictionary<string, string> { { "MONO_EVENTLOG_TYPE", "local:" + store } });
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            ServiceStartTests.Stop(process, lockFile);
+            base.Dispose();
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", previous);
             if (Directory.Exists(store))
                 Directory.Delete(store, true);
@@ -53,13 +47,6 @@ namespace ServerManager.Tests.Console
             this.fixture = fixture;
         }
 
-        private async Task<MainViewModel> SignIn()
-        {
-            var vm = MainViewModel.CreateInstance(new string[0], new Logger());
-            await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = fixture.User, Pswd = fixture.Password });
-            return vm;
-        }
-
         /// <summary>
         /// The real-time event-log document of an application log of "localhost" (a log of a template of the host) shows an
         /// entry written after it opened, with its level, source and event id, and not one of a level it hides (information).
@@ -67,7 +54,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task RealTimeEventLog_ShowsTheNewEntriesOfTheLevelsItShows()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             var id = Guid.NewGuid().ToString("N").Substring(0, 8);
             string log = "SmsLive" + id, source = "SmsLiveSource" + id;
             TemplateModel template = null;
@@ -120,7 +107,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task EntryPatternTest_ReportsTheEntriesTheServiceReadsAndItsError()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             var dir = Path.Combine(Path.GetTempPath(), "entry-pattern-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             HostModel host = null;
             var hostCreated = false;

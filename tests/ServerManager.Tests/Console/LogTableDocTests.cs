@@ -40,8 +40,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task TextLogTableDoc_OpenedFromTheExplorer_ShowsFilteredPagesOfTheStoredLog()
         {
-            var vm = MainViewModel.CreateInstance(new string[0], new Logger());
-            await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = fixture.User, Pswd = fixture.Password });
+            var vm = await fixture.SignIn();
             string name = "Log table " + Guid.NewGuid().ToString("N").Substring(0, 8), word = "ALARM" + Guid.NewGuid().ToString("N").Substring(0, 6);
             var directory = Path.Combine(Path.GetTempPath(), "sms-logtable-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);

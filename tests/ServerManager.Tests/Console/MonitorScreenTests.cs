@@ -29,13 +29,6 @@ namespace ServerManager.Tests.Console
 
         private static System.Collections.Generic.IEnumerable<TreeNodeViewModel> Nodes(TreeNodeViewModel node) => new[] { node }.Concat(node.Children.SelectMany(Nodes));
 
-        private async Task<MainViewModel> SignIn()
-        {
-            var vm = MainViewModel.CreateInstance(new string[0], new Logger());
-            await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = fixture.User, Pswd = fixture.Password });
-            return vm;
-        }
-
         /// <summary>
         /// A monitor's document (its node opened from the explorer) reads the monitor's history once it has run: the CPU
         /// chart has a point per run with the load and the template's thresholds, and its real-time chart and status get the
@@ -46,7 +39,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task MonitorDocument_ShowsTheHistoryAndResultsOfTheMonitor()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
             var dir = Path.Combine(Path.GetTempPath(), "screens-" + tag);
             HostModel host = null;
@@ -181,7 +174,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task RealTimeSyslog_ShowsTheMessagesTheServiceReceivesAndTheServerOutput()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
             var r = new Random();
             var source = IPAddress.Parse($"127.{r.Next(1, 255)}.{r.Next(1, 255)}.{r.Next(1, 255)}");
@@ -242,7 +235,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task RealTimeSnmpTraps_ShowsTheTrapsTheServiceReceives()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
             var r = new Random();
             var source = $"127.{r.Next(1, 255)}.{r.Next(1, 255)}.{r.Next(1, 255)}";
@@ -285,7 +278,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task DashboardLogRepositorySummary_ShowsThePrimaryStore()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             try
             {
                 var primary = ((DataProviderModel[])await vm.InvokeAsync(DataProvidersViewModel.OBJECT_ID, "Read")).Single(p => p.TypeModel.Role == DataProviderRoleTypes.Primary);

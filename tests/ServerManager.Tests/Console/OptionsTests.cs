@@ -25,18 +25,11 @@ namespace ServerManager.Tests.Console
             this.fixture = fixture;
         }
 
-        private async Task<MainViewModel> SignIn()
-        {
-            var vm = MainViewModel.CreateInstance(new string[0], new Logger());
-            await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = fixture.User, Pswd = fixture.Password });
-            return vm;
-        }
-
         /// <summary>The email server, a community and an OID alias changed in the options document are read back when it opens again.</summary>
         [Fact]
         public async Task OptionsDocument_SavesEmailOptionsCommunitiesAndOidAliasesInTheService()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             var email = (EmailOptionsExModel)await vm.InvokeAsync(EmailPropertiesTabItemViewModel.OBJECT_ID, "ReadEx");
             var snmp = (SnmpTrapServerModel)await vm.InvokeAsync(SnmpTrapServerPropertiesTabViewModel.OBJECT_ID, "Read");
             var unique = Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -75,7 +68,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task OptionsDocument_RejectsWhatItsTabsRulesReject()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             try
             {
                 await vm.ViewOptionsDocument();
@@ -131,7 +124,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task EmailDocument_MailsTheTablePageThroughTheService()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             var saved = (EmailOptionsExModel)await vm.InvokeAsync(EmailPropertiesTabItemViewModel.OBJECT_ID, "ReadEx");
             var listener = new TcpListener(IPAddress.Loopback, 31910);
             listener.Start();
@@ -176,7 +169,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task HostPicker_AssignsThePickedHostsToTheTemplateInTheService()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             var unique = Guid.NewGuid().ToString("N").Substring(0, 8);
             HostModel picked = null, other = null;
             TemplateModel template = null;
@@ -221,7 +214,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task ColumnsEditor_SavesTheReportsColumnsInTheService()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             ReportModel created = null;
             try
             {

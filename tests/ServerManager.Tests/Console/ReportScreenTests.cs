@@ -25,13 +25,6 @@ namespace ServerManager.Tests.Console
             this.fixture = fixture;
         }
 
-        private async Task<MainViewModel> SignIn()
-        {
-            var vm = MainViewModel.CreateInstance(new string[0], new Logger());
-            await vm.Connect(new IpcServerModel { Name = "local", Host = "127.0.0.1", Port = 21843, User = fixture.User, Pswd = fixture.Password });
-            return vm;
-        }
-
         private static ReportModel DuplicateFilesReport(string folder, bool ignoreMissing)
         {
             var typeModel = new DuplicateFilesReportModel { MatchContentsHash = true, IgnoreFileSystemNotFoundErrors = ignoreMissing };
@@ -50,7 +43,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task RunReport_ShowsTheTableTheServiceProducedInTheReportDocument()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             var folder = Path.Combine(Path.GetTempPath(), $"screens-{Guid.NewGuid():N}");
             HostModel host = null;
             ReportModel duplicates = null, missing = null;
@@ -105,7 +98,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task RunSummaryReport_ShowsEachHostsMonitorsInTheReportDocument()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             string name = "Summary screen " + Guid.NewGuid().ToString("N").Substring(0, 8);
             HostModel host = null;
             TemplateModel template = null;
@@ -147,7 +140,7 @@ namespace ServerManager.Tests.Console
         [Fact]
         public async Task RunEventLogReport_ShowsTheStoredEntriesInTheReportDocument()
         {
-            var vm = await SignIn();
+            var vm = await fixture.SignIn();
             string hostName = "screens-" + Guid.NewGuid().ToString("N").Substring(0, 8), source = "source-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             var primary = new SqliteDataProviderModel { Path = Path.Combine(CBPath.CommonApplicationDataPath, "Log Databases", "seltania.db") };
             HostModel host = null;
