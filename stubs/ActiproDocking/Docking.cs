@@ -1,7 +1,7 @@
 // Stand-in for Actipro's WPF docking (ActiproSoftware.Windows.Controls.Docking: DockSite, Workspace, DockingWindow,
 // ToolWindow, DockSiteLayoutSerializer), a paid library that no registry here serves. Only the members the
 // console (005_ServerManager) uses. The dock site shows its tool windows in a column on the left and its
-// documents as tabs; the layout serializer keeps which tool windows are open, not where they dock.
+// documents as tabs, each with a close button; the layout serializer keeps which tool windows are open, not where they dock.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -163,8 +163,19 @@ namespace ActiproSoftware.Windows.Controls.Docking
                     Documents.Add(new DocumentWindow { Owner = this, DataContext = item, Content = item, ContentTemplateSelector = DocumentItemTemplateSelector });
                 documentTabs.Items.Clear();
                 foreach (var window in Documents)
-                    documentTabs.Items.Add(new TabItem { Header = window.DataContext?.ToString(), Content = window });
+                    documentTabs.Items.Add(new TabItem { Header = Header(window), Content = window });
             }
+        }
+
+        /// <summary>A document's tab: its name and a button that closes it.</summary>
+        private static object Header(DockingWindow window)
+        {
+            var close = new Button { Content = "x", Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(3, 0, 3, 0) };
+            close.Click += (s, e) => window.Close();
+            var header = new StackPanel { Orientation = Orientation.Horizontal };
+            header.Children.Add(new TextBlock { Text = window.DataContext?.ToString() });
+            header.Children.Add(close);
+            return header;
         }
 
         internal void Activate(DockingWindow window)

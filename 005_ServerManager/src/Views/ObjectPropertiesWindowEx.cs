@@ -1,16 +1,15 @@
-using System.Windows.Controls;
+using System.Threading.Tasks;
 using ServerManagerLibrary;
 
 namespace ServerManager.Views
 {
     /// <summary>
     /// The properties of an object edited in a dialog (a filter, an action): its properties
-    /// document; OK keeps the changes. The property views of the documents are not built yet
-    /// (issue 16), so the document shows as its name.
+    /// document in its view; OK stores it through the service and closes once that is done.
     /// </summary>
     public class ObjectPropertiesWindowEx : OkCancelWindow
     {
-        public ObjectPropertiesWindowEx(BaseViewModel vm) : base(vm.ToString(), new ContentControl { Content = vm, MinWidth = 300, MinHeight = 100 })
+        public ObjectPropertiesWindowEx(BaseViewModel vm) : base(vm.ToString(), new PropertiesDocView { DataContext = vm, MinWidth = 400, MinHeight = 300 })
         {
             VM = vm;
             DataContext = vm;
@@ -20,7 +19,14 @@ namespace ServerManager.Views
 
         protected override bool Accept()
         {
-            return true;
+            SaveAsync().FireAndForget();
+            return false;
+        }
+
+        private async Task SaveAsync()
+        {
+            await ((IObjectViewModel)VM).Save(true);
+            DialogResult = true;
         }
     }
 }

@@ -11,7 +11,9 @@ namespace ServerManagerLibrary
         public static string ENABLE => "Enable";
         public static string EXPLORER => "Explorer";
         public static string MONITOR_HIERARCHY => "Monitor Hierarchy";
+        public static string NEW => "New";
         public static string NEW_GROUP => "New Group";
+        public static string PROPERTIES => "Properties";
         public static string REPORTS => "Reports";
         public static string RUN => "Run";
         public static string SCHEDULES => "Schedules";

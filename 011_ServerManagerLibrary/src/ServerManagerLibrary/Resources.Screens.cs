@@ -21,5 +21,13 @@ namespace ServerManagerLibrary
         public static string SNMP_ERROR_INVALID_COMMUNITY_NAME => "A community name cannot be empty or hold spaces.";
         public static string IMPORT_SERVER_MANAGER_2018 => "Import Server Manager 2018";
         public static string OPTIONS => "Options";
+        public static string GENERAL => "General";
+        public static string SETTINGS => "Settings";
+        public static string WINDOWS => "Windows";
+        public static string SFTP => "SFTP";
+        public static string FTP => "FTP";
+        public static string SNMP => "SNMP";
+        public static string SSH => "SSH";
+        public static string SSH_SHELL => "SSH Shell";
     }
 }

@@ -223,9 +223,9 @@ namespace ServerManager.Tests.Console
                 created = (ReportModel)await vm.InvokeAsync(ReportsViewModel.OBJECT_ID, "Create", model);
                 await vm.LoadExplorerAsync();
                 vm.ViewDoc(vm.ExplorerNodes.OfType<ReportViewModel>().Single(r => r.Id == created.Id));
-                var doc = vm.DocumentVMs.Single(d => d.Node?.Id == created.Id && d.Node is ReportViewModel);
+                var doc = vm.DocumentVMs.OfType<ReportPropertiesDocViewModel>().Single(d => d.Model.Id == created.Id);
 
-                var columns = new ColumnsViewModelEx(((ILogReportModel)((ReportViewModel)doc.Node).Model.TypeModel).ColumnsModel);
+                var columns = new ColumnsViewModelEx(((ILogReportModel)doc.Model.TypeModel).ColumnsModel);
                 var first = Assert.Single(columns.ItemVMs);
                 Assert.Equal(Resources.COLUMN + 2, columns.Add().Key);
                 var level = columns.Add();

@@ -65,11 +65,12 @@ namespace ServerManagerLibrary
                 await MainViewModel.Instance.LoadExplorerAsync();
         }
 
-        /// <summary>The object's commands: delete (the service's Delete).</summary>
+        /// <summary>The object's commands: its properties (a document, or a dialog for the kinds edited in one) and delete (the service's Delete).</summary>
         public override IEnumerable<MenuItemViewModel> MenuItemVMs
         {
             get
             {
+                yield return new MenuItemViewModel(Resources.PROPERTIES, () => Run(s => Commands.DisplayObjectModelProperties(s)));
                 yield return new MenuItemViewModel(Resources.DELETE, () => MainViewModel.Instance.DeletePrompt(this));
             }
         }

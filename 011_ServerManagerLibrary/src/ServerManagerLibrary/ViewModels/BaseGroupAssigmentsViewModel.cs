@@ -46,6 +46,13 @@ namespace ServerManagerLibrary
 
         public override uint Id => 0;
 
+        /// <summary>New object and new group, under this root.</summary>
+        public override IEnumerable<MenuItemViewModel> MenuItemVMs => new[]
+        {
+            new MenuItemViewModel(Resources.NEW, () => Run(Commands.NewObject)),
+            new MenuItemViewModel(Resources.NEW_GROUP, () => Run(Commands.NewGroup))
+        };
+
         protected abstract OVM CreateObjectViewModel(TreeNodeViewModel parent, OM model);
 
         protected abstract GVM CreateGroupViewModel(TreeNodeViewModel parent, GroupModel model);

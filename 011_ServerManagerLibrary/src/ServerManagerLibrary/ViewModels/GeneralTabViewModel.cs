@@ -5,7 +5,10 @@ using System.Threading.Tasks;
 
 namespace ServerManagerLibrary
 {
-    /// <summary>The general tab of the objects being edited together (templates, reports).</summary>
+    /// <summary>
+    /// The general tab of the objects being edited together (templates, reports): name, description,
+    /// whether they run, their schedule and who they are assigned to.
+    /// </summary>
     public class GeneralTabViewModel : BaseViewModel
     {
         /// <summary>The service's monitors object, which lists the users an audit can be assigned to.</summary>
@@ -14,9 +17,43 @@ namespace ServerManagerLibrary
         public GeneralTabViewModel(IEnumerable<BaseExecutableModel> models)
         {
             Models = new List<BaseExecutableModel>(models);
+            Fields = new ModelFieldsTabViewModel(null, Models, nameof(BaseExecutableModel.Description), nameof(BaseExecutableModel.Enabled), nameof(BaseExecutableModel.RetainHistoryDays)).Fields;
         }
 
         public List<BaseExecutableModel> Models { get; }
+
+        /// <summary>The name of the one object edited; several keep their own names.</summary>
+        public string Name
+        {
+            get => Models.Count == 1 ? Models[0].Name : string.Empty;
+            set
+            {
+                if (Models.Count == 1)
+                    Models[0].Name = value;
+                NotifyPropertyChanged();
+            }
+        }
+
+        public List<ModelFieldViewModel> Fields { get; }
+
+        /// <summary>The schedules the objects can run on.</summary>
+        public ScheduleModel[] Schedules => MainViewModel.Instance.ScheduleVMs.Models;
+
+        /// <summary>The schedule the objects run on; 0 when they differ.</summary>
+        public uint ScheduleId
+        {
+            get
+            {
+                var ids = Models.Select(m => m.SchedulesModel.ScheduleId).Distinct().ToList();
+                return ids.Count == 1 ? ids[0] : 0;
+            }
+            set
+            {
+                foreach (var model in Models)
+                    model.SchedulesModel.ScheduleId = value;
+                NotifyPropertyChanged();
+            }
+        }
 
         /// <summary>The users of the service's domain (or machine) an audit can be assigned to.</summary>
         public ObservableCollection<string> AvailableUsers { get; } = new ObservableCollection<string>();
@@ -45,5 +82,7 @@ namespace ServerManagerLibrary
             foreach (var user in users)
                 AvailableUsers.Add(user);
         }
+
+        public override string ToString() => Resources.GENERAL;
     }
 }

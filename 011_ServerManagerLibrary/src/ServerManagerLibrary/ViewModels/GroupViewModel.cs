@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 namespace ServerManagerLibrary
@@ -27,6 +28,13 @@ namespace ServerManagerLibrary
         }
 
         public override uint Id => Model.Id;
+
+        /// <summary>New object and new group, in this group.</summary>
+        public override IEnumerable<MenuItemViewModel> MenuItemVMs => new[]
+        {
+            new MenuItemViewModel(Resources.NEW, () => Run(Commands.NewObject)),
+            new MenuItemViewModel(Resources.NEW_GROUP, () => Run(Commands.NewGroup))
+        };
 
         public void BeginRename(object sender)
         {

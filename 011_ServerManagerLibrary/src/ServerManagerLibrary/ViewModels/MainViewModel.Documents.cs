@@ -66,24 +66,38 @@ namespace ServerManagerLibrary
             }
         }
 
+        /// <summary>
+        /// Shows the objects picked (Edit Hosts, Edit Monitors): one in its own document, several in one
+        /// document that edits them together (templates of several types: only whether they run).
+        /// </summary>
         public void ViewDocs<T>(IEnumerable<T> vms) where T : TreeNodeViewModel
         {
-            foreach (var vm in vms)
-                ViewDoc(vm);
+            var list = vms.ToList();
+            if (list.Count == 1)
+                ViewDoc(list[0]);
+            else if (list.Count > 1 && list.All(v => v is HostViewModel))
+                ViewDetail(new BatchHostPropertiesDocViewModel(list.Cast<HostViewModel>()), true);
+            else if (list.Count > 1 && list.All(v => v is TemplateViewModel))
+            {
+                var templates = list.Cast<TemplateViewModel>().ToList();
+                ViewDetail(templates.Select(t => t.Model.Type).Distinct().Count() == 1 ? new BatchTemplateDocViewModel(templates) : (DocumentViewModel)new BatchEnabledPropertiesDocViewModel(templates), true);
+            }
         }
 
         /// <summary>The prompt to save a document's unsaved changes before it closes; null when there are none.</summary>
         public string WindowClosing(object content)
         {
-            return content is DocumentViewModel doc && doc.Node is IObjectViewModel vm && vm.IsDirty
-                ? Resources.SAVE_CHANGES_PROMPT.AppendKvp(Resources.NAME, doc.Node.Name)
+            var vm = content as IObjectViewModel ?? (content as DocumentViewModel)?.Node as IObjectViewModel;
+            return vm != null && vm.IsDirty
+                ? Resources.SAVE_CHANGES_PROMPT.AppendKvp(Resources.NAME, content.ToString())
                 : null;
         }
 
-        /// <summary>Stores the object a closing document shows.</summary>
+        /// <summary>Stores the objects a closing document shows.</summary>
         public Task Save(object content)
         {
-            return content is DocumentViewModel doc && doc.Node is IObjectViewModel vm ? vm.Save(true) : Task.CompletedTask;
+            var vm = content as IObjectViewModel ?? (content as DocumentViewModel)?.Node as IObjectViewModel;
+            return vm != null ? vm.Save(true) : Task.CompletedTask;
         }
 
         /// <summary>Opens the document of a new template of the type under the templates root.</summary>

@@ -282,16 +282,36 @@ namespace ServerManagerLibrary
             }
         }
 
-        /// <summary>Shows the node's document (a monitor's: its history and results), opening it once.</summary>
+        /// <summary>
+        /// Shows the node's document, opening it once: a monitor's history and results, an object's
+        /// properties (a copy of its model, stored when saved).
+        /// </summary>
         public void ViewDoc(TreeNodeViewModel vm)
         {
             var doc = DocumentVMs.FirstOrDefault(d => d.Node == vm);
             if (doc == null)
             {
-                doc = vm is HostViewModel host && host.IsMonitor ? new MonitorDocViewModel(host) : new DocumentViewModel(vm);
+                doc = CreateDoc(vm);
                 DocumentVMs.Add(doc);
             }
             Commands.SetFocusToDocumentView(doc);
+        }
+
+        private static DocumentViewModel CreateDoc(TreeNodeViewModel vm)
+        {
+            switch (vm)
+            {
+                case HostViewModel host: return host.IsMonitor ? (DocumentViewModel)new MonitorDocViewModel(host) : new HostPropertiesDocViewModel(host);
+                case TemplateViewModel template: return new TemplatePropertiesDocViewModel(template);
+                case ReportViewModel report: return new ReportPropertiesDocViewModel(report);
+                case FilterViewModel filter: return new FilterPropertiesDocViewModel(filter);
+                case ActionViewModel action: return new ActionPropertiesDocViewModel(action);
+                case ScheduleViewModel schedule: return new SchedulePropertiesDocViewModel(schedule);
+                case DataProviderViewModel dataProvider: return new DataProviderPropertiesDocViewModel(dataProvider);
+                case DirectoryServiceViewModel directoryService: return new DirectoryServicePropertiesDocViewModel(directoryService);
+                case KeyValueTreeViewModel keyValue: return new KeyValuePropertiesDocViewModel(keyValue);
+                default: return new DocumentViewModel(vm);
+            }
         }
 
         #endregion

@@ -96,6 +96,13 @@ namespace ServerManagerLibrary
             return null;
         }
 
+        /// <summary>Runs one of the console's commands on this node.</summary>
+        protected Task Run(System.Action<object> command)
+        {
+            command(this);
+            return Task.CompletedTask;
+        }
+
         /// <summary>Opens the node's document in the console.</summary>
         public virtual void ViewDetail()
         {

@@ -1,7 +1,10 @@
+using System.Collections.Generic;
+
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (TabItemSelector); it has no members of its own yet.</summary>
-    public class CpuPropertiesTabViewModel : BaseViewModel
+    /// <summary>A CPU monitor template's settings (CpuPropertiesControlTemplate).</summary>
+    public class CpuPropertiesTabViewModel : ModelFieldsTabViewModel
     {
+        public CpuPropertiesTabViewModel(IEnumerable<CpuMonitorModel> models) : base(Resources.SETTINGS, models) { }
     }
 }

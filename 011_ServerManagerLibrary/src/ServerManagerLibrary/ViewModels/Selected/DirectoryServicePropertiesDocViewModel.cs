@@ -1,7 +1,8 @@
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (DocumentItemTemplateSelector, PropertiesDocSelector); it has no members of its own yet.</summary>
-    public class DirectoryServicePropertiesDocViewModel : BaseViewModel
+    /// <summary>A directory service's properties: one list of its settings.</summary>
+    public class DirectoryServicePropertiesDocViewModel : PropertiesDocViewModel<DirectoryServiceModel>
     {
+        public DirectoryServicePropertiesDocViewModel(DirectoryServiceViewModel node) : base(node) { }
     }
 }

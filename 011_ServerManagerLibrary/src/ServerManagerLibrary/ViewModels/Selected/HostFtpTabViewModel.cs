@@ -1,7 +1,11 @@
+using System.Collections.Generic;
+using System.Linq;
+
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (HelpContainerTemplateSelector, TabItemSelector); it has no members of its own yet.</summary>
-    public class HostFtpTabViewModel : BaseViewModel
+    /// <summary>How the service reaches the hosts over FTP (the hosts' FtpClientModel).</summary>
+    public class HostFtpTabViewModel : ModelFieldsTabViewModel
     {
+        public HostFtpTabViewModel(IList<HostModel> models) : base(Resources.FTP, models.Select(m => m.FtpClientModel)) { }
     }
 }

@@ -1,7 +1,16 @@
+using System.Collections.Generic;
+using System.Linq;
+
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (HelpContainerTemplateSelector, TabItemSelector); it has no members of its own yet.</summary>
-    public class HostSftpTabViewModel : BaseViewModel
+    /// <summary>How the service reaches a host over SFTP (SftpClientControl edits its SftpClientModel).</summary>
+    public class HostSftpTabViewModel : ModelFieldsTabViewModel
     {
+        public HostSftpTabViewModel(HostModel model) : base(Resources.SFTP, new[] { model.SftpClientModel })
+        {
+            Model = model.SftpClientModel;
+        }
+
+        public SftpClientModel Model { get; }
     }
 }

@@ -1,7 +1,11 @@
+using System.Collections.Generic;
+using System.Linq;
+
 namespace ServerManagerLibrary
 {
-    /// <summary>A view model the console's template selectors pick a view for (HelpContainerTemplateSelector, TabItemSelector); it has no members of its own yet.</summary>
-    public class HostSnmpTabViewModel : BaseViewModel
+    /// <summary>How the service reaches the hosts over SNMP (the hosts' SnmpClientModel).</summary>
+    public class HostSnmpTabViewModel : ModelFieldsTabViewModel
     {
+        public HostSnmpTabViewModel(IList<HostModel> models) : base(Resources.SNMP, models.Select(m => m.SnmpClientModel)) { }
     }
 }

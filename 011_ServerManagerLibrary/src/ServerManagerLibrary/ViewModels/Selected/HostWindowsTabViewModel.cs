@@ -67,5 +67,7 @@ namespace ServerManagerLibrary
 
         /// <summary>Signing in as a user needs the user's name.</summary>
         public bool Validate() => LogonAsUser != true || !string.IsNullOrWhiteSpace(UserName);
+
+        public override string ToString() => Resources.WINDOWS;
     }
 }

@@ -1,6 +1,6 @@
 namespace ServerManagerLibrary
 {
-    /// <summary>A kind of view model the console's template selectors test for (TabItemSelector); it adds no members of its own yet.</summary>
+    /// <summary>A tab shown in the help container (TabItemSelector's HelpContainerControlTemplate), whose HelpContainerTemplateSelector picks its view.</summary>
     public interface IHelpTopic
     {
     }

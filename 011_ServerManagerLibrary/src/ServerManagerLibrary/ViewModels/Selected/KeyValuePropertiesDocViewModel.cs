@@ -1,7 +1,8 @@
 namespace ServerManagerLibrary
 {
-    /// <summary>A properties document (PropertiesDocView) the console's template selectors pick a view for (PropertiesDocSelector); it has no members of its own yet.</summary>
-    public class KeyValuePropertiesDocViewModel : PropertiesDocViewModel
+    /// <summary>A key value's properties: one list of its settings.</summary>
+    public class KeyValuePropertiesDocViewModel : PropertiesDocViewModel<KeyValueModel>
     {
+        public KeyValuePropertiesDocViewModel(KeyValueTreeViewModel node) : base(node) { }
     }
 }

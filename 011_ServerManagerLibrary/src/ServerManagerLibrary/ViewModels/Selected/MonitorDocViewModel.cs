@@ -8,7 +8,7 @@ namespace ServerManagerLibrary
     /// <summary>
     /// A monitor's document (MonitorDocView): a host under one template, with its status and the tabs the template's kind
     /// has (the charts of its history and of its values as they arrive, the disks of a disk space monitor, the files a file
-    /// integrity monitor checked), filled from the service's monitors object.
+    /// integrity monitor checked, a shell on an SSH monitor's host), filled from the service's monitors object.
     /// </summary>
     public class MonitorDocViewModel : DocumentViewModel, IDisposable
     {
@@ -65,6 +65,9 @@ namespace ServerManagerLibrary
                 case TemplateTypes.ServiceMonitor:
                     TabVMs.Add(new Win32ProcessMonitorChartTabViewModel(monitorVM));
                     break;
+                case TemplateTypes.SSH:
+                    TabVMs.Add(new SshShellTabViewModel(monitorVM.Model, monitorVM.Template));
+                    break;
             }
             TabVMs.Add(new MonitorDurationChartTabViewModel(monitorVM));
         }
@@ -105,9 +108,11 @@ namespace ServerManagerLibrary
                     tab.Add(result);
         }
 
-        /// <summary>The document closed: the monitors object stops sending the monitor's results and state changes.</summary>
+        /// <summary>The document closed: the monitors object stops sending the monitor's results and state changes, and a shell opened closes.</summary>
         public void Dispose()
         {
+            foreach (var shell in TabVMs.OfType<SshShellTabViewModel>().Where(s => s.IsInitialized))
+                shell.CloseAsync().FireAndForget();
             if (MainViewModel.Instance.IsConnected)
                 MainViewModel.Instance.InvokeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, "UnSubscribe", subscriptionId).FireAndForget();
             MainViewModel.Instance.UnSubscribeAsync(GeneralTabViewModel.MONITORS_OBJECT_ID, stateSubscriptionId).FireAndForget();

@@ -1,7 +1,8 @@
 namespace ServerManagerLibrary
 {
-    /// <summary>A properties document (PropertiesDocView) the console's template selectors pick a view for (PropertiesDocSelector); it has no members of its own yet.</summary>
-    public class SchedulePropertiesDocViewModel : PropertiesDocViewModel
+    /// <summary>A schedule's properties: one list of its settings.</summary>
+    public class SchedulePropertiesDocViewModel : PropertiesDocViewModel<ScheduleModel>
     {
+        public SchedulePropertiesDocViewModel(ScheduleViewModel node) : base(node) { }
     }
 }

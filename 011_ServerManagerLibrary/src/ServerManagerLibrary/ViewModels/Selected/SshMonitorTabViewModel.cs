@@ -8,7 +8,7 @@ namespace ServerManagerLibrary
     /// The SSH monitor template's tab (ConsoleControl shows it): its test plays the template's script
     /// (SshMonitorModel.Commands) in a shell on a host through the service, and shows the shell's output.
     /// </summary>
-    public class SshMonitorTabViewModel : BaseViewModel
+    public class SshMonitorTabViewModel : BaseViewModel, IHelpTopic
     {
         private CancellationTokenSource cts;
 
@@ -23,6 +23,14 @@ namespace ServerManagerLibrary
 
         /// <summary>Plays the template's script on the host until cancelled (the console sets it once loaded).</summary>
         public Func<HostModel, TemplateModel, CancellationTokenSource, Task> TestScript { get; set; }
+
+        /// <summary>The hosts the script can be tested on.</summary>
+        public HostModel[] Hosts => MainViewModel.Instance.HostVMs.Models;
+
+        /// <summary>The host the Test command plays the script on.</summary>
+        public HostModel Host { get; set; }
+
+        public System.Windows.Input.ICommand TestCommand => new AsyncCommand(() => Test(Host));
 
         /// <summary>Plays the template's script on the host; a test that runs is cancelled first.</summary>
         public async Task Test(HostModel host)
@@ -45,5 +53,7 @@ namespace ServerManagerLibrary
         {
             cts?.Cancel();
         }
+
+        public override string ToString() => Resources.SSH;
     }
 }

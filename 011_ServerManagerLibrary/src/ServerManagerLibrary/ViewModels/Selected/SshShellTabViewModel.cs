@@ -9,7 +9,7 @@ namespace ServerManagerLibrary
     /// settings of an SSH monitor template (ConsoleControl shows it): lines the user types go to the
     /// shell, and the shell's output comes back to WriteOutput.
     /// </summary>
-    public class SshShellTabViewModel : BaseViewModel
+    public class SshShellTabViewModel : BaseViewModel, IHelpTopic
     {
         private uint subscriptionId;
 
@@ -59,5 +59,7 @@ namespace ServerManagerLibrary
         {
             MainViewModel.Instance.Context.Post(x => WriteOutput?.Invoke((string)parameters[1]), null);
         }
+
+        public override string ToString() => Resources.SSH_SHELL;
     }
 }
