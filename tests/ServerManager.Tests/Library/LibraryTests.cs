@@ -220,6 +220,33 @@ namespace ServerManager.Tests.Library
             Assert.Equal(ResultState.OK, Run(new HostModel("localhost") { IsUnix = true }, model, null).State);
         }
 
+        [Fact]
+        public void TemplateTypeModelIsTheModelItsMonitorReads()
+        {
+            // The monitors' constructors look up their state, schedule and data provider through these
+            // objects; a template with no id and no schedule finds no saved state and no schedule.
+            var (monitors, schedules, providers) = (MonitorsObject.Instance, ServerManagerService.SchedulesObject.Instance, ServerManagerService.DataProvidersObject.Instance);
+            new MonitorsObject(); new ServerManagerService.SchedulesObject(); new ServerManagerService.DataProvidersObject();
+            try
+            {
+                foreach (var type in Enum.GetValues(typeof(TemplateTypes)).Cast<TemplateTypes>().Distinct())
+                {
+                    var typeModel = TemplateModel.CreateTypeModel(type);
+                    if (typeModel == null)
+                        continue;
+                    // The monitor casts TypeModel (and a log template's inner model) to the class it reads.
+                    var monitor = ServerManagerService.MonitorFactory.Create(new HostModel("localhost"), new TemplateModel(type) { TypeModel = typeModel }, DateTime.Now, null);
+                    if (monitor.ResultType != ResultTypes.None && !(typeModel is BaseTemplateLogCollectionModel))
+                        Assert.True(monitor.ResultType == typeModel.ResultType, $"{type}: {monitor.ResultType} {typeModel.ResultType}");
+                }
+                Assert.Null(TemplateModel.CreateTypeModel(TemplateTypes.All));
+            }
+            finally
+            {
+                (MonitorsObject.Instance, ServerManagerService.SchedulesObject.Instance, ServerManagerService.DataProvidersObject.Instance) = (monitors, schedules, providers);
+            }
+        }
+
         private static SResultModel Run(HostModel host, DirectorySizeMonitorModel model, SResultModel last)
         {
             var cts = new CancellationTokenSource();

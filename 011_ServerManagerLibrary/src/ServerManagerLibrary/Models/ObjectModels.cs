@@ -34,6 +34,66 @@ namespace ServerManagerLibrary
             Name = type.ToString();
         }
 
+        /// <summary>The settings of a new template of the type, as its monitor reads them; null for a type no monitor runs.</summary>
+        public static BaseTemplateTypeModel CreateTypeModel(TemplateTypes type)
+        {
+            switch (type)
+            {
+                // MonitorFactory picks a log monitor by LogType (None throws): TextLog, the log the members name.
+                case TemplateTypes.TextLogConsolidation: return new LogConsolidationModel { LogType = LogTypes.TextLog, TypeModel = new TextLogConsolidationModel() };
+                case TemplateTypes.TextLogMonitor: return new LogMonitorModel { LogType = LogTypes.TextLog, TypeModel = new TextLogMonitorModel() };
+                case TemplateTypes.TextLogBackup: return new LogBackupModel { LogType = LogTypes.TextLog, TypeModel = new TextLogBackupModel() };
+                case TemplateTypes.LogBackup: return new LogRetentionModel();
+                case TemplateTypes.AccountLockouts: return new AccountLockoutMonitorModel();
+                case TemplateTypes.LogonMonitor: return new LogonMonitorModel();
+                case TemplateTypes.CpuMonitor: return new CpuMonitorModel();
+                case TemplateTypes.MemoryMonitor: return new MemoryMonitorModel();
+                case TemplateTypes.DiskSpace: return new DiskSpaceMonitorModel();
+                case TemplateTypes.DiskSpaceShares: return new DiskSpaceSharesMonitorModel();
+                case TemplateTypes.Smart: return new SmartMonitorModel();
+                case TemplateTypes.DefragAnalysis: return new DefragMonitorModel();
+                case TemplateTypes.DirectorySize: return new DirectorySizeMonitorModel();
+                case TemplateTypes.DirectoryWatcher: return new DirectoryWatcherMonitorModel();
+                case TemplateTypes.DirectoryCleaner: return new DirectoryCleanerModel();
+                case TemplateTypes.FileConsolidation: return new FileConsolidationModel();
+                case TemplateTypes.FileIntegrity: return new FileIntegrityMonitorModel();
+                case TemplateTypes.FileMonitor: return new FileMonitorModel();
+                case TemplateTypes.UnusedTempFiles: return new DeleteTempFilesModel();
+                case TemplateTypes.PingMonitor: return new PingMonitorModel();
+                case TemplateTypes.SSLCertificate: return new SSLCertificateMonitorModel();
+                case TemplateTypes.WindowsSSLCertificate: return new WindowsSSLCertificateMonitorModel();
+                case TemplateTypes.DigitalSignature: return new DigitalSignatureMonitorModel();
+                case TemplateTypes.DNSBLMonitor: return new DNSBLMonitorModel();
+                case TemplateTypes.SNMPGetMonitor: return new SnmpGetMonitorModel();
+                case TemplateTypes.SNMPTrapMonitor: return new SnmpTrapMonitorModel();
+                case TemplateTypes.SNMPTrapConsolidation: return new SnmpTrapConsolidationModel();
+                case TemplateTypes.ProcessMonitor: return new ProcessMonitorModel();
+                case TemplateTypes.ServiceMonitor: return new ServiceMonitorModel();
+                case TemplateTypes.IMAPMonitor: return new ImapMonitorModel();
+                case TemplateTypes.POP3Monitor: return new Pop3MonitorModel();
+                case TemplateTypes.NTPMonitor: return new NtpMonitorModel();
+                case TemplateTypes.TCPPortMonitor: return new TcpPortMonitorModel();
+                case TemplateTypes.DNSMonitor: return new DnsMonitorModel();
+                case TemplateTypes.LDAPMonitor: return new LdapMonitorModel();
+                case TemplateTypes.DatabaseMonitor: return new DatabaseMonitorModel();
+                case TemplateTypes.DomainExpiration: return new DomainExpirationMonitorModel();
+                case TemplateTypes.SMTPMonitor: return new SmtpMonitorModel();
+                case TemplateTypes.EmailMonitor: return new EmailMonitorModel();
+                case TemplateTypes.TRMonitor: return new TRMonitorModel();
+                case TemplateTypes.PerformanceCounterMonitor: return new PerformanceCounterMonitorModel();
+                case TemplateTypes.HTTPMonitor: return new HttpMonitorModel();
+                case TemplateTypes.RegistryMonitor: return new RegistryMonitorModel();
+                case TemplateTypes.ADUserMonitor: return new ADUserMonitorModel();
+                case TemplateTypes.ADUserIntegrity: return new ADUserIntegrityMonitorModel();
+                case TemplateTypes.SSH: return new SshMonitorModel();
+                case TemplateTypes.WindowsPowerShell:
+                case TemplateTypes.LinuxPowerShell: return new PowerShellMonitorModel();
+                case TemplateTypes.Function: return new TaskFunctionModel();
+                case TemplateTypes.SqlServer: return new SqlServerTaskModel();
+                default: return null;
+            }
+        }
+
         /// <summary>A monitor that can be run on demand (a scan); a log template runs only on its schedule.</summary>
         public bool SupportsScan => !(TypeModel is BaseTemplateLogCollectionModel);
 
