@@ -141,7 +141,7 @@ namespace ServerManager.Tests.Console
             }
         }
 
-        /// <summary>A report of the type picked, and a schedule, key value, filter, data provider and directory service from their documents' settings lists.</summary>
+        /// <summary>A report of the type picked; a schedule, key value, filter, data provider and directory service from their documents' settings lists; a group renamed in its document.</summary>
         [Fact]
         public async Task OtherDocuments_CreateFromTheirSettings()
         {
@@ -177,6 +177,17 @@ namespace ServerManager.Tests.Console
                     var stored = ((BaseGroupAssignmentModel[])await vm.InvokeAsync(objectId, "Read")).Single(m => m.Id == doc.Models[0].Id);
                     Assert.Equal(value, Field(new ModelFieldsTabViewModel(null, new[] { stored }), field).Value);
                 }
+
+                var group = new HostGroupViewModel(vm.HostVMs) { Name = NewName("Group") };
+                await vm.UpdateModel(group.Model);
+                created.Add((MainViewModel.GROUPS_OBJECT_ID, group.Id));
+                var groupNode = vm.HostVMs.Children.OfType<GroupViewModel>().Single(g => g.Id == group.Id);
+                groupNode.ViewDetail();
+                var groupDoc = vm.DocumentVMs.OfType<PropertiesTabsDocViewModel>().Single();
+                var renamed = NewName("Group");
+                Field(groupDoc.TabVMs.Single(), nameof(GroupModel.Name)).Value = renamed;
+                await vm.Save(groupDoc);
+                Assert.Equal(renamed, ((GroupModel[])await vm.InvokeAsync(MainViewModel.GROUPS_OBJECT_ID, "Read")).Single(g => g.Id == group.Id).Name);
             }
             finally
             {

@@ -250,7 +250,7 @@ namespace ServerManagerLibrary
         /// <summary>Stores a group (a new one gets its id from the service) and shows the tree again.</summary>
         public async Task UpdateModel(GroupModel model)
         {
-            model.Id = (uint)await InvokeAsync(GROUPS_OBJECT_ID, "Update", model);
+            model.Id = model.Id == 0 ? ((GroupModel)await InvokeAsync(GROUPS_OBJECT_ID, "Create", model)).Id : (uint)await InvokeAsync(GROUPS_OBJECT_ID, "Update", model);
             await LoadExplorerAsync();
         }
 
@@ -310,6 +310,7 @@ namespace ServerManagerLibrary
                 case DataProviderViewModel dataProvider: return new DataProviderPropertiesDocViewModel(dataProvider);
                 case DirectoryServiceViewModel directoryService: return new DirectoryServicePropertiesDocViewModel(directoryService);
                 case KeyValueTreeViewModel keyValue: return new KeyValuePropertiesDocViewModel(keyValue);
+                case GroupViewModel group: return new PropertiesTabsDocViewModel(group);
                 default: return new DocumentViewModel(vm);
             }
         }

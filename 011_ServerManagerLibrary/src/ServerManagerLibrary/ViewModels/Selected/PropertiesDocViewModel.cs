@@ -19,9 +19,9 @@ namespace ServerManagerLibrary
         private List<byte[]> saved;
 
         /// <summary>A document that edits no object of the service's kinds.</summary>
-        protected PropertiesDocViewModel() : this(null, null, new BaseGroupAssignmentModel[0]) { }
+        protected PropertiesDocViewModel() : this(null, null, new BasePkNameModel[0]) { }
 
-        protected PropertiesDocViewModel(TreeNodeViewModel node, string objectId, IEnumerable<BaseGroupAssignmentModel> models) : base(node)
+        protected PropertiesDocViewModel(TreeNodeViewModel node, string objectId, IEnumerable<BasePkNameModel> models) : base(node)
         {
             this.objectId = objectId;
             Models = models.ToList();
@@ -29,21 +29,21 @@ namespace ServerManagerLibrary
         }
 
         /// <summary>The objects edited.</summary>
-        public List<BaseGroupAssignmentModel> Models { get; }
+        public List<BasePkNameModel> Models { get; }
 
         /// <summary>The tabs, in the order shown.</summary>
         public ObservableCollection<BaseViewModel> TabVMs { get; } = new ObservableCollection<BaseViewModel>();
 
         /// <summary>True for an object not stored yet, or when a setting differs from what was last stored.</summary>
-        public bool IsDirty => Models.Any(m => m.IsNew) || !Models.Select(Bytes).SequenceEqual(saved, new BytesComparer());
+        public bool IsDirty => Models.Any(m => m.Id == 0) || !Models.Select(Bytes).SequenceEqual(saved, new BytesComparer());
 
         /// <summary>Stores the objects (a new one takes the id the service gives it); reload shows the explorer again.</summary>
         public virtual async Task Save(bool reload)
         {
             foreach (var model in Models)
             {
-                if (model.IsNew)
-                    model.Id = ((BaseGroupAssignmentModel)await MainViewModel.Instance.InvokeAsync(objectId, "Create", model)).Id;
+                if (model.Id == 0)
+                    model.Id = ((BasePkNameModel)await MainViewModel.Instance.InvokeAsync(objectId, "Create", model)).Id;
                 else
                     await MainViewModel.Instance.InvokeAsync(objectId, "Update", model);
             }

@@ -1,7 +1,13 @@
 namespace ServerManagerLibrary
 {
-    /// <summary>A properties document (PropertiesDocView) the console's template selectors pick a view for (PropertiesDocSelector); it has no members of its own yet.</summary>
+    /// <summary>A group's properties (View Detail on a group): its name, stored through the groups object.</summary>
     public class PropertiesTabsDocViewModel : PropertiesDocViewModel
     {
+        public PropertiesTabsDocViewModel(GroupViewModel group) : base(group, MainViewModel.GROUPS_OBJECT_ID, new[] { group.Model.Clone<GroupModel>() })
+        {
+            TabVMs.Add(new ModelFieldsTabViewModel(Resources.GENERAL, Models, nameof(GroupModel.Name)));
+        }
+
+        public override string ToString() => Models[0].Name;
     }
 }
