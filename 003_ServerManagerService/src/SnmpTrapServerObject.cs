@@ -299,6 +299,9 @@ public class SnmpTrapServerObject : ObjectImplementationBase, SM.ISnmpTrapServer
 			}
 		}
 	}
+
+	/// <summary>Waits until the host's monitors of the settings' templates take the traps.</summary>
+	internal void WaitForMonitors(SM.HostModel hostModel) => SS.ManagerObject.WaitForListeners(hostModel, Model.HostAssignmentsModel.TemplatesModel.Ids, () => TrapReceivedEvent);
 	#endregion
 
 

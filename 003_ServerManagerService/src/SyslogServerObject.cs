@@ -308,6 +308,9 @@ public class SyslogServerObject : ObjectImplementationBase, ISyslogServerObject
 		EntriesReceived(hostId, entries);
 	}
 
+	/// <summary>Waits until the host's monitors of the settings' templates take the entries.</summary>
+	internal void WaitForMonitors(HostModel hostModel) => ManagerObject.WaitForListeners(hostModel, Model.HostAssignmentsModel.TemplatesModel.Ids, () => InternalEntriesReceivedEvent);
+
 	private void OnNewRemoteSyslogClient(HostModel hostModel)
 	{
 		HostsObject.Instance.ChildItemCreated(hostModel);

@@ -96,13 +96,16 @@ namespace ServerManagerService
                 if (Model.Verbose)
                     Log(Level.DEBUG, $"{Resources.IP}: {endPoint.Address}  {text}");
 
-                var hostModel = GetHostModel(NetworkUtil.GetAddress(endPoint));
+                var hostModel = GetHostModel(NetworkUtil.GetAddress(endPoint), out var isNew);
                 if (hostModel == null)
                     return;
 
                 var entry = Parse(text);
                 entry.Host = hostModel.Name;
                 entry.Index = index++;
+                // A new sender's monitors may not have started yet (a host just made gets them on the scheduler's next pass).
+                if (isNew)
+                    SyslogServerObject.Instance.WaitForMonitors(hostModel);
                 OnSyslogEntriesReceived?.Invoke(hostModel.Id, new List<SyslogEntry> { entry });
             }
             catch (Exception ex)
@@ -159,10 +162,12 @@ namespace ServerManagerService
         }
 
         /// <summary>
-        /// The host of the sender's address, kept in the cache until it expires.
+        /// The host of the sender's address, kept in the cache until it expires; isNew when the sender
+        /// was not in the cache.
         /// </summary>
-        private HostModel GetHostModel(string ip)
+        private HostModel GetHostModel(string ip, out bool isNew)
         {
+            isNew = false;
             lock (clientCache)
             {
                 if (clientCache.TryGetValue(ip, out var clientId))
@@ -192,6 +197,7 @@ namespace ServerManagerService
                 clientCache.Add(ip, new ClientId(ip, hostModel));
                 stats.ActiveClientCount = clientCache.Count;
                 ++stats.CummulativeConnectionCount;
+                isNew = true;
                 OnNewRemoteSyslogClient?.Invoke(hostModel);
                 return hostModel;
             }

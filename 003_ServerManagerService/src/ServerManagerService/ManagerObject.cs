@@ -330,6 +330,24 @@ namespace ServerManagerService
             return GetRunning().OfType<AutoConfigService>().Any(a => a.Model.Id == model.Id);
         }
 
+        /// <summary>
+        /// Waits, ten seconds at most, until the host's monitors of these templates are among the
+        /// handlers of an event (those not running in real time, or disabled, aside): the monitors of
+        /// a host just made start on the next pass, and what comes for it before would go nowhere.
+        /// </summary>
+        public static void WaitForListeners(HostModel hostModel, IEnumerable<uint> templateIds, Func<Delegate> handlers)
+        {
+            var templateModels = templateIds.Select(id => TemplatesObject.Instance.Get(id, false))
+                .Where(t => t != null && t.ExecutionEnabledModel.Enabled && TemplatesObject.Instance.RequiresSubscriptionThread(t, ResultState.Normal)).ToList();
+            for (var i = 0; i < 100 && hostModel.ExecutionEnabledModel.Enabled; i++)
+            {
+                var listeners = handlers()?.GetInvocationList().Select(d => d.Target).OfType<BaseMonitor>().Where(m => m.Host.Id == hostModel.Id).ToList();
+                if (templateModels.All(t => listeners?.Any(m => m.Template.Id == t.Id) == true))
+                    return;
+                Thread.Sleep(100);
+            }
+        }
+
         #endregion
 
         #region Run on request

@@ -482,6 +482,7 @@ namespace ServerManagerService
                 this.stats.LastTrapDT = DateTime.Now;
 
                 ClientId clientId;
+                var isNew = false;
                 var ip = NetworkUtil.GetAddress(endPoint);
                 lock (clientCache)
                 {
@@ -513,6 +514,7 @@ namespace ServerManagerService
                         this.stats.ActiveClientCount = clientCache.Count;
 
                         ++this.stats.CummulativeConnectionCount;
+                        isNew = true;
                     }
                 }
 
@@ -526,6 +528,9 @@ namespace ServerManagerService
                         trapEntries.Add(trapEntry);
                     }
 
+                    // A new sender's monitors may not have started yet (a host just made gets them on the scheduler's next pass).
+                    if (isNew)
+                        SnmpTrapServerObject.Instance.WaitForMonitors(clientId.HostModel);
                     OnSnmpTrapReceived(clientId.HostModel, oid.ToString(), trapEntries);
                 }
             }

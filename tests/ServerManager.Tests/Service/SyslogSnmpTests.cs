@@ -83,8 +83,8 @@ namespace ServerManager.Tests.Service
 
         /// <summary>
         /// The syslog server set to unprivileged ports: the first message of a new sender makes it a host
-        /// with the assigned consolidation and syslog monitor templates; then messages over UDP and TCP are
-        /// stored and read back through the log repository, and the matching message fires the monitor.
+        /// with the assigned consolidation and syslog monitor templates and is stored as the messages over
+        /// UDP and TCP after it are, read back through the log repository; the matching message fires the monitor.
         /// </summary>
         [Fact]
         public async Task SyslogMessagesOverUdpAndTcpAreStoredAndFireTheMonitor()
@@ -164,7 +164,8 @@ namespace ServerManager.Tests.Service
                     // Read back as the console's log viewer reads it: a page of the host's syslog table.
                     var readerParams = new ReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 100, MoveToPage = 1, ShowInfo = true, ShowWarning = true, ShowCritical = true };
                     var table = (await Poll(async () => (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetSyslogTable", new object[] { this, 0u, hostName, readerParams, false }),
-                        r => r.DataTable?.Rows.Count(row => Cell(r.DataTable, row, "MESSAGE").EndsWith(tag)) >= 2, "the stored entries")).DataTable;
+                        r => r.DataTable?.Rows.Count(row => Cell(r.DataTable, row, "MESSAGE").EndsWith(tag)) >= 3, "the stored entries")).DataTable;
+                    Assert.Single(table.Rows, row => Cell(table, row, "MESSAGE") == $"app: hello {tag}");
                     var udpRow = table.Rows.Single(row => Cell(table, row, "MESSAGE") == $"app[7]: udp {tag}");
                     Assert.Equal(EvriVio.Priority.Warning, Enum.Parse(typeof(EvriVio.Priority), Cell(table, udpRow, "PRIORITY")));
                     Assert.Equal(EvriVio.Facility.User, Enum.Parse(typeof(EvriVio.Facility), Cell(table, udpRow, "FACILITY")));
@@ -291,8 +292,8 @@ namespace ServerManager.Tests.Service
 
         /// <summary>
         /// The SNMP trap server set to an unprivileged port: a v2c trap sent with Debian's snmptrap makes the
-        /// sender a host with the assigned trap consolidation template; the next trap is stored and read back
-        /// through the log repository, as is a v1 trap, while a trap with an unknown community is dropped.
+        /// sender a host with the assigned trap consolidation template; it and the next trap are stored and read
+        /// back through the log repository, as is a v1 trap, while a trap with an unknown community is dropped.
         /// </summary>
         [Fact]
         public async Task SnmpTrapIsReceivedStoredAndQueried()
@@ -327,9 +328,10 @@ namespace ServerManager.Tests.Service
 
                 // The server restarts after Update returns: the first trap is sent until the sender is a host.
                 HostModel host = null;
+                var sent = 0;
                 await Poll(async () =>
                 {
-                    SendTrap(hostName, "hello");
+                    SendTrap(hostName, $"hello {tag} {++sent}");
                     host = ((HostModel[])await roap.InvokeMethodAsync(hosts, "Read", new object[] { this })).SingleOrDefault(h => h.Name == hostName);
                     return host;
                 }, h => h != null, "the sender's host");
@@ -339,6 +341,8 @@ namespace ServerManager.Tests.Service
                 var readerParams = new SnmpTrapReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 100, MoveToPage = 1, ShowInfo = true, ShowWarning = true, ShowCritical = true };
                 var table = (await Poll(async () => (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetSnmpTrapTable", new object[] { this, 0u, hostName, readerParams, false }),
                     r => r.DataTable?.Rows.Any(row => Cell(r.DataTable, row, "VALUE") == "trap " + tag) == true, "the stored trap")).DataTable;
+                // The trap that made the host is stored too (traps sent before the server listened are not received).
+                Assert.Contains(table.Rows, row => Cell(table, row, "VALUE").StartsWith($"hello {tag} "));
                 var trap = table.Rows.Single(row => Cell(table, row, "VALUE") == "trap " + tag);
                 Assert.Equal(hostName, Cell(table, trap, "HOST"));
 
