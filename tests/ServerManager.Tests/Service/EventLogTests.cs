@@ -134,7 +134,8 @@ namespace ServerManager.Tests.Service
         /// <summary>
         /// A scheduled event-log monitor of an application log with a filter on an event id, run on
         /// request (its daily schedule keeps the scheduler's own runs out of the test): an entry of
-        /// another id is read and fires nothing; an entry of that id fires the filter's warning.
+        /// another id is read and fires nothing; an entry of that id fires the filter's warning, which stays
+        /// the monitor's last triggered result after a clean run.
         /// </summary>
         [Fact]
         public async Task EventLogMonitorFiresOnMatchingEntriesOnly()
@@ -189,6 +190,10 @@ namespace ServerManager.Tests.Service
                     await RunUntil(Read("alarm " + log), "the matching entry to be read");
                     var fired = await SyslogSnmpTests.Poll(Fired, t => t != null, "the monitor to fire", 30);
                     Assert.Equal(ResultState.Warning, fired.State);
+                    // A clean run after it leaves the result that fired as it was.
+                    write("after " + log, EventLogEntryType.Information, 7011);
+                    Assert.Null((await RunUntil(Read("after " + log), "the entry after the alarm to be read")).TriggerMessage);
+                    Assert.Equal(fired.TriggerMessage, (await Fired())?.TriggerMessage);
                 }
                 finally
                 {

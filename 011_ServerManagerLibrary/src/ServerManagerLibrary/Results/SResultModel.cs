@@ -65,11 +65,12 @@ namespace ServerManagerLibrary
         }
 
         /// <summary>
-        /// A copy of another envelope, sharing its result model.
+        /// A copy of another envelope, with a copy of its result model: what is done to one later
+        /// leaves the other as it was (a monitor state's triggered results keep theirs).
         /// </summary>
         public SResultModel(SResultModel srm)
         {
-            ResultModel = srm?.ResultModel;
+            ResultModel = srm?.ResultModel?.Clone<BaseResultModel>();
             Type = srm?.Type ?? ResultTypes.None;
         }
 
