@@ -38,7 +38,7 @@ namespace ServerManagerLibrary
         public bool IsDirty => Models.Any(m => m.Id == 0) || !Models.Select(Bytes).SequenceEqual(saved, new BytesComparer());
 
         /// <summary>Stores the objects (a new one takes the id the service gives it); reload shows the explorer again.</summary>
-        public virtual async Task Save(bool reload)
+        public async Task Save(bool reload)
         {
             foreach (var model in Models)
             {
