@@ -195,6 +195,19 @@ public class MonitorHierarchysObject : ObjectImplementationBase, ServerManagerLi
             }
         }
     }
+    /// <summary>
+    /// Deletes every monitor of the hierarchy (Tools > Configuration > Clear clears each object of the explorer); the
+    /// groups are the groups object's.
+    /// </summary>
+    [ObjectInterface]
+    public void Clear(object sender)
+    {
+        foreach (MonitorHierarchyModel model in dat.Items)
+        {
+            Delete(sender, model.Id);
+        }
+    }
+
     [ObjectInterface]
     public void Assign(object sender, uint hostId, uint templateId, uint groupId)
     {

@@ -14,7 +14,8 @@ namespace ServerManager.Tests.Console
 {
     /// <summary>
     /// Console commands of issue 16 against the started service: a host inventory report's Run, the running reports
-    /// document (opened at start-up) and the merge document of a log node (Ctrl+M in the explorer).
+    /// document (opened at start-up), the explorer's selection and Delete, Tools > Configuration > Clear and the merge
+    /// document of a log node (Ctrl+M in the explorer).
     /// </summary>
     [Collection("Service")]
     public class ConsoleCommandTests : IClassFixture<StartedServiceFixture>
@@ -103,6 +104,91 @@ namespace ServerManager.Tests.Console
         }
 
         /// <summary>
+        /// The explorer's selection and Delete: a monitor (a host under a template) clicked again after another node is the
+        /// selected node again, and deleting it removes that host's link to the template in the service; the template stays.
+        /// </summary>
+        [Fact]
+        public async Task Explorer_MonitorSelectedAgainAndDeleted_LosesItsLinkOnly()
+        {
+            var vm = await fixture.SignIn();
+            HostModel host = null;
+            TemplateModel template = null;
+            Commands.AskQuestion = question => true;
+            // What TreeViewEx does when the user clicks a node.
+            void Click(TreeNodeViewModel node)
+            {
+                if (!node.IsSelected)
+                    node.IsSelected = true;
+            }
+            try
+            {
+                host = (HostModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Create", new HostModel(Unique("delete-")));
+                template = (TemplateModel)await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Create", new TemplateModel(TemplateTypes.DirectorySize) { Name = Unique("Delete screen ") });
+                await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "AssignTemplateToHost", host.Id, template.Id);
+                await vm.LoadExplorerAsync();
+                var monitor = vm.ExplorerNodes.OfType<TemplateViewModel>().Single(t => t.Id == template.Id).Children.OfType<HostViewModel>().Single();
+
+                Click(monitor);
+                Click(vm.HostVMs);
+                Click(monitor);
+                Assert.Same(monitor, vm.ExplorerViewModel.SelectedItem);
+
+                await vm.DeletePrompt(vm.ExplorerViewModel.SelectedItem);
+                var links = (AssignmentsModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "ReadHostTemplateLinks");
+                Assert.DoesNotContain(template.Id, links.Links.TryGetValue(host.Id, out var ids) ? ids : new List<uint>());
+                Assert.Contains((TemplateModel[])await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Read"), t => t.Id == template.Id);
+            }
+            finally
+            {
+                Commands.AskQuestion = value => false;
+                if (template != null)
+                    await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Delete", template.Id);
+                if (host != null)
+                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", host.Id);
+                await vm.CloseAsync();
+            }
+        }
+
+        /// <summary>
+        /// Tools > Configuration > Clear calls Clear on the service object of every root of the explorer: each has one, and
+        /// the monitor hierarchy's deletes the monitors assigned to its groups. (The whole Clear is not run here: it would
+        /// empty the service's configuration, which the other tests share.)
+        /// </summary>
+        [Fact]
+        public async Task ClearConfiguration_EveryRootsObjectClears()
+        {
+            var vm = await fixture.SignIn();
+            var (client, roap, _) = ServiceStartTests.SignIn(fixture.User, fixture.Password);
+            HostModel host = null;
+            TemplateModel template = null;
+            var group = new GroupModel(ExplorerObjectTypes.MonitorHierarchyGroup, Unique("Clear screen "));
+            try
+            {
+                var definitions = roap.GetInterfaceDefinitions();
+                Assert.All(vm.ExplorerViewModel.Children.Cast<IObjectViewModels>(), root => Assert.NotNull(definitions.Single(d => d.ObjectInterface.Id == root.ObjectId).GetMethod("Clear")));
+
+                host = (HostModel)await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Create", new HostModel(Unique("clear-")));
+                template = (TemplateModel)await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Create", new TemplateModel(TemplateTypes.DirectorySize) { Name = Unique("Clear screen ") });
+                await vm.UpdateModel(group);
+                await vm.InvokeAsync(MonitorHierarchysViewModel.OBJECT_ID, "Assign", host.Id, template.Id, group.Id);
+                Assert.NotEmpty((MonitorHierarchyModel[])await vm.InvokeAsync(MonitorHierarchysViewModel.OBJECT_ID, "Read"));
+                await vm.InvokeAsync(MonitorHierarchysViewModel.OBJECT_ID, "Clear");
+                Assert.Empty((MonitorHierarchyModel[])await vm.InvokeAsync(MonitorHierarchysViewModel.OBJECT_ID, "Read"));
+            }
+            finally
+            {
+                client.Close();
+                if (group.Id != 0)
+                    await vm.InvokeAsync(MainViewModel.GROUPS_OBJECT_ID, "Delete", group.Id);
+                if (template != null)
+                    await vm.InvokeAsync(TemplatesViewModel.OBJECT_ID, "Delete", template.Id);
+                if (host != null)
+                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", host.Id);
+                await vm.CloseAsync();
+            }
+        }
+
+        /// <summary>
         /// Ctrl+M on an event log's node under the primary data provider opens the merge document (once) with event-log
         /// viewer options; its OK closes it and opens the log's table document with those options (a page of one entry)
         /// without asking the console for others. A node that holds no log has nothing to merge.
@@ -145,10 +231,14 @@ namespace ServerManager.Tests.Console
                 Assert.Equal(2, doc.TotalEntryCount);
                 Assert.Single(doc.ItemVMs);
 
-                Assert.Throws<NotSupportedException>(() => vm.ViewMergeDoc(provider));
+                object reported = null;
+                Commands.DisplayException = e => reported = e;
+                vm.ViewMergeDoc(provider);
+                Assert.IsType<NotSupportedException>(reported);
             }
             finally
             {
+                Commands.DisplayException = value => { };
                 Commands.GetEventLogViewerOptionsViewModel = null;
                 using (var store = new ServerManagerService.SqliteEventLogDatabase(hostName, "System", primary, new Logger(), CancellationToken.None))
                     store.Delete();

@@ -20,11 +20,14 @@ namespace ServerManagerLibrary
 
         public ObservableCollection<TreeNodeViewModel> Children { get; } = new ObservableCollection<TreeNodeViewModel>();
 
+        /// <summary>The node selected last; the one selected before is no longer selected, so a click on it selects it again.</summary>
         public TreeNodeViewModel SelectedItem
         {
             get => selectedItem;
             set
             {
+                if (selectedItem != null && selectedItem != value)
+                    selectedItem.IsSelected = false;
                 selectedItem = value;
                 NotifyPropertyChanged();
             }

@@ -265,7 +265,7 @@ namespace ServerManagerLibrary
             await LoadExplorerAsync();
         }
 
-        /// <summary>Asks, then deletes the object through its service object and shows the tree again.</summary>
+        /// <summary>Asks, then deletes the object through its service object (a monitor: its host's link to the template) and shows the tree again.</summary>
         public async Task DeletePrompt(TreeNodeViewModel vm)
         {
             try
@@ -273,7 +273,10 @@ namespace ServerManagerLibrary
                 if (!Commands.AskQuestion(Resources.DELETE_PROMPT.AppendKvp(Resources.NAME, vm.Name)))
                     return;
                 var objectId = vm is GroupViewModel ? GROUPS_OBJECT_ID : ((IObjectViewModels)vm.Root).ObjectId;
-                await InvokeAsync(objectId, "Delete", vm.Id);
+                if (vm is HostViewModel monitor && monitor.IsMonitor)
+                    await InvokeAsync(HostsViewModel.OBJECT_ID, "UnassignTemplateFromHost", monitor.Id, monitor.Template.Id);
+                else
+                    await InvokeAsync(objectId, "Delete", vm.Id);
                 await LoadExplorerAsync();
             }
             catch (Exception ex)
