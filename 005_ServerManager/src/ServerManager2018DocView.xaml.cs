@@ -18,6 +18,21 @@ namespace ServerManager
             chkDontAskAgain.IsChecked = !Settings.Default.PromptServerManager2018Upgrade;
         }
 
+        /// <summary>
+        /// Opens the import document, the same upload as Configuration > Restore 2018.
+        /// </summary>
+        private void Import_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                MainViewModel.Instance.DisplayServerManagerImport2018Doc();
+            }
+            catch (Exception ex)
+            {
+                Commands.DisplayException.Invoke(ex);
+            }
+        }
+
         private void chkDontAskAgain_Click(object sender, RoutedEventArgs e)
         {
             try

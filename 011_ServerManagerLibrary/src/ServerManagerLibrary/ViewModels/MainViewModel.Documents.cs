@@ -12,7 +12,7 @@ namespace ServerManagerLibrary
     /// What the console's shell asks of the session besides the explorer: the documents it opens,
     /// the start-up steps (evaluation, Server Manager 2018, start-up windows), the service menu and
     /// the configuration commands. The documents that are not built yet (issue 16: the merge of a
-    /// node that is not a log, the start-up wizard, ...) throw NotSupportedException when asked for,
+    /// node that is not a log, the start-up wizard, ...) give NotSupportedException when asked for,
     /// which the shell shows.
     /// </summary>
     public partial class MainViewModel
@@ -114,12 +114,15 @@ namespace ServerManagerLibrary
 
         /// <summary>
         /// The merge document of an explorer node (Ctrl+M): for a log of a data provider, the viewer options of its kind,
-        /// which OK takes to open the log's table document; opened once. No other node carries a log (not built yet).
+        /// which OK takes to open the log's table document; opened once. Another node carries no log: that is reported.
         /// </summary>
         public void ViewMergeDoc(TreeNodeViewModel vm)
         {
             if (!(vm is LogRepositoryLogViewModel log))
-                throw NotBuilt(nameof(ViewMergeDoc));
+            {
+                Commands.DisplayException(NotBuilt(nameof(ViewMergeDoc)));
+                return;
+            }
             ViewDetail(DocumentVMs.OfType<MergeDocViewModel>().FirstOrDefault(d => d.Node == vm) ?? new MergeDocViewModel(vm, log.CreateOptionsVM()), true);
         }
 
@@ -178,8 +181,8 @@ namespace ServerManagerLibrary
                 DocumentVMs.Remove(doc);
         }
 
-        /// <summary>The Server Manager 2018 upgrade document: the service converts the 2018 data only when it starts, and none of its objects' methods does it; not built.</summary>
-        public void DisplayServerManager2018Doc() => throw NotBuilt(nameof(DisplayServerManager2018Doc));
+        /// <summary>The Server Manager 2018 document (at start-up when 2018 is installed, and Tools): its Import opens the import document; opened once.</summary>
+        public void DisplayServerManager2018Doc() => ViewDetail(DocumentVMs.OfType<Legacy.ServerManager2018DocViewModel>().FirstOrDefault() ?? new Legacy.ServerManager2018DocViewModel(), true);
 
         public void DisplayServerManagerImport2018Doc() => ViewDetail(new ServerManager2018ImportDocViewModel(), true);
 

@@ -1,7 +1,10 @@
 namespace ServerManagerLibrary.Legacy
 {
-    /// <summary>A view model the console's template selectors pick a view for (DocumentItemTemplateSelector); it has no members of its own yet.</summary>
-    public class ServerManager2018DocViewModel : BaseViewModel
+    /// <summary>The Server Manager 2018 document (ServerManager2018DocView): the import of a 2018 configuration, and whether to offer it at start-up.</summary>
+    public class ServerManager2018DocViewModel : DocumentViewModel
     {
+        public ServerManager2018DocViewModel() : base(null) { }
+
+        public override string ToString() => Resources.IMPORT_SERVER_MANAGER_2018;
     }
 }
