@@ -124,6 +124,51 @@ namespace ServerManager.Tests.Console
         }
 
         /// <summary>
+        /// A watched text log's document told again that its view has loaded when its pane reloads has the service read the
+        /// log once still: a line added comes as one page. Closing the document (the dock site disposes it) stops that
+        /// reading, so a document opened on the log again gets one page too.
+        /// </summary>
+        [Fact]
+        public async Task TextLogViewer_LoadedAgainAndClosed_ReadsTheLogOnce()
+        {
+            var vm = await fixture.SignIn();
+            var log = Path.Combine(Path.GetTempPath(), $"screens-{Guid.NewGuid():N}.log");
+            // The pages the document gets, once the first ones are in, for a line added to the log (the service looks at it
+            // every second).
+            async Task<int> PagesOfALineAdded(RealTimeTextLogDocViewModel doc, string line)
+            {
+                await Task.Delay(2000);
+                var pages = 0;
+                doc.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(doc.Error)) pages++; };
+                File.AppendAllLines(log, new[] { line });
+                await Task.Delay(3000);
+                return pages;
+            }
+            try
+            {
+                File.WriteAllLines(log, new[] { "first entry" });
+                var doc = new RealTimeTextLogDocViewModel(Environment.MachineName, log, new EntryPatternModel(), true);
+                doc.InitializationComplete();
+                await SyslogSnmpTests.Poll(() => Task.FromResult(doc.ItemVMs.Count), n => n == 1, "the first line (error: " + doc.Error + ")", 20);
+                doc.InitializationComplete();
+                Assert.Equal(1, await PagesOfALineAdded(doc, "second entry"));
+                Assert.IsAssignableFrom<IDisposable>(doc).Dispose();
+                await Task.Delay(1000);
+
+                var again = new RealTimeTextLogDocViewModel(Environment.MachineName, log, new EntryPatternModel(), true);
+                await again.StartAsync();
+                await SyslogSnmpTests.Poll(() => Task.FromResult(again.ItemVMs.Count), n => n == 2, "the two lines (error: " + again.Error + ")", 20);
+                Assert.Equal(1, await PagesOfALineAdded(again, "third entry"));
+                await again.CloseAsync();
+            }
+            finally
+            {
+                File.Delete(log);
+                await vm.CloseAsync();
+            }
+        }
+
+        /// <summary>
         /// The dashboard's host inventory lists the service's hosts with the columns its report turns on; hiding the results
         /// without an error leaves out a host that has none.
         /// </summary>

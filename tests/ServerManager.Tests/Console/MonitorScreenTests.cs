@@ -229,6 +229,62 @@ namespace ServerManager.Tests.Console
         }
 
         /// <summary>
+        /// The real-time syslog document is told again that its view has loaded when its pane reloads: it keeps its one
+        /// subscription, so each message the service receives is one row.
+        /// </summary>
+        [Fact]
+        public async Task RealTimeSyslog_LoadedAgain_ShowsEachMessageOnce()
+        {
+            var vm = await fixture.SignIn();
+            var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            var r = new Random();
+            var source = IPAddress.Parse($"127.{r.Next(1, 255)}.{r.Next(1, 255)}.{r.Next(1, 255)}");
+            SyslogServerModel original = null;
+            RealTimeSyslogDocViewModel doc = null;
+            try
+            {
+                original = (SyslogServerModel)await vm.InvokeAsync(RealTimeSyslogDocViewModel.OBJECT_ID, "Read");
+                await vm.InvokeAsync(RealTimeSyslogDocViewModel.OBJECT_ID, "Update", new SyslogServerModel(original)
+                {
+                    UdpEnabled = true, UdpBindAddress = "127.0.0.1", UdpPort = SYSLOG_UDP_PORT,
+                    TcpEnabled = true, TcpBindAddress = "127.0.0.1", TcpPort = SYSLOG_TCP_PORT, SaveAll = true,
+                });
+                doc = new RealTimeSyslogDocViewModel("");
+                doc.InitializationComplete();
+
+                using (var udp = new UdpClient(new IPEndPoint(source, 0)))
+                {
+                    var sent = 0;
+                    async Task<string[]> Send()
+                    {
+                        var bytes = Encoding.UTF8.GetBytes($"<11>Dec 14 02:00:01 box app[7]: error {tag} {++sent}");
+                        await udp.SendAsync(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, SYSLOG_UDP_PORT));
+                        await Task.Delay(500);
+                        return doc.ItemVMs.Select(row => row.DisplayValues.Last()).Where(m => m.Contains(tag)).ToArray();
+                    }
+                    // The listener rebinds after Update returns: sent until one arrives; then the pane reloads, and one more.
+                    await SyslogSnmpTests.Poll(Send, rows => rows.Length > 0, "a message in the real-time syslog document", 30);
+                    doc.InitializationComplete();
+                    await Task.Delay(1000);
+                    await Send();
+                    await SyslogSnmpTests.Poll(() => Task.FromResult(doc.ItemVMs.ToList()), rows => rows.Any(row => row.DisplayValues.Last().EndsWith($"{tag} {sent}")), "the last message", 20);
+                    await Task.Delay(1000);
+                }
+                Assert.All(doc.ItemVMs.Select(row => row.DisplayValues.Last()).Where(m => m.Contains(tag)).GroupBy(m => m), g => Assert.Single(g));
+            }
+            finally
+            {
+                doc?.Dispose();
+                if (original != null)
+                    await vm.InvokeAsync(RealTimeSyslogDocViewModel.OBJECT_ID, "Update", original);
+                var sender = ((HostModel[])await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Read")).SingleOrDefault(h => h.Name == source.ToString());
+                if (sender != null)
+                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", sender.Id);
+                await vm.CloseAsync();
+            }
+        }
+
+        /// <summary>
         /// The real-time SNMP trap document (opened at start-up or from the View menu) shows the variables of the traps the
         /// service's trap server receives, with the sender as the host.
         /// </summary>

@@ -56,11 +56,14 @@ namespace ServerManagerLibrary
 
         public bool SyncFromState => false;
 
+        /// <summary>The view calls this on each load (the document and its grid, and its pane again when it reloads); it subscribes once.</summary>
         public override void InitializationComplete()
         {
+            var subscribe = !IsInitialized;
             base.InitializationComplete();
             OnComplete?.Invoke();
-            StartAsync().FireAndForget();
+            if (subscribe)
+                StartAsync().FireAndForget();
         }
 
         /// <summary>Subscribes to the entries the service object sends, for the host, with the levels and filter shown.</summary>

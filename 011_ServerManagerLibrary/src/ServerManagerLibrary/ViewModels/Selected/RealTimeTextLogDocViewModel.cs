@@ -10,7 +10,7 @@ namespace ServerManagerLibrary
     /// object reads the log on the host, splits it into entries by the entry pattern and sends pages of entries, while
     /// tailing the newest page as the log grows.
     /// </summary>
-    public class RealTimeTextLogDocViewModel : DocumentViewModel, IComplete, IDataTable, IRealTimeDocViewModel
+    public class RealTimeTextLogDocViewModel : DocumentViewModel, IComplete, IDataTable, IRealTimeDocViewModel, IDisposable
     {
         private uint subscriptionId;
         private bool isPaused;
@@ -68,11 +68,14 @@ namespace ServerManagerLibrary
 
         public bool SyncFromState => false;
 
+        /// <summary>The view calls this on each load (the document and its grid, and its pane again when it reloads); the log is read once.</summary>
         public override void InitializationComplete()
         {
+            var subscribe = !IsInitialized;
             base.InitializationComplete();
             OnComplete?.Invoke();
-            StartAsync().FireAndForget();
+            if (subscribe)
+                StartAsync().FireAndForget();
         }
 
         /// <summary>Subscribes to the entries the file system object sends and asks it to read the log.</summary>
@@ -111,8 +114,16 @@ namespace ServerManagerLibrary
             NotifyPropertyChanged(string.Empty);
         }
 
-        /// <summary>Stops the service's reading of the log.</summary>
-        public Task CloseAsync() => MainViewModel.Instance.UnSubscribeAsync(SelectFileViewModel.FILE_SYSTEM_OBJECT_ID, subscriptionId);
+        /// <summary>Stops the service's reading of the log (its tail) and the event subscription.</summary>
+        public async Task CloseAsync()
+        {
+            if (MainViewModel.Instance.IsConnected)
+                await MainViewModel.Instance.InvokeAsync(SelectFileViewModel.FILE_SYSTEM_OBJECT_ID, "ReadCancelTail", subscriptionId);
+            await MainViewModel.Instance.UnSubscribeAsync(SelectFileViewModel.FILE_SYSTEM_OBJECT_ID, subscriptionId);
+        }
+
+        /// <summary>The document closed: the service stops reading the log.</summary>
+        public void Dispose() => CloseAsync().FireAndForget();
 
         public override string ToString() => Log;
     }
