@@ -1,12 +1,13 @@
 using System;
+using System.Collections.Generic;
 using ServerManagerLibrary;
+using ServerManagerWindowsLibrary.LogRepository;
 
 namespace ServerManagerLibrary
 {
     /// <summary>
     /// An event log file opened in the console (.evt or .evtx): the reader of the file and the
-    /// viewer options chosen for it. The viewer that shows its entries by day is not built yet
-    /// (issue 16).
+    /// viewer options chosen for it, from which its document is made.
     /// </summary>
     public class LocalEventLogEntryDayCollectionDetailViewModel : BaseViewModel
     {
@@ -19,5 +20,16 @@ namespace ServerManagerLibrary
         public IDisposable Log { get; }
 
         public EventLogViewerOptionsViewModel OptionsVM { get; }
+
+        /// <summary>Reads the file's entries front to back (EvtParser, EvtXParser) into the document that shows them (EvtxPropertiesDocView).</summary>
+        public EvtxPropertiesDocViewModel CreateDocViewModel()
+        {
+            var log = (IRepositoryEventLog)Log;
+            var entries = new List<CBEventLogEntry>();
+            log.Open();
+            for (var entry = log.GetNext(); entry != null; entry = log.GetNext())
+                entries.Add(entry);
+            return new EvtxPropertiesDocViewModel(log.FullName, entries, OptionsVM);
+        }
     }
 }

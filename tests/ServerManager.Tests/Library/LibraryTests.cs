@@ -84,20 +84,9 @@ namespace ServerManager.Tests.Library
             var fileName = Path.Combine(folder, "app.evt");
             var t1 = new DateTime(2020, 3, 1, 10, 0, 0, DateTimeKind.Utc);
             var t2 = t1.AddMinutes(5);
-            var records = new[]
-            {
+            WriteEvt(fileName,
                 MakeEntry(1, t1, 1000, EventLogEntryType.Warning, "MySrc", "HOSTA", new[] { "disk", "full" }, new byte[] { 1, 2, 3 }),
-                MakeEntry(2, t2, 2000, EventLogEntryType.Error, "Other", "HOSTA", new string[0], new byte[0]),
-            };
-            using (var bw = new BinaryWriter(File.Create(fileName)))
-            {
-                var header = new EvtHeader { EndOffset = (uint)(EvtHeader.SIZE + records.Sum(r => r.rec.Length)), CurrentRecordNumber = 3 };
-                header.SerializeOut(bw);
-                foreach (var r in records)
-                {
-                    r.SerializeOut(bw);
-                }
-            }
+                MakeEntry(2, t2, 2000, EventLogEntryType.Error, "Other", "HOSTA", new string[0], new byte[0]));
 
             var parser = new EvtParser("Application", fileName);
             Assert.Equal("HOSTA", parser.GetFirstHost());
@@ -119,6 +108,40 @@ namespace ServerManager.Tests.Library
             Assert.Equal("Other", parser.GetNext().Source);
             Assert.Null(parser.GetNext());
             parser.Dispose();
+        }
+
+        /// <summary>
+        /// File > Open of a .evt file: EvtParser reads its entries into the file's document (EvtxPropertiesDocView), a row
+        /// for each entry of the levels the viewer options show.
+        /// </summary>
+        [Fact]
+        public void AnEvtFileOpenedInTheConsoleShowsItsEntriesOfTheLevelsChosen()
+        {
+            var fileName = Path.Combine(folder, "system.evt");
+            var t1 = new DateTime(2020, 3, 1, 10, 0, 0, DateTimeKind.Utc);
+            WriteEvt(fileName,
+                MakeEntry(1, t1, 1000, EventLogEntryType.Warning, "MySrc", "HOSTA", new[] { "disk", "full" }, new byte[0]),
+                MakeEntry(2, t1.AddMinutes(5), 2000, EventLogEntryType.Error, "Other", "HOSTA", new string[0], new byte[0]));
+
+            EvtxPropertiesDocViewModel doc;
+            using (var parser = new EvtParser("", new FileInfo(fileName)))
+                doc = new LocalEventLogEntryDayCollectionDetailViewModel(parser, new EventLogViewerOptionsViewModel { Warning = false }).CreateDocViewModel();
+            Assert.Equal(fileName, doc.ToString());
+            var source = doc.DataTable.Columns.FindIndex(c => c.ColumnName == ServerManagerLibrary.Resources.SOURCE);
+            Assert.Equal(new[] { "Other" }, doc.ItemVMs.Select(r => r.DisplayValues[source]));
+        }
+
+        private static void WriteEvt(string fileName, params EvtEntry[] records)
+        {
+            using (var bw = new BinaryWriter(File.Create(fileName)))
+            {
+                var header = new EvtHeader { EndOffset = (uint)(EvtHeader.SIZE + records.Sum(r => r.rec.Length)), CurrentRecordNumber = (uint)records.Length + 1 };
+                header.SerializeOut(bw);
+                foreach (var r in records)
+                {
+                    r.SerializeOut(bw);
+                }
+            }
         }
 
         /// <summary>
