@@ -58,6 +58,32 @@ public class TrayIconObject : ObjectImplementationBase, SM.ITrayIconObject
 		else
 			FireEventSubscriptions(nameof(DesktopActionEvent), new object[] { globalStatus });
 	}
+
+	private SM.GlobalStatus lastGlobalStatus;
+	private readonly object globalStatusLock = new object();
+
+	/// <summary>
+	/// Called when a monitor's state changes (MonitorsObject.OnStateUpdated): the global status is sent to the tray icons
+	/// when it differs from the one sent last.
+	/// </summary>
+	public void OnMonitorStateUpdated()
+	{
+		try
+		{
+			SM.GlobalStatus globalStatus = GetGlobalStatus(this);
+			lock (globalStatusLock)
+			{
+				if (lastGlobalStatus != null && lastGlobalStatus.State == globalStatus.State && lastGlobalStatus.Message == globalStatus.Message)
+					return;
+				lastGlobalStatus = globalStatus;
+			}
+			FireDesktopActionEvent(globalStatus);
+		}
+		catch (Exception e)
+		{
+			Log(Level.Error, e.Message);
+		}
+	}
 	#endregion
 
 

@@ -970,7 +970,7 @@ using XPlatformShared.Protocols.Roap;
 		public event StateUpdatedEventDelegate StateUpdatedEvent;
 		/// <summary>
 		/// Adds the cached first and last trigger results to the status before it goes out. It then
-		/// notifies local handlers, remote subscribers, and the host object, in that order.
+		/// notifies local handlers, remote subscribers, the host object and the tray-icon object, in that order.
 		/// </summary>
 		public void OnStateUpdated(uint[] keyIds, MonitorStatusModel status)
 		{
@@ -986,6 +986,7 @@ using XPlatformShared.Protocols.Roap;
 			this.StateUpdatedEvent?.Invoke(keyIds, status);
 			this.FireEventSubscriptions("StateUpdatedEvent", new object[] { keyIds, status });
 			HostsObject.Instance.OnStateUpdated(hostId);
+			TrayIconObject.Instance?.OnMonitorStateUpdated();
 		}
 
 		/// <summary>
