@@ -58,6 +58,7 @@ namespace ServerManager
             MainViewModel.CreateInstance(App.Args, logger);
 
             this.InitializeComponent();
+            toast.DataContext = toastVM;
             this.LoadWindowState();
 
             // The update check runs before the login view is built; if a new version is found, the
