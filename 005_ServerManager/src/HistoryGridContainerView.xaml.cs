@@ -20,18 +20,18 @@ namespace ServerManager
             containerView.dataGrid.SelectionChanged += DataGrid_SelectionChanged;
             this.findToolbarCtrl.DataGrid = containerView.dataGrid;
 
-            this.Loaded += this.HistoryGridContainerView_Loaded;
+            this.DataContextChanged += this.HistoryGridContainerView_DataContextChanged;
         }
 
-        private void HistoryGridContainerView_Loaded(object sender, RoutedEventArgs e)
+        /// <summary>
+        /// The pane keeps this one view while the explorer's selection gives it one history view model
+        /// after another (its HistoryVM), so each is wired and initialized when it arrives.
+        /// </summary>
+        private void HistoryGridContainerView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             try
             {
-                // Unsubscribe first so re-entering the visual tree (for example a docking move)
-                // does not wire OnComplete or rerun initialization a second time.
-                Loaded -= HistoryGridContainerView_Loaded;
-
-                if (DataContext is HistoryViewModel historyViewModel)
+                if (e.NewValue is HistoryViewModel historyViewModel)
                 {
                     // OnComplete must be assigned before InitializationComplete, since
                     // initialization may signal completion straight away.
