@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace ServerManagerLibrary
 {
     /// <summary>The properties of an action being edited: its settings, those of its kind included; a new one offers the kinds.</summary>
@@ -10,16 +8,6 @@ namespace ServerManagerLibrary
 
         public ActionPropertiesDocViewModel(ActionViewModel node) : base(node) { }
 
-        public override IEnumerable<object> AvailableTypes => TypesWith<ActionTypes>(ActionModel.CreateTypeModel);
-
-        public override object Type
-        {
-            get => Model.Type;
-            set => ChangeType(() =>
-            {
-                Model.Type = (ActionTypes)value;
-                Model.TypeModel = ActionModel.CreateTypeModel(Model.Type);
-            });
-        }
+        protected override object CreateTypeModel(object type) => ActionModel.CreateTypeModel((ActionTypes)type);
     }
 }

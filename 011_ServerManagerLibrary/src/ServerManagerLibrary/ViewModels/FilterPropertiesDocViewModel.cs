@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace ServerManagerLibrary
 {
     /// <summary>The properties of a filter being edited: its settings, those of its kind included; a new one offers the kinds.</summary>
@@ -10,16 +8,6 @@ namespace ServerManagerLibrary
 
         public FilterPropertiesDocViewModel(FilterViewModel node) : base(node) { }
 
-        public override IEnumerable<object> AvailableTypes => TypesWith<FilterTypes>(FilterModel.CreateTypeModel);
-
-        public override object Type
-        {
-            get => Model.Type;
-            set => ChangeType(() =>
-            {
-                Model.Type = (FilterTypes)value;
-                Model.TypeModel = FilterModel.CreateTypeModel(Model.Type);
-            });
-        }
+        protected override object CreateTypeModel(object type) => FilterModel.CreateTypeModel((FilterTypes)type);
     }
 }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 
 namespace ServerManagerLibrary
@@ -11,16 +10,6 @@ namespace ServerManagerLibrary
 
         public DataProviderPropertiesDocViewModel(DataProviderViewModel node) : base(node) { }
 
-        public override IEnumerable<object> AvailableTypes => Model.IsNew ? TYPES.Cast<object>().ToList() : new List<object>();
-
-        public override object Type
-        {
-            get => Model.Type;
-            set => ChangeType(() =>
-            {
-                Model.Type = (DataProviderTypes)value;
-                Model.TypeModel = new DataProviderModel(Model.Type).TypeModel;
-            });
-        }
+        protected override object CreateTypeModel(object type) => TYPES.Contains((DataProviderTypes)type) ? new DataProviderModel((DataProviderTypes)type).TypeModel : null;
     }
 }

@@ -98,15 +98,28 @@ namespace ServerManagerLibrary
             }
         }
 
-        /// <summary>The types a new object can be made of; none once it is stored.</summary>
-        public virtual IEnumerable<object> AvailableTypes => new object[0];
+        /// <summary>The types (of the model's Type) a new object can be made of, those CreateTypeModel gives settings; none once it is stored.</summary>
+        public IEnumerable<object> AvailableTypes => Model.IsNew && TypeProperty != null
+            ? Enum.GetValues(TypeProperty.PropertyType).Cast<object>().Where(t => CreateTypeModel(t) != null).ToList()
+            : new List<object>();
 
-        /// <summary>The object's type; a new type gives the object the settings of that type.</summary>
-        public virtual object Type
+        /// <summary>The object's type; a new type gives the object the settings of that type (its TypeModel) and the tabs of that type.</summary>
+        public object Type
         {
-            get => null;
-            set { }
+            get => TypeProperty?.GetValue(Model);
+            set
+            {
+                TypeProperty.SetValue(Model, value);
+                Model.GetType().GetProperty("TypeModel").SetValue(Model, CreateTypeModel(value));
+                ShowTabs();
+                NotifyPropertyChanged();
+            }
         }
+
+        private System.Reflection.PropertyInfo TypeProperty => Model.GetType().GetProperty("TypeModel") == null ? null : Model.GetType().GetProperty("Type");
+
+        /// <summary>The settings of a type of the kind; null for a type with none (or a kind made of no types).</summary>
+        protected virtual object CreateTypeModel(object type) => null;
 
         protected virtual void AddTabs()
         {
@@ -117,20 +130,6 @@ namespace ServerManagerLibrary
         {
             TabVMs.Clear();
             AddTabs();
-        }
-
-        /// <summary>Makes the object one of another type and shows the tabs of that type.</summary>
-        protected void ChangeType(Action change)
-        {
-            change();
-            ShowTabs();
-            NotifyPropertyChanged(nameof(Type));
-        }
-
-        /// <summary>The members of enum T that create makes settings for, offered while the object is new.</summary>
-        protected IEnumerable<object> TypesWith<T>(Func<T, object> create)
-        {
-            return Model.IsNew ? Enum.GetValues(typeof(T)).Cast<T>().Where(t => create(t) != null).Cast<object>().ToList() : new List<object>();
         }
 
         public override string ToString() => Model.Name;

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace ServerManagerLibrary
 {
     /// <summary>A report's properties (PropertiesDocSelector shows a new one with its type to pick): general, the settings of its type and its actions.</summary>
@@ -13,17 +11,7 @@ namespace ServerManagerLibrary
         /// <summary>True while the object is being created (not yet saved): the selector then shows the new-object view.</summary>
         public bool IsNew { get; set; }
 
-        public override IEnumerable<object> AvailableTypes => TypesWith<ReportTypes>(BaseReportTypeModel.Create);
-
-        public override object Type
-        {
-            get => Model.Type;
-            set => ChangeType(() =>
-            {
-                Model.Type = (ReportTypes)value;
-                Model.TypeModel = BaseReportTypeModel.Create(Model.Type);
-            });
-        }
+        protected override object CreateTypeModel(object type) => BaseReportTypeModel.Create((ReportTypes)type);
 
         protected override void AddTabs()
         {

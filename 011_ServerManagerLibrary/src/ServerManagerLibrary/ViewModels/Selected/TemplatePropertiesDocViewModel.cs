@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace ServerManagerLibrary
 {
     /// <summary>
@@ -16,17 +14,7 @@ namespace ServerManagerLibrary
         /// <summary>True while the object is being created (not yet saved): the selector then shows the new-object view.</summary>
         public bool IsNew { get; set; }
 
-        public override IEnumerable<object> AvailableTypes => TypesWith<TemplateTypes>(TemplateModel.CreateTypeModel);
-
-        public override object Type
-        {
-            get => Model.Type;
-            set => ChangeType(() =>
-            {
-                Model.Type = (TemplateTypes)value;
-                Model.TypeModel = TemplateModel.CreateTypeModel(Model.Type);
-            });
-        }
+        protected override object CreateTypeModel(object type) => TemplateModel.CreateTypeModel((TemplateTypes)type);
 
         protected override void AddTabs()
         {
