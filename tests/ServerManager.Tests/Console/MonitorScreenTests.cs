@@ -168,8 +168,9 @@ namespace ServerManager.Tests.Console
 
         /// <summary>
         /// The real-time syslog document (opened at start-up or from the View menu) shows the messages the service's syslog
-        /// server receives, of the levels it is set to (information off: an informational message is left out), and the
-        /// server output pane shows the service's log line of the subscription.
+        /// server receives, of the levels it is set to (information off: an informational message is left out), once each
+        /// however often its view reports it has loaded, and the server output pane shows the service's log line of the
+        /// subscription.
         /// </summary>
         [Fact]
         public async Task RealTimeSyslog_ShowsTheMessagesTheServiceReceivesAndTheServerOutput()
@@ -191,7 +192,7 @@ namespace ServerManager.Tests.Console
                 vm.OpenSyslog();
                 doc = vm.DocumentVMs.OfType<RealTimeSyslogDocViewModel>().Single();
                 doc.ShowInfo = false;
-                await doc.StartAsync();
+                doc.InitializationComplete();
 
                 var output = vm.ToolViewModels.OfType<ServerOutputViewModel>().Single();
                 await SyslogSnmpTests.Poll(() => Task.FromResult(output.OutputVM.ItemVMs.ToList()), items => items.Any(i => i.Message.Contains(Resources.SYSLOG_SERVER_SUBSCRIBED)), "the subscription's line in the server output", 20);
@@ -215,62 +216,17 @@ namespace ServerManager.Tests.Console
                 Assert.Equal(EvriVio.Priority.Error.ToString(), received[1]);
                 Assert.DoesNotContain(doc.ItemVMs.ToList(), row => row.DisplayValues.Last().EndsWith("info " + tag));
                 Assert.Equal(doc.ItemVMs.Count, doc.DataTable.Rows.Count);
-            }
-            finally
-            {
-                doc?.Dispose();
-                if (original != null)
-                    await vm.InvokeAsync(RealTimeSyslogDocViewModel.OBJECT_ID, "Update", original);
-                var sender = ((HostModel[])await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Read")).SingleOrDefault(h => h.Name == source.ToString());
-                if (sender != null)
-                    await vm.InvokeAsync(HostsViewModel.OBJECT_ID, "Delete", sender.Id);
-                await vm.CloseAsync();
-            }
-        }
 
-        /// <summary>
-        /// The real-time syslog document is told again that its view has loaded when its pane reloads: it keeps its one
-        /// subscription, so each message the service receives is one row.
-        /// </summary>
-        [Fact]
-        public async Task RealTimeSyslog_LoadedAgain_ShowsEachMessageOnce()
-        {
-            var vm = await fixture.SignIn();
-            var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
-            var r = new Random();
-            var source = IPAddress.Parse($"127.{r.Next(1, 255)}.{r.Next(1, 255)}.{r.Next(1, 255)}");
-            SyslogServerModel original = null;
-            RealTimeSyslogDocViewModel doc = null;
-            try
-            {
-                original = (SyslogServerModel)await vm.InvokeAsync(RealTimeSyslogDocViewModel.OBJECT_ID, "Read");
-                await vm.InvokeAsync(RealTimeSyslogDocViewModel.OBJECT_ID, "Update", new SyslogServerModel(original)
-                {
-                    UdpEnabled = true, UdpBindAddress = "127.0.0.1", UdpPort = SYSLOG_UDP_PORT,
-                    TcpEnabled = true, TcpBindAddress = "127.0.0.1", TcpPort = SYSLOG_TCP_PORT, SaveAll = true,
-                });
-                doc = new RealTimeSyslogDocViewModel("");
+                // The pane reloads and tells the document again that its view has loaded: it keeps its one subscription.
                 doc.InitializationComplete();
-
                 using (var udp = new UdpClient(new IPEndPoint(source, 0)))
                 {
-                    var sent = 0;
-                    async Task<string[]> Send()
-                    {
-                        var bytes = Encoding.UTF8.GetBytes($"<11>Dec 14 02:00:01 box app[7]: error {tag} {++sent}");
-                        await udp.SendAsync(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, SYSLOG_UDP_PORT));
-                        await Task.Delay(500);
-                        return doc.ItemVMs.Select(row => row.DisplayValues.Last()).Where(m => m.Contains(tag)).ToArray();
-                    }
-                    // The listener rebinds after Update returns: sent until one arrives; then the pane reloads, and one more.
-                    await SyslogSnmpTests.Poll(Send, rows => rows.Length > 0, "a message in the real-time syslog document", 30);
-                    doc.InitializationComplete();
-                    await Task.Delay(1000);
-                    await Send();
-                    await SyslogSnmpTests.Poll(() => Task.FromResult(doc.ItemVMs.ToList()), rows => rows.Any(row => row.DisplayValues.Last().EndsWith($"{tag} {sent}")), "the last message", 20);
-                    await Task.Delay(1000);
+                    var bytes = Encoding.UTF8.GetBytes($"<11>Dec 14 02:00:02 box app[7]: again {tag}");
+                    await udp.SendAsync(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, SYSLOG_UDP_PORT));
                 }
-                Assert.All(doc.ItemVMs.Select(row => row.DisplayValues.Last()).Where(m => m.Contains(tag)).GroupBy(m => m), g => Assert.Single(g));
+                await SyslogSnmpTests.Poll(() => Task.FromResult(doc.ItemVMs.ToList()), rows => rows.Any(row => row.DisplayValues.Last().EndsWith("again " + tag)), "the message after the reload", 20);
+                await Task.Delay(1000);
+                Assert.Single(doc.ItemVMs.ToList(), row => row.DisplayValues.Last().EndsWith("again " + tag));
             }
             finally
             {
