@@ -61,15 +61,23 @@ namespace ServerManagerLibrary
         /// </summary>
         public T Clone<T>() where T : BaseModel
         {
+            using (var ms = new MemoryStream(ToBytes()))
+            {
+                var copy = (T)Activator.CreateInstance(GetType(), true);
+                copy.SerializeIn(new BinaryReader(ms));
+                return copy;
+            }
+        }
+
+        /// <summary>The model as written out (SerializeOut).</summary>
+        public byte[] ToBytes()
+        {
             using (var ms = new MemoryStream())
             {
                 var bw = new BinaryWriter(ms);
                 SerializeOut(bw);
                 bw.Flush();
-                ms.Position = 0;
-                var copy = (T)Activator.CreateInstance(GetType(), true);
-                copy.SerializeIn(new BinaryReader(ms));
-                return copy;
+                return ms.ToArray();
             }
         }
 

@@ -32,18 +32,7 @@ namespace ServerManagerLibrary
         public bool ContainsItemModel(string name) => GetItemModel(name) != null;
 
         /// <summary>Whether an item with the same settings as this one is in the list.</summary>
-        public bool ContainsItemModel(IM itemModel) => Items.Any(i => ReferenceEquals(i, itemModel) || ToBytes(i).SequenceEqual(ToBytes(itemModel)));
-
-        private static byte[] ToBytes(IM item)
-        {
-            using (var ms = new MemoryStream())
-            using (var bw = new BinaryWriter(ms))
-            {
-                item.SerializeOut(bw);
-                bw.Flush();
-                return ms.ToArray();
-            }
-        }
+        public bool ContainsItemModel(IM itemModel) => Items.Any(i => ReferenceEquals(i, itemModel) || i.ToBytes().SequenceEqual(itemModel.ToBytes()));
 
         private static string NameOf(IM item) => (item as TextLogMonitorBaseItemModel)?.Name ?? (item as NameItemModel)?.Name;
 

@@ -185,13 +185,7 @@ namespace ServerManagerLibrary
             copy.Id = 0;
             copy.Name = string.Empty;
             copy.GroupAssignmentsModel = new GroupAssignmentsModel();
-            using (var ms = new MemoryStream())
-            {
-                var bw = new BinaryWriter(ms);
-                copy.SerializeOut(bw);
-                bw.Flush();
-                return ms.ToArray();
-            }
+            return copy.ToBytes();
         }
 
         /// <summary>

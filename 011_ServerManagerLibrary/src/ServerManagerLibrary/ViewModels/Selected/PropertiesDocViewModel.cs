@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -25,7 +24,7 @@ namespace ServerManagerLibrary
         {
             this.objectId = objectId;
             Models = models.ToList();
-            saved = Models.Select(Bytes).ToList();
+            saved = Models.Select(m => m.ToBytes()).ToList();
         }
 
         /// <summary>The objects edited.</summary>
@@ -35,7 +34,7 @@ namespace ServerManagerLibrary
         public ObservableCollection<BaseViewModel> TabVMs { get; } = new ObservableCollection<BaseViewModel>();
 
         /// <summary>True for an object not stored yet, or when a setting differs from what was last stored.</summary>
-        public bool IsDirty => Models.Any(m => m.Id == 0) || !Models.Select(Bytes).SequenceEqual(saved, new BytesComparer());
+        public bool IsDirty => Models.Any(m => m.Id == 0) || Models.Where((m, i) => !m.ToBytes().SequenceEqual(saved[i])).Any();
 
         /// <summary>Stores the objects (a new one takes the id the service gives it); reload shows the explorer again.</summary>
         public async Task Save(bool reload)
@@ -47,27 +46,9 @@ namespace ServerManagerLibrary
                 else
                     await MainViewModel.Instance.InvokeAsync(objectId, "Update", model);
             }
-            saved = Models.Select(Bytes).ToList();
+            saved = Models.Select(m => m.ToBytes()).ToList();
             if (reload)
                 await MainViewModel.Instance.LoadExplorerAsync();
-        }
-
-        private static byte[] Bytes(BaseModel model)
-        {
-            using (var ms = new MemoryStream())
-            {
-                var bw = new BinaryWriter(ms);
-                model.SerializeOut(bw);
-                bw.Flush();
-                return ms.ToArray();
-            }
-        }
-
-        private class BytesComparer : IEqualityComparer<byte[]>
-        {
-            public bool Equals(byte[] x, byte[] y) => x.SequenceEqual(y);
-
-            public int GetHashCode(byte[] obj) => obj.Length;
         }
     }
 
