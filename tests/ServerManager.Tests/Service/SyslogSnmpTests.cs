@@ -60,10 +60,13 @@ namespace ServerManager.Tests.Service
             return new SchedulesModel { ScheduleId = realTime.Id };
         }
 
-        /// <summary>A real-time monitor has started once its state says so.</summary>
+        /// <summary>
+        /// A real-time monitor has started once its state says so, or once it has fired: the first
+        /// entry of a new sender, handed on once the monitor listens, may fire it before its start is read.
+        /// </summary>
         private async Task Started(RemoteObjectAccessProtocolClient roap, ObjectInterfaceDefinition monitors, uint hostId, TemplateModel template)
         {
-            await Poll(async () => (MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { hostId, template.Id } }), s => s.SResultModel.Message == Resources.STARTED, template.Name + " started");
+            await Poll(async () => (MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { hostId, template.Id } }), s => s.SResultModel.Message == Resources.STARTED || s.LastTriggeredResultModel != null, template.Name + " started");
         }
 
         private static string Cell(DataTableEx table, DataRowEx row, string key) => row[table.GetColumnIndexFromKey(key)]?.ToString() ?? "";
