@@ -14,6 +14,8 @@ using Xunit;
 
 namespace ServerManager.Tests.Library
 {
+    /// <summary>In the service's collection: the monitor factory test initializes the providers in the service's data folder.</summary>
+    [Collection("Service")]
     public class LibraryTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "smlib-" + Guid.NewGuid().ToString("N"));
@@ -247,9 +249,11 @@ namespace ServerManager.Tests.Library
         public void TemplateTypeModelIsTheModelItsMonitorReads()
         {
             // The monitors' constructors look up their state, schedule and data provider through these
-            // objects; a template with no id and no schedule finds no saved state and no schedule.
+            // objects; a template with no id and no schedule finds no saved state and no schedule, and
+            // one with no data provider takes the Primary one, which the providers object makes when it
+            // is initialized, as at the service's start.
             var (monitors, schedules, providers) = (MonitorsObject.Instance, ServerManagerService.SchedulesObject.Instance, ServerManagerService.DataProvidersObject.Instance);
-            new MonitorsObject(); new ServerManagerService.SchedulesObject(); new ServerManagerService.DataProvidersObject();
+            new MonitorsObject(); new ServerManagerService.SchedulesObject(); new ServerManagerService.DataProvidersObject().Initialize(new XPlatformShared.Logger());
             try
             {
                 foreach (var type in Enum.GetValues(typeof(TemplateTypes)).Cast<TemplateTypes>().Distinct())
