@@ -11,6 +11,12 @@ namespace ServerManager
     /// </summary>
     public partial class LogEntryFindControl : UserControl
     {
+        /// <summary>F3 in a view that binds it (RealTimeTextLogDocView): finds the next entry.</summary>
+        public static readonly RoutedCommand FindNextCommand = new RoutedCommand(nameof(FindNextCommand), typeof(LogEntryFindControl), new InputGestureCollection { new KeyGesture(Key.F3) });
+
+        /// <summary>Shift+F3 in a view that binds it: finds the previous entry.</summary>
+        public static readonly RoutedCommand FindPreviousCommand = new RoutedCommand(nameof(FindPreviousCommand), typeof(LogEntryFindControl), new InputGestureCollection { new KeyGesture(Key.F3, ModifierKeys.Shift) });
+
         /// <summary>
         /// Must be set before any search runs; every find method calls it directly.
         /// </summary>

@@ -425,6 +425,9 @@ namespace ServerManager {
             if (sender is DataProvidersViewModel || sender is DataProviderGroupViewModel) {
                 ConfigureDataProvider(sender);
             }
+            if (sender is DirectoryServicesViewModel || sender is DirectoryServiceGroupViewModel) {
+                ConfigureDirectoryService(sender);
+            }
         }
 
         /// <summary>
@@ -589,8 +592,8 @@ namespace ServerManager {
         }
 
         /// <summary>
-        /// The sender's type picks the action. Existing hosts, templates and reports open as
-        /// documents and return null. Actions, filters, schedules and directory services open a
+        /// The sender's type picks the action. Existing hosts, templates, reports, data providers
+        /// and key values open as documents and return null. Actions, filters, schedules and directory services open a
         /// modal editor and return the edited clone. Selector view models create a new object. Any
         /// unmatched type returns null.
         /// </summary>
@@ -616,6 +619,11 @@ namespace ServerManager {
                     MainViewModel.Instance.ViewDoc(vm);
                     return null;
                 }
+            }
+
+            if (sender is DataProviderViewModel || sender is KeyValueTreeViewModel) {
+                MainViewModel.Instance.ViewDoc((TreeNodeViewModel)sender);
+                return null;
             }
 
             if (sender is SelectLogRetentionsViewModel) {
@@ -1129,7 +1137,7 @@ namespace ServerManager {
         private ScheduleViewModel DisplayScheduleProperties(object sender) {
             try {
                 ScheduleViewModel clone = GetEditableScheduleViewModel(sender, MainViewModel.Instance.ScheduleVMs);
-                bool? result = new Views.ObjectPropertiesWindow(clone) { Owner = MainWindow.Instance }.ShowDialog();
+                bool? result = new Views.ObjectPropertiesWindow(clone, clone.Model) { Owner = MainWindow.Instance }.ShowDialog();
                 if (result!=null && result.HasValue && result.Value == true) {
                     ScheduleViewModel vm = sender as ScheduleViewModel;
                     if (vm != null) {
@@ -1264,7 +1272,7 @@ namespace ServerManager {
         private DirectoryServiceViewModel DisplayDirectoryServiceProperties(object sender) {
             try {
                 DirectoryServiceViewModel clone = GetEditableDirectoryServiceViewModel(sender, MainViewModel.Instance.DirectoryServiceVMs);
-                bool? result = new Views.ObjectPropertiesWindow(clone) { Owner = MainWindow.Instance }.ShowDialog();
+                bool? result = new Views.ObjectPropertiesWindow(clone, clone.Model) { Owner = MainWindow.Instance }.ShowDialog();
                 if (result!=null && result.HasValue && result.Value == true) {
                     DirectoryServiceViewModel vm = sender as DirectoryServiceViewModel;
                     if (vm != null) {

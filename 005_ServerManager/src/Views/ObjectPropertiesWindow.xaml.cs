@@ -12,11 +12,13 @@ namespace ServerManager.Views
         /// </summary>
         private IObjectViewModel VM => DataContext as IObjectViewModel;
 
-        public ObjectPropertiesWindow(IObjectViewModel vm)
+        /// <summary>The object's name and, under it, the settings of its model (the vm's copy), as its properties document lists them.</summary>
+        public ObjectPropertiesWindow(IObjectViewModel vm, BaseModel model)
         {
             InitializeComponent();
             LoadWindowState();
             DataContext  = vm;
+            settings.Content = new ModelFieldsTabViewModel(null, new[] { model });
 
             // I want to make sure the window has finished loading before focus, don't use Activated
             Loaded += Window_Loaded;
