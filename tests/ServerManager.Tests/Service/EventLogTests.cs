@@ -183,6 +183,11 @@ namespace ServerManager.Tests.Service
 
                     var first = await RunUntil(r => r.DownloadFromDT > DateTime.MinValue, "the monitor's first run");
                     Assert.Null(first.Exception);
+                    // The assignment asks the scheduler for a timer pass (within a second) of the monitor
+                    // state the first run made; the pass holds that state for a moment, and a run asked
+                    // for meanwhile fails with "Already running" and reads on from its own time, past
+                    // an entry written before it. The entries are written once that pass is over.
+                    await Task.Delay(TimeSpan.FromSeconds(3));
                     write("quiet " + log, EventLogEntryType.Information, 7011);
                     await RunUntil(Read("quiet " + log), "the quiet entry to be read");
                     Assert.Null(await Fired());
