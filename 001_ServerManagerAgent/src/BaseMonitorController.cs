@@ -469,9 +469,14 @@ namespace ServerManagerAgent
             {
                 if (cts.IsCancellationRequested)
                 {
-                    return;
+                    break;
                 }
                 await System.Threading.Tasks.Task.Delay(3000);
+            }
+            lock (this)
+            {
+                downloadFS?.Close();
+                downloadFS = null;
             }
 
         }
