@@ -173,14 +173,14 @@ namespace ServerManagerAgent
             }
             catch (Exception e)
             {
-                // EventLogNotFoundException is rethrown depending on IgnoreNotFoundErrors. Every
-                // other exception is recorded on the result and logged, and the loop goes on to
-                // the next log.
+                // With IgnoreNotFoundErrors set, a missing log is left out and the loop goes on to
+                // the next log. Every other exception is recorded on the result and logged, and the
+                // loop goes on to the next log.
                 if (e is eventing::System.Diagnostics.Eventing.Reader.EventLogNotFoundException)
                 {
                     if (this.typeModel.IgnoreNotFoundErrors)
                     {
-                        throw;
+                        return;
                     }
                 }
                 // The inner exception is reported when there is one, because remote invocation
