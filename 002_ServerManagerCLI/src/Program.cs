@@ -333,9 +333,9 @@ namespace ServerManagerCLI
             if (GetCommandLineAttributeValue("-t", args, false, out string name))
             {
                 ExecutionEnabledModel executionModel = new ExecutionEnabledModel();
-                // When -e is missing, enabled stays false, even though the help text gives true as
-                // the default.
-                GetCommandLineAttributeValue("-e", args, true, out bool enabled);
+                // When -e is missing, enabled is true, matching the default given in the help text.
+                if (!GetCommandLineAttributeValue("-e", args, true, out bool enabled))
+                    enabled = true;
                 executionModel.Enabled = enabled;
                 // Passing -w, even with 0, turns on automatic re-enabling with that wait.
                 if (GetCommandLineAttributeValue("-w", args, true, out ushort wait))
