@@ -216,7 +216,7 @@ public class AuditsObject : ObjectImplementationBase, IAuditsObject {
                 now = new DateTime(now.Year, now.Month, now.Day);
                 long endTime = now.Ticks + TimeSpan.TicksPerDay - 1;
                 TimeSpan diff = new TimeSpan(endTime - arm.CreatedAt.Ticks);
-                int totalPages = (diff.Days + 1) / d.XPerPage;
+                int totalPages = (diff.Days + d.XPerPage) / d.XPerPage;
                 if (d.MoveToPage < totalPages) {
                     d.MoveToPage = totalPages;
                     if (verbose)
@@ -293,7 +293,7 @@ public class AuditsObject : ObjectImplementationBase, IAuditsObject {
             Directory.CreateDirectory(path);
         }
         path = Path.Combine(path, $"{m.Id}.audit");
-        using (FileStream fs = File.OpenWrite(path)) {
+        using (FileStream fs = File.Create(path)) {
             using (BinaryWriter bw = new BinaryWriter(fs)) {
                 fileModel.SerializeOut(bw);
             }
