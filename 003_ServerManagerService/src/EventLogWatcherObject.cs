@@ -196,6 +196,7 @@ public class EventLogWatcherObject : ObjectImplementationBase, IEventLogWatcherO
                     subscriptions[subscriptionId].watcher.Dispose();
                     subscriptions.Remove(subscriptionId);
                 }
+                sessionSubscriptionKeys.Remove(oap.Session);
             }
         }
     }
@@ -290,15 +291,20 @@ public class EventLogWatcherObject : ObjectImplementationBase, IEventLogWatcherO
                 }
             }
 
+            if (subscription.watcher != null && (!Equals(subscription.host, hostModel) || subscription.log != log))
+            {
+                subscription.watcher.Dispose();
+                subscription.watcher = null;
+            }
+
             subscription.host = hostModel;
             subscription.log = log;
 
 
             Log(sender, Level.Info, $@"{Resources.EVENT_LOG_VIEWER_SUBSCRIBING}  {Resources.HOST}: {hostModel}  {Resources.LOG}: {log}");
 
-            // A repeat subscribe with the same id reuses the existing watcher and only reconnects
-            // it if needed. The host and log set above change only the matching in the delivery
-            // loop, not the watcher's own source.
+            // A repeat subscribe with the same id and source reuses the existing watcher and only
+            // reconnects it if needed. A changed host or log gets a new watcher for that source.
             if (subscription.watcher != null)
             {
                 if (!subscription.watcher.IsConnected)
@@ -380,7 +386,7 @@ public class EventLogWatcherObject : ObjectImplementationBase, IEventLogWatcherO
 
     /// <summary>
     /// Runs for the lifetime of the object, every 200 ms, and batches everything queued since the
-    /// last pass. An exception ends the loop for good after it is logged.
+    /// last pass. An exception in a pass is logged and the loop goes on with the next pass.
     /// </summary>
     public async void NaglesAlgorithm()
     {
@@ -393,6 +399,8 @@ public class EventLogWatcherObject : ObjectImplementationBase, IEventLogWatcherO
 
             while (!cts.IsCancellationRequested)
             {
+                try
+                {
                 // The lock order is always the queue first, then the subscriptions. The watcher
                 // callback takes only the queue lock, and the subscribe and unsubscribe methods
                 // take only the subscriptions lock, so these paths cannot deadlock against this
@@ -474,6 +482,17 @@ public class EventLogWatcherObject : ObjectImplementationBase, IEventLogWatcherO
                     // Entries that were filtered out, rate-limited or unmatched are lost rather
                     // than carried over to the next pass.
                     queue.Clear();
+                }
+                }
+                catch (Exception ex)
+                {
+                    Log(Level.Error, Resources.UNHANDLED_EXCEPTION, new Dictionary<string, object>() { { Resources.MESSAGE, ex.Message }, { Resources.STACKTRACE, ex.StackTrace } });
+                    // A failed pass drops its entries as a finished pass does, so they are not
+                    // sent again on every following pass.
+                    lock (queue)
+                    {
+                        queue.Clear();
+                    }
                 }
 
                 await Task.Delay(NAGLES_INTERVAL);
