@@ -83,7 +83,7 @@ namespace MIL.Html
 			{
 				if (mValue == null) return mName.ToLower();
 
-				return mName + "=\"" + HtmlEncoder.EncodeValue(mValue.ToLower()) + "\"";
+				return mName.ToLower() + "=\"" + HtmlEncoder.EncodeValue(mValue) + "\"";
 			}
 		}
 	}
