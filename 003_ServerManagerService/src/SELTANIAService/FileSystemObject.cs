@@ -503,6 +503,7 @@ using ServerManagerWindowsLibrary;
             }
             subscriptions.Remove(key);
           }
+          sessionSubscriptionKeys.Remove(oap.Session);
         }
       }
 
@@ -560,8 +561,8 @@ using ServerManagerWindowsLibrary;
           if (!list.Contains(subscriptionId)) {
             list.Add(subscriptionId);
           }
-        } else {
-          subscription = (TextLogSubscriptionData)subscriptions[subscriptionId];
+        } else if (!TryGetSessionSubscription(sender, subscriptionId, out subscription)) {
+          return;
         }
 
         subscription.host = hostModel;
@@ -780,8 +781,8 @@ using ServerManagerWindowsLibrary;
           if (!list.Contains(subscriptionId)) {
             list.Add(subscriptionId);
           }
-        } else {
-          subscription = (DirectorySizeSubscriptionData)subscriptions[subscriptionId];
+        } else if (!TryGetSessionSubscription(sender, subscriptionId, out subscription)) {
+          return;
         }
 
         subscription.host = hostModel;
