@@ -66,13 +66,16 @@ namespace ServerManager.Lib.Dat
         }
 
         /// <summary>
-        /// Returns a new list sorted by name; this read is not taken under the lock.
+        /// Returns a new list sorted by name; this read is taken under the lock.
         /// </summary>
         public List<ReportCfg> Items
         {
             get
             {
-                return items.Values.OrderBy(x => x.Name).ToList();
+                lock (synchObject)
+                {
+                    return items.Values.OrderBy(x => x.Name).ToList();
+                }
             }
         }
     }
