@@ -85,10 +85,11 @@ namespace ServerManager.Lib.Dat
 
             // Only version 2 and later store communities. Version 1 files get the single community
             // "public".
+            Communities.Clear();
             if (version > VERSION_1)
             {
-                // Communities are added without being cleared first, so loading again into the
-                // same instance keeps the earlier entries.
+                // Communities are cleared first, so loading again into the same instance drops
+                // the earlier entries.
                 count = br.ReadInt32();
                 for (int i = 0; i < count; i++)
                 {
