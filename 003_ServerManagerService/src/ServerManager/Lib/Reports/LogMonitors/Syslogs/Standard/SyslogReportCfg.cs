@@ -26,8 +26,8 @@ namespace ServerManager.Lib.Reports.LogMonitors.Syslogs.Standard
         #region Constructors.
 
         /// <summary>
-        /// Reads after the syslog base block. Versions 1 and 2 differ in the filter layout; only
-        /// version 3 adds the filter option.
+        /// Reads after the syslog base block. Versions 1 and 2 share the old filter layout; version 2
+        /// adds the filter option.
         /// </summary>
         public SyslogReportCfg(BinaryReader br) : base(br)
         {
@@ -40,7 +40,7 @@ namespace ServerManager.Lib.Reports.LogMonitors.Syslogs.Standard
 
             // Old records held one filter id with no frequency rule data in the stream, so a
             // default rule is created in memory.
-            if (version <= VERSION_1) // Prior 3.0.0.527. There was only one frequency rule.
+            if (version <= VERSION_2) // Prior 3.0.0.527. There was only one frequency rule.
             {
                 ReportFilterItemCfg itemCfg = new ReportFilterItemCfg();
                 itemCfg.FilterCfgId = br.ReadUInt32();
@@ -61,8 +61,8 @@ namespace ServerManager.Lib.Reports.LogMonitors.Syslogs.Standard
                 }
             }
 
-            // Versions 1 and 2 leave FilterOption at the enum's default value.
-            if (version > VERSION_2)
+            // Version 1 leaves FilterOption at the enum's default value.
+            if (version >= VERSION_2)
             {
                 FilterOption = (FilterOptionTypes)br.ReadByte();
             }
