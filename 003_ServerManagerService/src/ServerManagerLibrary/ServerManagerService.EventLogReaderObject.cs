@@ -276,7 +276,7 @@
 
             // Only when auto-advance is on and the page is short; further pages are appended to
             // the same list until it is full or positions run out.
-            if (itemsToAdd != null && itemsToAdd.Count < d.XPerPage && d.AutoAdvance)
+            if (itemsToAdd != null && itemsToAdd.Count < d.XPerPage && d.AutoAdvance && (d.ShowInfo || d.ShowWarning || d.ShowCritical))
             {
                 while (itemsToAdd.Count < d.XPerPage)
                 {
