@@ -322,8 +322,9 @@
          ReadEntriesPerPage(s, dataProvider, mm, columnsModel, d, response, verbose, itemsToAdd);
 
          // Auto-advance keeps reading the following position ranges into the same list until the
-         // page is full or the positions pass the total count.
-         if (itemsToAdd != null && itemsToAdd.Count < d.XPerPage && d.AutoAdvance)
+         // page is full or the positions pass the total count. With no severity shown nothing is
+         // ever kept, so there is nothing to advance to.
+         if (itemsToAdd != null && itemsToAdd.Count < d.XPerPage && d.AutoAdvance && (d.ShowInfo || d.ShowWarning || d.ShowCritical))
          {
             while (itemsToAdd.Count < d.XPerPage)
             {
