@@ -30,6 +30,7 @@ namespace ServerManagerService
         //
         private DirectoryServiceModel dsModel;
         private DirectoryEntry de;
+        private readonly object validateLock = new object();
         private string domain;
         //
         private ConcurrentBag<AccountLockoutReportItem> results;
@@ -132,7 +133,8 @@ namespace ServerManagerService
                 //
                 Log(Level.Info, string.Format("{0}: {1}", Resources.ACCOUNT_LOCKOUT_DEFAULT_DURATION, lockoutDuration));
                 //
-                foreach(SearchResult sr in GetUserAccountsWithLockoutHistory(de).FindAll())
+                using(SearchResultCollection src = GetUserAccountsWithLockoutHistory(de).FindAll())
+                foreach(SearchResult sr in src)
                 {
                     //
                     ThrowIfCancellationRequested();
@@ -285,16 +287,19 @@ namespace ServerManagerService
             //
             user = user.ToLower();
             //
-            if(validate && (de == null))
+            lock(validateLock)
             {
-                // Host scans may need validation even when no domain scan opened an entry. Several
-                // scan threads can reach this lazy assignment at the same time.
-                de = DirectoryServicesObject.Instance.GetDefaultDirectoryEntry(null);
-            }
-            //
-            if((TypeModel.UserFiltersModel.ValidateADUsers && validate) && !DirectoryServicesHelper.IsADUserValid(de, userHash, user))
-            {
-                return false;
+                if(validate && (de == null))
+                {
+                    // Host scans may need validation even when no domain scan opened an entry. Scan
+                    // threads take this lazy assignment one at a time.
+                    de = DirectoryServicesObject.Instance.GetDefaultDirectoryEntry(null);
+                }
+                //
+                if((TypeModel.UserFiltersModel.ValidateADUsers && validate) && !DirectoryServicesHelper.IsADUserValid(de, userHash, user))
+                {
+                    return false;
+                }
             }
             //
             if((includeUsers != null) && (includeUsers.Count > 0))
@@ -376,7 +381,7 @@ namespace ServerManagerService
             foreach(HostModel hostModel in HostsObject.Instance.GetAssignedHostTree(Model))
             {
                 // Each host scan runs on its own thread-pool task. Shared state (results, de,
-                // userHash) is touched from several threads at once.
+                // userHash) is touched from several threads; de and userHash only under a lock.
                 tasks.Add(Task.Run(() => this.Scan(hostModel)));
             }
             //
