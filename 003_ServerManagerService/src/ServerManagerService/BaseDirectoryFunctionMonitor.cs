@@ -265,7 +265,7 @@ namespace ServerManagerService
                 // XPath.CreateRegEx unchanged.
                 if (CBPath.IsDateTimeMask(item))
                 {
-                    list.Add(CBPath.EscapePath(item, false));
+                    list.Add(CBPath.EscapePath(item, ItemModel.UsePreviousDay));
                 }
                 else
                 {
