@@ -90,9 +90,10 @@ namespace ServerManagerService
 					{
 						// Removing an id that is already gone is a no-op, so an earlier explicit
 						// UnSubscribe does not break this loop. The session's key list itself
-						// stays in sessionSubscriptionKeys.
+						// is removed from sessionSubscriptionKeys afterwards.
 						subscriptions.Remove(subscriptionId);
 					}
+					sessionSubscriptionKeys.Remove(oap.Session);
 				}
 			}
 		}
@@ -706,13 +707,12 @@ namespace ServerManagerService
 			bool clear = true;
 			int entryCount = 0;
 			List<SResultModel> entries;
-			// When no level is selected, every entry is shown and the read always restarts at
-			// offset 0.
+			// When no level is selected, every entry is shown and the read starts at the
+			// requested offset.
 			bool filterEntries = d.ShowDebug || d.ShowInfo || d.ShowNotice || d.ShowCritical || d.ShowError;
 			if (!filterEntries)
 			{
 				d.StartDate = new DateTime();
-				d.MoveToPage = 0;
 			}
 			else if (d.StartDate != null)
 			{
