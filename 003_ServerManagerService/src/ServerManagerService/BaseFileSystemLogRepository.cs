@@ -165,7 +165,7 @@ namespace ServerManagerService
             WaitForMutex();
             try
             {
-                Open(default(DateTime), latestDT);
+                Open(oldestDT, latestDT);
             }
             catch (Exception)
             {
@@ -238,6 +238,8 @@ namespace ServerManagerService
             catch (AbandonedMutexException ex)
             {
                 Log(Level.Warning, Resources.ERROR_ABANDONED_MUTEX.AppendKvp(Resources.ERROR, ex.Message));
+                // An abandoned mutex is still acquired by this wait, so it must be counted.
+                ++mutexRefCount;
             }
         }
         protected void ReleaseMutex()
