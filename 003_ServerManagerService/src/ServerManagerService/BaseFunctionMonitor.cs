@@ -347,7 +347,7 @@ namespace ServerManagerService
             switch (srm.State)
             {
                 case ResultState.WARNING:
-                    if (srm.Exception != null)
+                    if (srm.Exception == null)
                     {
                         await FireActions(Template.OnTriggerActionIdsModel, CreateTriggerActionData(srm));
                     }
@@ -355,7 +355,7 @@ namespace ServerManagerService
                     break;
 
                 case ResultState.CRITICAL:
-                    if (srm.Exception != null)
+                    if (srm.Exception == null)
                     {
                         await FireActions(Template.OnCriticalActionIdsModel, CreateCriticalActionData(srm));
                     }
