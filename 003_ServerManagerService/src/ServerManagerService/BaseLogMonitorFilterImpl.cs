@@ -117,21 +117,24 @@ namespace ServerManagerService
         /// </summary>
         public bool HandleEntry(E e)
         {
+            List<A> impls;
+            lock (synchObject)
+                impls = new List<A>(actionImpls);
             if (fe.IsMatch(e))
             {
-                foreach (var faImpl in actionImpls) 
+                foreach (var faImpl in impls) 
                     faImpl.AddEntry(e);
                 return true;
             }
 
             if (proximityFE?.IsMatch(e) == true)
             {
-                foreach (var faImpl in actionImpls)
+                foreach (var faImpl in impls)
                     faImpl.AddProximityEntry(e);
                 return true;
             }
 
-            foreach (var faImpl in actionImpls)
+            foreach (var faImpl in impls)
                 faImpl.CacheProximityEntry(e);
             return false;
         }
@@ -143,7 +146,10 @@ namespace ServerManagerService
         public async Task<LogMonitorStatus> ExecuteAsync(ExecutableState state, BaseMonitor monitor)
         {
             LogMonitorStatus status = null;
-            foreach (var faImpl in actionImpls)
+            List<A> impls;
+            lock (synchObject)
+                impls = new List<A>(actionImpls);
+            foreach (var faImpl in impls)
             {
                 var faStatus = await faImpl.ExecuteAsync(state, monitor);
                 if (faStatus != null)
@@ -159,7 +165,10 @@ namespace ServerManagerService
         public async Task<LogMonitorStatus> ExecuteLessThanRulesAsync(DateTime dt, ISenderLogger observer)
         {
             LogMonitorStatus status = null;
-            foreach (var faImpl in actionImpls)
+            List<A> impls;
+            lock (synchObject)
+                impls = new List<A>(actionImpls);
+            foreach (var faImpl in impls)
             {
                 var faStatus = await faImpl.ExecuteLessThanRulesAsync(dt, observer);
                 if (faStatus != null)
