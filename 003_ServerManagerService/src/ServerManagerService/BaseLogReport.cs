@@ -111,7 +111,7 @@ namespace ServerManagerService
                     if(dcm.ContinueReading(availableEntry.DateTime) == false)
                     {
                         //
-                        return;
+                        break;
                     }
                     //
                     if(dcm.IsMatch(availableEntry.DateTime))
