@@ -416,7 +416,7 @@ namespace ServerManagerService
             }
             catch (Exception ex)
             {
-                await HandleExceptionAsync(ex);
+                await OnSubscriptionThreadStopped(ex);
                 return;
             }
             finally
