@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Text;
 using System.Threading;
 using XPlatformShared;
@@ -507,8 +508,8 @@ namespace ServerManagerService
                         // against the filter; matching ids are collected first and deleted after
                         // the reader is disposed.
                         sql = string.Format(MySqlResources.QUERY_LOG_ENTRIES_DATE_NO_ORDERBY, this.table, MySqlBase.Format(minDT.AddHours(-1)), MySqlBase.Format(minDT));
-                        // The using block disposes the reader held in the field, so the field
-                        // still points to a disposed reader afterwards.
+                        // The using block disposes the reader held in the field, and the field is
+                        // cleared afterwards.
                         using (sqlDataReader = db.ExecuteReader(sql))
                         {
                             while (sqlDataReader.Read())
@@ -521,6 +522,7 @@ namespace ServerManagerService
                             }
                         }
 
+                        sqlDataReader = null;
                         count = Delete(idsToDelete);
                     }
                     else
@@ -706,11 +708,15 @@ namespace ServerManagerService
 
                         case DataTableDataTypes.BIT:
                             object o = cv.Value;
-                            // A BIT value that is not a bool appends nothing after the comma.
+                            // A BIT value that is not a bool is written as SQL null.
                             if (o is bool)
                             {
                                 bBool = (bool)o;
                                 sb.Append(bBool ? "1" : "0");
+                            }
+                            else
+                            {
+                                sb.Append("null");
                             }
                             break;
 
@@ -724,7 +730,7 @@ namespace ServerManagerService
                         case DataTableDataTypes.FLOAT:
                         case DataTableDataTypes.DOUBLE:
                         case DataTableDataTypes.DECIMAL:
-                            sb.Append(cv.Value);
+                            sb.Append(Convert.ToString(cv.Value ?? "null", CultureInfo.InvariantCulture));
                             break;
 
                         case DataTableDataTypes.DATETIME:
