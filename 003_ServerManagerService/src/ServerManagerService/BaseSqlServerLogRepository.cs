@@ -5,6 +5,7 @@ namespace ServerManagerService
     using System.Collections.Generic;
     using System.Data;
     using System.Data.Common;
+    using System.Globalization;
     using System.Text;
     using ServerManagerLibrary;
     using ServerManagerService.LogRepository.SqlServer;
@@ -462,8 +463,7 @@ namespace ServerManagerService
                         var query = string.Format(SqlServerResources.QUERY_LOG_ENTRIES_DATE_NO_ORDERBY, this.table,
                             SqlServerBase.Format(minDT.AddHours(-1)), SqlServerBase.Format(minDT));
                         // The reader is stored in the shared field and is disposed when the using
-                        // block ends, but the field is not cleared, so it still refers to the
-                        // disposed reader afterwards.
+                        // block ends; the field is cleared afterwards, so GetNext queries again.
                         using (this.sqlDataReader = this.db.ExecuteReader(query))
                         {
                             while (this.sqlDataReader.Read())
@@ -475,6 +475,7 @@ namespace ServerManagerService
                                 }
                             }
                         }
+                        this.sqlDataReader = null;
                         // The matching ids are collected first and deleted only after the reader
                         // closes, because the connection is busy while the reader is open.
                         removeCount = this.Delete(idsToDelete);
@@ -616,7 +617,7 @@ namespace ServerManagerService
                     string str;
 
                     // The comma is appended before the type is checked, so a BOOLEAN whose value
-                    // is not a bool adds nothing after the comma. This keeps the values lined up
+                    // is not a bool adds null after the comma. This keeps the values lined up
                     // with the names from ConvertColumnNamesToInsert.
                     sb.Append(", ");
                     switch (cm.DataType)
@@ -633,6 +634,10 @@ namespace ServerManagerService
                                 bool bl = (bool)ov;
                                 sb.Append(bl ? "1" : "0");
                             }
+                            else
+                            {
+                                sb.Append("null");
+                            }
                             break;
                         case XPlatformShared.Data.DataTableDataTypes.BYTE:
                         case XPlatformShared.Data.DataTableDataTypes.SHORT:
@@ -644,7 +649,7 @@ namespace ServerManagerService
                         case XPlatformShared.Data.DataTableDataTypes.DOUBLE:
                         case XPlatformShared.Data.DataTableDataTypes.DECIMAL:
                         case XPlatformShared.Data.DataTableDataTypes.IP:
-                            sb.Append(cvm.Value);
+                            sb.Append(Convert.ToString(cvm.Value ?? "null", CultureInfo.InvariantCulture));
                             break;
                         case XPlatformShared.Data.DataTableDataTypes.DATETIME:
                             {
@@ -679,7 +684,7 @@ namespace ServerManagerService
                         case XPlatformShared.Data.DataTableDataTypes.MAC:
                         case XPlatformShared.Data.DataTableDataTypes.SENDERIP:
                             {
-                                sb.Append(cvm.Value);
+                                sb.Append(cvm.Value ?? "null");
                                 break;
                             }
 
@@ -755,7 +760,7 @@ namespace ServerManagerService
                             sql = "NUMERIC(5) NULL";
                             break;
                         case XPlatformShared.Data.DataTableDataTypes.ULONG:
-                            sql = "NUMERIC(10) NULL";
+                            sql = "NUMERIC(20,0) NULL";
                             break;
                         case XPlatformShared.Data.DataTableDataTypes.UINT:
                         case XPlatformShared.Data.DataTableDataTypes.IP:
