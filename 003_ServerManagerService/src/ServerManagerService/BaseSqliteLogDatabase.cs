@@ -5,6 +5,7 @@ namespace ServerManagerService
   using System.Data;
   using System.Data.Common;
   using System.Data.SQLite;
+  using System.Globalization;
   using System.Text;
   using System.Threading;
   using ServerManagerLibrary;
@@ -524,8 +525,8 @@ namespace ServerManagerService
                                );
 
             // The reader is stored in the shared field and disposed by the using block, so any
-            // reader left open by GetNext is replaced and the field holds a disposed reader
-            // afterwards.
+            // reader left open by GetNext is replaced; the field is cleared afterwards, so GetNext
+            // queries again.
             using (sqlDataReader = db.ExecuteReader(sql))
             {
               while (sqlDataReader.Read())
@@ -538,6 +539,7 @@ namespace ServerManagerService
               }
             }
 
+            sqlDataReader = null;
             // Matching ids are collected first and deleted after the reader is closed, so no row
             // is deleted while it is still being read.
             numDeleted = Delete(idsToDelete);
@@ -728,9 +730,13 @@ namespace ServerManagerService
                 if(value is bool)
                 {
                   bool boolValue = (bool)value;
-                  // A value that is not a bool writes nothing after the comma, so the column keeps
-                  // its place in the list but receives no value.
+                  // A value that is not a bool writes null, so the column keeps its place in the
+                  // list but receives no value.
                   sb.Append(boolValue ? "1" : "0");
+                }
+                else
+                {
+                  sb.Append("null");
                 }
               }
               break;
@@ -744,9 +750,8 @@ namespace ServerManagerService
             case DataTableDataTypes.Float:
             case DataTableDataTypes.Double:
             case DataTableDataTypes.Decimal:
-              // Numbers are written with their default text form, which depends on the current
-              // culture for float, double and decimal.
-              sb.Append(columnValueModel.Value);
+              // Numbers are written with their invariant culture text form, a missing one as null.
+              sb.Append(Convert.ToString(columnValueModel.Value ?? "null", CultureInfo.InvariantCulture));
               break;
             case DataTableDataTypes.DateTime:
               {
@@ -766,7 +771,7 @@ namespace ServerManagerService
             case DataTableDataTypes.IpAddress:
             case DataTableDataTypes.IPv6Address:
             case DataTableDataTypes.PhysicalAddress:
-              sb.Append(columnValueModel.Value);
+              sb.Append(columnValueModel.Value ?? "null");
               break;
             case DataTableDataTypes.LogLevel:
               {
