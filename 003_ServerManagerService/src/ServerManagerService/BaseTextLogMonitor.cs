@@ -359,8 +359,8 @@ namespace ServerManagerService
                                         }
                                     }
                                     // The start notification is raised for each newly created
-                                    // watcher. itemModelsToExecute is built here but is not
-                                    // executed in this method.
+                                    // watcher. itemModelsToExecute is built here and executed
+                                    // after the state lock is released.
                                     OnSubscriptionThreadStarted(typeState.SResultModel.ResultModel);
                                 }
 							}
@@ -375,6 +375,9 @@ namespace ServerManagerService
 				{
 					typeState.UnLock();
 				}
+
+				if (itemModelsToExecute.Count > 0)
+					ExecuteExAsync(itemModelsToExecute);
 			}
 			catch (Exception ex)
 			{
@@ -766,7 +769,10 @@ namespace ServerManagerService
                                     }
                                 }
                                 else
+                                {
                                     Seek(sr.BaseStream, from);
+                                    itemRM.PendingSingleLineData = previousRM.PendingSingleLineData;
+                                }
                             }
                         }
 
