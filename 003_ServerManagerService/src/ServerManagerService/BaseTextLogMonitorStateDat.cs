@@ -231,7 +231,7 @@ namespace ServerManagerService
             foreach (SResultModel srms in srm.ResultItems)
             {
                 TextLogMonitorItemResultModel item = srms.ResultModel as TextLogMonitorItemResultModel;
-                if (item != null && (clientItemModel == null || clientItemModel.Name != item.Name))
+                if (item != null && (clientItemModel == null || clientItemModel.Name != item.Key))
                 {
                     bool found = false;
                     foreach (TextLogItemModelFilterImpls maskModelFilterImpl in filterImplss)
