@@ -35,7 +35,7 @@ namespace ServerManagerService
                 }
                 // Extra metadata is added only for a single result item; container hosts and
                 // multi-item results use the base metadata.
-                if (this.CollectionRM.ResultItems.Length == 1)
+                if (this.CollectionRM != null && this.CollectionRM.ResultItems.Length == 1)
                 {
                     var item = (CpuMonitorResultModel)this.CollectionRM.ResultItems[0].ResultModel;
                     var metaData = base.SimpleMetaData;
@@ -80,11 +80,11 @@ namespace ServerManagerService
 
         public override IEnumerable<DataTableEx> GetDataTables(bool isHtml = false)
         {
-            // Yielding null does not end the iterator, so code below still runs and reads
-            // CollectionRM.
+            // Without a collection result there are no tables; the iterator ends before
+            // CollectionRM is read.
             if (CollectionRM == null)
             {
-                yield return null;
+                yield break;
             }
             // Container hosts get one table with a row per container; other hosts get a load table
             // per item, followed by a top-process table when processes exist.
@@ -124,10 +124,10 @@ namespace ServerManagerService
             }
             else
             {
-                // As above, this yields null and then continues to the tables.
+                // With process detail off, no tables are given.
                 if (!this.model.ShowProcessDetail)
                 {
-                    yield return null;
+                    yield break;
                 }
                 foreach (var item in CollectionRM.ResultItems)
                 {
@@ -185,6 +185,10 @@ namespace ServerManagerService
         {
             buf = base.ReplaceTags(buf, iterateItems, isHtml);
 
+            if (CollectionRM == null)
+            {
+                return buf;
+            }
             foreach (var item in CollectionRM.ResultItems)
             {
                 var rm = item.ResultModel as CpuMonitorResultModel;
