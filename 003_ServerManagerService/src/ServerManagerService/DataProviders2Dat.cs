@@ -282,8 +282,8 @@ namespace ServerManagerService
 
         /// <summary>
         /// Takes the role of model away from every other item. Primary and Archive fall back to
-        /// Unassigned, History falls back to None. Other roles, including Audit, are not made
-        /// unique here. Callers must hold synchObject.
+        /// Unassigned, History and Audit fall back to None. Other roles are not made unique here.
+        /// Callers must hold synchObject.
         /// </summary>
         private List<DataProviderModel> ClearDuplicateRoles(DataProviderModel model)
         {
@@ -314,6 +314,16 @@ namespace ServerManagerService
                     foreach (DataProviderModel dataProviderCfg in items.Values)
                     {
                         if (dataProviderCfg.Id != model.Id && dataProviderCfg.TypeModel.Role == DataProviderRoleTypes.History)
+                        {
+                            dataProviderCfg.TypeModel.Role = DataProviderRoleTypes.None;
+                            updatedDataProviders.Add(dataProviderCfg);
+                        }
+                    }
+                    break;
+                case DataProviderRoleTypes.Audit:
+                    foreach (DataProviderModel dataProviderCfg in items.Values)
+                    {
+                        if (dataProviderCfg.Id != model.Id && dataProviderCfg.TypeModel.Role == DataProviderRoleTypes.Audit)
                         {
                             dataProviderCfg.TypeModel.Role = DataProviderRoleTypes.None;
                             updatedDataProviders.Add(dataProviderCfg);
