@@ -78,9 +78,8 @@ namespace ServerManagerService
       // An unknown service id returns an empty list.
       DirectoryServiceModel dsModel = DirectoryServicesObject.Instance.dat.GetItem(deModel.DirectoryServiceId);
       if (dsModel != null) {
-        DirectoryEntry resourceDE = DirectoryServicesHelper.GetDirectoryEntryFromPath(deModel.Path, dsModel, logger);
-        {
-          foreach (DirectoryEntry child in resourceDE.Children) {
+        using (DirectoryEntry resourceDE = DirectoryServicesHelper.GetDirectoryEntryFromPath(deModel.Path, dsModel, logger)) {
+          foreach (DirectoryEntry child in resourceDE.Children) using (child) {
             switch (child.SchemaClassName) {
             case ORGANIZATIONALUNIT:
               list.Add(new DirectoryEntryModel(deModel.DirectoryServiceId, child.Path, child.Name, ObjectTypes.ORGANIZATIONAL_UNIT));
@@ -151,8 +150,7 @@ namespace ServerManagerService
     /// </summary>
     public static bool IsADUserValid(Dictionary<string, bool> userHash, string userName)
     {
-      DirectoryEntry de = DirectoryServicesObject.Instance.GetDefaultDirectoryEntry(null);
-      {
+      using (DirectoryEntry de = DirectoryServicesObject.Instance.GetDefaultDirectoryEntry(null)) {
         try {
           return IsADUserValid(de, userHash, userName);
         } catch (COMException ce) {
@@ -369,7 +367,8 @@ namespace ServerManagerService
         ds.Sort = new SortOption(SAM_ACCOUNT_NAME, SortDirection.Ascending);
         ds.PageSize = 10000;
         ds.SizeLimit = 0;
-        foreach (SearchResult searchResult in ds.FindAll()) {
+        using (SearchResultCollection results = ds.FindAll())
+        foreach (SearchResult searchResult in results) {
           string user = (string)searchResult.Properties[SAM_ACCOUNT_NAME][0];
           if (!user.EndsWith("$") && user != "Guest" && user != "DefaultAccount") {
             users.Add(user);
@@ -406,7 +405,8 @@ namespace ServerManagerService
       using (DirectorySearcher ds = new DirectorySearcher(searchRoot)) {
         ds.Filter = "(&(objectClass=group)(name=" + EscapeLdapFilterValue(groupDn) + "))";
         ds.PropertiesToLoad.Add(DISTINGUISHED_NAME);
-        foreach (SearchResult searchResult in ds.FindAll()) {
+        using (SearchResultCollection results = ds.FindAll())
+        foreach (SearchResult searchResult in results) {
           return searchResult.Properties[DISTINGUISHED_NAME][0].ToString();
         }
       }
@@ -461,7 +461,8 @@ namespace ServerManagerService
         ds.Sort = new SortOption(SAM_ACCOUNT_NAME, SortDirection.Ascending);
         ds.PageSize = 10000;
         ds.SizeLimit = 0;
-        foreach (SearchResult searchResult in ds.FindAll()) {
+        using (SearchResultCollection results = ds.FindAll())
+        foreach (SearchResult searchResult in results) {
           string user = searchResult.Properties[SAM_ACCOUNT_NAME][0].ToString();
           if (!string.IsNullOrEmpty(user)) {
             users.Add(user);
