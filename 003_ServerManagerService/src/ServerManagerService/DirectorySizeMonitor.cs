@@ -203,10 +203,10 @@ namespace ServerManagerService
 
                     try
                     {
-                        // The baseline item may be null for a directory with no baseline entry.
-                        // ProcessSubscription would then fail on BaselineRM when an event arrives.
+                        // A directory with no baseline entry starts from an empty baseline item.
                         DirectorySizeMonitorItemResultModel baselineIRM = 
-                            baseLineRM.GetResultItemModel(service.ItemModel.Name, directory) as DirectorySizeMonitorItemResultModel;
+                            (baseLineRM.GetResultItemModel(service.ItemModel.Name, directory) as DirectorySizeMonitorItemResultModel)
+                            ?? new DirectorySizeMonitorItemResultModel(service.ItemModel.Name, directory);
                         
                         DWData dwData = new DWData()
                         {
@@ -257,6 +257,15 @@ namespace ServerManagerService
                     catch (Exception ex)
                     {
                         Log(ex);
+                        if (subscriptions != null)
+                        {
+                            lock (subscriptions)
+                            {
+                                RemoveWatcherSubscription(directory);
+                            }
+                        }
+                        rm.Set(new DirectorySizeMonitorItemResultModel(service.ItemModel.Name, directory) { Exception = ex });
+                        service.IsRealTimeDirty = true;
                     }
                 }
 
@@ -506,19 +515,22 @@ namespace ServerManagerService
                 // A file's total is the baseline size plus the last known size of every file
                 // tracked since the baseline. Example: baseline 1000 bytes plus tracked files of
                 // 200 and 50 gives 1250.
-                UInt64 size = dwData.BaselineRM.DirectorySize;
-                foreach (KeyValuePair<string, DWCBData> kvp in dwData.Files)
-                {
-                    size += kvp.Value.Size;
-                }
-
                 DirectorySizeMonitorItemResultModel irm = new DirectorySizeMonitorItemResultModel(dwData.ItemModel.Name, dwData.Directory);
-                irm.DirectorySize = size;
-                ulong fileCount = dwData.BaselineRM.FileCount;
-                // The count is the baseline count plus tracked files. Deleting a baseline file
-                // lowers the baseline count instead, since it was never in Files.
-                irm.FileCount = fileCount + (ulong)dwData.Files.Count;
-                irm.DirectoryCount = dwData.BaselineRM.DirectoryCount;
+                lock (subscriptions)
+                {
+                    UInt64 size = dwData.BaselineRM.DirectorySize;
+                    foreach (KeyValuePair<string, DWCBData> kvp in dwData.Files)
+                    {
+                        size += kvp.Value.Size;
+                    }
+
+                    irm.DirectorySize = size;
+                    ulong fileCount = dwData.BaselineRM.FileCount;
+                    // The count is the baseline count plus tracked files. Deleting a baseline file
+                    // lowers the baseline count instead, since it was never in Files.
+                    irm.FileCount = fileCount + (ulong)dwData.Files.Count;
+                    irm.DirectoryCount = dwData.BaselineRM.DirectoryCount;
+                }
 
                 // The service works on one ItemModel at a time. It is set only for this call and
                 // cleared afterwards, which relies on the typeState lock being held.
@@ -557,9 +569,12 @@ namespace ServerManagerService
                     // File names are attached only when processing fails, so the exception report
                     // lists every tracked file with its size and time.
                     irm.FileNames = new List<Tuple<string, UInt64, DateTime>>();
-                    foreach (KeyValuePair<string, DWCBData> kvp in dwData.Files)
+                    lock (subscriptions)
                     {
-                        irm.FileNames.Add(new Tuple<string, ulong, DateTime>(kvp.Key, kvp.Value.Size, kvp.Value.DateTime));
+                        foreach (KeyValuePair<string, DWCBData> kvp in dwData.Files)
+                        {
+                            irm.FileNames.Add(new Tuple<string, ulong, DateTime>(kvp.Key, kvp.Value.Size, kvp.Value.DateTime));
+                        }
                     }
 
                     await ProcessExceptionAsync(new SResultModel(rm), ex, true);
