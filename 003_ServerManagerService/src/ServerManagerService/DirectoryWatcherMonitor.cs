@@ -182,6 +182,15 @@ namespace ServerManagerService
                     catch (Exception ex)
                     {
                         Log(ex);
+                        if (subscriptions != null)
+                        {
+                            lock (subscriptions)
+                            {
+                                RemoveWatcherSubscription(directory);
+                            }
+                        }
+                        ResultModel.Set(new ServerManagerLibrary.DirectoryWatcherMonitorItemResultModel(ItemModel.Name, directory) { Exception = ex });
+                        IsRealTimeDirty = true;
                     }
                 }
                 if (subscriptions != null)
