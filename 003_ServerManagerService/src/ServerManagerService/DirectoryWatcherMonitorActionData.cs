@@ -56,6 +56,7 @@ namespace ServerManagerService
                         sw.WriteLine();
                     }
                     var headers = IRM.GetColumnHeaders();
+                    sw.Write("Date, ");
                     for (int i = 0; i < headers.Length; i++) {
                         if (i == 0) {
                             sw.Write(headers[i]);
@@ -66,8 +67,7 @@ namespace ServerManagerService
                     }
                     sw.WriteLine();
                 }
-                // Each row starts with today's date, so the header row has one column fewer than
-                // the data rows.
+                // Each row starts with today's date, which sits under the leading Date header.
                 sw.Write(DateTime.Now.ToShortDateString().ToCsv());
                 foreach (var obj in IRM.ToRow()) {
                     sw.Write("," + (obj is null ? null : obj.ToString().ToCsv()));
