@@ -357,6 +357,8 @@ namespace ServerManagerService
                                         ? typeModel.GetDisk(ServerManagerLibrary.Resources.PARENTHESIS_ALL)
                                         : typeModel.GetDisk(irm.Key);
 
+                                    irm.State = ResultState.Normal;
+                                    irm.Exception = null;
                                     Process(itemModel, irm);
                                 }
 
