@@ -187,8 +187,7 @@ namespace ServerManagerService
                                     fq => fq.Term(t => t.HostKey, Host.ToLower())
                                 )
                             ))
-                        .Sort(s=>s.Descending(e=>e.Date))
-                        .Sort(s => s.Descending(e => e.Index))
+                        .Sort(s => s.Descending(e => e.Date).Descending(e => e.Index))
                         .Size(1)
 
                 )).Documents;
@@ -249,8 +248,7 @@ namespace ServerManagerService
                                     fq => fq.DateRange(f => f.Field(f => f.Date).GreaterThan(latestDT.ToUniversalTime()))
                                 )
                             ))
-                        .Sort(s => s.Descending(e => e.Date))
-                        .Sort(s => s.Descending(e => e.Index))
+                        .Sort(s => s.Descending(e => e.Date).Descending(e => e.Index))
                         .Size(10000)
 
                 );
@@ -292,8 +290,7 @@ namespace ServerManagerService
                                     fq => fq.Term(t => t.HostKey, Host.ToLower())
                                 )
                             ))
-                        .Sort(s => s.Ascending(e => e.Date))
-                        .Sort(s => s.Ascending(e => e.Index))
+                        .Sort(s => s.Ascending(e => e.Date).Ascending(e => e.Index))
                         .Size(1)
 
                 )).Documents;
@@ -348,8 +345,7 @@ namespace ServerManagerService
                                     fq => fq.DateRange(f => f.Field(f => f.Date).GreaterThan(latestDT.ToUniversalTime()))
                                 )
                             ))
-                        .Sort(s => s.Descending(e => e.Date))
-                        .Sort(s => s.Descending(e => e.Index))
+                        .Sort(s => s.Descending(e => e.Date).Descending(e => e.Index))
                         .Size(maxCount)
 
                 );
@@ -406,8 +402,7 @@ namespace ServerManagerService
                                     fq => fq.Term(t => t.HostKey, Host.ToLower())
                                 )
                             ))
-                        .Sort(s => s.Descending(e => e.Date))
-                        .Sort(s => s.Descending(e => e.Index))
+                        .Sort(s => s.Descending(e => e.Date).Descending(e => e.Index))
                         .From(startPosition - 1)
                         .Size(maxCount)
 
