@@ -171,8 +171,7 @@ namespace ServerManagerService
                     .Bool(b => b
                         .Filter(fq => fq.Term(t => t.HostKey, Host.ToLower()),
                             fq => fq.Term(t => t.Log, LogName))))
-				.Sort(s => s.Descending(e => e.Date))
-				.Sort(s => s.Descending(e => e.Index))
+				.Sort(s => s.Descending(e => e.Date).Descending(e => e.Index))
                 .Size(1));
 
 			foreach (var row in searchResults.Documents)
@@ -224,8 +223,7 @@ namespace ServerManagerService
                                     .Field(f => f.Date)
                                     .GreaterThanOrEquals(oldestDT.ToUniversalTime())
                                     .LessThanOrEquals(latestDT.ToUniversalTime())))))
-                    .Sort(s => s.Descending(d => d.Date))
-					.Sort(s => s.Descending(e => e.Index))
+                    .Sort(s => s.Descending(d => d.Date).Descending(e => e.Index))
 					.Size(10000));
 
                 dbReader = searchResults.Documents.GetEnumerator();
@@ -257,8 +255,7 @@ namespace ServerManagerService
                     .Bool(b => b
                         .Filter(fq => fq.Term(t => t.HostKey, Host.ToLower()),
                             fq => fq.Term(t => t.Log, LogName))))
-				.Sort(s => s.Ascending(e => e.Date))
-				.Sort(s => s.Ascending(e => e.Index))
+				.Sort(s => s.Ascending(e => e.Date).Ascending(e => e.Index))
 				.Size(1));
 
             foreach (var row in searchResults.Documents)
@@ -302,8 +299,7 @@ namespace ServerManagerService
 							fq => fq.DateRange(r => r
 								.Field(f => f.Date)
 								.LessThanOrEquals(latestDT.ToUniversalTime())))))
-					.Sort(s => s.Descending(d => d.Date))
-					.Sort(s => s.Descending(e => e.Index))
+					.Sort(s => s.Descending(d => d.Date).Descending(e => e.Index))
 					.Size(maxCount));
 
 			List<TextLogEntry> ret = new List<TextLogEntry>();
@@ -352,8 +348,7 @@ namespace ServerManagerService
                     .Bool(b => b
                         .Filter(fq => fq.Term(t => t.HostKey, Host.ToLower()),
                             fq => fq.Term(t => t.Log, LogName))))
-					.Sort(s => s.Descending(d => d.Date))
-					.Sort(s => s.Descending(e => e.Index))
+					.Sort(s => s.Descending(d => d.Date).Descending(e => e.Index))
 					.From(startPosition - 1)
 					.Size(maxCount));
 
