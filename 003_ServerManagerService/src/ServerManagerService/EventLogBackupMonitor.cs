@@ -415,6 +415,14 @@ namespace ServerManagerService
                             XFile.Delete(fi2);
                             fi2 = o;
                         }
+                        else if (itemModel.Encrypt)
+                        {
+                            var o = ZipUtil.Decompress(fi2, null);
+                            XFile.Delete(fi2);
+                            var z = ZipUtil.Compress(o, itemModel.EncryptKey);
+                            XFile.Delete(o);
+                            fi2 = z;
+                        }
 
                         // The stored name takes the extension of the file actually kept, which is
                         // .zip or the unpacked file's own extension.
