@@ -927,6 +927,11 @@ namespace ServerManagerService
 
                             throw ExceptionExtensions.Create(Resources.EVENT_LOG_MONITOR_LAST_ENTRY_ERROR, Resources.ERROR, ex.Message);
                         }
+                        finally
+                        {
+                            logRep.Close();
+                            logRep.Dispose();
+                        }
                     }
 
                     if (lastEntries != null)
@@ -1121,6 +1126,7 @@ namespace ServerManagerService
                     catch (Exception ex)
                     {
                         Log(XPlatformShared.Level.ERROR, ex.Message);
+                        throw;
                     }
                     finally
                     {
