@@ -167,13 +167,19 @@ namespace ServerManagerService
                     bool found = false;
                     foreach (EventLogItemModelFilterImpls eimfi in filterImplss)
                     {
-                        // Reuses a set only when both the flag and the name match; otherwise a new
-                        // set is added.
-                        if (eimfi.ItemModel.IsApplicationLog == elmim.IsApplicationLog &&
-                            eimfi.ItemModel.Name == elmim.Name)
+                        // Reuses a set only when both the flag and the name match; a set with the
+                        // same name but another flag is removed and a new set is added.
+                        if (eimfi.ItemModel.Name == elmim.Name)
                         {
-                            eimfi.Refresh(monitor, elmim);
-                            found = true;
+                            if (eimfi.ItemModel.IsApplicationLog == elmim.IsApplicationLog)
+                            {
+                                eimfi.Refresh(monitor, elmim);
+                                found = true;
+                            }
+                            else
+                            {
+                                filterImplss.Remove(eimfi);
+                            }
                             break;
                         }
                     }
