@@ -328,8 +328,8 @@ namespace ServerManagerService
                                         new LogRepositoryLogModel(
                                             DataProvidersObject.Instance.dat.PrimaryModel.Id,
                                             LogTypes.EventLog,
-                                            repoIn.Host,
-                                            repoIn.LogName
+                                            host,
+                                            logName
                                             )
                                         );
                                 }
