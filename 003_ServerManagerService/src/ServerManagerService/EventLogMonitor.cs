@@ -23,6 +23,11 @@ namespace ServerManagerService {
 
     private readonly EventLogMonitorStateDat typeState;
 
+    /// <summary>
+    ///   Time the monitor was started; used as the first download start for a log
+    /// </summary>
+    private readonly DateTime monitorStartDateTime;
+
     #region real-time
 
     /// <summary>
@@ -58,6 +63,7 @@ namespace ServerManagerService {
     public EventLogMonitor(HostModel hostModel, TemplateModel template, DateTime startDateTime, ISenderLogger observer)
       : base(hostModel, template, startDateTime, observer) {
       this.typeState = (EventLogMonitorStateDat) this.State;
+      this.monitorStartDateTime = startDateTime;
     }
 
     protected override void Initialize(bool controlThread) {
@@ -251,6 +257,17 @@ namespace ServerManagerService {
       finally {
         // IsRunning is cleared on every exit path, including when the stop handlers themselves
         // throw.
+        ManagementEventWatcher oldWatcher = this.watcher;
+        this.watcher = null;
+        if (oldWatcher != null) {
+          try {
+            oldWatcher.Stop();
+            oldWatcher.Dispose();
+          }
+          catch (Exception e) {
+            this.Log(Level.Error, e.Message);
+          }
+        }
         this.IsRunning = false;
       }
     }
@@ -669,7 +686,7 @@ namespace ServerManagerService {
         sinceDT = new DateTime(lastEntry.DateTime.Ticks);
       }
       else if (!this.typeState.LastTimeExecuted.HasValue || this.typeState.LastTimeExecuted.Value.Ticks == 0) {
-        sinceDT = DateTime.Now;
+        sinceDT = this.monitorStartDateTime;
       }
       else {
         sinceDT = this.typeState.LastTimeExecuted.Value;
