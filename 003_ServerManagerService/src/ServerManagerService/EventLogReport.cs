@@ -85,6 +85,7 @@ namespace ServerManagerService
             }
             // now set all reader params before calling
             var entries = new List<CBEventLogEntry>();
+            var callerFilterModel = readerParams.FilterModel;
             foreach (var log in repositoryLogIds)
             {
                 ThrowIfCancellationRequested();
@@ -94,9 +95,10 @@ namespace ServerManagerService
                 try
                 {
                     // remove filter model so repository doesn't filter results
-                    var localFilter = readerParams.FilterModel?.Id ?? 0;
+                    var localFilter = callerFilterModel?.Id ?? 0;
                     readerParams.FilterModel = null;
                     var logRepositoryReadResponse = LogRepositoryObject.Instance.GetEventLogEntries(sender, dataProviderID, log.Host, log.Log, readerParams, true);
+                    readerParams.FilterModel = callerFilterModel;
                     //now filter & process
                     if (localFilter > 0)
                     {
@@ -142,6 +144,7 @@ namespace ServerManagerService
                 }
                 catch (Exception e)
                 {
+                    readerParams.FilterModel = callerFilterModel;
                     // A failing log is logged and skipped so the other logs still appear in the
                     // table.
                     Log(Level.ERROR, ServerManagerLibrary.Resources.PATH + ": " + log.FullName + "  " + ServerManagerLibrary.Resources.ERROR + ": " + e.Message);
