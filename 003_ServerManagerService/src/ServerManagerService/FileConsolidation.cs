@@ -122,9 +122,9 @@ namespace ServerManagerService {
                 }));
             }
 
-            // After a move fi points at the output file, so with Move set this test and delete
-            // apply to the new copy, not the source.
-            if (ItemModel.SourceDeleteFiles && fi.LastWriteTime < sourceMinimumDT) {
+            // After a move fi points at the output file, so this test and delete run only when
+            // the file was copied.
+            if (!ItemModel.Move && ItemModel.SourceDeleteFiles && fi.LastWriteTime < sourceMinimumDT) {
                 size = fi.Length;
                 if (XFile.Delete(fi.FullName)) {
                     ++rm.NumberOfSourceFilesDeleted;
@@ -177,9 +177,9 @@ namespace ServerManagerService {
                 }));
             }
 
-            // A file deleted by Move is checked again here and counted a second time; DeleteAsync
+            // A file already deleted by Move is skipped here; DeleteAsync
             // is awaited without checking whether it succeeded.
-            if (ItemModel.SourceDeleteFiles && fi.ModifiedTime < sourceMinimumDT) {
+            if (!ItemModel.Move && ItemModel.SourceDeleteFiles && fi.ModifiedTime < sourceMinimumDT) {
                 size = fi.Size;
                 await fsService.DeleteAsync(fullName);
 
@@ -223,11 +223,11 @@ namespace ServerManagerService {
                 }
                 if (ItemModel.Sign && !string.IsNullOrEmpty(ItemModel.SignCertificate)) {
                     try {
-                        SignFileUtil.Sign(ItemModel.SignCertificate, ItemModel.SignCertificatePassword, outputFileName);
+                        var signedFile = SignFileUtil.Sign(ItemModel.SignCertificate, ItemModel.SignCertificatePassword, outputFileName);
                         // Signing makes a separate output, and the unsigned archive is then
-                        // deleted. outputFileName still holds that deleted path, and it is
-                        // recorded as the result.
+                        // deleted. The signed file is recorded as the result.
                         XFile.ForceDelete(outputFileName);
+                        outputFileName = signedFile;
                     }
                     catch (Exception ex) {
                         throw new Exception($"Unable to sign consolidated file. {ex.Message}");
