@@ -620,6 +620,7 @@ public class FileSystemSnmpTrapRepository : BaseFileSystemLogRepository<SnmpTrap
     /// </summary>
     public void SetFlag(int[] ids, FlagTypes flag)
     {
+        WaitForMutex();
         try
         {
             using (stream = XFile.Open(fullPath!, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
@@ -649,6 +650,7 @@ public class FileSystemSnmpTrapRepository : BaseFileSystemLogRepository<SnmpTrap
         finally
         {
             Close();
+            ReleaseMutex();
         }
     }
 
