@@ -501,7 +501,8 @@ namespace ServerManagerService
                         {
                             foreach (var subItem in sftpClient.ListDirectory(folder))
                             {
-                                if (subItem.IsDirectory)
+                                // The self and parent entries are not subdirectories.
+                                if (subItem.IsDirectory && subItem.Name != "." && subItem.Name != "..")
                                 {
                                     paths.Add(folder + '/' + subItem.Name);
                                 }
@@ -509,9 +510,8 @@ namespace ServerManagerService
                         }
                         else
                         {
-                            // item.Name is the folder's own name, so this adds the last segment
-                            // twice, for example "/a/b/b".
-                            paths.Add(folder + '/' + item.Name);
+                            // The folder itself is added, for example "/a/b".
+                            paths.Add(folder);
                         }
                     }
                 }
@@ -534,7 +534,8 @@ namespace ServerManagerService
                         {
                             foreach (var subItem in sftpClient.ListDirectory(s))
                             {
-                                if (subItem.IsDirectory)
+                                // The self and parent entries are not subdirectories.
+                                if (subItem.IsDirectory && subItem.Name != "." && subItem.Name != "..")
                                 {
                                     paths.Add(s + '/' + subItem.Name);
                                 }
@@ -601,9 +602,8 @@ namespace ServerManagerService
                         }
                         else
                         {
-                            // item.Name is the last segment of folder itself, so this appends that
-                            // segment again; for folder "/a/b" the entry becomes "/a/b/b".
-                            paths.Add(folder + '/' + item.Name);
+                            // The folder itself is added; for folder "/a/b" the entry is "/a/b".
+                            paths.Add(folder);
                         }
                     }
                 }
