@@ -146,9 +146,14 @@ namespace ServerManagerService
 
         public override int GetHashCode()
         {
-            // Based on object identity, so two Equals-equal instances usually hash differently and
-            // will not match as dictionary or set keys.
-            return base.GetHashCode();
+            // Based on provider Id, Host and Log, the same values Equals compares.
+            unchecked
+            {
+                int hash = this.DataProviderModel == null ? 0 : this.DataProviderModel.Id.GetHashCode();
+                hash = hash * 31 + (this.Host == null ? 0 : this.Host.GetHashCode());
+                hash = hash * 31 + (this.Log == null ? 0 : this.Log.GetHashCode());
+                return hash;
+            }
         }
 
         public override string ToString()
