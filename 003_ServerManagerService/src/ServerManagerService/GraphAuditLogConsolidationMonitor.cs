@@ -136,7 +136,6 @@ namespace ServerManagerService
                 }
 
                 await ExecuteAsync(graphClient, itemModel, rm);
-                rm.Set(new SResultModel(rm));
                 rm.Message = null;
                 rm.SetState();
 
