@@ -90,7 +90,7 @@ namespace ServerManagerService {
                     }
                     // The filter runs after the counters are merged, so TotalEntryCount still
                     // counts the hidden rows.
-                    var filteredResults = FilterResults(res.Items);
+                    var filteredResults = FilterResults(results);
                     entries.AddRange(filteredResults);
                 } catch (Exception ex) {
                     Log(Level.Error, $"{Resources.PATH}: {repositoryLog}  {Resources.ERROR}: {ex.Message}");
