@@ -402,11 +402,12 @@ using XPlatformWindowsShared;
             bool clear = true;
             int totalCount = 0;
             // True when any level is selected. When no level is selected, the level test below
-            // lets every entry through and the read always starts at page 0 from the newest entry,
-            // ignoring any start date.
+            // lets every entry through; a given start date is then ignored and the read starts at
+            // page 0 from the newest entry, while with no start date (as on the auto-advance
+            // passes, which clear it) the read starts at MoveToPage.
             bool logTypeFilter = d.ShowInfo | d.ShowWarning | d.ShowCritical | d.ShowSuccessAudit | d.ShowFailureAudit;
 
-            if (!logTypeFilter)
+            if (!logTypeFilter && d.StartDate != null)
             {
                 d.StartDate = new DateTime();
                 d.MoveToPage = 0;
@@ -435,7 +436,7 @@ using XPlatformWindowsShared;
                     // selected day are included.
                     if (d.StartDate != null && ((DateTime)d.StartDate).Ticks > 0)
                     {
-                        DateTime endDateTime = ((DateTime)d.StartDate).Add(new TimeSpan(23, 59, 59, 0, 999));
+                        DateTime endDateTime = ((DateTime)d.StartDate).Add(new TimeSpan(0, 23, 59, 59, 999));
 
                         if (verbose)
                         {
