@@ -181,11 +181,15 @@ namespace ServerManagerService
         public async Task<bool> AppendAsync(List<SyslogEntry> entries)
         {
             bool addedHostToIndex = AddHostToIndex();
+            int written = 0;
 
             try
             {
                 foreach (SyslogEntry entry in entries)
+                {
                     WriteToSession(entry);
+                    written++;
+                }
             }
             catch (MySqlException ex)
             {
@@ -195,10 +199,10 @@ namespace ServerManagerService
                 {
                     CreateTable();
 
-                    // The retry rewrites every entry, so rows written before the failure are
-                    // duplicated.
-                    foreach (SyslogEntry entry in entries)
-                        WriteToSession(entry);
+                    // The retry resumes at the entry that failed, so rows written before the
+                    // failure are not written again.
+                    for (int i = written; i < entries.Count; i++)
+                        WriteToSession(entries[i]);
                 }
                 else
                     throw;
