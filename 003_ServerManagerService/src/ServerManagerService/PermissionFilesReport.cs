@@ -92,6 +92,11 @@ namespace ServerManagerService {
             // matched against the bare directory name, not the full path.
             if (ItemModel.Recurse) {
                 foreach (var fileSystemItem in fsService.GetDirectoryList(directory)) {
+                    // Listings may include the self and parent entries; following them would
+                    // loop forever.
+                    if (fileSystemItem.Name == "." || fileSystemItem.Name == "..")
+                        continue;
+
                     ThrowIfCancellationRequested();
                     var path = directory + hostModel.Separator + fileSystemItem.Name;
                     if (ItemModel.ExcludeSubDirectories.Contains(fileSystemItem.Name)) {
@@ -141,6 +146,9 @@ namespace ServerManagerService {
                 // the table throws. Otherwise the next directory would inherit stale rows or a
                 // scope for another host.
                 items.Clear();
+
+                if (users != null)
+                    users.Clear();
 
                 scope = null;
                 this.hostModel = null;
