@@ -163,7 +163,13 @@ namespace ServerManagerService
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = this.DataProviderModel != null ? this.DataProviderModel.Id.GetHashCode() : 0;
+                hash = (hash * 31) + (this.Host != null ? this.Host.GetHashCode() : 0);
+                hash = (hash * 31) + (this.Log != null ? this.Log.GetHashCode() : 0);
+                return hash;
+            }
         }
     }
 }
