@@ -145,9 +145,15 @@ namespace ServerManagerService
 
 		public override int GetHashCode()
 		{
-			// Uses reference identity, so two ids that compare equal by Equals can still hash
-			// differently in hash-based collections.
-			return base.GetHashCode();
+			// Combines the same fields that Equals compares, so ids that compare equal hash alike.
+			unchecked
+			{
+				int hash = 17;
+				hash = hash * 31 + (this.DataProviderModel != null ? this.DataProviderModel.Id.GetHashCode() : 0);
+				hash = hash * 31 + (this.Host != null ? this.Host.GetHashCode() : 0);
+				hash = hash * 31 + (this.Log != null ? this.Log.GetHashCode() : 0);
+				return hash;
+			}
 		}
 
 		public void SerializeOut(BinaryWriter bw)
