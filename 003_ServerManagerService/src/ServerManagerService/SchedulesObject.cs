@@ -462,7 +462,7 @@ namespace ServerManagerService
                 // schedule. A ranged error schedule gives no fixed model here and is skipped.
                 if (MonitorsObject.Instance.GetState(hostModel, template).MonitorState <= ResultState.Warning)
                 {
-                    switch (errorScheduleModel.Type)
+                    switch (scheduleModel.Type)
                     {
                         case ScheduleTypes.Fixed:
                             // At exactly midnight, a monitor already due at this instant is
