@@ -42,6 +42,7 @@ namespace ServerManagerService
         {
             client?.Disconnect();
             client?.Dispose();
+            client = null!;
         }
 
         /// <summary>
@@ -238,6 +239,10 @@ namespace ServerManagerService
                 var directories = GetDirectoryList(path);
                 foreach (var directory in directories)
                 {
+                    if (directory.Name == "." || directory.Name == "..")
+                    {
+                        continue;
+                    }
                     DeleteRecursively(path, directory);
                 }
                 var files = GetFileList(path);
@@ -258,6 +263,10 @@ namespace ServerManagerService
             var directories = GetDirectoryList(directoryName);
             foreach (var directory in directories)
             {
+                if (directory.Name == "." || directory.Name == "..")
+                {
+                    continue;
+                }
                 DeleteRecursively(directoryName, directory);
             }
             var files = GetFileList(directoryName);
