@@ -143,6 +143,11 @@ namespace ServerManagerService
                         {
                             logicalDrive = logicalDrive.Remove(logicalDrive.Length - 1, 1);
                         }
+                        // A folder path such as "D:\Data" is reduced to its drive "D:".
+                        if (logicalDrive.Length > 2 && logicalDrive[1] == ':')
+                        {
+                            logicalDrive = logicalDrive.Substring(0, 2);
+                        }
                         return logicalDrive;
                     }
                 }
