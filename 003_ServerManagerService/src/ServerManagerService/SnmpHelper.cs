@@ -136,7 +136,7 @@ namespace ServerManagerService {
                     var receiver = new IPEndPoint(address, model.Port);
                     IList<Variable> variables;
                     if (model.Version == SnmpVersionTypes.V3) {
-                        variables = GetV3Vars(vList, new IPEndPoint(address, model.Port));
+                        variables = GetV3NextVars(vList, new IPEndPoint(address, model.Port));
                     }
                     else {
                         ISnmpMessage response = new GetNextRequestMessage(0, ToVersionCode(model.Version), new OctetString(model.CommunityGet), vList).GetResponse(model.TimeoutTicks, receiver);
@@ -172,6 +172,18 @@ namespace ServerManagerService {
         /// engine parameters, which the request needs before it can be authenticated or encrypted.
         /// </summary>
         private IList<Variable> GetV3Vars(List<Variable> vList, IPEndPoint receiver) {
+            IPrivacyProvider privacy = CreatePrivacyProvider();
+            ReportMessage report = Messenger.GetNextDiscovery(SnmpType.GetRequestPdu).GetResponse(model.TimeoutTicks, receiver);
+            var r = new GetRequestMessage(VersionCode.V3, Messenger.NextMessageId, Messenger.NextRequestId, new OctetString(this.model.UserName), vList, privacy, Messenger.MaxMessageSize, report);
+            var response = r.GetResponse(model.TimeoutTicks, receiver);
+            ErrorCode code = response.Pdu().ErrorStatus.ToErrorCode();
+            if (code != ErrorCode.NoError) {
+                throw new Exception(code.ToString());
+            }
+            return response.Pdu().Variables;
+        }
+
+        private IList<Variable> GetV3NextVars(List<Variable> vList, IPEndPoint receiver) {
             IPrivacyProvider privacy = CreatePrivacyProvider();
             ReportMessage report = Messenger.GetNextDiscovery(SnmpType.GetRequestPdu).GetResponse(model.TimeoutTicks, receiver);
             var r = new GetNextRequestMessage(VersionCode.V3, Messenger.NextMessageId, Messenger.NextRequestId, new OctetString(this.model.UserName), vList, privacy, Messenger.MaxMessageSize, report);
@@ -271,7 +283,7 @@ namespace ServerManagerService {
                         break;
                     }
                 case AuthenticationMethodTypes.SHA512: {
-                        auth = new SHA256AuthenticationProvider(new OctetString(model.AuthPswd));
+                        auth = new SHA512AuthenticationProvider(new OctetString(model.AuthPswd));
                         break;
                     }
             }
@@ -391,6 +403,17 @@ namespace ServerManagerService {
 
                     // Comment lines start with "--" after trimming.
                     if (line.Trim().StartsWith("--")) {
+                        line = sr.ReadLine();
+                        i += 1;
+                        continue;
+                    }
+
+                    // The IMPORTS list runs up to the first ";" and names macros, not definitions.
+                    if (line.Trim().StartsWith("IMPORTS")) {
+                        while (line != null && line.IndexOf(';') == -1) {
+                            line = sr.ReadLine();
+                            i += 1;
+                        }
                         line = sr.ReadLine();
                         i += 1;
                         continue;
@@ -525,8 +548,8 @@ namespace ServerManagerService {
                 if (string.IsNullOrEmpty(name)) {
                     int index = line.IndexOf('\t');
                     int index2 = line.IndexOf(' ');
-                    if (index > -1) {
-                        index2 = Math.Min(index, index2);
+                    if (index > -1 && (index2 == -1 || index < index2)) {
+                        index2 = index;
                     }
                     if (index2 <= -1) {
                         return;
