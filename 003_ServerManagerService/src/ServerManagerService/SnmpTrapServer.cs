@@ -53,7 +53,7 @@ namespace ServerManagerService
 
             try
             {
-                semaphoreSlim.WaitAsync(this.cts.Token);
+                semaphoreSlim.Wait(this.cts.Token);
                 try
                 {
                     // Create a listener object.
@@ -72,6 +72,7 @@ namespace ServerManagerService
                     {
                         providers.Add(new Version1MembershipProvider(new OctetString("public"), new OctetString("public")));
                         providers.Add(new Version2MembershipProvider(new OctetString("public"), new OctetString("public")));
+                        providers.Add(new Version3MembershipProvider());
                     }
 
                     var composedMembershipProvider = new ComposedMembershipProvider(providers.ToArray());
@@ -475,7 +476,8 @@ namespace ServerManagerService
         {
             this.Log(Level.DEBUG, $"Trap received.  IP: {endPoint.Address}  OID: {oid}");
 
-            await semaphoreSlim.WaitAsync(120000);
+            if (!await semaphoreSlim.WaitAsync(120000))
+                return;
             try
             {
                 this.stats.TrapReceiveCount++;
