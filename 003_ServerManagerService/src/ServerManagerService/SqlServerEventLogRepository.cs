@@ -454,6 +454,11 @@ namespace ServerManagerService
 								// 208 is 'invalid object name' (the table does not exist)
 								this.CreateTable();
 
+								if( se.Number == 207 )
+								{
+									this.AddColumns();
+								}
+
 								await
 								this.BulkInsert( entries );
 								return;
@@ -500,6 +505,11 @@ namespace ServerManagerService
 							// 207 is 'invalid column name',
 							// 208 is 'invalid object name' (the table does not exist)
 							this.CreateTable();
+
+							if( se.Number == 207 )
+							{
+								this.AddColumns();
+							}
 
 							await
 							this.BulkInsert( entries );
