@@ -25,8 +25,8 @@ namespace ServerManagerService
         {
             get
             {
-                // Host and LogName are formatted into the statement without escaping here.
-                return string.Format(SqlServerResources.DELETE_SNMP_TRAP_INDEX, this.Host, this.LogName);
+                // Host and LogName are escaped before being formatted into the statement.
+                return string.Format(SqlServerResources.DELETE_SNMP_TRAP_INDEX, this.db.EscapeString(this.Host), this.db.EscapeString(this.LogName));
             }
         }
 
@@ -253,14 +253,16 @@ namespace ServerManagerService
         public bool Append(List<SnmpTrapEntry> entries)
         {
             var res = this.AddHostToIndex();
+            var written = 0;
 
             try
             {
-                // A failure partway through retries the whole list after CreateTable, so entries
-                // written before the error are written twice.
+                // A failure partway through resumes at the failed entry after CreateTable, so
+                // entries written before the error are not written twice.
                 foreach (var e in entries)
                 {
                     this.WriteToSession(e);
+                    written++;
                 }
             }
             catch (SqlException ex)
@@ -270,9 +272,9 @@ namespace ServerManagerService
                     case 207: // Invalid column name
                     case 208: // Invalid object name
                         this.CreateTable();
-                        foreach (var e in entries)
+                        for (var i = written; i < entries.Count; i++)
                         {
-                            this.WriteToSession(e);
+                            this.WriteToSession(entries[i]);
                         }
 
                         break;
