@@ -125,8 +125,9 @@ namespace ServerManagerService
                 // The first insert into a fresh database lands here. After the table is created
                 // the same SQL is run again, and a second failure propagates.
                 db.Execute(SqliteResources.CREATE_TABLE_AUDIT);
-                // Unlike the first attempt, this identity is not copied to model.Id.
-                return db.ExecuteQueryIdentity(sql);
+                // As in the first attempt, this identity is copied to model.Id.
+                model.Id = db.ExecuteQueryIdentity(sql);
+                return model.Id;
             }
         }
 
