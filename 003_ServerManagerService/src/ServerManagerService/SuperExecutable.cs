@@ -161,8 +161,14 @@ namespace ServerManagerService
                 {
                     // Errors while reporting completion are swallowed so that the finally block
                     // never throws.
-                    roapObject.OnRunningStateUpdated(Model.Id, new MonitorStatusModel(false, State.SResultModel, State.LastTimeExecuted, State.NextTimeToExecute));
-                    ManagerObject.Instance.Complete(this);
+                    try
+                    {
+                        roapObject.OnRunningStateUpdated(Model.Id, new MonitorStatusModel(false, State.SResultModel, State.LastTimeExecuted, State.NextTimeToExecute));
+                    }
+                    finally
+                    {
+                        ManagerObject.Instance.Complete(this);
+                    }
                 }
                 catch(Exception)
                 {
