@@ -69,12 +69,15 @@ namespace ServerManagerService
             {
                 if (f.IncludePreviousEntries)
                 {
-                    // If the newest filtered entry is also the oldest cached one, it is dropped
-                    // first so the same entry is not added twice.
-                    if (filteredEntries.Count > 0 && proximityEntries.Count > 0 &&
-                        filteredEntries[filteredEntries.Count - 1] == proximityEntries[0])
+                    // If the newest filtered entry is also in the cache, it and every older cached
+                    // entry are dropped first so the same entries are not added twice.
+                    if (filteredEntries.Count > 0 && proximityEntries.Count > 0)
                     {
-                        proximityEntries.RemoveAt(0);
+                        int overlap = proximityEntries.IndexOf(filteredEntries[filteredEntries.Count - 1]);
+                        if (overlap >= 0)
+                        {
+                            proximityEntries.RemoveRange(0, overlap + 1);
+                        }
                     }
                     filteredEntries.AddRange(proximityEntries);
                     proximityEntries.Clear();
