@@ -120,12 +120,13 @@ public class SnmpTrapServerObject : ObjectImplementationBase, SM.ISnmpTrapServer
 
 		lock (subscriptions)
 		{
-			// The session's key list is left in sessionSubscriptionKeys; only the subscription
-			// entries are removed.
+			// The session's key list is removed from sessionSubscriptionKeys along with its
+			// subscription entries.
 			if (this.sessionSubscriptionKeys.ContainsKey(oap.Session))
 			{
 				foreach (uint subscriptionId in this.sessionSubscriptionKeys[oap.Session])
 					this.subscriptions.Remove(subscriptionId);
+				this.sessionSubscriptionKeys.Remove(oap.Session);
 			}
 		}
 	}
