@@ -357,12 +357,12 @@ public class MonitorHierarchysObject : ObjectImplementationBase, ServerManagerLi
 
             if (monitorHierarchyAssignments.ContainsKey(model.Id))
             {
-                // A copy is iterated because Delete removes entries from this same list. Delete
+                // A copy is iterated because Unassign removes entries from this same list. Unassign
                 // re-enters the lock, which is allowed because C# locks are reentrant on the same
                 // thread.
                 foreach (MonitorHierarchyModel m in monitorHierarchyAssignments[model.Id].ToArray())
                 {
-                    Delete(sender, m.Id);
+                    Unassign(sender, m.Key, model.Id);
                 }
             }
         }
@@ -381,6 +381,13 @@ public class MonitorHierarchysObject : ObjectImplementationBase, ServerManagerLi
         {
             monitorHierachyGroupModel = new MonitorHierarchyGroupModel(groupModel);
             groupsDat.SetItem(monitorHierachyGroupModel);
+            lock (synchObject)
+            {
+                if (!monitorHierarchyAssignments.ContainsKey(groupModel.Id))
+                {
+                    monitorHierarchyAssignments.Add(groupModel.Id, new List<MonitorHierarchyModel>());
+                }
+            }
         }
 
         return monitorHierachyGroupModel;
@@ -597,6 +604,10 @@ public class MonitorHierarchysObject : ObjectImplementationBase, ServerManagerLi
         // stays false when every parent monitor is skipped, and the result is then true.
         foreach (BaseMonitorStateDat monitorStateDat in GetStates(models))
         {
+            if (monitorStateDat == null)
+            {
+                continue;
+            }
             hasInstance = true;
             // Without DropTriggerActions on the parent, a single parent monitor at or above
             // Triggered blocks the child's actions. With it, one parent monitor below Triggered
@@ -620,8 +631,8 @@ public class MonitorHierarchysObject : ObjectImplementationBase, ServerManagerLi
 
         // Reached only when no early return happened: either every counted parent monitor was
         // triggered under DropTriggerActions, or none was triggered without it. The first case
-        // must return false; the second case returns false as well.
-        if (hasInstance)
+        // must return false; the second case returns true.
+        if (hasInstance && parentGroupModel.DropTriggerActions)
         {
             return false;
         }
@@ -680,6 +691,10 @@ public class MonitorHierarchysObject : ObjectImplementationBase, ServerManagerLi
             bool hasInstance = false;
             foreach (BaseMonitorStateDat monitorStateDat in GetStates(models))
             {
+                if (monitorStateDat == null)
+                {
+                    continue;
+                }
                 hasInstance = true;
                 if (groupModel.DropTriggerActions)
                 {
@@ -764,6 +779,10 @@ public class MonitorHierarchysObject : ObjectImplementationBase, ServerManagerLi
             bool instanceFound = false;
             foreach (BaseMonitorStateDat monitorStateDat in GetStates(models))
             {
+                if (monitorStateDat == null)
+                {
+                    continue;
+                }
                 instanceFound = true;
                 if (groupModel.DropRecoveryActions)
                 {
