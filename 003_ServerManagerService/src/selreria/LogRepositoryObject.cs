@@ -449,11 +449,11 @@ using XPlatformShared.Protocols.Roap;
                     today = new DateTime(today.Year, today.Month, today.Day, 0, 0, 0);
                     long l = today.Ticks + TimeSpan.TicksPerDay - 1;
                     TimeSpan ts = new TimeSpan(l - de.DateTime.Ticks);
-                    // This divides whole days by XPerPage without rounding up. Example: the last
+                    // This divides whole days by XPerPage, rounding up. Example: the last
                     // entry 20 days back (21 days) with XPerPage 7 gives page 3. Because it only
                     // moves when MoveToPage is smaller, repeated passes move further back each
                     // time and eventually stop.
-                    int daysBack = (ts.Days + 1) / d.XPerPage;
+                    int daysBack = (ts.Days + d.XPerPage) / d.XPerPage;
 
                     if (d.MoveToPage < daysBack)
                     {
