@@ -75,6 +75,7 @@ using XPlatformShared.Protocols.Roap;
 					{
 						subscriptions.Remove(key);
 					}
+					sessionSubscriptionKeys.Remove(oap.Session);
 				}
 			}
 		}
@@ -640,12 +641,11 @@ using XPlatformShared.Protocols.Roap;
 			readFrom = 1;
 
 			// When no level is selected, everything is shown: the start date is set to a zero-tick
-			// date, which passes the check below, and reading restarts at position 0.
+			// date, which passes the check below, and reading starts at the requested position.
 			var hasLevels = d.ShowDebug || d.ShowInfo || d.ShowNotice || d.ShowCritical || d.ShowError;
 			if (!hasLevels)
 			{
 				d.StartDate = (DateTime?)(new DateTime());
-				d.MoveToPage = 0;
 			}
 			else
 			{
@@ -1041,6 +1041,7 @@ using XPlatformShared.Protocols.Roap;
 		/// </summary>
 		public void DeleteState(HostModel hostModel, TemplateModel templateModel, bool? schedule = null)
 		{
+			BaseMonitorStateDat rescheduled = null;
 			lock (stateDats)
 			{
 				if (stateDats.ContainsKey(hostModel.Id))
@@ -1065,9 +1066,7 @@ using XPlatformShared.Protocols.Roap;
 									Log(Level.None, $"Deleted state and rescheduled. {Resources.HOST}: {hostModel}  {Resources.TEMPLATE}: {templateModel}  {Resources.NEXT_TIME_TITLE}: {stateDat.NextTimeToExecute}");
 								}
 
-								var isRunning = MonitorsObject.Instance.IsRunning(hostModel, templateModel);
-								this.OnRunningStateUpdated(hostModel.Id, templateModel.Id, new MonitorStatusModel(isRunning, stateDat.SResultModel,
-									stateDat.LastTimeExecuted, stateDat.NextTimeToExecute));
+								rescheduled = stateDat;
 							}
 							else
 							{
@@ -1085,6 +1084,12 @@ using XPlatformShared.Protocols.Roap;
 						}
 					}
 				}
+			}
+			if (rescheduled != null)
+			{
+				var isRunning = MonitorsObject.Instance.IsRunning(hostModel, templateModel);
+				this.OnRunningStateUpdated(hostModel.Id, templateModel.Id, new MonitorStatusModel(isRunning, rescheduled.SResultModel,
+					rescheduled.LastTimeExecuted, rescheduled.NextTimeToExecute));
 			}
 		}
 
