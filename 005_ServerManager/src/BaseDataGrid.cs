@@ -2,6 +2,7 @@ namespace ServerManager {
     using System;
     using System.Windows;
     using System.Text;
+    using System.Linq;
     using System.Windows.Controls;
     using System.Windows.Input;
     using ServerManagerLibrary;
@@ -255,7 +256,7 @@ namespace ServerManager {
                     // place, so after the last removal the selection sits next to the deleted
                     // block.
                     var selectedIndex = -1;
-                    foreach (IBaseViewModel ivm in vmdcvm.SelectedItems) {
+                    foreach (IBaseViewModel ivm in vmdcvm.SelectedItems.Cast<IBaseViewModel>().ToList()) {
                         selectedIndex = vmdcvm.IndexOf(ivm);
                         if (selectedIndex > -1) {
                             if (selectedIndex == vmdcvm.Count - 1) {
@@ -271,7 +272,7 @@ namespace ServerManager {
                     // Same per-item removal as above, but through the tree node view model's
                     // remove command and its ItemVMs list.
                     var selectedIndex = -1;
-                    foreach (TreeNodeViewModel vmc in vmtnvms.SelectedItems) {
+                    foreach (TreeNodeViewModel vmc in vmtnvms.SelectedItems.Cast<TreeNodeViewModel>().ToList()) {
                         selectedIndex = vmtnvms.ItemVMs.IndexOf(vmc);
                         if (selectedIndex > -1) {
                             if (selectedIndex == vmtnvms.ItemVMs.Count - 1) {
