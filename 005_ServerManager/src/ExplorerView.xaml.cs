@@ -348,6 +348,11 @@ namespace ServerManager
                 if (acvm != null)
                     Clipboard.SetData(typeof(AutoConfigModel).ToString(), new AutoConfigModel(acvm.Model));
 
+                var kvvm = tvm as KeyValueTreeViewModel;
+
+                if (kvvm != null)
+                    Clipboard.SetData(typeof(KeyValueModel).ToString(), kvvm.Model);
+
             }
             catch (Exception ex)
             {
