@@ -57,9 +57,10 @@ namespace ServerManager
 
         private void Copy(object sender, ExecutedRoutedEventArgs e)
         {
-            // Copy only acts when the sender is a TreeNodeViewModel; any other sender does
-            // nothing.
-            if (sender is TreeNodeViewModel vm)
+            // Copy acts on the TreeNodeViewModel passed as the command parameter, or else on the
+            // data context of the element the command came from; anything else does nothing.
+            var vm = e.Parameter as TreeNodeViewModel ?? (e.OriginalSource as FrameworkElement)?.DataContext as TreeNodeViewModel;
+            if (vm != null)
             {
                 Commands.Copy(vm);
             }
