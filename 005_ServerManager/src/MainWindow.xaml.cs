@@ -338,11 +338,11 @@ namespace ServerManager
                             }
                             catch (Exception e)
                             {
-                                // Native error code -2147467259 (0x80004005, E_FAIL) wrapped in
+                                // Native error code 5 (ERROR_ACCESS_DENIED) wrapped in
                                 // the inner exception is reported as a UAC message; any other
                                 // failure is rethrown unchanged.
                                 if (e.InnerException is System.ComponentModel.Win32Exception win
-                                    && win.ErrorCode == -2147467259)
+                                    && win.NativeErrorCode == 5)
                                 {
                                     throw new Exception(ServerManagerLibrary.Resources.ERROR_UAC);
                                 }
