@@ -87,7 +87,7 @@ namespace ServerManager
                     if (Commands.AskQuestion(ServerManagerLibrary.Resources.CONFIRM_DISABLE_TRAY_ICON) == false)
                     {
                         this.chkEnableTrayIcon.Click -= EnableTrayIcon_Checked;
-                        this.chkEnableTrayIcon.IsChecked = false;
+                        this.chkEnableTrayIcon.IsChecked = true;
                         this.chkEnableTrayIcon.Click += EnableTrayIcon_Checked;
                         return;
                     }
