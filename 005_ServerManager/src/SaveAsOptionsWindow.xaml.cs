@@ -149,7 +149,8 @@ namespace ServerManager
                     throw new Exception("The file name is outside the destination folder: " + saveAsModel.FileName);
 
                 // Delete the old file
-                XFile.Delete(newpath);
+                if (OptionsVM.SaveOptions != SaveOptions.Backup)
+                    XFile.Delete(newpath);
                 switch (OptionsVM.SaveOptions)
                 {
                     case SaveOptions.Overwrite:
@@ -160,6 +161,7 @@ namespace ServerManager
                     case SaveOptions.Backup:
                         // Backup original file
                         XFile.BackupPreviousFile(OptionsVM.Path);
+                        XFile.Delete(newpath);
                         File.WriteAllBytes(newpath, saveAsModel.Contents);
                         break;
                     case SaveOptions.InsertPre:
