@@ -192,8 +192,9 @@ namespace ServerManager
                             break;
 
                         case DataTableDataTypes.PERCENT:
-                            // Unlike the other cases, the gauge column gets no column index.
-                            this.dataGrid.AddGaugeColumn(null, sortDirection);
+                            // Like the other grids, the gauge column takes the column's name as
+                            // its header.
+                            this.dataGrid.AddGaugeColumn(columnModel.ColumnName, sortDirection);
                             break;
 
                         // An INTENT column adds no column of its own; it turns on an
