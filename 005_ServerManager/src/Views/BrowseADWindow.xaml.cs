@@ -126,6 +126,8 @@ namespace ServerManager.Views
 
                 List<DirectoryEntryViewModel> checkedModels = new List<DirectoryEntryViewModel>();
 
+                SelectedHosts.Clear();
+
                 string d = Domain;
 
                 // A missing leading dot is added, so "corp.local" becomes ".corp.local" and
@@ -150,7 +152,8 @@ namespace ServerManager.Views
                             {
                                 foreach (var host in checkedVMs)
                                 {
-                                    host.Model.Name += d;
+                                    if (host.Model.Name == null || !host.Model.Name.EndsWith(d, StringComparison.OrdinalIgnoreCase))
+                                        host.Model.Name += d;
                                 }
                             }
 
