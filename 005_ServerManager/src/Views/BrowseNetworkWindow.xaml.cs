@@ -63,6 +63,7 @@ namespace ServerManager.Views
         {
             try
             {
+                SelectedHosts.Clear();
                 foreach (NetworkResourceViewModel vm in rootVM.GetCheckedVMs<NetworkResourceViewModel>())
                 {
                     // Only server nodes are taken; other checked nodes are ignored.
