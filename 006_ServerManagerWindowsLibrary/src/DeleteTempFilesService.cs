@@ -130,6 +130,9 @@ namespace ServerManagerWindowsLibrary
 			catch (DirectoryNotFoundException)
 			{
 			}
+			catch (UnauthorizedAccessException)
+			{
+			}
 		}
 
 		public bool IsDirectoryEmpty(string path)
