@@ -228,7 +228,8 @@ namespace ServerManagerWindowsLibrary
                 searcher.PageSize = 10000;
                 searcher.SizeLimit = 0;
 
-                foreach (SearchResult searchResult in searcher.FindAll())
+                using (SearchResultCollection results = searcher.FindAll())
+                foreach (SearchResult searchResult in results)
                 {
                     string accountName = (string)searchResult.Properties[SAM_ACCOUNT_NAME][0];
                     // Names ending in "$" are machine accounts; these, Guest and DefaultAccount
@@ -282,7 +283,8 @@ namespace ServerManagerWindowsLibrary
                 searcher.Filter = "(&(objectClass=group)(name=" + EscapeLdapFilter(groupDn) + "))";
                 searcher.PropertiesToLoad.Add(DISTINGUISHED_NAME);
 
-                foreach (SearchResult searchResult in searcher.FindAll())
+                using (SearchResultCollection results = searcher.FindAll())
+                foreach (SearchResult searchResult in results)
                 {
                     return searchResult.Properties[DISTINGUISHED_NAME][0].ToString();
                 }
@@ -305,7 +307,8 @@ namespace ServerManagerWindowsLibrary
                 searcher.PageSize = 10000;
                 searcher.SizeLimit = 0;
 
-                foreach (SearchResult searchResult in searcher.FindAll())
+                using (SearchResultCollection results = searcher.FindAll())
+                foreach (SearchResult searchResult in results)
                 {
                     string accountName = searchResult.Properties[SAM_ACCOUNT_NAME][0].ToString();
                     if (!string.IsNullOrEmpty(accountName))
