@@ -93,7 +93,7 @@ namespace ServerManagerWindowsLibrary
 				//Only set if Disk Share...
 				if (result.DiskSize > 0)
 				{
-					ulong percent = result.DiskSize.Value / (ulong)ItemModel.WarningSizeModel.MaxThreshold;
+					ulong percent = result.DiskSize.Value * (ulong)ItemModel.WarningSizeModel.MaxThreshold / 100;
 					result.DirectorySizeWarningThreshold = percent;
 				}
 			}
@@ -111,7 +111,7 @@ namespace ServerManagerWindowsLibrary
 				//Only set if Disk Share...
 				if (result.DiskSize > 0)
 				{
-					ulong percent = result.DiskSize.Value/(ulong)ItemModel.CriticalSizeModel.MaxThreshold;
+					ulong percent = result.DiskSize.Value * (ulong)ItemModel.CriticalSizeModel.MaxThreshold / 100;
 					result.DirectorySizeCriticalThreshold = percent;
 				}
 			}
