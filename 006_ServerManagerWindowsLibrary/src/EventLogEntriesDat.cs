@@ -65,11 +65,11 @@ namespace ServerManagerWindowsLibrary
             {
                 base.SerializeOut(bw);
 
-                // Entries must be set before saving, or this throws.
+                // Unset Log and Entries are written as empty.
                 bw.WriteString(Log);
-                bw.Write(Entries.Length);
+                bw.Write(Entries == null ? 0 : Entries.Length);
 
-                foreach (var entry in Entries)
+                foreach (var entry in Entries ?? new CBEventLogEntry[0])
                 {
                     entry.SerializeOut(bw);
                 }
