@@ -48,13 +48,13 @@ namespace ServerManagerWindowsLibrary
         }
 
         /// <summary>
-        /// Replaces ReportModel with a new default one, so the settings passed to the
-        /// seven-argument constructor are lost here. The users map is cleared at the end of each
+        /// Uses a new default ReportModel only when none was passed, so the settings passed to the
+        /// seven-argument constructor are kept. The users map is cleared at the end of each
         /// run.
         /// </summary>
         public void Execute(HostModel hostModel, FileInfo fi)
         {
-            ReportModel = new PermissionFilesReportModel();
+            ReportModel = ReportModel ?? new PermissionFilesReportModel();
 
             XPlatformShared.Share share = new XPlatformShared.Share(fi.FullName);
             // A UNC path has to be mapped to the server's local share path, because the WMI
