@@ -10,7 +10,7 @@ namespace ServerManagerWindowsLibrary
         /// The enum is backed by uint because most values set the top bit and would not fit in int.
         /// The values are not contiguous, so never step through them by incrementing.
         /// </summary>
-        HKEY_CLASSES_ROOT = 0x08000000,
+        HKEY_CLASSES_ROOT = 0x80000000,
         HKEY_CURRENT_USER = 0x80000001,
         HKEY_LOCAL_MACHINE = 0x80000002,
         HKEY_USERS = 0x80000003,
