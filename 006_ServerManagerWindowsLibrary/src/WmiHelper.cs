@@ -47,7 +47,7 @@ namespace ServerManagerWindowsLibrary
 
         public static ManagementScope GetLocalManagementScope(string nameSpacePath)
         {
-            return WmiUtil.GetLocalManagementScope();
+            return WmiUtil.GetManagementScope(Dns.GetHostName(), null, null, null, nameSpacePath);
         }
 
         /// <summary>
