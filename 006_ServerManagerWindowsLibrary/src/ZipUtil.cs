@@ -131,7 +131,7 @@ namespace ServerManagerWindowsLibrary
 					// top level.
 					if (fi.FullName.StartsWith(root, StringComparison.InvariantCultureIgnoreCase) && fi.Directory.FullName.Length > root.Length)
 					{
-						var cfn = fi.Directory.FullName.Substring(root.Length);
+						var cfn = fi.Directory.FullName.Substring(root.Length).TrimStart('\\', '/');
 						if (!String.IsNullOrEmpty(cfn))
 						{
 							// Zip entry names use forward slashes, so "\sub\dir" becomes
@@ -311,6 +311,7 @@ namespace ServerManagerWindowsLibrary
 		private static void ReadFile(ZipFile zf, ZipEntry zipEntry, String fileName)
 		{
 			var buffer = new Byte[4096];
+			Directory.CreateDirectory(Path.GetDirectoryName(fileName)!);
 			using (var zipStream = zf.GetInputStream(zipEntry))
 			using (Stream fsOutput = File.Create(fileName))
 			{
