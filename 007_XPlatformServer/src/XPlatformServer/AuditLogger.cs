@@ -64,7 +64,14 @@ namespace XPlatformServer
                 {
                     accountName = proSender.Session.UserName;
                     ipAddress = proSender.Session.Address;
-                    clientHost = Dns.GetHostEntry(ipAddress).HostName;
+                    try
+                    {
+                        clientHost = Dns.GetHostEntry(ipAddress).HostName;
+                    }
+                    catch (System.Net.Sockets.SocketException)
+                    {
+                        clientHost = ipAddress;
+                    }
                 }
                 else
                 {
