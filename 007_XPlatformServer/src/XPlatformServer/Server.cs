@@ -3,6 +3,7 @@ using System.Threading;
 using System.Net.Sockets;
 using System.Net;
 using System.Collections.Generic;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using XPlatformShared;
 using XPlatformShared.Configuration;
@@ -69,6 +70,10 @@ namespace XPlatformServer
             // The accept loop adds sessions under this same lock.
             lock(this.sessions)
             {
+                foreach (var openSession in this.sessions.ToArray())
+                {
+                    openSession.Close();
+                }
                 this.sessions.Clear();
             }
         }
@@ -78,9 +83,8 @@ namespace XPlatformServer
         {
             RemoteCertificateValidationCallback tlsCertificateValidationCallback = new RemoteCertificateValidationCallback(session.TlsCertificateValidationCallback);
             LocalCertificateSelectionCallback tlsCertificateSelectionCallback = new LocalCertificateSelectionCallback(session.TlsCertificateSelectionCallback);
-            // leaveInnerStreamOpen keeps the underlying NetworkStream usable if the SslStream is
-            // disposed on its own.
-            SslStream sslStream = new SslStream(session.Stream, leaveInnerStreamOpen: true, tlsCertificateValidationCallback, tlsCertificateSelectionCallback, EncryptionPolicy.AllowNoEncryption);
+            // Disposing the SslStream also closes the underlying NetworkStream and its socket.
+            SslStream sslStream = new SslStream(session.Stream, leaveInnerStreamOpen: false, tlsCertificateValidationCallback, tlsCertificateSelectionCallback, EncryptionPolicy.RequireEncryption);
             // The stream is swapped before the handshake so all later reads and writes go through
             // TLS. The handshake runs synchronously on the accept thread, so a slow client delays
             // accepting others. A failed handshake throws into the per-connection catch, which
@@ -124,7 +128,7 @@ namespace XPlatformServer
                     {
                         string remoteIP = ((IPEndPoint)clientSocket.RemoteEndPoint).Address.ToString();
 
-                        Session session = new Session(new NetworkStream(clientSocket), remoteIP, this.ServerConfiguration.TlsConfiguration, this.ProtocolConfigurations, this.Logger, this.UserData);
+                        Session session = new Session(new NetworkStream(clientSocket, true), remoteIP, this.ServerConfiguration.TlsConfiguration, this.ProtocolConfigurations, this.Logger, this.UserData);
                         
                         try
                         {
