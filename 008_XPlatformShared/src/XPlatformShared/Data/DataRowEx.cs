@@ -337,13 +337,20 @@ namespace XPlatformShared.Data
         }
 
         /// <summary>
-        /// The hash comes from the base class and not from the cells, so two rows that are Equal
-        /// can have different hashes; keep this in mind before using rows as dictionary or set
-        /// keys.
+        /// The hash comes from the cells in order, so two rows that are Equal have the same hash;
+        /// a row used as a dictionary or set key must not have its cells changed while it is one.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            int hash = 17;
+            if (this.Cells != null)
+            {
+                foreach (object cell in this.Cells)
+                {
+                    hash = unchecked(hash * 31 + (cell == null ? 0 : cell.GetHashCode()));
+                }
+            }
+            return hash;
         }
 
         public override string ToString()
