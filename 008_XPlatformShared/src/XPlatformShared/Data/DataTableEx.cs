@@ -282,6 +282,7 @@ namespace XPlatformShared.Data
 				catch (Exception ex)
 				{
 					Logger.Instance.Log(ex);
+					throw;
 				}
 			}
 		}
