@@ -108,7 +108,7 @@ namespace XPlatformShared
                         w = null;
                     }
                     s = File.ReadAllText(fileName);
-                    try { w = IO.XFile.Append(fileName, FileShare.Read); }
+                    try { w = IO.XFile.Append(fileName, FileShare.ReadWrite); }
                     catch (Exception) { }
                 }
                 catch (Exception) { }
