@@ -2089,9 +2089,9 @@ namespace ServerManager {
                                 }
                             } catch (Exception ex) {
                                 // The error code is read from the inner exception, so a Win32
-                                // failure wrapped by ServiceUtil is reported as the access-control
-                                // message, and every other failure is rethrown unchanged.
-                                if(ex.InnerException is System.ComponentModel.Win32Exception win32Exception &&  win32Exception.ErrorCode== -2147467259) { 
+                                // access-denied failure (5) wrapped by ServiceUtil is reported as the
+                                // access-control message, and every other failure is rethrown unchanged.
+                                if(ex.InnerException is System.ComponentModel.Win32Exception win32Exception &&  win32Exception.NativeErrorCode == 5) { 
                                     throw new Exception(ServerManagerLibrary.Resources.ERROR_UAC);
                                 }
                                 throw;
