@@ -263,11 +263,11 @@ namespace ServerManagerAgent
             }
             catch (Exception e)
             {
-                // With IgnoreNotFoundErrors set, a missing log propagates to the caller instead of
-                // being recorded on the result model.
+                // With IgnoreNotFoundErrors set, a missing log is left out, and ExecuteAsync goes on
+                // to the next log, instead of being recorded on the result model.
                 if ((e is eventing::System.Diagnostics.Eventing.Reader.EventLogNotFoundException) && typeModel.IgnoreNotFoundErrors)
                 {
-                    throw;
+                    return;
                 }
 
                 // The inner exception is preferred, so a wrapped remote-call failure reports its
