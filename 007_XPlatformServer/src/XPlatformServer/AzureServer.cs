@@ -45,6 +45,10 @@ namespace XPlatformServer
 
             lock (sessions)
             {
+                foreach (Session session in sessions)
+                {
+                    session.Close();
+                }
                 sessions.Clear();
             }
         }
