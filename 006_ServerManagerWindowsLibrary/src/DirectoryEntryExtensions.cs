@@ -231,7 +231,8 @@ namespace ServerManagerWindowsLibrary
                 ds.PageSize = 10000;
                 ds.SizeLimit = 0;
 
-                foreach (SearchResult result in ds.FindAll())
+                using (SearchResultCollection results = ds.FindAll())
+                foreach (SearchResult result in results)
                 {
                     string userName = (string)result.Properties[SAM_ACCOUNT_NAME][0];
 
@@ -259,7 +260,8 @@ namespace ServerManagerWindowsLibrary
                 ds.Filter = "(&(objectClass=group)(name=" + EscapeFilterValue(groupDn) + "))";
                 ds.PropertiesToLoad.Add(DISTINGUISHED_NAME);
 
-                foreach (SearchResult result in ds.FindAll())
+                using (SearchResultCollection results = ds.FindAll())
+                foreach (SearchResult result in results)
                 {
                     return result.Properties[DISTINGUISHED_NAME][0].ToString();
                 }
@@ -282,7 +284,8 @@ namespace ServerManagerWindowsLibrary
                 ds.PageSize = 10000;
                 ds.SizeLimit = 0;
 
-                foreach (SearchResult result in ds.FindAll())
+                using (SearchResultCollection results = ds.FindAll())
+                foreach (SearchResult result in results)
                 {
                     string userName = result.Properties[SAM_ACCOUNT_NAME][0].ToString();
 
