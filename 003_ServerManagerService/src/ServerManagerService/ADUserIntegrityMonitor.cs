@@ -39,7 +39,8 @@ namespace ServerManagerService
                 ds.Filter = "(&(objectClass=user)(objectCategory=person))";
                 ds.PropertiesToLoad.Add(SAM_ACCOUNT_NAME);
                 ds.PageSize = 1000;
-                foreach (SearchResult user in ds.FindAll())
+                using (SearchResultCollection results = ds.FindAll())
+                foreach (SearchResult user in results)
                 {
                     ThrowIfCancellationRequested();
                     rm.Users.Add(DirectoryServicesHelper.GetUserName(user));
