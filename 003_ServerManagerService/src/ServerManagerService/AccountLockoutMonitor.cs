@@ -36,7 +36,8 @@ namespace ServerManagerService
                 var lockoutDuration = DirectoryServicesHelper.GetDefaultLockoutDuration(de);
                 using (var ds = DirectoryServicesHelper.GetUserAccountsWithLockoutHistory(de))
                 {
-                    foreach (SearchResult user in ds.FindAll())
+                    using (SearchResultCollection results = ds.FindAll())
+                    foreach (SearchResult user in results)
                     {
                         ThrowIfCancellationRequested();
                         var userName = DirectoryServicesHelper.GetUserName(user);
