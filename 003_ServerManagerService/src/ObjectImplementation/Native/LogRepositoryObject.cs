@@ -110,10 +110,11 @@ using ServerManagerWindowsLibrary.LogRepository;
             bool clear = true;
             int numOfEntriesInRepository = 0;
 
-            // When no severity flag is set, every level passes. The start date is reset to zero
-            // ticks so the date branch below is skipped, and reading starts at position 0.
+            // When no severity flag is set, every level passes. A given start date is then reset
+            // to zero ticks so the date branch below is skipped, and reading starts at position 0;
+            // with no start date (as on the auto-advance passes) reading starts at MoveToPage.
             bool filterFlags = d.ShowInfo || d.ShowWarning || d.ShowCritical;
-            if (!filterFlags)
+            if (!filterFlags && d.StartDate != null)
             {
                 d.StartDate = new DateTime();
                 d.MoveToPage = 0;
