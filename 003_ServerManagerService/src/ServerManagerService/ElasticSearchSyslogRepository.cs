@@ -360,8 +360,7 @@ namespace ServerManagerService
                     .Bool(b => b
                         .Filter(fq => fq
                             .Term(t => t.HostKey, Host.ToLower()))))
-                .Sort(sort => sort.Descending(e => e.Date))
-                .Sort(sort => sort.Descending(e => e.Index))
+                .Sort(sort => sort.Descending(e => e.Date).Descending(e => e.Index))
                 .Size(1))).Documents.GetEnumerator();
 
             if (es.MoveNext())
@@ -418,8 +417,7 @@ namespace ServerManagerService
                                 .Filter(
                                     fq => fq.Term(t => t.HostKey, Host.ToLower()),
                                     fq => fq.DateRange(r => r.Field(f => f.Date).GreaterThanOrEquals(oldestDT.ToUniversalTime()).LessThanOrEquals(latestDT.ToUniversalTime())))))
-                        .Sort(sort => sort.Descending(e => e.Date))
-                        .Sort(sort => sort.Descending(e => e.Index))
+                        .Sort(sort => sort.Descending(e => e.Date).Descending(e => e.Index))
                         .Size(10000)
                 );
 
@@ -462,8 +460,7 @@ namespace ServerManagerService
                     .Bool(b => b
                         .Filter(
                             fq => fq.Term(t => t.HostKey, this.Host.ToLower()))))
-                .Sort(sort => sort.Ascending(e => e.Date))
-                .Sort(sort => sort.Ascending(e => e.Index))
+                .Sort(sort => sort.Ascending(e => e.Date).Ascending(e => e.Index))
                 .Size(1)
             );
 
@@ -508,8 +505,7 @@ namespace ServerManagerService
                         .Filter(fq => fq
                             .Term(t => t.HostKey, this.Host.ToLower()),
                         fq => fq.DateRange(r => r.Field(f => f.Date).LessThanOrEquals(latestDT.ToUniversalTime())))))
-                .Sort(sort => sort.Descending(e => e.Date))
-                .Sort(sort => sort.Descending(e => e.Index))
+                .Sort(sort => sort.Descending(e => e.Date).Descending(e => e.Index))
                 .Size(maxCount)
                 );
 
@@ -563,8 +559,7 @@ namespace ServerManagerService
                     .Bool(b => b
                         .Filter(fq => fq
                             .Term(t => t.HostKey, Host.ToLower()))))
-                .Sort(sort => sort.Descending(e => e.Date))
-                .Sort(sort => sort.Descending(e => e.Index))
+                .Sort(sort => sort.Descending(e => e.Date).Descending(e => e.Index))
                 .From(startPosition - 1)
                 .Size(maxCount)
                 );
