@@ -625,6 +625,7 @@ public class FileSystemEventLogRepository : BaseFileSystemLogRepository<CBEventL
     /// </summary>
     public void SetFlag(int[] ids, FlagTypes flag)
     {
+        WaitForMutex();
         try
         {
             using (stream = XFile.Open(fullPath!, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
@@ -654,6 +655,7 @@ public class FileSystemEventLogRepository : BaseFileSystemLogRepository<CBEventL
         finally
         {
             Close();
+            ReleaseMutex();
         }
     }
 
