@@ -617,6 +617,7 @@ namespace ServerManagerService
         /// </summary>
         public void SetFlag(int[] ids, FlagTypes flag)
         {
+            WaitForMutex();
             try
             {
                 using (stream = XFile.Open(fullPath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
@@ -641,7 +642,7 @@ namespace ServerManagerService
                     }
                 }
             }
-            finally { this.Close(); }
+            finally { this.Close(); ReleaseMutex(); }
         }
         #endregion
 
