@@ -624,6 +624,7 @@ public class FileSystemSyslogRepository : BaseFileSystemLogRepository<SyslogEntr
     /// </summary>
     public void SetFlag(int[] ids, FlagTypes flag)
     {
+        WaitForMutex();
         try
         {
             using (stream = XFile.Open(fullPath!, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
@@ -653,6 +654,7 @@ public class FileSystemSyslogRepository : BaseFileSystemLogRepository<SyslogEntr
         finally
         {
             Close();
+            ReleaseMutex();
         }
     }
 
