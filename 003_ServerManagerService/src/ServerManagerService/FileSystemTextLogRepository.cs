@@ -623,6 +623,7 @@ public class FileSystemTextLogRepository : BaseFileSystemLogRepository<TextLogEn
     /// </summary>
     public void SetFlag(int[] ids, FlagTypes flag)
     {
+        WaitForMutex();
         try
         {
             using (stream = XFile.Open(fullPath!, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
@@ -652,6 +653,7 @@ public class FileSystemTextLogRepository : BaseFileSystemLogRepository<TextLogEn
         finally
         {
             Close();
+            ReleaseMutex();
         }
     }
 
