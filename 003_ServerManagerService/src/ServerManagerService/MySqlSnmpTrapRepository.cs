@@ -164,11 +164,15 @@ namespace ServerManagerService
         public bool Append(List<SnmpTrapEntry> entries)
         {
             bool addedHostToIndex = AddHostToIndex();
+            int written = 0;
 
             try
             {
                 foreach (SnmpTrapEntry entry in entries)
+                {
                     WriteToSession(entry);
+                    written++;
+                }
             }
             catch (MySqlException ex)
             {
@@ -178,10 +182,10 @@ namespace ServerManagerService
                 {
                     CreateTable();
 
-                    // The retry rewrites the whole list, so entries written before the failure are
-                    // written again.
-                    foreach (SnmpTrapEntry entry in entries)
-                        WriteToSession(entry);
+                    // The retry resumes at the entry that failed, so entries written before the
+                    // failure are not written again.
+                    for (int i = written; i < entries.Count; i++)
+                        WriteToSession(entries[i]);
                 }
                 else
                     throw;
