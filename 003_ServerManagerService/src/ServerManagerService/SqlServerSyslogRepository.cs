@@ -182,11 +182,15 @@ namespace ServerManagerService
         public async Task<bool> AppendAsync(List<SyslogEntry> entries)
         {
             bool addedHostToIndex = AddHostToIndex();
+            int written = 0;
 
             try
             {
                 foreach (SyslogEntry entry in entries)
+                {
                     WriteToSession(entry);
+                    written++;
+                }
             }
             catch (SqlException ex)
             {
@@ -196,10 +200,10 @@ namespace ServerManagerService
                 {
                     CreateTable();
 
-                    // The retry rewrites every entry, so rows written before the failure are
-                    // duplicated.
-                    foreach (SyslogEntry entry in entries)
-                        WriteToSession(entry);
+                    // The retry resumes at the entry that failed, so rows written before the
+                    // failure are not written again.
+                    for (int i = written; i < entries.Count; i++)
+                        WriteToSession(entries[i]);
                 }
                 else
                     throw;
