@@ -96,11 +96,13 @@ namespace ServerManagerService
         public bool Append(List<SnmpTrapEntry> entries)
         {
             bool result = this.AddHostToIndex();
+            int written = 0;
             try
             {
                 foreach(var e in entries)
                 {
                     WriteToSession(e);
+                    written++;
                 }
             }
             catch (SQLiteException ex)
@@ -108,12 +110,12 @@ namespace ServerManagerService
                 int code = ex.GetNumber();
                 if (code == 32513 || code == 32514)
                 {
-                    // On retry every entry is written again, including any written before the
-                    // failure.
+                    // On retry writing resumes at the entry that failed, so entries written
+                    // before the failure are not written again.
                     this.CreateTable();
-                    foreach (var e in entries)
+                    for (int i = written; i < entries.Count; i++)
                     {
-                        WriteToSession(e);
+                        WriteToSession(entries[i]);
                     }
                 }
                 else
