@@ -40,6 +40,7 @@ public class SshShellObject : ObjectImplementationBase, ISshShellObject {
                     subscriptions[key].shell.Dispose();
                     subscriptions.Remove(key);
                 }
+                sessionSubscriptionKeys.Remove(oap.Session);
             }
         }
     }
