@@ -106,6 +106,7 @@ public class SyslogServerObject : ObjectImplementationBase, ISyslogServerObject
 				{
 					this.subscriptions.Remove(subscriptionKey);
 				}
+				this.sessionSubscriptionKeys.Remove(oap.Session);
 			}
 		}
 	}
@@ -340,6 +341,8 @@ public class SyslogServerObject : ObjectImplementationBase, ISyslogServerObject
 
 			while (!this.cts.IsCancellationRequested)
 			{
+				try
+				{
 				// The lock order is queue, then subscriptions. Other code taking both must use the
 				// same order or it can deadlock.
 				lock (this.queue)
@@ -402,6 +405,16 @@ public class SyslogServerObject : ObjectImplementationBase, ISyslogServerObject
 
 					// Cleared after every pass, so entries no subscription took are discarded.
 					this.queue.Clear();
+				}
+				}
+				catch (Exception ex)
+				{
+					Log(Level.ERROR, Resources.UNHANDLED_EXCEPTION, new Dictionary<string, object> { { Resources.MESSAGE, ex.Message }, { Resources.STACKTRACE, ex.StackTrace } });
+					// A failed pass drops its entries as a finished pass does.
+					lock (this.queue)
+					{
+						this.queue.Clear();
+					}
 				}
 
 				await Task.Delay(NAGLES_INTERVAL);
