@@ -145,7 +145,7 @@ namespace ServerManagerService
                 foreach (EventLogItemModelFilterImpls eimf in filterImplss)
                 {
                     // Entries are kept or dropped by name alone; a log whose IsApplicationLog flag
-                    // changed but whose name stayed the same is not removed here.
+                    // changed but whose name stayed the same is replaced below.
                     if (!elmm.ContainsLog(eimf.ItemModel.Name))
                     {
                         if (goners == null)
@@ -169,13 +169,19 @@ namespace ServerManagerService
                     foreach (EventLogItemModelFilterImpls eimfi in filterImplss)
                     {
                         // An existing set is refreshed in place only when both the flag and the
-                        // name match. Otherwise a new set is added, so the same name with a
-                        // different flag can leave two sets with that name.
-                        if (eimfi.ItemModel.IsApplicationLog == elmim.IsApplicationLog &&
-                            eimfi.ItemModel.Name == elmim.Name)
+                        // name match; a set with the same name but another flag is removed and a
+                        // new set is added.
+                        if (eimfi.ItemModel.Name == elmim.Name)
                         {
-                            eimfi.Refresh(monitor, elmim);
-                            found = true;
+                            if (eimfi.ItemModel.IsApplicationLog == elmim.IsApplicationLog)
+                            {
+                                eimfi.Refresh(monitor, elmim);
+                                found = true;
+                            }
+                            else
+                            {
+                                filterImplss.Remove(eimfi);
+                            }
                             break;
                         }
                     }
