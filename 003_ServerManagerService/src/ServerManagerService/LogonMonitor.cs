@@ -163,6 +163,20 @@ namespace ServerManagerService
             }
             finally
             {
+                var oldWatcher = watcher;
+                watcher = null;
+                if (oldWatcher != null)
+                {
+                    try
+                    {
+                        oldWatcher.Stop();
+                        oldWatcher.Dispose();
+                    }
+                    catch (Exception e)
+                    {
+                        Log(e);
+                    }
+                }
                 IsRunning = false;
             }
         }
