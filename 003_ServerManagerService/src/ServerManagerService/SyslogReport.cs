@@ -76,6 +76,7 @@ namespace ServerManagerService
             }
 
             List<SyslogEntry> allList = new List<SyslogEntry>();
+            FilterModel callerFilterModel = readerParams.FilterModel;
             foreach (SyslogRepositoryId repositoryId in logIds)
             {
                 ThrowIfCancellationRequested();
@@ -86,10 +87,11 @@ namespace ServerManagerService
                     // The filter is taken off the read parameters and instead recorded as an
                     // include filter on the report, so it is applied once by report parsing rather
                     // than again by the repository read.
-                    uint filterId = readerParams.FilterModel?.Id ?? 0;
+                    uint filterId = callerFilterModel?.Id ?? 0;
                     readerParams.FilterModel = null;
                     SyslogRepositoryReadResponse response = LogRepositoryObject.Instance.GetSyslogEntries(
                         sender, repositoryId.DataProviderModel.Id, repositoryId.Host, readerParams, true);
+                    readerParams.FilterModel = callerFilterModel;
                     if (filterId > 0)
                     {
                         TypeModel.FilterIds.AddId(filterId);
@@ -130,6 +132,7 @@ namespace ServerManagerService
                 }
                 catch (Exception ex)
                 {
+                    readerParams.FilterModel = callerFilterModel;
                     Log(Level.ERROR, Resources.PATH + ": " + repositoryId.FullName + "  " +
                         Resources.ERROR + ": " + ex.Message);
                 }
