@@ -98,6 +98,7 @@ namespace ServerManagerService
                 readerParams.AutoAdvance = false;
 
             var entries = new List<TextLogEntry>();
+            var callerFilterModel = readerParams.FilterModel;
 
             foreach (var id in ids)
             {
@@ -110,11 +111,12 @@ namespace ServerManagerService
                     // The caller's filter id is captured before the filter is cleared for the
                     // repository read. It is then recorded in the report's own filter ids with the
                     // In option.
-                    var originalId = readerParams.FilterModel?.Id ?? 0;
+                    var originalId = callerFilterModel?.Id ?? 0;
 
                     readerParams.FilterModel = null;
 
                     var response = LogRepositoryObject.Instance.GetTextLogEntries(sender, id.DataProviderModel.Id, id.Host, id.Log, readerParams, true);
+                    readerParams.FilterModel = callerFilterModel;
 
                     if (originalId > 0)
                     {
@@ -157,6 +159,7 @@ namespace ServerManagerService
                 }
                 catch (Exception ex)
                 {
+                    readerParams.FilterModel = callerFilterModel;
                     // A failure in one log is logged and the remaining logs are still read. The
                     // table is built from whatever was collected.
                     Log(Level.Error, Resources.PATH + ": " + id.FullName + "  " + Resources.ERROR + ": " + ex.Message);
