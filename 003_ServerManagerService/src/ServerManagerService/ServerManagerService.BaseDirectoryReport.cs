@@ -177,6 +177,11 @@ namespace ServerManagerService {
 
 			if (ItemModel.Recurse) {
 				foreach (FileSystemItemModel fi in fsService.GetDirectoryList(directory)) {
+					// Listings may include the self and parent entries; following them would
+					// loop forever.
+					if (fi.Name == "." || fi.Name == "..")
+						continue;
+
 					ThrowIfCancellationRequested();
 
 					// Adds a separator only when the directory does not already end with one, so
