@@ -234,7 +234,7 @@ namespace ServerManagerWindowsLibrary
                 {
                     if (CBPath.IsDateTimeMask(item))
                     {
-                        stringList.Add(CBPath.EscapePath(item, false));
+                        stringList.Add(CBPath.EscapePath(item, ItemModel.UsePreviousDay));
                     }
                     else
                     {
