@@ -249,6 +249,7 @@ namespace ServerManagerAgent
                             else
                             {
                                 Seek(sr.BaseStream, lastKnownPosition);
+                                itemRM.PendingSingleLineData = previousResultItem.PendingSingleLineData;
                             }
                         }
                     }
