@@ -245,6 +245,19 @@ namespace ServerManager.Tests.Library
             Assert.Equal(ResultState.OK, Run(new HostModel("localhost") { IsUnix = true }, model, null).State);
         }
 
+        /// <summary>A file below the root keeps its folder under the root in the archive, and is extracted into it.</summary>
+        [Fact]
+        public void ZipUtilKeepsTheFolderBelowTheRoot()
+        {
+            var root = Path.Combine(folder, "root");
+            Directory.CreateDirectory(Path.Combine(root, "sub"));
+            File.WriteAllText(Path.Combine(root, "sub", "a.txt"), "zipped");
+            var zip = ZipUtil.Compress(Path.Combine(folder, "files.zip"), new[] { new FileInfo(Path.Combine(root, "sub", "a.txt")) }, root, "pw");
+            var dest = Path.Combine(folder, "dest");
+            Assert.Equal(Path.Combine(dest, "sub", "a.txt"), ZipUtil.Decompress(zip, dest, "pw"));
+            Assert.Equal("zipped", File.ReadAllText(Path.Combine(dest, "sub", "a.txt")));
+        }
+
         [Fact]
         public void TemplateTypeModelIsTheModelItsMonitorReads()
         {
