@@ -176,6 +176,11 @@ namespace ServerManager.Tests.Service
                     Assert.Equal(EvriVio.Priority.Error, Enum.Parse(typeof(EvriVio.Priority), Cell(table, tcpRow, "PRIORITY")));
                     Assert.Equal(hostName, Cell(table, tcpRow, "HOST"));
 
+                    // With no severity shown nothing is kept, and an auto-advancing read comes back empty.
+                    var none = roap.InvokeMethodAsync(repository, "GetSyslogTable", new object[] { this, 0u, hostName, new ReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 1, MoveToPage = 1, AutoAdvance = true }, false });
+                    Assert.True(await Task.WhenAny(none, Task.Delay(TimeSpan.FromSeconds(30))) == none, "GetSyslogTable with no severity did not return");
+                    Assert.Empty(((TableReadResponse)await none).DataTable.Rows);
+
                     var status = await Poll(async () => (MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { host.Id, monitor.Id } }), s => s.LastTriggeredResultModel != null, "the monitor's trigger");
                     Assert.Equal(ResultState.Warning, status.SResultModel.State);
                 }
