@@ -50,14 +50,23 @@ namespace ServerManager.Tests.Service
                 {
                     await roap.InvokeMethodAsync(monitors, "Execute", new object[] { this, new[] { host.Id, template.Id } });
                     var filter = new FilterModel(FilterTypes.EventLog);
-                    ((EventLogSimpleFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel).CriteriaModels.Add(
-                        new EventLogFilterCriteriaModel { Events = "7002", Info = true, Warning = true, Error = true }, true);
+                    var criteria = new EventLogFilterCriteriaModel { Events = "7002", Info = true, Warning = true, Error = true };
+                    ((EventLogSimpleFilterModel)((BaseSubTypeFilterModel)filter.TypeModel).TypeModel).CriteriaModels.Add(criteria, true);
                     var response = await SyslogSnmpTests.Poll(async () => (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetEventLogTable", new object[] { this, primary.Id, "localhost", log,
                         new EventLogReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 10, MoveToPage = 1, ShowInfo = true, ShowWarning = true, ShowCritical = true, FilterModel = filter }, false }),
                         r => r.DataTable?.Rows.Count > 0, "the consolidated entries", 30);
                     var table = response.DataTable;
                     Assert.Equal(new[] { "alert " + log }, table.Rows.Select(r => r[table.GetColumnIndexFromKey("MESSAGE")]?.ToString().Trim()).ToArray());
                     Assert.Equal("7002", table.Rows[0][table.GetColumnIndexFromKey("EVENT")]?.ToString());
+
+                    // With no level shown, an auto-advancing read of one entry a page reads on past the newest
+                    // entry to the older one the filter keeps.
+                    criteria.Events = "7001";
+                    var older = roap.InvokeMethodAsync(repository, "GetEventLogTable", new object[] { this, primary.Id, "localhost", log,
+                        new EventLogReaderParams { PageType = LogViewerPageTypes.Entries, XPerPage = 1, MoveToPage = 1, AutoAdvance = true, FilterModel = filter }, false });
+                    Assert.True(await Task.WhenAny(older, Task.Delay(TimeSpan.FromSeconds(30))) == older, "GetEventLogTable with no level did not return");
+                    table = ((TableReadResponse)await older).DataTable;
+                    Assert.Equal(new[] { "quiet " + log }, table.Rows.Select(r => r[table.GetColumnIndexFromKey("MESSAGE")]?.ToString().Trim()).ToArray());
                 }
                 finally
                 {
