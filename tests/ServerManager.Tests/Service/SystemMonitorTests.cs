@@ -208,13 +208,15 @@ namespace ServerManager.Tests.Service
         public async Task ServiceProcessSignatureTempFileConsolidationDiskAndDockerMonitorsReport()
         {
             var root = Path.Combine(Path.GetTempPath(), "sysmon-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            string signedDir = Path.Combine(root, "signed"), sourceDir = Path.Combine(root, "source"), targetDir = Path.Combine(root, "target");
-            foreach (var dir in new[] { signedDir, sourceDir, targetDir })
+            string signedDir = Path.Combine(root, "signed"), sourceDir = Path.Combine(root, "source"), targetDir = Path.Combine(root, "target"), moveDir = Path.Combine(root, "move");
+            foreach (var dir in new[] { signedDir, sourceDir, targetDir, moveDir })
                 Directory.CreateDirectory(dir);
             // Newtonsoft.Json.dll is signed with a certificate that expired on 29 October 2024.
             File.Copy(Path.Combine(Path.GetDirectoryName(typeof(Newtonsoft.Json.JsonConvert).Assembly.Location), "Newtonsoft.Json.dll"), Path.Combine(signedDir, "signed.dll"));
             File.WriteAllText(Path.Combine(sourceDir, "a.txt"), "first");
             File.WriteAllText(Path.Combine(sourceDir, "b.txt"), "second");
+            File.WriteAllText(Path.Combine(moveDir, "old.log"), "old");
+            File.SetLastWriteTime(Path.Combine(moveDir, "old.log"), DateTime.Now.AddDays(-10));
             // A process of this test's own name: a copy of sleep.
             var processName = "sm" + Path.GetFileName(root).Substring(7);
             File.Copy("/bin/sleep", Path.Combine(root, processName));
@@ -235,6 +237,11 @@ namespace ServerManager.Tests.Service
                     var consolidationModel = new FileConsolidationModel();
                     consolidationModel.ItemModels.Add(consolidationItem);
                     var consolidation = await s.Add(TemplateTypes.FileConsolidation, consolidationModel, every5Seconds);
+                    var moveItem = new FileConsolidationItemModel(moveDir) { DirectoryName = targetDir, Move = true, SourceDeleteFiles = true };
+                    moveItem.IncludeFiles.Add("*.log");
+                    var moveModel = new FileConsolidationModel();
+                    moveModel.ItemModels.Add(moveItem);
+                    var move = await s.Add(TemplateTypes.FileConsolidation, moveModel, every5Seconds, "Move");
                     var smartModel = new SmartMonitorModel();
                     smartModel.ItemModels.Add(new DiskMonitorBaseItemModel("/"));
                     var smart = await s.Add(TemplateTypes.Smart, smartModel, every5Seconds);
@@ -269,6 +276,10 @@ namespace ServerManager.Tests.Service
                     Assert.Equal(2UL, consolidationResult.NumberOfFilesCopied);
                     Assert.Equal("second", File.ReadAllText(Path.Combine(targetDir, "b.txt")));
                     Assert.True(File.Exists(Path.Combine(sourceDir, "a.txt")));
+                    // An old file moved, with old sources deleted: its consolidated copy stays in the target.
+                    await s.Results(move, r => r.Any(i => i.EndTime != null));
+                    Assert.False(File.Exists(Path.Combine(moveDir, "old.log")));
+                    Assert.Equal("old", File.ReadAllText(Path.Combine(targetDir, "old.log")));
 
                     // SMART and defrag ask WMI for the disk: each disk's result holds the error.
                     var smartError = (await s.Results(smart, r => r.Any(i => i.Exception != null))).Single();
@@ -314,10 +325,10 @@ namespace ServerManager.Tests.Service
             public string Tag;
             public readonly List<TemplateModel> Created = new List<TemplateModel>();
 
-            /// <summary>Creates a template of this test and assigns it to the host.</summary>
-            public async Task<TemplateModel> Add(TemplateTypes type, BaseTemplateTypeModel typeModel, ScheduleModel schedule)
+            /// <summary>Creates a template of this test (named after its type unless named) and assigns it to the host.</summary>
+            public async Task<TemplateModel> Add(TemplateTypes type, BaseTemplateTypeModel typeModel, ScheduleModel schedule, string name = null)
             {
-                var model = new TemplateModel(type) { Name = $"{type} {Tag}", TypeModel = typeModel };
+                var model = new TemplateModel(type) { Name = $"{name ?? type.ToString()} {Tag}", TypeModel = typeModel };
                 model.SchedulesModel.ScheduleId = schedule?.Id ?? 0;
                 model = (TemplateModel)await Roap.InvokeMethodAsync(Templates, "Create", new object[] { this, model });
                 Created.Add(model);
