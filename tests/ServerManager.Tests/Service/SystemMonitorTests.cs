@@ -22,6 +22,7 @@ namespace ServerManager.Tests.Service
         private const string HOSTS_OBJECT_ID = "5B0E60D6C1A94B0C9B1B3F8E2A7D4C11";
         private const string MONITORS_OBJECT_ID = "CD56E278DCDF43A692AD9E20C383F192";
         private const string SCHEDULES_OBJECT_ID = "E7372729096D4D80A2BDAB93E1C830EE";
+        private const string ACTIONS_OBJECT_ID = "5EA4F3EEFB7C47CFB807AB65FBF65149";
 
         /// <summary>
         /// CPU, memory, performance counter, process, registry, disk space, directory size, file monitor, file integrity,
@@ -68,6 +69,12 @@ namespace ServerManager.Tests.Service
                     var sizeModel = new DirectorySizeMonitorModel();
                     sizeModel.ItemModels.Add(sizeItem);
                     var size = await s.Add(TemplateTypes.DirectorySize, sizeModel, every5Seconds);
+                    // Its critical action exports the result to a file.
+                    var export = Path.Combine(root, "critical.txt");
+                    var action = (ActionModel)await s.Roap.InvokeMethodAsync(s.Actions, "Create", new object[] { this, new ActionModel(ActionTypes.File) { Name = "Critical " + s.Tag, TypeModel = new FileActionModel { FileName = export } } });
+                    s.CreatedActions.Add(action);
+                    size.OnCriticalActionIdsModel.AddId(action.Id);
+                    await s.Roap.InvokeMethodAsync(s.Templates, "Update", new object[] { this, size });
                     var fileItem = new FileMonitorItemModel(sizeDir);
                     fileItem.IncludeFiles.Add("*.bin");
                     fileItem.CriticalSizeModel.MaxEnabled = true;
@@ -128,6 +135,7 @@ namespace ServerManager.Tests.Service
                     Assert.Equal(ResultState.Critical, sizeResult.State);
                     Assert.Equal(3UL, sizeResult.FileCount);
                     Assert.Equal(300UL * 1024, sizeResult.DirectorySize);
+                    await SyslogSnmpTests.Poll(() => Task.FromResult(File.Exists(export)), exists => exists, "the critical action's export");
 
                     var fileResults = (await s.Results(file, r => r.Length == 3)).Select(i => (FileMonitorItemResultModel)i.ResultModel).ToList();
                     Assert.All(fileResults, f => Assert.Equal(ResultState.Critical, f.State));
@@ -320,10 +328,11 @@ namespace ServerManager.Tests.Service
         private class Session
         {
             public RemoteObjectAccessProtocolClient Roap;
-            public ObjectInterfaceDefinition Hosts, Templates, Monitors;
+            public ObjectInterfaceDefinition Hosts, Templates, Monitors, Actions;
             public HostModel Host;
             public string Tag;
             public readonly List<TemplateModel> Created = new List<TemplateModel>();
+            public readonly List<ActionModel> CreatedActions = new List<ActionModel>();
 
             /// <summary>Creates a template of this test (named after its type unless named) and assigns it to the host.</summary>
             public async Task<TemplateModel> Add(TemplateTypes type, BaseTemplateTypeModel typeModel, ScheduleModel schedule, string name = null)
@@ -377,6 +386,7 @@ namespace ServerManager.Tests.Service
                 (client, s.Roap, s.Templates) = ServiceStartTests.SignIn(user, password);
                 s.Hosts = s.Roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == HOSTS_OBJECT_ID);
                 s.Monitors = s.Roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == MONITORS_OBJECT_ID);
+                s.Actions = s.Roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == ACTIONS_OBJECT_ID);
                 var schedules = (ScheduleModel[])await s.Roap.InvokeMethodAsync(s.Roap.GetInterfaceDefinitions().Single(d => d.ObjectInterface.Id == SCHEDULES_OBJECT_ID), "Read", new object[] { this });
                 var every5Seconds = schedules.Single(m => m.Type == ScheduleTypes.Fixed && m.FixedModel.FrequencyType == FrequencyTypes.EveryXSeconds && m.FixedModel.EveryXSeconds == 5);
                 var realTime = schedules.Single(m => m.Type == ScheduleTypes.RealTime);
@@ -392,6 +402,8 @@ namespace ServerManager.Tests.Service
                     {
                         foreach (var template in s.Created)
                             await s.Roap.InvokeMethodAsync(s.Templates, "Delete", new object[] { this, template.Id });
+                        foreach (var action in s.CreatedActions)
+                            await s.Roap.InvokeMethodAsync(s.Actions, "Delete", new object[] { this, action.Id });
                         await s.Roap.InvokeMethodAsync(s.Hosts, "Delete", new object[] { this, s.Host.Id });
                     }
                     client?.Close();
