@@ -67,7 +67,8 @@ namespace ServerManager.Tests.Service
                             await roap.InvokeMethodAsync(email, "UpdateEx", new object[] { this, options });
                             await run.Execute();
 
-                            Assert.True(received.Wait(Wait), "No mail arrived:\n" + output);
+                            var arrived = received.Wait(Wait);
+                            lock (output) Assert.True(arrived, "No mail arrived:\n" + output);
                             var mail = received.Result;
                             Assert.Contains("RCPT TO:<ops@example.test>", mail);
                             Assert.Contains("text/html", mail);
@@ -120,13 +121,15 @@ namespace ServerManager.Tests.Service
                         var (template, output) = (run.Template, run.Output);
                         await run.Execute();
 
-                        Assert.True(line.Wait(Wait), "No syslog line arrived:\n" + output);
+                        var lineArrived = line.Wait(Wait);
+                        lock (output) Assert.True(lineArrived, "No syslog line arrived:\n" + output);
                         var text = Encoding.UTF8.GetString(line.Result.Buffer);
                         // Local0 (16) * 8 + Error (3).
                         Assert.StartsWith("<131>", text);
                         Assert.EndsWith(template.Name + " is CriticalTriggered", text);
 
-                        Assert.True(datagram.Wait(Wait), "No trap arrived:\n" + output);
+                        var trapArrived = datagram.Wait(Wait);
+                        lock (output) Assert.True(trapArrived, "No trap arrived:\n" + output);
                         var message = (TrapV2Message)MessageFactory.ParseMessages(datagram.Result.Buffer, new UserRegistry()).Single();
                         Assert.Equal(oid, message.Enterprise.ToString());
                         Assert.Contains(message.Variables(), v => v.Id.ToString() == oid + ".1" && v.Data.ToString() == template.Name + " is CriticalTriggered");
@@ -174,7 +177,7 @@ namespace ServerManager.Tests.Service
                     await run.Execute();
 
                     await SyslogSnmpTests.Poll(() => Task.FromResult(Sql($"SELECT name, state FROM {database}.alerts")), rows => rows.Contains(template.Name + "\tCriticalTriggered"), "the row to be inserted");
-                    Assert.True(File.Exists(Path.Combine(folder, "CriticalTriggered.started")), "The process did not run:\n" + output);
+                    lock (output) Assert.True(File.Exists(Path.Combine(folder, "CriticalTriggered.started")), "The process did not run:\n" + output);
                     // {NAME} of a monitor's file is its host and template.
                     var files = formats.ToDictionary(f => f, f => File.ReadAllText(Path.Combine(exports, $"{run.Host.Name} {template.Name}.{f}")));
                     Assert.Contains("<html", files["html"], StringComparison.OrdinalIgnoreCase);
