@@ -282,7 +282,7 @@ namespace ServerManagerService
             if(String.IsNullOrEmpty(message))
                 return;
             message = "[" + ToString() + "] " + message;
-            (logger as IBaseLogger).Log(level, message);
+            logger.Log(level, message);
         }
         public void Log(Level level, string message, string key, object value)
         {

@@ -705,8 +705,8 @@ namespace ServerManagerService
                             {
                                 if (previousRM.State != ResultState.Disabled)
                                 {
-                                    from = ((TextLogMonitorItemResultModel)previousRM).LastKnownLength;
-                                    lastEntry = ((TextLogMonitorItemResultModel)previousRM).LastEntry;
+                                    from = previousRM.LastKnownLength;
+                                    lastEntry = previousRM.LastEntry;
                                 }
                             }
 
@@ -843,7 +843,7 @@ namespace ServerManagerService
                             {
                                 if (previousRM != null)
                                 {
-                                    itemRM.LastEntry = ((TextLogMonitorItemResultModel)previousRM).LastEntry;
+                                    itemRM.LastEntry = previousRM.LastEntry;
                                 }
                             }
                             itemRM.Message = itemRM.DownloadMessage;
@@ -1337,7 +1337,7 @@ namespace ServerManagerService
                     if (lms != null)
                     {
                         string name = filterImpl.ItemModel.Name;
-                        TextLogMonitorItemResultModel frmi = (TextLogMonitorItemResultModel)CreateItemResultModel(name, lms.Log);
+                        TextLogMonitorItemResultModel frmi = CreateItemResultModel(name, lms.Log);
 
                         if (lms.State == TriggerLevelTypes.None)
                         {

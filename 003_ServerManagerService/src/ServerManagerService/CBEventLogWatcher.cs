@@ -149,7 +149,7 @@ namespace ServerManagerService
             {
                 using (var eventFromWmi = wmiWatcher?.WaitForNextEvent())
                 {
-                    return eventFromWmi != null ? new CBEventLogEntryEx((ManagementBaseObject)eventFromWmi) : null;
+                    return eventFromWmi != null ? new CBEventLogEntryEx(eventFromWmi) : null;
                 }
             }
             catch (ManagementException ex)

@@ -15,7 +15,7 @@ namespace ServerManagerService {
             SResultModel previousResult = MonitorsObject.Instance.GetState(Host, Template)?.SResultModel;
             // The logger passed in is this monitor itself, so service messages go through this
             // monitor's observer.
-            service = new DirectoryCleanerService(null, Host, typeModel, previousResult, fsService, (XPlatformShared.ISenderLogger)this, cts);
+            service = new DirectoryCleanerService(null, Host, typeModel, previousResult, fsService, this, cts);
             base.InitializeService();
         }
     }

@@ -143,10 +143,10 @@ namespace ServerManagerService
                         );
             foreach(IAggregate a in r.Aggregations.Values)
             {
-                BucketAggregate b = (BucketAggregate)(object)a;
+                BucketAggregate b = (BucketAggregate)a;
                 foreach(IBucket bucket1 in b.Items)
                 {
-                    KeyedBucket<object> bucket = (KeyedBucket<object>)(object)bucket1;
+                    KeyedBucket<object> bucket = (KeyedBucket<object>)bucket1;
                     // Terms buckets on a numeric field come back with long keys boxed as object,
                     // so the key is unboxed as long before narrowing to int and then to the level
                     // enum.
@@ -211,15 +211,15 @@ namespace ServerManagerService
 
             foreach (IAggregate a in r.Aggregations.Values)
             {
-                foreach (IBucket bucket1 in ((BucketAggregate)(object)a).Items)
+                foreach (IBucket bucket1 in ((BucketAggregate)a).Items)
                 {
-                    KeyedBucket<object> bucket = (KeyedBucket<object>)(object)bucket1;
+                    KeyedBucket<object> bucket = (KeyedBucket<object>)bucket1;
                     var src = (string)bucket.Key;
                     foreach (IAggregate a2 in bucket.Values)
                     {
-                        foreach (IBucket b2 in ((BucketAggregate)(object)a2).Items)
+                        foreach (IBucket b2 in ((BucketAggregate)a2).Items)
                         {
-                            KeyedBucket<object> bucket2 = (KeyedBucket<object>)(object)b2;
+                            KeyedBucket<object> bucket2 = (KeyedBucket<object>)b2;
                             int eventId = (int)(long)bucket2.Key;
                             long? count = bucket2.DocCount;
                             retVal.Add(new SourceIdentifier(Host, LogName, src, eventId, (int)count.Value));

@@ -41,7 +41,7 @@ namespace ServerManagerService
 		/// <summary>
 		/// Yields "parentId\host", with the parent's Id taken from the data provider model.
 		/// </summary>
-		public string RepositoryHost => $"{((BaseDataProviderModel)model).Parent.Id}\\{Host}";
+		public string RepositoryHost => $"{model.Parent.Id}\\{Host}";
 
 		public string FullName => Host + "\\" + LogName;
 

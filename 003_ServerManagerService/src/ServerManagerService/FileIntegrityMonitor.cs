@@ -15,7 +15,7 @@ namespace ServerManagerService
         protected override void InitializeService() {
             var fsService = new FileSystemService(Host, cts);
             SResultModel previousResult = MonitorsObject.Instance.GetState(Host, Template)?.SResultModel;
-            service = new FileIntegrityMonitorService(null, Host, typeModel, previousResult, fsService, (XPlatformShared.ISenderLogger)this, cts);
+            service = new FileIntegrityMonitorService(null, Host, typeModel, previousResult, fsService, this, cts);
             base.InitializeService();
         }
     }

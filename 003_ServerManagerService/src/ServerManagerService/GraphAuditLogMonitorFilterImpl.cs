@@ -51,7 +51,7 @@ public class GraphAuditLogActionData : BaseLogActionData<GraphAuditLogEntry> {
 	        foreach(GraphAuditLogEntry auditLogEntry in this.Entries) {
 		        // The values from ToRow must line up with the columns added above: status, time,
 		        // each key, correlation id, then message.
-		        dataTable.AddRow((object[])auditLogEntry.ToRow());
+		        dataTable.AddRow(auditLogEntry.ToRow());
 	        }
 		}
 		else {

@@ -422,7 +422,7 @@ using XPlatformWindowsShared;
                     FireCommandProgress(s, Level.VERBOSE, Resources.OPENING + "  " + Resources.LOG_REPOSITORY + ": " + er.GetConnectionInformation());
                 }
 
-                if ((object)itemModel != null)
+                if (itemModel != null)
                 {
                     er.ColumnModels = itemModel.ColumnsModel.Columns;
                 }
@@ -544,7 +544,7 @@ using XPlatformWindowsShared;
             // returns null.
             List<CBEventLogEntry> items = ReadEventLogDaysPerPage(s, dataProvider, host, log, itemModel, d, response, verbose);
 
-            if ((object)items != null)
+            if (items != null)
             {
                 response.Items = items;
             }
@@ -557,7 +557,7 @@ using XPlatformWindowsShared;
             TableReadResponse response = new TableReadResponse();
             var items = ReadEventLogDaysPerPage(s, dataProvider, host, log, itemModel, d, response, verbose);
 
-            if ((object)items != null)
+            if (items != null)
             {
                 // The table is built only when entries were returned; otherwise DataTable stays
                 // unset.
