@@ -214,7 +214,7 @@ namespace ServerManagerService
             {
                 // SQLite error 32513 is swallowed so an empty result is returned; any other SQLite
                 // error is rethrown.
-                if (ex.GetNumber() != 32513)
+                if (ex.GetNumber() != SQLiteExceptionExtensions.NO_SUCH_TABLE)
                 {
                     throw;
                 }
@@ -300,7 +300,7 @@ namespace ServerManagerService
             catch (SQLiteException ex)
             {
                 // Error 32513 yields an empty list; other SQLite errors propagate.
-                if (ex.GetNumber() != 32513)
+                if (ex.GetNumber() != SQLiteExceptionExtensions.NO_SUCH_TABLE)
                 {
                     throw;
                 }
@@ -491,7 +491,7 @@ namespace ServerManagerService
             }
             catch (SQLiteException ex)
             {
-                if (ex.GetNumber() != 32513)
+                if (ex.GetNumber() != SQLiteExceptionExtensions.NO_SUCH_TABLE)
                 {
                     throw;
                 }
@@ -516,7 +516,7 @@ namespace ServerManagerService
             }
             catch (SQLiteException ex)
             {
-                if (ex.GetNumber() != 32513)
+                if (ex.GetNumber() != SQLiteExceptionExtensions.NO_SUCH_TABLE)
                 {
                     throw;
                 }
@@ -562,7 +562,7 @@ namespace ServerManagerService
             }
             catch (SQLiteException ex)
             {
-                if (ex.GetNumber() != 32513)
+                if (ex.GetNumber() != SQLiteExceptionExtensions.NO_SUCH_TABLE)
                 {
                     throw;
                 }
