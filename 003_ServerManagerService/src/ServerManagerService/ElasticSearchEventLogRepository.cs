@@ -379,7 +379,7 @@ namespace ServerManagerService
                                 )
                             )
                             .Sort(d => d.Descending(e => e.Date))
-                            .Size(10000)
+                            .Size(ElasticSearchBase.MAX_ITEMS)
                     );
             foreach (var doc in r.Documents)
             {
@@ -428,7 +428,7 @@ namespace ServerManagerService
                                 )
                             )
                             .Sort(d => d.Descending(e => e.Date))
-                            .Size(10000)
+                            .Size(ElasticSearchBase.MAX_ITEMS)
                     );
             foreach (var doc in r.Documents)
             {
@@ -474,7 +474,7 @@ namespace ServerManagerService
                             )
                         )
                         .Sort(d => d.Descending(e => e.Date))
-                        .Size(10000)
+                        .Size(ElasticSearchBase.MAX_ITEMS)
                     );
             List<CBEventLogEntry> entries = new List<CBEventLogEntry>();
             foreach (ElasticSearchEventLogEntryDoc doc in r.Documents)
@@ -539,7 +539,7 @@ namespace ServerManagerService
                                     )
                                 )
                                 .Sort(d => d.Descending(e => e.Date))
-                                .Size(10000)
+                                .Size(ElasticSearchBase.MAX_ITEMS)
                         );
                 dbReader = r.Documents.GetEnumerator();
             }
@@ -726,7 +726,7 @@ namespace ServerManagerService
                                     )
                                 )
                             )
-                            .Size(10000)
+                            .Size(ElasticSearchBase.MAX_ITEMS)
                         );
                 var match = r.Documents.GetEnumerator();
                 List<ElasticSearchEventLogEntryDoc> entriesToDelete = new List<ElasticSearchEventLogEntryDoc>();

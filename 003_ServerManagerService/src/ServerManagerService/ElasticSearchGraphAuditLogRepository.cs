@@ -172,7 +172,7 @@ namespace ServerManagerService
                           fq => fq.Term(t => t.Log, LogName),
                           fq => fq.Term(t => t.Date, lastEntry.DateTime))))
               .Sort(s => s.Descending(e => e.Date))
-              .Size(10000));
+              .Size(ElasticSearchBase.MAX_ITEMS));
 
             var entries = new List<GraphAuditLogEntry>();
 
@@ -226,7 +226,7 @@ namespace ServerManagerService
                                 fq => fq.Term(t => t.Log, LogName),
                                 fq => fq.DateRange(r => r.Field(f => f.Date).GreaterThanOrEquals(oldestDT.ToUniversalTime()).LessThanOrEquals(latestDT.ToUniversalTime())))))
                     .Sort(s => s.Descending(d => d.Date))
-                    .Size(10000));
+                    .Size(ElasticSearchBase.MAX_ITEMS));
 
                 // The search runs once per pass and buffers at most 10000 documents. Later calls
                 // only advance this enumerator.
@@ -387,7 +387,7 @@ namespace ServerManagerService
                     .Filter(fq => fq.Term(t => t.HostKey, Host.ToLower()),
                             fq => fq.Term(t => t.Log, LogName),
                             fq => fq.DateRange(r => r.Field(f => f.Date).LessThanOrEquals(minDate.ToUniversalTime())))))
-                  .Size(10000));
+                  .Size(ElasticSearchBase.MAX_ITEMS));
 
                 var e = searchResults.Documents.GetEnumerator();
 

@@ -249,7 +249,7 @@ namespace ServerManagerService
                                 )
                             ))
                         .Sort(s => s.Descending(e => e.Date).Descending(e => e.Index))
-                        .Size(10000)
+                        .Size(ElasticSearchBase.MAX_ITEMS)
 
                 );
 
@@ -454,7 +454,7 @@ namespace ServerManagerService
                                     fq => fq.Term(t => t.HostKey, Host.ToLower())
                                 )
                             ))                      
-                        .Size(10000)
+                        .Size(ElasticSearchBase.MAX_ITEMS)
 
                     )).Documents.GetEnumerator();
 

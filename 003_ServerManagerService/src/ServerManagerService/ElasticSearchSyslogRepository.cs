@@ -418,7 +418,7 @@ namespace ServerManagerService
                                     fq => fq.Term(t => t.HostKey, Host.ToLower()),
                                     fq => fq.DateRange(r => r.Field(f => f.Date).GreaterThanOrEquals(oldestDT.ToUniversalTime()).LessThanOrEquals(latestDT.ToUniversalTime())))))
                         .Sort(sort => sort.Descending(e => e.Date).Descending(e => e.Index))
-                        .Size(10000)
+                        .Size(ElasticSearchBase.MAX_ITEMS)
                 );
 
                 dbReader = se.Documents.GetEnumerator();
@@ -608,7 +608,7 @@ namespace ServerManagerService
                                 .Filter(
                                     fq => fq.Term(t => t.HostKey, Host.ToLower()),
                                     fq => fq.DateRange(r => r.Field(f => f.Date).LessThanOrEquals(minDate.ToUniversalTime())))))
-                        .Size(10000)
+                        .Size(ElasticSearchBase.MAX_ITEMS)
 
                 )).Documents.GetEnumerator();
 

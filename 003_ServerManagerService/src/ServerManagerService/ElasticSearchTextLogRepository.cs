@@ -224,7 +224,7 @@ namespace ServerManagerService
                                     .GreaterThanOrEquals(oldestDT.ToUniversalTime())
                                     .LessThanOrEquals(latestDT.ToUniversalTime())))))
                     .Sort(s => s.Descending(d => d.Date).Descending(e => e.Index))
-					.Size(10000));
+					.Size(ElasticSearchBase.MAX_ITEMS));
 
                 dbReader = searchResults.Documents.GetEnumerator();
             }
@@ -398,7 +398,7 @@ namespace ServerManagerService
                                fq => fq.DateRange(r => r
                                    .Field(f => f.Date)
                                    .LessThanOrEquals(minDate.ToUniversalTime())))))
-                   .Size(10000));
+                   .Size(ElasticSearchBase.MAX_ITEMS));
 
                 IEnumerator<ElasticSearchTextLogEntryDoc> enumerator = searchResults.Documents.GetEnumerator();
                 List<ElasticSearchTextLogEntryDoc> entriesToDelete = new List<ElasticSearchTextLogEntryDoc>();
