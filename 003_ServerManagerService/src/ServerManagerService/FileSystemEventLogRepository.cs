@@ -666,8 +666,8 @@ public class FileSystemEventLogRepository : BaseFileSystemLogRepository<CBEventL
     protected override void ReadVersionAndEncoding()
     {
         version = (byte)stream!.ReadByte();
-        if ((int)version > 0)
-            throw new VersionException(this, (int)version);
+        if (version > VERSION)
+            throw new VersionException(this, version);
         encoding = (stream.ReadByte() == 1) ? Encoding.Unicode : Encoding.UTF8;
     }
 
@@ -683,7 +683,7 @@ public class FileSystemEventLogRepository : BaseFileSystemLogRepository<CBEventL
 
     void WriteHeader(BinaryWriter bw)
     {
-        bw.Write((byte)version);
+        bw.Write(version);
         bw.Write((byte)((encoding == Encoding.Unicode) ? 1 : 0));
 
         bw.WriteString(Host);
