@@ -543,7 +543,7 @@ namespace ServerManagerService {
 
           // Parse and filter all of the entries
           CBEventLogEntry e = null;
-          int x = 0;
+          int msgInc = 0;
           bool firstEntryReceived = false;
           while ((e = this.GetNextEntry(itemModel)) != null) {
             this.ThrowIfCancellationRequested();
@@ -559,9 +559,9 @@ namespace ServerManagerService {
               continue;
             }
 
-            x++;
-            if (x == 1000) {
-              x = 0;
+            msgInc++;
+            if (msgInc == MESSAGE_OUTPUT_FREQ) {
+              msgInc = 0;
             }
 
             /*
