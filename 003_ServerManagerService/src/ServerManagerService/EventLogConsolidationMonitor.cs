@@ -262,14 +262,14 @@ namespace ServerManagerService
 
                         try
                         {
-                            DateTime? therness = Download(itemModel, itemRM, startDT, fe, filterImpls, lastEntry, lastEntries, sortDirection, logRep, ts);
+                            DateTime? endDT = Download(itemModel, itemRM, startDT, fe, filterImpls, lastEntry, lastEntries, sortDirection, logRep, ts);
 
-                            if (therness == null)
+                            if (endDT == null)
                             {
                                 break;
                             }
 
-                            startDT = therness.Value;
+                            startDT = endDT.Value;
                         }
                         catch (Exception ex)
                         {
