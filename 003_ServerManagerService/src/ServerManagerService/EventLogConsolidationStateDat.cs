@@ -69,8 +69,8 @@ namespace ServerManagerService
 
         public async System.Threading.Tasks.Task OnTimerCallbackAsync(DateTime dt, ISenderLogger logger)
         {
-            EventLogConsolidationMonitor textLogMonitor = new EventLogConsolidationMonitor(HostModel, TemplateModel, dt, logger);
-            await textLogMonitor.OnTimerCallbackAsync(dt);
+            EventLogConsolidationMonitor monitor = new EventLogConsolidationMonitor(HostModel, TemplateModel, dt, logger);
+            await monitor.OnTimerCallbackAsync(dt);
         }
 
         /// <summary>
