@@ -235,7 +235,7 @@ namespace ServerManagerService
         /// </summary>
         public IList<DataProviderModel> SetItemAndGetUpdatedItems(DataProviderModel model, bool save)
         {
-            List<DataProviderModel> updatedActionModels = new List<DataProviderModel>();
+            List<DataProviderModel> updatedDataProviders = new List<DataProviderModel>();
 
             lock (synchObject)
             {
@@ -273,11 +273,11 @@ namespace ServerManagerService
 
                 // Runs before Save so the role change and the new item are saved together under
                 // the same lock.
-                updatedActionModels = ClearDuplicateRoles(model);
+                updatedDataProviders = ClearDuplicateRoles(model);
                 if (save) Save();
             }
 
-            return updatedActionModels;
+            return updatedDataProviders;
         }
 
         /// <summary>
