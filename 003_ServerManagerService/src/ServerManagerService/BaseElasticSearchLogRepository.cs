@@ -21,7 +21,7 @@ namespace ServerManagerService
         protected CancellationToken cancellationToken;
         private readonly XPlatformShared.IBaseLogger logger;
 
-        protected abstract T CreateInstance(int id, D entryDocit);
+        protected abstract T CreateInstance(int id, D entryDoc);
         protected abstract T CreateInstance(int id, string auxiliary, D entryDoc);
 
         public ServerManagerLibrary.ListModel<ServerManagerLibrary.ColumnModel> ColumnModels { get; set; }
