@@ -252,19 +252,19 @@ using XPlatformWindowsShared;
             OnProgressDelegate p = new OnProgressDelegate(this.OnProgress);
             OnProgressLogCompleteDelegate m = new OnProgressLogCompleteDelegate(OnProgressLogComplete);
 
-            EventLogImporter dw;
+            EventLogImporter importer;
             // The importer is registered under the command id before DoWork runs, so a cancel
             // request for that command can find it. A second import with the same command id makes
             // Dictionary.Add throw.
             lock (runningEVTImporters)
             {
-               dw = new EventLogImporter(sender, fileNames, overrideHost, host, logType, clear, importFilter, p, m);
+               importer = new EventLogImporter(sender, fileNames, overrideHost, host, logType, clear, importFilter, p, m);
                //keep track of this event log importer
-                runningEVTImporters.Add((int)s.CommandId, dw);
+                runningEVTImporters.Add((int)s.CommandId, importer);
             }
             // Runs on the calling thread after the lock is released, so progress callbacks and
             // cancellation can take the lock meanwhile.
-            dw.DoWork();
+            importer.DoWork();
         }
 
         private void OnProgress(object sender, Level level, string message, int progress)
