@@ -87,13 +87,13 @@ namespace ServerManagerService
 		/// <summary>
 		/// Same as MoveLeft, but moves the link from one right model to another.
 		/// </summary>
-		public void MoveRight(R srcR, R destR, L hostModel)
+		public void MoveRight(R srcR, R destR, L leftModel)
 		{
 			if (srcR != null)
 			{
-				RemoveItem(hostModel, srcR, false);
+				RemoveItem(leftModel, srcR, false);
 			}
-			AddItem(hostModel, destR, true);
+			AddItem(leftModel, destR, true);
 		}
 
 		public void RemoveLeft(L leftModel, bool save)
