@@ -209,10 +209,10 @@ namespace ServerManagerService
         {
             lock (synchObject)
             {
-                foreach (DataProviderModel keyValue in items.Values)
+                foreach (DataProviderModel dataProviderModel in items.Values)
                 {
-                    if (keyValue.IsEquivalent(dataProviderCfg))
-                        return keyValue;
+                    if (dataProviderModel.IsEquivalent(dataProviderCfg))
+                        return dataProviderModel;
                 }
 
                 return null;
