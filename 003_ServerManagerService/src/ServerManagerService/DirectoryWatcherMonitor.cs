@@ -310,12 +310,12 @@ namespace ServerManagerService
                     {
                         try
                         {
-                            ServerManagerLibrary.SResultModel resultState = new ServerManagerLibrary.SResultModel(ResultModel);
+                            ServerManagerLibrary.SResultModel typeSRM = new ServerManagerLibrary.SResultModel(ResultModel);
                             // While this is set, the action-data factories send the single
                             // triggering event to actions instead of the whole result model; the
                             // finally block clears it, even when processing throws.
                             currentTriggeredIRM = irm;
-                            await ProcessResultAsync(resultState, true);//condition on state and save history)
+                            await ProcessResultAsync(typeSRM, true);//condition on state and save history)
                         }
                         catch (Exception ex)
                         {
