@@ -235,7 +235,7 @@ namespace ServerManagerService
         }
         private async Task Download(GraphServiceClient graphClient, GraphAuditLogMonitorItemModel itemModel, GraphAuditLogMonitorItemResultModel itemRM, DateTime startDT, ILogMonitorFilterImpl<GraphAuditLogEntry>[] filterImpls, GraphAuditLogEntry lastEntry, List<GraphAuditLogEntry> lastEntries)
         {
-            int num = 0;
+            int entryIndex = 0;
             bool commit = false;
             int commitNum = 0; // start
             switch (itemModel.Type)
@@ -257,17 +257,17 @@ namespace ServerManagerService
                                 // allowed time is read from the error text. The query is then
                                 // retried once from that time. Any other service error, or an
                                 // unparsable message, is rethrown unchanged.
-                                DateTime? nullable = GetStartAtFromException("Minimum allowed time for activityDateTime is ", ex);
-                                if (nullable == null)
+                                DateTime? newStartDT = GetStartAtFromException("Minimum allowed time for activityDateTime is ", ex);
+                                if (newStartDT == null)
                                     throw;
                                 else
-                                    startDT = nullable.Value;
+                                    startDT = newStartDT.Value;
 
                                 filter = string.Format("ActivityDateTime gt {0:yyyy-MM-ddTHH:mm:ss.fffZ}", startDT.ToUniversalTime());
                                 page = await graphClient.AuditLogs.DirectoryAudits.Request().Filter(filter).OrderBy("ActivityDateTime asc").GetAsync();
                             }
                             // Only the first page returned by the request is enumerated here.
-                            foreach (DirectoryAudit obj in page)
+                            foreach (DirectoryAudit item in page)
                             {
                                 // Cancellation is checked on each record. The exception is caught
                                 // in DownloadLog and stored on the item result.
@@ -276,7 +276,7 @@ namespace ServerManagerService
 
                                 itemRM.NumberOfEntriesDownloaded++;
 
-                                GraphAuditLogEntryEx entry = new GraphAuditLogEntryEx(obj);
+                                GraphAuditLogEntryEx entry = new GraphAuditLogEntryEx(item);
                                 // Records older than the start time are counted as duplicates and
                                 // skipped. The filter uses "gt", so a record stamped exactly at
                                 // startDT passes this check. The lastEntries test below is what
@@ -289,14 +289,14 @@ namespace ServerManagerService
 
                                 ParseEntry(itemModel, entry);
 
-                                num++;
+                                entryIndex++;
                                 commitNum++;
 
                                 #region duplicate
                                 // A record whose time equals the previous run's newest time can
                                 // come back again, since the window starts at that time. Matching
                                 // against the entries kept from the last run stops it from
-                                // reaching the filters twice. It has already been counted in num
+                                // reaching the filters twice. It has already been counted in entryIndex
                                 // and commitNum by this point.
                                 if (lastEntries != null && lastEntries.Contains(entry))
                                 {
@@ -331,23 +331,23 @@ namespace ServerManagerService
                             }
                             catch (ServiceException ex)
                             {
-                                DateTime? nullable = GetStartAtFromException("Minimum allowed time for createdDateTime is ", ex);
-                                if (nullable == null)
+                                DateTime? newStartDT = GetStartAtFromException("Minimum allowed time for createdDateTime is ", ex);
+                                if (newStartDT == null)
                                     throw;
                                 else
-                                    startDT = nullable.Value;
+                                    startDT = newStartDT.Value;
 
                                 filter = string.Format("CreatedDateTime gt {0:yyyy-MM-ddTHH:mm:ss.fffZ}", startDT.ToUniversalTime());
                                 page = await graphClient.AuditLogs.SignIns.Request().Filter(filter).OrderBy("CreatedDateTime asc").GetAsync();
                             }
-                            foreach (SignIn obj in page)
+                            foreach (SignIn item in page)
                             {
                                 if (Canceled)
                                     throw new OperationCanceledException(Resources.CANCELED);
 
                                 itemRM.NumberOfEntriesDownloaded++;
 
-                                GraphAuditLogEntryEx entry = new GraphAuditLogEntryEx(obj);
+                                GraphAuditLogEntryEx entry = new GraphAuditLogEntryEx(item);
                                 if (entry.DateTime.Ticks < startDT.Ticks)
                                 {
                                     itemRM.NumberOfDuplicateEntriesDownloaded++;
@@ -356,7 +356,7 @@ namespace ServerManagerService
 
                                 ParseEntry(itemModel, entry);
 
-                                num++;
+                                entryIndex++;
                                 commitNum++;
 
                                 #region duplicate
@@ -391,23 +391,23 @@ namespace ServerManagerService
                             }
                             catch (ServiceException ex)
                             {
-                                DateTime? nullable = GetStartAtFromException("Minimum allowed time for activityDateTime is ", ex);
-                                if (nullable == null)
+                                DateTime? newStartDT = GetStartAtFromException("Minimum allowed time for activityDateTime is ", ex);
+                                if (newStartDT == null)
                                     throw;
                                 else
-                                    startDT = nullable.Value;
+                                    startDT = newStartDT.Value;
 
                                 filter = string.Format("ActivityDateTime gt {0:yyyy-MM-ddTHH:mm:ss.fffZ}", startDT.ToUniversalTime());
                                 page = await graphClient.RiskDetections.Request().Filter(filter).OrderBy("ActivityDateTime asc").GetAsync();
                             }
-                            foreach (RiskDetection obj in page)
+                            foreach (RiskDetection item in page)
                             {
                                 if (Canceled)
                                     throw new OperationCanceledException(Resources.CANCELED);
 
                                 itemRM.NumberOfEntriesDownloaded++;
 
-                                GraphAuditLogEntryEx entry = new GraphAuditLogEntryEx(obj);
+                                GraphAuditLogEntryEx entry = new GraphAuditLogEntryEx(item);
                                 if (entry.DateTime.Ticks < startDT.Ticks)
                                 {
                                     itemRM.NumberOfDuplicateEntriesDownloaded++;
@@ -416,7 +416,7 @@ namespace ServerManagerService
 
                                 ParseEntry(itemModel, entry);
 
-                                num++;
+                                entryIndex++;
                                 commitNum++;
 
                                 #region duplicate
