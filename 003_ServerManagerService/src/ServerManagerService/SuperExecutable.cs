@@ -152,9 +152,9 @@ namespace ServerManagerService
                         LogToHistory(ResultState.Warning, Resources.ACTION_SUPRESSING_DUPLICATE.AppendKvp(Resources.STATE, srm.State));
                 }
             }
-            finally // SELTANIA-0577 ensure exec audit always occurs
+            finally // ensure exec audit always occurs
             {
-                // SELTANIA-0543 Auditing script errors and non retryable failures
+                // Auditing script errors and non retryable failures
                 if(Model.IsAudit)
                     Audit(srm);
                 try
@@ -230,7 +230,6 @@ namespace ServerManagerService
                 }
 
                 // IF STATE IS DELETED AFTER AUDIT ENTRY FLUSH THEN MetaData/DataTables UNREACHABLE, MUST BE ATTACHED TO MONITOR
-                // SELTANIA-0446
                 AuditsObject.Instance.SeriializeOut(auditItem, afm);
             }
             catch(Exception ex)
