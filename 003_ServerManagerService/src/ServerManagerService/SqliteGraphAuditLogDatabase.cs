@@ -94,7 +94,7 @@ namespace ServerManagerService
                 if (e.ColumnValueModels is null || e.ColumnValueModels.Count == 0) throw;
                 // Code 32514 is taken as a missing extra column: columns are added and the same
                 // statement is retried once; a second failure propagates.
-                if (ex.GetNumber() == 32514)
+                if (ex.GetNumber() == SQLiteExceptionExtensions.NO_SUCH_COLUMN)
                 {
                     AddColumns();
                     e.Id = db.ExecuteQueryIdentity(sql);

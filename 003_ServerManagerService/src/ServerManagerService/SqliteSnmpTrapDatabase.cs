@@ -77,7 +77,7 @@ namespace ServerManagerService
                 int code = ex.GetNumber();
                 // Codes 32513 and 32514 lead to creating the table and retrying once; any other
                 // error propagates.
-                if (code == 32513 || code == 32514)
+                if (code == SQLiteExceptionExtensions.NO_SUCH_TABLE || code == SQLiteExceptionExtensions.NO_SUCH_COLUMN)
                 {
                     this.CreateTable();
                     WriteToSession(e);
@@ -108,7 +108,7 @@ namespace ServerManagerService
             catch (SQLiteException ex)
             {
                 int code = ex.GetNumber();
-                if (code == 32513 || code == 32514)
+                if (code == SQLiteExceptionExtensions.NO_SUCH_TABLE || code == SQLiteExceptionExtensions.NO_SUCH_COLUMN)
                 {
                     // On retry writing resumes at the entry that failed, so entries written
                     // before the failure are not written again.

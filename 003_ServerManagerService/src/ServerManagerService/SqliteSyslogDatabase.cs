@@ -74,7 +74,7 @@ namespace ServerManagerService
                 if (e.ColumnValueModels is null || e.ColumnValueModels.Count == 0) throw;
                 // Code 32514: add missing extra columns and retry once; a second failure
                 // propagates.
-                if (ex.GetNumber() == 32514)
+                if (ex.GetNumber() == SQLiteExceptionExtensions.NO_SUCH_COLUMN)
                 {
                     AddColumns();
                     e.Id = db.ExecuteQueryIdentity(sql);
@@ -99,7 +99,7 @@ namespace ServerManagerService
                 int code = ex.GetNumber();
                 // Codes 32513 and 32514 lead to creating the table and retrying once; other errors
                 // propagate.
-                if (code == 32513 || code == 32514)
+                if (code == SQLiteExceptionExtensions.NO_SUCH_TABLE || code == SQLiteExceptionExtensions.NO_SUCH_COLUMN)
                 {
                     this.CreateTable(); 
                     WriteToSession(e);
@@ -129,7 +129,7 @@ namespace ServerManagerService
             catch (SQLiteException ex)
             {
                 int code = ex.GetNumber();
-                if (code == 32513 || code == 32514)
+                if (code == SQLiteExceptionExtensions.NO_SUCH_TABLE || code == SQLiteExceptionExtensions.NO_SUCH_COLUMN)
                 {
                     // The retry writes the whole list again, including entries already written
                     // before the failure.

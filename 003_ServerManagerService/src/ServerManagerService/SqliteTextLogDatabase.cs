@@ -86,7 +86,7 @@ namespace ServerManagerService
                 // is rethrown.
                 if (e.ColumnValueModels is null || e.ColumnValueModels.Count == 0) throw;
                 // Code 32514: add missing columns and retry the same statement once.
-                if (ex.GetNumber() == 32514)
+                if (ex.GetNumber() == SQLiteExceptionExtensions.NO_SUCH_COLUMN)
                 {
                     AddColumns();
                     e.Id = db.ExecuteQueryIdentity(sql);
@@ -106,7 +106,7 @@ namespace ServerManagerService
             {
                 // Only code 32513 leads to creating the table; other codes, including 32514 when
                 // the entry has no extra columns, propagate.
-                if (ex.GetNumber() == 32513)
+                if (ex.GetNumber() == SQLiteExceptionExtensions.NO_SUCH_TABLE)
                 {
                     CreateTable();
                     WriteToSession(e);
