@@ -135,13 +135,13 @@ namespace ServerManagerService
 				// is never stored.
 				case LogTypes.TextLog:
 				{
-					string str = this.db.EscapeString(this.FullName);
+					string fullPath = this.db.EscapeString(this.FullName);
 					string host = this.db.EscapeString(this.Host);
-					string str1 = string.Format(SqlServerResources.QUERY_TEXTLOG_TABLENAME, host, str);
+					string sql = string.Format(SqlServerResources.QUERY_TEXTLOG_TABLENAME, host, fullPath);
 					this.db.Open();
 					try
 					{
-						DataTable dataTable = this.db.ExecuteQuery(str1);
+						DataTable dataTable = this.db.ExecuteQuery(sql);
 						if (dataTable.Rows.Count == 0)
 						{
 							if (string.IsNullOrEmpty(this.table))
@@ -150,8 +150,8 @@ namespace ServerManagerService
 							}
 							if (createIndex)
 							{
-								str1 = string.Format(SqlServerResources.INSERT_TEXTLOG_INDEX, host, str, this.table);
-								this.db.Execute(str1);
+								sql = string.Format(SqlServerResources.INSERT_TEXTLOG_INDEX, host, fullPath, this.table);
+								this.db.Execute(sql);
 							}
 						}
 						else

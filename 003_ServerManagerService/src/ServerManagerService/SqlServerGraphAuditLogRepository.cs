@@ -92,21 +92,21 @@ namespace ServerManagerService
 
 		private void AddLogToIndex()
 		{
-			string str = string.Format(SqlServerResources.INSERT_GRAPH_AUDIT_LOG_INDEX, this.db.EscapeString(this.Host), this.db.EscapeString(this.LogName));
-			this.db.Execute(str);
+			string sql = string.Format(SqlServerResources.INSERT_GRAPH_AUDIT_LOG_INDEX, this.db.EscapeString(this.Host), this.db.EscapeString(this.LogName));
+			this.db.Execute(sql);
 		}
 
 		private void CreateTable()
 		{
 			if (!this.db.TableExists(this.table))
 			{
-				string str = Guid.NewGuid().ToString();
+				string identityName = Guid.NewGuid().ToString();
 				// The Unicode model setting decides which table definition is used, and so whether
 				// the text columns can hold Unicode.
-				string str1 = string.Format((this.model.Unicode ? SqlServerResources.CREATE_TABLE_GRAPH_AUDIT_LOG_UNICODE : SqlServerResources.CREATE_TABLE_GRAPH_AUDIT_LOG), this.table, str);
-				this.db.Execute(str1);
-				str1 = string.Format(SqlServerResources.CREATE_INDEX_DATE, this.table, str);
-				this.db.Execute(str1);
+				string sql = string.Format((this.model.Unicode ? SqlServerResources.CREATE_TABLE_GRAPH_AUDIT_LOG_UNICODE : SqlServerResources.CREATE_TABLE_GRAPH_AUDIT_LOG), this.table, identityName);
+				this.db.Execute(sql);
+				sql = string.Format(SqlServerResources.CREATE_INDEX_DATE, this.table, identityName);
+				this.db.Execute(sql);
 			}
 			if (this.model.HashMode)
 			{
@@ -191,29 +191,28 @@ namespace ServerManagerService
 
 		private void Write(GraphAuditLogEntry e)
 		{
-			string str = this.ConvertColumnNamesToInsert(e);
-			string str1 = this.ConvertColumnValuesToInsert(e);
+			string columnNames = this.ConvertColumnNamesToInsert(e);
+			string columnValues = this.ConvertColumnValuesToInsert(e);
 			// Status and correlation id are cut to 255 characters, and metadata and JSON to 8000.
-			string str2 = string.Format(SqlServerResources.INSERT_GRAPH_AUDIT_LOG_ENTRY, new object[] { this.table, this.db.FormatString(e.Status, 255), this.db.FormatString(e.CorrelationId, 255), this.db.FormatString(e.MetaData, 8000), this.db.FormatString(e.Json, 8000), SqlServerBase.Format(e.DateTime), str, str1 });
+			string sql = string.Format(SqlServerResources.INSERT_GRAPH_AUDIT_LOG_ENTRY, new object[] { this.table, this.db.FormatString(e.Status, 255), this.db.FormatString(e.CorrelationId, 255), this.db.FormatString(e.MetaData, 8000), this.db.FormatString(e.Json, 8000), SqlServerBase.Format(e.DateTime), columnNames, columnValues });
 			try
 			{
-				e.Id = this.db.ExecuteQueryIdentity(str2);
+				e.Id = this.db.ExecuteQueryIdentity(sql);
 			}
-			catch (SqlException sqlException1)
+			catch (SqlException ex)
 			{
-				SqlException sqlException = sqlException1;
 				// Error 207 means an invalid column name. The table is extended and the insert
 				// retried once, and only when the entry carries extra columns.
 				if (e.ColumnValueModels != null && e.ColumnValueModels.Count != 0)
 				{
-					if (sqlException.Number != 207)
+					if (ex.Number != 207)
 					{
 						throw;
 					}
 					else
 					{
 						this.AddColumns();
-						e.Id = this.db.ExecuteQueryIdentity(str2);
+						e.Id = this.db.ExecuteQueryIdentity(sql);
 					}
 				}
 				else
@@ -225,16 +224,16 @@ namespace ServerManagerService
 
 		private void WriteWithHash(GraphAuditLogEntry e)
 		{
-			int num = 0;
-			int num1 = 2;
+			int counter = 0;
+			int algorithm = 2;
 			// The previous row is fetched before the insert, so the chain links to the prior row
 			// and not to the new one.
 			DataRow dataRow = ClsMiscellaneous.SqlServerGetLastRowWithHashEvaluation(this.db, SqlServerResources.QUERY_LASTROW_WITH_HASH, this.table);
-			bool flag = ClsMiscellaneous.VerifyLastRecordWithHash(dataRow, this.ColumnModels, ref num, ref num1);
+			bool withHash = ClsMiscellaneous.VerifyLastRecordWithHash(dataRow, this.ColumnModels, ref counter, ref algorithm);
 			this.Write(e);
-			if (flag)
+			if (withHash)
 			{
-				ClsMiscellaneous.SqlServerWriteHash(this.db, this.table, SqlServerResources.QUERY_ENTRY_BY_ID, SqlServerResources.UPDATE_HASH_P, SqlServerResources.UPDATE_HASH_F, e.Id, dataRow, num, num1, this.ColumnModels);
+				ClsMiscellaneous.SqlServerWriteHash(this.db, this.table, SqlServerResources.QUERY_ENTRY_BY_ID, SqlServerResources.UPDATE_HASH_P, SqlServerResources.UPDATE_HASH_F, e.Id, dataRow, counter, algorithm, this.ColumnModels);
 			}
 		}
 	}

@@ -99,31 +99,30 @@ namespace ServerManagerService
 
 		private void Write(TextLogEntry e)
 		{
-			string str = this.ConvertColumnNamesToInsert(e);
-			string str1 = this.ConvertColumnValuesToInsert(e);
+			string columnNames = this.ConvertColumnNamesToInsert(e);
+			string columnValues = this.ConvertColumnValuesToInsert(e);
 			// The message is cut by FormatString to at most 8000 characters to fit the column.
-			string str2 = string.Format(SqlServerResources.INSERT_TEXTLOG_ENTRY, new object[] { this.table, this.db.FormatString(e.Message, 8000), SqlServerBase.Format(e.DateTime), str, str1 });
+			string sql = string.Format(SqlServerResources.INSERT_TEXTLOG_ENTRY, new object[] { this.table, this.db.FormatString(e.Message, 8000), SqlServerBase.Format(e.DateTime), columnNames, columnValues });
 			try
 			{
-				e.Id = this.db.ExecuteQueryIdentity(str2);
+				e.Id = this.db.ExecuteQueryIdentity(sql);
 			}
-			catch (SqlException sqlException1)
+			catch (SqlException ex)
 			{
-				SqlException sqlException = sqlException1;
 				// A failed insert is retried only when the entry carries extra column values:
 				// error 1054 (unknown column) means the table lacks them, so AddColumns adds them
 				// and the same statement runs once more. Any other error, or an entry without
 				// extra columns, is rethrown.
 				if (e.ColumnValueModels != null && e.ColumnValueModels.Count != 0)
 				{
-					if (sqlException.Number != 207)
+					if (ex.Number != 207)
 					{
 						throw;
 					}
 					else
 					{
 						this.AddColumns();
-						e.Id = this.db.ExecuteQueryIdentity(str2);
+						e.Id = this.db.ExecuteQueryIdentity(sql);
 					}
 				}
 				else
@@ -137,18 +136,18 @@ namespace ServerManagerService
 		{
 			// These start values are handed by reference to VerifyLastRecordWithHash, which may
 			// change them before they are passed on to SqlServerWriteHash.
-			int num = 0;
-			int num1 = 2;
+			int counter = 0;
+			int algorithm = 2;
 			// The last row is read before the new insert; reading it afterwards would return the
 			// new row itself.
 			DataRow dataRow = ClsMiscellaneous.SqlServerGetLastRowWithHashEvaluation(this.db, SqlServerResources.QUERY_LASTROW_WITH_HASH, this.table);
-			bool flag = ClsMiscellaneous.VerifyLastRecordWithHash(dataRow, this.ColumnModels, ref num, ref num1);
+			bool withHash = ClsMiscellaneous.VerifyLastRecordWithHash(dataRow, this.ColumnModels, ref counter, ref algorithm);
 			this.Write(e);
 			// The hash is written only when the previous row passed verification; otherwise the
 			// row stays without a hash.
-			if (flag)
+			if (withHash)
 			{
-				ClsMiscellaneous.SqlServerWriteHash(this.db, this.table, SqlServerResources.QUERY_ENTRY_BY_ID, SqlServerResources.UPDATE_HASH_P, SqlServerResources.UPDATE_HASH_F, e.Id, dataRow, num, num1, this.ColumnModels);
+				ClsMiscellaneous.SqlServerWriteHash(this.db, this.table, SqlServerResources.QUERY_ENTRY_BY_ID, SqlServerResources.UPDATE_HASH_P, SqlServerResources.UPDATE_HASH_F, e.Id, dataRow, counter, algorithm, this.ColumnModels);
 			}
 		}
 
@@ -158,12 +157,11 @@ namespace ServerManagerService
 			{
 				this.WriteToSession(e);
 			}
-			catch (SqlException sqlException1)
+			catch (SqlException ex)
 			{
-				SqlException sqlException = sqlException1;
 				// Error 1146 means the table does not exist. The table is created once and the
 				// write retried, and a second failure propagates.
-				if (sqlException.Number != 208)
+				if (ex.Number != 208)
 				{
 					throw;
 				}
@@ -220,13 +218,13 @@ namespace ServerManagerService
 
 		private void LoadTableName(bool createIndex)
 		{
-			string str = this.db.EscapeString(this.FullName);
+			string fullPath = this.db.EscapeString(this.FullName);
 			string host = this.db.EscapeString(this.Host);
-			string str1 = string.Format(SqlServerResources.QUERY_TEXTLOG_TABLENAME, host, str);
+			string sql = string.Format(SqlServerResources.QUERY_TEXTLOG_TABLENAME, host, fullPath);
 			this.db.Open();
 			try
 			{
-				DataTable dataTable = this.db.ExecuteQuery(str1);
+				DataTable dataTable = this.db.ExecuteQuery(sql);
 				if (dataTable.Rows.Count == 0)
 				{
 					// A name generated earlier on this instance is kept, so the index row written
@@ -239,8 +237,8 @@ namespace ServerManagerService
 					}
 					if (createIndex)
 					{
-						str1 = string.Format(SqlServerResources.INSERT_TEXTLOG_INDEX, host, str, this.table);
-						this.db.Execute(str1);
+						sql = string.Format(SqlServerResources.INSERT_TEXTLOG_INDEX, host, fullPath, this.table);
+						this.db.Execute(sql);
 					}
 				}
 				else
@@ -261,11 +259,11 @@ namespace ServerManagerService
 			{
 				// The GUID gives the date index a unique name, and the same value is passed to
 				// both CREATE statements.
-				string str = Guid.NewGuid().ToString();
-				string str1 = string.Format(SqlServerResources.CREATE_TABLE_TEXTLOG, this.table, str);
-				this.db.Execute(str1);
-				str1 = string.Format(SqlServerResources.CREATE_INDEX_DATE, this.table, str);
-				this.db.Execute(str1);
+				string identityName = Guid.NewGuid().ToString();
+				string sql = string.Format(SqlServerResources.CREATE_TABLE_TEXTLOG, this.table, identityName);
+				this.db.Execute(sql);
+				sql = string.Format(SqlServerResources.CREATE_INDEX_DATE, this.table, identityName);
+				this.db.Execute(sql);
 			}
 			if (this.model.HashMode)
 			{
