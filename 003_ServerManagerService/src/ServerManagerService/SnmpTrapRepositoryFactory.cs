@@ -23,8 +23,7 @@ namespace ServerManagerService
 
 		public static IRepositorySnmpTrap Create(string host, DataProviderModel dpModel, IBaseLogger logger, CancellationToken cancellationToken)
 		{
-			object typeModel = dpModel.TypeModel;
-			if (typeModel is SqlServerDataProviderModel sqlServerDataProviderModel)
+			if (dpModel.TypeModel is SqlServerDataProviderModel sqlServerDataProviderModel)
 			{
 				// The primary provider is matched by reference. Any other provider passes its name
 				// as the auxiliary value, which marks the entries as coming from that store.
@@ -34,8 +33,7 @@ namespace ServerManagerService
 				}
 				return new SqlServerSnmpTrapRepository(host, sqlServerDataProviderModel, dpModel.Name, logger, cancellationToken);
 			}
-			object typeModel1 = dpModel.TypeModel;
-			if (typeModel1 is MySqlDataProviderModel mySqlDataProviderModel)
+			if (dpModel.TypeModel is MySqlDataProviderModel mySqlDataProviderModel)
 			{
 				if (dpModel == DataProvidersObject.Instance.dat.PrimaryModel)
 				{
@@ -43,8 +41,7 @@ namespace ServerManagerService
 				}
 				return new MySqlSnmpTrapRepository(host, mySqlDataProviderModel, dpModel.Name, logger, cancellationToken);
 			}
-			object typeModel2 = dpModel.TypeModel;
-			if (typeModel2 is ElasticSearchDataProviderModel elasticSearchDataProviderModel)
+			if (dpModel.TypeModel is ElasticSearchDataProviderModel elasticSearchDataProviderModel)
 			{
 				if (dpModel == DataProvidersObject.Instance.dat.PrimaryModel)
 				{
@@ -52,8 +49,7 @@ namespace ServerManagerService
 				}
 				return new ElasticSearchSnmpTrapRepository(host, elasticSearchDataProviderModel, dpModel.Name, logger, cancellationToken);
 			}
-			object typeModel3 = dpModel.TypeModel;
-			if (typeModel3 is FileSystemDataProviderModel fileSystemDataProviderModel)
+			if (dpModel.TypeModel is FileSystemDataProviderModel fileSystemDataProviderModel)
 			{
 				if (dpModel == DataProvidersObject.Instance.dat.PrimaryModel)
 				{
@@ -61,8 +57,7 @@ namespace ServerManagerService
 				}
 				return new FileSystemSnmpTrapRepository(host, fileSystemDataProviderModel, dpModel.Name, logger, cancellationToken);
 			}
-			object typeModel4 = dpModel.TypeModel;
-			if (typeModel4 is SqliteDataProviderModel sqliteDataProviderModel)
+			if (dpModel.TypeModel is SqliteDataProviderModel sqliteDataProviderModel)
 			{
 				if (dpModel == DataProvidersObject.Instance.dat.PrimaryModel)
 				{
