@@ -95,8 +95,7 @@ namespace ServerManagerService
 		public RepositoryGraphAuditLogId(BinaryReader br)
 		{
 			// The field order here (provider id, host, log) must match SerializeOut.
-			uint? nullable = new uint?(br.ReadUInt32());
-			this.DataProviderModel = DataProvidersObject.Instance.dat.GetItem(nullable);
+			this.DataProviderModel = DataProvidersObject.Instance.dat.GetItem(br.ReadUInt32());
 			this.Host = br.ReadString();
 			this.Log = br.ReadString();
 		}
