@@ -172,8 +172,7 @@ namespace ServerManagerService
             if (!model.Enabled)
                 return;
 
-            // The load is cast to uint before the threshold test.
-            if (model.IsTriggered((uint)rm.Load))
+            if (model.IsTriggered(rm.Load))
             {
                 rm.Exception = new MonitorException(Resources.MONITOR_TRIGGERED, new Dictionary<string, object> {
                     { Resources.LOAD, rm.ValueString },

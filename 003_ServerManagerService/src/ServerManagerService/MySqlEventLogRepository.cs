@@ -131,7 +131,7 @@ namespace ServerManagerService
                 db.FormatString(e.User, 128),
                 db.FormatString(e.Message, 8000), //should be int.MaxValue because Message is MEDIUMBLOB, but some strange exceptions are generated
                 db.ByteArrayAsSqlString(e.Data),
-                (ushort) e.CategoryId,
+                e.CategoryId,
                 sqlInsertionStrings,
                 MySqlBase.Format(e.DateTime),
                 columnNames,

@@ -52,7 +52,7 @@ namespace ServerManagerService
 				{
 					// The cell is read by the column's index, so rows are expected to line up with
 					// the table's columns.
-					var val = ((List<object>) row.Cells)[levelCol.Index];
+					var val = row.Cells[levelCol.Index];
 
 					if (val is Level)
 					{
@@ -127,7 +127,7 @@ namespace ServerManagerService
 							for (var i = 0; i < cols.Count; i++)
 							{
 								var col = cols.Items[i];
-								var cell = ((List<object>) row.Cells)[i];
+								var cell = row.Cells[i];
 
 								e.AddColumn(col, cell);
 							}

@@ -848,7 +848,7 @@ namespace ServerManagerService
             {
                 DateTime lastExecutedTime = MonitorsObject.Instance.GetState(models[0].Host, models[0].Template).LastTimeExecuted ?? new DateTime();
                 if (lastExecutedTime < baseTime && lastExecutedTime + totalInterval > baseTime)
-                    baseTime = (DateTime) lastExecutedTime;
+                    baseTime = lastExecutedTime;
             }
 
             List<MonitorModel> insertNow = new List<MonitorModel>();

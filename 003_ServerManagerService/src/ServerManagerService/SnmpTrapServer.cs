@@ -46,7 +46,7 @@ namespace ServerManagerService
         {
             base.Start();
 
-            this.Model = new SnmpTrapServerModel(((SnmpTrapServerObject)SnmpTrapServerObject.Instance).Read(this));
+            this.Model = new SnmpTrapServerModel(SnmpTrapServerObject.Instance.Read(this));
             this.stats.IsEnabled = this.Model.Enabled;
             if (this.Model.Enabled == false)
                 return;
@@ -694,26 +694,26 @@ namespace ServerManagerService
 
         public void Log(Level level, String message)
         {
-            ((SnmpTrapServerObject)SnmpTrapServerObject.Instance).Log(level, message);
+            SnmpTrapServerObject.Instance.Log(level, message);
         }
 
         private void Log(Exception ex)
         {
-            ((SnmpTrapServerObject)SnmpTrapServerObject.Instance).Log(ex);
+            SnmpTrapServerObject.Instance.Log(ex);
         }
 
         public void Log(ISnmpContext context)
         {
             if (context.LastException is not null)
             {
-                ((SnmpTrapServerObject)SnmpTrapServerObject.Instance).Log(Level.ERROR, context.LastException.Message.AppendKvps(new Dictionary<string, object> {
+                SnmpTrapServerObject.Instance.Log(Level.ERROR, context.LastException.Message.AppendKvps(new Dictionary<string, object> {
                         { Resources.OBJECT, context.Request },
                         { Resources.IP, context.Sender }
                     }));
             }
             else
             {
-                ((SnmpTrapServerObject)SnmpTrapServerObject.Instance).Log(Level.DEBUG, $"{context.Request}".AppendKvp(Resources.IP, context.Sender));
+                SnmpTrapServerObject.Instance.Log(Level.DEBUG, $"{context.Request}".AppendKvp(Resources.IP, context.Sender));
             }
         }
 

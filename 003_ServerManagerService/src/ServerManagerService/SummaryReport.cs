@@ -985,7 +985,7 @@ namespace ServerManagerService
         {
           // This is integer division, so a count of 10 over 3 days gives an average of 3. The days
           // > 0 test returns 0 in place of dividing by zero.
-          var average = days > 0 ? (int)((int)count / (int)days) : 0;
+          var average = days > 0 ? (int)count / (int)days : 0;
           rm.MetaData.Add(dailyAverageName, average);
         }
         else

@@ -135,7 +135,7 @@ namespace ServerManagerService
                     // while the lock is held.
                     itemRM = (TextLogConsolidationItemResultModel)clientSRM.ResultModel;
                     TextLogConsolidationItemModel itemModel = typeModel.GetItemModel(itemRM.Key);
-                    if ((object)itemModel == null) throw new KeyNotFoundException();
+                    if (itemModel == null) throw new KeyNotFoundException();
 
                     Log(itemModel, Level.Info, ServerManagerLibrary.Resources.EVENT_LOG_MONITOR_RECEIVED_ENTRIES);
 

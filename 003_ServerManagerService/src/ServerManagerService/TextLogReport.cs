@@ -190,7 +190,7 @@ namespace ServerManagerService
 
                     Log(Level.Debug, Resources.REPORT_LOG_REPOSITORY_QUERY + "  " + Resources.PATH + ": " + id.FullName);
 
-                    using (var repo = TextLogRepositoryFactory.Create(id.Host, id.Log, id.DataProviderModel, (ISenderLogger)this, cts.Token))
+                    using (var repo = TextLogRepositoryFactory.Create(id.Host, id.Log, id.DataProviderModel, this, cts.Token))
                     {
                         #region extract columns from template
 
