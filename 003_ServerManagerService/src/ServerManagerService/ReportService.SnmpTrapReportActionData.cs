@@ -61,8 +61,7 @@ namespace ServerManagerService
 
         public override string ReplaceTags(string buf)
         {
-            var tp = new TextMessageParser(buf);
-            return tp.ReplaceTags(this);
+            return new TextMessageParser(buf).ReplaceTags(this);
         }
 
         /// <summary>

@@ -30,8 +30,7 @@ namespace ServerManagerService
             {
                 // The host list is recomputed on every read from the current repository ids, so it
                 // reflects configuration at the time of the read, not at the time of the run.
-                IEnumerable<string> col = Report.GetRepositoryLogIds().OrderBy(i => i.FullHost).Select(i => i.FullHost).Distinct();
-                return String.Join(", ", col.ToArray());
+                return String.Join(", ", Report.GetRepositoryLogIds().OrderBy(i => i.FullHost).Select(i => i.FullHost).Distinct().ToArray());
             }
         }
 
@@ -41,8 +40,7 @@ namespace ServerManagerService
             {
                 // Ordering is by full name but the projection keeps only the log name, so the same
                 // log on several hosts appears once after Distinct.
-                IEnumerable<string> col = Report.GetRepositoryLogIds().OrderBy(i => i.FullName).Select(i => i.Log).Distinct();
-                return String.Join("\r\n", col.ToArray());
+                return String.Join("\r\n", Report.GetRepositoryLogIds().OrderBy(i => i.FullName).Select(i => i.Log).Distinct().ToArray());
             }
         }
 
@@ -58,7 +56,7 @@ namespace ServerManagerService
         {
             get
             {
-                Dictionary<string, object> d = new Dictionary<string, object>
+                return new Dictionary<string, object>
                 {
                     { Resources.REPORT, Model.Name },
                     { Resources.TYPE, Model.TypeModel.DisplayType },
@@ -69,7 +67,6 @@ namespace ServerManagerService
                     { Resources.DATE_RANGE, ReportModel.DateCriteriaModel },
                     { Resources.COUNT, Entries?.Length.ToIntegerString() }
                 };
-                return d;
             }
         }
 
@@ -102,8 +99,7 @@ namespace ServerManagerService
 
         public override string ReplaceTags(string buf)
         {
-            TextMessageParser tmp = new TextMessageParser(buf);
-            return tmp.ReplaceTags(this);
+            return new TextMessageParser(buf).ReplaceTags(this);
         }
 
         public override string ReplaceTags(string buf, bool iterateItems, bool isHtml)

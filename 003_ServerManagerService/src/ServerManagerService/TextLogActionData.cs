@@ -51,8 +51,7 @@ namespace ServerManagerService
             {
                 // Sorted then de-duplicated, so the same set of files always gives the same
                 // string, e.g. b.log, a.log, a.log gives "a.log, b.log".
-                IEnumerable<string> sz = FileNames.OrderBy(i => i).Distinct();
-                return string.Join(", ", sz.ToArray());
+                return string.Join(", ", FileNames.OrderBy(i => i).Distinct().ToArray());
             }
         }
     }

@@ -47,8 +47,7 @@ namespace ServerManagerService
 
         protected override SResultModel CreateResultModel(TextLogMonitorItemResultModel resultItemModel)
         {
-            BaseResultModel resultModel = resultItemModel;
-            return new SResultModel(resultModel);
+            return new SResultModel(resultItemModel);
         }
 
         protected override TextLogMonitorItemResultModel CreateItemResultModel(TextLogMonitorItemModel itemModel, Exception ex = null)
