@@ -308,7 +308,7 @@ namespace ServerManagerService {
         }
 
         void ResourceDiscovered(string path, string user, AccessMask accessMask, AccessFlags aceFlags, AccessType aceType) {
-            bool foundItemToUpdate = false;
+            bool addNewItem = false;
 
             // Rows merge on a key chosen by the options. With AccessFlags, every ACE gets its own
             // row. With AccessType, rows merge on type, path and user. Otherwise they merge on
@@ -316,21 +316,21 @@ namespace ServerManagerService {
             // and user, so one row per account covers the whole tree.
             if (ReportModel.DetailSubDirsAndFiles) {
                 if (ReportModel.AccessFlags) {
-                    foundItemToUpdate = true;
+                    addNewItem = true;
                 } else if (ReportModel.AccessType) {
                     IEnumerable<AccessPermissionsReportItemModel> accessItems = items.Where(r => string.Compare(r.AceType, aceType.ToString(), true) == 0 && string.Compare(r.Path, path, true) == 0 && string.Compare(r.User, user, true) == 0);
 
                     if (accessItems.Count() > 0)
                         accessItems.First().Update(aceFlags, aceType, accessMask);
                     else
-                        foundItemToUpdate = true;
+                        addNewItem = true;
                 } else {
                     IEnumerable<AccessPermissionsReportItemModel> accessItems = items.Where(r => string.Compare(r.Path, path, true) == 0 && string.Compare(r.User, user, true) == 0);
 
                     if (accessItems.Count() > 0)
                         accessItems.First().Update(aceFlags, aceType, accessMask);
                     else
-                        foundItemToUpdate = true;
+                        addNewItem = true;
                 }
             } else {
                 IEnumerable<AccessPermissionsReportItemModel> accessItems = items.Where(r => string.Compare(r.Path, currentRemoteLocalPath, true) == 0 && string.Compare(r.User, user, true) == 0);
@@ -338,10 +338,10 @@ namespace ServerManagerService {
                 if (accessItems.Count() > 0)
                     accessItems.First().Update(aceFlags, aceType, accessMask);
                 else
-                    foundItemToUpdate = true;
+                    addNewItem = true;
             }
 
-            if (foundItemToUpdate) {
+            if (addNewItem) {
                 // In summary mode the new row is filed under the top-level path rather than the
                 // item's own path.
                 if (!ReportModel.DetailSubDirsAndFiles)
@@ -353,7 +353,7 @@ namespace ServerManagerService {
         }
 
         void OwnerDiscovered(string path, string user) {
-            bool foundItemToUpdate = false;
+            bool addNewItem = false;
 
             if (ReportModel.DetailSubDirsAndFiles) {
                 // If the owner already has a rights row, that row is marked as owner. Otherwise a
@@ -363,17 +363,17 @@ namespace ServerManagerService {
                 if (accessItems.Count() > 0)
                     accessItems.First().IsOwner = true;
                 else
-                    foundItemToUpdate = true;
+                    addNewItem = true;
             } else {
                 IEnumerable<AccessPermissionsReportItemModel> accessItems = items.Where(r => string.Compare(r.Path, currentRemoteLocalPath, true) == 0 && string.Compare(r.User, user, true) == 0);
 
                 if (accessItems.Count() > 0)
                     accessItems.First().IsOwner = true;
                 else
-                    foundItemToUpdate = true;
+                    addNewItem = true;
             }
 
-            if (foundItemToUpdate) {
+            if (addNewItem) {
                 if (!ReportModel.DetailSubDirsAndFiles)
                     path = currentRemoteLocalPath;
 
