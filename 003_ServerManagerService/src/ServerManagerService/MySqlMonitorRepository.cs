@@ -135,15 +135,15 @@ namespace ServerManagerService
 
         protected override DataRowEntry CreateInstance(DbDataReader dr)
         {
-            DataRowEntry logger;
+            DataRowEntry entry;
 
             if (auxiliary == null)
             {
-                logger = new DataRowEntry(dr);
+                entry = new DataRowEntry(dr);
             }
             else
             {
-                logger = new DataRowEntry(auxiliary, dr);
+                entry = new DataRowEntry(auxiliary, dr);
             }
 
             // if we have columns, we need to load them...
@@ -151,24 +151,24 @@ namespace ServerManagerService
             {
                 foreach (ColumnModel cm in ColumnModels.Items)
                 {
-                    logger.AddColumn(cm, dr);
+                    entry.AddColumn(cm, dr);
                 }
             }
 
-            return logger;
+            return entry;
         }
 
         protected override DataRowEntry CreateInstance(DataRow dr)
         {
-            DataRowEntry logger;
+            DataRowEntry entry;
 
             if (auxiliary == null)
             {
-                logger = new DataRowEntry(dr);
+                entry = new DataRowEntry(dr);
             }
             else
             {
-                logger = new DataRowEntry(auxiliary, dr);
+                entry = new DataRowEntry(auxiliary, dr);
             }
 
             // if we have columns, we need to load them...
@@ -176,11 +176,11 @@ namespace ServerManagerService
             {
                 foreach (ColumnModel cm in ColumnModels.Items)
                 {
-                    logger.AddColumn(cm, dr);
+                    entry.AddColumn(cm, dr);
                 }
             }
 
-            return logger;
+            return entry;
         }
 
         /// <summary>
