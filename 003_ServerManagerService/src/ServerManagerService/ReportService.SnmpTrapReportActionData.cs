@@ -15,11 +15,11 @@ namespace ServerManagerService
         public SnmpTrapReportModel ReportModel;
         public SnmpTrapEntry[] Entries;
 
-        public SnmpTrapReportActionData(ExecutableState state, SnmpTrapReport syslogReport)
-            : base(state, syslogReport.Model)
+        public SnmpTrapReportActionData(ExecutableState state, SnmpTrapReport report)
+            : base(state, report.Model)
         {
-            Report = syslogReport;
-            ReportModel = syslogReport.TypeModel;
+            Report = report;
+            ReportModel = report.TypeModel;
         }
 
         public string LogsString => "SNMP Traps";

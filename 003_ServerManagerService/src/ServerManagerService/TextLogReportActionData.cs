@@ -19,10 +19,10 @@ namespace ServerManagerService
 
         public TextLogEntry[] Entries;
 
-        public TextLogReportActionData(ExecutableState state, TextLogReport syslogReport) : base(state, syslogReport.Model)
+        public TextLogReportActionData(ExecutableState state, TextLogReport report) : base(state, report.Model)
         {
-            Report = syslogReport;
-            ReportModel = syslogReport.TypeModel;
+            Report = report;
+            ReportModel = report.TypeModel;
         }
 
         /// <summary>
