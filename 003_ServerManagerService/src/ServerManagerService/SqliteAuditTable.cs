@@ -159,9 +159,7 @@ namespace ServerManagerService
             List<AuditItemModel> items = new List<AuditItemModel>();
             try
             {
-                string where = GetWhereClause(model);
-                string sql = where;
-                // GetWhereClause returns the complete query, not only the condition.
+                string sql = GetAuditQuery(model);
                 DataTable dt = db.ExecuteQuery(sql);
                 foreach (DataRow dr in dt.Rows)
                 {
@@ -183,8 +181,7 @@ namespace ServerManagerService
             try
             {
                 // Both dates are inclusive bounds on the `date` column.
-                string where = GetWhereClause(model, startDate, endDate);
-                string sql = where;
+                string sql = GetAuditQuery(model, startDate, endDate);
                 DataTable dt = db.ExecuteQuery(sql);
                 foreach (DataRow dr in dt.Rows)
                 {
@@ -206,7 +203,7 @@ namespace ServerManagerService
         /// levels plus a start date gives "(`audit_state`=1 or `audit_state`=2) and `date` &gt;=
         /// ...".
         /// </summary>
-        private string GetWhereClause(DataTableFilterModel f, DateTime? startDate = null, DateTime? endDate = null)
+        private string GetAuditQuery(DataTableFilterModel f, DateTime? startDate = null, DateTime? endDate = null)
         {
             StringBuilder where = new StringBuilder();
             foreach (ColumnFilterModel column in f.Items)
