@@ -173,7 +173,7 @@ namespace ServerManagerAgent
                 // Get the start date-time
                 //
 
-                var lastEntryDT = (DateTime)await (Task<object>)cd.roap.InvokeMethodAsync(cd.oid, "GetLastEventLogEntryDateTime", new object[] { this, templateModel.Id, itemModel.Name }, null, null);
+                var lastEntryDT = (DateTime)await cd.roap.InvokeMethodAsync(cd.oid, "GetLastEventLogEntryDateTime", new object[] { this, templateModel.Id, itemModel.Name }, null, null);
                 lastEntryDT = GetStartDT(itemModel, lastEntryDT);
                 itemRM.DownloadFromDT = lastEntryDT;
 

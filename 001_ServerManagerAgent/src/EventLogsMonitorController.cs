@@ -541,11 +541,11 @@ namespace ServerManagerAgent
 
             if (dtEnd != null)
             {
-                Log(itemModel, Level.Info, "Requesting entries between " + ((DateTime)startDT).ToDisplayString() + " and " + ((DateTime)dtEnd).ToDisplayString() + "...");
+                Log(itemModel, Level.Info, "Requesting entries between " + startDT.ToDisplayString() + " and " + ((DateTime)dtEnd).ToDisplayString() + "...");
             }
             else
             {
-                Log(itemModel, Level.Info, "Requesting entries since " + ((DateTime)startDT).ToDisplayString() + "...");
+                Log(itemModel, Level.Info, "Requesting entries since " + startDT.ToDisplayString() + "...");
             }
 
             this.mgmtObjEnumerator = mos.Get().GetEnumerator();
