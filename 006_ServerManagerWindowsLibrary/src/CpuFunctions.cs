@@ -354,8 +354,7 @@ namespace ServerManagerWindowsLibrary
 
 		private static Int32 RoundToTheNearest100(Int32 value)
 		{
-			var mod = Math.Round((decimal)value / 100) * 100;
-			return (int)mod;
+			return (int)(Math.Round((decimal)value / 100) * 100);
 		}
 
 		#endregion

@@ -140,9 +140,8 @@ namespace ServerManagerWindowsLibrary
 					// "bk.evtx".
 					backUpFileName += fi.Extension;
 
-					var fullname = fullPath;
 					//// => \\host\C$\Windows\System32\Winevt\Logs\System.evtx
-					var tmpUncPath = $"\\\\{hostModel.Name}\\{fullname.Replace(':', '$')}" + ".tmp";
+					var tmpUncPath = $"\\\\{hostModel.Name}\\{fullPath.Replace(':', '$')}" + ".tmp";
 					var f = new FileInfo(tmpUncPath);
 					if (f.Exists)
 					{
@@ -270,9 +269,8 @@ namespace ServerManagerWindowsLibrary
 				var fi = new FileInfo(fullPath);
 				backUpFileName += fi.Extension;
 
-				var fullname = fullPath;
 				//// => \\host\C$\Windows\System32\Winevt\Logs\System.evtx
-				var tmpUncPath = $"\\\\{hostModel.Name}\\{fullname.Replace(':', '$')}" + ".tmp";
+				var tmpUncPath = $"\\\\{hostModel.Name}\\{fullPath.Replace(':', '$')}" + ".tmp";
 				var f = new FileInfo(tmpUncPath);
 				if (f.Exists)
 				{

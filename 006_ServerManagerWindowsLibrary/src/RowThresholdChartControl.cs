@@ -155,23 +155,17 @@ namespace ServerManagerWindowsLibrary
 
         public static SolidColorBrush GetBrush(BaseColumnChartItemViewModel vm)
         {
-            var color = (Color)StringToColor(vm.Color);
-
-            return new SolidColorBrush(color);
+            return new SolidColorBrush(StringToColor(vm.Color));
         }
         
         public static SolidColorBrush GetLightBrush(BaseColumnChartItemViewModel vm)
         {
-            var color = (Color)StringToColor(vm.ColorLight);
-
-            return new SolidColorBrush(color);
+            return new SolidColorBrush(StringToColor(vm.ColorLight));
         }
         
         public static SolidColorBrush GetTriggerBrush(BaseColumnChartItemViewModel vm)
         {
-            var color = (Color)StringToColor(vm.ColorTrigger);
-
-            return new SolidColorBrush(color);
+            return new SolidColorBrush(StringToColor(vm.ColorTrigger));
         }
 
         /// <summary>
@@ -181,9 +175,7 @@ namespace ServerManagerWindowsLibrary
         public static Color StringToColor(string value)
         {
             var converter = System.ComponentModel.TypeDescriptor.GetConverter(typeof(System.Windows.Media.Color));
-            var windowsMediaColor = (System.Windows.Media.Color)converter.ConvertFromString(value);
-
-            return windowsMediaColor;
+            return (System.Windows.Media.Color)converter.ConvertFromString(value);
         }
 
         /// <summary>
