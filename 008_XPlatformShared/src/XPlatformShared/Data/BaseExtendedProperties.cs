@@ -57,8 +57,7 @@ namespace XPlatformShared.Data
 				var val = GetExtendedProperty("HasRowDetails");
 				if (val is bool)
 				{
-					var tmp = (bool) val;
-					return tmp;
+					return (bool)val;
 				}
 				return false;
 			}
@@ -71,8 +70,7 @@ namespace XPlatformShared.Data
 				var val = GetExtendedProperty("HasProperties");
 				if (val is bool)
 				{
-					var tmp = (bool)val;
-					return tmp;
+					return (bool)val;
 				}
 				return false;
 			}

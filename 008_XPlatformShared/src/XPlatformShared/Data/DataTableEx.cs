@@ -171,8 +171,7 @@ namespace XPlatformShared.Data
 		}
 		public void AddRow(int id, object[] cells)
 		{
-			DataRowEx clm = new DataRowEx(this, (IEnumerable<object>)cells) { Id = id };
-			Rows.Add(clm);
+			Rows.Add(new DataRowEx(this, (IEnumerable<object>)cells) { Id = id });
 		}
 
 		public void AddRow(IEnumerable<object> cells)
@@ -181,8 +180,7 @@ namespace XPlatformShared.Data
 		}
 		public void AddRow(int id, IEnumerable<object> cells)
 		{
-			DataRowEx clm = new DataRowEx(this, cells) { Id = id };
-			Rows.Add(clm);
+			Rows.Add(new DataRowEx(this, cells) { Id = id });
 		}
 
 		public void AddRow(DataRowEx dataRow)

@@ -143,8 +143,7 @@ namespace XPlatformShared.Formatting
                     }
                     else if (bytes >= MIN_KB_DEC && bytes <= MAX_KB_DEC)
                     {
-                        double ddd = (bytes / 1024.0);
-                        return Convert.ToDouble(string.Format("{0:n2}", ddd));
+                        return Convert.ToDouble(string.Format("{0:n2}", bytes / 1024.0));
                     }
                     else
                     {
@@ -167,8 +166,7 @@ namespace XPlatformShared.Formatting
                     }
                     else if (bytes >= MIN_MB_DEC && bytes <= MAX_MB_DEC)
                     {
-                        double ddd = (bytes / 1024.0 /1024.0);
-                        return Convert.ToDouble(string.Format("{0:n2}", ddd));
+                        return Convert.ToDouble(string.Format("{0:n2}", bytes / 1024.0 /1024.0));
                     }
                     else
                     {
@@ -189,8 +187,7 @@ namespace XPlatformShared.Formatting
                     }
                     else if (bytes >= MIN_GB_DEC && bytes <= MAX_GB_DEC)
                     {
-                        double ddd = (bytes / 1024.0 /1024.0 /1024.0);
-                        return Convert.ToDouble(string.Format("{0:n2}", ddd));
+                        return Convert.ToDouble(string.Format("{0:n2}", bytes / 1024.0 /1024.0 /1024.0));
                     }
                     else
                     {
@@ -207,8 +204,7 @@ namespace XPlatformShared.Formatting
                 }
                 else if (units == TB)
                 {
-                    double ddd = (bytes / 1024.0 / 1024.0 / 1024.0 / 1024.0);
-                    return Convert.ToDouble(string.Format("{0:n2}", ddd));
+                    return Convert.ToDouble(string.Format("{0:n2}", bytes / 1024.0 / 1024.0 / 1024.0 / 1024.0));
                 }
                 else if (units == PERCENT)
                 {
@@ -253,8 +249,7 @@ namespace XPlatformShared.Formatting
                 else if (bytes >= MIN_KB_DEC && bytes <= MAX_KB_DEC)
                 {
                     // 1536 bytes gives 1.50 KB; from 10240 bytes onward whole KB are used.
-                    double ddd = (bytes / 1024.0);
-                    retVal = string.Format("{0:n2} {1}", ddd, KB);
+                    retVal = string.Format("{0:n2} {1}", bytes / 1024.0, KB);
                 }
                 else if (bytes >= MIN_KB && bytes <= MAX_KB)
                 {
@@ -268,8 +263,7 @@ namespace XPlatformShared.Formatting
                 }
                 else if (bytes >= MIN_MB_DEC && bytes <= MAX_MB_DEC)
                 {
-                    double ddd = (bytes / 1024.0 / 1024.0);
-                    retVal = string.Format("{0:n2} {1}", ddd, MB);
+                    retVal = string.Format("{0:n2} {1}", bytes / 1024.0 / 1024.0, MB);
                 }
                 else if (bytes >= MIN_MB && bytes <= MAX_MB)
                 {
@@ -283,8 +277,7 @@ namespace XPlatformShared.Formatting
                 }
                 else if (bytes >= MIN_GB_DEC && bytes <= MAX_GB_DEC)
                 {
-                    double ddd = (bytes / 1024.0 / 1024.0 / 1024.0);
-                    retVal = string.Format("{0:n2} {1}", ddd, GB);
+                    retVal = string.Format("{0:n2} {1}", bytes / 1024.0 / 1024.0 / 1024.0, GB);
                 }
                 else if (bytes >= MIN_GB && bytes <= MAX_GB)
                 {
@@ -298,8 +291,7 @@ namespace XPlatformShared.Formatting
                 }
                 else
                 {
-                    var ddd = (bytes / 1024.0 / 1024.0 / 1024.0 / 1024.0);
-                    retVal = string.Format("{0:n2} {1}", ddd, TB);
+                    retVal = string.Format("{0:n2} {1}", bytes / 1024.0 / 1024.0 / 1024.0 / 1024.0, TB);
                 }
                 return retVal;
             }
@@ -332,8 +324,7 @@ namespace XPlatformShared.Formatting
                 {
                     if (bytes >= MIN_KB_DEC && bytes <= MAX_KB_DEC)
                     {
-                        double ddd = (bytes/1024.0);
-                        return string.Format("{0:n2} {1}", ddd, KB);
+                        return string.Format("{0:n2} {1}", bytes/1024.0, KB);
                     }
                     else
                     {
@@ -351,8 +342,7 @@ namespace XPlatformShared.Formatting
                 {
                     if (bytes >= MIN_MB_DEC && bytes <= MAX_MB_DEC)
                     {
-                        double ddd = (bytes / 1024.0 / 1024.0);
-                        return string.Format("{0:n2} {1}", ddd, MB);
+                        return string.Format("{0:n2} {1}", bytes / 1024.0 / 1024.0, MB);
                     }
                     else
                     {
@@ -370,8 +360,7 @@ namespace XPlatformShared.Formatting
                 {
                     if (bytes >= MIN_GB_DEC && bytes <= MAX_GB_DEC)
                     {
-                        double ddd = (bytes / 1024.0 / 1024.0/1024.0);
-                        return string.Format("{0:n2} {1}", ddd, GB);
+                        return string.Format("{0:n2} {1}", bytes / 1024.0 / 1024.0/1024.0, GB);
                     }
                     else
                     {
@@ -387,8 +376,7 @@ namespace XPlatformShared.Formatting
                 }
                 else if (units == TB || units == TERABYTES)
                 {
-                    double ddd = (bytes / 1024.0 / 1024.0 / 1024.0/1024.0);
-                    return string.Format("{0:n2} {1}", ddd, TB);
+                    return string.Format("{0:n2} {1}", bytes / 1024.0 / 1024.0 / 1024.0/1024.0, TB);
                 }
                 else if (units == P || units == PERCENT)
                 {
