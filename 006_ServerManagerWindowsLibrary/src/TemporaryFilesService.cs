@@ -35,10 +35,9 @@ namespace ServerManagerWindowsLibrary
             ManagementPath managementPath = new ManagementPath(@"StdRegProv");
             ManagementClass mc = new ManagementClass(ms, managementPath, null);
             {
-                // 2147483650 is 0x80000002, the HKEY_LOCAL_MACHINE handle that StdRegProv expects
-                // as a uint32.
-                AddRegistryValueToList(mc, Convert.ToUInt32(2147483650), @"System\CurrentControlSet\Control\Session Manager\Environment", "TMP", TempDirectoryTypes.System);
-                AddRegistryValueToList(mc, Convert.ToUInt32(2147483650), @"System\CurrentControlSet\Control\Session Manager\Environment", "TEMP", TempDirectoryTypes.System);
+                // StdRegProv expects the HKEY_LOCAL_MACHINE handle as a uint32.
+                AddRegistryValueToList(mc, (uint)RegistryRootKeys.HKEY_LOCAL_MACHINE, @"System\CurrentControlSet\Control\Session Manager\Environment", "TMP", TempDirectoryTypes.System);
+                AddRegistryValueToList(mc, (uint)RegistryRootKeys.HKEY_LOCAL_MACHINE, @"System\CurrentControlSet\Control\Session Manager\Environment", "TEMP", TempDirectoryTypes.System);
 
                 // Both TMP and TEMP may be present; the alphabetically first access path wins, and
                 // identical paths were already merged by lower-cased key.
@@ -111,14 +110,14 @@ namespace ServerManagerWindowsLibrary
                     ManagementPath managementPath = new ManagementPath(@"StdRegProv");
                     using (ManagementClass mc = new ManagementClass(ms, managementPath, null))
                     {
-                        AddRegistryValueToList(mc, Convert.ToUInt32(2147483650), @"System\CurrentControlSet\Control\Session Manager\Environment", "TMP", TempDirectoryTypes.System);
-                        AddRegistryValueToList(mc, Convert.ToUInt32(2147483650), @"System\CurrentControlSet\Control\Session Manager\Environment", "TEMP", TempDirectoryTypes.System);
+                        AddRegistryValueToList(mc, (uint)RegistryRootKeys.HKEY_LOCAL_MACHINE, @"System\CurrentControlSet\Control\Session Manager\Environment", "TMP", TempDirectoryTypes.System);
+                        AddRegistryValueToList(mc, (uint)RegistryRootKeys.HKEY_LOCAL_MACHINE, @"System\CurrentControlSet\Control\Session Manager\Environment", "TEMP", TempDirectoryTypes.System);
 
                         using (ManagementBaseObject inParams = mc.GetMethodParameters("EnumValues"))
                         {
                             // Same HKEY_LOCAL_MACHINE handle; each ProfileList subkey is one
                             // profile holding its binary Sid and ProfileImagePath.
-                            inParams["hDefKey"] = Convert.ToUInt32(2147483650);
+                            inParams["hDefKey"] = (uint)RegistryRootKeys.HKEY_LOCAL_MACHINE;
                             inParams["sSubKeyName"] = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList";
 
                             using (ManagementBaseObject outParams = mc.InvokeMethod("EnumKey", inParams, null))
@@ -134,7 +133,7 @@ namespace ServerManagerWindowsLibrary
                                     {
                                         using (ManagementBaseObject inParams1 = mc.GetMethodParameters("GetBinaryValue"))
                                         {
-                                            inParams1["hDefKey"] = Convert.ToUInt32(2147483650);
+                                            inParams1["hDefKey"] = (uint)RegistryRootKeys.HKEY_LOCAL_MACHINE;
                                             inParams1["sSubKeyName"] = string.Format(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\{0}", sName);
                                             inParams1["sValueName"] = "Sid";
 
@@ -149,7 +148,7 @@ namespace ServerManagerWindowsLibrary
 
                                                     using (ManagementBaseObject inParams2 = mc.GetMethodParameters("GetStringValue"))
                                                     {
-                                                        inParams2["hDefKey"] = Convert.ToUInt32(2147483650);
+                                                        inParams2["hDefKey"] = (uint)RegistryRootKeys.HKEY_LOCAL_MACHINE;
                                                         inParams2["sSubKeyName"] = string.Format(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\{0}", sName);
                                                         inParams2["sValueName"] = "ProfileImagePath";
 
@@ -171,10 +170,9 @@ namespace ServerManagerWindowsLibrary
                                                 // http://msdn.microsoft.com/en-us/library/aa384129.aspx
                                                 var tempKey = string.Format(@"{0}\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders", sName);
 
-                                                // 2147483651 is 0x80000003, HKEY_USERS; the lookup
-                                                // only succeeds for profiles whose hive is loaded,
-                                                // otherwise nothing is added.
-                                                AddRegistryValueToList(mc, Convert.ToUInt32(2147483651), tempKey, "Cache", TempDirectoryTypes.Internet);
+                                                // HKEY_USERS: the lookup only succeeds for profiles
+                                                // whose hive is loaded, otherwise nothing is added.
+                                                AddRegistryValueToList(mc, (uint)RegistryRootKeys.HKEY_USERS, tempKey, "Cache", TempDirectoryTypes.Internet);
                                             }
                                         }
                                     }
