@@ -23,7 +23,7 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
             uint recordLength = br.ReadUInt32();
             // 56 is the 4-byte length plus the 52-byte fixed header. Testing it first keeps the
             // uint subtraction recordLength - 4 from wrapping.
-            if (recordLength < 56 || recordLength - 4 > br.BaseStream.Length - br.BaseStream.Position)
+            if (recordLength < EvtRecord.SIZE || recordLength - 4 > br.BaseStream.Length - br.BaseStream.Position)
             {
                 throw new InvalidDataException("Invalid event record length.");
             }
@@ -44,13 +44,13 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
                     SourceName = ReadString(paybuf, ref payOffset);
                     FindStringEnd(bytes, payOffset);
                     ComputerName = ReadString(paybuf, ref payOffset);
-                    if (rec.UserSidOffset >= 56) payOffset = rec.UserSidOffset - 4;   // the SID starts on a DWORD boundary
+                    if (rec.UserSidOffset >= EvtRecord.SIZE) payOffset = rec.UserSidOffset - 4;   // the SID starts on a DWORD boundary
                     // Validated before allocating, so a corrupt UserSidLength throws instead of
                     // copying past the buffer.
                     CheckRange(bytes, payOffset, rec.UserSidLength);
                     UserSid = new byte[rec.UserSidLength];
                     Copy(paybuf, ref payOffset, UserSid, UserSid.Length);
-                    if (rec.StringOffset >= 56) payOffset = rec.StringOffset - 4;
+                    if (rec.StringOffset >= EvtRecord.SIZE) payOffset = rec.StringOffset - 4;
                     int stringCount = rec.NumStrings;
                     uint stringPos = payOffset;
                     // Confirms stringCount terminators exist from payOffset onward before
@@ -60,7 +60,7 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
                         stringPos = FindStringEnd(bytes, stringPos);
                     }
                     Strings = ReadString(paybuf, ref payOffset, stringCount);
-                    if (rec.DataOffset >= 56) payOffset = rec.DataOffset - 4;
+                    if (rec.DataOffset >= EvtRecord.SIZE) payOffset = rec.DataOffset - 4;
                     CheckRange(bytes, payOffset, rec.DataLength);
                     Data = new byte[rec.DataLength];
                     Copy(paybuf, ref payOffset, Data, Data.Length);
