@@ -128,10 +128,10 @@ namespace ServerManagerWindowsLibrary
 
                                     if (IsTargetFile(fileSystemItemModel.Name))
                                     {
-                                        var iteml = CreateItemResultModel(itemModel.Name, file);
+                                        var itemRM = CreateItemResultModel(itemModel.Name, file);
                                         // Files found directly have no relative depth, so null is
                                         // passed as depth.
-                                        await Process(fileSystemItemModel, new FileInfo(file).Directory.FullName, null, iteml);
+                                        await Process(fileSystemItemModel, new FileInfo(file).Directory.FullName, null, itemRM);
                                         fileCount++;
                                     }
                                 }
@@ -262,31 +262,31 @@ namespace ServerManagerWindowsLibrary
         }
         private void ProcessDirectoryNotFound(IM itemModel, RM typeResult, string directory)
         {
-            var iteml = CreateItemResultModel(itemModel.Name, directory);
-            iteml.Exception = new FileNotFoundException(Resources.ERROR_DIRECTORY_NOT_FOUND, directory);
+            var itemRM = CreateItemResultModel(itemModel.Name, directory);
+            itemRM.Exception = new FileNotFoundException(Resources.ERROR_DIRECTORY_NOT_FOUND, directory);
 
             // In either branch any earlier entry for the same name and directory is removed first,
             // so repeated runs leave at most one entry. When the error is ignored, it is only
             // logged.
             if (typeModel.IgnoreFileSystemNotFoundErrors)
             {
-                iteml.State = ResultState.Ignore;
+                itemRM.State = ResultState.Ignore;
                 typeResult.Remove(itemModel.Name, directory);
-                Log(Level.Verbose, iteml.Exception.Message, directory);
+                Log(Level.Verbose, itemRM.Exception.Message, directory);
             }
             else
             {
                 typeResult.Remove(itemModel.Name, directory);
-                typeResult.Add(new SResultModel(iteml));
+                typeResult.Add(new SResultModel(itemRM));
             }
         }
 
         private void ProcessException(IM itemModel, RM typeResult, string directory, Exception ex)
         {
-            var iteml = CreateItemResultModel(itemModel.Name, directory);
-            iteml.Exception = ex;
+            var itemRM = CreateItemResultModel(itemModel.Name, directory);
+            itemRM.Exception = ex;
             typeResult.Remove(itemModel.Name, directory);
-            typeResult.Add(new SResultModel(iteml));
+            typeResult.Add(new SResultModel(itemRM));
         }
         /// <summary>
         /// A file must match an include mask, or have none to match, and must not match any exclude
@@ -350,10 +350,10 @@ namespace ServerManagerWindowsLibrary
 
                         // Avoids a doubled separator. With an empty depth and a "\" separator, the
                         // child "a" gives "\a", and then "\a\b".
-                        string backslash = depth.EndsWith(Host.Separator) ? null : Host.Separator;
+                        string separator = depth.EndsWith(Host.Separator) ? null : Host.Separator;
                         try
                         {
-                            count += await ProcessFiles(fullName, depth + backslash + fi.Name, rm);
+                            count += await ProcessFiles(fullName, depth + separator + fi.Name, rm);
                         }
                         catch (DirectoryNotFoundException)
                         {
