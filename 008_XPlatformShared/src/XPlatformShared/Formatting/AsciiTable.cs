@@ -74,27 +74,27 @@ namespace XPlatformShared.Formatting
 						columnItems[i] = columnItems[i].Replace("\t", "    ");
 					}
 
-					var ok = columnItems[i].Split('\n');
+					var cellLines = columnItems[i].Split('\n');
 					// Single-line cells are left as they are and keep lines[i] null, so the loop
 					// below can tell them apart from split cells.
-					if (ok != null  &&  ok.Length > 1)
+					if (cellLines != null  &&  cellLines.Length > 1)
 					{
-						for (int j = 0; j < ok.Length; j++)
+						for (int j = 0; j < cellLines.Length; j++)
 						{
 							// Split on '\n' only, so a trailing '\r' from CRLF text is removed
 							// here.
-							if (ok[j].EndsWith("\r"))
+							if (cellLines[j].EndsWith("\r"))
 							{
-								ok[j] = ok[j].Substring(0, ok[j].Length-1);
+								cellLines[j] = cellLines[j].Substring(0, cellLines[j].Length-1);
 							}
 						}
 
-						itemCount = Math.Max(itemCount, ok.Length);
+						itemCount = Math.Max(itemCount, cellLines.Length);
 						if (lines == null)
 						{
 							lines = new string[columnItems.Length][];
 						}
-						lines[i] = ok;
+						lines[i] = cellLines;
 					}
 				}
 			}
@@ -103,7 +103,7 @@ namespace XPlatformShared.Formatting
 			{
 				for (var i = 0; i < itemCount; i++)
 				{
-					string[] asdf = new string[columnItems.Length];
+					string[] row = new string[columnItems.Length];
 					for (int j = 0; j < columnItems.Length; j++)
 					{
 						// A cell without newlines shows only in the first physical row and is
@@ -111,18 +111,18 @@ namespace XPlatformShared.Formatting
 						// ("",y), ("",z), then a blank separator row.
 						if (lines[j] == null)
 						{
-							asdf[j] = i == 0 ? columnItems[j] : string.Empty;
+							row[j] = i == 0 ? columnItems[j] : string.Empty;
 						}
 						else if (lines[j].Length > i)
 						{
-							asdf[j] = lines[j][i];
+							row[j] = lines[j][i];
 						}
 						else
 						{
-							asdf[j] = string.Empty;
+							row[j] = string.Empty;
 						}
 					}
-					rows.Add(asdf);
+					rows.Add(row);
 				}
 				rows.Add(new string[columnItems.Length]);
 			}
