@@ -498,14 +498,14 @@ namespace ServerManagerAgent
                     }
 
                     byte[] bytes = (byte[])parameters[1];
-                    bool rmw = (bool)parameters[2];
+                    bool last = (bool)parameters[2];
 
 
                     if (bytes != null && bytes.Length > 0)
                     {
                         downloadFS.Write(bytes, 0, bytes.Length);
                     }
-                    if (rmw)
+                    if (last)
                     {
                         downloadFS.Close();
                         downloadFS = null;
