@@ -250,14 +250,14 @@ namespace ServerManagerWindowsLibrary
         }
 
         /// <summary>
-        /// Despite the parameter name, this takes a group's name and returns the distinguishedName
+        /// Takes a group's name and returns the distinguishedName
         /// of the first match, or null when nothing matches.
         /// </summary>
-        private static string GetDistinguishedName(this DirectoryEntry searchRoot, string groupDn)
+        private static string GetDistinguishedName(this DirectoryEntry searchRoot, string groupName)
         {
             using (DirectorySearcher ds = new DirectorySearcher(searchRoot))
             {
-                ds.Filter = "(&(objectClass=group)(name=" + EscapeFilterValue(groupDn) + "))";
+                ds.Filter = "(&(objectClass=group)(name=" + EscapeFilterValue(groupName) + "))";
                 ds.PropertiesToLoad.Add(DISTINGUISHED_NAME);
 
                 using (SearchResultCollection results = ds.FindAll())

@@ -276,11 +276,11 @@ namespace ServerManagerWindowsLibrary
         /// Matches the group's name attribute. If several groups match, the first result wins; null
         /// means none matched.
         /// </summary>
-        private static string GetDistinguishedName(DirectoryEntry searchRoot, string groupDn)
+        private static string GetDistinguishedName(DirectoryEntry searchRoot, string groupName)
         {
             using (DirectorySearcher searcher = new DirectorySearcher(searchRoot))
             {
-                searcher.Filter = "(&(objectClass=group)(name=" + EscapeLdapFilter(groupDn) + "))";
+                searcher.Filter = "(&(objectClass=group)(name=" + EscapeLdapFilter(groupName) + "))";
                 searcher.PropertiesToLoad.Add(DISTINGUISHED_NAME);
 
                 using (SearchResultCollection results = searcher.FindAll())
