@@ -401,9 +401,9 @@ namespace ServerManagerService
     /// <summary>
     /// Matches the group by name and returns the first hit only, or null if none.
     /// </summary>
-    private static string GetDistinguishedName(DirectoryEntry searchRoot, string groupDn) {
+    private static string GetDistinguishedName(DirectoryEntry searchRoot, string groupName) {
       using (DirectorySearcher ds = new DirectorySearcher(searchRoot)) {
-        ds.Filter = "(&(objectClass=group)(name=" + EscapeLdapFilterValue(groupDn) + "))";
+        ds.Filter = "(&(objectClass=group)(name=" + EscapeLdapFilterValue(groupName) + "))";
         ds.PropertiesToLoad.Add(DISTINGUISHED_NAME);
         using (SearchResultCollection results = ds.FindAll())
         foreach (SearchResult searchResult in results) {
