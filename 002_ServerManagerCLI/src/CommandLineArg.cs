@@ -47,23 +47,23 @@ namespace ServerManagerCLI
         {
             // The lines are collected first and joined afterwards, so empty possible or default
             // values add no line at all.
-            List<string> sb = new List<string>();
-            sb.Add(Description);
+            List<string> lines = new List<string>();
+            lines.Add(Description);
             if (!string.IsNullOrEmpty(PossibleValues))
             {
-                sb.Add($"{Resources.CLI_POSSIBLE_VALUES}: {PossibleValues}");
+                lines.Add($"{Resources.CLI_POSSIBLE_VALUES}: {PossibleValues}");
             }
 
             if (!string.IsNullOrEmpty(DefaultValue))
             {
-                sb.Add($"{Resources.CLI_DEFAULT_VALUE}: {DefaultValue}");
+                lines.Add($"{Resources.CLI_DEFAULT_VALUE}: {DefaultValue}");
             }
 
             // This line is always added, so every row shows whether the argument is optional, even
             // when nothing else is set.
-            sb.Add($"{Resources.CLI_OPTIONAL}: {IsOptional}");
+            lines.Add($"{Resources.CLI_OPTIONAL}: {IsOptional}");
             StringBuilder row = new StringBuilder();
-            foreach (string s in sb)
+            foreach (string s in lines)
             {
                 row.AppendLine(s);
             }
