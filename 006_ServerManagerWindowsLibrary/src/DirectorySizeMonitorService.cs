@@ -428,15 +428,15 @@ namespace ServerManagerWindowsLibrary
 		}
 		string DeltaDirectorySizeString(long deltaSize)
 		{
-			string percentMask = null;
+			string deltaSizeString = null;
 			// A negative delta gets a leading minus sign, because the size formatter takes an
 			// unsigned value.
 			if (deltaSize < 0)
 			{
-				percentMask = "-";
+				deltaSizeString = "-";
 			}
-			percentMask += Formatting.BinarySize.Format((ulong)Math.Abs(deltaSize));
-			return percentMask;
+			deltaSizeString += Formatting.BinarySize.Format((ulong)Math.Abs(deltaSize));
+			return deltaSizeString;
 		}
 	}
 }
