@@ -84,7 +84,7 @@ namespace ServerManagerWindowsLibrary
 			uint cores = 0;
 			uint logicalProcessors = 0;
 			uint sockets = 0;
-			bool security = false, monitor = false;
+			bool virtualizationFirmwareEnabled = false, vmMonitorModeExtensions = false;
 
 			using (ManagementObjectCollection moc = WmiUtil.GetCollection(ms, WMI_DETAIL_QUERY))
 			{
@@ -126,12 +126,12 @@ namespace ServerManagerWindowsLibrary
 						{
 							try
 							{
-								security = (bool)mo["VirtualizationFirmwareEnabled"];
+								virtualizationFirmwareEnabled = (bool)mo["VirtualizationFirmwareEnabled"];
 							}
 							catch (Exception) { }
 							try
 							{
-								monitor = (bool)mo["VMMonitorModeExtensions"];
+								vmMonitorModeExtensions = (bool)mo["VMMonitorModeExtensions"];
 							}
 							catch (Exception) { }
 						}
@@ -141,8 +141,8 @@ namespace ServerManagerWindowsLibrary
 				Properties.Add("CORES", cores);
 				Properties.Add("LOGICAL_PROCESSORS", logicalProcessors);
 
-				Properties.Add("VIRTUALIZATION", security ? Resources.ENABLED : Resources.DISABLED);
-				Properties.Add("HYPERV_SUPPORT", monitor ? Resources.YES : Resources.NO);
+				Properties.Add("VIRTUALIZATION", virtualizationFirmwareEnabled ? Resources.ENABLED : Resources.DISABLED);
+				Properties.Add("HYPERV_SUPPORT", vmMonitorModeExtensions ? Resources.YES : Resources.NO);
 			}
 
 			using (ManagementObjectCollection moc = WmiUtil.GetCollection(ms, WMI_CACHE_QUERY))
