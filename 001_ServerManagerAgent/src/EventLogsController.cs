@@ -672,11 +672,11 @@ namespace ServerManagerAgent
                 }
 
                 var regEx = compiledRegExs.Set(regExModel);
-                var ms = regEx.Matches(entry.Message);
+                var matches = regEx.Matches(entry.Message);
 
-                foreach (Match m in ms)
+                foreach (Match match in matches)
                 {
-                    foreach (Group cap in m.Groups)
+                    foreach (Group cap in match.Groups)
                     {
                         // Group 0 is the whole match (a Match instance). Skipping it means only
                         // the pattern's own groups become columns.
