@@ -347,7 +347,7 @@ namespace ServerManagerAgent
                         dt.Columns.Add(DATE_TIME_COLUMN, typeof(DateTime));
                         dt.Columns.Add(ENTRY_COLUMN, typeof(CBEventLogEntry));
 
-                        int logeCount = 0;
+                        int progress = 0;
                         int rowCount = 0;
                         Dictionary<int, string> templateHash = new Dictionary<int, string>();
                         Dictionary<string, string> messagehash = new Dictionary<string, string>();
@@ -374,11 +374,11 @@ namespace ServerManagerAgent
                             {
                                 dt.Rows.Add(rowID, logEntry.DateTime, logEntry);
                                 rowCount++;
-                                logeCount++;
-                                if (logeCount == MESSAGE_OUTPUT_FREQ)
+                                progress++;
+                                if (progress == MESSAGE_OUTPUT_FREQ)
                                 {
                                     Log(itemModel, Level.Info, Resources.EVENT_LOG_MONITOR_DOWNLOADED, Resources.COUNT, rowCount);
-                                    logeCount = 0;
+                                    progress = 0;
                                 }
                             }
                             else
@@ -432,7 +432,7 @@ namespace ServerManagerAgent
                     dt.PrimaryKey = new DataColumn[] { id };
                     dt.Columns.Add(DATE_TIME_COLUMN, typeof(DateTime));
                     dt.Columns.Add(ENTRY_COLUMN, typeof(CBEventLogEntry));
-                    int logeCount = 0;
+                    int progress = 0;
                     int rowCount = 0;
 
                     while (this.mgmtObjEnumerator.MoveNext())
@@ -454,11 +454,11 @@ namespace ServerManagerAgent
                         {
                             dt.Rows.Add(rowID, logEntry.DateTime, logEntry);
                             rowCount++;
-                            logeCount++;
-                            if (logeCount == MESSAGE_OUTPUT_FREQ)
+                            progress++;
+                            if (progress == MESSAGE_OUTPUT_FREQ)
                             {
                                 Log(itemModel, Level.Info, "Downloaded " + rowCount + " events...");
-                                logeCount = 0;
+                                progress = 0;
                             }
                         }
                         else
@@ -596,9 +596,9 @@ namespace ServerManagerAgent
         /// </summary>
         private void ParseEntry(EventLogMonitorBaseItemModel model, CBEventLogEntry entry)
         {
-            foreach (var m in model.RegExsModel.Items)
+            foreach (var regExModel in model.RegExsModel.Items)
             {
-                if (m.Enabled)
+                if (regExModel.Enabled)
                 {
                     if (this.compiledRegExs == null)
                     {
@@ -606,7 +606,7 @@ namespace ServerManagerAgent
                     }
                     // Set stores one compiled Regex per model in compiledRegExs, so later entries
                     // reuse it.
-                    var matches = compiledRegExs.Set(m).Matches(entry.Message);
+                    var matches = compiledRegExs.Set(regExModel).Matches(entry.Message);
                     foreach (Match match in matches)
                     {
                         foreach (Group g in match.Groups)
