@@ -399,7 +399,7 @@ namespace ServerManagerAgent
                         dt.Columns.Add(DATE_TIME_COLUMN, typeof(DateTime));
                         dt.Columns.Add(ENTRY_COLUMN, typeof(CBEventLogEntry));
                         var progress = 0;
-                        var totl = 0;
+                        var total = 0;
 
                         var standardNames = new Dictionary<int, string>();
                         var customNames = new Dictionary<string, string>();
@@ -421,14 +421,14 @@ namespace ServerManagerAgent
                             if (!dt.Rows.Contains(rowKey))
                             {
                                 dt.Rows.Add(rowKey, e.DateTime, e);
-                                totl++;
+                                total++;
                                 progress++;
 
                                 // A progress line is written every MESSAGE_OUTPUT_FREQ (1000) new
                                 // rows.
                                 if (progress == MESSAGE_OUTPUT_FREQ)
                                 {
-                                    Log(itemModel, Level.INFO, Resources.EVENT_LOG_MONITOR_DOWNLOADED, Resources.COUNT, totl);
+                                    Log(itemModel, Level.INFO, Resources.EVENT_LOG_MONITOR_DOWNLOADED, Resources.COUNT, total);
                                     progress = 0;
                                 }
                             }
@@ -477,7 +477,7 @@ namespace ServerManagerAgent
                     dt.Columns.Add(DATE_TIME_COLUMN, typeof(DateTime));
                     dt.Columns.Add(ENTRY_COLUMN, typeof(CBEventLogEntry));
                     var progress = 0;
-                    var totl = 0;
+                    var total = 0;
 
                     // The WMI results are drained into the keyed table so duplicates can be
                     // dropped and the rows sorted. The enumerator is disposed in finally, after
@@ -498,12 +498,12 @@ namespace ServerManagerAgent
                         if (!dt.Rows.Contains(rowKey))
                         {
                             dt.Rows.Add(rowKey, e.DateTime, e);
-                            totl++;
+                            total++;
                             progress++;
 
                             if (progress == MESSAGE_OUTPUT_FREQ)
                             {
-                                Log(itemModel, Level.INFO, $"Downloaded {totl} events...");
+                                Log(itemModel, Level.INFO, $"Downloaded {total} events...");
                                 progress = 0;
                             }
                         }

@@ -198,11 +198,11 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
                 // Host comes from the first record read when not already set.
                 Host = e.ComputerName;
             }
-            long timegene = 0;
+            long timeGenerated = 0;
             while (e != null)
             {
-                timegene = GetTime(e.rec.TimeGenerated);
-                if (timegene < oldestDT.Ticks)  // before the range, skip
+                timeGenerated = GetTime(e.rec.TimeGenerated);
+                if (timeGenerated < oldestDT.Ticks)  // before the range, skip
                 {
                     if (br.BaseStream.Position == hdr.EndOffset)
                     {
@@ -212,7 +212,7 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
                 }
                 else  // at or past the start of the range
                 {
-                    if (latestDT.Ticks == 0 || timegene <= latestDT.Ticks)  // within range
+                    if (latestDT.Ticks == 0 || timeGenerated <= latestDT.Ticks)  // within range
                     {
                         break;
                     }
@@ -231,7 +231,7 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
             // Ids count up from 1 in return order and restart on Open; they are not the record
             // numbers in the file.
             entry.Id = currentId++;
-            entry.TimeGenerated = timegene;
+            entry.TimeGenerated = timeGenerated;
 
             // The cache key is the XOR of the SID bytes, so two SIDs with equal XOR share one
             // cached name. A null or empty SID keys to 0.
