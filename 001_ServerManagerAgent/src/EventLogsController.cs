@@ -98,8 +98,7 @@ namespace ServerManagerAgent
         {
             var h = new Dictionary<string, object>();
             h.Add(key, value);
-            var e = h.ToLine();
-            Log(level, $"{nameof(EventLogsController)}/{templateModel}/{itemModel}: {message}  {e}");
+            Log(level, $"{nameof(EventLogsController)}/{templateModel}/{itemModel}: {message}  {h.ToLine()}");
         }
 
         /// <summary>

@@ -105,8 +105,7 @@ namespace ServerManagerAgent
         {
             var kvps = new Dictionary<string, object>();
             kvps.Add(key, value);
-            var s = System.Collections.Generic.DictionaryExtensions.ToLine(kvps);
-            Log(level, this.GetType().Name + "/" + this.templateModel + "/" + itemModel + ": " + message + "  " + s);
+            Log(level, this.GetType().Name + "/" + this.templateModel + "/" + itemModel + ": " + message + "  " + System.Collections.Generic.DictionaryExtensions.ToLine(kvps));
         }
 
         public void Log(Level level, string message)
