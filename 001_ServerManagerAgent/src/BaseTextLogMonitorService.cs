@@ -74,11 +74,7 @@ namespace ServerManagerAgent
             // BaseListCollectionResultModel, or this cast throws.
             BaseListCollectionResultModel items = (BaseListCollectionResultModel)srm;
 
-            Dictionary<string, SResultModel> resultMap = new Dictionary<string, SResultModel>();
-
             TItemModel[] itemModels = tm.Items.ToArray();
-
-            SResultModel[] dResults = new SResultModel[itemModels.Length];
 
             for (int i = 0; i < itemModels.Length; i++)
             {
