@@ -40,7 +40,7 @@ namespace ServerManager
         }
         protected void OnPreviewNumericText(object sender, TextCompositionEventArgs e)
         {
-            e.Handled = RegExUtil.IsNumeric(e.Text);
+            e.Handled = RegExUtil.HasNonDigit(e.Text);
         }
     }
 }

@@ -41,12 +41,12 @@ namespace ServerManager
             }
         }
         /// <summary>
-        /// Handled is set to the IsNumeric result for the typed text, and a handled preview event
+        /// Handled is set to the HasNonDigit result for the typed text, and a handled preview event
         /// keeps that text out of the box.
         /// </summary>
         protected void OnPreviewNumericText(object sender, TextCompositionEventArgs e)
         {
-            e.Handled = RegExUtil.IsNumeric(e.Text);
+            e.Handled = RegExUtil.HasNonDigit(e.Text);
         }
     }
 }

@@ -93,10 +93,10 @@ public partial class MaterialTextBoxControl : UserControl
     {
         if (IsNumeric)
         {
-            // Handled is set to the result of RegExUtil.IsNumeric, so whether digits or non-digits
+            // Handled is set to the result of RegExUtil.HasNonDigit, so whether digits or non-digits
             // get dropped depends on what that method returns for e.Text. When IsNumeric is false,
             // Handled is left untouched.
-            e.Handled = RegExUtil.IsNumeric(e.Text);
+            e.Handled = RegExUtil.HasNonDigit(e.Text);
         }
     }
 }

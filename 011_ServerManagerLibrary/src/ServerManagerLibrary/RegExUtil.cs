@@ -11,7 +11,7 @@ namespace ServerManagerLibrary
         /// True when the text holds a character that is not a digit: the typed text a number box
         /// drops (its PreviewTextInput sets Handled to this).
         /// </summary>
-        public static bool IsNumeric(string text)
+        public static bool HasNonDigit(string text)
         {
             return NonDigits.IsMatch(text ?? "");
         }
