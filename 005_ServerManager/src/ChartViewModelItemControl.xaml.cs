@@ -81,7 +81,7 @@ namespace ServerManager
                     // colour.
                     index = index % colors.Length;
                     chartCtrl.SeriesColors = new ColorsCollection();
-                    int colorIndex = (int)index;
+                    int colorIndex = index;
                     // Fills all six colours as a rotation from the starting one, wrapping to the
                     // start; with start 4 the order is 4, 5, 0, 1, 2, 3.
                     for (int i = 0; i < colors.Length; i++)

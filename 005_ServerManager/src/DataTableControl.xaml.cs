@@ -28,7 +28,7 @@ namespace ServerManager
             var vm = this.DataContext as IComplete;
             if (vm != null)
             {
-                var showHeaders = ((BaseExtendedProperties)((IDataTable)vm).DataTable).GetExtendedProperty("ShowHeaders");
+                var showHeaders = ((IDataTable)vm).DataTable.GetExtendedProperty("ShowHeaders");
                 if (showHeaders is bool)
                 {
                   var value = (bool)showHeaders;

@@ -57,9 +57,8 @@ namespace ServerManager
                         {
                             return;
                         }
-                        ((BaseViewModel)flivm.ItemVM.Parent).IsExpanded = true;
-                        // The parent is cast directly to BaseViewModel, so it must be one or the
-                        // cast throws. It is expanded before the item is selected.
+                        flivm.ItemVM.Parent.IsExpanded = true;
+                        // The parent is expanded before the item is selected.
                         flivm.ItemVM.IsSelected = true;
                     }
                 }

@@ -165,7 +165,7 @@ namespace ServerManager
                     }
                     catch (Exception) { }
 
-                    ((FrameworkElement)MainWindow.Instance).DataContext =
+                    MainWindow.Instance.DataContext =
                         MainViewModel.Instance;
                 }
                 catch (ArgumentException ex)

@@ -50,105 +50,103 @@ namespace ServerManager
             // A null item fails every "is" test and falls through to the final null return.
             if (item is ServerManagerLibrary.DatabaseMonitorTabViewModel)
             {
-                // The "as DataTemplate" cast does nothing, since the property is already typed
-                // DataTemplate.
-                return DatabaseMonitorTabTemplate as DataTemplate;
+                return DatabaseMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.DigitalSignatureMonitorTabViewModel)
             {
-                return DigitalSignatureMonitorTabTemplate as DataTemplate;
+                return DigitalSignatureMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.DnsMonitorTabViewModel)
             {
-                return DnsMonitorTabTemplate as DataTemplate;
+                return DnsMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.DNSBLMonitorTabViewModel)
             {
-                return DnsBlMonitorTabTemplate as DataTemplate;
+                return DnsBlMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.DomainExpirationMonitorTabViewModel)
             {
-                return DomainExpirationMonitorTabTemplate as DataTemplate;
+                return DomainExpirationMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.HttpMonitorTabViewModel)
             {
-                return HttpMonitorTabTemplate as DataTemplate;
+                return HttpMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.LdapMonitorTabViewModel)
             {
-                return LdapMonitorTabTemplate as DataTemplate;
+                return LdapMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.NtpFunctionTabViewModel)
             {
-                return NtpFunctionTabTemplate as DataTemplate;
+                return NtpFunctionTabTemplate;
             }
             else if (item is ServerManagerLibrary.PerformanceCounterMonitorTabViewModel)
             {
-                return PerformanceCounterMonitorTabTemplate as DataTemplate;
+                return PerformanceCounterMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.PingMonitorTabViewModel)
             {
-                return PingMonitorTabTemplate as DataTemplate;
+                return PingMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.PowerShellMonitorTabViewModel)
             {
-                return PowerShellMonitorTabTemplate as DataTemplate;
+                return PowerShellMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.ProcessMonitorTabViewModel)
             {
-                return ProcessMonitorTabTemplate as DataTemplate;
+                return ProcessMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.RegistryMonitorTabViewModel)
             {
-                return RegistryMonitorTabTemplate as DataTemplate;
+                return RegistryMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.ServiceMonitorTabViewModel)
             {
-                return ServiceMonitorTabTemplate as DataTemplate;
+                return ServiceMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.SnmpGetMonitorTabViewModel)
             {
-                return SnmpGetMonitorTabTemplate as DataTemplate;
+                return SnmpGetMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.SSLCertificateMonitorTabViewModel)
             {
-                return SSLCertificateMonitorTabTemplate as DataTemplate;
+                return SSLCertificateMonitorTabTemplate;
             }
             else if (item is ServerManagerLibrary.TcpPortMonitorTabViewModel)
             {
-                return TcpPortMonitorTabTemplate as DataTemplate;
+                return TcpPortMonitorTabTemplate;
             }            
             else if (item is ServerManagerLibrary.TRMonitorTabViewModel)
             {
-                return TRMonitorTabTemplate as DataTemplate;
+                return TRMonitorTabTemplate;
             }            
             else if (item is ServerManagerLibrary.EmailMonitorTabViewModel)
             {
-                return EmailMonitorTabTemplate as DataTemplate;
+                return EmailMonitorTabTemplate;
             }            
             else if (item is ServerManagerLibrary.SmtpMonitorTabViewModel)
             {
-                return SmtpMonitorTabTemplate as DataTemplate;
+                return SmtpMonitorTabTemplate;
             }            
             else if (item is ServerManagerLibrary.Pop3MonitorTabViewModel)
             {
-                return Pop3MonitorTabTemplate as DataTemplate;
+                return Pop3MonitorTabTemplate;
             }            
             else if (item is ServerManagerLibrary.ImapMonitorTabViewModel)
             {
-                return ImapMonitorTabTemplate as DataTemplate;
+                return ImapMonitorTabTemplate;
             }
             else if(item is ServerManagerLibrary.MemoryMonitorTabViewModel || item is ServerManagerLibrary.CpuMonitorTabViewModel)
             {
-                return ThresholdPercentTabTemplate as DataTemplate;
+                return ThresholdPercentTabTemplate;
             }
             else if(item is ServerManagerLibrary.TaskFunctionTabViewModel)
             {
-                return TaskFunctionTabTemplate as DataTemplate;
+                return TaskFunctionTabTemplate;
             }
             else if(item is ServerManagerLibrary.SqlServerTaskTabViewModel)
             {
-                return SqlServerTaskTabTemplate as DataTemplate;
+                return SqlServerTaskTabTemplate;
             }
             else
             {

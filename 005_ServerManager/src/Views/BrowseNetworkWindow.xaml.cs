@@ -78,7 +78,7 @@ namespace ServerManager.Views
                     throw new Exception(ServerManagerLibrary.Resources.SELECT_NO_ITEMS_SELECTED);
                 }
 
-                await MainViewModel.Instance.AddNetworkResourceModels((uint)(parentVM?.Id ?? 0), SelectedHosts);
+                await MainViewModel.Instance.AddNetworkResourceModels(parentVM?.Id ?? 0, SelectedHosts);
 
                 // Set only after the hosts are added, so an empty selection or a failed add keeps
                 // the dialog open with the error shown.
