@@ -18,8 +18,7 @@ namespace ServerManager
                 return new Thickness(25, 0, 0, 0);
             }
 
-            var thickness = new Thickness(0, 0, 0, 0);
-            return thickness;
+            return new Thickness(0, 0, 0, 0);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

@@ -31,8 +31,7 @@ namespace ServerManager
                 var showHeaders = ((IDataTable)vm).DataTable.GetExtendedProperty("ShowHeaders");
                 if (showHeaders is bool)
                 {
-                  var value = (bool)showHeaders;
-                  if (value)
+                  if ((bool)showHeaders)
                      {
                         containerView.dataGrid.HeadersVisibility = DataGridHeadersVisibility.All;
                      }

@@ -1189,8 +1189,7 @@ namespace ServerManager {
                     clonedModel.GroupAssignmentsModel.AddId(groupVm.Id);
                 }
             }
-            ScheduleViewModel vm2 = new ScheduleViewModel(parent, clonedModel, true);
-            return vm2;
+            return new ScheduleViewModel(parent, clonedModel, true);
         }
 
         private void CreateSchedule(object sender, RoutedEventArgs e) {
@@ -1302,8 +1301,7 @@ namespace ServerManager {
             } else {
                 clonedModel = new DirectoryServiceModel();
             }
-            DirectoryServiceViewModel vm2 = new DirectoryServiceViewModel(parent, clonedModel, true);
-            return vm2;
+            return new DirectoryServiceViewModel(parent, clonedModel, true);
         }
 
         private void CreateDirectoryService(object sender, RoutedEventArgs e) {
@@ -1580,8 +1578,7 @@ namespace ServerManager {
         public EventLogViewerOptionsViewModel GetEventLogViewerOptionsViewModel(object sender) {
             bool isPagingOptionEnabled = true;
             if (sender is bool) {
-                bool b = (bool)sender;
-                isPagingOptionEnabled = b;
+                isPagingOptionEnabled = (bool)sender;
             }
 
             EventLogViewerOptionsViewModel vm = new EventLogViewerOptionsViewModel {
@@ -1599,8 +1596,7 @@ namespace ServerManager {
         public LogViewerOptionsViewModel GetSyslogViewerOptionsViewModel(object sender) {
             bool isPagingOptionEnabled = true;
             if (sender is bool) {
-                bool b = (bool)sender;
-                isPagingOptionEnabled = b;
+                isPagingOptionEnabled = (bool)sender;
             }
 
             LogViewerOptionsViewModel vm = new LogViewerOptionsViewModel(LogTypes.Syslog) {
@@ -1618,8 +1614,7 @@ namespace ServerManager {
         public TextLogViewerOptionsViewModel GetTextLogViewerOptionsViewModel(object sender) {
             bool isPagingOptionEnabled = true;
             if (sender is bool) {
-                bool b = (bool)sender;
-                isPagingOptionEnabled = b;
+                isPagingOptionEnabled = (bool)sender;
             }
 
             TextLogViewerOptionsViewModel vm = new TextLogViewerOptionsViewModel {
@@ -1637,8 +1632,7 @@ namespace ServerManager {
         public LogViewerOptionsViewModel GetGraphAuditLogViewerOptionsViewModel(object sender) {
             bool isPagingOptionEnabled = true;
             if (sender is bool) {
-                bool b = (bool)sender;
-                isPagingOptionEnabled = b;
+                isPagingOptionEnabled = (bool)sender;
             }
 
             LogViewerOptionsViewModel vm = new LogViewerOptionsViewModel(LogTypes.GraphAudit) {
@@ -1656,8 +1650,7 @@ namespace ServerManager {
         public SnmpTrapViewerOptionsViewModel GetSnmpTrapViewerOptionsViewModel(object sender) {
             bool isPagingOptionEnabled = true;
             if (sender is bool) {
-                bool b = (bool)sender;
-                isPagingOptionEnabled = b;
+                isPagingOptionEnabled = (bool)sender;
             }
 
             SnmpTrapViewerOptionsViewModel vm = new SnmpTrapViewerOptionsViewModel {
@@ -1674,8 +1667,7 @@ namespace ServerManager {
         public LogViewerOptionsViewModel GetMonitorViewerOptionsViewModel(object sender) {
             bool isPagingOptionEnabled = true;
             if (sender is bool) {
-                bool b = (bool)sender;
-                isPagingOptionEnabled = b;
+                isPagingOptionEnabled = (bool)sender;
             }
 
             LogViewerOptionsViewModel vm = new LogViewerOptionsViewModel(LogTypes.MonitorResult) {

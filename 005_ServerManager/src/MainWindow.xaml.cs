@@ -300,8 +300,7 @@ namespace ServerManager
 
         private ExplorerViewModel CreateExplorerViewModel()
         {
-            var vm = new ExplorerViewModelEx();
-            return vm;
+            return new ExplorerViewModelEx();
         }
 
         public async Task StartService(IpcServerViewModel vm)

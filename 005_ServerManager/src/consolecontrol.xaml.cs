@@ -182,8 +182,7 @@ namespace ServerManager
 
     Task WriteInputAsync(string input)
     {
-      MainViewModel vm = MainViewModel.Instance;
-      return vm.SshShellWriteLine(subscriptionId, input);
+      return MainViewModel.Instance.SshShellWriteLine(subscriptionId, input);
     }
 
     public async Task Test(HostModel host, TemplateModel template, CancellationTokenSource cts)
