@@ -207,7 +207,7 @@ namespace ServerManager
                 // that were actually built.
                 dataGrid.SyncViewAndStateFromDataTable();
 
-                // TTP 51005: This fixes a bug causing all the column headers to
+                // This fixes a bug causing all the column headers to
                 // be condensed by 1 pixel for the current column and every column
                 // after that upon loading the data grid.
                 var columnHeader = UIUtil.FindFirstChild<DataGridColumnHeader>(dataGrid);
