@@ -1,6 +1,6 @@
 namespace ServerManagerLibrary
 {
-    /// <summary>The strings of the console's documents and dialogs (issue 16).</summary>
+    /// <summary>The strings of the console's documents and dialogs.</summary>
     public static partial class Resources
     {
         public static string SERVICE_LOGON_AS => "Service Log On As";

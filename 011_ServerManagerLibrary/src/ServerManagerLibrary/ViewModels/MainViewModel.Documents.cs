@@ -11,9 +11,9 @@ namespace ServerManagerLibrary
     /// <summary>
     /// What the console's shell asks of the session besides the explorer: the documents it opens,
     /// the start-up steps (evaluation, Server Manager 2018, start-up windows), the service menu and
-    /// the configuration commands. The documents that are not built yet (issue 16: the merge of a
-    /// node that is not a log, the start-up wizard, ...) give NotSupportedException when asked for,
-    /// which the shell shows.
+    /// the configuration commands. The documents that are not built yet (the merge of a node that
+    /// is not a log, the errors document, ...) give NotSupportedException when asked for, which the
+    /// shell shows.
     /// </summary>
     public partial class MainViewModel
     {
@@ -230,7 +230,7 @@ namespace ServerManagerLibrary
 
         /// <summary>
         /// The start-up wizard of a new install (welcome, service, e-mail, data provider, download)
-        /// is not built yet (issue 16): the console says so and goes on.
+        /// is not built yet: the console says so and goes on.
         /// </summary>
         public void StartupWizard(object owner)
         {

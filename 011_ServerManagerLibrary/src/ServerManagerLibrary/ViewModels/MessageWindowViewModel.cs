@@ -1,6 +1,6 @@
 namespace ServerManagerLibrary
 {
-    /// <summary>Tool pane: the messages of the console's commands. Its view is not built yet (issue 16).</summary>
+    /// <summary>Tool pane: the messages of the console's commands. Its view is not built yet.</summary>
     public class MessageWindowViewModel : ToolItemViewModel
     {
         public MessageWindowViewModel() : base(Resources.MESSAGES) { }

@@ -1,6 +1,6 @@
 namespace ServerManagerLibrary
 {
-    /// <summary>Tool pane: the test run of the selected template. Its view is not built yet (issue 16).</summary>
+    /// <summary>Tool pane: the test run of the selected template. Its view is not built yet.</summary>
     public class TemplateTestToolItemViewModel : ToolItemViewModel
     {
         public TemplateTestToolItemViewModel() : base(Resources.TEMPLATE_TEST) { }

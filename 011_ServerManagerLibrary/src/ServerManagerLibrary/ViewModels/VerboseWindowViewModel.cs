@@ -1,6 +1,6 @@
 namespace ServerManagerLibrary
 {
-    /// <summary>Tool pane: the progress lines of a test or command. Its view is not built yet (issue 16).</summary>
+    /// <summary>Tool pane: the progress lines of a test or command. Its view is not built yet.</summary>
     public class VerboseWindowViewModel : ToolItemViewModel
     {
         public VerboseWindowViewModel() : base(Resources.VERBOSE) { }
