@@ -13,7 +13,7 @@ using Xunit;
 namespace ServerManager.Tests.Console
 {
     /// <summary>
-    /// Console commands of issue 16 against the started service: a host inventory report's Run, the running reports
+    /// Console commands against the started service: a host inventory report's Run, the running reports
     /// document (opened at start-up), the explorer's selection and Delete, Tools > Configuration > Clear and the merge
     /// document of a log node (Ctrl+M in the explorer).
     /// </summary>

@@ -35,7 +35,7 @@ namespace ServerManager.Tests.Console
     }
 
     /// <summary>
-    /// Issue 16: the console's live event-log document and the entry-pattern test of a text log, against the started service.
+    /// The console's live event-log document and the entry-pattern test of a text log, against the started service.
     /// </summary>
     [Collection("Service")]
     public class LiveEventLogAndEntryPatternTests : IClassFixture<EventLogServiceFixture>

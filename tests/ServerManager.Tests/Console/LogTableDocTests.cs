@@ -10,7 +10,7 @@ using Xunit;
 namespace ServerManager.Tests.Console
 {
     /// <summary>
-    /// The paged log viewers (issue 16): a log of the log repository opened from its node under the data provider in the
+    /// The paged log viewers: a log of the log repository opened from its node under the data provider in the
     /// console's explorer, read page by page from the started service's log repository object.
     /// </summary>
     [Collection("Service")]

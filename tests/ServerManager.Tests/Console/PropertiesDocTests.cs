@@ -8,7 +8,7 @@ using Xunit;
 namespace ServerManager.Tests.Console
 {
     /// <summary>
-    /// Issue 21: the properties documents, from the node or command that opens them (ViewDoc, CreateTemplate, Edit
+    /// The properties documents, from the node or command that opens them (ViewDoc, CreateTemplate, Edit
     /// Hosts and Edit Monitors' ViewDocs, the properties dialog's document) to the service's Create and Update and back.
     /// </summary>
     [Collection("Service")]

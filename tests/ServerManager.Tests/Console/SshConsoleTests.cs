@@ -11,7 +11,7 @@ using Xunit;
 
 namespace ServerManager.Tests.Console
 {
-    /// <summary>Issue 16: the console's SSH console (ConsoleControl) and the view models it shows.</summary>
+    /// <summary>The console's SSH console (ConsoleControl) and the view models it shows.</summary>
     [Collection("Service")]
     public class SshConsoleTests
     {

@@ -20,7 +20,7 @@ using Xunit;
 namespace ServerManager.Tests.Service
 {
     /// <summary>
-    /// Issue 10: a template whose monitor fails (a TCP port monitor at a closed port of this machine)
+    /// A template whose monitor fails (a TCP port monitor at a closed port of this machine)
     /// fires the actions assigned to it, and each arrives where the action points: a mail at the
     /// test's SMTP listener, a syslog line and an SNMP trap at its UDP listeners, exported files, an
     /// entry in Mono's file-backed event log, a started process and a row in MariaDB.

@@ -20,7 +20,7 @@ using Xunit;
 namespace ServerManager.Tests.Service
 {
     /// <summary>
-    /// Issue 13: an agent signs in as "anonymous", says hello to the agent server object for its host
+    /// An agent signs in as "anonymous", says hello to the agent server object for its host
     /// and sends its inventory; the service then lists the host with that inventory.
     /// </summary>
     [Collection("Service")]

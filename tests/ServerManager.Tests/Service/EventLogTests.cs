@@ -15,7 +15,7 @@ using Xunit;
 namespace ServerManager.Tests.Service
 {
     /// <summary>
-    /// Issues 7 and 12: the event logs of this machine (Mono's file-backed store, read through the
+    /// The event logs of this machine (Mono's file-backed store, read through the
     /// stand-in of System.Diagnostics.Eventing.Reader), consolidated into the repository and watched live.
     /// </summary>
     [Collection("Service")]

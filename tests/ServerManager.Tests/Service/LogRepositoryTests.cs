@@ -13,7 +13,7 @@ using Xunit;
 namespace ServerManager.Tests.Service
 {
     /// <summary>
-    /// Issue 7: the log monitors and log repositories, run through the started service.
+    /// The log monitors and log repositories, run through the started service.
     /// </summary>
     [Collection("Service")]
     public class LogRepositoryTests

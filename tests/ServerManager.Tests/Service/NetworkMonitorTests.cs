@@ -17,7 +17,7 @@ using Xunit.Abstractions;
 namespace ServerManager.Tests.Service
 {
     /// <summary>
-    /// Issue 9: network and database templates assigned to the host 127.0.0.1 run in the started
+    /// Network and database templates assigned to the host 127.0.0.1 run in the started
     /// service against peers this test runs (or MariaDB) and against closed ports; the results are read
     /// back through the monitors object.
     /// </summary>

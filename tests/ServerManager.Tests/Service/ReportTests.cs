@@ -16,7 +16,7 @@ using Xunit;
 namespace ServerManager.Tests.Service
 {
     /// <summary>
-    /// Issue 11: reports made through the service's reports object, run on demand or on their
+    /// Reports made through the service's reports object, run on demand or on their
     /// schedule; their File actions write the exports (Html, Csv, Txt, Pdf) that the tests read.
     /// </summary>
     [Collection("Service")]

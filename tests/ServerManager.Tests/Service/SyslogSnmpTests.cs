@@ -16,7 +16,7 @@ using Xunit;
 namespace ServerManager.Tests.Service
 {
     /// <summary>
-    /// Issue 8: the syslog server and the SNMP trap server of the started service, on unprivileged ports
+    /// The syslog server and the SNMP trap server of the started service, on unprivileged ports
     /// set through their objects; what they receive is read back through the log repository object.
     /// </summary>
     [Collection("Service")]

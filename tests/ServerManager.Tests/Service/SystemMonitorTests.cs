@@ -13,7 +13,7 @@ using Xunit;
 namespace ServerManager.Tests.Service
 {
     /// <summary>
-    /// Issue 6: system and disk/file monitors assigned to a host of this machine run on their schedules
+    /// System and disk/file monitors assigned to a host of this machine run on their schedules
     /// in the started service, and their results are read back through the monitors object.
     /// </summary>
     [Collection("Service")]

@@ -15,7 +15,7 @@ using Xunit;
 namespace ServerManager.Tests.Service
 {
     /// <summary>
-    /// Issue 12: the rest of the service. The Server Manager 2018 upgrade runs when the service starts
+    /// The service's upgrade and tools. The Server Manager 2018 upgrade runs when the service starts
     /// and finds the old product's data folder.
     /// </summary>
     [Collection("Service")]
