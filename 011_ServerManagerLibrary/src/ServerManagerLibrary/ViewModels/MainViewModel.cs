@@ -260,7 +260,7 @@ namespace ServerManagerLibrary
         /// </summary>
         public async Task AssignObjectToGroup<OM>(OM model, TreeNodeViewModel group, bool link) where OM : BaseGroupAssignmentModel
         {
-            var root = (IObjectViewModels)Roots.First(r => r.GetType().BaseType.GetGenericArguments()[0] == typeof(OM));
+            var root = Roots.First(r => r.GetType().BaseType.GetGenericArguments()[0] == typeof(OM));
             await InvokeAsync(root.ObjectId, "AssignToGroup", model.Id, group?.Id ?? 0u, link);
             await LoadExplorerAsync();
         }
