@@ -126,7 +126,7 @@ namespace ServerManager.Tests.Service
                     Assert.InRange(counterResult.Value.Value, memTotal * 0.99f, memTotal * 1.01f);
 
                     var drive = new DriveInfo("/");
-                    var diskResult = (DiskSpaceMonitorItemResultModel)(await s.Results(disk, r => r.Any(i => i.ResultModel is DiskSpaceMonitorItemResultModel d && d.Key == "/" && d.Size > 0)))
+                    var diskResult = (await s.Results(disk, r => r.Any(i => i.ResultModel is DiskSpaceMonitorItemResultModel d && d.Key == "/" && d.Size > 0)))
                         .Select(i => i.ResultModel).OfType<DiskSpaceMonitorItemResultModel>().Single(d => d.Key == "/");
                     Assert.Equal((ulong)drive.TotalSize, diskResult.Size);
                     Assert.InRange((long)diskResult.FreeSpace, drive.AvailableFreeSpace - (1L << 30), drive.AvailableFreeSpace + (1L << 30));
