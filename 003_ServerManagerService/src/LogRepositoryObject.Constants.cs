@@ -1,4 +1,4 @@
-// The numbers and table column names the selreria piece of LogRepositoryObject is written with.
+// The numbers and table column names LogRepositoryObject.MonitorHashCheckPaging.cs is written with.
 public partial class LogRepositoryObject
 {
     private const int ZERO = 0;
