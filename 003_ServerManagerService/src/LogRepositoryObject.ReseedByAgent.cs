@@ -14,10 +14,11 @@ using XPlatformShared.Data;
 using XPlatformShared.Protocols;
 using XPlatformShared.Protocols.Roap;
 
-    // The Reseed/ReseedEventLog pair that LogRepositoryObject.MonitorHashCheckPaging.cs carried. LogRepositoryObject.5.cs
-    // has the same two members with the same parameters; this pair calls IRepositoryEventLog.RunAgent,
-    // IRepository.VacuumAsync, ResultModel/ResultLevels and Level.ROAP_*, which no library here has, so
-    // the class is built with the pair of LogRepositoryObject.5.cs and this file is left out of the build.
+    // The Reseed/ReseedEventLog pair that LogRepositoryObject.MonitorHashCheckPaging.cs carried.
+    // LogRepositoryObject.Reseed.cs has the same two members with the same parameters; this pair calls
+    // IRepositoryEventLog.RunAgent, IRepository.VacuumAsync, ResultModel/ResultLevels and Level.ROAP_*, which
+    // no library here has, so the class is built with the pair of LogRepositoryObject.Reseed.cs and this
+    // file is left out of the build.
     public partial class LogRepositoryObject : ObjectImplementationBase, ILogRepositoryObject
     {
         /// <summary>

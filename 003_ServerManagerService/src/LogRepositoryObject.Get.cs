@@ -17,7 +17,7 @@ using XPlatformWindows.Protocols.Roap;
 using Level = XPlatformShared.Level;
 using Resources = ServerManagerLibrary.Resources;
 
-// Get(uint dataProviderId) that LogRepositoryObject.5.cs carried: a second build of the log index of a data
+// Get(uint dataProviderId) that LogRepositoryObject.Reseed.cs carried: a second build of the log index of a data
 // provider, in the slot order of GetLogIndex (LogRepositoryObject.cs), but read through EventLogMonitorsObject,
 // HostClient, SQLEngine, SQLDatabases, MajorVersions and MessageType, which exist nowhere in this code, and
 // helpers (GetSyslogHosts, GetServerSQLandSyslog, GetSQLdata, GetFileLogIndex, GetSnmpTrapIndex,
