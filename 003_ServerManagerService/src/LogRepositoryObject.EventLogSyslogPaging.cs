@@ -171,7 +171,7 @@
                         int modulo;
                         // Days back to the oldest stored entry plus today, rounded up to whole
                         // pages: 10 days with 7 per page gives 2 pages.
-                        int tpages = Math.DivRem((int)period.Days + 1, d.XPerPage, out modulo);
+                        int tpages = Math.DivRem(period.Days + 1, d.XPerPage, out modulo);
 
                         tpages += (modulo != 0) ? 1 : 0;
 

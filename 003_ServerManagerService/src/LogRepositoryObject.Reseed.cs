@@ -183,7 +183,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
         while (logEntry != null)
         {
             maxId = Math.Max(maxId, logEntry.Id);
-            logEntries.Add((CBEventLogEntry)logEntry);
+            logEntries.Add(logEntry);
 
             count++;
             totalCount++;
@@ -264,7 +264,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
         while (logEntry != null)
         {
             maxId = Math.Max(maxId, logEntry.Id);
-            logEntries.Add((CBEventLogEntry)logEntry);
+            logEntries.Add(logEntry);
 
             count++;
             totalCount++;

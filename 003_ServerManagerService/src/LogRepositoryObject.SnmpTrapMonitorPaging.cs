@@ -102,7 +102,7 @@
             count++;
             if (verbose && count % 1000 == 0)
             {
-               FireCommandProgress(s, Level.Verbose, Resources.READING + "  " + Resources.COUNT + ": " + ((int)count).ToIntegerString());
+               FireCommandProgress(s, Level.Verbose, Resources.READING + "  " + Resources.COUNT + ": " + count.ToIntegerString());
             }
          }
          // Makes count the distance from the first scanned entry to the last one, so the page
@@ -212,7 +212,7 @@
                      count++;
                      if (verbose && count % 1000 == 0)
                      {
-                        FireCommandProgress(s, Level.Verbose, Resources.READING + "  " + Resources.COUNT + ": " + ((int)count).ToIntegerString());
+                        FireCommandProgress(s, Level.Verbose, Resources.READING + "  " + Resources.COUNT + ": " + count.ToIntegerString());
                      }
 
                      bool added = false;
@@ -453,7 +453,7 @@
             count++;
             if (verbose && count % 1000 == 0)
             {
-               FireCommandProgress(s, Level.Verbose, Resources.READING + "  " + Resources.COUNT + ": " + ((int)count).ToIntegerString());
+               FireCommandProgress(s, Level.Verbose, Resources.READING + "  " + Resources.COUNT + ": " + count.ToIntegerString());
             }
          }
          // Makes count the distance from the first scanned entry to the last one, so the range is

@@ -188,7 +188,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
         {
             // Only log consolidation and SNMP trap consolidation templates can match. Other
             // template types in the tree are ignored.
-            switch ((TemplateTypes)t.Type)
+            switch (t.Type)
             {
                 case TemplateTypes.TemplateLogConsolidation:
                     var logc = (LogConsolidationModel)t.TypeModel;
@@ -299,7 +299,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
         var HostTemplates = HostsObject.Instance.GetAssignedTemplateTree(host);
         foreach (var t in HostTemplates)
         {
-            if ((TemplateTypes)t.Type == TemplateTypes.TemplateLogConsolidation)
+            if (t.Type == TemplateTypes.TemplateLogConsolidation)
             {
                 var logc = (LogConsolidationModel)t.TypeModel;
                 if (logc.LogType == LogTypes.Eventlogs && model.LogType == LogTypes.Eventlogs)
@@ -341,7 +341,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
         var HostTemplates = HostsObject.Instance.GetAssignedTemplateTree(host);
         foreach (var t in HostTemplates)
         {
-            if ((TemplateTypes)t.Type == TemplateTypes.TemplateLogConsolidation)
+            if (t.Type == TemplateTypes.TemplateLogConsolidation)
             {
                 var logc = (LogConsolidationModel)t.TypeModel;
                 if (logc.LogType == LogTypes.GraphAuditLog)
@@ -390,7 +390,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
         var HostTemplates = HostsObject.Instance.GetAssignedTemplateTree(host);
         foreach (var t in HostTemplates)
         {
-            if ((TemplateTypes)t.Type == TemplateTypes.TemplateLogConsolidation)
+            if (t.Type == TemplateTypes.TemplateLogConsolidation)
             {
                 var logc = (LogConsolidationModel)t.TypeModel;
                 switch (logc.LogType)
@@ -459,7 +459,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
         var HostTemplates = HostsObject.Instance.GetAssignedTemplateTree(host);
         foreach (var t in HostTemplates)
         {
-            if ((TemplateTypes)t.Type == TemplateTypes.TemplateLogConsolidation)
+            if (t.Type == TemplateTypes.TemplateLogConsolidation)
             {
                 var logc = (LogConsolidationModel)t.TypeModel;
                 // Syslog templates are not filtered by log name. Every syslog consolidation
@@ -496,7 +496,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
         {
             // Every SNMP trap template in the tree is a candidate, whatever log type the model
             // carries.
-            if ((TemplateTypes)t.Type == TemplateTypes.TemplateSnmpTrapConsolidation)
+            if (t.Type == TemplateTypes.TemplateSnmpTrapConsolidation)
             {
                 var templ = (SnmpTrapConsolidationModel)t.TypeModel;
                 templs.Add(new Tuple<TemplateModel, SnmpTrapConsolidationModel>(t, templ));
