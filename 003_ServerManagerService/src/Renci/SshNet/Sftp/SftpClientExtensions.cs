@@ -17,13 +17,11 @@ namespace Renci.SshNet.Sftp
             var files = new List<SftpFile>();
             foreach (var file in value.ListDirectory(directory))
             {
-                // ListDirectory's entries are cast to SftpFile to reach IsRegularFile.
-                SftpFile f = (SftpFile)file;
-                if (f.IsRegularFile)
+                if (file.IsRegularFile)
                 {
-                    if (regEx.IsMatch(f.Name))
+                    if (regEx.IsMatch(file.Name))
                     {
-                        files.Add(f);
+                        files.Add(file);
                     }
                 }
             }
