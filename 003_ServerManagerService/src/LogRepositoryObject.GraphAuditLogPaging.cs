@@ -312,17 +312,17 @@ using ServerManagerWindowsLibrary.LogRepository;
                 // The window is anchored to local midnight today, so pages shift when the local
                 // date changes.
                 nowDate = new DateTime(nowDate.Year, nowDate.Month, nowDate.Day);
-                long latestTicks = nowDate.Ticks + 864000000000 - 1;
+                long latestTicks = nowDate.Ticks + TimeSpan.TicksPerDay - 1;
                 // This window covers XPerPage whole days ending tonight. With XPerPage = 7, page 1
                 // runs from six days before today at 00:00 to today at 23:59:59.9999999.
-                long earliestTicks = latestTicks + 1 - d.XPerPage * 864000000000;
+                long earliestTicks = latestTicks + 1 - d.XPerPage * TimeSpan.TicksPerDay;
                 // Each page after the first shifts the window back by XPerPage days, so page 3
                 // with XPerPage = 7 ends 14 days before tonight. MoveToPage values 0 and 1 both
                 // give the current window.
                 for (int i = 1; i < d.MoveToPage; i++)
                 {
-                    earliestTicks = earliestTicks - d.XPerPage * 864000000000;
-                    latestTicks = latestTicks - d.XPerPage * 864000000000;
+                    earliestTicks = earliestTicks - d.XPerPage * TimeSpan.TicksPerDay;
+                    latestTicks = latestTicks - d.XPerPage * TimeSpan.TicksPerDay;
                 }
 
                 latestDT = new DateTime(latestTicks);
@@ -423,7 +423,7 @@ using ServerManagerWindowsLibrary.LogRepository;
                     {
                         nowDate = DateTime.Now;
                         nowDate = new DateTime(nowDate.Year, nowDate.Month, nowDate.Day);
-                        latestTicks = nowDate.Ticks + 864000000000 - 1;
+                        latestTicks = nowDate.Ticks + TimeSpan.TicksPerDay - 1;
                         TimeSpan spanForBG = new TimeSpan(latestTicks - oldestTimeStamp.Ticks);
 
                         // The page count is the ceiling of the days covered divided by XPerPage.
