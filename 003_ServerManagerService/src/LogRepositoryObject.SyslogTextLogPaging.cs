@@ -19,8 +19,8 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
 	{
 		// With no severity box ticked, every entry passes the severity test and paging restarts
 		// from the newest page.
-		bool showAll = d.ShowInfo || d.ShowWarning || d.ShowCritical;
-		if( !showAll )
+		bool filterFlags = d.ShowInfo || d.ShowWarning || d.ShowCritical;
+		if( !filterFlags )
 		{
 			// The start date is cleared so that a later call does not recompute the page from it.
 			d.StartDate = default( DateTime );
@@ -95,7 +95,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
 						// Each severity group admits only its own priorities. Debug and
 						// Informational count as info; Notice and Warning count as warning; Alert,
 						// Critical, Emergency and Error count as critical.
-						if( !showAll ||
+						if( !filterFlags ||
 							( d.ShowInfo &&
 							( Priority.Debug == entry.Priority ||
 							  Priority.Informational == entry.Priority )
@@ -296,7 +296,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
 		int currentPosition = 1;
 		var clear = true;
 		var filteredCount = 0;
-		int outFilteredTotal = 0;
+		int totalCount = 0;
 		List<TextLogEntry> entries;
 		using( IRepositoryTextLog repo = TextLogRepositoryFactory.Create( host.Name, log, dataProvider, this, cts.Token ) )
 		{
@@ -324,7 +324,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
 					{
 						FireCommandProgress( s, Level.Information, string.Format( "{0}  {1}: {2}", Resources.QUERYING, Resources.SINCE, d.StartDate ), 0 );
 					}
-					entries = repo.GetRange( toDT, d.XPerPage, out currentPosition, out outFilteredTotal );
+					entries = repo.GetRange( toDT, d.XPerPage, out currentPosition, out totalCount );
 				}
 				else
 				{
@@ -333,7 +333,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
 					{
 						FireCommandProgress( s, Level.Information, string.Format( "{0}  {1}: {2} - {3}", Resources.QUERYING, Resources.RANGE, currentPosition, currentPosition + d.XPerPage - 1 ), 0 );
 					}
-					entries = repo.GetRange( d.MoveToPage, d.XPerPage, out outFilteredTotal );
+					entries = repo.GetRange( d.MoveToPage, d.XPerPage, out totalCount );
 				}
 			}
 			finally
@@ -382,17 +382,17 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
 		var newPosition = currentPosition + totalRead;
 		if( verbose )
 		{
-			FireCommandProgress( s, Level.Information, string.Format( "{0}  {1}: {2} - {3}  {4}: {5}  {6}: {7}", Resources.READ_COMPLETE, Resources.RANGE, currentPosition, newPosition, Resources.COUNT, itemsToAdd.Count, Resources.TOTAL_COUNT, outFilteredTotal ), 0 );
+			FireCommandProgress( s, Level.Information, string.Format( "{0}  {1}: {2} - {3}  {4}: {5}  {6}: {7}", Resources.READ_COMPLETE, Resources.RANGE, currentPosition, newPosition, Resources.COUNT, itemsToAdd.Count, Resources.TOTAL_COUNT, totalCount ), 0 );
 		}
 
 		response.State = LogReaderStates.Eof;
 		response.LatestPosition = currentPosition;
 		// Clamped so the oldest position never goes past the total entry count reported by the
 		// repository.
-		response.OldestPosition = Math.Min( newPosition, outFilteredTotal );
+		response.OldestPosition = Math.Min( newPosition, totalCount );
 		response.Clear = clear;
 		response.AutoAdvance = d.AutoAdvance;
-		response.TotalEntryCount = outFilteredTotal;
+		response.TotalEntryCount = totalCount;
 		response.FilteredCount = filteredCount;
 	}
 
