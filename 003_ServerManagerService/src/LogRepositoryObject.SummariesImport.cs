@@ -123,7 +123,7 @@ using XPlatformWindowsShared;
         {
             // The id is narrowed to a byte before the enum cast, so only its low eight bits select
             // the date range.
-            var with = (DateRangeTypes)(byte)dateRangeId;
+            var dateRange = (DateRangeTypes)(byte)dateRangeId;
             
             var db = DataProvidersObject.Instance.Get(model.DataProviderId);
 
@@ -135,7 +135,7 @@ using XPlatformWindowsShared;
 
             using (IRepositoryEventLog r = EventLogRepositoryFactory.Create(model.Host, model.Log, db, this, cts.Token))
             {
-                DateCriteriaModel drm = new DateCriteriaModel { Value = with };
+                DateCriteriaModel drm = new DateCriteriaModel { Value = dateRange };
                 // The range is resolved against local time now, and only the top 10 events within
                 // it are returned.
                 drm.UpdateTimes(DateTime.Now);
@@ -397,7 +397,7 @@ using XPlatformWindowsShared;
         private void ReadEntriesPerPage(Sender s, DataProviderModel dataProvider, HostModel host, string log, EventLogMonitorBaseItemModel itemModel, EventLogReaderParams d, BaseReadResponse response, bool verbose, List<CBEventLogEntry> itemsToAdd)
         {
             int count = 0;
-            int idx = 0;
+            int filteredCount = 0;
             int position = 1;
             bool clear = true;
             int totalCount = 0;
@@ -493,11 +493,11 @@ using XPlatformWindowsShared;
                     }
                 }
 
-                // idx counts entries read but rejected by the level or custom filter, and is
-                // reported as FilteredCount.
+                // filteredCount counts entries read but rejected by the level or custom filter,
+                // and is reported as FilteredCount.
                 if (isAdded == false)
                 {
-                    idx++;
+                    filteredCount++;
                 }
 
                 count++;
@@ -534,7 +534,7 @@ using XPlatformWindowsShared;
             response.Clear = clear;
             response.AutoAdvance = d.AutoAdvance;
             response.TotalEntryCount = totalCount;
-            response.FilteredCount = idx;
+            response.FilteredCount = filteredCount;
         }
 
         private EventLogRepositoryReadResponse ReadEventLogDaysPerPage(Sender s, DataProviderModel dataProvider, HostModel host, string log, EventLogMonitorBaseItemModel itemModel, EventLogReaderParams d, bool verbose)
