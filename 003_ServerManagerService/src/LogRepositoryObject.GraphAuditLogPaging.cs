@@ -179,7 +179,7 @@ using ServerManagerWindowsLibrary.LogRepository;
 
             // Filter the entries
             FilterExecuter<GraphAuditLogEntry> filterExecuter = new FilterExecuter<GraphAuditLogEntry>(d.FilterModel);
-            int numOfEntriesMoved = 0;
+            int filteredCount = 0;
             foreach (GraphAuditLogEntry logEntry in retrievedEntries)
             {
                 // Once the shared list is full, the remaining retrieved entries are neither
@@ -216,9 +216,9 @@ using ServerManagerWindowsLibrary.LogRepository;
 
                 if (!isValid)
                 {
-                    // Entries rejected by either the severity check or the filter count as moved,
-                    // and this becomes FilteredCount.
-                    ++numOfEntriesMoved;
+                    // Entries rejected by either the severity check or the filter are counted, and
+                    // this becomes FilteredCount.
+                    ++filteredCount;
                 }
 
                 ++index;
@@ -251,7 +251,7 @@ using ServerManagerWindowsLibrary.LogRepository;
             response.Clear = clear;
             response.AutoAdvance = d.AutoAdvance;
             response.TotalEntryCount = numOfEntriesInRepository;
-            response.FilteredCount = numOfEntriesMoved;
+            response.FilteredCount = filteredCount;
         }
 
         private GraphAuditLogRepositoryReadResponse ReadGraphAuditLogDaysPerPage(Sender s, DataProviderModel dataProvider, HostModel host, string log, GraphAuditLogMonitorBaseItemModel itemModel, GraphAuditLogReaderParams d, bool verbose)
@@ -302,7 +302,7 @@ using ServerManagerWindowsLibrary.LogRepository;
 
             List<GraphAuditLogEntry> list = new List<GraphAuditLogEntry>();
 
-            int numOfEntriesMoved = 0;
+            int filteredCount = 0;
             // The loop repeats only when AutoAdvance returns true. Otherwise it returns after the
             // first pass even when the list is empty. Cancellation ends it and the method returns
             // null, which the callers check for.
@@ -392,7 +392,7 @@ using ServerManagerWindowsLibrary.LogRepository;
 
                             if (!isValid)
                             {
-                                ++numOfEntriesMoved;
+                                ++filteredCount;
                             }
 
                             entry = repository.GetNext();
@@ -452,7 +452,7 @@ using ServerManagerWindowsLibrary.LogRepository;
                     // This count is the number of entries read in this day window, not the
                     // repository total.
                     response.TotalEntryCount = index;
-                    response.FilteredCount = numOfEntriesMoved;
+                    response.FilteredCount = filteredCount;
 
                     return list;
                 }
