@@ -29,7 +29,7 @@
          int latestPosition = 1;
          bool clear = true;
          int totalCount = 0;
-         List<SnmpTrapEntry> results0;
+         List<SnmpTrapEntry> results;
          using (var repository = SnmpTrapRepositoryFactory.Create(host.Name, dataProvider, this, cts.Token))
          {
             if (verbose)
@@ -51,7 +51,7 @@
                      FireCommandProgress(s, Level.Verbose, string.Format("{0}  {1}: {2}", Resources.QUERYING, Resources.SINCE, d.StartDate));
                   }
 
-                  results0 = repository.GetRange(startDateEnd, d.XPerPage, out latestPosition, out totalCount);
+                  results = repository.GetRange(startDateEnd, d.XPerPage, out latestPosition, out totalCount);
                }
                else
                {
@@ -60,7 +60,7 @@
                   {
                      FireCommandProgress(s, Level.Verbose, string.Format("{0}  {1}: {2} - {3}", Resources.QUERYING, Resources.RANGE, latestPosition, latestPosition + d.XPerPage - 1));
                   }
-                  results0 = repository.GetRange(d.MoveToPage, d.XPerPage, out totalCount);
+                  results = repository.GetRange(d.MoveToPage, d.XPerPage, out totalCount);
                }
             }
             finally
@@ -74,7 +74,7 @@
          int filteredCount = 0;
          var fs = new FilterExecuter<SnmpTrapEntry>(d.FilterModel);
 
-         foreach (var result in results0)
+         foreach (var result in results)
          {
             // Stops scanning once the page is full. Entries left unscanned count neither as read
             // nor as filtered.
@@ -256,8 +256,8 @@
                {
                   now = DateTime.Now;
                   now = new DateTime(now.Year, now.Month, now.Day, 0, 0, 0);
-                  long oldestTicks = now.Ticks + TimeSpan.TicksPerDay - 1;
-                  TimeSpan days = new TimeSpan(oldestTicks - oldestEventDt.Ticks);
+                  long latestTicks = now.Ticks + TimeSpan.TicksPerDay - 1;
+                  TimeSpan days = new TimeSpan(latestTicks - oldestEventDt.Ticks);
                   int rem;
                   // This is ceiling division of the inclusive day span by days per page. For
                   // example, 21 days at 7 per page gives 3 pages, and 22 days gives 4.
@@ -360,7 +360,7 @@
          int latestPosition = 1;
          bool clear = true;
          int totalCount = 0;
-         List<DataRowEntry> results0;
+         List<DataRowEntry> results;
 
          if (!d.ShowInfo && !d.ShowWarning && !d.ShowCritical)
          {
@@ -396,7 +396,7 @@
                      FireCommandProgress(s, Level.Verbose, string.Format("{0}  {1}: {2}", Resources.QUERYING, Resources.SINCE, d.StartDate));
                   }
 
-                  results0 = repository.GetRange(startDateEnd, d.XPerPage, out latestPosition, out totalCount);
+                  results = repository.GetRange(startDateEnd, d.XPerPage, out latestPosition, out totalCount);
                }
                else
                {
@@ -405,7 +405,7 @@
                   {
                      FireCommandProgress(s, Level.Verbose, string.Format("{0}  {1}: {2} - {3}", Resources.QUERYING, Resources.RANGE, latestPosition, latestPosition + d.XPerPage - 1));
                   }
-                  results0 = repository.GetRange(d.MoveToPage, d.XPerPage, out totalCount);
+                  results = repository.GetRange(d.MoveToPage, d.XPerPage, out totalCount);
                }
             }
             finally
@@ -419,7 +419,7 @@
          int filteredCount = 0;
          var fs = new FilterExecuter<DataRowEntry>(d.FilterModel);
 
-         foreach (var result in results0)
+         foreach (var result in results)
          {
             // Stops once the page is full, including across auto-advance calls that share
             // itemsToAdd. Entries left unscanned are not counted.
