@@ -40,8 +40,8 @@ using XPlatformShared.Protocols.Roap;
 
             List<DataRowEntry> entries = new List<DataRowEntry>();
 
-            DateTime dat;
-            DateTime dat2;
+            DateTime latestDT;
+            DateTime oldestDT;
             bool clear;
             int count;
             int x;
@@ -70,8 +70,8 @@ using XPlatformShared.Protocols.Roap;
                     latest = latest - (d.XPerPage * TimeSpan.TicksPerDay);
                 }
 
-                dat = new DateTime(latest);
-                dat2 = new DateTime(oldest);
+                latestDT = new DateTime(latest);
+                oldestDT = new DateTime(oldest);
                 clear = true;
                 count = ZERO;
 
@@ -83,12 +83,12 @@ using XPlatformShared.Protocols.Roap;
                     }
 
                     // Open can take time, especially for MySql when doing remote network access
-                    repLog.Open(dat2, dat);
+                    repLog.Open(oldestDT, latestDT);
                     try
                     {
                         if (verbose)
                         {
-                            FireCommandProgress(s, Level.ROAP_INFO, Resources.QUERYING + Constants.TWO_SPACE + Resources.RANGE + Constants.COLON_SPACE + dat2.ToShortDisplayString() + Constants.SPACED_HYPHEN + dat.ToShortDisplayString(), ZERO);
+                            FireCommandProgress(s, Level.ROAP_INFO, Resources.QUERYING + Constants.TWO_SPACE + Resources.RANGE + Constants.COLON_SPACE + oldestDT.ToShortDisplayString() + Constants.SPACED_HYPHEN + latestDT.ToShortDisplayString(), ZERO);
                         }
 
                         DataRowEntry de = repLog.GetNext();
@@ -107,14 +107,14 @@ using XPlatformShared.Protocols.Roap;
                             }
 
                             bool found = false;
-                            Level cbEventLevel = de.Level;
+                            Level level = de.Level;
                             // ShowInfo also admits debug and verbose entries, and ShowCritical
                             // also admits errors. With no severity flag set, every entry passes
                             // this check and only FilterModel can exclude it.
                             if (!isFilter ||
-                                (d.ShowInfo && (cbEventLevel == Level.ROAP_DEBUG || cbEventLevel == Level.ROAP_VERBOSE || cbEventLevel == Level.ROAP_INFO)) ||
-                                (d.ShowWarning && cbEventLevel == Level.ROAP_WARNING) ||
-                                ((d.ShowCritical && (cbEventLevel == Level.ROAP_CRITICAL_AUDIT || cbEventLevel == Level.ROAP_ERROR))))
+                                (d.ShowInfo && (level == Level.ROAP_DEBUG || level == Level.ROAP_VERBOSE || level == Level.ROAP_INFO)) ||
+                                (d.ShowWarning && level == Level.ROAP_WARNING) ||
+                                ((d.ShowCritical && (level == Level.ROAP_CRITICAL_AUDIT || level == Level.ROAP_ERROR))))
                             {
                                 // With no FilterModel every entry that passes the severity check
                                 // is kept; otherwise the filter must also match.
@@ -153,10 +153,10 @@ using XPlatformShared.Protocols.Roap;
                         continue;
                     }
 
-                    DateTime ddd = repLog.GetOldestDateTime();
+                    DateTime oldestEntry = repLog.GetOldestDateTime();
                     double totalPages;
                     // Zero ticks means no oldest date is available, so a single page is reported.
-                    if (ddd.Ticks == ZERO)
+                    if (oldestEntry.Ticks == ZERO)
                     {
                         totalPages = ONE;
                     }
@@ -165,7 +165,7 @@ using XPlatformShared.Protocols.Roap;
                         today = DateTime.Now;
                         today = new DateTime(today.Year, today.Month, today.Day, 0, 0, 0);
                         long l = today.Ticks + TimeSpan.TicksPerDay - 1;
-                        TimeSpan ts = new TimeSpan(l - ddd.Ticks);
+                        TimeSpan ts = new TimeSpan(l - oldestEntry.Ticks);
                         // Page count is days spanned by the oldest stored entry divided by
                         // XPerPage, rounded up. Example: oldest entry 10 days back (ts.Days 9, so
                         // 10 days) with XPerPage 7 gives 10/7 = 1 plus 1 for the remainder, so 2
@@ -184,8 +184,8 @@ using XPlatformShared.Protocols.Roap;
                     }
 
                     response.State = LogReaderStates.ReadComplete;
-                    response.PageLatestDT = dat;
-                    response.PageOldestDT = dat2;
+                    response.PageLatestDT = latestDT;
+                    response.PageOldestDT = oldestDT;
                     // The ushort casts wrap silently for page counts above 65535, which a small
                     // XPerPage over a long history could reach.
                     response.CurrentPage = (ushort)d.MoveToPage;
@@ -206,7 +206,7 @@ using XPlatformShared.Protocols.Roap;
         private DataTableEx CreateDataTableFromEntries(MonitorModel mm, ColumnsModel columnsModel, List<DataRowEntry> entries)
         {
             Dictionary<string, ColumnModel> kvps = new Dictionary<string, ColumnModel>();
-            bool imported = false;
+            bool timeColumnAdded = false;
             // The time column is placed right after the level column when one exists; otherwise it
             // goes after the flag column at the end.
             foreach (ColumnModel cm in columnsModel.Columns.Items)
@@ -215,13 +215,13 @@ using XPlatformShared.Protocols.Roap;
                 if (cm.Key == Constants.LEVEL)
                 {
                     AddColumn(kvps, Constants.TIME, DataTableDataTypes.DateTime);
-                    imported = true;
+                    timeColumnAdded = true;
                 }
             }
 
             AddColumn(kvps, Constants.FLAG, DataTableDataTypes.Flag);
 
-            if (!imported)
+            if (!timeColumnAdded)
             {
                 AddColumn(kvps, Constants.TIME, DataTableDataTypes.DateTime);
             }
@@ -281,8 +281,8 @@ using XPlatformShared.Protocols.Roap;
                     latest = latest - (d.XPerPage * TimeSpan.TicksPerDay);
                 }
 
-                DateTime dat = new DateTime(latest);
-                DateTime dat2 = new DateTime(oldest);
+                DateTime latestDT = new DateTime(latest);
+                DateTime oldestDT = new DateTime(oldest);
                 bool clear = true;
                 int count = 0;
 
@@ -331,12 +331,12 @@ using XPlatformShared.Protocols.Roap;
                             break;
                     }
 
-                    repLog.Open(dat2, dat);
+                    repLog.Open(oldestDT, latestDT);
                     try
                     {
                         if (verbose)
                         {
-                            FireCommandProgress(s, Level.ROAP_INFO, Resources.QUERYING + Constants.TWO_SPACE + Resources.RANGE + Constants.COLON_SPACE + dat2.ToShortDisplayString() + Constants.SPACED_HYPHEN + dat.ToShortDisplayString(), ZERO);
+                            FireCommandProgress(s, Level.ROAP_INFO, Resources.QUERYING + Constants.TWO_SPACE + Resources.RANGE + Constants.COLON_SPACE + oldestDT.ToShortDisplayString() + Constants.SPACED_HYPHEN + latestDT.ToShortDisplayString(), ZERO);
                         }
 
                         HashCheckEntry entry = repLog.GetNext();
@@ -370,9 +370,9 @@ using XPlatformShared.Protocols.Roap;
                         continue;
                     }
 
-                    DateTime ddd = repLog.GetOldestDateTime();
+                    DateTime oldestEntry = repLog.GetOldestDateTime();
                     int totalPages;
-                    if (ddd.Ticks == ZERO)
+                    if (oldestEntry.Ticks == ZERO)
                     {
                         totalPages = ONE;
                     }
@@ -381,7 +381,7 @@ using XPlatformShared.Protocols.Roap;
                         today = DateTime.Now;
                         today = new DateTime(today.Year, today.Month, today.Day, 0, 0, 0);
                         long l = today.Ticks + TimeSpan.TicksPerDay - 1;
-                        TimeSpan ts = new TimeSpan(l - ddd.Ticks);
+                        TimeSpan ts = new TimeSpan(l - oldestEntry.Ticks);
                         // This uses the same rounded-up page count as the monitor read; it is an
                         // int here, so the ushort cast below wraps the same way above 65535.
                         totalPages = ((ts.Days + 1) / d.XPerPage) + ((ts.Days + 1) % d.XPerPage == ZERO ? ZERO : ONE);
@@ -394,8 +394,8 @@ using XPlatformShared.Protocols.Roap;
                     }
 
                     response.State = LogReaderStates.ReadComplete;
-                    response.PageLatestDT = dat;
-                    response.PageOldestDT = dat2;
+                    response.PageLatestDT = latestDT;
+                    response.PageOldestDT = oldestDT;
                     response.CurrentPage = (ushort)d.MoveToPage;
                     response.TotalPages = (ushort)totalPages;
                     response.Clear = clear;
@@ -453,11 +453,11 @@ using XPlatformShared.Protocols.Roap;
                     // entry 20 days back (21 days) with XPerPage 7 gives page 3. Because it only
                     // moves when MoveToPage is smaller, repeated passes move further back each
                     // time and eventually stop.
-                    int daysBack = (ts.Days + d.XPerPage) / d.XPerPage;
+                    int lastEntryPage = (ts.Days + d.XPerPage) / d.XPerPage;
 
-                    if (d.MoveToPage < daysBack)
+                    if (d.MoveToPage < lastEntryPage)
                     {
-                        d.MoveToPage = daysBack;
+                        d.MoveToPage = lastEntryPage;
                         if (verbose)
                         {
                             FireCommandProgress(sender, Level.ROAP_INFO, Resources.NO_ENTRIES_FOUND + Constants.TWO_SPACE + Resources.LOG_REPOSITORY_AUTO_ADVANCING, ZERO);
