@@ -350,11 +350,11 @@ using XPlatformShared.Protocols.Roap;
 					{
 						// Audit line recorded with the cleared result: the previous state, the
 						// time, and the user who cleared it.
-						var duplicate = new Dictionary<string, object>();
-						duplicate.Add(Resources.STATE, stateDat.SResultModel.State);
-						duplicate.Add(Resources.TIME, DateTime.Now);
-						duplicate.Add(Resources.USER, s.Session.UserName);
-						string line = duplicate.ToLine();
+						var kvps = new Dictionary<string, object>();
+						kvps.Add(Resources.STATE, stateDat.SResultModel.State);
+						kvps.Add(Resources.TIME, DateTime.Now);
+						kvps.Add(Resources.USER, s.Session.UserName);
+						string line = kvps.ToLine();
 
 						SResultModel resultModel = stateDat.ClearAlertState($"{Resources.CLEAR_ALERT_USER_SUCCESS}  {line}");
 						var monitor = MonitorFactory.Create(hostModel, templateModel, DateTime.Now, this);
@@ -406,11 +406,11 @@ using XPlatformShared.Protocols.Roap;
 					{
 						if (stateDat is BaseCollectionMonitorStateDat collectionsStateDat)
 						{
-							var duplicate = new Dictionary<string, object>();
-							duplicate.Add(Resources.STATE, stateDat.SResultModel.State);
-							duplicate.Add(Resources.TIME, DateTime.Now);
-							duplicate.Add(Resources.USER, s.Session.UserName);
-							string line = duplicate.ToLine();
+							var kvps = new Dictionary<string, object>();
+							kvps.Add(Resources.STATE, stateDat.SResultModel.State);
+							kvps.Add(Resources.TIME, DateTime.Now);
+							kvps.Add(Resources.USER, s.Session.UserName);
+							string line = kvps.ToLine();
 							SResultModel resultModel = collectionsStateDat.ClearAlertState(key, subKey, $"{Resources.CLEAR_ALERT_USER_SUCCESS}  {line}");
 							// A null result means the item had nothing to clear, and then no
 							// history entry or UI update is produced.
@@ -448,11 +448,11 @@ using XPlatformShared.Protocols.Roap;
 			var stateDat = monitor.State as BaseMonitorStateDat;
 			if (stateDat != null)
 			{
-				var duplicate = new Dictionary<string, object>();
-				duplicate.Add(Resources.STATE, stateDat.SResultModel.State);
-				duplicate.Add(Resources.STATUS_LAST_TRIGGERED_AT, triggerTime);
-				duplicate.Add(Resources.TIME, DateTime.Now);
-				string line = duplicate.ToLine();
+				var kvps = new Dictionary<string, object>();
+				kvps.Add(Resources.STATE, stateDat.SResultModel.State);
+				kvps.Add(Resources.STATUS_LAST_TRIGGERED_AT, triggerTime);
+				kvps.Add(Resources.TIME, DateTime.Now);
+				string line = kvps.ToLine();
 				SResultModel resultModel = stateDat.ClearAlertState($"{Resources.CLEAR_ALERT_AUTO_SUCCESS}  {line}");
 				if (resultModel != null)
 				{
@@ -470,11 +470,11 @@ using XPlatformShared.Protocols.Roap;
 			var stateDat = monitor.State as BaseCollectionMonitorStateDat;
 			if (stateDat != null)
 			{
-				var duplicate = new Dictionary<string, object>();
-				duplicate.Add(Resources.STATE, stateDat.SResultModel.State);
-				duplicate.Add(Resources.STATUS_LAST_TRIGGERED_AT, triggerTime);
-				duplicate.Add(Resources.TIME, DateTime.Now);
-				string line = duplicate.ToLine();
+				var kvps = new Dictionary<string, object>();
+				kvps.Add(Resources.STATE, stateDat.SResultModel.State);
+				kvps.Add(Resources.STATUS_LAST_TRIGGERED_AT, triggerTime);
+				kvps.Add(Resources.TIME, DateTime.Now);
+				string line = kvps.ToLine();
 				SResultModel resultModel = stateDat.ClearAlertState(key, subKey, $"{Resources.CLEAR_ALERT_AUTO_SUCCESS}  {line}");
 				if (resultModel != null)
 				{
@@ -557,12 +557,12 @@ using XPlatformShared.Protocols.Roap;
 			var s = (Sender)sender;
 			var hostModel = this.GetHostModel(keyIds[0]);
 			var templateModel = this.GetTemplateModel(keyIds[1]);
-			string s2 = Resources.HISTORY_READING;
-			var duplicate = new Dictionary<string, object>();
-			duplicate.Add(Resources.HOST, hostModel);
-			duplicate.Add(Resources.TEMPLATE, templateModel);
-			s2 = s2.AppendKvps(duplicate);
-			string format = $"{s2} {readerParams}";
+			string message = Resources.HISTORY_READING;
+			var kvps = new Dictionary<string, object>();
+			kvps.Add(Resources.HOST, hostModel);
+			kvps.Add(Resources.TEMPLATE, templateModel);
+			message = message.AppendKvps(kvps);
+			string format = $"{message} {readerParams}";
 			
 			Log(sender, Level.Information, format);
 			// Only XEntriesPerPage is served. Any unlisted page type returns null.
@@ -679,7 +679,7 @@ using XPlatformShared.Protocols.Roap;
 				{
 					break;
 				}
-				bool br7 = false;
+				bool added = false;
 				var level = srm.State.ToLevel();
 				// Level-to-filter mapping: Critical covers Critical and Emergent, Info covers
 				// Information and Debug, and Debug covers None and Alert.
@@ -688,14 +688,14 @@ using XPlatformShared.Protocols.Roap;
 					if (d.FilterModel == null)
 					{
 						itemsToAdd.Add(srm);
-						br7 = true;
+						added = true;
 					}
 					else
 					{
 						throw new NotImplementedException();
 					}
 				}
-				if (!br7)
+				if (!added)
 				{
 					entriesFiltered++;
 				}
