@@ -202,43 +202,43 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
 
                     var tasks = new List<Task>();
 
-                    foreach (var s1 in eventLogIndex.Index)
+                    foreach (var hostLogs in eventLogIndex.Index)
                     {
-                        foreach (var log in s1.Value)
+                        foreach (var log in hostLogs.Value)
                         {
-                            tasks.Add(DeleteLogAsync(sender, new LogRepositoryLogModel(dataProviderId, LogTypes.Event, s1.Key, log)));
+                            tasks.Add(DeleteLogAsync(sender, new LogRepositoryLogModel(dataProviderId, LogTypes.Event, hostLogs.Key, log)));
                         }
                     }
 
-                    foreach (var s2 in syslogIndex.Index)
+                    foreach (var hostLogs in syslogIndex.Index)
                     {
-                        foreach (var log in s2.Value)
+                        foreach (var log in hostLogs.Value)
                         {
-                            tasks.Add(DeleteLogAsync(sender, new LogRepositoryLogModel(dataProviderId, LogTypes.Syslog, s2.Key, log)));
+                            tasks.Add(DeleteLogAsync(sender, new LogRepositoryLogModel(dataProviderId, LogTypes.Syslog, hostLogs.Key, log)));
                         }
                     }
 
-                    foreach (var s3 in textLogIndex.Index)
+                    foreach (var hostLogs in textLogIndex.Index)
                     {
-                        foreach (var log in s3.Value)
+                        foreach (var log in hostLogs.Value)
                         {
-                            tasks.Add(DeleteLogAsync(sender, new LogRepositoryLogModel(dataProviderId, LogTypes.Text, s3.Key, log)));
+                            tasks.Add(DeleteLogAsync(sender, new LogRepositoryLogModel(dataProviderId, LogTypes.Text, hostLogs.Key, log)));
                         }
                     }
 
-                    foreach (var s4 in graphAuditLogIndex.Index)
+                    foreach (var hostLogs in graphAuditLogIndex.Index)
                     {
-                        foreach (var log in s4.Value)
+                        foreach (var log in hostLogs.Value)
                         {
-                            tasks.Add(DeleteLogAsync(sender, new LogRepositoryLogModel(dataProviderId, LogTypes.GraphAudit, s4.Key, log)));
+                            tasks.Add(DeleteLogAsync(sender, new LogRepositoryLogModel(dataProviderId, LogTypes.GraphAudit, hostLogs.Key, log)));
                         }
                     }
 
-                    foreach (var s6 in snmpTrapLogIndex.Index)
+                    foreach (var hostLogs in snmpTrapLogIndex.Index)
                     {
-                        foreach (var log in s6.Value)
+                        foreach (var log in hostLogs.Value)
                         {
-                            tasks.Add(DeleteLogAsync(sender, new LogRepositoryLogModel(dataProviderId, LogTypes.SnmpTrap, s6.Key, log)));
+                            tasks.Add(DeleteLogAsync(sender, new LogRepositoryLogModel(dataProviderId, LogTypes.SnmpTrap, hostLogs.Key, log)));
                         }
                     }
 
