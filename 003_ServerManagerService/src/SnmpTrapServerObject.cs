@@ -212,17 +212,17 @@ public class SnmpTrapServerObject : ObjectImplementationBase, SM.ISnmpTrapServer
 		lock (this.subscriptions)
 		{
 			// Subscriptions must be unique or ObjectImplementationBase::FireEvent will bomb out
-			SubsriptionData subsubsrciptionData;
+			SubsriptionData subscriptionData;
 			// A repeated id keeps its original session and filter and only has its host replaced.
 			if (!this.subscriptions.ContainsKey(subscriptionId))
 			{
-				subsubsrciptionData = new SubsriptionData
+				subscriptionData = new SubsriptionData
 				{
 					subscriptionId = subscriptionId,
 					session = session
 				};
 
-				this.subscriptions.Add(subscriptionId, subsubsrciptionData);
+				this.subscriptions.Add(subscriptionId, subscriptionData);
 
 				List<uint> sessionSubscriptionKeys;
 				if (this.sessionSubscriptionKeys.ContainsKey(session))
@@ -236,9 +236,9 @@ public class SnmpTrapServerObject : ObjectImplementationBase, SM.ISnmpTrapServer
 					sessionSubscriptionKeys.Add(subscriptionId);
 			}
 			else
-				subsubsrciptionData = this.subscriptions[subscriptionId];
+				subscriptionData = this.subscriptions[subscriptionId];
 
-			subsubsrciptionData.host = hostModel;
+			subscriptionData.host = hostModel;
 			Log(sender, Level.Information, SM.Resources.SNMP_TRAP_SERVER_SUBSCRIBED + "  " + SM.Resources.HOST + ": " + host);
 		}
 	}
