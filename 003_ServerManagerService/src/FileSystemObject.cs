@@ -222,7 +222,7 @@ using ServerManagerWindowsLibrary;
 
       Roap.Sender roapSender = sender as Roap.Sender;
       HostModel hostModel = HostsObject.Instance.Get(hostId, true);
-      string mask_ = null;
+      string currentLine = null;
 
       FireCommandProgress(roapSender, XPlatformShared.Level.DEBUG,
         string.Format("{0}  {1}: {2}  {3}: {4}", Resources.MASK_TEST, Resources.HOST, hostModel,
@@ -243,7 +243,7 @@ using ServerManagerWindowsLibrary;
         using (FileSystemService fsService = new FileSystemService(hostModel, cts)) {
 
           using (StreamReader reader = await fsService.OpenAsync(path, model.Unicode)) {
-            int files = 0;
+            int entryCount = 0;
             if (reader.BaseStream.Length == 0) {
               throw new Exception(Resources.TEXT_LOG_ERROR_EMPTY_FILE);
             }
@@ -252,12 +252,12 @@ using ServerManagerWindowsLibrary;
             }
             if (!model.DelimitLines) {
               while (!reader.EndOfStream && reader.BaseStream.Position < MAX_TEST_LENGTH) {
-                mask_ = reader.ReadLine();
-                if (mask_ == null) {
+                currentLine = reader.ReadLine();
+                if (currentLine == null) {
                   break;
                 }
-                FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, mask_, 0);
-                if (++files >= MAX_ENTRIES) {
+                FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, currentLine, 0);
+                if (++entryCount >= MAX_ENTRIES) {
                   break;
                 }
               }
@@ -275,62 +275,62 @@ using ServerManagerWindowsLibrary;
                   }
 
                   while (!reader.EndOfStream && reader.BaseStream.Position < MAX_TEST_LENGTH) {
-                    mask_ = reader.ReadLine();
+                    currentLine = reader.ReadLine();
 
                     if (firstLine) {
                       firstLine = false;
-                      if (!String.IsNullOrEmpty(mask_)) {
-                        sb.AppendLine(mask_);
+                      if (!String.IsNullOrEmpty(currentLine)) {
+                        sb.AppendLine(currentLine);
                       }
                       continue;
                     }
 
                     if (model.Delimiter == string.Empty) {
-                      if (mask_ == string.Empty) {
+                      if (currentLine == string.Empty) {
                         FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, sb.ToString(), 0);
                         sb.Length = 0;
-                        if (++files >= MAX_ENTRIES) {
+                        if (++entryCount >= MAX_ENTRIES) {
                           break;
                         }
                       }
                     } else if (model.UseRegEx) {
-                      if (Regex.IsMatch(mask_, model.Delimiter)) {
+                      if (Regex.IsMatch(currentLine, model.Delimiter)) {
                         FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, sb.ToString(), 0);
                         sb.Length = 0;
-                        if (++files >= MAX_ENTRIES) {
+                        if (++entryCount >= MAX_ENTRIES) {
                           break;
                         }
                       }
                     } else if (model.DelimiterType == DelimiterTypes.Service) {
-                      if (EntryPatternModel.IsNewLogEntry(serviceLogEntryPattern, mask_)) {
+                      if (EntryPatternModel.IsNewLogEntry(serviceLogEntryPattern, currentLine)) {
                         FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, sb.ToString(), 0);
                         sb.Length = 0;
-                        if (++files >= MAX_ENTRIES) {
+                        if (++entryCount >= MAX_ENTRIES) {
                           break;
                         }
                       }
-                    } else if (mask_.StartsWith(model.Delimiter)) {
+                    } else if (currentLine.StartsWith(model.Delimiter)) {
                       FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, sb.ToString(), 0);
                       sb.Length = 0;
-                      if (++files >= MAX_ENTRIES) {
+                      if (++entryCount >= MAX_ENTRIES) {
                         break;
                       }
                     }
-                    sb.AppendLine(mask_);
+                    sb.AppendLine(currentLine);
                   }
 
                   string text = sb.ToString();
                   if (!string.IsNullOrEmpty(text) && (text.Length < MAX_LINE_LENGTH)) {
                     FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, sb.ToString(), 0);
                     sb.Length = 0;
-                    files++;
+                    entryCount++;
                   }
                   break;
                 case DelimiterTypes.EndOfLine:
-                  string sb2 = null;
+                  string entryText = null;
 
                   while (!reader.EndOfStream && reader.BaseStream.Position < MAX_TEST_LENGTH) {
-                    if (files >= MAX_ENTRIES) {
+                    if (entryCount >= MAX_ENTRIES) {
                       break;
                     }
 
@@ -340,61 +340,61 @@ using ServerManagerWindowsLibrary;
                       while (ch != -1) {
                         char ch2 = (char)ch;
                         if (ch2 == '\n') {
-                          if (mask_ == null)
-                            mask_ = string.Empty;
+                          if (currentLine == null)
+                            currentLine = string.Empty;
 
-                          sb2 = mask_.Trim(new char[] { '\r' });
-                          FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, sb2, 0);
-                          files++;
-                          sb2 = null;
-                          mask_ = null;
-                          if (files >= MAX_ENTRIES) {
+                          entryText = currentLine.Trim(new char[] { '\r' });
+                          FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, entryText, 0);
+                          entryCount++;
+                          entryText = null;
+                          currentLine = null;
+                          if (entryCount >= MAX_ENTRIES) {
                             break;
                           }
                           ch = reader.Read();
                         } else {
-                          mask_ += ch2;
+                          currentLine += ch2;
                           ch = reader.Read();
                         }
                       }
                       continue;
                     }
 
-                    mask_ = reader.ReadLine();
-                    if (sb2 == null)
-                      sb2 = mask_;
+                    currentLine = reader.ReadLine();
+                    if (entryText == null)
+                      entryText = currentLine;
                     else
-                      sb2 += "\r\n" + mask_;
+                      entryText += "\r\n" + currentLine;
 
                     if (model.EndDelimiter == string.Empty) {
-                      if (mask_ == string.Empty) {
-                        FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, sb2, 0);
-                        sb2 = null;
-                        if (++files >= MAX_ENTRIES) {
+                      if (currentLine == string.Empty) {
+                        FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, entryText, 0);
+                        entryText = null;
+                        if (++entryCount >= MAX_ENTRIES) {
                           break;
                         }
                       }
                     } else if (model.UseRegEx) {
-                      if (Regex.IsMatch(mask_, model.EndDelimiter)) {
-                        FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, sb2, 0);
-                        sb2 = null;
-                        if (++files >= MAX_ENTRIES) {
+                      if (Regex.IsMatch(currentLine, model.EndDelimiter)) {
+                        FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, entryText, 0);
+                        entryText = null;
+                        if (++entryCount >= MAX_ENTRIES) {
                           break;
                         }
                       }
-                    } else if (mask_.EndsWith(model.EndDelimiter)) {
-                      FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, sb2, 0);
-                      sb2 = null;
-                      if (++files >= MAX_ENTRIES) {
+                    } else if (currentLine.EndsWith(model.EndDelimiter)) {
+                      FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, entryText, 0);
+                      entryText = null;
+                      if (++entryCount >= MAX_ENTRIES) {
                         break;
                       }
                     }
                   }
 
-                  if (!String.IsNullOrEmpty(sb2) && (sb2.Length < MAX_LINE_LENGTH)) {
-                    FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, sb2, 0);
-                    sb2 = null;
-                    files++;
+                  if (!String.IsNullOrEmpty(entryText) && (entryText.Length < MAX_LINE_LENGTH)) {
+                    FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, entryText, 0);
+                    entryText = null;
+                    entryCount++;
                   }
                   break;
                 case DelimiterTypes.EndOfFile:
@@ -407,7 +407,7 @@ using ServerManagerWindowsLibrary;
                   foreach (string line in lines) {
                     if (line.Length < MAX_LINE_LENGTH) {
                       FireCommandProgress(roapSender, XPlatformShared.Level.INFORMATION, line, 0);
-                      if (++files >= MAX_ENTRIES) {
+                      if (++entryCount >= MAX_ENTRIES) {
                         break;
                       }
                     }
@@ -415,9 +415,9 @@ using ServerManagerWindowsLibrary;
                   break;
               }
             }
-            if (files > 0) {
+            if (entryCount > 0) {
               FireCommandProgress(roapSender, XPlatformShared.Level.SUCCESS,
-                Resources.TEXT_LOG_READ.AppendKvp(Resources.COUNT, files), 0);
+                Resources.TEXT_LOG_READ.AppendKvp(Resources.COUNT, entryCount), 0);
             } else {
               throw new Exception(Resources.NO_ENTRIES_FOUND);
             }
