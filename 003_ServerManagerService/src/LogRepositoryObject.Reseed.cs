@@ -70,7 +70,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
         object sender,
         LogRepositoryLogModel model)
     {
-        var any = sender as Sender;
+        var s = sender as Sender;
 
         var dataProvider = DataProvidersObject.Instance.Get(model.DataProviderId, true);
         var host = HostsObject.Instance.Get(model.Host, true);
@@ -99,7 +99,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
             {ServerManagerLibrary.Resources.LOG, model.Log}
         });
 
-        FireCommandProgress(any, Level.Info, reseedingStatus, 0);
+        FireCommandProgress(s, Level.Info, reseedingStatus, 0);
         Log(sender, Level.Info, reseedingStatus);
         
         // stateDat
@@ -145,7 +145,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
         LogRepositoryLogModel model,
         LogRepositoryLogModel tempModel)
     {
-        var any = sender as Sender;
+        var s = sender as Sender;
 
         var templateItemModel = GetEventLogConsolidationTemplateItemModel(model);
 
@@ -205,7 +205,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
                     {ServerManagerLibrary.Resources.COUNT, totalCount}
                 });
 
-                FireCommandProgress(any, Level.Info, committingStatus, 0);
+                FireCommandProgress(s, Level.Info, committingStatus, 0);
                 Log(sender, Level.Info, committingStatus);
 
                 await tempLogR.AppendAsync(logEntries);
@@ -225,7 +225,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
                 {ServerManagerLibrary.Resources.COUNT, totalCount}
             });
         
-        FireCommandProgress(any, Level.Info, committingStatus1, 0);
+        FireCommandProgress(s, Level.Info, committingStatus1, 0);
         Log(sender, Level.Info, committingStatus1);
 
         // Appends the remainder left after the last full batch; when the total is an exact
@@ -283,7 +283,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
                     {ServerManagerLibrary.Resources.COUNT, totalCount}
                 });
 
-                FireCommandProgress(any, Level.Info, committingStatus, 0);
+                FireCommandProgress(s, Level.Info, committingStatus, 0);
                 Log(sender, Level.Info, committingStatus);
 
                 await logR.AppendAsync(logEntries);
@@ -303,7 +303,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
             {ServerManagerLibrary.Resources.COUNT, totalCount}
         });
 
-        FireCommandProgress(any, Level.Info, committingStatus2, 0);
+        FireCommandProgress(s, Level.Info, committingStatus2, 0);
         Log(sender, Level.Info, committingStatus2);
 
         await logR.AppendAsync(logEntries);
@@ -325,7 +325,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
                 {ServerManagerLibrary.Resources.COUNT, totalCount}
             });
 
-        FireCommandProgress(any, Level.Info, reseedEventLogStatus, 0);
+        FireCommandProgress(s, Level.Info, reseedEventLogStatus, 0);
         Log(sender, Level.Info, reseedEventLogStatus);
     }
 }
