@@ -304,8 +304,7 @@
                 }
             }
 
-            DataTableEx table = CreateDataTableFromEntries(host, "Syslog", itemModel, itemsToAdd);
-            readResponse.DataTable = table;
+            readResponse.DataTable = CreateDataTableFromEntries(host, "Syslog", itemModel, itemsToAdd);
 
             return readResponse;
         }
@@ -487,8 +486,7 @@
             // No table is built when the reader returns null, so DataTable stays unset.
             if (itemsToAdd != null)
             {
-                DataTableEx table = CreateDataTableFromEntries(host, "Syslog", itemModel, itemsToAdd);
-                readResponse.DataTable = table;
+                readResponse.DataTable = CreateDataTableFromEntries(host, "Syslog", itemModel, itemsToAdd);
             }
 
             return readResponse;

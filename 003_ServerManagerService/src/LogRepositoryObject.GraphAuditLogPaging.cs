@@ -96,8 +96,7 @@ using ServerManagerWindowsLibrary.LogRepository;
                 }
             }
 
-            DataTableEx dataTable = CreateDataTableFromEntries(host, log, itemModel, entries);
-            response.DataTable = dataTable;
+            response.DataTable = CreateDataTableFromEntries(host, log, itemModel, entries);
             return response;
         }
 
@@ -549,8 +548,7 @@ using ServerManagerWindowsLibrary.LogRepository;
                 }
             }
 
-            DataTableEx dataTable = CreateDataTableFromEntries(host, entries);
-            response.DataTable = dataTable;
+            response.DataTable = CreateDataTableFromEntries(host, entries);
             return response;
         }
     }

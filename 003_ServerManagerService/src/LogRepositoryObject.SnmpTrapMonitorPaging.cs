@@ -305,8 +305,7 @@
          AddColumn(cms, "FLAG", DataTableDataTypes.ImageUri);
          var columnModels = cms.Values.ToList();
          // The table name is the host followed by "/SNMP Traps".
-         var dr = DataTableExtensions.CreateTableFromRows(string.Format("{0}/{1}", hostModel, "SNMP Traps"), columnModels, entries);
-         return dr;
+         return DataTableExtensions.CreateTableFromRows(string.Format("{0}/{1}", hostModel, "SNMP Traps"), columnModels, entries);
       }
       #endregion
       #endregion
@@ -346,8 +345,7 @@
             }
          }
 
-         var dt = CreateDataTableFromEntries(mm, columnsModel, itemsToAdd);
-         response.DataTable = dt;
+         response.DataTable = CreateDataTableFromEntries(mm, columnsModel, itemsToAdd);
          return response;
       }
       /// <summary>

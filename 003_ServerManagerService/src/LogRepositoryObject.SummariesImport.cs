@@ -388,9 +388,7 @@ using XPlatformWindowsShared;
                 }
             }
 
-            DataTableEx dt = CreateDataTableFromEntries(host, log, itemModel, itemsToAdd);
-
-            response.DataTable = dt;
+            response.DataTable = CreateDataTableFromEntries(host, log, itemModel, itemsToAdd);
             return response;
         }
 

@@ -280,8 +280,7 @@ public partial class LogRepositoryObject : ObjectImplementationBase, ILogReposit
 				response.TotalEntryCount = nextResponse.TotalEntryCount;
 			}
 		}
-		DataTableEx dt = CreateDataTableFromEntries( host, log, itemModel, items );
-		response.DataTable = dt;
+		response.DataTable = CreateDataTableFromEntries( host, log, itemModel, items );
 		return response;
 	}
 
