@@ -157,9 +157,7 @@ using ServerManagerWindowsLibrary;
 
       TemporaryFilesService temporaryFilesService = new TemporaryFilesService(hostModel);
       System.Management.ManagementScope managementScope = WmiHelper.GetManagementScope(hostModel);
-      FileSystemItemModel[] results = temporaryFilesService.GetTempAccessPaths(managementScope);
-
-      return results;
+      return temporaryFilesService.GetTempAccessPaths(managementScope);
     }
 
     [ObjectInterface]

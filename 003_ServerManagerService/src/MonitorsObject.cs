@@ -562,9 +562,7 @@ using XPlatformShared.Protocols.Roap;
 			kvps.Add(Resources.HOST, hostModel);
 			kvps.Add(Resources.TEMPLATE, templateModel);
 			message = message.AppendKvps(kvps);
-			string format = $"{message} {readerParams}";
-			
-			Log(sender, Level.Information, format);
+			Log(sender, Level.Information, $"{message} {readerParams}");
 			// Only XEntriesPerPage is served. Any unlisted page type returns null.
 			switch (readerParams.PageType)
 			{
@@ -615,8 +613,7 @@ using XPlatformShared.Protocols.Roap;
 					}
 				}
 			}
-			DataTableEx dt = this.CreateDataTableFromEntries(h, t, items);
-			readResponse.DataTable = dt;
+			readResponse.DataTable = this.CreateDataTableFromEntries(h, t, items);
 			return readResponse;
 		}
 
@@ -1112,8 +1109,7 @@ using XPlatformShared.Protocols.Roap;
 							cs.Lock();
 							try
 							{
-								var r = cs.SResultModel.ResultModel;
-								if (r is TextLogMonitorResultModel t)
+								if (cs.SResultModel.ResultModel is TextLogMonitorResultModel t)
 								{
 									t.Remove(itemModel.Name);
 									cs.Save();
@@ -1388,8 +1384,7 @@ using XPlatformShared.Protocols.Roap;
 				var o = templateModel.TypeModel as LogConsolidationModel;
 				if (o != null && o.LogType == LogTypes.GraphAudit)
 				{
-					var g = o.TypeModel;
-					var graphLogModel = g as GraphAuditLogConsolidationModel;
+					var graphLogModel = o.TypeModel as GraphAuditLogConsolidationModel;
 					if (graphLogModel != null)
 					{
 						if (graphLogModel.SignInsModel.Enabled)
@@ -1701,9 +1696,7 @@ using XPlatformShared.Protocols.Roap;
 			var host = HostsObject.Instance.Get(hostId);
 			var template = TemplatesObject.Instance.Get(templateId);
 			var m = new DNSBLMonitor(host, template, DateTime.Now, this);
-			SResultModel result = m.ExecuteWithResults();
-
-			return result;
+			return m.ExecuteWithResults();
 		}
 
 		[ObjectInterface]
@@ -1929,8 +1922,7 @@ using XPlatformShared.Protocols.Roap;
 		{
 			var host = HostsObject.Instance.Get(hostId);
 			Log(sender, Level.Information, Resources.EXECUTING.AppendKvps(new Dictionary<string, object> { { Resources.HOST, host }, { Resources.FILENAME, m.FileName } }));
-			var result = PowerShellCsvParser.ExecutePowerShellScriptRaw(sender, hostId, m);
-			return result;
+			return PowerShellCsvParser.ExecutePowerShellScriptRaw(sender, hostId, m);
 		}
 
 		[ObjectInterface]
@@ -1938,8 +1930,7 @@ using XPlatformShared.Protocols.Roap;
 		{
 			var host = HostsObject.Instance.Get(hostId);
 			Log(sender, Level.Information, Resources.EXECUTING.AppendKvps(new Dictionary<string, object> { { Resources.HOST, host }, { Resources.FILE, m.FileName } }));
-			var result = PowerShellCsvParser.ExecutePowerShellScript(sender, hostId, m);
-			return result;
+			return PowerShellCsvParser.ExecutePowerShellScript(sender, hostId, m);
 		}
 
 		[ObjectInterface]
@@ -2024,8 +2015,7 @@ using XPlatformShared.Protocols.Roap;
 						// Example: with SinceDT 3 minutes ago and Interval 5 minutes, 1.8e9 < 3e9
 						// ticks, so the trigger is suppressed. Once the window expires the rule is
 						// removed and the trigger goes through.
-						var b = (DateTime.Now.Ticks - suppressModel.SinceDT.Value.Ticks) < suppressModel.Interval;
-						if (b)
+						if ((DateTime.Now.Ticks - suppressModel.SinceDT.Value.Ticks) < suppressModel.Interval)
 						{
 							suppressModel.Count++;
 							return true;
