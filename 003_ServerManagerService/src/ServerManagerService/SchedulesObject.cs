@@ -754,7 +754,7 @@ namespace ServerManagerService
             // ticks per minute. For example, 10 minutes over 4 monitors gives a 2.5-minute gap, so
             // they run at now, +2:30, +5:00 and +7:30. The containers list must not be empty,
             // because the count is a divisor.
-            TimeSpan totalInterval = new TimeSpan(model.EveryXMinutes * 600000000L);
+            TimeSpan totalInterval = new TimeSpan(model.EveryXMinutes * TimeSpan.TicksPerMinute);
             TimeSpan tsInterval = new TimeSpan(totalInterval.Ticks / containers.Count);
             ReSchedule(model, now, now, tsInterval, totalInterval, containers, isMidnight);
         }
@@ -763,7 +763,7 @@ namespace ServerManagerService
         {
             // An hour is 36,000,000,000 ticks. A 2-hour range over 3 monitors starts one every 40
             // minutes.
-            TimeSpan totalInterval = new TimeSpan(model.EveryXHours * 36000000000L);
+            TimeSpan totalInterval = new TimeSpan(model.EveryXHours * TimeSpan.TicksPerHour);
             TimeSpan tsInterval = new TimeSpan(totalInterval.Ticks / containers.Count);
             ReSchedule(model, now, now, tsInterval, totalInterval, containers, isMidnight);
         }
@@ -773,7 +773,7 @@ namespace ServerManagerService
             DateTime dt = new DateTime(now.Year, now.Month, now.Day);
             // A day is 864,000,000,000 ticks. The full day stays the total interval, and only the
             // gap between monitors shrinks by the excluded time.
-            TimeSpan ts = new TimeSpan(864000000000L); // total time for the day in ticks
+            TimeSpan ts = new TimeSpan(TimeSpan.TicksPerDay); // total time for the day in ticks
             TimeSpan ts2 = ts; // the time to spread out between the containers throughout the day, by default the full day minus exclusions
             long exclusionTicks = model.DayTimeXModel.GetExclusionTicksToday(dt); // gets exclusion ticks for the rest of the day
             if (exclusionTicks > 0)
@@ -781,12 +781,12 @@ namespace ServerManagerService
                 // While the whole day is excluded, the start moves to the next day. This checks at
                 // most six following days, so a schedule excluded every day ends with a full day's
                 // ticks and throws below.
-                for (int weekday = 1; exclusionTicks >= 864000000000 && weekday < 7; exclusionTicks = model.DayTimeXModel.GetNextDayExclusionTicks(weekday++))
+                for (int weekday = 1; exclusionTicks >= TimeSpan.TicksPerDay && weekday < 7; exclusionTicks = model.DayTimeXModel.GetNextDayExclusionTicks(weekday++))
                     dt = dt.AddDays(1);
 
                 // Reached only when every day checked is fully excluded. The spread would have no
                 // time left to use.
-                if (exclusionTicks == 864000000000)
+                if (exclusionTicks == TimeSpan.TicksPerDay)
                     throw new Exception(Resources.SCHEDULE_RESCHEDULE_DAILY_EXCLUSION_ERROR);
 
                 // Worked example: 6 excluded hours leave 18 hours. Over 9 monitors that is one
@@ -993,7 +993,7 @@ namespace ServerManagerService
 
         private void DistributeMinutes<S, M>(IExecutableStateDat<S, M> roapObject, DateTime now, ScheduleRangeModel scheduleModel, List<M> models, bool isMidnight) where S : BaseStateDat where M : BaseExecutableModel
         {
-            TimeSpan totalInterval = new TimeSpan(scheduleModel.EveryXMinutes * 600000000L);
+            TimeSpan totalInterval = new TimeSpan(scheduleModel.EveryXMinutes * TimeSpan.TicksPerMinute);
             // The same spacing as the monitor version. The models list must not be empty.
             TimeSpan tsInterval = new TimeSpan(totalInterval.Ticks / models.Count);
 
@@ -1002,7 +1002,7 @@ namespace ServerManagerService
 
         private void DistributeHourly<S, M>(IExecutableStateDat<S, M> roapObject, DateTime now, ScheduleRangeModel scheduleModel, List<M> models, bool isMidnight) where S : BaseStateDat where M : BaseExecutableModel
         {
-            TimeSpan totalInterval = new TimeSpan(scheduleModel.EveryXHours * 36000000000L);
+            TimeSpan totalInterval = new TimeSpan(scheduleModel.EveryXHours * TimeSpan.TicksPerHour);
             TimeSpan tsInterval = new TimeSpan(totalInterval.Ticks / models.Count);
             ReSchedule(roapObject, now, now, scheduleModel, tsInterval, totalInterval, models, isMidnight);
         }
@@ -1010,17 +1010,17 @@ namespace ServerManagerService
         private void DistributeDaily<S, M>(IExecutableStateDat<S, M> roapObject, DateTime now, ScheduleRangeModel scheduleModel, List<M> models, bool isMidnight) where S : BaseStateDat where M : BaseExecutableModel
         {
             DateTime baseTime = now;
-            TimeSpan ts = new TimeSpan(864000000000L); // total time for the day in ticks
+            TimeSpan ts = new TimeSpan(TimeSpan.TicksPerDay); // total time for the day in ticks
             TimeSpan ts2 = ts; // the time to spread out between the containers throughout the day, by default the full day minus exclusions
             long exclusionTicks = scheduleModel.DayTimeXModel.GetExclusionTicksToday(now); // gets exclusion ticks for the rest of the day
             if (exclusionTicks > 0)
             {
                 // Like the monitor version, except the start keeps now's time of day and is not
                 // cut to midnight.
-                for (int weekday = 1; exclusionTicks >= 864000000000 && weekday < 7; exclusionTicks = scheduleModel.DayTimeXModel.GetNextDayExclusionTicks(weekday++))
+                for (int weekday = 1; exclusionTicks >= TimeSpan.TicksPerDay && weekday < 7; exclusionTicks = scheduleModel.DayTimeXModel.GetNextDayExclusionTicks(weekday++))
                     baseTime = baseTime.AddDays(1);
 
-                if (exclusionTicks == 864000000000)
+                if (exclusionTicks == TimeSpan.TicksPerDay)
                     throw new Exception(Resources.SCHEDULE_RESCHEDULE_DAILY_EXCLUSION_ERROR);
 
                 if (exclusionTicks > 0)
