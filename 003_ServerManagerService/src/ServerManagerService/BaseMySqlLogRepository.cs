@@ -190,7 +190,7 @@ namespace ServerManagerService
             {
                 // MySQL error 1146 means the table does not exist; a log that was never created or
                 // was dropped counts as having no oldest date.
-                if (e.Number == 1146)
+                if (e.Number == (int)MySqlErrorCode.NoSuchTable)
                 {
                     oldestDT = default(DateTime);
                 }
@@ -248,7 +248,7 @@ namespace ServerManagerService
             {
                 // A missing table reads as an exhausted log, so GetNext returns null instead of
                 // throwing.
-                if (e.Number == 1146)
+                if (e.Number == (int)MySqlErrorCode.NoSuchTable)
                 {
                     entry = null;
                 }
@@ -290,7 +290,7 @@ namespace ServerManagerService
             }
             catch (MySqlException e)
             {
-                if (e.Number == 1146)
+                if (e.Number == (int)MySqlErrorCode.NoSuchTable)
                 {
                     entry = null;
                     return entry;
@@ -370,7 +370,7 @@ namespace ServerManagerService
             }
             catch (MySqlException e)
             {
-                if (e.Number == 1146)
+                if (e.Number == (int)MySqlErrorCode.NoSuchTable)
                 {
                     totalCount = 0;
                     return new List<T>();
@@ -423,7 +423,7 @@ namespace ServerManagerService
             }
             catch (MySqlException e)
             {
-                if (e.Number == 1146)
+                if (e.Number == (int)MySqlErrorCode.NoSuchTable)
                 {
                     // A missing table yields an empty first page rather than an error.
                     startPosition = 1;

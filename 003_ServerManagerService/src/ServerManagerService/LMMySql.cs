@@ -211,7 +211,7 @@ namespace ServerManagerService
                 // MySQL error 1146 means the table does not exist; a database that has never
                 // logged event logs returns an empty map instead of failing, while any other MySQL
                 // error still propagates.
-                if (mse.Number != 1146)
+                if (mse.Number != (int)MySqlErrorCode.NoSuchTable)
                 {
                     throw;
                 }
@@ -298,7 +298,7 @@ namespace ServerManagerService
             {
                 // Error 1146 (missing table) yields an empty host list so callers see "no syslog
                 // hosts" before the table is created; other errors are rethrown.
-                if (mse.Number != 1146)
+                if (mse.Number != (int)MySqlErrorCode.NoSuchTable)
                 {
                     throw;
                 }
@@ -522,7 +522,7 @@ namespace ServerManagerService
             {
                 // A missing graph_audit_logs table (error 1146) is treated as no audit logs; all
                 // other MySQL errors propagate.
-                if (mse.Number != 1146)
+                if (mse.Number != (int)MySqlErrorCode.NoSuchTable)
                 {
                     throw;
                 }
@@ -548,7 +548,7 @@ namespace ServerManagerService
             {
                 // A missing snmptraps table (error 1146) is treated as no trap hosts; all other
                 // MySQL errors propagate.
-                if (mse.Number != 1146)
+                if (mse.Number != (int)MySqlErrorCode.NoSuchTable)
                 {
                     throw;
                 }
@@ -596,7 +596,7 @@ namespace ServerManagerService
             {
                 // A missing monitor table (error 1146) is treated as no monitors; all other MySQL
                 // errors propagate.
-                if (mse.Number != 1146)
+                if (mse.Number != (int)MySqlErrorCode.NoSuchTable)
                 {
                     throw;
                 }

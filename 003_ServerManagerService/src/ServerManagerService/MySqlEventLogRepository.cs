@@ -149,7 +149,7 @@ namespace ServerManagerService
 
                 // The extra columns are added once and the same insert is retried; a second
                 // failure is not caught here.
-                if (ex.Number == 1054) // Unknown column in 'field list'
+                if (ex.Number == (int)MySqlErrorCode.BadFieldError) // Unknown column in 'field list'
                 {
                     AddColumns();
                     e.Id = db.ExecuteQueryIdentity(sqlInsert);
@@ -280,7 +280,7 @@ namespace ServerManagerService
             {
                 // 1146 means the table does not exist, which is reported as a log not yet
                 // consolidated for this host.
-                if (ex.Number != 1146) // unknown object, derived from mssql implementation (InvalidObjectName)
+                if (ex.Number != (int)MySqlErrorCode.NoSuchTable) // unknown object, derived from mssql implementation (InvalidObjectName)
                     throw;
 
                 var template = Resources.ERROR_LOG_NOT_CONSOLIDATED;
@@ -309,7 +309,7 @@ namespace ServerManagerService
             }
             catch (MySqlException ex)
             {
-                if (ex.Number != 1146) // unknown table, derived from mssql implementation (InvalidObjectName)
+                if (ex.Number != (int)MySqlErrorCode.NoSuchTable) // unknown table, derived from mssql implementation (InvalidObjectName)
                     throw;
 
                 var template = Resources.ERROR_LOG_NOT_CONSOLIDATED;
@@ -446,7 +446,7 @@ namespace ServerManagerService
             {
                 // A table dropped between the existence check and the query also ends the stream
                 // with null.
-                if (ex.Number == 1146) // Table unknown, derived from mssql implementation (InvalidObjectName)
+                if (ex.Number == (int)MySqlErrorCode.NoSuchTable) // Table unknown, derived from mssql implementation (InvalidObjectName)
                 {
                     return null;
                 }

@@ -124,7 +124,7 @@ namespace ServerManagerService
 
                 // The extra columns are added once and the same insert is retried; a second
                 // failure is not caught here.
-                if (ex.Number == 1054) // Unknown column in 'field list'
+                if (ex.Number == (int)MySqlErrorCode.BadFieldError) // Unknown column in 'field list'
                 {
                     AddColumns();
                     e.Id = db.ExecuteQueryIdentity(sqlInsert);

@@ -145,8 +145,8 @@ namespace ServerManagerService
             {
                 // A missing table or missing column is repaired once by creating the table or
                 // adding hash columns, then the write is retried; a second failure propagates.
-                if (ex.Number == 1054    // Unknown column in field list
-                    || ex.Number == 1146 // Table does not exist
+                if (ex.Number == (int)MySqlErrorCode.BadFieldError    // Unknown column in field list
+                    || ex.Number == (int)MySqlErrorCode.NoSuchTable // Table does not exist
                 )
                 {
                     CreateTable();
@@ -176,8 +176,8 @@ namespace ServerManagerService
             }
             catch (MySqlException ex)
             {
-                if (ex.Number == 1054    // Unknown column in field list
-                    || ex.Number == 1146 // Table does not exist
+                if (ex.Number == (int)MySqlErrorCode.BadFieldError    // Unknown column in field list
+                    || ex.Number == (int)MySqlErrorCode.NoSuchTable // Table does not exist
                 )
                 {
                     CreateTable();

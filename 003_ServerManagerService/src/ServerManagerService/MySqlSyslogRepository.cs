@@ -114,7 +114,7 @@ namespace ServerManagerService
                 if (e.ColumnValueModels == null || e.ColumnValueModels.Count == 0)
                     throw;
 
-                if (ex.Number == 1054)  // Unknown column in field list
+                if (ex.Number == (int)MySqlErrorCode.BadFieldError)  // Unknown column in field list
                 {
                     // Adds the missing extra columns and retries the same statement once; a second
                     // failure propagates.
@@ -160,8 +160,8 @@ namespace ServerManagerService
             {
                 // After Write has handled extra columns, a missing table or hash column is fixed
                 // by CreateTable, then the entry is written again once.
-                if (ex.Number == 1054   // Unknown column in field list
-                    || ex.Number == 1146 // Table does not exist
+                if (ex.Number == (int)MySqlErrorCode.BadFieldError   // Unknown column in field list
+                    || ex.Number == (int)MySqlErrorCode.NoSuchTable // Table does not exist
                 )
                 {
                     CreateTable();
@@ -193,8 +193,8 @@ namespace ServerManagerService
             }
             catch (MySqlException ex)
             {
-                if (ex.Number == 1054   // Unknown column in field list
-                    || ex.Number == 1146 // Table does not exist
+                if (ex.Number == (int)MySqlErrorCode.BadFieldError   // Unknown column in field list
+                    || ex.Number == (int)MySqlErrorCode.NoSuchTable // Table does not exist
                 )
                 {
                     CreateTable();

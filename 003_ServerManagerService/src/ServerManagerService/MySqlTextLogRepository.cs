@@ -115,7 +115,7 @@ namespace ServerManagerService
 				// extra columns, is rethrown.
 				if (e.ColumnValueModels != null && e.ColumnValueModels.Count != 0)
 				{
-					if (ex.Number != 1054)
+					if (ex.Number != (int)MySqlErrorCode.BadFieldError)
 					{
 						throw;
 					}
@@ -161,7 +161,7 @@ namespace ServerManagerService
 			{
 				// Error 1146 means the table does not exist. The table is created once and the
 				// write retried, and a second failure propagates.
-				if (ex.Number != 1146)
+				if (ex.Number != (int)MySqlErrorCode.NoSuchTable)
 				{
 					throw;
 				}
