@@ -136,7 +136,7 @@ namespace ServerManagerService {
                     var receiver = new IPEndPoint(address, model.Port);
                     IList<Variable> variables;
                     if (model.Version == SnmpVersionTypes.V3) {
-                        variables = GetV3NextVars(vList, new IPEndPoint(address, model.Port));
+                        variables = GetV3Vars(vList, new IPEndPoint(address, model.Port), true);
                     }
                     else {
                         ISnmpMessage response = new GetNextRequestMessage(0, ToVersionCode(model.Version), new OctetString(model.CommunityGet), vList).GetResponse(model.TimeoutTicks, receiver);
@@ -171,22 +171,13 @@ namespace ServerManagerService {
         /// Version 3 needs a discovery round first. The report it returns carries the agent's
         /// engine parameters, which the request needs before it can be authenticated or encrypted.
         /// </summary>
-        private IList<Variable> GetV3Vars(List<Variable> vList, IPEndPoint receiver) {
+        /// <summary>Sends a v3 get, or a get-next when next is set, and returns the response's variables.</summary>
+        private IList<Variable> GetV3Vars(List<Variable> vList, IPEndPoint receiver, bool next = false) {
             IPrivacyProvider privacy = CreatePrivacyProvider();
             ReportMessage report = Messenger.GetNextDiscovery(SnmpType.GetRequestPdu).GetResponse(model.TimeoutTicks, receiver);
-            var r = new GetRequestMessage(VersionCode.V3, Messenger.NextMessageId, Messenger.NextRequestId, new OctetString(this.model.UserName), vList, privacy, Messenger.MaxMessageSize, report);
-            var response = r.GetResponse(model.TimeoutTicks, receiver);
-            ErrorCode code = response.Pdu().ErrorStatus.ToErrorCode();
-            if (code != ErrorCode.NoError) {
-                throw new Exception(code.ToString());
-            }
-            return response.Pdu().Variables;
-        }
-
-        private IList<Variable> GetV3NextVars(List<Variable> vList, IPEndPoint receiver) {
-            IPrivacyProvider privacy = CreatePrivacyProvider();
-            ReportMessage report = Messenger.GetNextDiscovery(SnmpType.GetRequestPdu).GetResponse(model.TimeoutTicks, receiver);
-            var r = new GetNextRequestMessage(VersionCode.V3, Messenger.NextMessageId, Messenger.NextRequestId, new OctetString(this.model.UserName), vList, privacy, Messenger.MaxMessageSize, report);
+            ISnmpMessage r = next
+                ? new GetNextRequestMessage(VersionCode.V3, Messenger.NextMessageId, Messenger.NextRequestId, new OctetString(this.model.UserName), vList, privacy, Messenger.MaxMessageSize, report)
+                : (ISnmpMessage)new GetRequestMessage(VersionCode.V3, Messenger.NextMessageId, Messenger.NextRequestId, new OctetString(this.model.UserName), vList, privacy, Messenger.MaxMessageSize, report);
             var response = r.GetResponse(model.TimeoutTicks, receiver);
             ErrorCode code = response.Pdu().ErrorStatus.ToErrorCode();
             if (code != ErrorCode.NoError) {
