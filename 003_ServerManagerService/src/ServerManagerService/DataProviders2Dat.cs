@@ -311,19 +311,10 @@ namespace ServerManagerService
                     }
                     break;
                 case DataProviderRoleTypes.History:
-                    foreach (DataProviderModel dataProviderCfg in items.Values)
-                    {
-                        if (dataProviderCfg.Id != model.Id && dataProviderCfg.TypeModel.Role == DataProviderRoleTypes.History)
-                        {
-                            dataProviderCfg.TypeModel.Role = DataProviderRoleTypes.None;
-                            updatedDataProviders.Add(dataProviderCfg);
-                        }
-                    }
-                    break;
                 case DataProviderRoleTypes.Audit:
                     foreach (DataProviderModel dataProviderCfg in items.Values)
                     {
-                        if (dataProviderCfg.Id != model.Id && dataProviderCfg.TypeModel.Role == DataProviderRoleTypes.Audit)
+                        if (dataProviderCfg.Id != model.Id && dataProviderCfg.TypeModel.Role == model.TypeModel.Role)
                         {
                             dataProviderCfg.TypeModel.Role = DataProviderRoleTypes.None;
                             updatedDataProviders.Add(dataProviderCfg);
