@@ -279,6 +279,8 @@ namespace ServerManagerAgent
         private async Task<DateTime?> Download(ConnectionData cd, EventLogConsolidationItemModel itemModel, EventLogConsolidationItemResultModel itemRM, DateTime startDT,
             FilterExecuter<CBEventLogEntry> fe, TimeSpan? batchTimeSpan = null)
         {
+            // Set for each download, since the finally below clears it after every batch.
+            isSecurityLog = (itemModel.Name == I18NResources.EVENT_LOG_SECURITY);
             try
             {
                 var dtEnd = InitializeEntryIteration(itemModel, startDT, batchTimeSpan);
