@@ -15,6 +15,7 @@ namespace ServerManager.Lib.Templates.ServerMonitors.Http
         private const byte VERSION_3 = 3;
 
         private const ushort DEFAULT_PORT = 80;
+        private const ushort DEFAULT_HTTPS_PORT = 443;
 
         #region Properties
 
@@ -73,8 +74,8 @@ namespace ServerManager.Lib.Templates.ServerMonitors.Http
             }
             else
             {
-                // Records older than version 3 carry no port, so they fall back to 80.
-                Port = DEFAULT_PORT;
+                // Records older than version 3 carry no port, so they take the protocol's: 80, or 443 for https.
+                Port = Protocol == HttpProtocols.https ? DEFAULT_HTTPS_PORT : DEFAULT_PORT;
             }
             
         }
