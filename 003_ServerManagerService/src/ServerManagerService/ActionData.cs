@@ -231,9 +231,7 @@ namespace ServerManagerService
 
         public virtual Priority GetPriority()
         {
-            // Levels map to priorities in an order that does not follow severity. Critical gives
-            // Low and Warning gives Urgent. Changing this changes how alerts are routed
-            // downstream.
+            // Critical gives Urgent, and Warning Low.
             switch (level)
             {
                 case Level.Verbose:
@@ -241,9 +239,9 @@ namespace ServerManagerService
                 case Level.Info:
                     return Priority.NeedsAttention;
                 case Level.Warning:
-                    return Priority.Urgent;
-                case Level.Critical:
                     return Priority.Low;
+                case Level.Critical:
+                    return Priority.Urgent;
                 case Level.Error:
                     return Priority.Medium;
             }
