@@ -306,7 +306,7 @@ namespace ServerManagerService
                 return new DiskSpaceMonitorActionData(ExecutableState.CriticalTriggered, Model, srm);
             }
 
-            return base.CreateTriggerActionData(srm);
+            return base.CreateCriticalActionData(srm);
         }
 
         protected override MonitorActionData CreateRecoveredActionData(SResultModel srm)

@@ -35,13 +35,12 @@ namespace ServerManagerService
         }
 
         /// <summary>
-        /// Result reported when real-time monitoring starts for a file; it also carries
-        /// CONFIG_ERROR state.
+        /// Result reported when real-time monitoring starts for a file; it carries OK state.
         /// </summary>
         protected override SResultModel CreateResultModel(TextLogMonitorItemModel itemModel, DWData<TextLogMonitorItemModel> dwData)
         {
             BaseResultModel rm = new TextLogMonitorItemResultModel(itemModel.Name, dwData.FileName,
-                ResultState.CONFIG_ERROR, Resources.MONITOR_REAL_TIME_STARTED);
+                ResultState.OK, Resources.MONITOR_REAL_TIME_STARTED);
             return new SResultModel(rm);
         }
 
@@ -92,17 +91,13 @@ namespace ServerManagerService
             }
             return base.CreateTriggerActionData(srm);
         }
-        /// <summary>
-        /// Only the type check differs from the trigger case; the fallback goes to the base trigger
-        /// data, not to a base critical variant.
-        /// </summary>
         protected override MonitorActionData CreateCriticalActionData(SResultModel srm)
         {
             if (srm.ResultModel is TextLogMonitorResultModel)
             {
                 return new TextLogMonitorActionData(ExecutableState.CriticalTriggered, Model, srm);
             }
-            return base.CreateTriggerActionData(srm);
+            return base.CreateCriticalActionData(srm);
         }
 
         /// <summary>
