@@ -31,15 +31,15 @@ namespace ServerManagerWindowsLibrary
                 case 4625:
                     return EvriVio.EventLogEntryType.FailureAudit;
                 default:
-                    if (e.KeywordsDisplayNames == null)
-                    {
-                        return EvriVio.EventLogEntryType.Information;
-                    }
-
                     // Reading KeywordsDisplayNames can throw, for example when the provider
                     // metadata cannot be read. Any such error falls through to Information.
                     try
                     {
+                        if (e.KeywordsDisplayNames == null)
+                        {
+                            return EvriVio.EventLogEntryType.Information;
+                        }
+
                         if (e.KeywordsDisplayNames != null)
                         {
                             foreach (string s in e.KeywordsDisplayNames)
