@@ -34,11 +34,19 @@ namespace ServerManagerService
         {
             try
             {
-                // HouseKeep runs once right away and then once a minute. Cancelling the delay
-                // throws, and the empty catch ends the loop.
+                // HouseKeep runs once right away and then once a minute; a failed pass is logged
+                // and the next one runs. Cancelling the delay throws, and the empty catch ends
+                // the loop.
                 while (!cts.IsCancellationRequested)
                 {
-                    HouseKeep();
+                    try
+                    {
+                        HouseKeep();
+                    }
+                    catch (Exception ex)
+                    {
+                        XPlatformShared.Logger.Instance.Log(ex);
+                    }
 
                     await Task.Delay(TIMEOUT, cts.Token);
                 }
