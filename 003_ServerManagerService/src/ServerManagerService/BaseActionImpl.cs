@@ -370,6 +370,8 @@ namespace ServerManagerService
 
                 if (retVal != null)
                 {
+                    filteredEntries.Clear();
+                    filteredProximityEntries.Clear();
                     return retVal;
                 }
 
