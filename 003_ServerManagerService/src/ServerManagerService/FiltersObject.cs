@@ -99,8 +99,8 @@ namespace ServerManagerService {
       GroupModel windowsInstallerGroup = GroupsObject.Instance.CreateGroupModel(sender, Resources.WINDOWS_INSTALLER, eventLogGroup);
 
       filterModel = new FilterModel(FilterTypes.EVENT_LOG);
-      // The severity is stored as an integer with "=", so each of these filters matches exactly
-      // one level.
+      // The severity is stored as level flags (Error 1, Warning 2, Information 4), so the
+      // warning-plus filter (3) matches errors and warnings.
       Criteria criteria = new Criteria() { CriteriaType = CriteriaType.EVENT_LOG_SEVERITY, Operand = "=", IntValue = 4 };
       CreateFilter(sender, eventLogGroup, filterModel, criteria, Resources.FILTER_NAME_EVENT_LOG_INFO);
 
