@@ -28,7 +28,7 @@ namespace ServerManagerService
 		{
 			get
 			{
-				return string.Format(SqlServerResources.DELETE_TEXTLOG_INDEX, db.EscapeString(FullName));
+				return string.Format(SqlServerResources.DELETE_TEXTLOG_INDEX, db.EscapeString(Host), db.EscapeString(FullName));
 			}
 		}
 

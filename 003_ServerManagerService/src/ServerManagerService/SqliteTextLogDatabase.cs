@@ -24,9 +24,9 @@ namespace ServerManagerService
         public string FullName { get; private set; }
 
         /// <summary>
-        /// The index row is keyed by the full path only.
+        /// The index row is keyed by host and full path.
         /// </summary>
-        protected override string DeleteIndexSql => string.Format(SqliteResources.DELETE_TEXTLOG_INDEX, db.EscapeString(FullName));
+        protected override string DeleteIndexSql => string.Format(SqliteResources.DELETE_TEXTLOG_INDEX, db.EscapeString(Host), db.EscapeString(FullName));
 
         protected override string QueryEntriesRangeSql => SqliteResources.QUERY_ENTRIES_RANGE;
 

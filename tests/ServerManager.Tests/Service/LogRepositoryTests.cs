@@ -391,6 +391,16 @@ namespace ServerManager.Tests.Service
                 await roap.InvokeMethodAsync(templates, "Update", new object[] { this, retention });
                 await RunRetentionUntil(roap, host, retention, primary, log, LogTypes.TextLog, "new drop");
                 Assert.Equal(new[] { "old keep" }, await ReadLog(roap, archive, name, log, LogTypes.TextLog));
+
+                // Deleting another host's log of the same path leaves this host's log.
+                using (var store = new ServerManagerService.SqliteTextLogDatabase("other " + name, log, (SqliteDataProviderModel)archive.TypeModel, new XPlatformShared.Logger(), CancellationToken.None))
+                {
+                    store.StartSession();
+                    store.WriteToSession(new TextLogEntry("other host") { DateTime = now });
+                    store.CommitSession();
+                    store.Delete();
+                }
+                Assert.Equal(new[] { "old keep" }, await ReadLog(roap, archive, name, log, LogTypes.TextLog));
             }
             finally
             {

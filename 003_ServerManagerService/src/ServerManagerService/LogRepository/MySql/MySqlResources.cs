@@ -52,7 +52,7 @@ namespace ServerManagerService.LogRepository.MySql
         public const string QUERY_TEXTLOG_TABLENAME = "select `tableName` from `text_logs` where `host` = '{0}' and `fullPath` = '{1}'";
         public const string INSERT_TEXTLOG_INDEX = "insert ignore into `text_logs` (`host`, `fullPath`, `tableName`) values ('{0}', '{1}', '{2}')";
         /// <summary>{0} full path (escaped)</summary>
-        public const string DELETE_TEXTLOG_INDEX = "delete from `text_logs` where `fullPath` = '{0}'";
+        public const string DELETE_TEXTLOG_INDEX = "delete from `text_logs` where `host` = '{0}' and `fullPath` = '{1}'";
 
         /// <summary>{0} client id, {1} log (escaped)</summary>
         public const string QUERY_GRAPH_AUDIT_LOG_INDEX_EXISTS = "select count(*) from `graph_audit_logs` where `clientId` = '{0}' and `log` = '{1}'";

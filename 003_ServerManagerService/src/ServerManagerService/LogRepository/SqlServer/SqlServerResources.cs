@@ -64,7 +64,7 @@ namespace ServerManagerService.LogRepository.SqlServer
         public const string INSERT_SYSLOG_INDEX = "if not exists (select 1 from [syslogs] where [host] = N'{0}') insert into [syslogs] ([host]) values (N'{0}')";
         public const string DELETE_SYSLOG_INDEX = "delete from [syslogs] where [host] = N'{0}'";
         /// <summary>{0} full path (escaped)</summary>
-        public const string DELETE_TEXTLOG_INDEX = "delete from [text_logs] where [fullPath] = N'{0}'";
+        public const string DELETE_TEXTLOG_INDEX = "delete from [text_logs] where [host] = N'{0}' and [fullPath] = N'{1}'";
 
         // log tables: {0} table, {1} a unique name for its key and index
         public const string CREATE_TABLE_EVENTLOG = "create table [{0}] (" + ENTRY_COLUMNS + ", [host] varchar(255) NULL, [level_id] tinyint NOT NULL, [source] varchar(256) NULL, [category] varchar(256) NULL, [eventId] bigint NOT NULL, [user] varchar(128) NULL, [message] varchar(8000) NULL, [data] varbinary(max) NULL, [categoryId] int NOT NULL DEFAULT 0, [insertionStrings] varbinary(max) NULL, CONSTRAINT [pk_{1}] PRIMARY KEY ([id]))";

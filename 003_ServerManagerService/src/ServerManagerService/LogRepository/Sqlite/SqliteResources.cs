@@ -46,7 +46,7 @@ namespace ServerManagerService.LogRepository.Sqlite
         public const string QUERY_TEXTLOG_TABLENAME = "select [tableName] from [text_logs] where [host] = '{0}' and [fullPath] = '{1}'";
         public const string INSERT_TEXTLOG_INDEX = "insert or ignore into [text_logs] ([host], [fullPath], [tableName]) values ('{0}', '{1}', '{2}')";
         /// <summary>{0} full path (escaped)</summary>
-        public const string DELETE_TEXTLOG_INDEX = "delete from [text_logs] where [fullPath] = '{0}'";
+        public const string DELETE_TEXTLOG_INDEX = "delete from [text_logs] where [host] = '{0}' and [fullPath] = '{1}'";
         /// <summary>{0} host (escaped)</summary>
         public const string QUERY_GET_HOST_TEXT_LOGS = "select [fullPath] from [text_logs] where [host] = '{0}' order by [fullPath]";
 
