@@ -97,9 +97,9 @@ namespace ServerManagerService
                 if (typeModel.FilterId > 0)
                 {
                     fModel = FiltersObject.Instance.dat.GetItem(typeModel.FilterId);
-                    // The filter executer is created once and keeps the first filter model it saw,
-                    // even if the filter changes later.
-                    if (fe == null)
+                    // The filter executer is made again when the filter model is another one (an
+                    // edited filter or another filter id).
+                    if (fe == null || fe.FilterModel != fModel)
                     {
                         fe = new FilterExecuter<SyslogEntry>(fModel);
                     }
