@@ -5,6 +5,7 @@ using ServerManagerWindowsLibrary.LogRepository;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using XPlatformShared;
 
@@ -145,7 +146,9 @@ namespace ServerManagerService
                     {
                         string fileName = itemRM.FileName;
                         Log(Level.Info, String.Format(ServerManagerLibrary.Resources.STATUS_PROCESSING_FILE, fileName));
-                        foreach (TextLogItemModelFilterImpls maskModelFilterImpl in typeState.GetItemModelFilterImpls(itemModel))
+                        // The batch is of one file, so it is handled by one set: that file's, else the
+                        // item's first.
+                        foreach (TextLogItemModelFilterImpls maskModelFilterImpl in typeState.GetItemModelFilterImpls(itemModel).OrderBy(i => !i.ContainsFile(fileName)).Take(1))
                         {
                             ThrowIfCancellationRequested();
 
@@ -155,9 +158,6 @@ namespace ServerManagerService
 
                                 HandleEntry(maskModelFilterImpl, e);
                             }
-                            // Commit runs once per filter-implementation set, so with two sets
-                            // matching the item the same entries are written and committed twice,
-                            // once per set.
                             Commit(fileName);
 
                             ServerManagerLibrary.LogMonitorStatus ret = null;
