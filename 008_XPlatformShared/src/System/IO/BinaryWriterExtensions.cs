@@ -344,7 +344,7 @@ namespace System.IO
                 case DataTableDataTypes.EventId: bw.Write((int?)value); break;
                 case DataTableDataTypes.FileSystemSize: bw.Write((ulong?)value); break;
                 case DataTableDataTypes.IsRunning: bw.Write((bool?)value); break;
-                case DataTableDataTypes.ISerializable: bw.Write((ISerializable)value); break;
+                case DataTableDataTypes.ISerializable: bw.WriteNullableSerializable((ISerializable)value); break;
             }
         }
     }
