@@ -35,6 +35,8 @@ namespace ServerManagerService {
 
         public PermissionFilesReport(ReportModel reportModel, DateTime startDateTime, ISenderLogger logger) : base(reportModel, startDateTime, logger) {
             ad = new TableReportActionData(reportModel);
+            IncludeUsers = ReportModel.UserFiltersModel.IncludeUsers.Items.ConvertAll(i => i.ToLower());
+            ExcludeUsers = ReportModel.UserFiltersModel.ExcludeUsers.Items.ConvertAll(i => i.ToLower());
 
             // The per-user set exists only when no flag, mask or type detail is requested. In that
             // case each account is reported once per Execute run, and later ACEs for the same
