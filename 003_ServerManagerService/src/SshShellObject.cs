@@ -56,6 +56,13 @@ public class SshShellObject : ObjectImplementationBase, ISshShellObject {
 
         lock (subscriptions) {
             SubsriptionData subData;
+            if (subscriptions.TryGetValue(subscriptionId, out subData) && subData.session != session) {
+                // The id of another connection's subscription: that one ends, and this connection
+                // gets its own, with a shell that answers it.
+                subData.shell?.Dispose();
+                subscriptions.Remove(subscriptionId);
+                if (sessionSubscriptionKeys.TryGetValue((SessionBase)subData.session, out List<uint> oldKeys)) oldKeys.Remove(subscriptionId);
+            }
             if (!subscriptions.ContainsKey(subscriptionId)) {
                 subData = new SubsriptionData {
                     subscriptionId = subscriptionId,
@@ -73,7 +80,7 @@ public class SshShellObject : ObjectImplementationBase, ISshShellObject {
                     subscriptionKeys.Add(subscriptionId);
                 }
             } else {
-                // Found existing subscription from previous connection...
+                // Found existing subscription of this connection...
                 subData = subscriptions[subscriptionId];
             }
             subData.host = host;
