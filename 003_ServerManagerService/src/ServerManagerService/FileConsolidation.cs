@@ -105,6 +105,9 @@ namespace ServerManagerService {
                 ++rm.NumberOfSourceFilesDeleted;
                 if (size > 0L) rm.SizeOfSourceFilesDeleted += (ulong)size;
             }
+            // A copy or move keeps the source's write time; the target's is this run's, so
+            // TargetMaxDays counts from when the file was consolidated.
+            File.SetLastWriteTime(outputFileName, DateTime.Now);
             ++rm.NumberOfFilesCopied;
             if (size > 0L) rm.SizeOfFilesCopied += (ulong)size;
 

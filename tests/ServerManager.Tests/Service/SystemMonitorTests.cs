@@ -245,7 +245,7 @@ namespace ServerManager.Tests.Service
                     var consolidationModel = new FileConsolidationModel();
                     consolidationModel.ItemModels.Add(consolidationItem);
                     var consolidation = await s.Add(TemplateTypes.FileConsolidation, consolidationModel, every5Seconds);
-                    var moveItem = new FileConsolidationItemModel(moveDir) { DirectoryName = targetDir, Move = true, SourceDeleteFiles = true };
+                    var moveItem = new FileConsolidationItemModel(moveDir) { DirectoryName = targetDir, Move = true, SourceDeleteFiles = true, TargetDeleteFiles = true, TargetMaxDays = 5 };
                     moveItem.IncludeFiles.Add("*.log");
                     var moveModel = new FileConsolidationModel();
                     moveModel.ItemModels.Add(moveItem);
@@ -284,7 +284,7 @@ namespace ServerManager.Tests.Service
                     Assert.Equal(2UL, consolidationResult.NumberOfFilesCopied);
                     Assert.Equal("second", File.ReadAllText(Path.Combine(targetDir, "b.txt")));
                     Assert.True(File.Exists(Path.Combine(sourceDir, "a.txt")));
-                    // An old file moved, with old sources deleted: its consolidated copy stays in the target.
+                    // An old file moved, with old sources deleted and the target's files kept 5 days: its consolidated copy stays in the target.
                     await s.Results(move, r => r.Any(i => i.EndTime != null));
                     Assert.False(File.Exists(Path.Combine(moveDir, "old.log")));
                     Assert.Equal("old", File.ReadAllText(Path.Combine(targetDir, "old.log")));
