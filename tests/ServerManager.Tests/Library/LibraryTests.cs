@@ -86,12 +86,16 @@ namespace ServerManager.Tests.Library
             var fileName = Path.Combine(folder, "app.evt");
             var t1 = new DateTime(2020, 3, 1, 10, 0, 0, DateTimeKind.Utc);
             var t2 = t1.AddMinutes(5);
+            // Two accounts whose SID bytes XOR to the same value (S-1-5-21-1-2 and S-1-5-21-2-1).
+            var sid1 = new byte[] { 1, 3, 0, 0, 0, 0, 0, 5, 21, 0, 0, 0, 1, 0, 0, 0, 2, 0, 0, 0 };
+            var sid2 = new byte[] { 1, 3, 0, 0, 0, 0, 0, 5, 21, 0, 0, 0, 2, 0, 0, 0, 1, 0, 0, 0 };
             WriteEvt(fileName,
-                MakeEntry(1, t1, 1000, EventLogEntryType.Warning, "MySrc", "HOSTA", new[] { "disk", "full" }, new byte[] { 1, 2, 3 }),
-                MakeEntry(2, t2, 2000, EventLogEntryType.Error, "Other", "HOSTA", new string[0], new byte[0]));
+                MakeEntry(1, t1, 1000, EventLogEntryType.Warning, "MySrc", "HOSTA", new[] { "disk", "full" }, new byte[] { 1, 2, 3 }, sid1),
+                MakeEntry(2, t2, 2000, EventLogEntryType.Error, "Other", "HOSTA", new string[0], new byte[0], sid2));
 
             var parser = new EvtParser("Application", fileName);
             Assert.Equal("HOSTA", parser.GetFirstHost());
+            Assert.Null(new EvtParser("Application", Path.Combine(folder, "missing.evt")).GetFirstHost());
             parser.Open();
             var e1 = parser.GetNext();
             var e2 = parser.GetNext();
@@ -105,6 +109,18 @@ namespace ServerManager.Tests.Library
             Assert.Equal(DateTime.SpecifyKind(t1, DateTimeKind.Unspecified) + offset, e1.Date);
             Assert.Equal((2, "Other", 2000u, EventLogEntryType.Error), (e2.Id, e2.Source, e2.EventIdentifier, e2.Level));
             Assert.Empty(e2.InsertionStrings);
+            Assert.Equal((UserSidHelper.GetUserSidStr(sid1), UserSidHelper.GetUserSidStr(sid2)), (e1.User, e2.User));
+            Assert.NotEqual(e1.User, e2.User);
+
+            // A record read from the file is written back as the same bytes.
+            var file = File.ReadAllBytes(fileName);
+            using (var br = new BinaryReader(new MemoryStream(file, EvtHeader.SIZE, file.Length - EvtHeader.SIZE)))
+            using (var written = new MemoryStream())
+            {
+                var record = new EvtEntry(br);
+                record.SerializeOut(new BinaryWriter(written));
+                Assert.Equal(file.Skip(EvtHeader.SIZE).Take((int)record.rec.Length), written.ToArray());
+            }
 
             parser.Open(DateTime.SpecifyKind(t2, DateTimeKind.Unspecified) + offset, default(DateTime));
             Assert.Equal("Other", parser.GetNext().Source);
@@ -150,13 +166,14 @@ namespace ServerManager.Tests.Library
         /// A record laid out as the event log writes it: names, then the (empty) SID on a DWORD
         /// boundary, the strings, the data, padding to a DWORD boundary and the trailing length.
         /// </summary>
-        private static EvtEntry MakeEntry(uint number, DateTime utc, uint eventId, EventLogEntryType type, string source, string computer, string[] strings, byte[] data)
+        private static EvtEntry MakeEntry(uint number, DateTime utc, uint eventId, EventLogEntryType type, string source, string computer, string[] strings, byte[] data, byte[] sid = null)
         {
+            sid = sid ?? new byte[0];
             uint Bytes(string s) => (uint)(s.Length + 1) * 2;
             uint sidOffset = EvtRecord.SIZE + Bytes(source) + Bytes(computer);
             uint namePad = (4 - sidOffset % 4) % 4;
             sidOffset += namePad;
-            uint stringOffset = sidOffset;
+            uint stringOffset = sidOffset + (uint)sid.Length;
             uint dataOffset = stringOffset + (uint)strings.Sum(s => Bytes(s));
             uint end = dataOffset + (uint)data.Length;
             uint pad = (4 - end % 4) % 4;
@@ -172,6 +189,7 @@ namespace ServerManager.Tests.Library
                 NumStrings = (ushort)strings.Length,
                 StringOffset = stringOffset,
                 UserSidOffset = sidOffset,
+                UserSidLength = (uint)sid.Length,
                 DataLength = (uint)data.Length,
                 DataOffset = dataOffset,
             };
@@ -181,7 +199,7 @@ namespace ServerManager.Tests.Library
                 rec = rec,
                 SourceName = source,
                 ComputerName = computer + new string('\0', (int)namePad / 2),
-                UserSid = new byte[0],
+                UserSid = sid,
                 Strings = strings,
                 Data = data,
                 Pad = new byte[pad],

@@ -64,6 +64,9 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
                     CheckRange(bytes, payOffset, rec.DataLength);
                     Data = new byte[rec.DataLength];
                     Copy(paybuf, ref payOffset, Data, Data.Length);
+                    // What is left before the trailing length is the padding to a DWORD boundary.
+                    Pad = new byte[System.Math.Max(0, bytes.Length - 4 - (int)payOffset)];
+                    Copy(paybuf, ref payOffset, Pad, Pad.Length);
                 }
             }
         }

@@ -58,7 +58,7 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
         public EvriVio.EventLogEntryType? EventLogEntryType { get; set; }
         private uint dateTimeOffset;
         private EvtHeader hdr;
-        readonly Dictionary<int, string> users = new Dictionary<int, string>();
+        readonly Dictionary<string, string> users = new Dictionary<string, string>();
         private FileStream fs;
         private BinaryReader br;
         private bool opened = false;
@@ -165,8 +165,9 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
             Open();
             try
             {
-                // Position equal to the header's EndOffset means there are no records.
-                if (br.BaseStream.Position == hdr.EndOffset)
+                // A missing file leaves no reader, and a position equal to the header's EndOffset
+                // means there are no records.
+                if (!opened || br.BaseStream.Position == hdr.EndOffset)
                 {
                     return null;
                 }
@@ -233,9 +234,8 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
             entry.Id = currentId++;
             entry.TimeGenerated = timeGenerated;
 
-            // The cache key is the XOR of the SID bytes, so two SIDs with equal XOR share one
-            // cached name. A null or empty SID keys to 0.
-            int sidHash = GetUserSidHashCode(e.UserSid);
+            // The cache key is the SID's bytes. A null or empty SID keys to an empty string.
+            string sidHash = GetUserSidHashCode(e.UserSid);
             if (users.ContainsKey(sidHash))
             {
                 entry.User = users[sidHash];
@@ -270,16 +270,13 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
             throw new NotImplementedException();
         }
 
-        private int GetUserSidHashCode(byte[] bytes)
+        private string GetUserSidHashCode(byte[] bytes)
         {
-            int retVal = 0;
+            string retVal = string.Empty;
             if (bytes != null)
             {
-                foreach (var b in bytes)
-                {
-                    // A byte's hash code is its own value, so {1, 2, 3} gives 1 ^ 2 ^ 3 = 0.
-                    retVal = retVal ^ b.GetHashCode();
-                }
+                // Each SID has its own key, as "01-05-00-...".
+                retVal = BitConverter.ToString(bytes);
             }
 
             return retVal;
