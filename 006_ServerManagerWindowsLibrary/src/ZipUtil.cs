@@ -230,7 +230,7 @@ namespace ServerManagerWindowsLibrary
 		/// </summary>
 		public static String? Decompress(String fileName, String destinationPath, String? pswd = null)
 		{
-			if (String.IsNullOrEmpty(pswd)) return XFile.Decompress(fileName);
+			if (String.IsNullOrEmpty(pswd)) return XFile.Decompress(fileName, destinationPath);
 
 			var fi = new FileInfo(fileName);
 			using (var fs = File.OpenRead(fileName))

@@ -274,6 +274,10 @@ namespace ServerManager.Tests.Library
             var dest = Path.Combine(folder, "dest");
             Assert.Equal(Path.Combine(dest, "sub", "a.txt"), ZipUtil.Decompress(zip, dest, "pw"));
             Assert.Equal("zipped", File.ReadAllText(Path.Combine(dest, "sub", "a.txt")));
+
+            // Without a password the file goes into the folder asked for as well.
+            zip = ZipUtil.Compress(Path.Combine(folder, "plain.zip"), new[] { new FileInfo(Path.Combine(root, "sub", "a.txt")) }, root, null);
+            Assert.Equal(Path.Combine(folder, "plain", "sub", "a.txt"), ZipUtil.Decompress(zip, Path.Combine(folder, "plain"), null));
         }
 
         [Fact]

@@ -140,13 +140,14 @@ namespace XPlatformShared.IO
         }
 
         /// <summary>
-        /// Extracts every entry beside the archive, replacing files of the same name, and returns
-        /// their paths. An entry that would land outside that folder is refused.
+        /// Extracts every entry into directory (beside the archive when none is given), replacing
+        /// files of the same name, and returns their paths. An entry that would land outside that
+        /// folder is refused.
         /// </summary>
-        public static IEnumerable<string> DecompressFiles(string fileName)
+        public static IEnumerable<string> DecompressFiles(string fileName, string directory = null)
         {
             var result = new List<string>();
-            var directory = new FileInfo(fileName).DirectoryName;
+            directory = directory ?? new FileInfo(fileName).DirectoryName;
             using (var archive = ZipFile.OpenRead(fileName))
             {
                 foreach (var entry in archive.Entries.Where(e => !string.IsNullOrEmpty(e.Name)))
@@ -161,12 +162,13 @@ namespace XPlatformShared.IO
         }
 
         /// <summary>
-        /// Extracts a single-entry archive beside itself and returns the file's path; an archive
-        /// with several entries is extracted whole and null is returned.
+        /// Extracts a single-entry archive into directory (beside itself when none is given) and
+        /// returns the file's path; an archive with several entries is extracted whole and null is
+        /// returned.
         /// </summary>
-        public static string Decompress(string fileName)
+        public static string Decompress(string fileName, string directory = null)
         {
-            var files = DecompressFiles(fileName).ToList();
+            var files = DecompressFiles(fileName, directory).ToList();
             if (files.Count == 0)
             {
                 throw new InvalidDataException("Zip file does not contain any files.");
