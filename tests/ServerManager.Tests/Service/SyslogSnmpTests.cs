@@ -104,7 +104,7 @@ namespace ServerManager.Tests.Service
             RemoteObjectAccessProtocolClient roap = null;
             ObjectInterfaceDefinition templates = null, hosts = null, filters = null, syslog = null, repository = null;
             SyslogServerModel original = null;
-            FilterModel filter = null;
+            FilterModel filter = null, keep = null, other = null;
             TemplateModel consolidation = null, monitor = null;
             try
             {
@@ -183,6 +183,26 @@ namespace ServerManager.Tests.Service
 
                     var status = await Poll(async () => (MonitorStatusModel)await roap.InvokeMethodAsync(monitors, "GetStatus", new object[] { this, new[] { host.Id, monitor.Id } }), s => s.LastTriggeredResultModel != null, "the monitor's trigger");
                     Assert.Equal(ResultState.Warning, status.SResultModel.State);
+
+                    // With a filter the consolidation stores what the filter keeps, and another filter chosen takes its place.
+                    async Task Stored(string text) => await Poll(async () =>
+                    {
+                        var datagram = Encoding.UTF8.GetBytes($"<14>Dec 14 02:00:03 box app: {text} {tag}");
+                        await udp.SendAsync(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, SYSLOG_UDP_PORT));
+                        return (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetSyslogTable", new object[] { this, 0u, hostName, readerParams, false });
+                    }, r => r.DataTable?.Rows.Any(row => Cell(r.DataTable, row, "MESSAGE") == $"app: {text} {tag}") == true, text);
+                    keep = new FilterModel(FilterTypes.Syslog) { Name = name + " keep" };
+                    ((BaseComplexFilterModel)((BaseSubTypeFilterModel)keep.TypeModel).TypeModel).Group.AddChild(new Criteria { CriteriaType = CriteriaType.Message, Operand = BaseCriteria.CONTAINS, Value = "alpha" });
+                    keep = (FilterModel)await roap.InvokeMethodAsync(filters, "Create", new object[] { this, keep });
+                    ((SyslogConsolidationModel)((LogConsolidationModel)consolidation.TypeModel).TypeModel).FilterId = keep.Id;
+                    await roap.InvokeMethodAsync(templates, "Update", new object[] { this, consolidation });
+                    await Stored("alpha");
+                    other = new FilterModel(FilterTypes.Syslog) { Name = name + " other" };
+                    ((BaseComplexFilterModel)((BaseSubTypeFilterModel)other.TypeModel).TypeModel).Group.AddChild(new Criteria { CriteriaType = CriteriaType.Message, Operand = BaseCriteria.CONTAINS, Value = "beta" });
+                    other = (FilterModel)await roap.InvokeMethodAsync(filters, "Create", new object[] { this, other });
+                    ((SyslogConsolidationModel)((LogConsolidationModel)consolidation.TypeModel).TypeModel).FilterId = other.Id;
+                    await roap.InvokeMethodAsync(templates, "Update", new object[] { this, consolidation });
+                    await Stored("beta");
                 }
             }
             finally
@@ -197,8 +217,8 @@ namespace ServerManager.Tests.Service
                         await Try(() => roap.InvokeMethodAsync(hosts, "Delete", new object[] { this, host.Id }));
                     foreach (var template in new[] { monitor, consolidation }.Where(t => t != null))
                         await Try(() => roap.InvokeMethodAsync(templates, "Delete", new object[] { this, template.Id }));
-                    if (filter != null)
-                        await Try(() => roap.InvokeMethodAsync(filters, "Delete", new object[] { this, filter.Id }));
+                    foreach (var f in new[] { filter, keep, other }.Where(f => f != null))
+                        await Try(() => roap.InvokeMethodAsync(filters, "Delete", new object[] { this, f.Id }));
                     client.Close();
                 }
                 ServiceStartTests.Stop(process, lockFile);
