@@ -191,17 +191,18 @@ namespace ServerManager.Tests.Service
                         await udp.SendAsync(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, SYSLOG_UDP_PORT));
                         return (TableReadResponse)await roap.InvokeMethodAsync(repository, "GetSyslogTable", new object[] { this, 0u, hostName, readerParams, false });
                     }, r => r.DataTable?.Rows.Any(row => Cell(r.DataTable, row, "MESSAGE") == $"app: {text} {tag}") == true, text);
-                    keep = new FilterModel(FilterTypes.Syslog) { Name = name + " keep" };
-                    ((BaseComplexFilterModel)((BaseSubTypeFilterModel)keep.TypeModel).TypeModel).Group.AddChild(new Criteria { CriteriaType = CriteriaType.Message, Operand = BaseCriteria.CONTAINS, Value = "alpha" });
-                    keep = (FilterModel)await roap.InvokeMethodAsync(filters, "Create", new object[] { this, keep });
-                    ((SyslogConsolidationModel)((LogConsolidationModel)consolidation.TypeModel).TypeModel).FilterId = keep.Id;
-                    await roap.InvokeMethodAsync(templates, "Update", new object[] { this, consolidation });
+                    async Task<FilterModel> Choose(string word)
+                    {
+                        var chosen = new FilterModel(FilterTypes.Syslog) { Name = name + " " + word };
+                        ((BaseComplexFilterModel)((BaseSubTypeFilterModel)chosen.TypeModel).TypeModel).Group.AddChild(new Criteria { CriteriaType = CriteriaType.Message, Operand = BaseCriteria.CONTAINS, Value = word });
+                        chosen = (FilterModel)await roap.InvokeMethodAsync(filters, "Create", new object[] { this, chosen });
+                        ((SyslogConsolidationModel)((LogConsolidationModel)consolidation.TypeModel).TypeModel).FilterId = chosen.Id;
+                        await roap.InvokeMethodAsync(templates, "Update", new object[] { this, consolidation });
+                        return chosen;
+                    }
+                    keep = await Choose("alpha");
                     await Stored("alpha");
-                    other = new FilterModel(FilterTypes.Syslog) { Name = name + " other" };
-                    ((BaseComplexFilterModel)((BaseSubTypeFilterModel)other.TypeModel).TypeModel).Group.AddChild(new Criteria { CriteriaType = CriteriaType.Message, Operand = BaseCriteria.CONTAINS, Value = "beta" });
-                    other = (FilterModel)await roap.InvokeMethodAsync(filters, "Create", new object[] { this, other });
-                    ((SyslogConsolidationModel)((LogConsolidationModel)consolidation.TypeModel).TypeModel).FilterId = other.Id;
-                    await roap.InvokeMethodAsync(templates, "Update", new object[] { this, consolidation });
+                    other = await Choose("beta");
                     await Stored("beta");
                 }
             }
