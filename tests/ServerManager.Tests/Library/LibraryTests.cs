@@ -163,7 +163,7 @@ namespace ServerManager.Tests.Library
         }
 
         /// <summary>
-        /// A record laid out as the event log writes it: names, then the (empty) SID on a DWORD
+        /// A record laid out as the event log writes it: names, then the SID (empty unless given) on a DWORD
         /// boundary, the strings, the data, padding to a DWORD boundary and the trailing length.
         /// </summary>
         private static EvtEntry MakeEntry(uint number, DateTime utc, uint eventId, EventLogEntryType type, string source, string computer, string[] strings, byte[] data, byte[] sid = null)

@@ -51,7 +51,7 @@ namespace ServerManagerService.LogRepository.MySql
         /// <summary>{0} host, {1} full path (escaped); INSERT: {2} table</summary>
         public const string QUERY_TEXTLOG_TABLENAME = "select `tableName` from `text_logs` where `host` = '{0}' and `fullPath` = '{1}'";
         public const string INSERT_TEXTLOG_INDEX = "insert ignore into `text_logs` (`host`, `fullPath`, `tableName`) values ('{0}', '{1}', '{2}')";
-        /// <summary>{0} full path (escaped)</summary>
+        /// <summary>{0} host, {1} full path (escaped)</summary>
         public const string DELETE_TEXTLOG_INDEX = "delete from `text_logs` where `host` = '{0}' and `fullPath` = '{1}'";
 
         /// <summary>{0} client id, {1} log (escaped)</summary>

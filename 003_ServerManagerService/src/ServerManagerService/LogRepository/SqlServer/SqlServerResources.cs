@@ -63,7 +63,7 @@ namespace ServerManagerService.LogRepository.SqlServer
         public const string QUERY_SYSLOG_INDEX_EXISTS = "select count(*) from [syslogs] where [host] = N'{0}'";
         public const string INSERT_SYSLOG_INDEX = "if not exists (select 1 from [syslogs] where [host] = N'{0}') insert into [syslogs] ([host]) values (N'{0}')";
         public const string DELETE_SYSLOG_INDEX = "delete from [syslogs] where [host] = N'{0}'";
-        /// <summary>{0} full path (escaped)</summary>
+        /// <summary>{0} host, {1} full path (escaped)</summary>
         public const string DELETE_TEXTLOG_INDEX = "delete from [text_logs] where [host] = N'{0}' and [fullPath] = N'{1}'";
 
         // log tables: {0} table, {1} a unique name for its key and index
