@@ -235,15 +235,15 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
             entry.TimeGenerated = timeGenerated;
 
             // The cache key is the SID's bytes. A null or empty SID keys to an empty string.
-            string sidHash = GetUserSidHashCode(e.UserSid);
-            if (users.ContainsKey(sidHash))
+            string sidKey = GetUserSidKey(e.UserSid);
+            if (users.ContainsKey(sidKey))
             {
-                entry.User = users[sidHash];
+                entry.User = users[sidKey];
             }
             else
             {
                 entry.User = UserSidHelper.GetUserSidStr(e.UserSid);
-                users.Add(sidHash, entry.User);
+                users.Add(sidKey, entry.User);
             }
 
             entry.Category = entry.LoadString(e.rec.EventCategory, "CategoryMessageFile");
@@ -270,7 +270,7 @@ namespace ServerManagerWindowsLibrary.Logs.Evt
             throw new NotImplementedException();
         }
 
-        private string GetUserSidHashCode(byte[] bytes)
+        private string GetUserSidKey(byte[] bytes)
         {
             string retVal = string.Empty;
             if (bytes != null)
